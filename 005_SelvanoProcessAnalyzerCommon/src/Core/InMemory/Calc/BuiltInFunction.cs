@@ -1,0 +1,25 @@
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Context;
+using System;
+using System.Collections.Generic;
+
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
+{
+	/// <summary>
+	/// A calculation function that also declares which event analysis preprocessing must run before
+	/// it can be evaluated.
+	/// </summary>
+	public class BuiltInFunction : global::Selvano.Utils.Calc.BuiltInFunction, IBuiltInRequiresPreProcessing
+	{
+		public EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
+
+		/// <summary>
+		/// Defaults to no preprocessing, so existing callers that pass no value need none.
+		/// </summary>
+		public BuiltInFunction(Type contextType, string name, IList<FunctionDefinition.ParameterDefinition> parameters, Func<BaseContext, FunctionArgs, object> functionBody, EventAnalysis.PreProcessTypes requiredPreProcessTypes = EventAnalysis.PreProcessTypes.None) : base(contextType, name, parameters, functionBody)
+		{
+			RequiredPreProcessTypes = requiredPreProcessTypes;
+		}
+	}
+}

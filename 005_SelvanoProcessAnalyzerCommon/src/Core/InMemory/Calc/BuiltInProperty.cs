@@ -1,0 +1,24 @@
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Context;
+using System;
+
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
+{
+	/// <summary>
+	/// A calculation property that declares the event analysis preprocessing it depends on.
+	/// </summary>
+	public class BuiltInProperty : global::Selvano.Utils.Calc.BuiltInProperty, IBuiltInRequiresPreProcessing
+	{
+		public EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
+
+		/// <summary>
+		/// Both the argument-taking body and the preprocessing requirement are optional; by default
+		/// no preprocessing is required.
+		/// </summary>
+		public BuiltInProperty(Type contextType, string name, Func<BaseContext, object> functionBody, Func<BaseContext, FunctionArgs, object> functionBodyWithArgs = null, EventAnalysis.PreProcessTypes requiredPreProcessTypes = EventAnalysis.PreProcessTypes.None) : base(contextType, name, functionBody, functionBodyWithArgs)
+		{
+			RequiredPreProcessTypes = requiredPreProcessTypes;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
+
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
+{
+    class RootProjectImportFunction : ProjectImportFunction<BaseContext>
+    {
+    }
+}

@@ -1,0 +1,81 @@
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
+
+#region Namespace imports - do not add using directives after this!
+
+using Selvano.Utils;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.FromDatabase;
+using Selvano.Utils.Calc.Context;
+using Selvano.Utils.Calc.Domain;
+using ProcessAnalyzer.Common.Calc;
+using System.Linq.Expressions;
+using Selvano.ProcessAnalyzer.Common;
+using Selvano.ProcessAnalyzer.Common.Core.SqlServer.Calc.Sql;
+using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Projects;
+using Selvano.ProcessAnalyzer.Common.Debugging;
+using Selvano.ProcessAnalyzer.Common.Abstractions;
+using Selvano.ProcessAnalyzer.Common.Abstractions.IDataSourceAdapter;
+using Selvano.Utils.Calc.Dialect;
+using Selvano.Utils.Calc.Sql;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Operations;
+using Selvano.Utils.Result;
+
+#endregion
+
+public class SqlServerConnectionCalculationContext : Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext
+{
+    public static void RegisterToFunctionLibrary()
+    {
+        RegisterToFunctionLibraryGeneric<SqlServerConnectionCalculationContext>();
+    }
+
+    public static void RegisterToFunctionLibraryGeneric<T>()
+    {
+        // Registers ToSqlDataFrame for context type T, so derived contexts can reuse the same
+        // function through the generic entry point.
+        FunctionLibrary.Instance.RegisterFunctions<T>(new BuiltInFunction[]
+            {
+                Function("ToSqlDataFrame", new FunctionDefinition.ParameterDefinition("dataFrame"), (context, args) =>
+                {
+
+                    var sqlServerConnection = GetSqlServerConnection<T>(context);
+
+                    // The argument is evaluated first; any result other than an in-memory
+                    // SimpleDataTable, including null, is a script error.
+                    var df = context.EvaluateChildExpression(args.Parameters[0]) as SimpleDataTable;
+
+                    if (df == null)
+                    {
+                        throw new CalculationException($"ToSqlDataFrame: Invalid Argument. Expected InMemory DataFrame.", ExceptionCodes.ScriptError);
+                    }
+
+                    return SqlDataFrame.ToSqlDataFrame(sqlServerConnection, df);
+                })
+            }
+        );
+    }
+
+    /// <summary>
+    /// The context root must be a SqlServerConnection; otherwise the cast throws
+    /// InvalidCastException. T is not used in the body.
+    /// </summary>
+    internal static SqlServerConnection GetSqlServerConnection<T>(BaseContext context)
+    {
+        return (SqlServerConnection)context.Root;
+    }
+
+    public SqlServerConnectionCalculationContext(BaseContext parent) : base(parent)
+    {
+
+    }
+
+    /// <summary>
+    /// Hides the base Create so that child contexts of this type are built as
+    /// SqlServerConnectionCalculationContext.
+    /// </summary>
+    public static new BaseContext Create(BaseContext parent)
+    {
+        return new SqlServerConnectionCalculationContext(parent);
+    }
+}

@@ -1,0 +1,2305 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
+
+#nullable disable
+
+namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PaContextPostgres))]
+    [Migration("20250903112404_B-08792-AuditFieldsForUserTable")]
+    public class B08792AuditFieldsForUserTable : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The four audit columns are first added as nullable, because existing rows have no
+            // value for them. Adding them as NOT NULL straight away would fail on any table that
+            // already holds users. They become required only after the backfill below.
+            migrationBuilder.AddColumn<int>(
+                name: "USR_CREATED_BY",
+                table: "PA_USER",
+                type: "integer",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "USR_CREATED_DATE",
+                table: "PA_USER",
+                type: "timestamp without time zone",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "USR_LAST_MODIFIED_BY",
+                table: "PA_USER",
+                type: "integer",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "USR_LAST_MODIFIED_DATE",
+                table: "PA_USER",
+                type: "timestamp without time zone",
+                nullable: true);
+
+            // Every existing user is recorded as its own creator and last modifier, because no
+            // other user can be assumed to exist. This makes each row point at a valid USR_ID
+            // before the foreign keys are added further down. On an empty table the update changes
+            // nothing and the later steps still succeed. In PostgreSQL, CURRENT_TIMESTAMP is the
+            // start time of the transaction, so all backfilled rows get the same value. For
+            // example, a user with USR_ID 7 ends up with both USR_CREATED_BY and
+            // USR_LAST_MODIFIED_BY set to 7.
+            migrationBuilder.Sql(@"update PA_USER set
+  USR_CREATED_BY = USR_ID,
+  USR_LAST_MODIFIED_BY = USR_ID,
+  USR_CREATED_DATE = CURRENT_TIMESTAMP,
+  USR_LAST_MODIFIED_DATE = CURRENT_TIMESTAMP;");
+
+            // This must run after the backfill. Setting NOT NULL while any row still holds NULL
+            // makes PostgreSQL reject the whole statement. The CURRENT_TIMESTAMP default only
+            // applies to inserts that leave the column out; it never rewrites existing rows.
+            migrationBuilder.AlterColumn<DateTime>(
+                name: "USR_LAST_MODIFIED_DATE",
+                table: "PA_USER",
+                type: "timestamp without time zone",
+                nullable: false,
+                defaultValueSql: "CURRENT_TIMESTAMP",
+                oldClrType: typeof(DateTime),
+                oldType: "timestamp without time zone",
+                oldNullable: true);
+
+            // The column becomes required once every row has been filled from USR_ID. The default
+            // of 0 is used only when an insert leaves the column out, and such a row must still
+            // satisfy the foreign key added below.
+            migrationBuilder.AlterColumn<int>(
+                name: "USR_LAST_MODIFIED_BY",
+                table: "PA_USER",
+                type: "integer",
+                nullable: false,
+                defaultValue: 0,
+                oldClrType: typeof(int),
+                oldType: "integer",
+                oldNullable: true);
+
+            // Same order rule as the last-modified date: this can only succeed because the
+            // backfill has already removed every NULL. New users created without an explicit value
+            // get the insert time from the database.
+            migrationBuilder.AlterColumn<DateTime>(
+                name: "USR_CREATED_DATE",
+                table: "PA_USER",
+                type: "timestamp without time zone",
+                nullable: false,
+                defaultValueSql: "CURRENT_TIMESTAMP",
+                oldClrType: typeof(DateTime),
+                oldType: "timestamp without time zone",
+                oldNullable: true);
+
+            // This is the last of the NOT NULL changes. The foreign key on this column is added
+            // only after all four alters, so the constraint check sees completed rows.
+            migrationBuilder.AlterColumn<int>(
+                name: "USR_CREATED_BY",
+                table: "PA_USER",
+                type: "integer",
+                nullable: false,
+                defaultValue: 0,
+                oldClrType: typeof(int),
+                oldType: "integer",
+                oldNullable: true);
+
+            // PostgreSQL does not create an index for the referencing side of a foreign key.
+            // Without this index, checking PA_USER_CREATED_BY when a user row is deleted or its id
+            // changes scans the whole user table. The name matches the index name recorded in the
+            // target model, so later diffs do not see a change.
+            migrationBuilder.CreateIndex(
+                name: "PA_USER_CREATED_BY",
+                table: "PA_USER",
+                column: "USR_CREATED_BY");
+
+            // This index serves the last-modifier foreign key in the same way the creator index
+            // serves the creator key. The name must stay equal to the one in BuildTargetModel, or
+            // the next generated migration will rename or recreate it.
+            migrationBuilder.CreateIndex(
+                name: "PA_USER_LAST_MODIFIED_BY",
+                table: "PA_USER",
+                column: "USR_LAST_MODIFIED_BY");
+
+            // This is a self-reference from PA_USER to PA_USER. It is added last so that
+            // PostgreSQL validates it against rows that already point at real ids. No onDelete is
+            // passed here, so the database-side action is the migration builder's default and not
+            // the cascade recorded in the target model.
+            migrationBuilder.AddForeignKey(
+                name: "PA_USER_CREATED_BY",
+                table: "PA_USER",
+                column: "USR_CREATED_BY",
+                principalTable: "PA_USER",
+                principalColumn: "USR_ID");
+
+            // The last-modifier key follows the same rule as the creator key. Each existing row
+            // references itself, so validation passes even for a table that holds a single user.
+            migrationBuilder.AddForeignKey(
+                name: "PA_USER_LAST_MODIFIED_BY",
+                table: "PA_USER",
+                column: "USR_LAST_MODIFIED_BY",
+                principalTable: "PA_USER",
+                principalColumn: "USR_ID");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Foreign keys are dropped first, in reverse of Up. The indexes and columns they
+            // depend on cannot be removed while the constraints still reference them.
+            migrationBuilder.DropForeignKey(
+                name: "PA_USER_CREATED_BY",
+                table: "PA_USER");
+
+            migrationBuilder.DropForeignKey(
+                name: "PA_USER_LAST_MODIFIED_BY",
+                table: "PA_USER");
+
+            // Indexes are dropped after the constraints that used them, and before their columns.
+            // Dropping the column would remove the index implicitly, but the explicit drop keeps
+            // Down symmetric with Up.
+            migrationBuilder.DropIndex(
+                name: "PA_USER_CREATED_BY",
+                table: "PA_USER");
+
+            migrationBuilder.DropIndex(
+                name: "PA_USER_LAST_MODIFIED_BY",
+                table: "PA_USER");
+
+            // Dropping the columns permanently discards the creator, modifier and timestamp values
+            // for every user. Applying Up again refills them from USR_ID and the current time, not
+            // from the lost values.
+            migrationBuilder.DropColumn(
+                name: "USR_CREATED_BY",
+                table: "PA_USER");
+
+            migrationBuilder.DropColumn(
+                name: "USR_CREATED_DATE",
+                table: "PA_USER");
+
+            migrationBuilder.DropColumn(
+                name: "USR_LAST_MODIFIED_BY",
+                table: "PA_USER");
+
+            migrationBuilder.DropColumn(
+                name: "USR_LAST_MODIFIED_DATE",
+                table: "PA_USER");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            // 63 is the PostgreSQL limit on identifier length. Entity Framework shortens generated
+            // names beyond it, so hand-written names such as
+            // PA_INTEGRATION_TABLE_UNIQUE_NAME_IN_PROJECT must stay within 63 characters to keep
+            // their exact form.
+            modelBuilder
+                .HasAnnotation("ProductVersion", "8.0.19")
+                .HasAnnotation("Relational:MaxIdentifierLength", 63);
+
+            // Identity by default, unlike identity always, accepts explicit key values on insert.
+            // The seed rows below rely on this to insert fixed ids such as 1.
+            NpgsqlModelBuilderExtensions.UseIdentityByDefaultColumns(modelBuilder);
+
+            // Configuration is stored as key and string value pairs. Numbers and booleans here are
+            // kept as text, and their meaning is up to whoever reads them.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbConfiguration", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("CFG_ID");
+
+                    // The key column is generated by a PostgreSQL identity column, not a serial
+                    // sequence.
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
+
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("CFG_KEY");
+
+                    b.Property<string>("StringValue")
+                        .HasColumnType("text")
+                        .HasColumnName("CFG_VALUE");
+
+                    b.HasKey("Id");
+
+                    // This index on the key is not unique, so the schema itself does not prevent
+                    // two rows with the same key.
+                    b.HasIndex("Key")
+                        .HasDatabaseName("PA_CONFIGURATION_KEY");
+
+                    b.ToTable("PA_CONFIGURATION");
+
+                    // Seed rows are identified by their Id values. Changing a value or removing an
+                    // entry here makes the next migration emit an update or delete for that row.
+                    // The three version keys at the end all carry the same number; a later
+                    // migration would change them together.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Key = "DatabaseBulkCopyTimeout",
+                            StringValue = "600"
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Key = "DatabaseBulkCopyBatchSize",
+                            StringValue = "5000"
+                        },
+                        new
+                        {
+                            Id = 3,
+                            Key = "DatabaseAvailabilityMode",
+                            StringValue = "0"
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Key = "SessionIdleTimeout",
+                            StringValue = "3600"
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Key = "SessionMaximumDuration",
+                            StringValue = "86400"
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Key = "DeleteModelsInRecycleBinOnStartup",
+                            StringValue = "0"
+                        },
+                        new
+                        {
+                            Id = 7,
+                            Key = "SandboxDatabaseConnectionString",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 8,
+                            Key = "SandboxDatabaseBulkCopyTimeout",
+                            StringValue = "600"
+                        },
+                        new
+                        {
+                            Id = 9,
+                            Key = "SandboxDatabaseBulkCopyBatchSize",
+                            StringValue = "5000"
+                        },
+                        new
+                        {
+                            Id = 10,
+                            Key = "StartupModelLoadingMaxParallelism",
+                            StringValue = "2"
+                        },
+                        new
+                        {
+                            Id = 11,
+                            Key = "AllowExternalDatasources",
+                            StringValue = "true"
+                        },
+                        new
+                        {
+                            Id = 12,
+                            Key = "ServiceProviderLocation",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 13,
+                            Key = "SAMLMetadataUrl",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 14,
+                            Key = "SAMLUserIdAttribute",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 15,
+                            Key = "SAMLEncryptionCertificate",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 16,
+                            Key = "SAMLSigningCertificate",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 17,
+                            Key = "DefaultUiLanguage",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 18,
+                            Key = "NumberOfParallelModelReaders",
+                            StringValue = "4"
+                        },
+                        new
+                        {
+                            Id = 19,
+                            Key = "AllowNonTemporaryETLTargetTable",
+                            StringValue = "false"
+                        },
+                        new
+                        {
+                            Id = 20,
+                            Key = "AuthenticationMethod",
+                            StringValue = "1"
+                        },
+                        new
+                        {
+                            Id = 21,
+                            Key = "LDAPConnectionString",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 22,
+                            Key = "LDAPUserFilter",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 23,
+                            Key = "LDAPUserSearchBase",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 24,
+                            Key = "LDAPUserIdAttributeName",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 25,
+                            Key = "LDAPServerUserName",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 26,
+                            Key = "LDAPServerPassword",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 27,
+                            Key = "SmtpServer",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 28,
+                            Key = "SmtpPort",
+                            StringValue = "25"
+                        },
+                        new
+                        {
+                            Id = 29,
+                            Key = "SmtpAuthenticationUsername",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 30,
+                            Key = "SmtpAuthenticationPassword",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 31,
+                            Key = "SmtpEnableSSL",
+                            StringValue = "false"
+                        },
+                        new
+                        {
+                            Id = 32,
+                            Key = "SmtpFromAddress",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 33,
+                            Key = "RedshiftConnectionString",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 34,
+                            Key = "SqlServerConnectionString",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 35,
+                            Key = "SnowflakeConnectionString",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 36,
+                            Key = "QueryTimeout",
+                            StringValue = "300"
+                        },
+                        new
+                        {
+                            Id = 37,
+                            Key = "DefaultDataSource",
+                            StringValue = "Snowflake"
+                        },
+                        new
+                        {
+                            Id = 38,
+                            Key = "OpenAIAPIKey",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 39,
+                            Key = "OpenAIDefaultModelName",
+                            StringValue = ""
+                        },
+                        new
+                        {
+                            Id = 40,
+                            Key = "CacheOnlyPrimaryKeysForFilters",
+                            StringValue = "0"
+                        },
+                        new
+                        {
+                            Id = 41,
+                            Key = "DatabaseVersion",
+                            StringValue = "106"
+                        },
+                        new
+                        {
+                            Id = 42,
+                            Key = "InitializationScriptDatabaseVersion",
+                            StringValue = "106"
+                        },
+                        new
+                        {
+                            Id = 43,
+                            Key = "MinimumDatabaseVersion",
+                            StringValue = "106"
+                        });
+                });
+
+            // Dashboards are stored in PA_UI_ELEMENT, so the table name and the entity name
+            // differ. All audit columns here are nullable, unlike the user table after this
+            // migration.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("UIE_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedBy")
+                        .HasColumnType("integer")
+                        .HasColumnName("UIE_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("UIE_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("UIE_DESCRIPTION");
+
+                    b.Property<string>("Identifier")
+                        .HasColumnType("text")
+                        .HasColumnName("UIE_IDENTIFIER");
+
+                    b.Property<int?>("LastModifiedBy")
+                        .HasColumnType("integer")
+                        .HasColumnName("UIE_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("UIE_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("UIE_NAME");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UIE_PROJECT_ID");
+
+                    b.Property<string>("PropertiesString")
+                        .HasColumnType("text")
+                        .HasColumnName("UIE_PROPERTIES");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("integer")
+                        .HasColumnName("UIE_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedBy")
+                        .HasDatabaseName("PA_UI_ELEMENT_CREATED_BY");
+
+                    b.HasIndex("LastModifiedBy")
+                        .HasDatabaseName("PA_UI_ELEMENT_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_UI_ELEMENT_PROJECT_ID");
+
+                    b.HasIndex("Type")
+                        .HasDatabaseName("PA_UI_ELEMENT_TYPE");
+
+                    // A dashboard name must be unique within one project. PostgreSQL treats NULLs
+                    // as distinct, so rows with a NULL project or name are not held to this rule.
+                    b.HasIndex("ProjectId", "Name")
+                        .IsUnique()
+                        .HasDatabaseName("PA_UI_ELEMENT_UNIQUE_NAME_IN_PROJECT");
+
+                    b.ToTable("PA_UI_ELEMENT");
+                });
+
+            // Filters are stored in PA_VIEW. Their rules are kept as raw JSON text in
+            // VIE_CONFIGURATION.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbFilter", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("VIE_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("VIE_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("VIE_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("VIE_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("VIE_FLAGS");
+
+                    b.Property<int?>("LastModifiedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("VIE_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("VIE_LAST_MODIFIED_DATE");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("VIE_MODEL_ID");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("text")
+                        .HasColumnName("VIE_NAME");
+
+                    b.Property<int?>("PublishMode")
+                        .HasColumnType("integer")
+                        .HasColumnName("VIE_PUBLISH_MODE");
+
+                    b.Property<string>("RulesJson")
+                        .HasColumnType("text")
+                        .HasColumnName("VIE_CONFIGURATION");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedByUserId")
+                        .HasDatabaseName("PA_VIEW_CREATED_BY");
+
+                    b.HasIndex("LastModifiedByUserId")
+                        .HasDatabaseName("PA_VIEW_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ModelId")
+                        .HasDatabaseName("PA_VIEW_MODEL_ID");
+
+                    b.ToTable("PA_VIEW");
+                });
+
+            // Integration tables belong to exactly one project: ProjectId is a non-nullable long.
+            // The other audit references may be NULL.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbIntegrationTable", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Configuration")
+                        .HasColumnType("text")
+                        .HasColumnName("ITA_CONFIGURATION");
+
+                    b.Property<int?>("CreatedById")
+                        .HasColumnType("integer")
+                        .HasColumnName("ITA_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("ITA_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("ITA_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("ITA_FLAGS");
+
+                    // This is the only timestamp in the model stored with time zone. Npgsql maps
+                    // timestamptz to UTC DateTime values and rejects writing DateTime values that
+                    // are not of UTC kind. The columns without time zone take unspecified or local
+                    // values instead.
+                    b.Property<DateTime?>("LastChangeCommitDate")
+                        .HasColumnType("timestamp with time zone")
+                        .HasColumnName("ITA_LAST_CHANGE_COMMIT_DATE");
+
+                    // The token has a limit of 40 characters, and anything longer is rejected by
+                    // the varchar length.
+                    b.Property<string>("LastChangeCommitToken")
+                        .HasMaxLength(40)
+                        .HasColumnType("character varying(40)")
+                        .HasColumnName("ITA_LAST_CHANGE_COMMIT_TOKEN");
+
+                    b.Property<int?>("LastImportById")
+                        .HasColumnType("integer")
+                        .HasColumnName("ITA_LAST_IMPORT_BY");
+
+                    b.Property<DateTime?>("LastImportDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("ITA_LAST_IMPORT_DATE");
+
+                    b.Property<int?>("LastModifiedById")
+                        .HasColumnType("integer")
+                        .HasColumnName("ITA_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("ITA_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Log")
+                        .HasColumnType("text")
+                        .HasColumnName("ITA_LOG");
+
+                    b.Property<long?>("MaxNumColumns")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_MAX_NUM_COLUMNS");
+
+                    b.Property<long?>("MaxNumRows")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_MAX_NUM_ROWS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("ITA_NAME");
+
+                    b.Property<long?>("NumRows")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_NUM_ROWS");
+
+                    b.Property<long>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_PROJECT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedById")
+                        .HasDatabaseName("PA_INTEGRATION_TABLE_CREATED_BY");
+
+                    b.HasIndex("LastImportById")
+                        .HasDatabaseName("PA_INTEGRATION_TABLE_LAST_IMPORT_BY");
+
+                    b.HasIndex("LastModifiedById")
+                        .HasDatabaseName("PA_INTEGRATION_TABLE_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_INTEGRATION_TABLE_PROJECT_ID");
+
+                    // The name must be unique per project. The project is required here, so only a
+                    // NULL name escapes the constraint.
+                    b.HasIndex("ProjectId", "Name")
+                        .IsUnique()
+                        .HasDatabaseName("PA_INTEGRATION_TABLE_UNIQUE_NAME_IN_PROJECT");
+
+                    b.ToTable("PA_INTEGRATION_TABLE");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbKeyValueStore", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("KVS_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("KVS_KEY");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("KVS_PROJECT_ID");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("integer")
+                        .HasColumnName("KVS_TYPE");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("text")
+                        .HasColumnName("KVS_VALUE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_KEY_VALUE_STORE_PROJECT_ID");
+
+                    b.ToTable("PA_KEY_VALUE_STORE");
+                });
+
+            // Model-level counters are stored as nullable bigints, so they can stay unknown until
+            // a count has been computed.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("ArchivedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MOD_ARCHIVED_BY");
+
+                    b.Property<DateTime?>("ArchivedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MOD_ARCHIVED_DATE");
+
+                    b.Property<string>("Configuration")
+                        .HasColumnType("text")
+                        .HasColumnName("MOD_CONFIGURATION");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MOD_CREATED_DATE");
+
+                    b.Property<int?>("CreatorId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MOD_CREATED_BY");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("MOD_DESCRIPTION");
+
+                    // Flags has a database default of 0. Because it is marked as generated on add,
+                    // Entity Framework leaves the column out of an insert when the CLR value is
+                    // the default, and the database fills in 0.
+                    b.Property<int>("Flags")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("MOD_FLAGS")
+                        .HasDefaultValue(0);
+
+                    b.Property<DateTime?>("LastImportDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MOD_LAST_IMPORT_DATE");
+
+                    b.Property<int?>("LastImporterId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MOD_LAST_IMPORT_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MOD_LAST_MODIFIED_DATE");
+
+                    b.Property<int?>("LastModifierId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MOD_LAST_MODIFIED_BY");
+
+                    b.Property<long?>("NCaseAttributes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_CASE_ATTRIBUTE_TYPES");
+
+                    b.Property<long?>("NCases")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_CASES");
+
+                    b.Property<long?>("NEventAttributes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_EVENT_ATTRIBUTE_TYPES");
+
+                    b.Property<long?>("NEventTypes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_ACTIVITIES");
+
+                    b.Property<long?>("NEvents")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_EVENTS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("MOD_NAME");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_PROJECT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatorId")
+                        .HasDatabaseName("PA_MODEL_CREATED_BY");
+
+                    b.HasIndex("LastModifierId")
+                        .HasDatabaseName("PA_MODEL_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_MODEL_PROJECT_ID");
+
+                    // The uniqueness rule is filtered: rows without a project, without a name, or
+                    // whose flags equal 1 are excluded. Several such rows may therefore share a
+                    // name inside one project. The filter text is passed to the database as
+                    // written.
+                    b.HasIndex("ProjectId", "Name")
+                        .IsUnique()
+                        .HasDatabaseName("PA_MODEL_UNIQUE_NAME_IN_PROJECT")
+                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+
+                    b.ToTable("PA_MODEL");
+                });
+
+            // Model attributes are the only entity, apart from users, whose audit columns are
+            // required. Name and content must also be present.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModelAttribute", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("MA_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Content")
+                        .IsRequired()
+                        .HasColumnType("text")
+                        .HasColumnName("MA_CONTENT");
+
+                    b.Property<int>("CreatedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MA_CREATED_BY");
+
+                    b.Property<DateTime>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MA_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("MA_DESCRIPTION");
+
+                    b.Property<int>("LastModifiedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("MA_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("MA_LAST_MODIFIED_DATE");
+
+                    b.Property<long>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MA_MODEL_ID");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("MA_NAME");
+
+                    b.Property<int>("Type")
+                        .HasColumnType("integer")
+                        .HasColumnName("MA_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedByUserId")
+                        .HasDatabaseName("PA_MODEL_ATTRIBUTE_CREATED_BY");
+
+                    b.HasIndex("LastModifiedByUserId")
+                        .HasDatabaseName("PA_MODEL_ATTRIBUTE_LAST_MODIFIED_BY");
+
+                    // The non-unique index on type and model serves lookups by both columns. The
+                    // separate model-only index covers lookups that filter on the model alone,
+                    // because the leading type column blocks that use.
+                    b.HasIndex("Type", "ModelId")
+                        .HasDatabaseName("PA_MODEL_ATTRIBUTE_MODEL_ID");
+
+                    // Within one model and type, an attribute name may appear only once.
+                    b.HasIndex("Type", "ModelId", "Name")
+                        .IsUnique()
+                        .HasDatabaseName("PA_MODEL_ATTRIBUTE_MODEL_ID_NAME");
+
+                    b.HasIndex("ModelId")
+                        .HasDatabaseName("PA_MODEL_ATTRIBUTE_MODEL_ID_ONLY");
+
+                    b.ToTable("PA_MODEL_ATTRIBUTE");
+                });
+
+            // Operation status rows are not tied to a model or view by a foreign key here; only
+            // UserId has a relationship declared below.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbOperationStatus", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("text")
+                        .HasColumnName("OPE_ADDITIONAL_DATA");
+
+                    b.Property<DateTime?>("EndTime")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("OPE_END_TIME");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("OPE_FLAGS");
+
+                    b.Property<DateTime?>("LastPollingTime")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("OPE_LAST_POLLING_TIME");
+
+                    b.Property<string>("Message")
+                        .HasColumnType("text")
+                        .HasColumnName("OPE_MESSAGE");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_MODEL_ID");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("text")
+                        .HasColumnName("OPE_NAME");
+
+                    b.Property<string>("Parameters")
+                        .HasColumnType("text")
+                        .HasColumnName("OPE_PARAMETERS");
+
+                    b.Property<string>("RequestId")
+                        .HasColumnType("text")
+                        .HasColumnName("OPE_REQUEST_ID");
+
+                    b.Property<Guid?>("SessionId")
+                        .HasColumnType("uuid")
+                        .HasColumnName("OPE_SESSION_ID");
+
+                    b.Property<DateTime?>("StartTime")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("OPE_START_TIME");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("OPE_USER_ID");
+
+                    b.Property<long?>("ViewId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_VIEW_ID");
+
+                    b.HasKey("Id");
+
+                    // The session, start-time and user indexes support looking up and pruning
+                    // operations by those columns.
+                    b.HasIndex("SessionId")
+                        .HasDatabaseName("PA_OPERATION_STATUS_SESSION_ID");
+
+                    b.HasIndex("StartTime")
+                        .HasDatabaseName("PA_OPERATION_STATUS_START_TIME");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_OPERATION_STATUS_USER_ID");
+
+                    b.ToTable("PA_OPERATION_STATUS");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("PRO_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("ConfigurationJson")
+                        .HasColumnType("text")
+                        .HasColumnName("PRO_CONFIGURATION");
+
+                    b.Property<int?>("CreatedBy")
+                        .HasColumnType("integer")
+                        .HasColumnName("PRO_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("PRO_CREATED_DATE");
+
+                    b.Property<int?>("DeletedBy")
+                        .HasColumnType("integer")
+                        .HasColumnName("PRO_DELETED_BY");
+
+                    b.Property<DateTime?>("DeletedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("PRO_DELETED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("PRO_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("PRO_FLAGS");
+
+                    b.Property<int?>("LastModifiedBy")
+                        .HasColumnType("integer")
+                        .HasColumnName("PRO_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("PRO_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("PRO_NAME");
+
+                    b.Property<long?>("ParentId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("PRO_PARENT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedBy")
+                        .HasDatabaseName("PA_PROJECT_CREATED_BY");
+
+                    b.HasIndex("DeletedBy")
+                        .HasDatabaseName("PA_PROJECT_DELETED_BY");
+
+                    b.HasIndex("LastModifiedBy")
+                        .HasDatabaseName("PA_PROJECT_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ParentId")
+                        .HasDatabaseName("PA_PROJECT_PARENT_ID");
+
+                    b.ToTable("PA_PROJECT");
+                });
+
+            // Role ids are fixed seed values that other seed rows refer to by number. Ids that are
+            // not listed are not created, so code must not assume a continuous range.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("ROL_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("ROL_FLAGS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(255)
+                        .HasColumnType("character varying(255)")
+                        .HasColumnName("ROL_NAME");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("PA_ROLE");
+
+                    // The Flags values are given as plain numbers; what they mean is decided
+                    // outside this snapshot.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Flags = 3,
+                            Name = "Administrator"
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Flags = 1,
+                            Name = "ModelCreator"
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Flags = 2,
+                            Name = "Designer"
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Flags = 2,
+                            Name = "Analyzer"
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Flags = 2,
+                            Name = "Viewer"
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRolePermission", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("ROP_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
+
+                    b.Property<int>("Permission")
+                        .HasColumnType("integer")
+                        .HasColumnName("ROP_PERMISSION_ID");
+
+                    b.Property<int>("RoleId")
+                        .HasColumnType("integer")
+                        .HasColumnName("ROP_ROLE_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("RoleId")
+                        .HasDatabaseName("PA_ROLE_PERMISSION_ROLE_ID");
+
+                    b.ToTable("PA_ROLE_PERMISSION");
+
+                    // Each row grants one permission number to one role id. Permission numbers are
+                    // not continuous either. Removing a row here drops the grant from existing
+                    // databases through the next migration.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Permission = 1,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Permission = 2,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 3,
+                            Permission = 3,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Permission = 4,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Permission = 5,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Permission = 6,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 7,
+                            Permission = 7,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 8,
+                            Permission = 9,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 9,
+                            Permission = 10,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 10,
+                            Permission = 11,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 11,
+                            Permission = 12,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 12,
+                            Permission = 13,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 13,
+                            Permission = 14,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 14,
+                            Permission = 16,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 15,
+                            Permission = 17,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 16,
+                            Permission = 4,
+                            RoleId = 2
+                        },
+                        new
+                        {
+                            Id = 17,
+                            Permission = 1,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 18,
+                            Permission = 2,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 19,
+                            Permission = 4,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 20,
+                            Permission = 6,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 21,
+                            Permission = 17,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 22,
+                            Permission = 1,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 23,
+                            Permission = 6,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 24,
+                            Permission = 17,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 25,
+                            Permission = 1,
+                            RoleId = 6
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCR_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedById")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCR_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SCR_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("SCR_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCR_FLAGS");
+
+                    b.Property<int?>("Language")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCR_LANGUAGE");
+
+                    b.Property<int?>("LastModifiedById")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCR_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SCR_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("SCR_TITLE");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCR_PROJECT_ID");
+
+                    b.Property<string>("Text")
+                        .HasColumnType("text")
+                        .HasColumnName("SCR_TEXT");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCR_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedById")
+                        .HasDatabaseName("PA_SCRIPT_CREATED_BY");
+
+                    b.HasIndex("LastModifiedById")
+                        .HasDatabaseName("PA_SCRIPT_LAST_MODIFIED_BY");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_SCRIPT_PROJECT");
+
+                    b.HasIndex("ProjectId", "Name")
+                        .IsUnique()
+                        .HasDatabaseName("PA_SCRIPT_UNIQUE_NAME_IN_PROJECT");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_SCRIPT_USER");
+
+                    b.ToTable("PA_SCRIPT");
+                });
+
+            // Script log rows reference users by a foreign key, but reference scripts and
+            // operations only by plain columns.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptLog", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("text")
+                        .HasColumnName("SCL_ADDITIONAL_DATA");
+
+                    b.Property<DateTime?>("EndTime")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SCL_END_TIME");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCL_FLAGS");
+
+                    b.Property<string>("Log")
+                        .HasColumnType("text")
+                        .HasColumnName("SCL_LOG");
+
+                    b.Property<long?>("OperationId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_OPERATION_ID");
+
+                    b.Property<string>("Result")
+                        .HasColumnType("text")
+                        .HasColumnName("SCL_RESULT");
+
+                    b.Property<long?>("ScriptId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_SCRIPT_ID");
+
+                    b.Property<DateTime?>("StartTime")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SCL_START_TIME");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCL_TYPE");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCL_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("EndTime")
+                        .HasDatabaseName("PA_SCRIPT_LOG_END_TIME");
+
+                    b.HasIndex("OperationId")
+                        .HasDatabaseName("PA_SCRIPT_LOG_OPERATION_ID");
+
+                    // A second configuration of the same index adds OperationId as an INCLUDE
+                    // column. This lets queries on script and type read the operation id from the
+                    // index without touching the table. Both calls describe one index,
+                    // PA_SCRIPT_LOG_TYPE.
+                    b.HasIndex("ScriptId", "Type")
+                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE");
+
+                    NpgsqlIndexBuilderExtensions.IncludeProperties(b.HasIndex("ScriptId", "Type")
+                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE"), "OperationId");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");
+
+                    b.ToTable("PA_SCRIPT_LOG");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptParameter", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCP_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("SCP_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCP_FLAGS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("SCP_NAME");
+
+                    b.Property<long>("ScriptId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCP_SCRIPT_ID");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("integer")
+                        .HasColumnName("SCP_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ScriptId")
+                        .HasDatabaseName("PA_SCRIPT_PARAMETER_SCRIPT");
+
+                    b.ToTable("PA_SCRIPT_PARAMETER");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbSession", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SES_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("text")
+                        .HasColumnName("SES_ADDITIONAL_DATA");
+
+                    b.Property<int?>("AuthenticationMethod")
+                        .HasColumnType("integer")
+                        .HasColumnName("SES_AUTHENTICATION_METHOD");
+
+                    b.Property<string>("ClientVersion")
+                        .HasColumnType("text")
+                        .HasColumnName("SES_CLIENT_VERSION");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SES_CREATED_DATE");
+
+                    b.Property<DateTime?>("FinishedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SES_FINISHED_DATE");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("SES_FLAGS");
+
+                    b.Property<DateTime?>("LastAccess")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("SES_LAST_ACCESS");
+
+                    b.Property<string>("ServerVersion")
+                        .HasColumnType("text")
+                        .HasColumnName("SES_SERVER_VERSION");
+
+                    // The database generates the session GUID with gen_random_uuid() when the
+                    // insert leaves it out. That function is built into PostgreSQL from version
+                    // 13; older servers need pgcrypto.
+                    b.Property<Guid>("SessionId")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid")
+                        .HasColumnName("SES_SESSION_ID")
+                        .HasDefaultValueSql("gen_random_uuid()");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("SES_USER_ID");
+
+                    b.Property<string>("UserIpAddress")
+                        .HasColumnType("text")
+                        .HasColumnName("SES_USER_IP_ADDRESS");
+
+                    b.Property<string>("UserLogonName")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("SES_USER_LOGON_NAME");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FinishedDate")
+                        .HasDatabaseName("PA_SESSION_FINISHED_DATE");
+
+                    // This index is not unique, so the schema does not force session GUIDs to be
+                    // distinct.
+                    b.HasIndex("SessionId")
+                        .HasDatabaseName("PA_SESSION_SESSION_ID");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_SESSION_USER_ID");
+
+                    b.ToTable("PA_SESSION");
+                });
+
+            // This is the user entity as it stands after this migration. Creator, last modifier
+            // and both dates are now non-nullable, matching the columns altered in Up.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("USR_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
+
+                    b.Property<DateTime?>("BlockedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("USR_BLOCKED_DATE");
+
+                    // This is required and references another user row, or the same row for users
+                    // that create themselves, as the seed does.
+                    b.Property<int>("CreatedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("USR_CREATED_BY");
+
+                    // The database fills in the insert time when a new row leaves this column out.
+                    b.Property<DateTime>("CreatedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("USR_CREATED_DATE")
+                        .HasDefaultValueSql("CURRENT_TIMESTAMP");
+
+                    b.Property<string>("DefaultDashboard")
+                        .HasColumnType("text")
+                        .HasColumnName("USR_DEFAULT_DASHBOARD");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("text")
+                        .HasColumnName("USR_DESCRIPTION");
+
+                    b.Property<string>("Email")
+                        .HasColumnType("text")
+                        .HasColumnName("USR_EMAIL");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("integer")
+                        .HasColumnName("USR_FLAGS");
+
+                    b.Property<string>("FullName")
+                        .HasColumnType("text")
+                        .HasColumnName("USR_FULL_NAME");
+
+                    b.Property<DateTime?>("LastLoginDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("USR_LAST_LOGIN_DATE");
+
+                    b.Property<int>("LastModifiedByUserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("USR_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime>("LastModifiedDate")
+                        .HasColumnType("timestamp without time zone")
+                        .HasColumnName("USR_LAST_MODIFIED_DATE")
+                        .HasDefaultValueSql("CURRENT_TIMESTAMP");
+
+                    b.Property<string>("LogOnName")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("USR_LOGON_NAME");
+
+                    b.Property<int?>("LoginAttemptsCount")
+                        .HasColumnType("integer")
+                        .HasColumnName("USR_LOGIN_ATTEMPTS_COUNT");
+
+                    b.Property<string>("PasswordHash")
+                        .HasMaxLength(255)
+                        .HasColumnType("character varying(255)")
+                        .HasColumnName("USR_PASSWORD_HASH");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CreatedByUserId")
+                        .HasDatabaseName("PA_USER_CREATED_BY");
+
+                    b.HasIndex("LastModifiedByUserId")
+                        .HasDatabaseName("PA_USER_LAST_MODIFIED_BY");
+
+                    // Logon names are unique. PostgreSQL treats NULLs as distinct, so several
+                    // users without a logon name can still coexist.
+                    b.HasIndex("LogOnName")
+                        .IsUnique()
+                        .HasDatabaseName("PA_USER_UNIQUE_LOGON_NAME");
+
+                    b.ToTable("PA_USER");
+
+                    // The seeded user references itself as creator and modifier, so the required
+                    // self-referencing keys hold from the first insert. The dates are constants
+                    // because seed values must be fixed for the snapshot diff to stay stable; a
+                    // call to the current time would change the seed on every generated migration.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            CreatedByUserId = 1,
+                            CreatedDate = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified),
+                            LastModifiedByUserId = 1,
+                            LastModifiedDate = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified),
+                            LogOnName = "Administrator",
+                            PasswordHash = "JoqQpfSsVrlzr7gxpbfOupAF0U3EgZLBdtJAvqIqRCha5nsVSZtyHkXK5DfubBci"
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserAttribute", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<long?>("DashboardId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_DASHBOARD_ID");
+
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("character varying(440)")
+                        .HasColumnName("UAT_KEY");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_MODEL_ID");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_PROJECT_ID");
+
+                    b.Property<int>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("UAT_USER_ID");
+
+                    // The value is required and defaults to "3" in the database. The column is
+                    // named UAT_VALUE2 even though the property is called Value.
+                    b.Property<string>("Value")
+                        .IsRequired()
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("text")
+                        .HasColumnName("UAT_VALUE2")
+                        .HasDefaultValue("3");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("DashboardId")
+                        .HasDatabaseName("PA_USER_ATTRIBUTE_DASHBOARD_ID");
+
+                    b.HasIndex("Key")
+                        .HasDatabaseName("PA_USER_ATTRIBUTE_KEY");
+
+                    b.HasIndex("ModelId")
+                        .HasDatabaseName("PA_USER_ATTRIBUTE_MODEL_ID");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_USER_ATTRIBUTE_PROJECT_ID");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_USER_ATTRIBUTE_USER_ID");
+
+                    b.ToTable("PA_USER_ATTRIBUTE");
+                });
+
+            // A group row links two users: one acting as group and one as member. Both references
+            // are nullable.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserGroup", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("USG_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("GroupId")
+                        .HasColumnType("integer")
+                        .HasColumnName("USG_GROUP_ID");
+
+                    b.Property<int?>("MemberId")
+                        .HasColumnType("integer")
+                        .HasColumnName("USG_MEMBER_ID");
+
+                    b.Property<int?>("RoleId")
+                        .HasColumnType("integer")
+                        .HasColumnName("USG_ROLE_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("GroupId")
+                        .HasDatabaseName("PA_USER_GROUP_GROUP_ID");
+
+                    b.HasIndex("MemberId")
+                        .HasDatabaseName("PA_USER_GROUP_MEMBER_ID");
+
+                    b.ToTable("PA_USER_GROUP");
+                });
+
+            // A user role may be scoped to a project; a NULL project leaves it unscoped.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserRole", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("integer")
+                        .HasColumnName("URO_ID");
+
+                    NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("URO_PROJECT_ID");
+
+                    b.Property<int?>("RoleId")
+                        .HasColumnType("integer")
+                        .HasColumnName("URO_ROLE_ID");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("integer")
+                        .HasColumnName("URO_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProjectId")
+                        .HasDatabaseName("PA_USER_ROLE_PROJECT_ID");
+
+                    b.HasIndex("RoleId")
+                        .HasDatabaseName("PA_USER_ROLE_ROLE_ID");
+
+                    b.HasIndex("UserId")
+                        .HasDatabaseName("PA_USER_ROLE_USER_ID");
+
+                    b.ToTable("PA_USER_ROLE");
+
+                    // This links the seeded user 1 to role 1, the Administrator row above. Both
+                    // ids must exist in their seed lists, or the insert fails on the foreign keys.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            RoleId = 1,
+                            UserId = 1
+                        });
+                });
+
+            // Relationship blocks are kept separate from the column blocks so that every entity
+            // exists before any foreign key refers to it. WithMany() without a name means the user
+            // has no collection navigation back to these rows.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedBy")
+                        .HasConstraintName("PA_UI_ELEMENT_CREATED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedBy")
+                        .HasConstraintName("PA_UI_ELEMENT_LAST_MODIFIED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("Dashboards")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_UI_ELEMENT_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbFilter", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .HasConstraintName("PA_VIEW_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .HasConstraintName("PA_VIEW_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany("Filters")
+                        .HasForeignKey("ModelId")
+                        .HasConstraintName("PA_VIEW_MODEL");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Model");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbIntegrationTable", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastImportByUser")
+                        .WithMany()
+                        .HasForeignKey("LastImportById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_LAST_IMPORT_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_LAST_MODIFIED_BY");
+
+                    // The project is required and has no delete action. A project that still has
+                    // integration tables cannot be deleted until those rows are removed.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_INTEGRATION_TABLE_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastImportByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbKeyValueStore", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_KEY_VALUE_STORE_PROJECT");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatorId")
+                        .HasConstraintName("PA_MODEL_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifierId")
+                        .HasConstraintName("PA_MODEL_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("Models")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_MODEL_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModelAttribute", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_CREATED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_LAST_MODIFIED_BY_USER_ID");
+
+                    // Deleting a model deletes its attributes. The user references use no action
+                    // instead, so a user who created or modified attributes cannot be deleted
+                    // while those rows remain.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany()
+                        .HasForeignKey("ModelId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_MODEL");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Model");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbOperationStatus", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany()
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_OPERATION_STATUS_USER");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedBy")
+                        .HasConstraintName("PA_PROJECT_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "DeletedByUser")
+                        .WithMany()
+                        .HasForeignKey("DeletedBy")
+                        .HasConstraintName("PA_PROJECT_DELETED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedBy")
+                        .HasConstraintName("PA_PROJECT_LAST_MODIFIED_BY");
+
+                    // Projects form a tree through a nullable parent. A NULL parent marks a
+                    // top-level project.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "ParentProject")
+                        .WithMany("ChildProjects")
+                        .HasForeignKey("ParentId")
+                        .HasConstraintName("PA_PROJECT_PARENT_ID");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("DeletedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("ParentProject");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRolePermission", b =>
+                {
+                    // Removing a role is blocked while permission rows still point at it.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", "Role")
+                        .WithMany("RolePermissions")
+                        .HasForeignKey("RoleId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_PA_ROLE_PERMISSION_ROLE");
+
+                    b.Navigation("Role");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedById")
+                        .HasConstraintName("PA_SCRIPT_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedById")
+                        .HasConstraintName("PA_SCRIPT_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_SCRIPT_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptLog", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany()
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_SCRIPT_LOG_USER_ID");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptParameter", b =>
+                {
+                    // Parameters must belong to a script, and deleting a script with parameters is
+                    // blocked rather than cascaded.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", "Script")
+                        .WithMany("Parameters")
+                        .HasForeignKey("ScriptId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_SCRIPT_PARAMETER_SCRIPT");
+
+                    b.Navigation("Script");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbSession", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("Sessions")
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_SESSION_USER");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    // The model records these self-references as required with cascade delete. Up
+                    // adds the constraints without an explicit action, so the database may behave
+                    // differently from what the model describes.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_LAST_MODIFIED_BY");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserAttribute", b =>
+                {
+                    // Deleting a dashboard deletes the user attributes that point at it.
+                    // Attributes pointing at models or projects have no action configured here.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", "Dashboard")
+                        .WithMany("UserAttributes")
+                        .HasForeignKey("DashboardId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .HasConstraintName("PA_USER_ATTRIBUTE_DASHBOARD");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany()
+                        .HasForeignKey("ModelId")
+                        .HasConstraintName("PA_USER_ATTRIBUTE_MODEL");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_USER_ATTRIBUTE_PROJECT");
+
+                    // Every attribute must belong to a user, and a user with attributes cannot be
+                    // deleted until those attributes are removed.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("Attributes")
+                        .HasForeignKey("UserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_ATTRIBUTE_USER");
+
+                    b.Navigation("Dashboard");
+
+                    b.Navigation("Model");
+
+                    b.Navigation("Project");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserGroup", b =>
+                {
+                    // Both sides of the group link point at the user table, so the user entity
+                    // carries two separate collections: Members and Groups.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "Group")
+                        .WithMany("Members")
+                        .HasForeignKey("GroupId")
+                        .HasConstraintName("PA_USER_GROUP_GROUP");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "Member")
+                        .WithMany("Groups")
+                        .HasForeignKey("MemberId")
+                        .HasConstraintName("PA_USER_GROUP_MEMBER");
+
+                    b.Navigation("Group");
+
+                    b.Navigation("Member");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserRole", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_USER_ROLE_PROJECT");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", "Role")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("RoleId")
+                        .HasConstraintName("PA_USER_ROLE_ROLE");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_USER_ROLE_USER");
+
+                    b.Navigation("Project");
+
+                    b.Navigation("Role");
+
+                    b.Navigation("User");
+                });
+
+            // The inverse collection navigations are declared last, after every relationship that
+            // defines them.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.Navigation("UserAttributes");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.Navigation("Filters");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.Navigation("ChildProjects");
+
+                    b.Navigation("Dashboards");
+
+                    b.Navigation("Models");
+
+                    b.Navigation("UserRoles");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", b =>
+                {
+                    b.Navigation("RolePermissions");
+
+                    b.Navigation("UserRoles");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.Navigation("Parameters");
+                });
+
+            // These navigations are the collections on the user that correspond to the named
+            // WithMany calls above. The audit self-references have no collection here because they
+            // use an unnamed WithMany().
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    b.Navigation("Attributes");
+
+                    b.Navigation("Groups");
+
+                    b.Navigation("Members");
+
+                    b.Navigation("Sessions");
+
+                    b.Navigation("UserRoles");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

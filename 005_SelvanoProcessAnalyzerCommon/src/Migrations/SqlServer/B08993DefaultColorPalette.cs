@@ -1,0 +1,2097 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
+
+#nullable disable
+
+namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PaContextSqlServer))]
+    [Migration("20260304063135_B-08993-DefaultColorPalette")]
+    public class B08993DefaultColorPalette : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The value is written as quoted text, like every seeded configuration value, and
+            // matches the seed entry with Id 44 in the target model below. Without this insert,
+            // the database and the model snapshot would disagree, and the next model diff would
+            // try to add the row again.
+            migrationBuilder.InsertData(
+                table: "PA_CONFIGURATION",
+                columns: new[] { "CFG_KEY", "CFG_VALUE" },
+                values: new object[] { "DefaultColorPalette", "''" });
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Deletes by key rather than by Id, so rollback removes the palette row even where the
+            // identity column gave it a number other than 44. Rows sharing the key are all
+            // removed.
+            migrationBuilder.DeleteData(
+                table: "PA_CONFIGURATION",
+                keyColumn: "CFG_KEY",
+                keyValue: "DefaultColorPalette");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            // The collation is case- and accent-insensitive, so keys and names that differ only in
+            // letter case count as equal under the unique indexes.
+            modelBuilder
+                .UseCollation("SQL_Latin1_General_CP1_CI_AS")
+                .HasAnnotation("ProductVersion", "10.0.3")
+                .HasAnnotation("Relational:MaxIdentifierLength", 128);
+
+            // Keys are SQL Server IDENTITY columns rather than sequences. An explicit Id, as in
+            // the seed data, needs IDENTITY_INSERT, which EF handles for seeded rows.
+            SqlServerModelBuilderExtensions.UseIdentityColumns(modelBuilder);
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbConfiguration", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("CFG_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    // The length 440 keeps each string short enough to fit in an index key, and
+                    // every indexed name or key column in this model uses it.
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("CFG_KEY");
+
+                    // sql_variant lets one column hold values of different SQL types. All seeded
+                    // values are strings with their quotes kept inside them, for example "'600'",
+                    // so readers must strip the quotes before converting.
+                    b.Property<object>("ObjectValue")
+                        .HasColumnType("sql_variant")
+                        .HasColumnName("CFG_VALUE");
+
+                    b.HasKey("Id");
+
+                    // This index is not unique, so nothing in the database stops two rows from
+                    // having the same key.
+                    b.HasIndex(new[] { "Key" }, "PA_CONFIGURATION_KEY");
+
+                    b.ToTable("PA_CONFIGURATION");
+
+                    // Ids are fixed so that later migrations can update or delete seed rows by
+                    // key. A new setting takes the next free Id and needs a matching InsertData in
+                    // its Up method, as this migration does for Id 44.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Key = "DatabaseBulkCopyTimeout",
+                            ObjectValue = "'600'"
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Key = "DatabaseBulkCopyBatchSize",
+                            ObjectValue = "'5000'"
+                        },
+                        new
+                        {
+                            Id = 3,
+                            Key = "DatabaseAvailabilityMode",
+                            ObjectValue = "'0'"
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Key = "SessionIdleTimeout",
+                            ObjectValue = "'3600'"
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Key = "SessionMaximumDuration",
+                            ObjectValue = "'86400'"
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Key = "DeleteModelsInRecycleBinOnStartup",
+                            ObjectValue = "'0'"
+                        },
+                        new
+                        {
+                            Id = 7,
+                            Key = "SandboxDatabaseConnectionString",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 8,
+                            Key = "SandboxDatabaseBulkCopyTimeout",
+                            ObjectValue = "'600'"
+                        },
+                        new
+                        {
+                            Id = 9,
+                            Key = "SandboxDatabaseBulkCopyBatchSize",
+                            ObjectValue = "'5000'"
+                        },
+                        new
+                        {
+                            Id = 10,
+                            Key = "StartupModelLoadingMaxParallelism",
+                            ObjectValue = "'2'"
+                        },
+                        new
+                        {
+                            Id = 11,
+                            Key = "AllowExternalDatasources",
+                            ObjectValue = "'true'"
+                        },
+                        new
+                        {
+                            Id = 12,
+                            Key = "ServiceProviderLocation",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 13,
+                            Key = "SAMLMetadataUrl",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 14,
+                            Key = "SAMLUserIdAttribute",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 15,
+                            Key = "SAMLEncryptionCertificate",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 16,
+                            Key = "SAMLSigningCertificate",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 17,
+                            Key = "DefaultUiLanguage",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 18,
+                            Key = "NumberOfParallelModelReaders",
+                            ObjectValue = "'4'"
+                        },
+                        new
+                        {
+                            Id = 19,
+                            Key = "AllowNonTemporaryETLTargetTable",
+                            ObjectValue = "'false'"
+                        },
+                        new
+                        {
+                            Id = 20,
+                            Key = "AuthenticationMethod",
+                            ObjectValue = "'1'"
+                        },
+                        new
+                        {
+                            Id = 21,
+                            Key = "LDAPConnectionString",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 22,
+                            Key = "LDAPUserFilter",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 23,
+                            Key = "LDAPUserSearchBase",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 24,
+                            Key = "LDAPUserIdAttributeName",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 25,
+                            Key = "LDAPServerUserName",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 26,
+                            Key = "LDAPServerPassword",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 27,
+                            Key = "SmtpServer",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 28,
+                            Key = "SmtpPort",
+                            ObjectValue = "'25'"
+                        },
+                        new
+                        {
+                            Id = 29,
+                            Key = "SmtpAuthenticationUsername",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 30,
+                            Key = "SmtpAuthenticationPassword",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 31,
+                            Key = "SmtpEnableSSL",
+                            ObjectValue = "'false'"
+                        },
+                        new
+                        {
+                            Id = 32,
+                            Key = "SmtpFromAddress",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 33,
+                            Key = "RedshiftConnectionString",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 34,
+                            Key = "SqlServerConnectionString",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 35,
+                            Key = "SnowflakeConnectionString",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 36,
+                            Key = "QueryTimeout",
+                            ObjectValue = "'300'"
+                        },
+                        new
+                        {
+                            Id = 37,
+                            Key = "DefaultDataSource",
+                            ObjectValue = "'Snowflake'"
+                        },
+                        new
+                        {
+                            Id = 38,
+                            Key = "OpenAIAPIKey",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 39,
+                            Key = "OpenAIDefaultModelName",
+                            ObjectValue = "''"
+                        },
+                        new
+                        {
+                            Id = 40,
+                            Key = "CacheOnlyPrimaryKeysForFilters",
+                            ObjectValue = "'0'"
+                        },
+                        new
+                        {
+                            Id = 41,
+                            Key = "DatabaseVersion",
+                            ObjectValue = "'106'"
+                        },
+                        new
+                        {
+                            Id = 42,
+                            Key = "InitializationScriptDatabaseVersion",
+                            ObjectValue = "'106'"
+                        },
+                        new
+                        {
+                            Id = 43,
+                            Key = "MinimumDatabaseVersion",
+                            ObjectValue = "'106'"
+                        },
+                        new
+                        {
+                            Id = 44,
+                            Key = "DefaultColorPalette",
+                            ObjectValue = "''"
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("UIE_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedBy")
+                        .HasColumnType("int")
+                        .HasColumnName("UIE_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("UIE_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("UIE_DESCRIPTION");
+
+                    b.Property<string>("Identifier")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("UIE_IDENTIFIER");
+
+                    b.Property<int?>("LastModifiedBy")
+                        .HasColumnType("int")
+                        .HasColumnName("UIE_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("UIE_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("UIE_NAME");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UIE_PROJECT_ID");
+
+                    b.Property<string>("PropertiesString")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("UIE_PROPERTIES");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("int")
+                        .HasColumnName("UIE_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedBy" }, "PA_UI_ELEMENT_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedBy" }, "PA_UI_ELEMENT_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_UI_ELEMENT_PROJECT_ID");
+
+                    b.HasIndex(new[] { "Type" }, "PA_UI_ELEMENT_TYPE");
+
+                    // The filter means uniqueness applies only when both project and name are set.
+                    // Dashboards with no project, or with no name, may repeat freely.
+                    b.HasIndex(new[] { "ProjectId", "Name" }, "PA_UI_ELEMENT_UNIQUE_NAME_IN_PROJECT")
+                        .IsUnique()
+                        .HasFilter("[UIE_PROJECT_ID] IS NOT NULL AND [UIE_NAME] IS NOT NULL");
+
+                    b.ToTable("PA_UI_ELEMENT");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbFilter", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("VIE_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("VIE_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("VIE_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("VIE_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("VIE_FLAGS");
+
+                    b.Property<int?>("LastModifiedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("VIE_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("VIE_LAST_MODIFIED_DATE");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("VIE_MODEL_ID");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("VIE_NAME");
+
+                    b.Property<int?>("PublishMode")
+                        .HasColumnType("int")
+                        .HasColumnName("VIE_PUBLISH_MODE");
+
+                    b.Property<string>("RulesJson")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("VIE_CONFIGURATION");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedByUserId" }, "PA_VIEW_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedByUserId" }, "PA_VIEW_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ModelId" }, "PA_VIEW_MODEL_ID");
+
+                    b.ToTable("PA_VIEW");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbIntegrationTable", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Configuration")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("ITA_CONFIGURATION");
+
+                    b.Property<int?>("CreatedById")
+                        .HasColumnType("int")
+                        .HasColumnName("ITA_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("ITA_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("ITA_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("ITA_FLAGS");
+
+                    b.Property<DateTime?>("LastChangeCommitDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("ITA_LAST_CHANGE_COMMIT_DATE");
+
+                    b.Property<string>("LastChangeCommitToken")
+                        .HasMaxLength(40)
+                        .HasColumnType("nvarchar(40)")
+                        .HasColumnName("ITA_LAST_CHANGE_COMMIT_TOKEN");
+
+                    b.Property<int?>("LastImportById")
+                        .HasColumnType("int")
+                        .HasColumnName("ITA_LAST_IMPORT_BY");
+
+                    b.Property<DateTime?>("LastImportDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("ITA_LAST_IMPORT_DATE");
+
+                    b.Property<int?>("LastModifiedById")
+                        .HasColumnType("int")
+                        .HasColumnName("ITA_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("ITA_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Log")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("ITA_LOG");
+
+                    b.Property<long?>("MaxNumColumns")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_MAX_NUM_COLUMNS");
+
+                    b.Property<long?>("MaxNumRows")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_MAX_NUM_ROWS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("ITA_NAME");
+
+                    b.Property<long?>("NumRows")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_NUM_ROWS");
+
+                    // The project id is not nullable, which makes the relationship to the project
+                    // required.
+                    b.Property<long>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("ITA_PROJECT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedById" }, "PA_INTEGRATION_TABLE_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastImportById" }, "PA_INTEGRATION_TABLE_LAST_IMPORT_BY");
+
+                    b.HasIndex(new[] { "LastModifiedById" }, "PA_INTEGRATION_TABLE_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_INTEGRATION_TABLE_PROJECT_ID");
+
+                    // Only the name is checked for null here, because ITA_PROJECT_ID is required
+                    // by the relationship further below. Every named table is therefore unique
+                    // within its project.
+                    b.HasIndex(new[] { "ProjectId", "Name" }, "PA_INTEGRATION_TABLE_UNIQUE_NAME_IN_PROJECT")
+                        .IsUnique()
+                        .HasFilter("[ITA_NAME] IS NOT NULL");
+
+                    b.ToTable("PA_INTEGRATION_TABLE");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbKeyValueStore", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("KVS_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("KVS_KEY");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("KVS_PROJECT_ID");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("int")
+                        .HasColumnName("KVS_TYPE");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("KVS_VALUE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_KEY_VALUE_STORE_PROJECT_ID");
+
+                    b.ToTable("PA_KEY_VALUE_STORE");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("ArchivedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("MOD_ARCHIVED_BY");
+
+                    b.Property<DateTime?>("ArchivedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MOD_ARCHIVED_DATE");
+
+                    b.Property<string>("Configuration")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("MOD_CONFIGURATION");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MOD_CREATED_DATE");
+
+                    b.Property<int?>("CreatorId")
+                        .HasColumnType("int")
+                        .HasColumnName("MOD_CREATED_BY");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("MOD_DESCRIPTION");
+
+                    // Flags is not nullable here and defaults to 0, so every model is counted by
+                    // the filter on the unique name index.
+                    b.Property<int>("Flags")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("MOD_FLAGS")
+                        .HasDefaultValue(0);
+
+                    b.Property<DateTime?>("LastImportDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MOD_LAST_IMPORT_DATE");
+
+                    b.Property<int?>("LastImporterId")
+                        .HasColumnType("int")
+                        .HasColumnName("MOD_LAST_IMPORT_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MOD_LAST_MODIFIED_DATE");
+
+                    b.Property<int?>("LastModifierId")
+                        .HasColumnType("int")
+                        .HasColumnName("MOD_LAST_MODIFIED_BY");
+
+                    b.Property<long?>("NCaseAttributes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_CASE_ATTRIBUTE_TYPES");
+
+                    b.Property<long?>("NCases")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_CASES");
+
+                    b.Property<long?>("NEventAttributes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_EVENT_ATTRIBUTE_TYPES");
+
+                    b.Property<long?>("NEventTypes")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_ACTIVITIES");
+
+                    b.Property<long?>("NEvents")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_NUM_EVENTS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("MOD_NAME");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MOD_PROJECT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatorId" }, "PA_MODEL_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifierId" }, "PA_MODEL_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_MODEL_PROJECT_ID");
+
+                    // Rows with MOD_FLAGS equal to 1 are left out of the uniqueness check. Such
+                    // models can share a name with another model in the same project, and so can
+                    // models with no project or no name.
+                    b.HasIndex(new[] { "ProjectId", "Name" }, "PA_MODEL_UNIQUE_NAME_IN_PROJECT")
+                        .IsUnique()
+                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+
+                    b.ToTable("PA_MODEL");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModelAttribute", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("MA_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Content")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("MA_CONTENT");
+
+                    b.Property<int>("CreatedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("MA_CREATED_BY");
+
+                    b.Property<DateTime>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MA_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("MA_DESCRIPTION");
+
+                    b.Property<int>("LastModifiedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("MA_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("MA_LAST_MODIFIED_DATE");
+
+                    b.Property<long>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("MA_MODEL_ID");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("MA_NAME");
+
+                    b.Property<int>("Type")
+                        .HasColumnType("int")
+                        .HasColumnName("MA_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedByUserId" }, "PA_MODEL_ATTRIBUTE_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedByUserId" }, "PA_MODEL_ATTRIBUTE_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "Type", "ModelId" }, "PA_MODEL_ATTRIBUTE_MODEL_ID");
+
+                    // Type comes first in the key, so an attribute name is unique per model and
+                    // per type. The same name can still appear under two different types.
+                    b.HasIndex(new[] { "Type", "ModelId", "Name" }, "PA_MODEL_ATTRIBUTE_MODEL_ID_NAME")
+                        .IsUnique();
+
+                    b.HasIndex(new[] { "ModelId" }, "PA_MODEL_ATTRIBUTE_MODEL_ID_ONLY");
+
+                    b.ToTable("PA_MODEL_ATTRIBUTE");
+                });
+
+            // Model, view and session ids here are plain columns. Only UserId has a foreign key,
+            // so the other ids are not checked against their tables.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbOperationStatus", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("OPE_ADDITIONAL_DATA");
+
+                    b.Property<DateTime?>("EndTime")
+                        .HasColumnType("datetime")
+                        .HasColumnName("OPE_END_TIME");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("OPE_FLAGS");
+
+                    b.Property<DateTime?>("LastPollingTime")
+                        .HasColumnType("datetime")
+                        .HasColumnName("OPE_LAST_POLLING_TIME");
+
+                    b.Property<string>("Message")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("OPE_MESSAGE");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_MODEL_ID");
+
+                    // ntext is a legacy type and cannot be used in an index or in comparisons,
+                    // unlike the nvarchar(max) columns nearby.
+                    b.Property<string>("Name")
+                        .HasColumnType("ntext")
+                        .HasColumnName("OPE_NAME");
+
+                    b.Property<string>("Parameters")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("OPE_PARAMETERS");
+
+                    b.Property<string>("RequestId")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("OPE_REQUEST_ID");
+
+                    b.Property<Guid?>("SessionId")
+                        .HasColumnType("uniqueidentifier")
+                        .HasColumnName("OPE_SESSION_ID");
+
+                    b.Property<DateTime?>("StartTime")
+                        .HasColumnType("datetime")
+                        .HasColumnName("OPE_START_TIME");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("OPE_USER_ID");
+
+                    b.Property<long?>("ViewId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("OPE_VIEW_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "SessionId" }, "PA_OPERATION_STATUS_SESSION_ID");
+
+                    b.HasIndex(new[] { "StartTime" }, "PA_OPERATION_STATUS_START_TIME");
+
+                    b.HasIndex(new[] { "UserId" }, "PA_OPERATION_STATUS_USER_ID");
+
+                    b.ToTable("PA_OPERATION_STATUS");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("PRO_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("ConfigurationJson")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("PRO_CONFIGURATION");
+
+                    b.Property<int?>("CreatedBy")
+                        .HasColumnType("int")
+                        .HasColumnName("PRO_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("PRO_CREATED_DATE");
+
+                    b.Property<int?>("DeletedBy")
+                        .HasColumnType("int")
+                        .HasColumnName("PRO_DELETED_BY");
+
+                    b.Property<DateTime?>("DeletedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("PRO_DELETED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("PRO_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("PRO_FLAGS");
+
+                    b.Property<int?>("LastModifiedBy")
+                        .HasColumnType("int")
+                        .HasColumnName("PRO_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("PRO_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("PRO_NAME");
+
+                    b.Property<long?>("ParentId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("PRO_PARENT_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedBy" }, "PA_PROJECT_CREATED_BY");
+
+                    b.HasIndex(new[] { "DeletedBy" }, "PA_PROJECT_DELETED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedBy" }, "PA_PROJECT_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ParentId" }, "PA_PROJECT_PARENT_ID");
+
+                    b.ToTable("PA_PROJECT");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("ROL_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("ROL_FLAGS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(255)
+                        .HasColumnType("nvarchar(255)")
+                        .HasColumnName("ROL_NAME");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("PA_ROLE");
+
+                    // Role Ids are not in order: RunScripts keeps Id 3 after Id 6. The permission
+                    // seeds and the user-role seeds below refer to these exact numbers.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Flags = 3,
+                            Name = "Administrator"
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Flags = 1,
+                            Name = "ModelCreator"
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Flags = 2,
+                            Name = "Designer"
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Flags = 2,
+                            Name = "Analyzer"
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Flags = 2,
+                            Name = "Viewer"
+                        },
+                        new
+                        {
+                            Id = 3,
+                            Flags = 1,
+                            Name = "RunScripts"
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRolePermission", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("ROP_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<int>("Permission")
+                        .HasColumnType("int")
+                        .HasColumnName("ROP_PERMISSION_ID");
+
+                    b.Property<int>("RoleId")
+                        .HasColumnType("int")
+                        .HasColumnName("ROP_ROLE_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "RoleId" }, "PA_ROLE_PERMISSION_ROLE_ID");
+
+                    b.ToTable("PA_ROLE_PERMISSION");
+
+                    // RoleId values must match the seeded role Ids. Permission numbers are stored
+                    // as plain integers with no foreign key, so nothing in the database checks
+                    // them.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            Permission = 1,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 2,
+                            Permission = 2,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 3,
+                            Permission = 3,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 4,
+                            Permission = 4,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 5,
+                            Permission = 5,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 6,
+                            Permission = 6,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 7,
+                            Permission = 7,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 8,
+                            Permission = 9,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 9,
+                            Permission = 10,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 10,
+                            Permission = 11,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 11,
+                            Permission = 12,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 12,
+                            Permission = 13,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 13,
+                            Permission = 14,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 14,
+                            Permission = 16,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 15,
+                            Permission = 17,
+                            RoleId = 1
+                        },
+                        new
+                        {
+                            Id = 16,
+                            Permission = 4,
+                            RoleId = 2
+                        },
+                        new
+                        {
+                            Id = 17,
+                            Permission = 1,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 18,
+                            Permission = 2,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 19,
+                            Permission = 4,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 20,
+                            Permission = 6,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 21,
+                            Permission = 17,
+                            RoleId = 4
+                        },
+                        new
+                        {
+                            Id = 22,
+                            Permission = 1,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 23,
+                            Permission = 6,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 24,
+                            Permission = 17,
+                            RoleId = 5
+                        },
+                        new
+                        {
+                            Id = 25,
+                            Permission = 1,
+                            RoleId = 6
+                        },
+                        new
+                        {
+                            Id = 26,
+                            Permission = 15,
+                            RoleId = 3
+                        });
+                });
+
+            // Scripts have both an owner (UserId) and audit columns. Only the audit columns and
+            // the project have relationships; UserId is indexed only.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCR_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("CreatedById")
+                        .HasColumnType("int")
+                        .HasColumnName("SCR_CREATED_BY");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SCR_CREATED_DATE");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCR_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("SCR_FLAGS");
+
+                    b.Property<int?>("Language")
+                        .HasColumnType("int")
+                        .HasColumnName("SCR_LANGUAGE");
+
+                    b.Property<int?>("LastModifiedById")
+                        .HasColumnType("int")
+                        .HasColumnName("SCR_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime?>("LastModifiedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SCR_LAST_MODIFIED_DATE");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("SCR_TITLE");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCR_PROJECT_ID");
+
+                    b.Property<string>("Text")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCR_TEXT");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("SCR_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedById" }, "PA_SCRIPT_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedById" }, "PA_SCRIPT_LAST_MODIFIED_BY");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_SCRIPT_PROJECT");
+
+                    // The filter excludes scripts with no project or no title, so duplicate titles
+                    // are rejected only inside a single project.
+                    b.HasIndex(new[] { "ProjectId", "Name" }, "PA_SCRIPT_UNIQUE_NAME_IN_PROJECT")
+                        .IsUnique()
+                        .HasFilter("[SCR_PROJECT_ID] IS NOT NULL AND [SCR_TITLE] IS NOT NULL");
+
+                    b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_USER");
+
+                    b.ToTable("PA_SCRIPT");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptLog", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCL_ADDITIONAL_DATA");
+
+                    b.Property<DateTime?>("EndTime")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SCL_END_TIME");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("SCL_FLAGS");
+
+                    b.Property<string>("Log")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCL_LOG");
+
+                    b.Property<long?>("OperationId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_OPERATION_ID");
+
+                    b.Property<string>("Result")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCL_RESULT");
+
+                    b.Property<long?>("ScriptId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCL_SCRIPT_ID");
+
+                    b.Property<DateTime?>("StartTime")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SCL_START_TIME");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("int")
+                        .HasColumnName("SCL_TYPE");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("SCL_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "EndTime" }, "PA_SCRIPT_LOG_END_TIME");
+
+                    b.HasIndex(new[] { "OperationId" }, "PA_SCRIPT_LOG_OPERATION_ID");
+
+                    b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE");
+
+                    // This call configures the same index again by name and adds OperationId as an
+                    // included column. The result is a single index on ScriptId and Type that also
+                    // covers OperationId.
+                    SqlServerIndexBuilderExtensions.IncludeProperties(
+                        b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE"),
+                        new[] { "OperationId" });
+
+                    b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_LOG_USER_ID");
+
+                    b.ToTable("PA_SCRIPT_LOG");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptParameter", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCP_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SCP_DESCRIPTION");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("SCP_FLAGS");
+
+                    b.Property<string>("Name")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("SCP_NAME");
+
+                    b.Property<long>("ScriptId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("SCP_SCRIPT_ID");
+
+                    b.Property<int?>("Type")
+                        .HasColumnType("int")
+                        .HasColumnName("SCP_TYPE");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "ScriptId" }, "PA_SCRIPT_PARAMETER_SCRIPT");
+
+                    b.ToTable("PA_SCRIPT_PARAMETER");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbSession", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("SES_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<string>("AdditionalData")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SES_ADDITIONAL_DATA");
+
+                    b.Property<int?>("AuthenticationMethod")
+                        .HasColumnType("int")
+                        .HasColumnName("SES_AUTHENTICATION_METHOD");
+
+                    b.Property<string>("ClientVersion")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SES_CLIENT_VERSION");
+
+                    b.Property<DateTime?>("CreatedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SES_CREATED_DATE");
+
+                    b.Property<DateTime?>("FinishedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SES_FINISHED_DATE");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("SES_FLAGS");
+
+                    b.Property<DateTime?>("LastAccess")
+                        .HasColumnType("datetime")
+                        .HasColumnName("SES_LAST_ACCESS");
+
+                    b.Property<string>("ServerVersion")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SES_SERVER_VERSION");
+
+                    // NEWID() fills the session GUID on the server, and EF reads it back after the
+                    // insert. The index on this column is not unique.
+                    b.Property<Guid>("SessionId")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier")
+                        .HasColumnName("SES_SESSION_ID")
+                        .HasDefaultValueSql("NEWID()");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("SES_USER_ID");
+
+                    b.Property<string>("UserIpAddress")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("SES_USER_IP_ADDRESS");
+
+                    b.Property<string>("UserLogonName")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("SES_USER_LOGON_NAME");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "FinishedDate" }, "PA_SESSION_FINISHED_DATE");
+
+                    b.HasIndex(new[] { "SessionId" }, "PA_SESSION_SESSION_ID");
+
+                    b.HasIndex(new[] { "UserId" }, "PA_SESSION_USER_ID");
+
+                    b.ToTable("PA_SESSION");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("USR_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<DateTime?>("BlockedDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("USR_BLOCKED_DATE");
+
+                    b.Property<int>("CreatedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("USR_CREATED_BY");
+
+                    // GETDATE() applies only when an insert omits the value. The seeded
+                    // administrator supplies fixed dates of its own.
+                    b.Property<DateTime>("CreatedDate")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("datetime")
+                        .HasColumnName("USR_CREATED_DATE")
+                        .HasDefaultValueSql("GETDATE()");
+
+                    b.Property<string>("DefaultDashboard")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("USR_DEFAULT_DASHBOARD");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("USR_DESCRIPTION");
+
+                    b.Property<string>("Email")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("USR_EMAIL");
+
+                    b.Property<int?>("Flags")
+                        .HasColumnType("int")
+                        .HasColumnName("USR_FLAGS");
+
+                    b.Property<string>("FullName")
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("USR_FULL_NAME");
+
+                    b.Property<DateTime?>("LastLoginDate")
+                        .HasColumnType("datetime")
+                        .HasColumnName("USR_LAST_LOGIN_DATE");
+
+                    b.Property<int>("LastModifiedByUserId")
+                        .HasColumnType("int")
+                        .HasColumnName("USR_LAST_MODIFIED_BY");
+
+                    b.Property<DateTime>("LastModifiedDate")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("datetime")
+                        .HasColumnName("USR_LAST_MODIFIED_DATE")
+                        .HasDefaultValueSql("GETDATE()");
+
+                    b.Property<string>("LogOnName")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("USR_LOGON_NAME");
+
+                    b.Property<int?>("LoginAttemptsCount")
+                        .HasColumnType("int")
+                        .HasColumnName("USR_LOGIN_ATTEMPTS_COUNT");
+
+                    b.Property<string>("PasswordHash")
+                        .HasMaxLength(255)
+                        .HasColumnType("nvarchar(255)")
+                        .HasColumnName("USR_PASSWORD_HASH");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "CreatedByUserId" }, "PA_USER_CREATED_BY");
+
+                    b.HasIndex(new[] { "LastModifiedByUserId" }, "PA_USER_LAST_MODIFIED_BY");
+
+                    // Logon names must be unique once set, while any number of users may have no
+                    // logon name.
+                    b.HasIndex(new[] { "LogOnName" }, "PA_USER_UNIQUE_LOGON_NAME")
+                        .IsUnique()
+                        .HasFilter("[USR_LOGON_NAME] IS NOT NULL");
+
+                    b.ToTable("PA_USER");
+
+                    // The administrator row refers to itself for both creator and modifier. It
+                    // must therefore carry Id 1 explicitly, since the required self-references
+                    // below would otherwise point at a row that does not exist yet.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            CreatedByUserId = 1,
+                            CreatedDate = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified),
+                            LastModifiedByUserId = 1,
+                            LastModifiedDate = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified),
+                            LogOnName = "Administrator",
+                            PasswordHash = "JoqQpfSsVrlzr7gxpbfOupAF0U3EgZLBdtJAvqIqRCha5nsVSZtyHkXK5DfubBci"
+                        });
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserAttribute", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<long?>("DashboardId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_DASHBOARD_ID");
+
+                    b.Property<string>("Key")
+                        .HasMaxLength(440)
+                        .HasColumnType("nvarchar(440)")
+                        .HasColumnName("UAT_KEY");
+
+                    b.Property<long?>("ModelId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_MODEL_ID");
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("UAT_PROJECT_ID");
+
+                    // These two properties have no column-name mapping, so the property names
+                    // themselves are the column names.
+                    b.Property<object>("UAT_VALUE")
+                        .HasColumnType("sql_variant");
+
+                    b.Property<string>("UAT_VALUE_STRING")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("UAT_USER_ID");
+
+                    // The column is required, and SQL Server fills in "3" when an insert leaves it
+                    // out. ValueGeneratedOnAdd makes EF read the stored value back after the
+                    // insert.
+                    b.Property<string>("Value")
+                        .IsRequired()
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("nvarchar(max)")
+                        .HasColumnName("UAT_VALUE2")
+                        .HasDefaultValue("3");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "DashboardId" }, "PA_USER_ATTRIBUTE_DASHBOARD_ID");
+
+                    b.HasIndex(new[] { "Key" }, "PA_USER_ATTRIBUTE_KEY");
+
+                    b.HasIndex(new[] { "ModelId" }, "PA_USER_ATTRIBUTE_MODEL_ID");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_USER_ATTRIBUTE_PROJECT_ID");
+
+                    b.HasIndex(new[] { "UserId" }, "PA_USER_ATTRIBUTE_USER_ID");
+
+                    b.ToTable("PA_USER_ATTRIBUTE");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserGroup", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("bigint")
+                        .HasColumnName("USG_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<long>("Id"));
+
+                    b.Property<int?>("GroupId")
+                        .HasColumnType("int")
+                        .HasColumnName("USG_GROUP_ID");
+
+                    b.Property<int?>("MemberId")
+                        .HasColumnType("int")
+                        .HasColumnName("USG_MEMBER_ID");
+
+                    b.Property<int?>("RoleId")
+                        .HasColumnType("int")
+                        .HasColumnName("USG_ROLE_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "GroupId" }, "PA_USER_GROUP_GROUP_ID");
+
+                    b.HasIndex(new[] { "MemberId" }, "PA_USER_GROUP_MEMBER_ID");
+
+                    b.ToTable("PA_USER_GROUP");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserRole", b =>
+                {
+                    b.Property<int>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("int")
+                        .HasColumnName("URO_ID");
+
+                    SqlServerPropertyBuilderExtensions.UseIdentityColumn(b.Property<int>("Id"));
+
+                    b.Property<long?>("ProjectId")
+                        .HasColumnType("bigint")
+                        .HasColumnName("URO_PROJECT_ID");
+
+                    b.Property<int?>("RoleId")
+                        .HasColumnType("int")
+                        .HasColumnName("URO_ROLE_ID");
+
+                    b.Property<int?>("UserId")
+                        .HasColumnType("int")
+                        .HasColumnName("URO_USER_ID");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex(new[] { "ProjectId" }, "PA_USER_ROLE_PROJECT_ID");
+
+                    b.HasIndex(new[] { "RoleId" }, "PA_USER_ROLE_ROLE_ID");
+
+                    b.HasIndex(new[] { "UserId" }, "PA_USER_ROLE_USER_ID");
+
+                    b.ToTable("PA_USER_ROLE");
+
+                    // Gives seeded user 1 the Administrator role (1) and the RunScripts role (3)
+                    // with no project, so these grants are not limited to one project.
+                    b.HasData(
+                        new
+                        {
+                            Id = 1,
+                            RoleId = 1,
+                            UserId = 1
+                        },
+                        new
+                        {
+                            Id = 2,
+                            RoleId = 3,
+                            UserId = 1
+                        });
+                });
+
+            // Relationships are declared after all entities, so that every referenced table is
+            // already in the model.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedBy")
+                        .HasConstraintName("PA_UI_ELEMENT_CREATED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedBy")
+                        .HasConstraintName("PA_UI_ELEMENT_LAST_MODIFIED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("Dashboards")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_UI_ELEMENT_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbFilter", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .HasConstraintName("PA_VIEW_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .HasConstraintName("PA_VIEW_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany("Filters")
+                        .HasForeignKey("ModelId")
+                        .HasConstraintName("PA_VIEW_MODEL");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Model");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbIntegrationTable", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastImportByUser")
+                        .WithMany()
+                        .HasForeignKey("LastImportById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_LAST_IMPORT_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedById")
+                        .HasConstraintName("PA_INTEGRATION_TABLE_LAST_MODIFIED_BY");
+
+                    // A project that still owns integration tables cannot be deleted, because the
+                    // key is required and NoAction leaves the reference for the database to
+                    // reject.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_INTEGRATION_TABLE_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastImportByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbKeyValueStore", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_KEY_VALUE_STORE_PROJECT");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatorId")
+                        .HasConstraintName("PA_MODEL_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifierId")
+                        .HasConstraintName("PA_MODEL_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("Models")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_MODEL_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModelAttribute", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_CREATED_BY_USER_ID");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_LAST_MODIFIED_BY_USER_ID");
+
+                    // Deleting a model removes its attributes. The required user references on
+                    // those same rows use NoAction, so deleting a user is blocked while any
+                    // attribute still refers to that user.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany()
+                        .HasForeignKey("ModelId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired()
+                        .HasConstraintName("PA_MODEL_ATTRIBUTE_MODEL");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Model");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbOperationStatus", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany()
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_OPERATION_STATUS_USER");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedBy")
+                        .HasConstraintName("PA_PROJECT_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "DeletedByUser")
+                        .WithMany()
+                        .HasForeignKey("DeletedBy")
+                        .HasConstraintName("PA_PROJECT_DELETED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedBy")
+                        .HasConstraintName("PA_PROJECT_LAST_MODIFIED_BY");
+
+                    // A project refers to its parent project in the same table, with no cascade,
+                    // so child projects must be removed or moved before their parent.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "ParentProject")
+                        .WithMany("ChildProjects")
+                        .HasForeignKey("ParentId")
+                        .HasConstraintName("PA_PROJECT_PARENT_ID");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("DeletedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("ParentProject");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRolePermission", b =>
+                {
+                    // NoAction means a role cannot be deleted while permission rows still refer to
+                    // it.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", "Role")
+                        .WithMany("RolePermissions")
+                        .HasForeignKey("RoleId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_PA_ROLE_PERMISSION_ROLE");
+
+                    b.Navigation("Role");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedById")
+                        .HasConstraintName("PA_SCRIPT_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedById")
+                        .HasConstraintName("PA_SCRIPT_LAST_MODIFIED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_SCRIPT_PROJECT");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+
+                    b.Navigation("Project");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptLog", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany()
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_SCRIPT_LOG_USER_ID");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScriptParameter", b =>
+                {
+                    // Parameters block deletion of their script. They must be deleted first.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", "Script")
+                        .WithMany("Parameters")
+                        .HasForeignKey("ScriptId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_SCRIPT_PARAMETER_SCRIPT");
+
+                    b.Navigation("Script");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbSession", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("Sessions")
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_SESSION_USER");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    // Both audit keys are required and never cascade. A user who created or
+                    // modified other users cannot be deleted until those references are moved.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "CreatedByUser")
+                        .WithMany()
+                        .HasForeignKey("CreatedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_CREATED_BY");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "LastModifiedByUser")
+                        .WithMany()
+                        .HasForeignKey("LastModifiedByUserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_LAST_MODIFIED_BY");
+
+                    b.Navigation("CreatedByUser");
+
+                    b.Navigation("LastModifiedByUser");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserAttribute", b =>
+                {
+                    // Deleting a dashboard deletes its user attributes. Deleting the model,
+                    // project or user an attribute points to is not cascaded.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", "Dashboard")
+                        .WithMany("UserAttributes")
+                        .HasForeignKey("DashboardId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .HasConstraintName("PA_USER_ATTRIBUTE_DASHBOARD");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", "Model")
+                        .WithMany()
+                        .HasForeignKey("ModelId")
+                        .HasConstraintName("PA_USER_ATTRIBUTE_MODEL");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany()
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_USER_ATTRIBUTE_PROJECT");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("Attributes")
+                        .HasForeignKey("UserId")
+                        .OnDelete(DeleteBehavior.NoAction)
+                        .IsRequired()
+                        .HasConstraintName("PA_USER_ATTRIBUTE_USER");
+
+                    b.Navigation("Dashboard");
+
+                    b.Navigation("Model");
+
+                    b.Navigation("Project");
+
+                    b.Navigation("User");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserGroup", b =>
+                {
+                    // Both ends of a membership point at user rows, so groups are stored as users.
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "Group")
+                        .WithMany("Members")
+                        .HasForeignKey("GroupId")
+                        .HasConstraintName("PA_USER_GROUP_GROUP");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "Member")
+                        .WithMany("Groups")
+                        .HasForeignKey("MemberId")
+                        .HasConstraintName("PA_USER_GROUP_MEMBER");
+
+                    b.Navigation("Group");
+
+                    b.Navigation("Member");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUserRole", b =>
+                {
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", "Project")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("ProjectId")
+                        .HasConstraintName("PA_USER_ROLE_PROJECT");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", "Role")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("RoleId")
+                        .HasConstraintName("PA_USER_ROLE_ROLE");
+
+                    b.HasOne("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", "User")
+                        .WithMany("UserRoles")
+                        .HasForeignKey("UserId")
+                        .HasConstraintName("PA_USER_ROLE_USER");
+
+                    b.Navigation("Project");
+
+                    b.Navigation("Role");
+
+                    b.Navigation("User");
+                });
+
+            // These blocks only name the collection side of relationships already defined above,
+            // so both ends stay linked in the model.
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbDashboard", b =>
+                {
+                    b.Navigation("UserAttributes");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbModel", b =>
+                {
+                    b.Navigation("Filters");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbProject", b =>
+                {
+                    b.Navigation("ChildProjects");
+
+                    b.Navigation("Dashboards");
+
+                    b.Navigation("Models");
+
+                    b.Navigation("UserRoles");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbRole", b =>
+                {
+                    b.Navigation("RolePermissions");
+
+                    b.Navigation("UserRoles");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbScript", b =>
+                {
+                    b.Navigation("Parameters");
+                });
+
+            modelBuilder.Entity("Selvano.ProcessAnalyzer.Common.Sql.Entities.DbUser", b =>
+                {
+                    b.Navigation("Attributes");
+
+                    b.Navigation("Groups");
+
+                    b.Navigation("Members");
+
+                    b.Navigation("Sessions");
+
+                    b.Navigation("UserRoles");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Selvano.Utils;
+using Selvano.Utils.Spreadsheet;
+
+namespace Selvano.ProcessAnalyzer.Common
+{
+    /// <summary>
+    /// Model overview bundling related lists; any array may be null or empty.
+    /// </summary>
+    public class ServiceModelAnalysis : ServiceGenericAnalysis
+    {
+        /// <summary>
+        /// Name spelled as it stands; renaming changes the serialized field name.
+        /// </summary>
+        public ServiceIntegrationTable[] IntagrationTables;
+        public ObjectIdName[] ModelNames;
+        public ServiceModel[] Models;
+        public ObjectIdName[] ProjectNames;
+        public ServiceProject[] Projects;
+        public ServiceScript[] Scripts;
+        public ServiceUser[] Users;
+        public ServiceView View;
+    }
+}

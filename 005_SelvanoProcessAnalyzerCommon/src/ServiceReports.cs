@@ -1,0 +1,24 @@
+using Selvano.Utils;
+using Selvano.Utils.Spreadsheet;
+
+namespace Selvano.ProcessAnalyzer.Common
+{
+    /// <summary>
+    /// Row-based listings; each adds nothing to its base, only naming the kind of rows held.
+    /// </summary>
+    public class ServiceModelReportAnalysis : ServiceAnalysisRowData
+    {
+    }
+    public class ServiceProjectReportAnalysis : ServiceAnalysisRowData
+    {
+    }
+    public class ServiceDataTableReportAnalysis : ServiceAnalysisRowData
+    {
+    }
+    public class ServiceScriptReportAnalysis : ServiceAnalysisRowData
+    {
+    }
+    public class ServiceFilterRuleReportAnalysis : ServiceAnalysisRowData
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Selvano.ProcessAnalyzer.Common.Sql.Entities;
+
+/// <summary>
+/// Diagram is 0.
+/// </summary>
+public enum ModelAttributeType
+{
+    Diagram,
+}

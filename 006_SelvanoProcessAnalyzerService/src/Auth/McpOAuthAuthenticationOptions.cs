@@ -1,0 +1,6 @@
+using Microsoft.AspNetCore.Authentication;
+
+namespace Selvano.ProcessAnalyzer.Service.Auth
+{
+    public class McpOAuthAuthenticationOptions : AuthenticationSchemeOptions { }
+}

@@ -1,0 +1,48 @@
+namespace Selvano.Reporting.Word.BusinessLogic.Tag
+{
+    /// <summary>
+    /// Types of loop tags used in the tag for each tags.
+    /// </summary>
+    public enum LoopType
+    {
+        /// <summary>
+        /// Custom query.
+        /// </summary>
+        CustomQuery,
+
+        /// <summary>
+        /// Child object hierarchy.
+        /// </summary>
+        ChildObjectHierarchy,
+
+        /// <summary>
+        /// Scorecard element hierarchy from top.
+        /// </summary>
+        ScoreCardElementHierarchyFromTop,
+
+        /// <summary>
+        /// Model objects.
+        /// </summary>
+        ProcessLevelsOfModel,
+
+        /// <summary>
+        /// SELVANO Users.
+        /// </summary>
+        AllUsers,
+
+        /// <summary>
+        /// SELVANO user Groups.
+        /// </summary>
+        AllGroups,
+
+        /// <summary>
+        /// Periods.
+        /// </summary>
+        Periods,
+
+        /// <summary>
+        /// Selected objects.
+        /// </summary>
+        SelectedObjects
+    }
+}

@@ -1,0 +1,23 @@
+namespace Selvano.Reporting.Word.BusinessLogic.Tag
+{
+    /// <summary>
+    /// Permitted types in table tags.
+    /// </summary>
+    public enum TableType
+    {
+        /// <summary>
+        /// Related actions table.
+        /// </summary>
+        RelatedActions,
+
+        /// <summary>
+        /// Value table.
+        /// </summary>
+        Values,
+
+        /// <summary>
+        /// Sub-measure (measure child element) table.
+        /// </summary>
+        SubMeasure,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Selvano.Utils.Calc
+{
+    /// <summary>
+    /// Kinds of cache tables.
+    /// </summary>
+    public enum CacheTableType
+    {
+        EventToObject,
+        ObjectToObject,
+        Objects,
+        CaseData
+    }
+}

@@ -1,0 +1,14 @@
+namespace Selvano.Utils.Calc.Domain
+{
+	/// <summary>
+	/// Value types of literal values.
+	/// </summary>
+	public enum ValueType
+	{
+		Integer,
+		String,
+		DateTime,
+		Float,
+		Boolean
+	}
+}

@@ -1,0 +1,10 @@
+namespace Selvano.Utils.Calc
+{
+	/// <summary>
+	/// Creates built-in function instances.
+	/// </summary>
+	public interface IFunctionCreateFactory
+	{
+		BuiltInFunction Create();
+	}
+}

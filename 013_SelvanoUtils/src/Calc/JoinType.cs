@@ -1,0 +1,14 @@
+namespace Selvano.Utils.Calc
+{
+	/// <summary>
+	/// Kinds of table join.
+	/// </summary>
+	public enum JoinType
+	{
+		Inner,
+		LeftOuter,
+		RightOuter,
+		Outer,
+		Cross
+	}
+}

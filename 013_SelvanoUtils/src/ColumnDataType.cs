@@ -1,0 +1,19 @@
+using System;
+namespace Selvano.Utils
+{
+	/// <summary>
+	/// Data type of a column.
+	/// </summary>
+	public enum ColumnDataType
+	{
+		Any,
+		String,
+		Boolean,
+		Integer,
+		Float,
+		DateTime,
+		Duration,
+		ShortString,
+		Variant,
+	}
+}

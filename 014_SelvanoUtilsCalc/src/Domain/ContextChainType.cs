@@ -1,0 +1,9 @@
+namespace Selvano.Utils.Calc.Domain
+{
+	public enum ContextChainType
+	{
+		Unknown,
+		Normal,
+		StoreContext
+	}
+}

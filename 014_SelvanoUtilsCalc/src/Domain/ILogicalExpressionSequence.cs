@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Selvano.Utils.Calc.Domain
+{
+	public interface ILogicalExpressionSequence
+	{
+		IList<LogicalExpression> ChildExpressions { get; }
+	}
+}

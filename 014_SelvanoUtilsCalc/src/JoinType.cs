@@ -1,0 +1,11 @@
+namespace Selvano.Utils.Calc
+{
+	/// <summary>
+	/// Defines how to join rows.
+	/// </summary>
+	public enum JoinType
+	{
+		Inner,
+		LeftOuter
+	}
+}
