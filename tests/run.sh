@@ -7,7 +7,7 @@ export MONO_IOMAP=all
 dotnet build Selvano.sln -c Release -nologo -clp:ErrorsOnly || exit 1
 passed=0; failed=0; status=0
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-for proj in tests/*/*.csproj; do
+for proj in $(dotnet sln Selvano.sln list | grep '^tests/' | tr '\\' /); do
 	name=$(basename "$proj" .csproj)
 	if grep -q '<TargetFramework>net48</TargetFramework>' "$proj"; then
 		out=$(mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$(dirname "$proj")/bin/Release/net48/$name.dll" -noappdomain 2>&1) || status=1

@@ -441,7 +441,7 @@ namespace Selvano.Reporting.Word.AddIn
 		private bool TryGetReportFileName(ReportFormat format, out string reportName)
 		{
 			reportName = string.Empty;
-			if (format == ReportFormat.DOC) // Old .doc format
+			if (format == ReportFormat.Doc) // Old .doc format
 			{
 				reportFileNameDialog.Filter = @"Word 97-2003 Documents|*.doc";
 				reportFileNameDialog.DefaultExt = "doc";
@@ -526,12 +526,12 @@ namespace Selvano.Reporting.Word.AddIn
 				ReportFormat format;
 				if (string.Equals(ext, ".doc", StringComparison.OrdinalIgnoreCase))
 				{
-					format = ReportFormat.DOC;
+					format = ReportFormat.Doc;
 				}
 				else if (string.Equals(ext, ".docx", StringComparison.OrdinalIgnoreCase) ||
 						 string.Equals(ext, ".docm", StringComparison.OrdinalIgnoreCase))
 				{
-					format = ReportFormat.DOCX;
+					format = ReportFormat.Docx;
 				}
 				else
 				{
@@ -592,7 +592,7 @@ namespace Selvano.Reporting.Word.AddIn
 				config.Replace(settingsForm.Configuration);
 				Settings.Default.DefaultWebServiceUrl = settingsForm.Configuration.ServerUrl.AbsoluteUri;
 				Settings.Default.ProcessGuideUIActive = settingsForm.Configuration.IsActive(SelvanoProducts.ProcessGuide);
-				Settings.Default.ScoreCardUIActive = settingsForm.Configuration.IsActive(SelvanoProducts.ScoreCardBuilder);
+				Settings.Default.ScoreCardUIActive = settingsForm.Configuration.IsActive(SelvanoProducts.ScoreCard);
 				Settings.Default.PortalUIActive = settingsForm.Configuration.IsActive(SelvanoProducts.Portal);
 				Settings.Default.DefaultUserName = settingsForm.Configuration.UserName;
 				Settings.Default.UseIwa = settingsForm.Configuration.UseIwa;
@@ -653,19 +653,19 @@ namespace Selvano.Reporting.Word.AddIn
 
 			if (sender == processLevelsLoopButton)
 			{
-				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ProcessLevels);
+				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ProcessLevel);
 			}
 			else if (sender == scoreCardsLoopButton)
 			{
-				repTagCtrl.SelectLoopType(LoopTypeRootSelection.Scorecards);
+				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ScoreCard);
 			}
 			else if (sender == scoreCardElementsLoopButton)
 			{
-				repTagCtrl.SelectLoopType(LoopTypeRootSelection.Measures);
+				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ScoreCardElement);
 			}
 			else if (sender == scoreCardPeriodsLoopButton)
 			{
-				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ScorecardPeriods);
+				repTagCtrl.SelectLoopType(LoopTypeRootSelection.ScoreCardPeriodLevel);
 			}
 			else if (sender == selectedObjectsLoopButton)
 			{

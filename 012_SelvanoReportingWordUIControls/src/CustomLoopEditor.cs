@@ -20,8 +20,8 @@ namespace Selvano.Reporting.Word.UI.Controls
                 return;
 
             // Setting Text raises TextChanged here, but no TagEdited handler can be attached yet.
-            this.queryText.Text = tag.GetParameterValue(TagDefinitionOptionType.LoopQuery);
-            this.sortOrderText.Text = tag.GetParameterValue(TagDefinitionOptionType.Sort);
+            this.queryText.Text = tag.GetParameterValue(TagDefinitionOptionType.Query);
+            this.sortOrderText.Text = tag.GetParameterValue(TagDefinitionOptionType.SortBy);
         }
 
         public event EventHandler TagEdited;
@@ -40,7 +40,7 @@ namespace Selvano.Reporting.Word.UI.Controls
         {
             return new LoopProperties
             {
-                LoopType = LoopType.Custom,
+                LoopType = LoopType.CustomQuery,
                 Query = this.queryText.Text,
                 SortBy = this.sortOrderText.Text,
             };

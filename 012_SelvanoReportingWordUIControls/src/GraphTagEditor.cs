@@ -24,10 +24,10 @@ namespace Selvano.Reporting.Word.UI.Controls
 
             var items = new List<GraphTypeDescriptor>()
                 {
-                    new GraphTypeDescriptor(){ DisplayName = "FlowChart", GraphType = GraphTagType.FlowChart },
-                    new GraphTypeDescriptor(){ DisplayName = "Element Graph", GraphType = GraphTagType.ElementGraphChart },
-                    new GraphTypeDescriptor(){ DisplayName = "Hierarchy view", GraphType = GraphTagType.HierarchyView },
-                    new GraphTypeDescriptor(){ DisplayName = "Dashboard", GraphType = GraphTagType.Dashboard },
+                    new GraphTypeDescriptor(){ DisplayName = "FlowChart", GraphType = GraphTagType.Flowchart },
+                    new GraphTypeDescriptor(){ DisplayName = "Element Graph", GraphType = GraphTagType.ElementGraph },
+                    new GraphTypeDescriptor(){ DisplayName = "Hierarchy view", GraphType = GraphTagType.ScoreCard },
+                    new GraphTypeDescriptor(){ DisplayName = "Dashboard", GraphType = GraphTagType.StrategyMap },
                     new GraphTypeDescriptor(){ DisplayName = "Trend Icon", GraphType = GraphTagType.TrendIcon },
                     new GraphTypeDescriptor(){ DisplayName = "Range Color", GraphType = GraphTagType.RangeColor }
                 };
@@ -64,9 +64,9 @@ namespace Selvano.Reporting.Word.UI.Controls
             }
             else
             {
-                Common.SetComboBoxControlParametersText(cmbBoxSource, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.GraphId));
+                Common.SetComboBoxControlParametersText(cmbBoxSource, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.FullId));
 
-                var type = TagParser.ConvertGraphTypeOption(tag.GetParameterValue(TagDefinitionOptionType.GraphType));
+                var type = TagParser.ConvertGraphTypeOption(tag.GetParameterValue(TagDefinitionOptionType.Options));
                 // If no descriptor matches the parsed type, the default first selection is kept.
                 for (int i = 0; i < graphTypeDropDown.Items.Count; i++)
                 {
@@ -77,11 +77,11 @@ namespace Selvano.Reporting.Word.UI.Controls
                     }
                 }
 
-                Common.SetComboBoxControlParametersText(cmbBoxTemplate, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.GraphTemplateOrView));
-                txtSeries.Text = tag.GetParameterValue(TagDefinitionOptionType.GraphElementId) ?? String.Empty;
-                Common.SetComboBoxControlParametersText(cmbBoxPeriodId, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.GraphPeriodId));
-                txtName.Text = tag.GetParameterValue(TagDefinitionOptionType.GraphPeriodName) ?? String.Empty;
-                var periodDate = TagParser.ParseDate(tag.GetParameterValue(TagDefinitionOptionType.GraphPeriodDate));
+                Common.SetComboBoxControlParametersText(cmbBoxTemplate, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.Template));
+                txtSeries.Text = tag.GetParameterValue(TagDefinitionOptionType.Series) ?? String.Empty;
+                Common.SetComboBoxControlParametersText(cmbBoxPeriodId, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.PeriodId));
+                txtName.Text = tag.GetParameterValue(TagDefinitionOptionType.PeriodName) ?? String.Empty;
+                var periodDate = TagParser.ParseDate(tag.GetParameterValue(TagDefinitionOptionType.PeriodDate));
                 // With no stored date the picker shows the current time. A parsed date outside the
                 // picker's MinDate/MaxDate range throws ArgumentOutOfRangeException.
                 dpDate.Value = periodDate ?? DateTime.Now;

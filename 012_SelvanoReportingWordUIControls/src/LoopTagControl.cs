@@ -38,7 +38,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             this.parameters = parameters;
 
             // A null tag means a new loop is being created; only a non-loop tag is rejected.
-            if (currentTag != null && currentTag.TagType != TagType.Loop)
+            if (currentTag != null && currentTag.TagType != TagType.ForEach)
             {
                 throw new ArgumentException("Wrong tag type: " + currentTag.TagType, "editableTag");
             }
@@ -96,17 +96,17 @@ namespace Selvano.Reporting.Word.UI.Controls
                 case LoopType.While:
                 case LoopType.Do_while:
                 case LoopType.Repeat_until:
-                case LoopType.Custom:
+                case LoopType.CustomQuery:
                     loopEditor = new CustomLoopEditor(currentTag);
                     ((CustomLoopEditor)loopEditor).TagEdited += LoopChildControlTagEdited;
                     break;
 
-                case LoopType.PeriodLoop:
+                case LoopType.Periods:
                     loopEditor = new PeriodLoopEditor(currentTag, parameters);
                     ((PeriodLoopEditor)loopEditor).TagEdited += LoopChildControlTagEdited;
                     break;
 
-                case LoopType.ObjectLoop:
+                case LoopType.SelectedObjects:
                     loopEditor = new ObjectsLoopEditor(currentTag, this.tagReader);
                     ((ObjectsLoopEditor)loopEditor).TagEdited += LoopChildControlTagEdited;
                     break;
@@ -159,9 +159,9 @@ namespace Selvano.Reporting.Word.UI.Controls
         {
             List<LoopTypeDescriptor> types = new List<LoopTypeDescriptor>
             {
-                new LoopTypeDescriptor { DisplayName = "Custom", LoopType = LoopType.Custom },
-                new LoopTypeDescriptor { DisplayName = "Periods", LoopType = LoopType.PeriodLoop },
-                new LoopTypeDescriptor { DisplayName = "Selected Objects", LoopType = LoopType.ObjectLoop },
+                new LoopTypeDescriptor { DisplayName = "Custom", LoopType = LoopType.CustomQuery },
+                new LoopTypeDescriptor { DisplayName = "Periods", LoopType = LoopType.Periods },
+                new LoopTypeDescriptor { DisplayName = "Selected Objects", LoopType = LoopType.SelectedObjects },
             };
 
             // Binding the data source selects the first entry and raises SelectedIndexChanged, so
@@ -172,7 +172,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             if (currentTag == null)
                 return;
 
-            string loopTypeSetting = currentTag.GetParameterValue(TagDefinitionOptionType.Loop_type);
+            string loopTypeSetting = currentTag.GetParameterValue(TagDefinitionOptionType.LoopType);
             LoopType loopType;
             try
             {
@@ -188,12 +188,12 @@ namespace Selvano.Reporting.Word.UI.Controls
                     loopType == LoopType.Foreach ||
                     loopType == LoopType.For)
                 {
-                    loopType = LoopType.Custom;
+                    loopType = LoopType.CustomQuery;
                 }
             }
             catch (ArgumentException)
             {
-                loopType = LoopType.Custom;
+                loopType = LoopType.CustomQuery;
             }
 
             // Selecting the index raises SelectedIndexChanged, which loads the matching editor for
@@ -201,7 +201,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             loopTypeSelection.SelectedIndex = types.FindIndex(typeDescriptor => typeDescriptor.LoopType == loopType);
             loopTypeSelection.Enabled = false;
 
-            variableNameText.Text = currentTag.GetParameterValue(TagDefinitionOptionType.Variable_name);
+            variableNameText.Text = currentTag.GetParameterValue(TagDefinitionOptionType.VariableName);
 
         }
 

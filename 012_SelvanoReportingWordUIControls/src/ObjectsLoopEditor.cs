@@ -83,7 +83,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             }
             return new LoopProperties
             {
-                LoopType = LoopType.Objects,
+                LoopType = LoopType.SelectedObjects,
                 Query = idListString
             };
         }

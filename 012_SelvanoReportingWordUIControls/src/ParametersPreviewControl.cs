@@ -58,12 +58,12 @@ namespace Selvano.Reporting.Word.UI.Controls
             // Selected object ids, joined with commas, become the parameter's default value; ids 7
             // and 12 give "7,12". MultipleValues must parse as a bool.
             tagWriter.RewriteParameterDefinition(tagIndex,
-                currentEditedTag.Parameters[TagDefinitionOptionType.Name].ToString(),
-                currentEditedTag.Parameters[TagDefinitionOptionType.Label].ToString(),
-                currentEditedTag.Parameters[TagDefinitionOptionType.QueryableType].ToString(),
-                currentEditedTag.Parameters[TagDefinitionOptionType.AttributesOfValueSpace].ToString(),
+                currentEditedTag.Parameters[TagDefinitionOptionType.ParameterName].ToString(),
+                currentEditedTag.Parameters[TagDefinitionOptionType.Description].ToString(),
+                currentEditedTag.Parameters[TagDefinitionOptionType.Query].ToString(),
+                currentEditedTag.Parameters[TagDefinitionOptionType.ColumnProperties].ToString(),
                 string.Join(",", currentTagValuesSpace.Where(valueInSpace => valueInSpace.IsSelected).Select(selectedValue => selectedValue.ObjectId).ToArray()),
-                bool.Parse(currentEditedTag.Parameters[TagDefinitionOptionType.MultipleValues].ToString()));
+                bool.Parse(currentEditedTag.Parameters[TagDefinitionOptionType.MultiSelectableParameter].ToString()));
             // Re-read so the list shows the rewritten default. currentEditedTag keeps the earlier
             // instance, so other lookups match tags by TagIndex.
             parametersTagsList = tagReader.GetTagsOfType<ParameterTag>();
@@ -107,7 +107,7 @@ namespace Selvano.Reporting.Word.UI.Controls
         {  
             // In single-value mode the tick column (index 1) is drawn as a centred 14x14 radio
             // button. Null, empty and "False" count as unticked.
-            if(!bool.Parse(currentEditedTag.GetParameterValue(TagDefinitionOptionType.MultipleValues)) && e.ColumnIndex == 1 && e.RowIndex >= 0)
+            if(!bool.Parse(currentEditedTag.GetParameterValue(TagDefinitionOptionType.MultiSelectableParameter)) && e.ColumnIndex == 1 && e.RowIndex >= 0)
             {
                 e.PaintBackground(e.ClipBounds, true);
                 Rectangle radioButtonRec = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - 14) / 2,
@@ -141,7 +141,7 @@ namespace Selvano.Reporting.Word.UI.Controls
                 {
                     if (currentTagValuesSpace[i].ObjectId.ToString() != id)
                     {
-                        if (!bool.Parse(currentEditedTag.GetParameterValue(TagDefinitionOptionType.MultipleValues)))
+                        if (!bool.Parse(currentEditedTag.GetParameterValue(TagDefinitionOptionType.MultiSelectableParameter)))
                         {
                             currentTagValuesSpace[i].IsSelected = false;
                         }
@@ -261,8 +261,8 @@ namespace Selvano.Reporting.Word.UI.Controls
                 gvParameters.Rows.Add(new string[]
                 {
                     tag.TagIndex.ToString(),
-                    tag.Parameters[TagDefinitionOptionType.Name].ToString(),
-                    GetSelectedParameterValue(tag.Parameters[TagDefinitionOptionType.DefaultValue].ToString(), tag.Parameters[TagDefinitionOptionType.AttributesOfValueSpace].ToString())
+                    tag.Parameters[TagDefinitionOptionType.ParameterName].ToString(),
+                    GetSelectedParameterValue(tag.Parameters[TagDefinitionOptionType.SelectedParametersList].ToString(), tag.Parameters[TagDefinitionOptionType.ColumnProperties].ToString())
                 });
                if(tag.TagIndex == currentEditedTag.TagIndex)
                 {
@@ -301,14 +301,14 @@ namespace Selvano.Reporting.Word.UI.Controls
 
             // Names are trimmed and grouped so a repeated attribute does not make Add throw;
             // "name, code,name" gives the headers name and code.
-            foreach (var head in currentEditedTag.Parameters[TagDefinitionOptionType.AttributesOfValueSpace].ToString().Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).GroupBy(p => p.Trim()))
+            foreach (var head in currentEditedTag.Parameters[TagDefinitionOptionType.ColumnProperties].ToString().Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).GroupBy(p => p.Trim()))
             {
                 parameterHeadersVisibility.Add(head.Key, false);
             }
 
             if (!currentEditedTag.IsDependent)
             {
-                currentTagValuesSpace.AddRange(controller.GetQueriedObjects(currentEditedTag.Parameters[TagDefinitionOptionType.QueryableType].ToString(), currentEditedTag.Parameters[TagDefinitionOptionType.AttributesOfValueSpace].ToString()));
+                currentTagValuesSpace.AddRange(controller.GetQueriedObjects(currentEditedTag.Parameters[TagDefinitionOptionType.Query].ToString(), currentEditedTag.Parameters[TagDefinitionOptionType.ColumnProperties].ToString()));
             }
             else
             {
@@ -317,22 +317,22 @@ namespace Selvano.Reporting.Word.UI.Controls
                 string dependentParameterName = currentEditedTag.DependsOn();
                 if (dependentParameterName != null)
                 {
-                    IEnumerable<ParameterTag> possibleParam = parametersTagsList.Where(param => param.Parameters[TagDefinitionOptionType.Name].ToString() == dependentParameterName);
-                    currentTagValuesSpace.AddRange(controller.GetQueriedObjects(currentEditedTag.Parameters[TagDefinitionOptionType.QueryableType].ToString(), currentEditedTag.Parameters[TagDefinitionOptionType.AttributesOfValueSpace].ToString(), possibleParam.ToList()));
+                    IEnumerable<ParameterTag> possibleParam = parametersTagsList.Where(param => param.Parameters[TagDefinitionOptionType.ParameterName].ToString() == dependentParameterName);
+                    currentTagValuesSpace.AddRange(controller.GetQueriedObjects(currentEditedTag.Parameters[TagDefinitionOptionType.Query].ToString(), currentEditedTag.Parameters[TagDefinitionOptionType.ColumnProperties].ToString(), possibleParam.ToList()));
                 }
             }
 
-            if (!string.IsNullOrEmpty(currentEditedTag.Parameters[TagDefinitionOptionType.DefaultValue].ToString()))
+            if (!string.IsNullOrEmpty(currentEditedTag.Parameters[TagDefinitionOptionType.SelectedParametersList].ToString()))
             {
                 foreach (GenericObject genericObject in currentTagValuesSpace)
                 {
                     // The default value is a comma list of object ids, trimmed before matching.
                     // With an empty default the selection is left as the controller returned it.
-                    genericObject.IsSelected = currentEditedTag.Parameters[TagDefinitionOptionType.DefaultValue].ToString().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(v => v.Trim()).Contains(genericObject.ObjectId);
+                    genericObject.IsSelected = currentEditedTag.Parameters[TagDefinitionOptionType.SelectedParametersList].ToString().Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).Select(v => v.Trim()).Contains(genericObject.ObjectId);
                 }
             }            
 
-            lblDescription.Text = currentEditedTag.Parameters[TagDefinitionOptionType.Label].ToString();
+            lblDescription.Text = currentEditedTag.Parameters[TagDefinitionOptionType.Description].ToString();
 
             PopulateDataGridValuesView(null, System.Windows.Forms.SortOrder.Ascending);
         }

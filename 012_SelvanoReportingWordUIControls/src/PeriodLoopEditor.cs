@@ -27,7 +27,7 @@ namespace Selvano.Reporting.Word.UI.Controls
                 controller = SingletonKernel.Instance.Get<IUIController>();
             // Parameter names are offered in braces, e.g. "Region" becomes "{Region}".
             this.parameters = parameters.Select(p => "{" + p.Name + "}").ToList();
-            controller.CreateModelTree(SearchRoot.ScorecardModels, modelsTree.Nodes);
+            controller.CreateModelTree(SearchRoot.ScoreCard, modelsTree.Nodes);
             var visualStyle = UIController.CurrentVisualStyle;
             var office2007Theme = UIController.CurrentOfficeColorTheme;
             ddlModel.Style = visualStyle;
@@ -132,7 +132,7 @@ namespace Selvano.Reporting.Word.UI.Controls
         {
             var properties = new LoopProperties
                              {
-                                 LoopType = LoopType.Period,
+                                 LoopType = LoopType.Periods,
                                  StartDate = StartDate,
                                  StartPeriodOffset = StartDatePeriodOffset,
                                  EndDate = EndDate,
@@ -173,13 +173,13 @@ namespace Selvano.Reporting.Word.UI.Controls
         {
             // Every loop option key must be present, because the dictionary indexer throws for a
             // missing one.
-            var startDate = tagOptions[TagDefinitionOptionType.LoopStartDate] as DateTime?;
+            var startDate = tagOptions[TagDefinitionOptionType.StartDate] as DateTime?;
             StartDate = startDate;
-            StartDatePeriodOffset = tagOptions[TagDefinitionOptionType.LoopStartPeriodOffset] as int?;
+            StartDatePeriodOffset = tagOptions[TagDefinitionOptionType.StartPeriodOffset] as int?;
 
-            var endDate = tagOptions[TagDefinitionOptionType.LoopEndDate] as DateTime?;
+            var endDate = tagOptions[TagDefinitionOptionType.EndDate] as DateTime?;
             EndDate = endDate;
-            EndDatePeriodOffset = tagOptions[TagDefinitionOptionType.LoopEndPeriodOffset] as int?;
+            EndDatePeriodOffset = tagOptions[TagDefinitionOptionType.EndPeriodOffset] as int?;
 
             // A stored fixed date selects the date radio, otherwise the offset radio is selected.
             if (startDate.HasValue)
@@ -191,7 +191,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             else
                 rbEndPeriodOffset.Checked = true;
 
-            var measureId = tagOptions[TagDefinitionOptionType.LoopMeasureId] as string;
+            var measureId = tagOptions[TagDefinitionOptionType.MeasureId] as string;
             if (!string.IsNullOrEmpty(measureId))
             {
                 rbMeasureLevel.Checked = true;
@@ -199,7 +199,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             }
             // This runs after the measure block, so when both ids are stored the model level ends
             // up checked.
-            var periodLevelId = tagOptions[TagDefinitionOptionType.LoopPeriodLevelId] as string;
+            var periodLevelId = tagOptions[TagDefinitionOptionType.FullId] as string;
             if (!string.IsNullOrEmpty(periodLevelId))
             {
                 rbModelLevel.Checked = true;
@@ -214,7 +214,7 @@ namespace Selvano.Reporting.Word.UI.Controls
                     UpdatePeriodLevels(model.ObjectId, periodLevelId);
                 }
             }
-            var sortBy = tagOptions[TagDefinitionOptionType.LoopSortBy] as string;
+            var sortBy = tagOptions[TagDefinitionOptionType.SortBy] as string;
             if (string.IsNullOrEmpty(sortBy))
                 return;
             // A value other than "startdate" leaves ascRadio unchecked, and GetLoopProperties then

@@ -42,10 +42,10 @@ namespace Selvano.Reporting.Word.UI.Controls
 			// Maps each tag type to its insert method. A type missing from this map throws
 			// KeyNotFoundException at the lookup in InsertButton_Click.
 			tagGeneratorActionMap = new Dictionary<TagType, Action<TypePropertyDescriptor, string, string>>( 4 ) {
-				{ TagType.PropertyTag, InsertPropertyTag },
-				{ TagType.VisualTag, InsertGraphTag },
-				{ TagType.TableTag, InsertTableTag },
-				{ TagType.ValueTag, InsertValueTag }
+				{ TagType.Property, InsertPropertyTag },
+				{ TagType.Graph, InsertGraphTag },
+				{ TagType.Table, InsertTableTag },
+				{ TagType.Value, InsertValueTag }
 			};
 		}
 

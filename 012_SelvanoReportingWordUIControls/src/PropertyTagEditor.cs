@@ -36,11 +36,11 @@ namespace Selvano.Reporting.Word.UI.Controls
 			// "{Client}". A null sequence throws here.
 			this.parameters = parameters.Select( p => "{" + p.Name + "}" ).ToList();
 			// Tags of another type, or no tag, start with an empty source and field name.
-			if ( tag == null || tag.TagType != TagType.PropertyTag ) {
+			if ( tag == null || tag.TagType != TagType.Property ) {
 				Common.SetComboBoxControlParametersText( cmbBoxSource, this.parameters, string.Empty );
 				return;
 			}
-			Common.SetComboBoxControlParametersText( cmbBoxSource, this.parameters, tag.GetParameterValue( TagDefinitionOptionType.Id ) );
+			Common.SetComboBoxControlParametersText( cmbBoxSource, this.parameters, tag.GetParameterValue( TagDefinitionOptionType.FullId ) );
 			propertyNameText.Text = tag.GetParameterValue( TagDefinitionOptionType.PropertyName );
 		}
 

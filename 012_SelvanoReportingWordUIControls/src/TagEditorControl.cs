@@ -190,15 +190,15 @@ namespace Selvano.Reporting.Word.UI.Controls
 
             switch (currentExistingTag.TagType)
             {
-                case TagType.Field:
+                case TagType.Property:
                     ChangeTagEditorControl(TagControlIndexProperty);
                     break;
 
-                case TagType.Condition:
+                case TagType.Parameter:
                     ChangeTagEditorControl(TagControlIndexParameter);
                     break;
 
-                case TagType.Loop:
+                case TagType.ForEach:
                     btnDeleteTag.Text = "Delete loop";
                     ChangeTagEditorControl(TagControlIndexForEach);
                     break;
@@ -296,9 +296,9 @@ namespace Selvano.Reporting.Word.UI.Controls
 
             switch (tagCandidate.TagType)
             {
-                case TagType.Condition:
-                case TagType.Field:
-                case TagType.Loop:
+                case TagType.Parameter:
+                case TagType.Property:
+                case TagType.ForEach:
                 case TagType.Graph:
                 case TagType.Table:
                 case TagType.Value:
@@ -319,7 +319,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             if (!editMode) return;
             if (MessageBox.Show("Really delete?", "Confirm delete?", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
 
-            if (tagReader.CurrentTag.TagType == TagType.Loop)
+            if (tagReader.CurrentTag.TagType == TagType.ForEach)
             {
                 // A loop is removed together with everything up to its paired end tag. If no
                 // paired end is found, nothing is removed.

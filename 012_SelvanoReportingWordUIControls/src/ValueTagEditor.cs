@@ -50,7 +50,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             }
 
             //// source
-            Common.SetComboBoxControlParametersText(this.cmbBoxSource, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.Source));
+            Common.SetComboBoxControlParametersText(this.cmbBoxSource, this.parameters, tag.GetParameterValue(TagDefinitionOptionType.FullId));
             this.seriesText.Text = tag.GetParameterValue(TagDefinitionOptionType.Series) ?? string.Empty;
 
             //// period

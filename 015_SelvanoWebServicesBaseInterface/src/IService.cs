@@ -3,6 +3,7 @@ using System.IO;
 using System.ServiceModel.Web;
 using System.Collections.Generic;
 using Selvano.WebServices.BaseInterface.Objects;
+using static Selvano.Utils.RemoteAuthenticationTypes;
 
 namespace Selvano.WebServices.BaseInterface
 {

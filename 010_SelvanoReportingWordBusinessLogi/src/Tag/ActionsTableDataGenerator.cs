@@ -7,6 +7,7 @@ using Ninject.Core;
 using Ninject.Core.Logging;
 using Selvano.Reporting.Word.BusinessLogic.Model;
 using Selvano.Reporting.Word.BusinessLogic.Model.Objects;
+using Action = Selvano.Reporting.Word.BusinessLogic.Model.Objects.Action;
 
 namespace Selvano.Reporting.Word.BusinessLogic.Tag
 {

@@ -47,7 +47,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
         public ForEachTag(string tagDefinition, IDictionary<string, string> tagParameters, bool closing)
             : base(tagDefinition, tagParameters)
         {
-            TagType = closing ? TagType.EndForEach : TagType.ForEach;
+            TagType = closing ? TagType.ForEachEnd : TagType.ForEach;
             loopType = ConvertLoopType(GetParameterValue(TagDefinitionOptionType.LoopType));
             variableName = GetParameterValue(TagDefinitionOptionType.VariableName);
         }

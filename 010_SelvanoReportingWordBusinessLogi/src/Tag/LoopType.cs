@@ -43,6 +43,19 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
         /// <summary>
         /// Selected objects.
         /// </summary>
-        SelectedObjects
+        SelectedObjects,
+
+        /// <summary>
+        /// Kinds of custom loops the loop editor reads from a tag and edits as a custom query.
+        /// </summary>
+        For,
+
+        Foreach,
+
+        While,
+
+        Do_while,
+
+        Repeat_until
     }
 }

@@ -19,5 +19,10 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
         /// Sub-measure (measure child element) table.
         /// </summary>
         SubMeasure,
+
+        /// <summary>
+        /// Values table over the last year, to the end of the current month.
+        /// </summary>
+        FiveYear,
     }
 }

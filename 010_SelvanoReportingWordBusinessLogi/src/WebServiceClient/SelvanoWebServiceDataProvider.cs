@@ -224,6 +224,177 @@ namespace Selvano.Reporting.Word.BusinessLogic.WebServiceClient
         }
 
         /// <summary>
+        /// Gets a property value for given object, with options for specialization attributes.
+        /// </summary>
+        /// <param name="objectId">The target object id.</param>
+        /// <param name="propertyName">The target property name.</param>
+        /// <param name="options">The options for specialization attributes.</param>
+        /// <returns>Property value converted to string.</returns>
+        /// <exception cref="SelvanoWebServiceException">If querying the property fails.</exception>
+        public string GetProperty(string objectId, string propertyName, string options)
+        {
+            CheckServiceClient();
+            string value = queryResultCache.GetValue<string>(sessionId, objectId, propertyName, options);
+            if (value != null)
+            {
+                return value;
+            }
+
+            try
+            {
+                return SelvanoWebServiceGenericDataProvider.GetPropertyValue(
+                    propertyName,
+                    objectId,
+                    (id, attribute) => serviceClient.GetAttributeAsString(sessionId, id, attribute, options));
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while getting property '{1}' value from object {0} with options '{2}'.", objectId, propertyName, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while getting property '{1}' value from object {0} with options '{2}'.", objectId, propertyName, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Sets a property value of given objects.
+        /// </summary>
+        /// <exception cref="SelvanoWebServiceException">If setting the property fails.</exception>
+        public void SetProperty(string objectId, string propertyName, string value)
+        {
+            CheckServiceClient();
+            try
+            {
+                serviceClient.SetAttribute(sessionId, objectId, propertyName, value, null);
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while setting '{1}'='{2}' for '{0}'.", objectId, propertyName, value);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while setting '{1}'='{2}' for '{0}'.", objectId, propertyName, value);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Creates an object and returns its id.
+        /// </summary>
+        /// <exception cref="SelvanoWebServiceException">If creating the object fails.</exception>
+        public string CreateObject(string objectNamespace, string objectTypeName, string name, string parentIds, string[][] attributes, string options)
+        {
+            CheckServiceClient();
+            try
+            {
+                return serviceClient.CreateObject(sessionId, objectNamespace, objectTypeName, name, parentIds, attributes, options);
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while creating '{0}' with options '{1}'.", objectTypeName, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while creating '{0}' with options '{1}'.", objectTypeName, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Stores the data as a binary attribute of given objects.
+        /// </summary>
+        /// <exception cref="SelvanoWebServiceException">If storing the data fails.</exception>
+        public void SetBinaryData(string fullId, string targetBinaryDataAttribute, MemoryStream data, string fileName)
+        {
+            CheckServiceClient();
+            try
+            {
+                serviceClient.SetBinaryData(sessionId, fullId, targetBinaryDataAttribute, new BinaryData(data.ToArray(), fileName, string.Empty), null);
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while setting '{1}' for '{0}'.", fullId, targetBinaryDataAttribute);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while setting '{1}' for '{0}'.", fullId, targetBinaryDataAttribute);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Gets a binary attribute of given object.
+        /// </summary>
+        /// <returns>The data. Null is returned if the data cannot be obtained.</returns>
+        /// <exception cref="SelvanoWebServiceException">If retrieving the data fails.</exception>
+        public BinaryData GetBinaryData(string objectId, string attributes, string options)
+        {
+            if (string.IsNullOrEmpty(objectId))
+            {
+                throw new ArgumentException("No object id", "objectId");
+            }
+
+            CheckServiceClient();
+            BinaryData data = queryResultCache.GetValue<BinaryData>(sessionId, "BinaryData", objectId, attributes, options);
+            if (data != null)
+            {
+                return data;
+            }
+
+            try
+            {
+                data = serviceClient.GetBinaryData(sessionId, objectId, attributes, options);
+                if (data == null)
+                {
+                    logger.Warn("Failed to get BinaryData for {0} with options {1} and attributes {2}.", objectId, options, attributes);
+                    return null;
+                }
+
+                queryResultCache.Add(data, sessionId, "BinaryData", objectId, attributes, options);
+                return data;
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while getting BinaryData for object {0} with options {1} and attributes {2}.", objectId, options, attributes);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while getting BinaryData for object {0} with options {1} and attributes {2}.", objectId, options, attributes);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Deletes given objects.
+        /// </summary>
+        /// <exception cref="SelvanoWebServiceException">If deleting fails.</exception>
+        public void RemoveObjects(string objectsIds, string options)
+        {
+            CheckServiceClient();
+            try
+            {
+                serviceClient.DeleteObject(sessionId, objectsIds, options);
+            }
+            catch (FaultException ex)
+            {
+                logger.Error(ex, "Server-side error while deleting '{0}' with options '{1}'.", objectsIds, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.InternalServerError, ex.Message, ex);
+            }
+            catch (CommunicationException ex)
+            {
+                logger.Error(ex, "Communication error while deleting '{0}' with options '{1}'.", objectsIds, options);
+                throw new SelvanoWebServiceException(WebServiceExceptionType.UnspecifiedError, ex.Message, ex);
+            }
+        }
+
+        /// <summary>
         /// Executes the specified query and returns a result set containing object list.
         /// </summary>
         /// <param name="query">The query to be executed.</param>

@@ -37,10 +37,13 @@ namespace Selvano.Reporting.Word.Generation.Logging
             var myVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductVersion.Split(".".ToCharArray());
             // Path is CommonApplicationData\ProfileRootFolder +
             // major\major.minor\profileLogFolder\fileName; product version 4.2.1 gives
-            // "...\SELVANO 4\4.2\Logs\trace.log" for folder "Logs" and file "trace.log".
-            var delimitedListTrace = new DelimitedListTraceListener(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar +
+            // "...\SELVANO 4\4.2\Logs\trace.log" for folder "Logs" and file "trace.log". The '\' in the folder names
+            // become this platform's separator, and the folder is made if it is missing.
+            var logPath = (Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Path.DirectorySeparatorChar +
                 ProfileRootFolder + myVersion[0] + Path.DirectorySeparatorChar + myVersion[0] + "." + myVersion[1] + Path.DirectorySeparatorChar +
-                this.profileLogFolder + Path.DirectorySeparatorChar + logFileName);
+                this.profileLogFolder + Path.DirectorySeparatorChar + logFileName).Replace('\\', Path.DirectorySeparatorChar);
+            Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+            var delimitedListTrace = new DelimitedListTraceListener(logPath);
 
             // Tab delimiter matches the tab the logger places between timestamp and message.
             delimitedListTrace.Delimiter = "\t";

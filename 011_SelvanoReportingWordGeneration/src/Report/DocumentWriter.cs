@@ -416,7 +416,7 @@ namespace Selvano.Reporting.Word.Generation.Report
 
 					break;
 
-				case TagResultValueType.Table:
+				case TagResultValueType.TabularData:
 					{
 						// Tables are inserted with no comment, in both modes.
 						this.InsertTable(tagResult);

@@ -167,7 +167,7 @@ namespace Selvano.Reporting.Word.Generation.Report
             List<User> publishers = new List<User>();
             if ( template.IsPublishedForEachUserSeparately )
             {
-                if ( template.Visibility.Type == VisibilityType.Users )
+                if ( template.Visibility.Type == VisibilityType.SelectedUsers )
                 {
                     // Each user is fetched again by ObjectId, so the list holds full user objects
                     // and not the entries from the expansion.

@@ -89,18 +89,18 @@ namespace Selvano.Reporting.Word.Generation.Report
                 return;
             }
 
-            // Only the outermost loop drives loop progress: End counts when nesting has already
-            // dropped back to 0, and Start or FirstStart count at nesting 1. Inner loops are
+            // Only the outermost loop drives loop progress: ScopeClose counts when nesting has already
+            // dropped back to 0, and ScopeOpen or NextIteration count at nesting 1. Inner loops are
             // ignored.
-            bool updateCurrent = loopNestingCount == 0 && tagResult.ExecutionResult == TagExecutionResult.End;
+            bool updateCurrent = loopNestingCount == 0 && tagResult.ExecutionResult == TagExecutionResult.ScopeClose;
 
-            if ( !( ( loopNestingCount == 1 && ( tagResult.ExecutionResult == TagExecutionResult.Start || tagResult.ExecutionResult == TagExecutionResult.FirstStart ) ) ||
+            if ( !( ( loopNestingCount == 1 && ( tagResult.ExecutionResult == TagExecutionResult.ScopeOpen || tagResult.ExecutionResult == TagExecutionResult.NextIteration ) ) ||
                   updateCurrent ) )
             {
                 return;
             }
 
-            if ( tagResult.ExecutionResult == TagExecutionResult.Start )
+            if ( tagResult.ExecutionResult == TagExecutionResult.ScopeOpen )
             {
                 int iterations = evaluator.TagExecutionEngine.IterationsLeft;
                 // Two extra steps are reserved beyond the remaining iterations. For example, 3
@@ -108,9 +108,9 @@ namespace Selvano.Reporting.Word.Generation.Report
                 status.CurrentLoopMaximum = iterations + 2;
                 status.CurrentLoopStatus = 1;
             }
-            else if ( tagResult.ExecutionResult == TagExecutionResult.End || tagResult.ExecutionResult == TagExecutionResult.FirstStart )
+            else if ( tagResult.ExecutionResult == TagExecutionResult.ScopeClose || tagResult.ExecutionResult == TagExecutionResult.NextIteration )
             {
-                // Capped at the maximum, so extra FirstStart or End results cannot push progress
+                // Capped at the maximum, so extra NextIteration or ScopeClose results cannot push progress
                 // past 100%.
                 status.CurrentLoopStatus = Math.Min( status.CurrentLoopStatus + 1, status.CurrentLoopMaximum );
             }
@@ -193,13 +193,13 @@ namespace Selvano.Reporting.Word.Generation.Report
                     continue;
                 }
 
-                // Every control result suppresses empty paragraphs. Only Value and Error keep
+                // Every control result suppresses empty paragraphs. Only Value and Failed keep
                 // them, so the paragraphs that held loop tags leave no blank lines behind.
-                writer.IgnoreEmptyParagraphs = tagResult.ExecutionResult == TagExecutionResult.Start ||
-                                               tagResult.ExecutionResult == TagExecutionResult.End ||
-                                               tagResult.ExecutionResult == TagExecutionResult.Ignore ||
-                                               tagResult.ExecutionResult == TagExecutionResult.FirstStart ||
-                                               tagResult.ExecutionResult == TagExecutionResult.StartImmediately;
+                writer.IgnoreEmptyParagraphs = tagResult.ExecutionResult == TagExecutionResult.ScopeOpen ||
+                                               tagResult.ExecutionResult == TagExecutionResult.ScopeClose ||
+                                               tagResult.ExecutionResult == TagExecutionResult.Parameter ||
+                                               tagResult.ExecutionResult == TagExecutionResult.NextIteration ||
+                                               tagResult.ExecutionResult == TagExecutionResult.EmptyResult;
 
                 switch ( tagResult.ExecutionResult )
                 {
@@ -211,25 +211,25 @@ namespace Selvano.Reporting.Word.Generation.Report
                         currentItem = tagInfo.OriginalComment;
                         break;
 
-                    case TagExecutionResult.Ignore:
+                    case TagExecutionResult.Parameter:
                         currentItem = tagInfo.OriginalComment;
                         break;
 
-                    case TagExecutionResult.Start:
-                        // The loop start is pushed with its section. FirstStart peeks at it to
-                        // jump back, and End pops it.
+                    case TagExecutionResult.ScopeOpen:
+                        // The loop start is pushed with its section. NextIteration peeks at it to
+                        // jump back, and ScopeClose pops it.
                         storedLocations.Push( new SectionParagraphPair( tagInfo.OriginalComment, currentSection ) );
                         currentItem = tagInfo.OriginalComment;
                         loopNestingCount++;
                         break;
 
-                    case TagExecutionResult.End:
+                    case TagExecutionResult.ScopeClose:
                         storedLocations.Pop();
                         currentItem = tagInfo.OriginalComment;
                         loopNestingCount--;
                         break;
 
-                    case TagExecutionResult.FirstStart:
+                    case TagExecutionResult.NextIteration:
                         var loopStart = storedLocations.Peek();
 
                         // When the loop started in an earlier section, the writer is switched back
@@ -242,13 +242,13 @@ namespace Selvano.Reporting.Word.Generation.Report
                         currentSection = loopStart.Section;
                         break;
   
-                    case TagExecutionResult.StartImmediately:
+                    case TagExecutionResult.EmptyResult:
                         // Skips the whole loop body up to its matching end tag, for example when
                         // the loop has nothing to iterate.
                         currentItem = FindLoopClosingTag( tagInfo.OriginalComment );
                         break;
 
-                    case TagExecutionResult.Error:
+                    case TagExecutionResult.Failed:
                         logger.Warn( "Tag generation failed, tag defintion: {0}.", tagInfo.Tag.TagDefinition );
                         currentItem = tagInfo.OriginalComment;
                         break;
@@ -344,13 +344,13 @@ namespace Selvano.Reporting.Word.Generation.Report
                     {
                         switch ( tagInfo.Tag.TagType )
                         {
-                            case TagType.Loop:
+                            case TagType.ForEach:
                                 {
                                     depth++;
                                     break;
                                 }
 
-                            case TagType.EndLoop:
+                            case TagType.ForEachEnd:
                                 {
                                     depth--;
                                     if ( depth < 0 )

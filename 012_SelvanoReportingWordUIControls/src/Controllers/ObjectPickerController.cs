@@ -88,7 +88,7 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
       // The first id alone picks the search strategy, so all ids are assumed to come from the same
       // kind of root.
       var searchRootType = GetSearchRootTypeById(objectIds[0]);
-      if (searchRootType == SearchRoot.Unknow)
+      if (searchRootType == SearchRoot.None)
         return new List<SearchResultObject>(0);
       
       // The strategy is resolved by the "searchStrategyType" context variable; an id whose root
@@ -110,7 +110,7 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
       }
       else if (SelectedSearchRootNode == scoreCardModelsRoot)
       {
-        uiController.CreateModelTree(SearchRoot.Scorecard, SelectedSearchRootNode.Nodes);
+        uiController.CreateModelTree(SearchRoot.ScoreCard, SelectedSearchRootNode.Nodes);
       }
     }
 
@@ -291,18 +291,18 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
     {
       // Try PO
       if (id.IndexOf("PO", StringComparison.Ordinal) >= 0)
-        return SearchRoot.Action;
+        return SearchRoot.Actions;
       // Try PG
       if (id.IndexOf("PG", StringComparison.Ordinal) >= 0)
         return SearchRoot.ProcessGuide;
       // Try SC
       if (id.IndexOf("SC", StringComparison.Ordinal) >= 0)
-        return SearchRoot.Scorecard;
+        return SearchRoot.ScoreCard;
       // Try UM
       if (id.IndexOf("UM", StringComparison.Ordinal) >= 0)
-        return SearchRoot.UserAndGroup;
+        return SearchRoot.UsersAndGroups;
       // Unkwown
-      return SearchRoot.Unknow;
+      return SearchRoot.None;
     }
 
     /// <summary>
@@ -424,7 +424,7 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
       var nodeFolderObject = node.Tag as GenericFolder<ProcessGuideModel>;
 
       return node.Tag is ProcessGuideModel || node.Tag is ScoreCardModel ||
-        (nodeFolderObject != null && nodeFolderObject.FolderType != GenericFolderType.Generic);
+        (nodeFolderObject != null && nodeFolderObject.FolderType != FolderType.ModelFolder);
     }
 
     /// <summary>
@@ -437,11 +437,11 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
       if (selectedNode == processGuideModelsRoot)
         return SearchRoot.ProcessGuide;
       if (selectedNode == scoreCardModelsRoot)
-        return SearchRoot.Scorecard;
+        return SearchRoot.ScoreCard;
       if (selectedNode == actionsRoot)
-        return SearchRoot.Action;
+        return SearchRoot.Actions;
       if (selectedNode == usersGroupsRoot)
-        return SearchRoot.UserAndGroup;
+        return SearchRoot.UsersAndGroups;
 
       // Any deeper node takes the type of its top-level ancestor, which must be one of the four
       // fixed roots, or the recursion would not end.

@@ -53,12 +53,12 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
       {
         // The option text is split on commas with empty entries dropped. Example: "A,,B" runs the
         // query twice, for "A" and "B".
-        var options = parameter.Parameters[TagDefinitionOptionType.ObjectsOrChildrenOf].ToString().Split(new[] { ",", }, StringSplitOptions.RemoveEmptyEntries);
+        var options = parameter.Parameters[TagDefinitionOptionType.SelectedParametersList].ToString().Split(new[] { ",", }, StringSplitOptions.RemoveEmptyEntries);
         foreach (var option in options)
         {
           // Every "{name}" placeholder is replaced by the option, and all result sets are appended
           // without removing duplicates.
-          results.AddRange(uiController.GenericObjectManager.GetQueriedObjects(query.Replace("{" + parameter.Parameters[TagDefinitionOptionType.VariableName] + "}", option), attributes));
+          results.AddRange(uiController.GenericObjectManager.GetQueriedObjects(query.Replace("{" + parameter.Parameters[TagDefinitionOptionType.ParameterName] + "}", option), attributes));
         }
       }
       return results;

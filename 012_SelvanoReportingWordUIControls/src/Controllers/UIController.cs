@@ -110,7 +110,7 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
           CreateProcessGuideModelTree(nodeCollection);
           return;
 
-        case SearchRoot.Scorecard:
+        case SearchRoot.ScoreCard:
           CreateScoreCardModelList(nodeCollection);
           return;
       }

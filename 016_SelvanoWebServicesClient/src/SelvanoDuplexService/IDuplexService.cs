@@ -1,3 +1,5 @@
+using IDuplexServiceCallback = Selvano.WebServices.BaseInterface.IServiceCallback;
+
 namespace Selvano.WebServices.Client.SelvanoDuplexService {
     using System;
     

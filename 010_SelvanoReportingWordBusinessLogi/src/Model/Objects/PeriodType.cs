@@ -22,7 +22,12 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model.Objects
 
         Custom = 800,
 
-        Milestone = 900
+        Milestone = 900,
+
+        /// <summary>
+        /// Level type of a period level whose periods are hidden: a period loop then takes all its periods.
+        /// </summary>
+        HiddenPeriods = 1000
 
     }
 }

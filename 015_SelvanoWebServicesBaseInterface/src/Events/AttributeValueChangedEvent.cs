@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace Selvano.WebServices.BaseInterface.Events
+{
+    /// <summary>
+    /// Sent to <see cref="IServiceCallback.OnAttributeValueChangedEvent"/> when an attribute of objects changes.
+    /// </summary>
+    [DataContract(Namespace = "http://www.selvano.com/ns/")]
+    public class AttributeValueChangedEvent
+    {
+        [DataMember]
+        public string ObjectIds { get; set; }
+
+        [DataMember]
+        public string Attribute { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for Syncfusion.Windows.Forms.Tools.ComboBoxAdv: a WinForms ComboBox with the style members the editors set.
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Syncfusion.Windows.Forms.Tools
+{
+    public class ComboBoxAdv : ComboBox, ISupportInitialize
+    {
+        public VisualStyle Style { get; set; }
+
+        public Office2007Theme Office2007ColorTheme { get; set; }
+
+        public Size BeforeTouchSize { get; set; }
+
+        /// <summary>
+        /// False makes the box a pick list: text that is not an item can't be typed.
+        /// </summary>
+        public bool AllowNewText
+        {
+            get { return DropDownStyle != ComboBoxStyle.DropDownList; }
+            set { DropDownStyle = value ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList; }
+        }
+
+        public void BeginInit()
+        {
+        }
+
+        public void EndInit()
+        {
+        }
+    }
+}
