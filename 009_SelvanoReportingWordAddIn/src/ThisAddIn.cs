@@ -19,9 +19,7 @@ namespace Selvano.Reporting.Word.AddIn
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
-            // Same as the connection dialog builds: with no exception handler a failed connection
-            // reaches the ribbon handler that asked for it.
-            var configuration = new Configuration(null);
+            var configuration = new Configuration(new UserExceptionHandler());
             if (!string.IsNullOrEmpty(Settings.Default.DefaultWebServiceUrl))
             {
                 configuration.Configure(Settings.Default.DefaultWebServiceUrl, Settings.Default.DefaultUserName, Settings.Default.UseIwa,

@@ -36,6 +36,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             Margin = new Padding(0);
+            MinimumSize = new System.Drawing.Size(250, 0);
         }
 
         public ParameterTagEditorControl(ITagWriter tagWriter, ITagReader tagReader, bool editMode)

@@ -267,7 +267,7 @@ namespace Selvano.Reporting.Word.UI.Controls
                if(tag.TagIndex == currentEditedTag.TagIndex)
                 {
                     // The index of the row just added, valid only until a sort reorders the rows.
-                    selectRow = gvParameters.Rows.GetLastRow(DataGridViewElementStates.None);
+                    selectRow = gvParameters.Rows.Count - 1;
                 }
             }
 

@@ -1,5 +1,7 @@
 // Stand-in for Syncfusion.Windows.Forms.Tools.ComboBoxAdv: a WinForms ComboBox with the style members the editors set.
+using System.Collections;
 using System.ComponentModel;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -12,6 +14,19 @@ namespace Syncfusion.Windows.Forms.Tools
         public Office2007Theme Office2007ColorTheme { get; set; }
 
         public Size BeforeTouchSize { get; set; }
+
+        /// <summary>
+        /// A null item in the list is a blank choice.
+        /// </summary>
+        public new object DataSource
+        {
+            get { return base.DataSource; }
+            set
+            {
+                var list = value as IList;
+                base.DataSource = list != null ? list.Cast<object>().Select(item => item ?? string.Empty).ToList() : value;
+            }
+        }
 
         /// <summary>
         /// False makes the box a pick list: text that is not an item can't be typed.

@@ -20,6 +20,7 @@ namespace WordHost
         private readonly FlowLayoutPanel ribbonPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 104, WrapContents = false, BackColor = SystemColors.ControlLight };
         private readonly ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
         private readonly Dictionary<CustomTaskPane, Control> paneFrames = new Dictionary<CustomTaskPane, Control>();
+        private readonly Panel documentArea;
         private string shownText = string.Empty;
         private bool rendering;
 
@@ -41,7 +42,7 @@ namespace WordHost
 
             var status = new StatusStrip();
             status.Items.Add(statusLabel);
-            var documentArea = new Panel { Dock = DockStyle.Fill };
+            documentArea = new Panel { Dock = DockStyle.Fill };
             documentArea.Controls.Add(textBox);
             documentArea.Controls.Add(commentList);
             Controls.Add(documentArea);
@@ -91,7 +92,7 @@ namespace WordHost
                 if (paneFrames.TryGetValue(pane, out frame))
                 {
                     paneFrames.Remove(pane);
-                    Controls.Remove(frame);
+                    documentArea.Controls.Remove(frame);
                     frame.Controls.Clear();
                     frame.Dispose();
                 }
@@ -113,8 +114,7 @@ namespace WordHost
             frame.Controls.Add(body);
             frame.Controls.Add(header);
             paneFrames.Add(pane, frame);
-            Controls.Add(frame);
-            Controls.SetChildIndex(frame, 0);
+            documentArea.Controls.Add(frame);
         }
 
         private void AddTab(RibbonTab tab)
@@ -172,6 +172,7 @@ namespace WordHost
             }
             catch (Exception ex)
             {
+                Console.Error.WriteLine(ex);
                 MessageBox.Show(ex.Message, "Microsoft Word - add-in error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

@@ -27,6 +27,7 @@ namespace WordHost
             }
 
             System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.ThreadException += (sender, e) => HostForm.Run(() => { throw e.Exception; });
             var application = new Word.Application();
             var factory = new ApplicationFactory(application);
             var ribbons = new List<RibbonBase>();
