@@ -42,4 +42,30 @@ internal class LinuxActivationManager : IActivationManager
     /// Empty, as this activator has no licence file.
     /// </summary>
     public string LicenseFileName { get; } = string.Empty;
+
+    /// <summary>
+    /// No quotas: this activator puts no limits on the database objects.
+    /// </summary>
+    public DatabaseQuotaDefinitions GetDatabaseObjectQuotas()
+    {
+        return new DatabaseQuotaDefinitions();
+    }
+
+    // The limits given by the configuration stay as they are.
+    public void AdjustMaximumNumberOfModels(ref int? maxCount)
+    {
+    }
+
+    public void AdjustMaximumModelComplexity(ref long? maxNumEvents, ref long? maxNumEventAttributes, ref long? maxNumCaseAttributes)
+    {
+    }
+
+    public void AdjustIntegrationQuota(ref long? maxNumTables, ref long? maxNumColumns, ref long? maxNumRows)
+    {
+    }
+
+    public DataSourceTypes GetEnabledDataSourceTypes()
+    {
+        return DataSourceTypes.Standalone | DataSourceTypes.WebService | DataSourceTypes.CustomDatabase;
+    }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 
 namespace Selvano.ProcessAnalyzer.Common.IdeaFeed
 {
@@ -559,7 +559,7 @@ WHERE
         }
     }
 
-    public class SqlDatabaseOperation : Selvano.Utils.SqlDatabaseOperationBase
+    public class SqlDatabaseOperation : Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperationBase
     {
         public int UserId { get; private set; }
         public SqlDatabaseOperation(string connectionString, int userId, bool beginTransaction) : base(connectionString, beginTransaction, true)
@@ -569,12 +569,12 @@ WHERE
 
         public static TResult OperationWrapper<TResult>(string connectionString, int userId, bool beginTransaction, Func<SqlDatabaseOperation, TResult> func, string dbOperationName)
         {
-            return Selvano.Utils.SqlDatabaseOperationBase.OperationWrapper<TResult, SqlDatabaseOperation>(() => new SqlDatabaseOperation(connectionString, userId, beginTransaction), func, dbOperationName);
+            return Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperationBase.OperationWrapper<TResult, SqlDatabaseOperation>(() => new SqlDatabaseOperation(connectionString, userId, beginTransaction), func, dbOperationName);
         }
 
         public static void OperationWrapper(string connectionString, int userId, bool beginTransaction, Action<SqlDatabaseOperation> action, string dbOperationName)
         {
-            Selvano.Utils.SqlDatabaseOperationBase.OperationWrapper<SqlDatabaseOperation>(() => new SqlDatabaseOperation(connectionString, userId, beginTransaction), action, dbOperationName);
+            Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperationBase.OperationWrapper<SqlDatabaseOperation>(() => new SqlDatabaseOperation(connectionString, userId, beginTransaction), action, dbOperationName);
         }
     }
 }

@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using Selvano.Utils;
+using Selvano.ProcessAnalyzer.Common.Sql;
 
 namespace Selvano.ProcessAnalyzer.Common.IdeaFeed {
 	/// <summary>
@@ -112,21 +113,21 @@ CAST(NULL AS INT) AS IDE_RELATED_TO_OBJECT_CREATED_BY_USER_ID,
 
 			//Parameters used to specify what child rows of a primary row (i.e. a where Model Guid etc..) To retrive 
 			int feedType = Functions.GetParameterValue(parameters, Constants.PARAMETER_FEED_TYPE, -1);
-			int idType = Functions.GetParameterValue<int>(parameters, Constants.PARAMETER_ID_TYPE, (int)IdParameterTypes.RawId); //IDEA for default
+			int idType = Functions.GetParameterValue<int>(parameters, Constants.PARAMETER_ID_TYPE, (int)IdParameterTypes.IdeaId); //IDEA for default
 
 			// With no explicit feed type, the id type decides the query shape. Model ids are
 			// converted to their project ids only when a project feed is asked for.
 			if (feedType == -1) {
 				feedType = idType;
 			} else {
-				if ((idType != feedType) && (idType == (int)IdParameterTypes.ModelId) && (feedType == (int)IdParameterTypes.ProjectId)) {
+				if ((idType != feedType) && (idType == (int)IdParameterTypes.Model) && (feedType == (int)IdParameterTypes.Project)) {
 					//first convert the model id to project id
 					ids = operation.GetProjectIdsForModelIds(ids).ToList();
 				}
 			}
 
 			var idParameterType = (IdParameterTypes)feedType;
-			if (idParameterType == IdParameterTypes.RawId) {
+			if (idParameterType == IdParameterTypes.IdeaId) {
 				//non hierarchical operations: PARAMETER_ID_TYPE id basically ignored
 				if (ids != null)
 					whereClause = String.Format(@"
@@ -139,7 +140,7 @@ CAST(NULL AS INT) AS IDE_RELATED_TO_OBJECT_CREATED_BY_USER_ID,
 			} else {
 				string hirearchyColumns, recusrivePart;
 
-				if (idParameterType == IdParameterTypes.ModelId) {
+				if (idParameterType == IdParameterTypes.Model) {
 					// Anchor rows of the recursive CTE: the feed rows themselves at depth 0.
 					// HierarchyOrder is zero-padded to 7 digits so string sorting matches numeric
 					// order, for example "0000002.0000010" sorts after "0000002.0000009".
@@ -161,7 +162,7 @@ CAST(NULL AS INT) AS IDE_RELATED_TO_OBJECT_CREATED_BY_USER_ID,
 		((fieldSource.IDE_PARENT_ID IS NULL) AND (res.IDE_ID = fieldSource.IDE_MODEL_ID) AND (res.IDE_TYPE = {0}))
 ", (int)Idea.IdeaType.ModelFeed
 );
-				} else if (idParameterType == IdParameterTypes.ProjectId) {
+				} else if (idParameterType == IdParameterTypes.Project) {
 					hirearchyColumns = String.Format(@"
     SELECT 
 {2}
@@ -485,7 +486,7 @@ WHERE
   IDE_ID IN ({1});
 ",	 Constants.IDEA_TABLE, String.Join(",", idsList))
 					, CommandType.Text, 10000);
-					command.Parameters.Add(new SqlParameter("@deletedFlag", SqlDbType.Int) { Value = (int)Idea.IdeaFlags.Deleted });
+					command.Parameters.Add(new SqlParameter("@deletedFlag", SqlDbType.Int) { Value = (int)Idea.FlagsType.Deleted });
 					command.ExecuteNonQuery();
 					operation.Commit(false);
 				}, "DeleteIdeas");

@@ -155,7 +155,7 @@ IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS N
 
             // SqlCommand goes through ExecuteStackReader. Every other provider uses the standard
             // ExecuteReader.
-            using (IDataReader reader = (command is System.Data.SqlClient.SqlCommand) ? ((System.Data.SqlClient.SqlCommand)command).ExecuteStackReader() : command.ExecuteReader())
+            using (IDataReader reader = (command is Microsoft.Data.SqlClient.SqlCommand) ? ((Microsoft.Data.SqlClient.SqlCommand)command).ExecuteStackReader() : command.ExecuteReader())
             {
                 // The table is built once from the reader's schema and reused for every chunk, so
                 // all chunks share the same columns.

@@ -80,7 +80,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     public object Order => Name;
 
-    public string UniqueId => Selvano.Utils.Functions.CreateUniqueId(ObjectType.IntegrationTable, Id);
+    public string UniqueId => Selvano.Utils.Functions.CreateUniqueId(ObjectType.DataTable, Id);
 
     // function that converts ids into human readable names 
     protected string GetIdAsString(Type objectType, long? id)
@@ -146,7 +146,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     #region Object conversion
 
-    public static IntegrationTable CreateFromServiceObject(Selvano.ProcessAnalyzer.Service.Client.IntegrationServiceReference.IntegrationTable table)
+    public static IntegrationTable CreateFromServiceObject(Selvano.ProcessAnalyzer.Service.Client.ServiceReference.IntegrationTable table)
     {
       // The arguments are passed in the order columns, imports, rows to match the constructor's
       // parameter order, not the order of the service object's properties.

@@ -4,7 +4,7 @@ using Selvano.Utils.ObjectQuery;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;

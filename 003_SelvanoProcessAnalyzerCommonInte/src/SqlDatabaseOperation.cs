@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.Utils;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using ExtensionMethods = Selvano.Utils.ExtensionMethods;
 
 namespace Selvano.ProcessAnalyzer.Common.Integration
@@ -22,13 +23,13 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     }
 
     public SqlDatabaseOperation(SqlDatabaseOperationBase baseOperation, ISessionManagerBase sessionManager, IActivationManager activationManager)
-      :base(baseOperation) 
+      : base(baseOperation.Connection, baseOperation.Transaction, false)
     {
       this.sessionManager = sessionManager;
       this.activationManager = activationManager;
     }
 
-    public SqlDatabaseOperation(SqlConnection connection, ISessionManagerBase sessionManager, IActivationManager activationManager)
+    public SqlDatabaseOperation(System.Data.Common.DbConnection connection, ISessionManagerBase sessionManager, IActivationManager activationManager)
       : base(connection, null, false) 
     {
       this.sessionManager = sessionManager;

@@ -259,7 +259,7 @@ namespace Selvano.ProcessAnalyzer.Common
                     shape.Rectangle.width,
                     shape.Rectangle.height);
                 Text = shape.Text;
-                Alignment = shape.Alignment;
+                Alignment = (StringAlignment)shape.Alignment;
                 VAlignment = shape.VAlignment;
                 FontSize = shape.FontSize;
                 // The service value is cast straight to an ARGB int, so its alpha byte is kept.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 
@@ -68,6 +68,29 @@ SELECT TOP 1
         /// Gets secure value matching actual values sent through parameters.
         /// Throw Exception if there is problem obtaining the value.
         /// </summary>
+        /// <summary>
+        /// Creates, changes or (with a null value) deletes a secure value. Returns false when the value is expected to exist and
+        /// does not, or is expected to be new and exists already.
+        /// </summary>
+        public bool SetSecureValue(long? projectId, ItemType itemType, string key, string value, bool expectSecretToExist)
+        {
+            return Sql.Entities.PaContext.OperationWrapper(_core.ConnectionString, dbContext =>
+            {
+                var item = dbContext.KeyValueStore.FirstOrDefault(row => row.Type == (int)itemType && row.ProjectId == projectId && row.Key == key);
+                if ((item != null) != expectSecretToExist)
+                    return false;
+
+                if (value == null)
+                    dbContext.KeyValueStore.Remove(item);
+                else if (item == null)
+                    dbContext.KeyValueStore.Add(new Sql.Entities.DbKeyValueStore { Type = (int)itemType, ProjectId = projectId, Key = key, Value = value });
+                else
+                    item.Value = value;
+                dbContext.SaveChanges();
+                return true;
+            }, nameof(SetSecureValue));
+        }
+
         public string GetSecureValue(ItemType itemType, IDictionary<string, string> parameters)
         {
             string key;

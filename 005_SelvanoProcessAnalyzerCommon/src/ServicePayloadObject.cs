@@ -1,4 +1,4 @@
-using Selvano.Utils.Spreadsheet;
+using Selvano.Utils;
 using System.Collections.Generic;
 
 namespace Selvano.ProcessAnalyzer.Common

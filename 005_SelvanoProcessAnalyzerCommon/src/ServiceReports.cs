@@ -1,5 +1,5 @@
 using Selvano.Utils;
-using Selvano.Utils.Spreadsheet;
+using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlLocalDb;
 using System.IO;
 using System.Linq;
-using System.ServiceModel;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Common.Sql;
@@ -533,7 +532,7 @@ WHERE df.[type] = 0
 
                                 Log.WriteLogEntry("Expected previous database is not found. Previous version: " + PreviousVersionPaDatabase, ErrorCode.RecoverableError);
                             }
-                            catch (System.Data.SqlClient.SqlException ex)
+                            catch (Microsoft.Data.SqlClient.SqlException ex)
                             {
                                 Log.WriteLogEntryForException(ex, ErrorCode.RecoverableError);
                             }

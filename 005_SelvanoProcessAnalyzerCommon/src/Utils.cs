@@ -12,7 +12,7 @@ using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common
 {
-	public static class Utils
+	public static partial class Utils
 	{
 	    public static bool IsReportViewSettings(IDictionary<string, string> settings)
 	    {
@@ -496,6 +496,26 @@ namespace Selvano.ProcessAnalyzer.Common
             return parameters?.RemoveRestrictedParameters().ToStringWithEncodedContent();
         }
 
+        /// <summary>
+        /// Adds the environment of the client (its version, machine and user) to the session parameters.
+        /// </summary>
+        public static void AddClientEnvironmentParameters(IDictionary<string, string> parameters)
+        {
+            parameters["ClientVersion"] = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+            parameters["MachineName"] = Environment.MachineName;
+            parameters["UserName"] = Environment.UserName;
+        }
+
+        /// <summary>
+        /// The address of the client of a request: the first address of the X-Forwarded-For header when it is to be used, else the remote address.
+        /// </summary>
+        public static string GetClientIpAddress(Microsoft.AspNetCore.Http.HttpRequest request, bool useXForwardedForAsClientIp)
+        {
+            if (useXForwardedForAsClientIp && request.Headers.TryGetValue("X-Forwarded-For", out var forwardedFor) && !string.IsNullOrWhiteSpace(forwardedFor.ToString()))
+                return forwardedFor.ToString().Split(',')[0].Trim();
+            return request.HttpContext.Connection.RemoteIpAddress?.ToString();
+        }
+
         public static string GetCommonApplicationRootDirectory()
             => $@"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\SELVANO Software\SELVANO ProcessAnalyzer\";
 
@@ -786,13 +806,13 @@ namespace Selvano.ProcessAnalyzer.Common
 
         public static void SetConfigProperty(string key, object value)
         {
-            var properties = Selvano.ProcessAnalyzer.Common.Properties.Settings.Default?.PropertyValues;
+            var settings = Selvano.ProcessAnalyzer.Common.Properties.Settings.Default;
 
             // An unknown key leaves the settings unchanged.
-            var property = properties?[key];
-            if (property != null)
+            var property = settings?.GetType().GetProperty(key);
+            if (property != null && property.CanWrite)
             {
-                property.PropertyValue = value;
+                property.SetValue(settings, value);
             }
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
-using System.ServiceModel.Configuration;
+using System.ServiceModel.Channels;
 using Selvano.Utils;
 using System.ServiceModel.Description;
 using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
@@ -56,6 +56,42 @@ namespace Selvano.ProcessAnalyzer.Service.Client
         public const string PARAMETER_EXTERNAL_SESSION_ID_USED = "ExternalSessionIdUsed";
         public const string PARAMETER_USE_INCLUDED_SESSION_INFO = "UseIncludedSessionInfo";
         public const string PARAMETER_SERVICE_ACTIVATION_TYPE = "ServiceActivationType";
+    }
+
+    /// <summary>
+    /// One session on a service: the client of its main service and the session id that the
+    /// server gave at log-on, which every call sends first.
+    /// </summary>
+    public class Connection
+    {
+        public ServiceClient Client { get; private set; }
+
+        public string ServerSessionId { get; set; }
+
+        public Connection(string serviceUrl, string serverSessionId = null)
+        {
+            Client = GetServiceClient(serviceUrl);
+            ServerSessionId = serverSessionId;
+        }
+
+        /// <summary>
+        /// A client of the main service at serviceUrl, which names either the service itself or
+        /// the folder holding it (MAIN_SERVICE_NAME is then added). https urls use transport
+        /// security.
+        /// </summary>
+        public static ServiceClient GetServiceClient(string serviceUrl)
+        {
+            var address = serviceUrl.EndsWith(Constants.MAIN_SERVICE_NAME, StringComparison.OrdinalIgnoreCase)
+                ? serviceUrl
+                : serviceUrl.TrimEnd('/') + "/" + Constants.MAIN_SERVICE_NAME;
+            Binding binding = new BasicHttpBinding(address.StartsWith(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
+                ? BasicHttpSecurityMode.Transport
+                : BasicHttpSecurityMode.None)
+            {
+                MaxReceivedMessageSize = int.MaxValue
+            };
+            return new ServiceClient(binding, new EndpointAddress(address));
+        }
     }
 
     public interface IWebServiceCore

@@ -15,5 +15,15 @@ namespace Selvano.Utils
 		Duration,
 		ShortString,
 		Variant,
+		DateTimeOffset,
+		Undefined,
+		AutoDetect,
+		Bool,
+		Decimal,
+		NonDecimalNumeric,
+		StringAsKey,
+		Text,
+		Timestamp,
+		Unknown,
 	}
 }

@@ -10,6 +10,11 @@ namespace Selvano.Utils
 		CaseId,
 		EventType,
 		TimeStamp,
-		Attribute
+		Attribute,
+		Activity,
+		Case,
+		Event,
+		None,
+		Timestamp,
 	}
 }

@@ -6,6 +6,8 @@ namespace Selvano.Utils
 	public enum DataSourceObjectTypeType
 	{
 		Table,
-		View
+		View,
+		DataTable,
+		EventLog,
 	}
 }

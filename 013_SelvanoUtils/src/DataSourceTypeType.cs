@@ -10,5 +10,10 @@ namespace Selvano.Utils
 		Snowflake,
 		Spark,
 		SqlServer,
+		Default,
+		Manual,
+		SqlArguments,
+		Table,
+		Unspecified,
 	}
 }

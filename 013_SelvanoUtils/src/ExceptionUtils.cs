@@ -1,8 +1,40 @@
 namespace Selvano.Utils
 {
     using System;
+    using System.Collections.Generic;
     using System.Runtime.Serialization;
     using System.ServiceModel;
+
+    public static class ExceptionUtils
+    {
+        /// <summary>
+        /// Runs the action on the fault detail of the exception when it is a T (or a subclass of T).
+        /// </summary>
+        public static void HandleSubclassedFaultExceptionDetail<T>(Exception exception, Action<T> action) where T : ErrorContext
+        {
+            if (exception is FaultException fault && fault.Detail is T detail)
+            {
+                action(detail);
+            }
+        }
+
+        /// <summary>
+        /// Text of each error of a SQL exception (number, procedure, line, message); gives the line of
+        /// the first error and its message.
+        /// </summary>
+        public static string GetSqlExceptionContext(Microsoft.Data.SqlClient.SqlException exception, out int lineNumber, out string message)
+        {
+            lineNumber = exception.LineNumber;
+            message = exception.Errors.Count > 0 ? exception.Errors[0].Message : exception.Message;
+            var context = new System.Text.StringBuilder();
+            foreach (Microsoft.Data.SqlClient.SqlError error in exception.Errors)
+            {
+                context.Append("Error " + error.Number + (string.IsNullOrEmpty(error.Procedure) ? "" : " in " + error.Procedure) + " at line " + error.LineNumber + ": " + error.Message + "\r\n");
+            }
+
+            return context.ToString();
+        }
+    }
 
     /// <summary>
     /// All fault contracts share this namespace. Changing it breaks deserialization on clients
@@ -22,6 +54,22 @@ namespace Selvano.Utils
             // Carries Context over from a fault detail found on the wrapped exception, so
             // rewrapping a fault keeps its context.
             ExceptionUtils.HandleSubclassedFaultExceptionDetail<ErrorContext>(exception, detail => this.Context = detail.Context);
+        }
+
+        /// <summary>
+        /// Gives the fault a code for the client and parameters that ToDictionary passes on with it.
+        /// </summary>
+        public ErrorContext(string message, Exception exception, string additionalInfo, ExceptionCodes exceptionCode, Dictionary<string, object> parameters)
+            : this(message, exception, additionalInfo)
+        {
+            this.ExceptionCode = exceptionCode;
+            this.Parameters = parameters;
+        }
+
+        public ErrorContext(string message, string innerException, string context, string additionalInfo, ExceptionCodes exceptionCode)
+            : this(message, innerException, context, additionalInfo)
+        {
+            this.ExceptionCode = exceptionCode;
         }
 
         public ErrorContext(string message, string innerException, string context, string additionalInfo)
@@ -44,6 +92,44 @@ namespace Selvano.Utils
             this.AdditionalInfo = errorContext.AdditionalInfo;
             this.ContextStackTrace = errorContext.ContextStackTrace;
             this.InnerException = errorContext.InnerException;
+            this.ExceptionCode = errorContext.ExceptionCode;
+            this.Parameters = errorContext.Parameters;
+        }
+
+        [DataMember]
+        public ExceptionCodes ExceptionCode { get; private set; }
+
+        [DataMember]
+        public Dictionary<string, object> Parameters { get; private set; }
+
+        /// <summary>
+        /// The details a client gets with the fault: the message and the parameters.
+        /// </summary>
+        public virtual Dictionary<string, object> ToDictionary()
+        {
+            var result = new Dictionary<string, object>();
+            if (this.Message != null)
+            {
+                result["Message"] = this.Message;
+            }
+
+            if (this.Parameters != null)
+            {
+                foreach (var parameter in this.Parameters)
+                {
+                    result[parameter.Key] = parameter.Value;
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Wraps the context in its fault; without a message the context's message is the fault's.
+        /// </summary>
+        protected static Exception CreateException<T>(T context, string message = null) where T : ErrorContext
+        {
+            return new FaultException<T>(context, message ?? context.Message);
         }
 
         [DataMember]
@@ -64,6 +150,21 @@ namespace Selvano.Utils
 
         [DataMember]
         public string ContextStackTrace { get; private set; }
+
+        /// <summary>
+        /// ToString, or the message when that fails.
+        /// </summary>
+        public string SafeToString()
+        {
+            try
+            {
+                return this.ToString();
+            }
+            catch (Exception)
+            {
+                return this.Message;
+            }
+        }
 
         /// <summary>
         /// The only way to change Message after construction. The other fields are fixed.
@@ -89,6 +190,16 @@ namespace Selvano.Utils
         public static Exception Make()
         {
             return new FaultException<OperationAborted>(new OperationAborted(), "The operation was aborted.");
+        }
+
+        public static Exception Make(string message, ExceptionCodes exceptionCode = ExceptionCodes.None)
+        {
+            return new FaultException<OperationAborted>(new OperationAborted(message, exceptionCode), message);
+        }
+
+        public OperationAborted(string message, ExceptionCodes exceptionCode)
+            : base(message, null, null, exceptionCode, null)
+        {
         }
 
         public OperationAborted()
@@ -191,7 +302,17 @@ namespace Selvano.Utils
             EventAttribute,
             IntegrationTable,
             IntegrationTableRow,
-            IntegrationTableColumn
+            IntegrationTableColumn,
+            Models,
+            Events,
+            EventAttributes,
+            CaseAttributes,
+            IntegrationTables,
+            NumIntegrationTables,
+            NumIntegrationTableColumns,
+            NumIntegrationTableRows,
+            MaxIntegrationTableColumns,
+            MaxIntegrationTableRows
         };
 
         [DataMember]
@@ -364,6 +485,16 @@ namespace Selvano.Utils
         public static Exception Make(string message = null)
         {
             return new FaultException<UnauthorizedAccess>(new UnauthorizedAccess(message ?? "Access denied."), "Access denied.");
+        }
+
+        public static Exception Make(string message, ExceptionCodes exceptionCode)
+        {
+            return new FaultException<UnauthorizedAccess>(new UnauthorizedAccess(message ?? "Access denied.", exceptionCode), "Access denied.");
+        }
+
+        public UnauthorizedAccess(string message, ExceptionCodes exceptionCode)
+            : base(message, null, null, exceptionCode, null)
+        {
         }
     }
 

@@ -240,7 +240,7 @@ namespace Selvano.Utils
 
         public override string ToString()
         {
-            return Functions.ToJson(this);
+            return Calc.Functions.ToJson(this);
         }
 
     }

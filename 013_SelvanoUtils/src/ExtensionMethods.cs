@@ -10,7 +10,10 @@ namespace Selvano.Utils
 	public enum AttributeValueOrigin
 	{
 		Imported,
-		Calculated
+		Calculated,
+		Database,
+		ExtraData,
+		SourceExpression,
 	}
 
 	public enum FlowchartComparisonMode
@@ -22,6 +25,15 @@ namespace Selvano.Utils
 		CaseAttributesAndFilters,
 		CaseAttributesAndFiltersWithTotals,
 		Runtime,
+		CaseAttribute,
+		CaseAttributeWithTotals,
+		PerformanceComparison,
+		PerformanceComparisonInOneMap,
+		PerformanceComparisonToTotals,
+		PerformanceComparisonToTotalsInOneMap,
+		View,
+		ViewAndCaseAttribute,
+		ViewAndCaseAttributeWithTotals,
 	}
 
 	public enum DataSourceColumnNames
@@ -32,13 +44,17 @@ namespace Selvano.Utils
 		CaseId = 1,
 		EventType,
 		Timestamp,
-		Cost
+		Cost,
+		CaseIdentifier = 2,
+		EventTypeName = 3,
+		Time = 4,
 	}
 
 	public enum ClientSideOperationType
 	{
 		Import,
-		CallWebService
+		CallWebService,
+		WebServiceCall,
 	}
 
 	public interface IProgressHandler
@@ -128,7 +144,8 @@ namespace Selvano.Utils
 		/// there is no 2.
 		/// </summary>
 		Model = 1,
-		Project = 3
+		Project = 3,
+		IdeaId = 4,
 	}
 
 	/// <summary>
@@ -153,6 +170,93 @@ namespace Selvano.Utils
 		RunScripts = 15,
 		ManageScripts = 16,
 		EditDashboards = 17,
+		ADMIN = 18,
+		AUTHORIZATIONADMIN = 19,
+		AccessModelOperational = 20,
+		AddModel = 21,
+		Admin = 22,
+		AdminModel = 23,
+		AdminProject = 24,
+		AdminPublicProjectsAndViews = 25,
+		Administer = 26,
+		AdministerDebug = 27,
+		AdministerScripts = 28,
+		AdministrateScripts = 29,
+		AdministrateUsers = 30,
+		Administration = 31,
+		Archive = 32,
+		BookmarkManager = 33,
+		BrowsePermissions = 34,
+		CanCopy = 35,
+		CanDelete = 36,
+		CanEdit = 37,
+		CanReadModel = 38,
+		CanReadProject = 39,
+		CopyModel = 40,
+		CopyProject = 41,
+		CopyView = 42,
+		Create = 43,
+		CreateAnyScript = 44,
+		CreateChildren = 45,
+		CreateEdit = 46,
+		CreateModelAndUploadData = 47,
+		CreateNew = 48,
+		CreatePackagesFromChild = 49,
+		CreateProject = 50,
+		DELETE_PROJECT = 51,
+		DataAnalysisPrivileges = 52,
+		DataImport = 53,
+		DataTableCreate = 54,
+		DataTableDelete = 55,
+		DataTableRead = 56,
+		DataTableUpdate = 57,
+		Delete = 58,
+		EditData = 59,
+		EditModel = 60,
+		EditScripts = 61,
+		ExportProject = 62,
+		Filter = 63,
+		FilterManager = 64,
+		GlobalAdminExportScripts = 65,
+		ImportData = 66,
+		ManageAdmin = 67,
+		ManageDeleteModel = 68,
+		ManageExpressionScripts = 69,
+		ManageMcpTools = 70,
+		ManageSystem = 71,
+		ManageUserGroups = 72,
+		ModelCalculate = 73,
+		ModelDelete = 74,
+		ModelRead = 75,
+		Modify = 76,
+		ModifyModelDefaultAndOwnedFilters = 77,
+		Monitor = 78,
+		OpenModel = 79,
+		Own = 80,
+		OwnerRead = 81,
+		Present = 82,
+		READ_PROJECT_CONTENTS = 83,
+		Read = 84,
+		ReadData = 85,
+		ReadWrite = 86,
+		Required = 87,
+		SaveDraft = 88,
+		SuperUser = 89,
+		System = 90,
+		TestChanges = 91,
+		Undelete = 92,
+		Unrestricted = 93,
+		Unspecified = 94,
+		Update = 95,
+		UpdateDocuments = 96,
+		UserManagement = 97,
+		View = 98,
+		ViewDocuments = 99,
+		WRITE_PROJECT_CONTENTS = 100,
+		Write = 101,
+		WriteOperations = 102,
+		FullAccess = 103,
+		StartProjectImportsExports = 104,
 	}
 
 	/// <summary>
@@ -167,6 +271,34 @@ namespace Selvano.Utils
 		Ascending,
 		[EnumMember]
 		Descending,
+		[EnumMember]
+		Alphabetic,
+		[EnumMember]
+		AlphabeticalOnly,
+		[EnumMember]
+		AsStored,
+		[EnumMember]
+		Automatic,
+		[EnumMember]
+		ByParsingLong,
+		[EnumMember]
+		InheritFromAttribute,
+		[EnumMember]
+		NoSort,
+		[EnumMember]
+		NotSortable,
+		[EnumMember]
+		NotSorted,
+		[EnumMember]
+		SortAscending,
+		[EnumMember]
+		SortableAscending,
+		[EnumMember]
+		SortableDescending,
+		[EnumMember]
+		String,
+		[EnumMember]
+		UnSorted,
 	}
 
 	/// <summary>
@@ -177,7 +309,12 @@ namespace Selvano.Utils
 	{
 		Standalone = 0x01,
 		WebService = 0x02,
-		CustomDatabase = 0x04
+		CustomDatabase = 0x04,
+		DataTable = 0x08,
+		Database = 0x10,
+		ProcessAnalyzerSqlDatabase = 0x20,
+		Service = 0x40,
+		ExternalDataTable = 0x80,
 	}
 
 	/// <summary>
@@ -187,13 +324,22 @@ namespace Selvano.Utils
 	{
 		Available = 0,
 		Archived,
-		Unavailable
+		Unavailable,
+		Disconnected = 1,
+		Maintenance = 2,
+		UndefinedForCurrentUser = 3,
 	}
 
 	public enum AnalysisResultType
 	{
 		Table = 0,
-		Normal = 1
+		Normal = 1,
+		DataTable = 2,
+		FilterableRowDataObjectList = 3,
+		Graph = 4,
+		Json = 5,
+		ResultInTableFormat = 6,
+		Tabular = 7,
 	}
 
 	public enum ExtraAttributeType
@@ -201,7 +347,16 @@ namespace Selvano.Utils
 		Any = 0,
 		ModelAttribute = 1,
 		EventAttribute = 2,
-		CaseAttribute = 3
+		CaseAttribute = 3,
+		Activity = 4,
+		Case = 5,
+		CaseAttributeWithCaseIdLink = 6,
+		CaseExtra = 7,
+		CaseExtraAttribute = 8,
+		Event = 9,
+		EventExtra = 10,
+		EventExtraAttribute = 11,
+		TraceAttribute = 12,
 	}
 
 	public enum VersionType
@@ -214,7 +369,14 @@ namespace Selvano.Utils
 	public enum AuthenticationMethod
 	{
 		BuiltIn = 1,
-		LDAP = 2
+		LDAP = 2,
+		Http = 3,
+		Password = 4,
+		SELVANO_ProcessAnalyzer = 5,
+		System = 6,
+		WindowsADAccount = 7,
+		Directory = 8,
+		ProcessAnalyzerDB = 9,
 	}
 
 	public enum PublishMode
@@ -227,6 +389,23 @@ namespace Selvano.Utils
 		Public = 1,
 		Private = 2,
 		Hidden = 3,
+		AllConent = 4,
+		BookmarkAfterwards = 5,
+		Closed = 6,
+		Default = 7,
+		Draft = 8,
+		Normal = 9,
+		PrivateRestricted = 10,
+		PrivateView = 11,
+		Protected = 12,
+		PublicFilterPrivateData = 13,
+		Published = 14,
+		Revision = 15,
+		Shared = 16,
+		Test = 17,
+		Undefined = 18,
+		UnsupportedByServerVersion = 19,
+		PublishedAndHidden = 20,
 	}
 
 	public interface ICalcObject : IComparable
@@ -257,6 +436,8 @@ namespace Selvano.Utils
 
 	public interface IComplexOperationWrapper
 	{
+		long OperationId { get; }
+		Newtonsoft.Json.Linq.JToken OperationData { get; }
 		bool Canceled { get; }
 		DateTime StartTime { get; }
 		ProgressHelper ProgressHelper { get; }

@@ -34,4 +34,9 @@ public class FaultException<T> : FaultException where T : ErrorContext
     /// Excluded from Json.NET output so the context is not written twice alongside Detail.
     /// </summary>
     [JsonIgnore] public T ErrorContext { get; }
+
+    /// <summary>
+    /// The detail as its own type, as callers of a typed fault read it.
+    /// </summary>
+    [JsonIgnore] public new T Detail => ErrorContext;
 }

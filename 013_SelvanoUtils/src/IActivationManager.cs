@@ -9,7 +9,13 @@ namespace Selvano.Utils
 		DatabaseFull,
 		ServicePa,
 		ServiceIntegrationPlatform,
-		ServicePaAndIntegrationPlatform
+		ServicePaAndIntegrationPlatform,
+		Undefined,
+		NotActivated,
+		AlreadyActivated,
+		ActivationCode,
+		Evaluation,
+		Limited
 	}
 
 	/// <summary>
@@ -18,6 +24,16 @@ namespace Selvano.Utils
 	/// </summary>
 	public interface IActivationManager
 	{
+		bool IsServiceActivated();
+		/// <summary>
+		/// Empty when the settings an activation request needs are in order, else what is wrong.
+		/// </summary>
+		string VerifyActivationRequestSettings();
+		ActivationType ActivateServiceIfNeeded(out string activationTextOrErrors);
+		void DoManualActivation(out string manualActivationMessage);
+		string ActivationText { get; }
+		string LicenseFileName { get; }
+
 		DatabaseQuotaDefinitions GetDatabaseObjectQuotas();
 		void AdjustMaximumNumberOfModels(ref int? maxCount);
 		void AdjustMaximumModelComplexity(ref long? maxNumEvents, ref long? maxNumEventAttributes, ref long? maxNumCaseAttributes);

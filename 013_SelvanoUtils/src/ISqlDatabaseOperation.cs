@@ -15,5 +15,10 @@ namespace Selvano.Utils
         /// </summary>
         bool TransactionCommittedOrAbortedByAnotherSession { get; }
 
+        /// <summary>
+        /// A command on the connection, in its transaction.
+        /// </summary>
+        Microsoft.Data.SqlClient.SqlCommand CreateCommand(string commandStr = null, System.Data.CommandType commandType = System.Data.CommandType.Text, int timeout = 10000);
+
     }
 }

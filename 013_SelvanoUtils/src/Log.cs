@@ -24,6 +24,35 @@ namespace Selvano.Utils {
   ///
   /// </remarks>
   public class Log {
+    /// <summary>
+    /// Namespace of the data contracts that the service sends.
+    /// </summary>
+    public const string Namespace = "http://www.selvano.com/ns/";
+
+    /// <summary>
+    /// The host's logger factory, for the classes that log through Microsoft.Extensions.Logging;
+    /// null until the host sets it.
+    /// </summary>
+    public static Microsoft.Extensions.Logging.ILoggerFactory Factory { get; set; }
+
+    public static Microsoft.Extensions.Logging.ILogger GetLogger<T>() {
+      return Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger<T>(Factory);
+    }
+
+    /// <summary>
+    /// Severity of a log entry for the exception: an aborted operation is a warning, as is an
+    /// error in what the user gave (unless userErrorsAsWarnings is off); the rest are errors.
+    /// </summary>
+    public static ErrorCode GetExceptionSeverity(Exception exception, bool userErrorsAsWarnings = true) {
+      if (exception is OperationCanceledException || exception is FaultException<OperationAborted>) {
+        return ErrorCode.Warning;
+      }
+
+      var userError = exception is FaultException<UserInputErrorOperation> || exception is FaultException<UnauthorizedAccess> ||
+                      exception is FaultException<UnsupportedOperation>;
+      return userError && userErrorsAsWarnings ? ErrorCode.Warning : ErrorCode.Error;
+    }
+
     private static string _processName;
 
     /// <summary>
@@ -102,6 +131,27 @@ namespace Selvano.Utils {
       // This overload always uses one frame, so it cannot skip a wrapper's frame.
       var module = Functions.ExtractCallingMethodName(1);
       Instance.CallLogWriter(DateTime.Now, module, message, errorCode, eventId, exception);
+    }
+
+    /// <summary>
+    /// Writes given entry to the log under the given module name.
+    /// </summary>
+    public static void WriteLogEntry(string message, ErrorCode errorCode, Exception exception, string module) {
+      Instance.CallLogWriter(DateTime.Now, module, message, errorCode, 0, exception);
+    }
+
+    /// <summary>
+    /// Writes given exception to the log with a message of its own.
+    /// </summary>
+    public static void WriteLogEntryForException(Exception e, string logMessage, ErrorCode errorCode = ErrorCode.Error, int skipFrames = 1) {
+      WriteLogEntry(logMessage, errorCode, e, skipFrames + 1);
+    }
+
+    /// <summary>
+    /// Writes given exception to the log under the given module and function name.
+    /// </summary>
+    public static void WriteLogEntryForException(string module, string functionName, Exception e, ErrorCode errorCode = ErrorCode.Error) {
+      Instance.CallLogWriter(DateTime.Now, module + "." + functionName, "", errorCode, 0, e);
     }
 
     /// <summary>

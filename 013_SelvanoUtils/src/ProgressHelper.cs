@@ -3,7 +3,7 @@ namespace Selvano.Utils {
   using System.Collections.Generic;
   using System.Diagnostics.CodeAnalysis;
   using System.Linq;
-  using Microsoft.VisualBasic.Devices;
+  using System.Threading;
 
   /// <summary>
   /// Adds a new level to progress stack trace.
@@ -47,9 +47,18 @@ namespace Selvano.Utils {
     [ThreadStatic]
     private static IProgressHandler handler;
     [ThreadStatic]
-    private static SqlDatabaseOperationBase databaseOperation;
+    private static ISqlDatabaseOperation databaseOperation;
+    [ThreadStatic]
+    private static CancellationTokenSource cancellationTokenSource;
 
-    public static SqlDatabaseOperationBase DatabaseOperation => databaseOperation;
+    public static ISqlDatabaseOperation DatabaseOperation => databaseOperation;
+
+    /// <summary>
+    /// Cancelled when the operation of this thread is found aborted; null when the thread has no operation.
+    /// </summary>
+    public static CancellationTokenSource CancellationTokenSource => cancellationTokenSource;
+
+    public static CancellationToken CancellationToken => cancellationTokenSource?.Token ?? CancellationToken.None;
 
     /// <summary>
     /// The handler is per thread. Other threads see null, and every static call here does nothing
@@ -114,6 +123,7 @@ namespace Selvano.Utils {
       // handler on this thread is replaced without being finished.
       OperationId = progressHandler.InitializeProgressHandler(ids, operationName, additionalData, maxValue, isConnectionAttempt);
       handler = progressHandler;
+      cancellationTokenSource = new CancellationTokenSource();
     }
 
     /// <summary>
@@ -134,6 +144,7 @@ namespace Selvano.Utils {
       if (disposing) {
         Finish();
         handler = null;
+        cancellationTokenSource = null;
       }
     }
 
@@ -208,6 +219,29 @@ namespace Selvano.Utils {
       handler?.AddMessage("Client:", outputMesage);
     }
 
+    /// <summary>
+    /// Adds a message as AddMessage does, logged under the given module name.
+    /// </summary>
+    public static void AddMessage(string message, ErrorCode errorCode, string module) {
+      message = ProcessMessage(message);
+      Log.WriteLogEntry(message, errorCode, null, module);
+      var outputMessage = OperationProgress.CreateMessage(message, errorCode);
+
+      handler?.AddMessage("Client:", outputMessage);
+    }
+
+    /// <summary>
+    /// Adds a message as AddMessage does, logged under the given module name; a forced message
+    /// reaches the client even when the handler would leave it out.
+    /// </summary>
+    public static void AddMessage(string module, string message, ErrorCode errorCode, bool forced) {
+      message = ProcessMessage(message);
+      Log.WriteLogEntry(message, errorCode, null, module);
+      var outputMessage = OperationProgress.CreateMessage(message, errorCode);
+
+      handler?.AddMessage("Client:", outputMessage, forced);
+    }
+
     public static void AddMessage(IProgressHandler pHandler, string message, ErrorCode errorCode = ErrorCode.Notification) {
       // This overload skips the formatter functions and sends to the given handler rather than the
       // thread's own.
@@ -240,10 +274,22 @@ namespace Selvano.Utils {
     }
 
     /// <summary>
+    /// Checks whether the operation has been aborted, or the token cancelled.
+    /// </summary>
+    public static void CheckOperationAborted(CancellationToken cancellationToken) {
+      if (cancellationToken.IsCancellationRequested) {
+        throw OperationAborted.Make();
+      }
+
+      CheckOperationAborted();
+    }
+
+    /// <summary>
     /// Checks whether the operation has been aborted.
     /// </summary>
     public static void CheckOperationAborted() {
       if (handler != null && handler.OperationCanceled) {
+        cancellationTokenSource?.Cancel();
         throw OperationAborted.Make();
       }
 
@@ -263,14 +309,14 @@ namespace Selvano.Utils {
       return handler != null && handler.OnException(exception);
     }
 
-    public static void SetDatabaseOperation(SqlDatabaseOperationBase operation) {
+    public static void SetDatabaseOperation(ISqlDatabaseOperation operation) {
       // The first operation wins; later calls are ignored until that same instance is cleared.
       if (databaseOperation == null) {
         databaseOperation = operation;
       }
     }
 
-    public static void ClearDatabaseOperation(SqlDatabaseOperationBase operation) {
+    public static void ClearDatabaseOperation(ISqlDatabaseOperation operation) {
       // Only the instance that was set can clear it, compared by reference.
       if (ReferenceEquals(databaseOperation, operation)) {
         databaseOperation = null;
@@ -311,7 +357,7 @@ namespace Selvano.Utils {
 
     public static void ReportMemoryUsage() {
       var memoryUsed = GC.GetTotalMemory(false);
-      var totalPhysicalMemory = new ComputerInfo().TotalPhysicalMemory;
+      var totalPhysicalMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
       // Managed heap size from the GC, without forcing a collection, against total physical RAM.
       // For example, 536870912 of 17179869184 bytes gives 3.125, shown as 3.1%.
       var percentageOfTotalPhysicalMemoryUsed = 100d * memoryUsed / totalPhysicalMemory;

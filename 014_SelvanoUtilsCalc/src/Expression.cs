@@ -78,7 +78,7 @@ namespace Selvano.Utils.Calc
 		#endregion
 
 		#region Parsed expression
-		public static ParsedExpression Compile(string expression, int? maxNumResultArrayElements=null, int? firstIndex=null)
+		public static ParsedExpression Compile(string expression, int? maxNumResultArrayElements=null, int? firstIndex=null, EvaluationVisitor visitor=null)
 		{
 			ParsedExpression root = null;
 			// For example, "max=10,fi=:a+b" when only a maximum of 10 is given.
@@ -124,7 +124,7 @@ namespace Selvano.Utils.Calc
 					throw new ParseException(myErrorListener);
 				// Optimization receives the windowing options and may set EventWindowOptimized,
 				// which tells Evaluate to skip its own windowing.
-				root = new ExpressionOptimizer{FirstIndex = firstIndex, MaxNumResultArrayElements = maxNumResultArrayElements}.Optimize(root);
+				root = new ExpressionOptimizer(visitor){FirstIndex = firstIndex, MaxNumResultArrayElements = maxNumResultArrayElements}.Optimize(root);
 				if (_cacheEnabled)
 				{
 					try
@@ -172,11 +172,26 @@ namespace Selvano.Utils.Calc
 			set { _parameters = value; }
 		}
 
+		/// <summary>
+		/// The visitor's context is the one the constant folding of the compilation uses.
+		/// </summary>
+		public Expression(string expression, EvaluationVisitor visitorForParsing) : this(expression)
+		{
+			_visitorForParsing = visitorForParsing;
+		}
+
+		private readonly EvaluationVisitor _visitorForParsing;
+
 		public Expression(LogicalExpression expression)
 		{
 			if (expression == null)
 				throw new ArgumentException("Expression can't be null", nameof(expression));
 			ParsedExpression = new ParsedExpression(expression);
+		}
+
+		public Expression(LogicalExpression expression, Dictionary<string, object> parameters) : this(expression)
+		{
+			Parameters = parameters;
 		}
 
 		public Expression(Expression from, Dictionary<string, object> parameters)
@@ -205,14 +220,14 @@ namespace Selvano.Utils.Calc
 		/// windowingApplied reports whether the result is already windowed, either here or by the
 		/// optimizer.
 		/// </summary>
-		public object Evaluate(out bool windowingApplied, EvaluationVisitor visitor = null, int? maxNumResultArrayElements = null, int? firstIndex = null)
+		public object Evaluate(out bool windowingApplied, EvaluationVisitor visitor = null, long? maxNumResultArrayElements = null, int? firstIndex = null, Action<Expression> onExpressionParsed = null)
 		{
 			windowingApplied = false;
 			try
 			{
 				//Parse, may throw exception
 				if (ParsedExpression == null)
-					ParsedExpression = Compile(OriginalExpression, maxNumResultArrayElements, firstIndex);
+					ParsedExpression = Compile(OriginalExpression, (int?)maxNumResultArrayElements, firstIndex, visitor ?? _visitorForParsing);
 			}
 			catch (Exception e)
 			{
@@ -224,7 +239,8 @@ namespace Selvano.Utils.Calc
 			{
 				throw new ParseException(Error);
 			}
-			visitor = visitor ?? new EvaluationVisitor();
+			onExpressionParsed?.Invoke(this);
+			visitor = visitor ?? _visitorForParsing ?? new EvaluationVisitor(Context.BaseContext.CreateGenericContext());
 			var globalParameters = visitor.Parameters;
 			try
 			{
@@ -265,7 +281,7 @@ namespace Selvano.Utils.Calc
 						result = expanded.Skip(firstIndex.Value);
 					}
 					if (maxNumResultArrayElements != null)
-						result = (result ?? expanded).Take(maxNumResultArrayElements.Value);
+						result = (result ?? expanded).Take((int)maxNumResultArrayElements.Value);
 					return result.ToArray();
 				}
 			}

@@ -17,7 +17,7 @@ namespace Selvano.Utils.Calc
     /// <summary>
     /// Utility functions that may be used by any calculator.
     /// </summary>
-    public static class Functions
+    public static partial class Functions
     {
         public static bool GetContextArray(object obj, out object[] array, out HierarchicalArray ha)
         {
@@ -44,19 +44,19 @@ namespace Selvano.Utils.Calc
             return false;
         }
 
-        public static object SafeGetPrimitiveObject(object obj, out HierarchicalArray ha)
+        public static object SafeGetPrimitiveObject(this object obj, out HierarchicalArray ha)
         {
             ha = obj as HierarchicalArray;
             if (ha is object) obj = ha.Array;
             return obj;
         }
 
-        public static object SafeGetPrimitiveObject(object obj)
+        public static object SafeGetPrimitiveObject(this object obj)
         {
             return SafeGetPrimitiveObject(obj, out HierarchicalArray _);
         }
 
-        public static object[] GetContextArray(object obj)
+        public static object[] GetContextArray(this object obj)
         {
             var primitive = SafeGetPrimitiveObject(obj);
             var array = primitive as object[];
@@ -69,7 +69,7 @@ namespace Selvano.Utils.Calc
             return array;
         }
 
-        public static object[] ConvertToArray(object obj, bool convertObjectToArrayAutomatically = false, bool cloneData = false)
+        public static object[] ConvertToArray(this object obj, bool convertObjectToArrayAutomatically = false, bool cloneData = false)
         {
             obj = Functions.SafeGetPrimitiveObject(obj);
             switch (obj)
@@ -100,13 +100,13 @@ namespace Selvano.Utils.Calc
             return obj is IEnumerable objs ? objs.Cast<object>().First<object>() : obj;
         }
 
-        public static object GetContextOfObject(object obj)
+        public static object GetContextOfObject(this object obj)
         {
             // Values without a context report EmptyResult.Instance rather than null.
             return obj is HierarchicalArray a ? a.Root : EmptyResult.Instance;
         }
 
-        public static Dictionary<string, string> ConvertToDictionary(object obj)
+        public static Dictionary<string, string> ConvertToDictionary(this object obj)
         {
             // A non-enumerable value gives a one-entry dictionary only when it is a
             // HierarchicalArray, with its array values joined by commas. Any other scalar gives
@@ -136,13 +136,13 @@ namespace Selvano.Utils.Calc
             return dictionary1;
         }
 
-        public static IDictionary<object, object> ConvertToObjectDictionary(object obj, bool convertArrayOfLength1ToScalar, bool allowEmptyValues = false, bool returnConcurrentDictionary = false)
+        public static IDictionary<object, object> ConvertToObjectDictionary(this object obj, bool convertArrayOfLength1ToScalar, bool allowEmptyValues = false, bool returnConcurrentDictionary = false)
         {
             List<object> keyOrderList = null;
             return ConvertToObjectDictionary(obj, convertArrayOfLength1ToScalar, allowEmptyValues, ref keyOrderList, EmptyResult.Instance, returnConcurrentDictionary);
         }
 
-        public static IDictionary<object, object> ConvertToObjectDictionary(object obj, bool convertArrayOfLength1ToScalar, bool allowEmptyValues, ref List<object> keyOrderList, object defaultValue, bool returnConcurrentDictionary = false)
+        public static IDictionary<object, object> ConvertToObjectDictionary(object obj, bool convertArrayOfLength1ToScalar, bool allowEmptyValues, ref List<object> keyOrderList, object defaultValue = null, bool returnConcurrentDictionary = false)
         {
             IDictionary<object, object> dictionary;
             // A string is itself enumerable, so without this check it would be taken apart into
@@ -186,18 +186,18 @@ namespace Selvano.Utils.Calc
             return dictionary;
         }
 
-        public static object ConvertToMostPreciseType(object obj)
+        public static object ConvertToMostPreciseType(this object obj)
         {
             // A non-integral number is converted to Int64 as well, so a fractional root loses its
             // fraction.
             return (obj is string || !obj.IsNumber()) ? obj : Convert.ChangeType(obj, TypeCode.Int64);
         }
 
-        public static HierarchicalArray[] ConvertToHierarchicalObject(IDictionary<object, List<object>> dict)
+        public static HierarchicalArray[] ConvertToHierarchicalObject(this IDictionary<object, List<object>> dict)
         {
             // BaseContext._nullValue stands in for a null key in the dictionary and turns back
             // into a null Root here.
-            return dict.Select(item => new HierarchicalArray(item.Key == BaseContext._nullValue ? null : item.Key, item.Value.ToArray())).ToArray();
+            return dict.Select(item => new HierarchicalArray(item.Key == BaseContext.NullValue ? null : item.Key, item.Value.ToArray())).ToArray();
         }
 
         public static HierarchicalArray[] ConvertToHierarchicalObject<T>(IDictionary<T, object> dict)
@@ -205,14 +205,14 @@ namespace Selvano.Utils.Calc
             return dict.Select(item => new HierarchicalArray((object)item.Key, new object[1] { item.Value })).ToArray();
         }
 
-        public static T[][] GetAsMatrix<T>(object obj, Func<object, T> converter)
+        public static T[][] GetAsMatrix<T>(this object obj, Func<object, T> converter)
         {
             // The value is read as rows, and each row must itself convert to an array, so a row
             // that is a scalar throws.
             return ConvertToArray(obj).Select(row => ConvertToArray(row).Select(converter).ToArray()).ToArray();
         }
 
-        public static object[][] GetAsMatrix(object obj, bool cloneData = false)
+        public static object[][] GetAsMatrix(this object obj, bool cloneData = false)
         {
             return ConvertToArray(obj, cloneData: cloneData).Select(row => ConvertToArray(row, cloneData: cloneData)).ToArray();
         }
@@ -246,7 +246,7 @@ namespace Selvano.Utils.Calc
             return obj is IEnumerable && !(obj is IDictionary) ? ((JToken)(JArray.FromObject(obj))).ToString(Formatting.None, (JsonConverter[])Array.Empty<JsonConverter>()) : ((JToken)(JObject.FromObject(obj))).ToString(Formatting.None, (JsonConverter[])Array.Empty<JsonConverter>());
         }
 
-        public static string FormatContextTypeForCalculationContext(string contextTypeName)
+        public static string FormatContextTypeForCalculationContext(this string contextTypeName)
         {
             // The BaseContext name maps to null. Other names lose a "CalculationContext" suffix,
             // so "SalesCalculationContext" becomes "Sales".
@@ -256,6 +256,54 @@ namespace Selvano.Utils.Calc
                 return result.Substring(0, result.Length - "CalculationContext".Length);
             }
             return result;
+        }
+
+        /// <summary>
+        /// Text of a string literal with its escapes resolved; with hasQuotes the first and last
+        /// characters are the quotes and are dropped. An unknown escape goes to
+        /// onUnsupportedEscape, a backslash at the very end to onEndsWithEscape.
+        /// </summary>
+        public static string ExtractStringFromLiteral(string literal, bool hasQuotes, Action<char> onUnsupportedEscape, Action onEndsWithEscape)
+        {
+            if (hasQuotes)
+                literal = literal.Substring(1, literal.Length - 2);
+            var sb = new StringBuilder(literal.Length);
+            for (int i = 0; i < literal.Length; i++)
+            {
+                var c = literal[i];
+                if (c != '\\')
+                {
+                    sb.Append(c);
+                    continue;
+                }
+                if (++i == literal.Length)
+                {
+                    onEndsWithEscape();
+                    break;
+                }
+                var escapeType = literal[i];
+                switch (escapeType)
+                {
+                    case 'n': sb.Append('\n'); break;
+                    case 'r': sb.Append('\r'); break;
+                    case 't': sb.Append('\t'); break;
+                    case 'b': sb.Append('\b'); break;
+                    case 'f': sb.Append('\f'); break;
+                    case 'v': sb.Append('\v'); break;
+                    case '0': sb.Append('\0'); break;
+                    case 'u' when i + 4 < literal.Length && int.TryParse(literal.Substring(i + 1, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var code):
+                        sb.Append((char)code);
+                        i += 4;
+                        break;
+                    case '\\': case '"': case '\'': case '`': case '$':
+                        sb.Append(escapeType);
+                        break;
+                    default:
+                        onUnsupportedEscape(escapeType);
+                        break;
+                }
+            }
+            return sb.ToString();
         }
     }
 
@@ -297,6 +345,18 @@ namespace Selvano.Utils.Calc
         {
             this.Type = type;
             this.Parameters = parameters;
+        }
+
+        /// <summary>
+        /// A copy with its own parameters that shares the trained classifier.
+        /// </summary>
+        public MLModel Clone()
+        {
+            return new MLModel(Type, Parameters != null ? new Dictionary<string, string>(Parameters) : null)
+            {
+                Classifier = Classifier,
+                usedColumns = usedColumns != null ? new List<int>(usedColumns) : null,
+            };
         }
 
         public object Train(double[][] inputData, object[] outcomes, Dictionary<string, string> parameters)

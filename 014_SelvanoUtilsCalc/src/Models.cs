@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 #endregion
 
 namespace Selvano.Utils.Calc {
+#if MODELS_014_COPIES // older copies of types 013 builds; only TrendRow and SelectionItem build from this file
     /// <summary>
     /// Writes any BasicSingletonResult subtype as an undefined JSON token. Reading one back throws
     /// NotSupportedException.
@@ -29,7 +30,9 @@ namespace Selvano.Utils.Calc {
         }
     }
 
+#endif
     #region Calc
+#if MODELS_014_COPIES // older copies of types 013 builds; only TrendRow and SelectionItem build from this file
 
     public class BreakException : GenericCalculationException {
         public BreakException() {        
@@ -113,6 +116,7 @@ namespace Selvano.Utils.Calc {
         public int? Occurrence;
     }
 
+#endif
     public class TrendRow {
         public string Value;
         public long[] Offsets;
@@ -159,6 +163,11 @@ namespace Selvano.Utils.Calc {
         public string RootEventType;
 
         /// <summary>
+        /// The case and event data the selection reads, when not the model's own.
+        /// </summary>
+        public AnalysisConfiguration.AnalysisSourceData SourceData;
+
+        /// <summary>
         /// The order of these members fixes their numeric values, so inserting a member in the
         /// middle shifts every member after it.
         /// </summary>
@@ -184,6 +193,7 @@ namespace Selvano.Utils.Calc {
         }
     }
     
+#if MODELS_014_COPIES // older copies of types 013 builds; only TrendRow and SelectionItem build from this file
     public class SingleSelectionConfiguration {
         public string Root;
         
@@ -245,5 +255,6 @@ namespace Selvano.Utils.Calc {
         public string SubjectEncoding;
     }
 
+#endif
     #endregion
 }

@@ -1,11 +1,16 @@
-// Stand-in for the outside OpenID Connect provider that the service's external OAuth sign-in (OAuthController) talks to.
+// Stand-in for the outside identity provider of the service's external sign-in: OpenID Connect (OAuthController) and SAML 2.0 (SamlController).
 using System.Collections.Concurrent;
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel.Security;
+using ITfoxtec.Identity.Saml2;
+using ITfoxtec.Identity.Saml2.Schemas;
+using ITfoxtec.Identity.Saml2.Schemas.Metadata;
 using Microsoft.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens.Saml2;
 
 // Settings (command line or environment): Urls (https: the service reads discovery over HTTPS only), UserName and Groups
 // of the user who signs in, CertificatePath (the TLS certificate, made on first start; trust it as a CA on the service's machine).
@@ -15,7 +20,8 @@ var userName = configuration["UserName"] ?? "sso.user";
 var groups = (configuration["Groups"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
 var certificatePath = configuration["CertificatePath"] ?? Path.Combine(AppContext.BaseDirectory, "identity-provider.pfx");
 
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = LoadOrCreateCertificate(certificatePath)));
+var certificate = LoadOrCreateCertificate(certificatePath);
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = certificate));
 var app = builder.Build();
 
 var signingKey = new RsaSecurityKey(RSA.Create(2048)) { KeyId = Guid.NewGuid().ToString("N") };
@@ -64,6 +70,60 @@ app.MapPost("/token", async (HttpContext context) =>
 });
 
 app.MapGet("/userinfo", () => Results.Json(new Dictionary<string, object> { ["sub"] = userName, ["preferred_username"] = userName, ["groups"] = groups }));
+
+// SAML 2.0: the metadata the service reads (SAMLMetadataUrl = <Urls>/saml/metadata), and the single sign-on endpoint that
+// answers an authentication request with a signed assertion for the user, posted to the service's assertion consumer.
+Saml2Configuration SamlConfiguration(HttpContext context) => new()
+{
+    Issuer = Issuer(context) + "/saml",
+    SigningCertificate = certificate,
+    CertificateValidationMode = X509CertificateValidationMode.None,
+    RevocationMode = X509RevocationMode.NoCheck,
+};
+
+app.MapGet("/saml/metadata", (HttpContext context) =>
+{
+    var entityDescriptor = new EntityDescriptor(SamlConfiguration(context))
+    {
+        IdPSsoDescriptor = new IdPSsoDescriptor
+        {
+            SigningCertificates = new[] { certificate },
+            SingleSignOnServices = new[] { new SingleSignOnService { Binding = ProtocolBindings.HttpRedirect, Location = new Uri(Issuer(context) + "/saml/sso") } },
+            NameIDFormats = new[] { NameIdentifierFormats.Unspecified },
+        },
+    };
+    return Results.Content(new Saml2Metadata(entityDescriptor).CreateMetadata().ToXml(), "application/samlmetadata+xml");
+});
+
+app.MapGet("/saml/sso", (HttpContext context) =>
+{
+    var configuration = SamlConfiguration(context);
+    var request = new ITfoxtec.Identity.Saml2.Http.HttpRequest
+    {
+        Method = "GET",
+        QueryString = context.Request.QueryString.Value,
+        Query = new System.Collections.Specialized.NameValueCollection(),
+    };
+    foreach (var (key, value) in context.Request.Query)
+        request.Query.Add(key, value);
+    var redirectBinding = new Saml2RedirectBinding();
+    var authnRequest = new Saml2AuthnRequest(configuration);
+    redirectBinding.ReadSamlRequest(request, authnRequest);
+
+    var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, userName) };
+    claims.AddRange(groups.Select(group => new Claim("groups", group)));
+    var response = new Saml2AuthnResponse(configuration)
+    {
+        InResponseTo = authnRequest.Id,
+        Status = Saml2StatusCodes.Success,
+        Destination = authnRequest.AssertionConsumerServiceUrl,
+        NameId = new Saml2NameIdentifier(userName, NameIdentifierFormats.Unspecified),
+        ClaimsIdentity = new ClaimsIdentity(claims),
+    };
+    response.CreateSecurityToken(authnRequest.Issuer, AuthnContextClassTypes.PasswordProtectedTransport);
+    var postBinding = new Saml2PostBinding { RelayState = redirectBinding.RelayState };
+    return Results.Content(postBinding.Bind(response).PostContent, "text/html");
+});
 
 app.Run();
 

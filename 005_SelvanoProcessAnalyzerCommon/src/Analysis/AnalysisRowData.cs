@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Runtime.Serialization;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
@@ -26,7 +26,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             set => _settings = value;
         }
 
-        public AnalysisRowData(ICoreInterface core, Translator translator, AnalysisType type, ObjectCounts objectCounts, IDictionary<string, string> parameters, IEnumerable<GenericAnalysis> childAnalyses = null)
+        public AnalysisRowData(ICoreInterface core, Translator translator, AnalysisType type, ObjectCounts objectCounts = null, IDictionary<string, string> parameters = null, IEnumerable<GenericAnalysis> childAnalyses = null)
             : base(core, translator, type, objectCounts, parameters, childAnalyses) { }
 
         public AnalysisRowData(ICoreInterface core, Service.Client.ServiceReference.GenericAnalysis analysis)

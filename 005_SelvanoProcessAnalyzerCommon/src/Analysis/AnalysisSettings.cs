@@ -8,7 +8,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
     using System.Security.Permissions;
     using System.Globalization;
     using Selvano.ProcessAnalyzer.Common.Serialization;
-    using Selvano.ProcessAnalyzer.Common.Export;
+    using Selvano.ProcessAnalyzer.Common.Serialization;
     using Selvano.ProcessAnalyzer.Common.CoreObject;
 
     /// <summary>

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {

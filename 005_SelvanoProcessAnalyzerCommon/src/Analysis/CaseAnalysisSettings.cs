@@ -1,4 +1,4 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.Kpi;
+using Selvano.Utils.Instrumentation.KpiAnalysis;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;

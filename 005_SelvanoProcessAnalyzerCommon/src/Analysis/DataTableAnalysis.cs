@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Selvano.Common;
+using Selvano.ProcessAnalyzer.Common;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
-using Selvano.Utils.SimpleDataTable;
+using static Selvano.Utils.SimpleDataTable;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
@@ -22,7 +22,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         }
 
 	    public DataTableAnalysis(ICoreInterface core, 
-            ServiceGenericAnalysis analysis) : base(core, analysis)
+            Service.Client.ServiceReference.GenericAnalysis analysis) : base(core, analysis)
 	    {
             // Replaces the base-built parameters so they are typed as data table settings.
             Parameters = CreateParameterContainerStatic(analysis.Parameters);
@@ -39,7 +39,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         /// The first nine columns have fixed SQL types in this order; the order must match the
         /// column layout of Contents, or types land on the wrong captions.
         /// </summary>
-        internal override IList<Tuple<string, string>> GetColumnDatabaseTypes()
+        protected override IList<Tuple<string, string>> GetColumnDatabaseTypes()
         {
             var definedColumns = Contents.Columns;
             var columnIndex = 0;

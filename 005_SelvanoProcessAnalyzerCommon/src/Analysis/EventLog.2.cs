@@ -7,8 +7,7 @@ using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Exceptions;
-using Selvano.ProcessAnalyzer.Common.ModelRef;
+using Functions = Selvano.Utils.Functions;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils.Calc;
@@ -26,7 +25,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
                 if (attributeIndex != null && Contents != null)
                 {
-                    var segments = Contents.Rows.CreateSegments(Settings.Default.ParallelTaskSize);
+                    var segments = Contents.Rows.CreateSegments(Properties.Settings.Default.ParallelTaskSize);
                     var taskResults = new List<Dictionary<object, HashSet<long>>>();
 
                     Parallel.ForEach(segments, segment =>
@@ -190,6 +189,26 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             }
         }
 
+        /// <summary>
+        /// Splits the event rows into segments of about segmentSize rows for parallel processing.
+        /// A segment ends only where the case id (column 2) changes, so the events of a case stay
+        /// together.
+        /// </summary>
+        private IEnumerable<IEnumerable<object[]>> CreateSegments(int segmentSize)
+        {
+            var rows = Contents?.Rows;
+            if (rows == null || rows.Count == 0) yield break;
+            var start = 0;
+            while (start < rows.Count)
+            {
+                var end = Math.Min(start + Math.Max(segmentSize, 1), rows.Count);
+                while (end < rows.Count && Equals(rows[end][2], rows[end - 1][2])) end++;
+                var from = start;
+                yield return Enumerable.Range(from, end - from).Select(index => rows[index]);
+                start = end;
+            }
+        }
+
         private void PerformPreProcessing(PreProcessTypes origTypes, PreProcessTypes newTypes, PreProcessTypes typesDiff)
         {
             using (var tmr = new DebugTimer("init"))
@@ -236,7 +255,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             // while they run; the partial results are merged afterwards on one thread.
             if (!inherited && (typesDiff & PreProcessTypes.EventData) != 0)
             {
-                var segments = CreateSegments(Settings.Default.ParallelTaskSize).ToArray();
+                var segments = CreateSegments(Properties.Settings.Default.ParallelTaskSize).ToArray();
 
                 using (var tmr = new DebugTimer("parallel"))
                 {

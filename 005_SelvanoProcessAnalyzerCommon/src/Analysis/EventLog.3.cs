@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
-using Selvano.ProcessAnalyzer.Common.Graph;
+using Functions = Selvano.Utils.Functions;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 
@@ -15,11 +15,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 	/// <summary>
 	/// This is an analysis object to pass all required data from server to client.
 	/// </summary>
-	public partial class EventLog : EventAnalysis, Core.InMemory.Calc.ICalcObject, Utils.ICalcObject, IComparable
+	public partial class EventLog : EventAnalysis, Core.InMemory.Calc.ICalcObject, Selvano.Utils.ICalcObject, IComparable
 	{
 		#region Get Model & Filter EL
 
-		internal EventLog GetEventLogsForComparison (InMemoryCore core, SqlDatabaseOperation operation, IDictionary<string, string> parameters, out EventLog selectedEventLog, bool compareWithSelectionNegation, PreProcessTypes minimumPreProcessTypes = PreProcessTypes.ModelLoaded, bool filterJsonAlreadyProcessed = false)
+		internal EventLog GetEventLogsForComparison (InMemoryCore core, SqlDatabaseOperation operation, IDictionary<string, string> parameters, out EventLog selectedEventLog, bool compareWithSelectionNegation = false, PreProcessTypes minimumPreProcessTypes = PreProcessTypes.ModelLoaded, bool filterJsonAlreadyProcessed = false)
 		{
 			var selection = new ObjectSelection (parameters);
 			var comparison = Functions.GetParameterValue (parameters, "Comparison", "", true);
@@ -58,7 +58,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
 			using (var debugTimer = new DebugTimer ("IM: Apply runtime selection")) {
 				var modelId = ModelInformation?.ModelId ?? 0;
-				var modelViewId = new ModelViewId (null, modelId, ViewId);
+				var modelViewId = new ModelViewId ((long?)null, modelId, ViewId);
 				var selectionRules = selection.CreateFilterRules (ViewFilterType.IncludeOnlySelectedCases, core.SessionManager.CurrentUserId, modelViewId, parameters, this);
 				if (negativeSelection) {
 					var negationTest = NegationExpression.CreateCaseSelectionNegationExpression (core.SessionManager.CurrentUserId, modelViewId);

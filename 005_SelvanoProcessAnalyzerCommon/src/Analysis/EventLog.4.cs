@@ -2,20 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Selvano.ProcessAnalyzer.Common.Data;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using System.Text.RegularExpressions;
 using System.Collections;
 using Selvano.ProcessAnalyzer.Common.Properties;
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.SimulationModel;
 using System.Diagnostics;
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.Conformance;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Selvano.ProcessAnalyzer.Common.Extensions;
-using Selvano.ProcessAnalyzer.Common.Annotation;
 using static Selvano.ProcessAnalyzer.Common.Utils;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 
@@ -82,7 +77,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
           caseValues.TryGetValue("(blank)", out HashSet<long> caseIds);
           if (caseIds != null)
           {
-            if (results != null) results.Add(caseIds); else results = new HashSet<long>(caseIds);
+            if (results != null) results.UnionWith(caseIds); else results = new HashSet<long>(caseIds);
           }
         }
 
@@ -92,7 +87,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
           caseValues.TryGetValue(true, out HashSet<long> caseIds);
           if (caseIds != null)
           {
-            if (results != null) results.Add(caseIds); else results = new HashSet<long>(caseIds);
+            if (results != null) results.UnionWith(caseIds); else results = new HashSet<long>(caseIds);
           }
         }
 
@@ -102,7 +97,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
           caseValues.TryGetValue(false, out HashSet<long> caseIds);
           if (caseIds != null)
           {
-            if (results != null) results.Add(caseIds); else results = new HashSet<long>(caseIds);
+            if (results != null) results.UnionWith(caseIds); else results = new HashSet<long>(caseIds);
           }
         }
       }
@@ -515,7 +510,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
       if (Contents != null)
       {
-        var segments = Contents.Rows.CreateSegments(Settings.Default.ParallelTaskSize).ToList();
+        var segments = Contents.Rows.CreateSegments(Properties.Settings.Default.ParallelTaskSize).ToList();
         var segmentResults = new List<long>[segments.Count];
 
         segments.ParallelForEach((segment, index) =>
@@ -538,7 +533,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
           });
         });
 
-        segmentResults.Each(segmentResult => result.Add(segmentResult));
+        segmentResults.Each(segmentResult => result.UnionWith(segmentResult));
       }
 
       return result;

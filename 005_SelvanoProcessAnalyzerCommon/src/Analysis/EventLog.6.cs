@@ -8,7 +8,7 @@ using System.ServiceModel;
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.IndexableEvents;
+using EventWrapper = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.EventWrapper;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
 using ICalcObject = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ICalcObject;
@@ -17,18 +17,6 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
     public partial class EventLog : EventAnalysis, ICalcObject
     {
-        public IEnumerable<AttributeType> VisibleCaseAttributes
-        {
-            get;
-            set;
-        }
-
-        public IEnumerable<AttributeType> VisibleEventAttributes
-        {
-            get;
-            set;
-        }
-
         public IEnumerable<object[]> GetEventDataByTypes(object param, IEnumerable<object[]> eventData)
         {
             HashSet<long> eventTypeIds = null;
@@ -122,7 +110,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         /// </summary>
         public string GetObjectName(Type objectType, long id)
         {
-            if (objectType == typeof(Activity))
+            if (objectType == typeof(CoreObject.Activity))
             {
                 if (EventTypeNames.TryGetValue(id, out var name))
                 {

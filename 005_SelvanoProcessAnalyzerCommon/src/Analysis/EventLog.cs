@@ -103,6 +103,12 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             }
         }
 
+        /// <summary>
+        /// The attribute types of the log: its visible case and event attributes.
+        /// </summary>
+        public IEnumerable<AttributeType> CaseAttributeTypes => VisibleCaseAttributes;
+        public IEnumerable<AttributeType> EventAttributeTypes => VisibleEventAttributes;
+
         public IEnumerable<AttributeType> HiddenCaseAttributes =>
             ModelEventLog.ModelInformation.CaseAttributeTypes.Where(item => VisibleCaseAttributes.All(item2 => item.Id != item2.Id));
 
@@ -191,6 +197,48 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                                     ? Enumerable.Empty<AttributeType>()
                                     : modelInformation.AttributeTypes.OrderBy(at => at.Name).ToArray());
         }
+
+        /// <summary>
+        /// A model event log from loaded data (EventLogDataLoader): the case rows (case id, name,
+        /// attribute values), the events as wrappers (index, case id, event type id, time,
+        /// attribute values) or as event rows, the case and event attribute types and the names of
+        /// the event types. The events become the rows of Contents: index, name (none), case id,
+        /// event type id, time and the attribute values.
+        /// </summary>
+        public EventLog(ICoreInterface core, long? viewId, Model modelInformation, IEnumerable<object[]> caseData, IEnumerable<object[]> eventData, EventLog embeddedEventLog,
+            EventLogLoadingSettings settings, IEnumerable<AttributeType> caseExtraAttributes, IEnumerable<AttributeType> eventExtraAttributes,
+            IEnumerable<AttributeType> caseExtraAttributeTypes, IEnumerable<AttributeType> eventExtraAttributeTypes,
+            IEnumerable<CoreObject.EventWrapper> eventWrappers, IDictionary<long, string> eventTypeNames)
+            : this(core, viewId, modelInformation, Translator.GetDefaultTranslator(), new ObjectCounts(), settings, embeddedEventLog?.ModelEventLog, embeddedEventLog,
+                caseExtraAttributeTypes ?? caseExtraAttributes ?? Enumerable.Empty<AttributeType>(), eventExtraAttributeTypes ?? eventExtraAttributes ?? Enumerable.Empty<AttributeType>())
+        {
+            var rows = eventWrappers != null
+                ? eventWrappers.Select(item => new object[] { item.EventArrayIndex, null, item.CaseId, item.EventTypeId, item.TimeStamp }.Concat(item.AttributeValues).ToArray())
+                : eventData ?? Enumerable.Empty<object[]>();
+            Contents = new SimpleDataTable();
+            Contents.AddRows(rows);
+            CaseAttributeValues = caseData?.ToList() ?? new List<object[]>();
+            EventTypeNames = eventTypeNames != null ? new Dictionary<long, string>(eventTypeNames) : new Dictionary<long, string>();
+        }
+
+        /// <summary>
+        /// Names of the attribute columns of the loaded event data.
+        /// </summary>
+        public string[] EventDataColumnNames { get; set; }
+
+        private IList<CoreObject.EventWrapper> _events;
+
+        /// <summary>
+        /// The events of the log as wrappers (index, case id, event type id, time, attribute values).
+        /// </summary>
+        public IList<CoreObject.EventWrapper> Events => _events ??= (Contents?.Rows ?? new List<object[]>())
+            .Select(row => new CoreObject.EventWrapper(new[] { row[0], row[2], row[3], row[4] }.Concat(row.Skip(5)).ToArray()) { EventLogInstance = this })
+            .ToList();
+
+        /// <summary>
+        /// The events of the top model log by event index.
+        /// </summary>
+        public IList<CoreObject.EventWrapper> EventIdToEventWrapper => TopModelEventLog.Events;
 
         ~EventLog()
         {
@@ -376,7 +424,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
         private static IEnumerable<U> SegmentedParallelProcessItems<T, U>(IEnumerable<T> items, Func<T, U> itemFunc)
         {
-            var segments = Functions.CreateSegments(items, Settings.Default.ParallelTaskSize);
+            var segments = Functions.CreateSegments(items, Properties.Settings.Default.ParallelTaskSize);
             var result = new List<U>();
             // Segments finish in any order, so the result order is not the input order.
             Parallel.ForEach(segments, segment =>
@@ -403,7 +451,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 {
                     // Segments are processed in parallel, each into its own dictionary, so no
                     // locking is needed until the partial results are collected.
-                    var segments = Functions.CreateSegments(VisibleCases, Settings.Default.ParallelTaskSize);
+                    var segments = Functions.CreateSegments(VisibleCases, Properties.Settings.Default.ParallelTaskSize);
                     var taskResults = new List<Dictionary<object, HashSet<long>>>();
                     Parallel.ForEach(segments, segment =>
                     {

@@ -21,7 +21,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         /// up performance for queries that use aggregated event data. 
         /// </summary>
         [DefaultValue(false)]
-        [JsonProperty(DefaultValueHandling = DefaultValueHandling.IncludeAndPopulate)]
+        [JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)]
         public bool AllowCreatingCacheTables { get; set; }
         public CalculationContextType ContextType;
         public bool RuntimeComparison;

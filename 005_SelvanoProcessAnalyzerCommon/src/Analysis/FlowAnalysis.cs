@@ -7,7 +7,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
     using Selvano.ProcessAnalyzer.Common.Core;
     using Selvano.ProcessAnalyzer.Common.CoreObject;
-    using Selvano.ProcessAnalyzer.Common.Helpers.Extensions;
+    using Selvano.Utils;
     using Selvano.ProcessAnalyzer.Common.Sql;
     using Selvano.Utils;
 

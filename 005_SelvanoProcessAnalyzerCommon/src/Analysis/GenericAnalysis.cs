@@ -8,9 +8,9 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
     using Selvano.ProcessAnalyzer.Common.Core;
     using Selvano.ProcessAnalyzer.Common.CoreObject;
-    using Selvano.ProcessAnalyzer.Common.Helpers.Extensions;
+    using Selvano.Utils;
     using Selvano.ProcessAnalyzer.Common.Sql;
-    using Selvano.ProcessAnalyzer.Common.Staging;
+    using Selvano.ProcessAnalyzer.Common.Sql;
     using Selvano.Utils;
 
     using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
@@ -54,7 +54,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         {
             Core = core;
             Id = analysis.Id;
-            Type = analysis.Type;
+            Type = (AnalysisType)analysis.Type;
             // Children are converted recursively through the same factory. A child of an unmatched
             // type becomes a null entry.
             ChildAnalyses = analysis.ChildAnalyses == null ? null : analysis.ChildAnalyses.Select(item => CreateFromServiceObject(core, item)).ToList();
@@ -135,28 +135,28 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             var type = (AnalysisResultType)analysis.Parameters.GetParameterValue("ForceAnalysisResultType", (int)AnalysisResultType.ResultInTableFormat, true);
             switch (analysis.Type)
             {
-                case ServiceReference.AnalysisType.Basic:
+                case ServiceReference.AnalysisType.Process:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new ProcessAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.EventBrowser:
+                case ServiceReference.AnalysisType.Events:
                     return new EventAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.DurationChart:
+                case ServiceReference.AnalysisType.Duration:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new DurationAnalysis(core, analysis);
                 case ServiceReference.AnalysisType.Profiling:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new ProfilingAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.PathAnalyzer:
+                case ServiceReference.AnalysisType.Path:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new PathAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.VariationChart:
+                case ServiceReference.AnalysisType.VariationsChart:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new VariationChartAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.ActivityChart:
+                case ServiceReference.AnalysisType.EventTypesChart:
                     return type == AnalysisResultType.ResultInTableFormat ? (GenericAnalysis)new AnalysisRowData(core, analysis) : new EventTypeChartAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.InfluencerFinder:
-                case ServiceReference.AnalysisType.InfluencerFinderTW:
+                case ServiceReference.AnalysisType.Influencers:
+                case ServiceReference.AnalysisType.DurationInfluence:
                     return new InfluencerAnalysis(core, analysis);
                 case ServiceReference.AnalysisType.Flows:
                     return new FlowAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.ModelDetails:
+                case ServiceReference.AnalysisType.Models:
                     return new ModelAnalysis(core, analysis);
-                case ServiceReference.AnalysisType.EtlAnalysis:
+                case ServiceReference.AnalysisType.Etl:
                     return new EtlAnalysis(core, analysis);
                 case ServiceReference.AnalysisType.ModelReport:
                     return new ModelReportAnalysis(core, analysis);

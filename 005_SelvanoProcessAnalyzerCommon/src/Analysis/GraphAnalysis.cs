@@ -11,7 +11,6 @@ using System.Xml;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 using Activity = Selvano.ProcessAnalyzer.Common.CoreObject.Activity;
 using Transition = Selvano.ProcessAnalyzer.Common.CoreObject.Transition;

@@ -1,4 +1,4 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.Queries;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis;
 using System.Collections.Generic;
 using System;
 

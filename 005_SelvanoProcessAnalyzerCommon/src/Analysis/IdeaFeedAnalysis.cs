@@ -9,6 +9,7 @@ using Selvano.Utils;
 using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.ProcessAnalyzer.Common.IdeaFeed;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis {
     #region Idea feed analysis

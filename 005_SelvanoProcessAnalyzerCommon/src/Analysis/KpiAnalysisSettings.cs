@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.Script.Serialization;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.Utils;
+using Functions = Selvano.Utils.Functions;
 using Selvano.Utils.Calc;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
@@ -727,8 +727,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 return null;
             }
 
-            var serializer = new JavaScriptSerializer();
-            var analysis = serializer.Deserialize<SimplifiedAnalysisConfiguration>(simplified);
+            var analysis = Newtonsoft.Json.JsonConvert.DeserializeObject<SimplifiedAnalysisConfiguration>(simplified);
 
             var root = "Cases";
             var initializations = "";
@@ -824,7 +823,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 configurationJson = ConvertSimplifiedConfigurationToConfiguration(QueryConfiguration, out minimumPreProcessTypes);
                 var config = configurationJson == null
                     ? null
-                    : new JavaScriptSerializer().Deserialize<AnalysisConfiguration>(configurationJson);
+                    : Newtonsoft.Json.JsonConvert.DeserializeObject<AnalysisConfiguration>(configurationJson);
 
                 if (config == null)
                 {
@@ -838,7 +837,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             {
                 // Starts from None because only the expressions found below decide what is needed.
                 minimumPreProcessTypes = EventAnalysis.PreProcessTypes.None;
-                var config = new JavaScriptSerializer().Deserialize<AnalysisConfiguration>(configurationJson);
+                var config = Newtonsoft.Json.JsonConvert.DeserializeObject<AnalysisConfiguration>(configurationJson);
 
                 if (config == null)
                 {

@@ -9,6 +9,8 @@ using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
+using Functions = Selvano.Utils.Functions;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
     /// <summary>

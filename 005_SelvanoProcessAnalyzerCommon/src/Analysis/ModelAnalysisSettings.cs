@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.Serialization;
 using Selvano.Utils;
+using Selvano.ProcessAnalyzer.Common.Core;
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
     /// <summary>

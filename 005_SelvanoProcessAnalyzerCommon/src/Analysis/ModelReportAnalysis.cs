@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {

@@ -5,10 +5,10 @@ using System.Runtime.Serialization;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.Utils;
+using Functions = Selvano.Utils.Functions;
 using Selvano.Utils.Calc;
 using static Selvano.Utils.TimeGroup;
 using System.Globalization;
-using System.Web.Script.Serialization;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
@@ -2129,8 +2129,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             var filterRules = new List<FilterRule>();
             if (HasNonEmptyComplexSelection)
             {
-                var jss = new JavaScriptSerializer();
-                var cfg = jss.Deserialize<SelectionConfiguration>(SelectionJson);
+                var cfg = Newtonsoft.Json.JsonConvert.DeserializeObject<SelectionConfiguration>(SelectionJson);
                 if (null == cfg)
                 {
                     throw UnsupportedOperation.Make("Configuration needs to be defined for expression based selection", "Unsupported operation.");

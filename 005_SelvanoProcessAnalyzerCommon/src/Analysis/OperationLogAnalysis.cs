@@ -4,8 +4,8 @@ using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
 using System.Globalization;
 using System.Runtime.Serialization;
-using Selvano.Utils.SimpleDataTable;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using static Selvano.Utils.SimpleDataTable;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis {
     [DataContract(Namespace = "http://www.vendor.example/ns/")]

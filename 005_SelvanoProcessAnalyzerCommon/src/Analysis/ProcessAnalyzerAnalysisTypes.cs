@@ -1,6 +1,7 @@
 using Selvano.Utils;
 using Selvano.Utils.WebApi.Attributes;
 using System;
+using System.ComponentModel;
 using System.Linq;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis

@@ -1,5 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

@@ -1,7 +1,7 @@
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
-using Selvano.Utils.TimeGroup;
+using static Selvano.Utils.TimeGroup;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -180,7 +180,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
     /// attributes or activities. The type then reverts to the default attribute so that it never
     /// refers to a missing id. Null and zero ids are left untouched.
     /// </summary>
-    public override void ValidateFor(Model model, long viewId, ObjectCache cache)
+    public override void ValidateFor(Model model, ModelViewId viewId, ObjectCache cache)
     {
       base.ValidateFor(model, viewId, cache);
       // The lookup uses ObjectCache.Instance, not the cache argument.

@@ -5,7 +5,6 @@ using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.Utils;
 using System.Text.RegularExpressions;
 using Selvano.ProcessAnalyzer.Common.Properties;
-using Selvano.ProcessAnalyzer.Common.Data;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {

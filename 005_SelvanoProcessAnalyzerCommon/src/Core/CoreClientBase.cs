@@ -66,6 +66,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public abstract void CheckIfOperationCanceled();
 
+        public abstract long InitializeProgressHandler(ModelViewId ids, string operationName, string addtitionalData, long maxValue, bool isConnectionAttempt);
+        public abstract void IncreaseProgressMaximum(long amount, bool ensureMinimumRemainingSteps = false);
+        public abstract void AdvanceProgress(long amount = 1);
+        public abstract void AddMessage(string messageType, string message, bool forced = false);
+        public abstract void UpdateLastMessagePollingTime(DateTime lastMessagePollingTime);
+        public abstract void HideProgress();
+        public abstract void SetProgressTopMost(bool isTopMost);
+        public abstract void OnFirstOperationProgressReceived(OperationProgress progress);
+        public abstract void PushProgressLevel();
+        public abstract void PopProgressLevel();
+
         public void Dispose()
         {
             // The token source is disposed before the wrapper.

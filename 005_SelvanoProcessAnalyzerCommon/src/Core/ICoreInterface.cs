@@ -1,11 +1,11 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +15,8 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Security;
+using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -446,7 +448,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <summary>
         /// Gets the attribute types.
         /// </summary>
-        IEnumerable<AttributeType> GetAttributeTypes(ModelViewId ids, IDictionary<string, string> parameters);
+        IEnumerable<AttributeType> GetAttributeTypes(ModelViewId ids, IDictionary<string, string> parameters = null);
 
         /// <summary>
         /// Sets a user.
@@ -583,7 +585,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <summary>
         /// Gets the ids for models.
         /// </summary>
-        IEnumerable<ModelViewId> GetIdsForModels(IEnumerable<long> ids, ModelType type, IDictionary<string, string> parameters = null);
+        IEnumerable<ModelViewId> GetIdsForModels(IEnumerable<long> ids, ModelType type = ModelType.Generic, IDictionary<string, string> parameters = null);
 
         /// <summary>
         /// Validates model. This is implemented to verify if a model edit has caused data problems.
@@ -654,5 +656,30 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// Clears the permission cache.
         /// </summary>
         void ClearPermissionCache(int? userId, long? projectId = null);
+
+        /// <summary>
+        /// Gets the project, model and filter ids of a filter.
+        /// </summary>
+        ModelViewId GetIdsByFilterId(long filterId, bool reloadModelIfNeeded = true);
+
+        long? GetProjectIdByModelId(long modelId, bool reloadModelIfNeeded = true);
+
+        void ClearModelCache(long modelId);
+
+        void ClearProjectCache(long projectId);
+
+        /// <summary>
+        /// Query timeout in seconds.
+        /// </summary>
+        int QueryTimeout { get; }
+
+        T CacheGetIfAvailable<T>(string cacheKey) where T : class;
+
+        void CacheSet<T>(SqlCore.CacheTypes cacheType, string cacheKey, T val, Model modelInformation);
+
+        /// <summary>
+        /// Gets the names and other public data of the users.
+        /// </summary>
+        IEnumerable<User> GetUserPublicData(IEnumerable<int> userIds);
     }
 }

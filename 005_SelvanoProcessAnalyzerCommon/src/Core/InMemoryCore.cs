@@ -1,25 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.ServiceModel;
 using System.Threading;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Enums;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
     /// <summary>
     /// In-memory core. Performs the analysis and other calculations in application memory using data from the database.
     /// </summary>
-    public class InMemoryCore : SqlCore
+    public partial class InMemoryCore : SqlCore
     {
         private bool _disableMemoryFaultPointGeneration;
 
@@ -109,14 +109,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             ObjectCounts objectCounts,
             IDictionary<string, string> parameters,
             bool applyObjectSelection = true,
-            EventAnalysis.PreProcessTypes minimumPreProcessTypes = EventAnalysis.PreProcessTypes.ModelLoaded,
+            Analysis.EventAnalysis.PreProcessTypes minimumPreProcessTypes = Analysis.EventAnalysis.PreProcessTypes.ModelLoaded,
             bool eventLogRequired = true,
             EventLog eventLog = null)
         {
             // The caller's session is captured before waiting so it can be handed to the threads
             // the analysis may spawn; the wait below can block for a long time while another
             // thread clears memory.
-            var session = SessionManager.Instance.CurrentSession;
+            var session = Session.SessionManager.Instance.CurrentSession;
             var blockAnalysis = false;
 
             try
@@ -497,9 +497,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             // Every process analysis needs flows and event types. Cost pre-processing is added
             // only when a cost-based setting is on, to avoid its extra work otherwise.
             var processAnalysisSettings = new ProcessAnalysisSettings(parameters);
-            var minimumPreProcessTypes = EventAnalysis.PreProcessTypes.FlowsAndEventTypes;
+            var minimumPreProcessTypes = Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes;
             if (processAnalysisSettings.DurationWeightedByCost || processAnalysisSettings.ShowCostForEventType || processAnalysisSettings.ShowCostForFlow)
-                minimumPreProcessTypes |= EventAnalysis.PreProcessTypes.FlowchartCosts;
+                minimumPreProcessTypes |= Analysis.EventAnalysis.PreProcessTypes.FlowchartCosts;
 
             // The argument passed to applyObjectSelection turns the runtime selection on only for
             // benchmarking or when a filter is set; otherwise the view's event log is used as
@@ -659,7 +659,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             // pre-processing the event log needs. Parsing errors therefore go through the same KPI
             // exception handling.
             var kpiSettings = new KpiAnalysisSettings(Functions.GetSafeParameters(parameters));
-            var minimumPreProcessTypes = EventAnalysis.PreProcessTypes.None;
+            var minimumPreProcessTypes = Analysis.EventAnalysis.PreProcessTypes.None;
             string configurationJson = null;
             var configuration =
                 WrapKpiExceptions(() =>
@@ -741,7 +741,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 objectCounts,
                 parameters,
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.CaseEvents | (selection.HasFocusTransition ? EventAnalysis.PreProcessTypes.Focus : EventAnalysis.PreProcessTypes.Cases), eventLog: eventLog);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.CaseEvents | (selection.HasFocusTransition ? Analysis.EventAnalysis.PreProcessTypes.Focus : Analysis.EventAnalysis.PreProcessTypes.Cases), eventLog: eventLog);
         }
 
         /// <summary>
@@ -837,7 +837,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 objectCounts,
                 parameters,
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.Variations, eventLog: eventLog);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.Variations, eventLog: eventLog);
         }
 
         /// <summary>
@@ -869,16 +869,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             var caseAnalysisSettings = new CaseAnalysisSettings(parameters);
             var selection = caseAnalysisSettings.SelectedObjects;
             var preProcessTypes =
-                EventAnalysis.PreProcessTypes.Cases |
-                EventAnalysis.PreProcessTypes.CaseEvents;
+                Analysis.EventAnalysis.PreProcessTypes.Cases |
+                Analysis.EventAnalysis.PreProcessTypes.CaseEvents;
             if (selection.HasFocusTransition)
-                preProcessTypes |= EventAnalysis.PreProcessTypes.FlowsAndEventTypes;
+                preProcessTypes |= Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes;
             // Variations are pre-processed when no activity count selection is given at all, when
             // a non-empty selection is given, or when variation ids or paths are shown. Only an
             // explicitly empty selection with neither option skips them.
             if (caseAnalysisSettings.SelectedActivityCounts == null || caseAnalysisSettings.SelectedActivityCounts.Any() ||
                 caseAnalysisSettings.ShowVariationIds || caseAnalysisSettings.ShowVariationPaths)
-                preProcessTypes |= EventAnalysis.PreProcessTypes.Variations;
+                preProcessTypes |= Analysis.EventAnalysis.PreProcessTypes.Variations;
 
             return GetAnalysisWrapper(
                 "Case analysis",
@@ -923,7 +923,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 objectCounts,
                 parameters,
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.AttributeTypeMaps, eventLog: eventLog);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.AttributeTypeMaps, eventLog: eventLog);
         }
 
         /// <summary>
@@ -962,12 +962,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             IDictionary<string, string> parameters,
             EventLog eventLog = null)
         {
-            var preProcessTypes = EventAnalysis.PreProcessTypes.FlowsAndEventTypes | EventAnalysis.PreProcessTypes.FlowchartCosts;
+            var preProcessTypes = Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes | Analysis.EventAnalysis.PreProcessTypes.FlowchartCosts;
             var eventTypeAnalysisSettings = new EventTypeAnalysisSettings(parameters);
             // Relative start times and the chart form both need case data on top of the flow and
             // cost data.
             if (eventTypeAnalysisSettings.ShowRelativeStart || analysisType == AnalysisType.EventTypesChart)
-                preProcessTypes |= EventAnalysis.PreProcessTypes.CaseEvents | EventAnalysis.PreProcessTypes.Cases;
+                preProcessTypes |= Analysis.EventAnalysis.PreProcessTypes.CaseEvents | Analysis.EventAnalysis.PreProcessTypes.Cases;
             return GetAnalysisWrapper(
                 "Event Type analysis",
                 el => Core.InMemory.EventTypeAnalysis.GetAnalysis(this, el, translator, objectCounts, analysisType, parameters),
@@ -1011,7 +1011,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 objectCounts,
                 parameters,
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.FlowsAndEventTypes | EventAnalysis.PreProcessTypes.FlowchartCosts | EventAnalysis.PreProcessTypes.FlowOccurrences, eventLog: eventLog);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes | Analysis.EventAnalysis.PreProcessTypes.FlowchartCosts | Analysis.EventAnalysis.PreProcessTypes.FlowOccurrences, eventLog: eventLog);
         }
 
         /// <summary>
@@ -1050,7 +1050,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 objectCounts,
                 parameters,
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.CaseEvents | EventAnalysis.PreProcessTypes.Variations | EventAnalysis.PreProcessTypes.FlowsAndEventTypes, eventLog: eventLog);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.CaseEvents | Analysis.EventAnalysis.PreProcessTypes.Variations | Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes, eventLog: eventLog);
         }
         
         /// <summary>
@@ -1245,7 +1245,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             ModelViewId ids,
             bool applyObjectSelection,
             IDictionary<string, string> parameters,
-            EventAnalysis.PreProcessTypes minimumPreProcessTypes = EventAnalysis.PreProcessTypes.ModelLoaded,
+            Analysis.EventAnalysis.PreProcessTypes minimumPreProcessTypes = Analysis.EventAnalysis.PreProcessTypes.ModelLoaded,
             bool startupModelLoading = false,
             bool allowloading = true)
         {
@@ -1744,7 +1744,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         private bool LoadModel(Model model)
         {
             var eventLogLoaded = false;
-            Session session = null;
+            Session.Session session = null;
 
             try
             {
@@ -1782,7 +1782,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     {
                         // The session is logged off even when loading failed; a failure to log off
                         // is only logged.
-                        SessionManager.LogOff(ref session, session.Id);
+                        SessionManager.LogOff(session.Id, session.UserIpAddress, session);
                     }
                 }
                 catch (Exception ex)
@@ -1814,9 +1814,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 // With a multi-threaded session manager the reload runs in the background, tied to
                 // the foreground operation through its id; abort and errors are reported on that
                 // operation only. Otherwise the reload runs on the calling thread.
-                if (SessionManager.Instance is MultiThreadedSessionManager)
+                if (Session.SessionManager.Instance is Session.MultiThreadedSessionManager)
                 {
-                    var foregroundSession = SessionManager.Instance.CurrentSession;
+                    var foregroundSession = Session.SessionManager.Instance.CurrentSession;
 					var additionalData = $"ForegroundOperationId={foregroundSession.OperationId}";
                     new Thread((unused) =>
                     {
@@ -1896,7 +1896,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ids,
                 applyObjectSelection: false,
                 parameters: new AnalysisSettings() {DisableEventLogCaching = eventLogParameters.DisableEventLogCaching, DisableEventLogPreProcessingInheritance = eventLogParameters.DisableEventLogPreProcessingInheritance},
-                minimumPreProcessTypes: EventAnalysis.PreProcessTypes.ModelLoaded);
+                minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.ModelLoaded);
             return objectCounts;
         }
 
@@ -1985,7 +1985,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             {
                 var objectCounts = new ObjectCounts();
                 var eventLog = GetEventLog(operation, "GetObjectNameCache", objectCounts, ModelViewId.CreateForModel(modelId: modelId),
-                applyObjectSelection: false, parameters: null, minimumPreProcessTypes: EventAnalysis.PreProcessTypes.ModelLoaded, allowloading: false);
+                applyObjectSelection: false, parameters: null, minimumPreProcessTypes: Analysis.EventAnalysis.PreProcessTypes.ModelLoaded, allowloading: false);
                 if (eventLog != null)
                 {
                     return (type, id) => eventLog.GetObjectName(type, id);

@@ -19,6 +19,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Role = ModelContextProtocol.Protocol.Role;
 
 namespace Selvano.ProcessAnalyzer.Common.Core;
 

@@ -69,7 +69,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             var fromIds = from.ToList();
             lock (_ids)
             {
-                _ids.Add(fromIds);
+                _ids.UnionWith(fromIds);
             }
 
             return this;

@@ -1,4 +1,3 @@
-using Microsoft.AspNet.Identity;
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core.Sql;
@@ -6,14 +5,14 @@ using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Service.Client;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -22,6 +21,8 @@ using System.Security.Cryptography;
 using static Selvano.ProcessAnalyzer.Common.CoreObject.GenericModel;
 using static Selvano.Utils.ExtensionMethods;
 using static Selvano.Utils.RemoteAuthenticationTypes;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {

@@ -1,22 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
-using System.ServiceModel;
 using System.Threading;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Common.Utils;
-using Selvano.ProcessAnalyzer.Interfaces.V1.CoreObject;
-using Selvano.ProcessAnalyzer.Interfaces.V1.Users;
-using Selvano.ProcessAnalyzer.Interfaces.V1.Utils;
+using static Selvano.ProcessAnalyzer.Common.Utils;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -32,7 +29,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             DataTables
         }
 
-        public override ModelViewDropFileContainer GetModelViewFromDatabase(ModelViewId ids, bool raw, GetModel getModel = GetModel.Reports, List<long> reportIds = null)
+        public override ModelViewDropFileContainer GetModelViewFromDatabase(ModelViewId ids, bool raw, CoreObject.GetModel getModel = CoreObject.GetModel.Reports, List<long> reportIds = null)
         {
             DebugTimer timer = new DebugTimer("GetModelViewFromDatabase");
 
@@ -41,8 +38,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
             Dictionary<long, Model> result = new Dictionary<long, Model>();
 
-            bool visibleViewsOnly = getModel.HasFlag(GetModel.VisibleViewsOnly);
-            bool visibleReportsOnly = getModel.HasFlag(GetModel.VisibleReportsOnly);
+            bool visibleViewsOnly = getModel.HasFlag(CoreObject.GetModel.VisibleViewsOnly);
+            bool visibleReportsOnly = getModel.HasFlag(CoreObject.GetModel.VisibleReportsOnly);
 
             long? currentUserId = SessionManager.CurrentUserId;
             bool isGlobalAdmin = false;
@@ -63,16 +60,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 sqlWheres = ids.CreateSqlWheres("[1]");
             }
 
-            if (getModel.HasFlag(GetModel.ReportsFull) || getModel.HasFlag(GetModel.ReportsBrief))
+            if (getModel.HasFlag(CoreObject.GetModel.ReportsFull) || getModel.HasFlag(CoreObject.GetModel.ReportsBrief))
             {
                 // Brief report requests are read through the AnalysisResults cache slot; full
                 // report requests pass a null cache type.
-                long? cacheType = getModel.HasFlag(GetModel.ReportsBrief) ? (long?)CacheTypes.AnalysisResults : null;
+                long? cacheType = getModel.HasFlag(CoreObject.GetModel.ReportsBrief) ? (long?)CacheTypes.AnalysisResults : null;
 
                 var resultList = GetModelMetadataList(cacheType, sqlWheres, string.Empty, operation =>
                 {
                     return Model.ReadModelsFromDatabase(operation, sqlWheres,
-                            string.Empty, null, raw, string.Empty, GetModel.ReportsFull).ToList();
+                            string.Empty, null, raw, string.Empty, CoreObject.GetModel.ReportsFull).ToList();
                 });
 
                 // Only a fully consistent list is taken: every row must have a ModelId and, when a
@@ -116,7 +113,7 @@ INNER JOIN {modelIdsTempTable}
 
             // Attribute types are read per view only when the flag is set and a view id exists;
             // otherwise each model gets its own model-level set.
-            long? includeAttributeTypesForFilterId = getModel.HasFlag(GetModel.IncludeAttributeTypes) ? ids?.ViewId : null;
+            long? includeAttributeTypesForFilterId = getModel.HasFlag(CoreObject.GetModel.IncludeAttributeTypes) ? ids?.ViewId : null;
 
             using (var operation = CreateOperation())
             {
@@ -130,7 +127,7 @@ INNER JOIN {modelIdsTempTable}
                 });
             }
 
-            long? includeEventTypesForFilterId = getModel.HasFlag(GetModel.IncludeEventTypes) ? ids?.ViewId : null;
+            long? includeEventTypesForFilterId = getModel.HasFlag(CoreObject.GetModel.IncludeEventTypes) ? ids?.ViewId : null;
 
             using (DatabaseOperationBase operation = CreateOperation())
             {
@@ -147,7 +144,7 @@ INNER JOIN {modelIdsTempTable}
                 }
             }
 
-            bool viewsWithoutPermissionCheck = getModel.HasFlag(GetModel.ViewsWithoutPermissionCheck);
+            bool viewsWithoutPermissionCheck = getModel.HasFlag(CoreObject.GetModel.ViewsWithoutPermissionCheck);
 
             // Unpublished views and reports stay visible only to their creator. A global admin
             // sees everything unless the visible-only flags are set, and the
@@ -183,7 +180,7 @@ INNER JOIN {modelIdsTempTable}
             }
 
             // The model id is handed to the timer only when drop file content was requested.
-            var c = getModel.HasFlag(GetModel.ModelsAndDropFileContent) ? ids?.ModelId : null;
+            var c = getModel.HasFlag(CoreObject.GetModel.ModelsAndDropFileContent) ? ids?.ModelId : null;
 
             timer.Check("GetModelViewFromDatabase and DropFileContainer start", true, c);
 

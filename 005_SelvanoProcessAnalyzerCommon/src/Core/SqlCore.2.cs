@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Diagnostics;
@@ -9,8 +9,8 @@ using System.Threading;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Common.Sql.CodeGen;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -19,66 +19,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
     /// </summary>
     public abstract partial class SqlCore : CoreInterface, ICoreInterface, IDisposable
     {
-        #region IOC
-
-        ///<summary>
-        ///Updates the progress bar values in DB for the current process.
-        ///</summary>
-        private ProgressUpdater progressUpdater;
-
-        /// <summary>
-        /// Event that is used to stop new operations while models are being deleted in the beginning of the Session.
-        /// </summary>
-        private ManualResetEvent blockDatabaseResetEvent;
-
-        /// <summary>
-        /// The thread that deletes models in recycle-bin after session is initialized.
-        /// </summary>
-        private Thread _modelDeletionThread;
-
-        /// <summary>
-        /// Flags that quiting process has started and inner clean up is ongoing.
-        /// </summary>
-        private volatile bool _disposing;
-
-        #endregion IOC
-
-        #region Properties
-
-        ///<summary>
-        /// Gets the connection string of the cored object.
-        ///</summary>
-        public string ConnectionString { get; }
-
-        /// <summary>
-        /// Connection string to sandbox database where analysis data is cached.
-        /// </summary>
-        public string SandboxConnectionString { get; set; }
-
-        /// <summary>
-        /// Gets the version number of the binary streams in the model objects.
-        /// </summary>
-        public int StreamVersion { get; }
-
-        /// <summary>
-        /// Gets the version number meaning the set of model columns that are handled by this component.
-        /// </summary>
-        public int ModelCompatibilityVersion { get; }
-
-        public bool SingleUserModeEnabled{ get; }
-
-        public bool IsStandaloneDatabase { get; set; }
-
-        private string configuredSandboxDatabaseConnectionString;
-
-        private int sessionIdleTimeout;
-
-        private int sessionMaximumDuration;
-
-        internal int SessionIdleTimeout { get { return sessionIdleTimeout; } }
-        internal int SessionMaximumDuration { get { return sessionMaximumDuration; } }
-
-        #endregion Properties
+        // The fields and properties of this part (progressUpdater, ConnectionString, SandboxConnectionString, StreamVersion,
+        // ModelCompatibilityVersion, SingleUserModeEnabled, IsStandaloneDatabase, session timeouts ...) are declared in SqlCore.cs.
 
         #region Constructors
 
@@ -195,7 +137,7 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                                 DatabaseVersion = Convert.ToInt32( value );
                                 break;
                             case "InitializationScriptDatabaseVersion":
-                                initializationScriptDatabaseVersion = Convert.ToInt32( value );
+                                InitializationScriptDatabaseVersion = initializationScriptDatabaseVersion = Convert.ToInt32( value );
                                 break;
                             case "MinimumDatabaseVersion":
                                 minimumDatabaseVersion = Convert.ToInt32( value );

@@ -1,13 +1,13 @@
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Model;
-using Selvano.ProcessAnalyzer.Common.CoreObject.View;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Model;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.View;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -10,6 +10,8 @@ using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using Functions = Selvano.Utils.Functions;
+using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {

@@ -1,18 +1,19 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.ServiceModel;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.Utils;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {

@@ -1,22 +1,16 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Caching;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Helpers;
 using Selvano.ProcessAnalyzer.Common.Sql;
 
 using Selvano.Utils;
-using Selvano.Utils.Progress;
 
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 
-using Al = Selvano.ProcessAnalyzer.Common.Sql.SqlActivityFunctions;
 using EtlReportIdContainer = Selvano.ProcessAnalyzer.Common.CoreObject.EtlReportIdContainer;
-using Ev = Selvano.ProcessAnalyzer.Common.Sql.SqlEvent;
-using ReturnArrayTypes = Selvano.ProcessAnalyzer.Common.CoreObject.ReturnArrayTypes;
 using Model = Selvano.ProcessAnalyzer.Common.CoreObject.Model;
 using System.Globalization;
 using System.Collections;
@@ -26,10 +20,10 @@ using Selvano.Utils.Calc;
 using System.IO;
 using Selvano.ProcessAnalyzer.Common.Core;
 using System.Xml.Linq;
-using Selvano.ProcessAnalyzer.Common.Calc;
-using Selvano.Utils.Db;
 using System.Data.Common;
-using Selvano.Utils.Db.SqlClient;
+using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
+using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -531,8 +525,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         private void ImportSimpleDataTableFromStream(SqlImportDatabaseOperation operation, Stream stream, IDictionary<string, string> parameters)
         {
-            var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-            SimpleDataTable table = (SimpleDataTable)bf.Deserialize(stream);
+            SimpleDataTable table = SimpleDataTable.DeserializeUnsafe(stream);
             if (table == null)
             {
                 throw UnsupportedOperation.Make("Attempted to import empty table");

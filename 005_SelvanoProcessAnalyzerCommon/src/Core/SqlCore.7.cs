@@ -1,20 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
 using System.Text.RegularExpressions;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Database;
-using Selvano.ProcessAnalyzer.Common.Exchange;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
-using SerializationOptions = Selvano.ProcessAnalyzer.Common.Exchange.SerializationOptions;
-using _ = global::Selvano.Utils.LanguageFile.DeclarationOnly;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -632,14 +628,14 @@ FROM
         }, "GetUsersWithoutPermissionCheck");
     }
 
-    public IEnumerable<User> GetUsers(IEnumerable<int> userIds, IDictionary<string, string> parameters)
+    public IEnumerable<User> GetUsers(IEnumerable<int> ids, IDictionary<string, string> parameters = null)
     {
       using (new DebugTimer("", true))
       {
         // Holders of UserManagement see all users. Everyone else gets only the ids visible to
         // them.
         bool isUserManager = SessionManager.UserHasGlobalPermission(PermissionType.UserManagement);
-        return GetUsersWithoutPermissionCheck(userIds, parameters, isUserManager);
+        return GetUsersWithoutPermissionCheck(ids, parameters, isUserManager);
       }
     }
 

@@ -1,24 +1,24 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Model;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Model;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System;
-using Selvano.ProcessAnalyzer.Common.Sql.SPFs;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Globalization;
-using Selvano.ProcessAnalyzer.Common.Attributes;
-using Selvano.Utils.Drawing;
-using Selvano.ProcessAnalyzer.Common.Sql.VOs;
+using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
+using DataSourceTypes = Selvano.Utils.DataSourceTypes;
+using Functions = Selvano.Utils.Functions;
+using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {

@@ -4,7 +4,7 @@ using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.ServiceModel;
@@ -357,7 +357,7 @@ GROUP BY
     /// </summary>
     public string ExportScripts(IEnumerable<long> ids, IDictionary<string, string> parameters = null)
     {
-      SessionManager.CheckGlobalUserPermission(Utils.PermissionType.FullAccess);
+      SessionManager.CheckGlobalUserPermission(global::Selvano.Utils.PermissionType.FullAccess);
 
       var idList = ids as List<long> ?? ids.ToList();
       // No ids gives null rather than an empty export.
@@ -378,7 +378,7 @@ GROUP BY
     /// <returns>Created script ids.</returns>
     public IEnumerable<long> ImportScripts(string serialized, IDictionary<string, string> parameters = null)
     {
-      SessionManager.CheckGlobalUserPermission(Utils.PermissionType.FullAccess);
+      SessionManager.CheckGlobalUserPermission(global::Selvano.Utils.PermissionType.FullAccess);
 
       var scripts = CoreObject.Script.CreateFromExport(serialized, parameters);
       // A serialization that cannot be parsed gives null, and nothing is written.
@@ -445,7 +445,7 @@ FROM sys.database_files
     /// <returns>The id of the script updated</returns>
     public long? SetScript(CoreObject.Script script, IDictionary<string, string> parameters = null)
     {
-      SessionManager.CheckGlobalUserPermission(Utils.PermissionType.FullAccess);
+      SessionManager.CheckGlobalUserPermission(global::Selvano.Utils.PermissionType.FullAccess);
 
       return SqlDatabaseOperation.OperationWrapper(() =>
       {
@@ -465,7 +465,7 @@ FROM sys.database_files
 
     public void DeleteScripts(IEnumerable<long> scriptIds, IDictionary<string, string> parameters = null)
     {
-      SessionManager.CheckGlobalUserPermission(Utils.PermissionType.FullAccess);
+      SessionManager.CheckGlobalUserPermission(global::Selvano.Utils.PermissionType.FullAccess);
 
       SqlDatabaseOperation.OperationWrapper(() =>
       {

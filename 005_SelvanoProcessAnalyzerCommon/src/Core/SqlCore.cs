@@ -4,7 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Runtime.Caching;
 using System.ServiceModel;
@@ -13,14 +13,19 @@ using System.Threading;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Core.Sql;
-using Selvano.ProcessAnalyzer.Common.Eventlog.Reader;
 using Selvano.ProcessAnalyzer.Common.Properties;
-using Selvano.ProcessAnalyzer.Common.Security;
+using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Microsoft.Win32;
+using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
+using EventAnalysis = Selvano.ProcessAnalyzer.Common.Core.Sql.EventAnalysis;
+using OperationLogAnalysis = Selvano.ProcessAnalyzer.Common.Core.Sql.OperationLogAnalysis;
+using UserRightAnalysis = Selvano.ProcessAnalyzer.Common.Core.Sql.UserRightAnalysis;
+using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
+using Functions = Selvano.Utils.Functions;
 
 #endregion
 
@@ -603,7 +608,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// The methods 'CacheGet' and 'CacheSet' uses keys with the following general format:
         ///
         /// [Object type]_[model id]_objectkey1_....._objectkeyN
-        public T CacheGet<T>(CacheTypes cacheType, string cacheKey, Func<T> getDataFunc, Model modelInformation, bool startupModelLoading) where T : class
+        public T CacheGet<T>(CacheTypes cacheType, string cacheKey, Func<T> getDataFunc, Model modelInformation, bool startupModelLoading = false) where T : class
         {
             // The expiration and priority are worked out again on every call. Each cached item
             // therefore uses the settings in force when it was loaded.
@@ -774,6 +779,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         protected abstract IEnumerable<Activity> GetActivitiesCoreSpecific(ModelViewId ids, IDictionary<string, string> parameters);
 
+
+        protected abstract GenericAnalysis GetModelBasedAnalysis(AnalysisType analysisType, SqlDatabaseOperation operation, ModelViewId ids, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters, EventLog eventLog = null);
+
+        protected abstract string GetAnalysisKey(AnalysisType analysisType, ModelViewId ids, IDictionary<string, string> parameters);
 
         public abstract void LoadModelsOnStartup();
 

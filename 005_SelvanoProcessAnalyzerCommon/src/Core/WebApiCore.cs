@@ -9,19 +9,17 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Selvano.ProcessAnalyzer.Common.Core.ServiceObject;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Attributes;
-using Selvano.ProcessAnalyzer.Common.Extensions;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using System.Threading;
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Core.PaExpression;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Common.Session;
 using Functions = Selvano.Utils.Functions;
+using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
@@ -1064,7 +1062,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 var type = GetServiceAnalysisType(settings);
                 // The result type depends on the analysis type and ForceAnalysisResultType. See
                 // GetServiceAnalysisType.
-                var result = (ServiceGenericAnalysis)JsonConvert.DeserializeObject(jsonResult, type);
+                var result = (ServiceReference.GenericAnalysis)JsonConvert.DeserializeObject(jsonResult, type);
 
                 return GenericAnalysis.CreateFromServiceObject(this, result);
             });
@@ -1977,68 +1975,68 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             switch (settings.AnalysisType)
             {
                 case AnalysisType.Process:
-                    return !useDefaultAnalysisResultType ? typeof(ServiceProcessAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.ProcessAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.Duration:
-                    return !useDefaultAnalysisResultType ? typeof(ServiceDurationAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.DurationAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.Profiling:
-                    return !useDefaultAnalysisResultType ? typeof(ServiceProfilingAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.ProfilingAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.Path:
-                    return !useDefaultAnalysisResultType ? typeof(ServicePathAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.PathAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.VariationsChart:
-                    return !useDefaultAnalysisResultType ? typeof(ServiceVariationChartAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.VariationChartAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.EventTypesChart:
-                    return !useDefaultAnalysisResultType ? typeof(ServiceEventTypeChartAnalysis) : typeof(ServiceAnalysisRowData);
+                    return !useDefaultAnalysisResultType ? typeof(ServiceReference.EventTypeChartAnalysis) : typeof(ServiceReference.AnalysisRowData);
 
                 case AnalysisType.Influencers:
                 case AnalysisType.DurationInfluence:
                     // These types always use their own result class, whatever
                     // ForceAnalysisResultType is.
-                    return typeof(ServiceInfluencerAnalysis);
+                    return typeof(ServiceReference.InfluencerAnalysis);
 
                 case AnalysisType.Flows:
-                    return typeof(ServiceFlowAnalysis);
+                    return typeof(ServiceReference.FlowAnalysis);
 
                 case AnalysisType.Models:
-                    return typeof(ServiceModelAnalysis);
+                    return typeof(ServiceReference.ModelAnalysis);
 
                 case AnalysisType.Etl:
-                    return typeof(ServiceEtlAnalysis);
+                    return typeof(ServiceReference.EtlAnalysis);
 
                 case AnalysisType.RunScript:
-                    return typeof(ServiceEtlAnalysis);
+                    return typeof(ServiceReference.EtlAnalysis);
 
                 case AnalysisType.ModelReport:
-                    return typeof(ServiceModelReportAnalysis);
+                    return typeof(ServiceReference.ModelReportAnalysis);
 
                 case AnalysisType.ProjectReport:
-                    return typeof(ServiceProjectReportAnalysis);
+                    return typeof(ServiceReference.ProjectReportAnalysis);
 
                 case AnalysisType.DataTableReport:
-                    return typeof(ServiceDataTableReportAnalysis);
+                    return typeof(ServiceReference.DataTableReportAnalysis);
 
                 case AnalysisType.ScriptReport:
-                    return typeof(ServiceScriptReportAnalysis);
+                    return typeof(ServiceReference.ScriptReportAnalysis);
 
                 case AnalysisType.FilterReport:
-                    return typeof(ServiceFilterReportAnalysis);
+                    return typeof(ServiceReference.FilterReportAnalysis);
 
                 case AnalysisType.FilterRuleReport:
-                    return typeof(ServiceFilterRuleReportAnalysis);
+                    return typeof(ServiceReference.FilterRuleReportAnalysis);
 
                 case AnalysisType.ScriptLogReport:
-                    return typeof(ServiceScriptLogReportAnalysis);
+                    return typeof(ServiceReference.ScriptLogReportAnalysis);
 
                 case AnalysisType.Events:
-                    return typeof(ServiceEventAnalysis);
+                    return typeof(ServiceReference.EventAnalysis);
 
                 default:
                     // Unlisted types are read as generic row data.
-                    return typeof(ServiceAnalysisRowData);
+                    return typeof(ServiceReference.AnalysisRowData);
             }
         }
     }

@@ -106,6 +106,15 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
     }
 
     /// <summary>
+    /// Write a row to data table, naming the activities of the variation path from the analysis' model.
+    /// </summary>
+    public void WriteRow(AnalysisRowData analysis, SimpleDataTable contents)
+    {
+      var names = ObjectCache.Instance.GetActivityNames(analysis.Settings.ModelViewId);
+      WriteRow(analysis, contents, ids => ids.Select(id => names.TryGetValue(id, out var name) ? name : id.ToString()));
+    }
+
+    /// <summary>
     /// Write a row to data table.
     /// </summary>
     public void WriteRow(AnalysisRowData analysis, SimpleDataTable contents, Func<IEnumerable<long>, IEnumerable<string>> activityIdsToNamesConverter)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.Utils;
 

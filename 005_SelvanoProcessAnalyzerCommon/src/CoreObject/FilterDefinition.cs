@@ -11,6 +11,6 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// <summary>
         /// New filters default to published and hidden unless set.
         /// </summary>
-        public Utils.PublishMode PublishMode { get; init; } = Utils.PublishMode.PublishedAndHidden;
+        public Selvano.Utils.PublishMode PublishMode { get; init; } = Selvano.Utils.PublishMode.PublishedAndHidden;
     }
 }

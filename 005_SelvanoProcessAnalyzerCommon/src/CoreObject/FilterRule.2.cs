@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Globalization;
 using System.Linq;
@@ -1099,6 +1099,14 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
     public virtual void Evaluate(CalculationContext context)
     {
       throw UnsupportedOperation.Make("Unable to evaluate an unsupported filter rule.");
+    }
+
+    /// <summary>
+    /// Filters the events of eventLog into newEventLog (in memory).
+    /// </summary>
+    internal virtual void Process(CalculationContext context, InMemoryCore inMemoryCore, EventLog eventLog, EventLog newEventLog)
+    {
+      throw UnsupportedOperation.Make("Unable to process an unsupported filter rule.");
     }
 
     /// <summary>

@@ -6,8 +6,9 @@ using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
 using System.Runtime.Serialization;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using System.Diagnostics;
+using EventLog = Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 
 namespace Selvano.ProcessAnalyzer.Common.CoreObject
 {

@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Serialization;
-using Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 
 #endregion

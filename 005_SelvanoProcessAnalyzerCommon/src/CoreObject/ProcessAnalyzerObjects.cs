@@ -1,7 +1,7 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Calc;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
-using Selvano.ProcessAnalyzer.Common.Diffing;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
+using Selvano.Utils;
 using Selvano.Utils;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
@@ -46,7 +46,11 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// <summary>
         /// Project.
         /// </summary>
-        Project = 2
+        Project = 2,
+        /// <summary>
+        /// Any model, identified by the id type given in the parameters (the name the core uses for BaseModel).
+        /// </summary>
+        Generic = BaseModel
     }
 
     /// <summary>

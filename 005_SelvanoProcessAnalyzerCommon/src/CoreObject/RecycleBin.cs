@@ -4,6 +4,7 @@ using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.CoreObject
 {

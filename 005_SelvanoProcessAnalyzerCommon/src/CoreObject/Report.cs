@@ -10,7 +10,7 @@ using System.Xml;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Serialization;
-using Selvano.ProcessAnalyzer.Service.Client;
+using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 using Selvano.Utils;
 
 #endregion

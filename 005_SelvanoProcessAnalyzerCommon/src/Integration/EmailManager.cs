@@ -89,7 +89,7 @@ public class EmailManager : IDisposable
         // Only explicit disposal stops the queue; the finalizer path leaves the thread, which is
         // background and won't keep the process alive.
         if (disposing)
-            Functions.SafeActionWrapper(() => _emailCollection.CompleteAdding());
+            global::Selvano.Utils.Functions.SafeActionWrapper(() => _emailCollection.CompleteAdding());
     }
 
 
@@ -230,25 +230,25 @@ public class EmailManager : IDisposable
     /// </summary>
     public static void SendEmailFromSandbox(IDictionary<string, string> parameters, List<Attachment>? attachments)
     {
-        var emailFrom = Functions.GetParameterValue(parameters, "EmailFrom", "", true);
-        var emailTo = Functions.GetParameterValue(parameters, "EmailTo", "", true);
-        var emailSubject = Functions.GetParameterValue(parameters, "EmailSubject", "", true);
-        var emailCc = Functions.GetParameterValue(parameters, "EmailCc", "", true);
-        var emailBcc = Functions.GetParameterValue(parameters, "EmailBcc", "", true);
-        var emailBody = Functions.GetParameterValue(parameters, "EmailBody", "", true);
-        var emailIsBodyHtml = Functions.StringToBool(Functions.GetParameterValue(parameters, "EmailIsBodyHtml", false.ToString(), true));
-        var emailSender = Functions.GetParameterValue(parameters, "EmailSender", "", true);
-        var emailReplyTo = Functions.GetParameterValue(parameters, "EmailReplyTo", "", true);
-        var emailPriority = Functions.GetParameterValue(parameters, "EmailPriority", "Normal", true);
-        var emailDeliveryNotificationOption = Functions.GetParameterValue(parameters, "EmailDeliveryNotification", "None", true);
-        var emailBodyEncoding = Functions.GetParameterValue(parameters, "EmailBodyEncoding", "", true);
-        var emailSubjectEncoding = Functions.GetParameterValue(parameters, "EmailSubjectEncoding", "", true);
+        var emailFrom = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailFrom", "", true);
+        var emailTo = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailTo", "", true);
+        var emailSubject = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailSubject", "", true);
+        var emailCc = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailCc", "", true);
+        var emailBcc = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailBcc", "", true);
+        var emailBody = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailBody", "", true);
+        var emailIsBodyHtml = global::Selvano.Utils.Functions.StringToBool(global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailIsBodyHtml", false.ToString(), true));
+        var emailSender = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailSender", "", true);
+        var emailReplyTo = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailReplyTo", "", true);
+        var emailPriority = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailPriority", "Normal", true);
+        var emailDeliveryNotificationOption = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailDeliveryNotification", "None", true);
+        var emailBodyEncoding = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailBodyEncoding", "", true);
+        var emailSubjectEncoding = global::Selvano.Utils.Functions.GetParameterValue(parameters, "EmailSubjectEncoding", "", true);
 
-        var smtpServer = Functions.GetParameterValue(parameters, "SmtpServer", "", true);
-        var smtpPort = Functions.GetParameterValue(parameters, "SmtpPort", 25.ToString(), true);
-        var smtpUserName = Functions.GetParameterValue(parameters, "SmtpAuthenticationUsername", "", true);
-        var smtpPassword = Functions.GetParameterValue(parameters, "SmtpAuthenticationPassword", "", true);
-        var smtpEnableSsl = Functions.StringToBool(Functions.GetParameterValue(parameters, "SmtpEnableSSL", false.ToString(), true));
+        var smtpServer = global::Selvano.Utils.Functions.GetParameterValue(parameters, "SmtpServer", "", true);
+        var smtpPort = global::Selvano.Utils.Functions.GetParameterValue(parameters, "SmtpPort", 25.ToString(), true);
+        var smtpUserName = global::Selvano.Utils.Functions.GetParameterValue(parameters, "SmtpAuthenticationUsername", "", true);
+        var smtpPassword = global::Selvano.Utils.Functions.GetParameterValue(parameters, "SmtpAuthenticationPassword", "", true);
+        var smtpEnableSsl = global::Selvano.Utils.Functions.StringToBool(global::Selvano.Utils.Functions.GetParameterValue(parameters, "SmtpEnableSSL", false.ToString(), true));
 
         var message = CreateMailMessage(emailFrom, emailSender, emailSubject, emailSubjectEncoding, emailBody, emailIsBodyHtml, emailBodyEncoding, emailPriority,
             emailDeliveryNotificationOption);

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
-using System.ServiceModel;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Integration

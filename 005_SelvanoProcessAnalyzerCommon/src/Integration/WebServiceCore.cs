@@ -51,5 +51,10 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
         return true;
       } );
     }
+
+    public long GetNumRowsInTable( long tableId )
+    {
+      throw new NotSupportedException( "GetNumRowsInTable is not available through the integration service." );
+    }
   }
 }

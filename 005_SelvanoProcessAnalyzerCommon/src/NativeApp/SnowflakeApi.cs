@@ -1,5 +1,5 @@
 using System.Net.Http.Json;
-using Selvano.Utils.Calc.Context.SnowflakeConnection;
+using static Selvano.Utils.Calc.Context.SnowflakeConnection;
 
 namespace Selvano.ProcessAnalyzer.Common.NativeApp;
 

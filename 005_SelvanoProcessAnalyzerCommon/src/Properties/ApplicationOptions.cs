@@ -67,6 +67,29 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
 		public TimeSpan DropUnusedModelsAfter { get; set; } = TimeSpan.Parse("10:00:00");
 
 		/// <summary>
+		/// How often to drop unused model metadata.
+		/// </summary>
+		public TimeSpan DropUnusedModelMetadataAfter { get; set; } = TimeSpan.Parse("10:00:00");
+
+		public long DefaultCaseSampleSize { get; set; } = 1000;
+
+		public bool EnableProcessPerformanceCounter { get; set; } = false;
+
+		/// <summary>
+		/// Standalone (LocalDB, Windows only) database folder and instance names.
+		/// </summary>
+		public string LocalDbPath { get; set; }
+		public string PaLocalDbInstanceName { get; set; } = "SELVANO_ProcessAnalyzer";
+		public string PreviousPaLocalDbInstanceName { get; set; }
+
+		/// <summary>
+		/// Addresses of the remote PA, MD and MEA servers of the server group.
+		/// </summary>
+		public System.Collections.Specialized.StringCollection ServerGroupPA { get; set; }
+		public System.Collections.Specialized.StringCollection ServerGroupMD { get; set; }
+		public System.Collections.Specialized.StringCollection ServerGroupMEA { get; set; }
+
+		/// <summary>
 		/// How often to drop unused filters.
 		/// </summary>
 		public TimeSpan DropUnusedFiltersAfter { get; set; } = TimeSpan.Parse("01:00:00");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Selvano.ProcessAnalyzer.Common.Models;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Properties

@@ -46,7 +46,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SessionIdleTimeout value: {sito}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SessionIdleTimeout value: {sito}");
                 }
             }
 
@@ -69,7 +69,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SmtpPort value: {sp}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SmtpPort value: {sp}");
                 }
             }
 
@@ -103,7 +103,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SmtpEnableSSL value: {se}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SmtpEnableSSL value: {se}");
                 }
             }
 
@@ -126,7 +126,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid DeleteModelsInRecycleBinOnStartup value: {dmir}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid DeleteModelsInRecycleBinOnStartup value: {dmir}");
                 }
             }
 
@@ -165,7 +165,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid DefaultFirstDayOfWeek value: {ddfow}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid DefaultFirstDayOfWeek value: {ddfow}");
                 }
             }
 
@@ -183,7 +183,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid DefaultUse12HourClock value: {dutc}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid DefaultUse12HourClock value: {dutc}");
                 }
             }
 
@@ -254,7 +254,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SessionMaximumDuration value: {smd}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SessionMaximumDuration value: {smd}");
                 }
             }
 
@@ -269,7 +269,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid DatabaseBulkCopyTimeout value: {dbct}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid DatabaseBulkCopyTimeout value: {dbct}");
                 }
             }
 
@@ -284,7 +284,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid DatabaseBulkCopyBatchSize value: {dbcbs}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid DatabaseBulkCopyBatchSize value: {dbcbs}");
                 }
             }
 
@@ -299,7 +299,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid StartupModelLoadingMaxParallelism value: {smlmp}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid StartupModelLoadingMaxParallelism value: {smlmp}");
                 }
             }
 
@@ -314,7 +314,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid NumberOfParallelModelReaders value: {npmr}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid NumberOfParallelModelReaders value: {npmr}");
                 }
             }
 
@@ -329,7 +329,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SandboxDatabaseBulkCopyTimeout value: {sdbct}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SandboxDatabaseBulkCopyTimeout value: {sdbct}");
                 }
             }
 
@@ -344,7 +344,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid SandboxDatabaseBulkCopyBatchSize value: {sdbcbs}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid SandboxDatabaseBulkCopyBatchSize value: {sdbcbs}");
                 }
             }
 
@@ -362,7 +362,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid AllowNonTemporaryETLTargetTable value: {antetv}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid AllowNonTemporaryETLTargetTable value: {antetv}");
                 }
             }
 
@@ -380,7 +380,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid AllowExternalDatasources value: {endsv}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid AllowExternalDatasources value: {endsv}");
                 }
             }
 
@@ -395,7 +395,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid AuthenticationMethod value: {am}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid AuthenticationMethod value: {am}");
                 }
             }
 
@@ -498,7 +498,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid QueryTimeout value: {qt}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid QueryTimeout value: {qt}");
                 }
             }
 
@@ -556,7 +556,7 @@ namespace Selvano.ProcessAnalyzer.Common.Properties
                 }
                 else
                 {
-                    Utils.Log.WriteLogEntry($"Invalid CacheOnlyPrimaryKeysForFilters value: {copkff}");
+                    global::Selvano.Utils.Log.WriteLogEntry($"Invalid CacheOnlyPrimaryKeysForFilters value: {copkff}");
                 }
             }
 

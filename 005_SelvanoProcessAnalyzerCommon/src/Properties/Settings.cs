@@ -4,7 +4,6 @@ using Newtonsoft.Json.Converters;
 using Selvano.ProcessAnalyzer.Common.Sql.DataServices;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
-using SelvanoExpress.Logging;
 
 namespace Selvano.ProcessAnalyzer.Common.Properties;
 

@@ -68,7 +68,7 @@ public static partial class SystemSettingsService
         PaContext.OperationWrapper(core.ConnectionString, context =>
         {
             string[] keys = normalizedChanges.Select(change => change.Key).ToArray();
-            var settings = context.DbConfiguration
+            var settings = context.Configuration
                 .Where(item => keys.Contains(item.Key))
                 .ToDictionary(item => item.Key);
 

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Script;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Script;
 using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.Sql.DataServices;
 using Selvano.ProcessAnalyzer.Common.Sql.DataServices.MetadataSnapshotting;

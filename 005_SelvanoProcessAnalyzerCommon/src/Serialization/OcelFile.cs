@@ -9,6 +9,7 @@ using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.Sql.DataServices;
 using Selvano.Utils;
+using Functions = Selvano.Utils.Functions;
 using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Serialization

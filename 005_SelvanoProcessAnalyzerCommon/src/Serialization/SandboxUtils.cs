@@ -1,13 +1,14 @@
-using Selvano.ProcessAnalyzer.Common.Exceptions;
+using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
+using FaultException = Selvano.Utils.FaultException;
 
 namespace Selvano.ProcessAnalyzer.Common.Serialization {
 	/// <summary>

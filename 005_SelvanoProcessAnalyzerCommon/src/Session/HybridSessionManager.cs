@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace Selvano.ProcessAnalyzer.Common.Session;
 
-public interface ISessionManager : IDisposable
+public interface ISessionManager : IDisposable, ISessionManagerBase
 {
     /// <summary>
     /// Returns the session associated to the current operation context
@@ -124,6 +124,20 @@ public interface ISessionManager : IDisposable
     bool UserHasPermissionForFilter(IEnumerable<PermissionType> requestedAccesses, long filterId);
 
     bool UserHasPermissionForModel(IEnumerable<PermissionType> requestedAccesses, long modelId);
+
+    // The session manager base (Selvano.Utils) that the integration core uses, and the forms with one permission.
+    // A session of the service has no separate server session, and no client side import.
+    string ISessionManagerBase.CurrentServerSessionId => CurrentSessionId;
+    bool ISessionManagerBase.IsAllowedClientSideImport => false;
+    void ISessionManagerBase.CheckUserPermission(IEnumerable<PermissionType> requestedAccesses, ModelViewId ids) => CheckUserPermissionForModel(requestedAccesses, ids);
+    bool ISessionManagerBase.UserHasPermission(IEnumerable<PermissionType> requestedAccesses, ModelViewId ids) => UserHasPermissionForModel(requestedAccesses, ids);
+    void CheckUserPermissionForModel(PermissionType requestedAccess, ModelViewId ids = null) => CheckUserPermissionForModel(new[] { requestedAccess }, ids);
+    void CheckUserPermissionForModel(PermissionType requestedAccess, long modelId) => CheckUserPermissionForModel(new[] { requestedAccess }, modelId);
+    void CheckUserPermissionForProject(PermissionType requestedAccess, long projectId) => CheckUserPermissionForProject(new[] { requestedAccess }, projectId);
+    void CheckGlobalUserPermission(PermissionType requestedAccess) => CheckGlobalUserPermission(new[] { requestedAccess });
+    bool UserHasGlobalPermission(PermissionType requestedAccess) => UserHasGlobalPermission(new[] { requestedAccess });
+    bool UserHasPermissionForModel(PermissionType requestedAccess, ModelViewId ids = null) => UserHasPermissionForModel(new[] { requestedAccess }, ids);
+    bool UserHasPermissionForFilter(PermissionType requestedAccess, long filterId) => UserHasPermissionForFilter(new[] { requestedAccess }, filterId);
 
     /// <summary>
     /// Returns true if the current user has access to given project. Uses cached values.

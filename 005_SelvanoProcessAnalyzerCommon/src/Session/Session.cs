@@ -6,7 +6,7 @@ using Selvano.ProcessAnalyzer.Common.CoreObject;
 
 namespace Selvano.ProcessAnalyzer.Common.Session
 {
-    public class Session : Utils.ISession
+    public class Session : global::Selvano.Utils.ISession
     {
         public string Id { get; set; }
         public int? UserId { get; set; }

@@ -11,7 +11,7 @@ using System.Threading;
 using Microsoft.EntityFrameworkCore.Storage;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Model;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Model;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 

@@ -80,7 +80,7 @@ namespace Selvano.ProcessAnalyzer.Common.Session
                 // request is logged and reported as success without any credential check or
                 // session.
                 if (core.DatabaseAvailabilityMode == DatabaseAvailabilityMode.Maintenance
-                    || Functions.GetParameterValue(data, "ForgotPassword"))
+                    || Functions.GetParameterValue(data, "ForgotPassword", false, true))
                 {
                     core.WriteOperationLogEntry(userId: null, correspondingRxMethod: correspondingRxMethod, requestObjects: data);
                     if (core.DatabaseAvailabilityMode == DatabaseAvailabilityMode.Maintenance)

@@ -4,7 +4,7 @@ using Selvano.ProcessAnalyzer.Common.Sql;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -286,7 +286,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                     long attributeTableIndexBeforeInserts;
                     // Reads the current column count and table index before inserting, so new
                     // columns continue from the existing layout.
-                    long countOfAttributeColumnsBeforeInserts = SqlUtils.GetCountOfAttributeColumns(operation.Connection, operation.Transaction,
+                    long countOfAttributeColumnsBeforeInserts = SqlUtils.GetCountOfAttributeColumns((SqlConnection)operation.Connection, (SqlTransaction)operation.Transaction,
 
                        extraAttributeType, modelId, out attributeTableIndexBeforeInserts);
 

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core;
+using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.Data;
 using Newtonsoft.Json;
@@ -15,11 +16,20 @@ using System.Dynamic;
 using System.Text.RegularExpressions;
 using System.Globalization;
 using Selvano.ProcessAnalyzer.Common.Integration;
+using Functions = Selvano.Utils.Functions;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql
 {
     public class SqlDatabaseOperation : SqlDatabaseOperationBase
     {
+        /// <summary>
+        /// The statements here are T-SQL for SQL Server, so the connection and transaction are
+        /// SqlClient's.
+        /// </summary>
+        public new SqlConnection Connection => (SqlConnection)base.Connection;
+
+        public new SqlTransaction Transaction => (SqlTransaction)base.Transaction;
+
         public static TResult OperationWrapper<TResult>(string connectionString, bool beginTransaction, Func<SqlDatabaseOperation, TResult> func, string dbOperationName)
         {
             return OperationWrapper(() => GetSafeOperation(connectionString, null, beginTransaction), func, dbOperationName);
@@ -200,7 +210,7 @@ WHERE VAR_MODEL_ID = @modelId
             if (ProgressHelper.DatabaseOperation != null && !beginTransaction)
             {
                 var primaryDatabaseSettings = ProgressHelper.DatabaseOperation;
-                var op = new SqlDatabaseOperation(primaryDatabaseSettings.Connection, primaryDatabaseSettings.Transaction);
+                var op = new SqlDatabaseOperation((SqlConnection)primaryDatabaseSettings.Connection, (SqlTransaction)primaryDatabaseSettings.Transaction);
                 op.SessionManager = sessionManager;
                 return op;
             }            
@@ -398,7 +408,7 @@ EA_EVENT_ID BIGINT PRIMARY KEY WITH FILLFACTOR = {1}
         {
             return SqlUtils.ExecuteDeadlockingAction(() =>
             {
-                return SqlUtils.CreateView(Connection, Transaction, modelId, userId, parentViewId, publishMode, name, createdDate, caseSampleSize);
+                return SqlUtils.CreateView(Connection, Transaction, modelId, userId, parentViewId, publishMode, name, createdDate, caseSampleSize, null);
             });
         }
 
@@ -696,6 +706,32 @@ DELETE TOP ({chunkSize}) FROM {tableName} {withs ?? ""} WHERE {modelFieldName} =
         public long GetOrCreateViewForModel(long modelId, int userId, string name, DateTime createdDate, long caseSampleSize)
         {
             return SqlUtils.GetOrCreateViewForModel(Connection, Transaction, modelId, userId, name, createdDate, caseSampleSize);
+        }
+
+        /// <summary>
+        /// Query for the project of the model given by modelIdSql (a parameter name).
+        /// </summary>
+        private static string GetProjectIdByModelIdSql(string modelIdSql)
+        {
+            return $"SELECT MOD_PROJECT_ID FROM {SqlUtils.MODEL_TABLE} WHERE MOD_ID = {modelIdSql}";
+        }
+
+        /// <summary>
+        /// The projects of the given models, one for each model found (models without a project are left out).
+        /// </summary>
+        public List<long> GetProjectIdsForModelIds(IEnumerable<long> modelIds)
+        {
+            var ids = modelIds.ToList();
+            var result = new List<long>();
+            for (int i = 0; i < ids.Count; i++)
+            {
+                using var cmd = CreateCommand(GetProjectIdByModelIdSql("@modelId"));
+                cmd.Parameters.Add(new SqlParameter("@modelId", SqlDbType.BigInt) { Value = ids[i] });
+                var projectId = cmd.ExecuteScalar();
+                if (projectId != null && projectId != DBNull.Value)
+                    result.Add(Convert.ToInt64(projectId));
+            }
+            return result;
         }
 
         public long? GetProjectIdForModelId(long modelId)
@@ -1382,7 +1418,7 @@ VALUES (NEWID(), @externalSessionId, @serverSessionId, @userId, @logOnName, @now
             }, "CreateClientSession");
         }
 
-        public static Session GetClientSessionStatic(ISessionManager sessionManager, string connectionString, string sessionId, string userIpAddress, bool remoteAuthentication = false)
+        public static Session.Session GetClientSessionStatic(ISessionManager sessionManager, string connectionString, string sessionId, string userIpAddress, bool remoteAuthentication = false)
         {
             return OperationWrapperWithDeadlockHandling(connectionString, false, operation =>
             {
@@ -1395,7 +1431,7 @@ VALUES (NEWID(), @externalSessionId, @serverSessionId, @userId, @logOnName, @now
         /// Two result sets come back: the open service session, then the import flag of its server
         /// session. The flag lookup does not filter on finished date.
         /// </summary>
-        public Session GetClientSession(ISessionManager sessionManager, string sessionId, string userIpAddress, bool remoteAuthentication = false)
+        public Session.Session GetClientSession(ISessionManager sessionManager, string sessionId, string userIpAddress, bool remoteAuthentication = false)
         {
             var isSessionIdCorrectGuid = Guid.TryParse(sessionId, out var sessionGuid);            
 
@@ -1456,7 +1492,7 @@ FROM
                 var importFlags = reader.GetNullableInt32();
                 var clientSideImportAllowed = (importFlags & (int)SessionFlags.ClientSideImportAllowed) ==
                                                  (int)SessionFlags.ClientSideImportAllowed;                                                 
-                return sessionManager.CreateSessionObject(userId, logOnName, sessionId, serverSessionId, userIpAddress, clientSideImportAllowed, authMethod, null);
+                return sessionManager.CreateSessionObject(userId, logOnName, sessionId, userIpAddress);
             }
         }
 
@@ -2945,7 +2981,7 @@ WHERE
             {
                 // A data-source configuration allows event or case imports only when that side is
                 // a DataTable.
-                if (importMode == ImportMode.EventData && modelConfiguration.DataSource.Events.DataSourceType != Model.DataSourceTypes.DataTable ||
+                if (importMode == ImportMode.Events && modelConfiguration.DataSource.Events.DataSourceType != Model.DataSourceTypes.DataTable ||
                     (importMode == ImportMode.CaseData && modelConfiguration.DataSource.Cases.DataSourceType != Model.DataSourceTypes.DataTable)                    
                     )
                 {
@@ -3084,7 +3120,7 @@ END;";
 
                 } else {
                     cmd = SqlUtils.GetAttributeTypesQueryCommand(Connection, Transaction, null, modelId.Value,
-                        "ATY_MODEL_ID, ATY_ID, ATY_TYPE, ATY_NAME");
+                        "ATY_MODEL_ID, ATY_ID, ATY_TYPE, ATY_NAME", "");
                 }
                 using (var reader = cmd.ExecuteStackReader())
                 {
@@ -3205,7 +3241,7 @@ GROUP BY ATY_TYPE
                     }
                 }
 
-                result = EventLog.GetMemoryUsageEstimateForEventLog(events, eventAttributes, cases, caseAttributes, activities, variations);
+                result = Analysis.EventLog.GetMemoryUsageEstimateForEventLog(events, eventAttributes, cases, caseAttributes, activities, variations);
             }
             ProgressHelper.AddMessage($"In-memory: EventLog size estimation completed. Estimated size: {result} bytes. Estimation duration: {timer.ElapsedMilliseconds} ms.");
             return result;

@@ -11,7 +11,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql;
 /// Holds one lazily opened connection and, unless told otherwise, one transaction on it for the
 /// life of the operation.
 /// </summary>
-public class SqlDatabaseOperationBase : ISqlDatabaseOperation
+public class SqlDatabaseOperationBase : ISqlDatabaseOperation, IDisposable
 {
     private DbConnection _connection;
     private DbTransaction _transaction;
@@ -95,6 +95,23 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation
         _registerConnectionEventListener = registerConnectionEventListener;
     }
 
+    /// <summary>
+    /// Works on a connection (and transaction) opened by someone else; it is closed on dispose only
+    /// when this operation is made its owner.
+    /// </summary>
+    public SqlDatabaseOperationBase(DbConnection connection, bool makeConnectionOwner = false)
+        : this(connection, null, makeConnectionOwner)
+    {
+    }
+
+    public SqlDatabaseOperationBase(DbConnection connection, DbTransaction transaction, bool makeConnectionOwner = false)
+    {
+        _connectionOwner = makeConnectionOwner;
+        _connection = connection;
+        _transaction = transaction;
+        _connectionString = connection.ConnectionString;
+    }
+
     ~SqlDatabaseOperationBase()
     {
         Dispose(false);
@@ -159,6 +176,16 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation
         // With no open connection, requesting a new transaction here opens the connection first
         // through Connection.
         Transaction = beginNewTransactionAfterRollback ? Connection.BeginTransaction() : null;
+    }
+
+    /// <summary>
+    /// Ids of the projects where the user has all the given permissions, read from the role
+    /// assignments of the metadata database.
+    /// </summary>
+    public virtual List<long> GetProjectIdsWithPermissions(IEnumerable<PermissionType> permissionTypes, int userId, bool excludeDeletedProjects = false)
+    {
+        using var context = Entities.PaContext.CreateContextForConnectionString(_connectionString);
+        return context.GetProjectIdsWithPermissions(permissionTypes, userId, excludeDeletedProjects);
     }
 
     public virtual void Commit(bool beginNewTransactionAfterCommit = false)

@@ -242,7 +242,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
             {
                 action();
                 return 0;
-            }, dbOperationName);
+            });
         }
 
         public void WriteTableToDatabase(SimpleDataTable dataTable, string targetTableName, bool append = true, bool allowSqlVariants = true)

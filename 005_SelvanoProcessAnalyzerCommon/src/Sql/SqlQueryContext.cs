@@ -7,7 +7,7 @@ using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core.Sql;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql
 {

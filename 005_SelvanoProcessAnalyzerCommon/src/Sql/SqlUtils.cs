@@ -6,7 +6,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Data.SqlClient;
+    using Microsoft.Data.SqlClient;
     using System.Data.SqlTypes;
     using System.Linq;
     using System.Text.RegularExpressions;

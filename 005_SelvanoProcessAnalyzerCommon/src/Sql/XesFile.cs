@@ -1,5 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Common.Requests;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,7 +44,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 				operation.Commit(true);
 				eventData.ClearRows();
 			}
-			Utils.ProgressHelper.AdvanceProgress(1);
+			Selvano.Utils.ProgressHelper.AdvanceProgress(1);
 			if(caseExtraData.Rows.Any()) {
 				operation.ExecuteDeadlockingAction(() => {
 					operation.ImportCaseExtraData(caseExtraData);
@@ -52,12 +52,12 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 				operation.Commit(true);
 				caseExtraData.ClearRows();
 			}
-			Utils.ProgressHelper.AdvanceProgress(1);
+			Selvano.Utils.ProgressHelper.AdvanceProgress(1);
 		}
 
 		public void ImportFromStream(SqlImportDatabaseOperation operation, Stream iStream, IDictionary<String, String> parameters = null) {
-			using(new Utils.DebugTimer("", true)) {
-				var includeLifecycleTransitionsInLabels = Utils.Functions.GetParameterValueAsBool(parameters, "IncludeLifeCycleTransitionsInLabels", false);
+			using(new Selvano.Utils.DebugTimer("", true)) {
+				var includeLifecycleTransitionsInLabels = Selvano.Utils.Functions.GetParameterValueAsBool(parameters, "IncludeLifeCycleTransitionsInLabels", false);
 				int cellCount = 0;
 				var eventData = new Selvano.Utils.SimpleDataTable();
 				var caseExtraData = new Selvano.Utils.SimpleDataTable();

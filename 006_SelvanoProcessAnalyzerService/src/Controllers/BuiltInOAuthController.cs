@@ -481,6 +481,8 @@ public class BuiltInOAuthController : Controller
     /// OAuth 2.1 token endpoint.
     /// </summary>
     [HttpPost("token")]
+    // the log-on of 005's WebApiCore (POST {ServiceUrl}token, password grant)
+    [HttpPost("/token")]
     [AllowAnonymous]
     [Produces("application/json")]
     [EnableRateLimiting("AnonymousEndpointRateLimiter")]

@@ -73,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
       timeout = timeout == 0 ? CoreInterface.Instance.QueryTimeout : timeout;
       configuration.ExpressionsEnableFullFunctionality = enableFullFunctionality;
       return ProcessCoreInterfaceCall(
-        _ => Ok(JToken.Parse(Functions.ToJson(Core.AnalysisManager.RunExpression(configuration)))),
+        _ => Ok(JToken.Parse(Selvano.Utils.Calc.Functions.ToJson(Core.AnalysisManager.RunExpression(configuration)))),
         Request, configuration.ToStringDictionary(), null, "ExpressionController.RunExpression", false, timeout, requestData: new { configuration });
     }
   }

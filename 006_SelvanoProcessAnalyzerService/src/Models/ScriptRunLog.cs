@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Script;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Script;
 
 namespace Selvano.ProcessAnalyzer.Service.Models
 {

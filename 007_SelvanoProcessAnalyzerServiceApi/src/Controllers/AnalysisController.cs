@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.Net;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
+using Selvano.ProcessAnalyzer.Service.Auth;
+using Selvano.ProcessAnalyzer.Service.Models;
 using Selvano.Utils;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
     /// <summary>
     /// Analysis controller
@@ -21,11 +22,11 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// <param name="filterId">Filter id</param>
         /// <param name="modelId">Model id</param>
         /// <returns>Analysis</returns>
-        [ResponseType(typeof(GenericAnalysis))]
+        [ProducesResponseType(typeof(GenericAnalysis), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
         [HttpPost]
         [Route("api/analysis/{analysisType}")]
-        public IHttpActionResult Get(AnalysisType analysisType, ParameterContainer parameters, long? filterId = null, long? modelId = null)
+        public IActionResult Get(AnalysisType analysisType, [FromBody] ParameterContainer parameters, long? filterId = null, long? modelId = null)
         {
             // Parameters are normalised first so the lookups below can read FilterId and ModelId
             // from them.
@@ -55,11 +56,11 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// Cancel query operation. Try to cancel running queries for specified identifiers.
         /// </summary>
         /// <param name="queryIdentifiers">Query identifiers</param>
-        [ResponseType(typeof(void))]
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
         [Route("api/analysis/cancel")]
         [HttpPost]
-        public IHttpActionResult CancelQuery(ICollection<string> queryIdentifiers)
+        public IActionResult CancelQuery([FromBody] ICollection<string> queryIdentifiers)
         {
             // Cancellation applies to queries of the current server session only.
             Utils.ProcessCoreInterfaceCall(
@@ -72,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 "AnalysisController.CancelQuery");
 
             // Success returns 204 with no body.
-            return StatusCode(HttpStatusCode.NoContent);
+            return StatusCode((int)HttpStatusCode.NoContent);
         }
     }
 }

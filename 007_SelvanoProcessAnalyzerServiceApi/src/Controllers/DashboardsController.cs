@@ -1,15 +1,16 @@
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
-using Selvano.ProcessAnalyzer.Service.Api.Models;
+using Selvano.ProcessAnalyzer.Service.Auth;
+using Selvano.ProcessAnalyzer.Service.Models;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 using System.Linq;
 using System.Net;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
     /// <summary>
     /// Controller for analysis dashboards built from stored UI elements. One context instance is
@@ -18,7 +19,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
     /// </summary>
     public class DashboardsController : BaseController
     {
-        readonly UiContext db = new UiContext();
+        readonly PaContext db;
+        public DashboardsController(PaContext db) => this.db = db;
 
         //// GET: api/Dashboards/5
         /// <summary>
@@ -28,13 +30,13 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// <param name="includeProjectPath">Whether to include the project path in the response.</param>
         /// <returns>Analysis dashboard.</returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(Dashboard))]
-        [HttpGet]
-        public IHttpActionResult Get(long id, bool includeProjectPath = true)
+        [ProducesResponseType(typeof(Dashboard), StatusCodes.Status200OK)]
+        [HttpGet("api/dashboards/{id}")]
+        public IActionResult Get(long id, bool includeProjectPath = true)
         {
             // Returns NotFound rather than Unauthorized when the element exists but is not
             // readable, so the response does not reveal whether the identifier exists.
-            var element = db.Elements.Find(id);
+            var element = db.Dashboards.Find(id);
             if (element == null || !element.IsAccessible(User, PermissionType.Read))
                 return NotFound();
 
@@ -61,14 +63,14 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// <param name="projectId">Project identifier to return dashboard/s from.</param>
         /// <returns>List of analysis dashboard/s.</returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(IList<Dashboard>))]
-        [HttpGet]
+        [ProducesResponseType(typeof(IList<Dashboard>), StatusCodes.Status200OK)]
+        [HttpGet("api/dashboards")]
         public IList<Dashboard> Get(string identifierPath, bool includeProjectPath = true, long? projectId = null)
         {
             var dashboards = new List<Dashboard>();
 
             // Retrieve the elements matching the specified identifier path.
-            IEnumerable<DbUiElement> elements = new List<DbUiElement>();
+            IEnumerable<DbDashboard> elements = new List<DbDashboard>();
             // Null or empty path skips the database lookup and yields an empty list. A project id
             // of zero is passed as a separate flag to the path lookup.
             if (!string.IsNullOrEmpty(identifierPath))
@@ -100,11 +102,11 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// <param name="id">Requested dashboard identifier.</param>
         /// <param name="dashboard">Dashboard.</param>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(void))]
-        [HttpPut]
-        public async Task<IHttpActionResult> Put(long id, Dashboard dashboard)
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
+        [HttpPut("api/dashboards/{id}")]
+        public async Task<IActionResult> Put(long id, [FromBody] Dashboard dashboard)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 // A dashboard without views is rejected, because the identifier in the URL is
                 // matched against its first view.
@@ -117,7 +119,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                     return Unauthorized();
 
                 // Check that the updated element is the same that was identified in the URL path.
-                var dbElement = dashboard.DbUiElements.FirstOrDefault(el => el.Type == UiElementType.View);
+                var dbElement = dashboard.DbUiElements.FirstOrDefault(el => el.Type == WorkspaceElementType.View);
                 // Only the first view is compared with the URL identifier. Other elements in the
                 // body are still created or updated below.
                 if (dbElement == null || dbElement.Id != id)
@@ -135,7 +137,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 }
 
                 await db.SaveChangesAsync();
-                return StatusCode(HttpStatusCode.NoContent);
+                return StatusCode((int)HttpStatusCode.NoContent);
             }, Request, User, dashboard.CopyTo(nameof(dashboard), id.CopyTo(nameof(id), new Dictionary<string, string>(), false), false),
                 null, true, "DashboardsController.Put");
         }
@@ -154,11 +156,11 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         ///     there's no need to make id mappings, i.e. the created ids equal to given ids.
         /// </returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(CreateDashboardResult))]
-        [HttpPost]
-        public async Task<IHttpActionResult> Post(Dashboard dashboard, long? projectId = null)
+        [ProducesResponseType(typeof(CreateDashboardResult), StatusCodes.Status200OK)]
+        [HttpPost("api/dashboards")]
+        public async Task<IActionResult> Post([FromBody] Dashboard dashboard, long? projectId = null)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 if (!ModelState.IsValid)
                     return BadRequest(ModelState);
@@ -187,7 +189,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                         return actionResult;
 
                     // First view is the view the user "sees".
-                    if (element.Type == UiElementType.View && result.Name == null)
+                    if (element.Type == WorkspaceElementType.View && result.Name == null)
                     {
                         result.Name = element.Name;
                         result.Id = element.Id;
@@ -218,7 +220,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// Returns null on success, or the error result to return. Elements not yet in the database
         /// are created, and all others are updated.
         /// </summary>
-        private IHttpActionResult CreateOrUpdateElement(DbUiElement dbElement, long? projectIdForCreation)
+        private IActionResult CreateOrUpdateElement(DbDashboard dbElement, long? projectIdForCreation)
         {
             if (!dbElement.ExistsInDatabase)
             {

@@ -1,25 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Security.Principal;
-using System.Web.Http;
-using System.Web.Http.Description;
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
+using Selvano.ProcessAnalyzer.Service.Auth;
 using Selvano.Utils;
-using Models = Selvano.ProcessAnalyzer.Service.Api.Models;
-using Entities = Selvano.ProcessAnalyzer.Service.Api.Entities;
+using Models = Selvano.ProcessAnalyzer.Service.Models;
+using Entities = Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Newtonsoft.Json;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
     public class ModelsController : BaseController
     {
-        private readonly Entities.UiContext _db = new Entities.UiContext();
+        private readonly Entities.PaContext _db;
+        public ModelsController(Entities.PaContext db) => _db = db;
 
         // GET: api/models
         [Route("api/models"), ProcessAnalyzerAuthorize, HttpGet]
@@ -36,8 +37,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
         // GET: api/models/{id}
-        [Route("api/models/{id}"), ResponseType(typeof(Models.Model)), ProcessAnalyzerAuthorize, HttpGet]
-        public IHttpActionResult GetModel(long id)
+        [Route("api/models/{id}"), ProducesResponseType(typeof(Models.Model), StatusCodes.Status200OK), ProcessAnalyzerAuthorize, HttpGet]
+        public IActionResult GetModel(long id)
         {
             var model = _db.Models.Find(id);
             if (model == null || !model.IsActive())
@@ -50,8 +51,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
         // POST: api/models
-        [Route("api/models"), ResponseType(typeof(Models.Model)), ProcessAnalyzerAuthorize, HttpPost]
-        public async Task<IHttpActionResult> CreateModel(Models.Model model)
+        [Route("api/models"), ProducesResponseType(typeof(Models.Model), StatusCodes.Status200OK), ProcessAnalyzerAuthorize, HttpPost]
+        public async Task<IActionResult> CreateModel([FromBody] Models.Model model)
         {
             return await Utils.ProcessCoreInterfaceCallAsync(async (p) =>
             {
@@ -69,7 +70,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 if (!Utils.HasGlobalPermission(User, PermissionType.Create)) return Forbidden(string.Format("You don't have permissions {0} (user id: {1}).", PermissionType.Create, Utils.GetUserId(User)));
                 // Create only stages the entity and currently always returns null. The null check
                 // keeps callers working if it starts returning an error result.
-                IHttpActionResult existingResult = Create(User, dbModel, _db);
+                IActionResult existingResult = Create(User, dbModel, _db);
                 if (existingResult != null) return existingResult;
                 await _db.SaveChangesAsync();
                 return Ok(new Models.Model(dbModel));
@@ -77,8 +78,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
         // PUT: api/models/{id}
-        [Route("api/models/{id}"), ResponseType(typeof(void)), ProcessAnalyzerAuthorize, HttpPut]
-        public IHttpActionResult UpdateModel(long id, Models.Model model, bool? moveLinkedDataTables = true)
+        [Route("api/models/{id}"), ProducesResponseType(typeof(void), StatusCodes.Status200OK), ProcessAnalyzerAuthorize, HttpPut]
+        public IActionResult UpdateModel(long id, [FromBody] Models.Model model, bool? moveLinkedDataTables = true)
         {
             return Utils.ProcessCoreInterfaceCall((p) =>
             {
@@ -96,18 +97,18 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 }
 
                 // A null flag is treated as true, which moves the linked data tables by default.
-                IHttpActionResult result = Update(User, dbModel, _db, Forbidden, NotFound, !moveLinkedDataTables.HasValue || moveLinkedDataTables.Value);
+                IActionResult result = Update(User, dbModel, _db, Forbidden, NotFound, !moveLinkedDataTables.HasValue || moveLinkedDataTables.Value);
                 if (result != null) return result;
 
-                return StatusCode(System.Net.HttpStatusCode.NoContent);
+                return StatusCode((int)System.Net.HttpStatusCode.NoContent);
             }, Request, model.CopyTo("model", id.CopyTo("id", new Dictionary<string, string>(), false), false), null, "ModelsController.UpdateModel", false);
         }
 
         // DELETE: api/models/{id}
-        [Route("api/models/{id}"), ResponseType(typeof(void)), ProcessAnalyzerAuthorize, HttpDelete]
-        public IHttpActionResult DeleteModel(long id, bool? deletePermanently = false)
+        [Route("api/models/{id}"), ProducesResponseType(typeof(void), StatusCodes.Status200OK), ProcessAnalyzerAuthorize, HttpDelete]
+        public IActionResult DeleteModel(long id, bool? deletePermanently = false)
         {
-            return Utils.ProcessCoreInterfaceCall<IHttpActionResult>((p) =>
+            return Utils.ProcessCoreInterfaceCall<IActionResult>((p) =>
             {
                 var model = _db.Models.Find(id);
                 if (model == null || !model.IsActive())
@@ -130,13 +131,13 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 var modelId = new ModelViewId(model.ProjectId, id, null);
                 Utils.Core.DeleteModel(modelId, parameters);
-                return StatusCode(System.Net.HttpStatusCode.NoContent);
+                return StatusCode((int)System.Net.HttpStatusCode.NoContent);
             }, Request, id.CopyTo("id", new Dictionary<string, string>(), false), null, "ModelsController.Delete", false);
         }
 
         // GET: api/models/export/{id}
         [Route("api/models/export/{id}"), ProcessAnalyzerAuthorize, HttpGet]
-        public IHttpActionResult ExportModel(long id)
+        public IActionResult ExportModel(long id)
         {
             var model = _db.Models.Find(id);
             if (model == null || !model.IsActive())
@@ -153,10 +154,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             // The stream is rewound after export so that the result is read from the start.
             stream.Position = 0;
 
-            return new FileResult(stream, filename);
+            return File(stream, "application/octet-stream", filename);
         }
 
-        internal static IHttpActionResult Create(IPrincipal user, Entities.DbModel model, Entities.UiContext db)
+        internal static IActionResult Create(IPrincipal user, Entities.DbModel model, Entities.PaContext db)
         {
             model.CreatedDate = model.LastModifiedDate = DateTime.Now;
             model.CreatorId = model.LastModifierId = Utils.GetUserId(user);
@@ -164,7 +165,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             return null;
         }
 
-        internal static IHttpActionResult Update(IPrincipal user, Entities.DbModel model, Entities.UiContext db, Func<string, IHttpActionResult> forbidden, Func<IHttpActionResult> notFound, bool moveLinkedDataTables = true)
+        internal static IActionResult Update(IPrincipal user, Entities.DbModel model, Entities.PaContext db, Func<string, IActionResult> forbidden, Func<IActionResult> notFound, bool moveLinkedDataTables = true)
         {
             // Permissions are checked against the stored model, not the request body, so a client
             // cannot supply a different project to pass the check.

@@ -1,10 +1,10 @@
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
+using Selvano.ProcessAnalyzer.Service.Auth;
 using Selvano.Utils;
 using System.Collections.Generic;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
     /// <summary>
     /// This controller is responible for operation operations
@@ -15,10 +15,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// Terminate operations
         /// </summary>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(void))]
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
         [HttpPut]
         [Route("api/operations/terminate")]
-        public IHttpActionResult TerminateOperations(ICollection<long> operationIds)
+        public IActionResult TerminateOperations([FromBody] ICollection<long> operationIds)
         {
             return Utils.ProcessCoreInterfaceCall(p =>
             {
@@ -29,7 +29,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 Utils.Core.OperationManager.CancelOperation(null, operationIds);
 
-                return StatusCode(System.Net.HttpStatusCode.NoContent);
+                return StatusCode((int)System.Net.HttpStatusCode.NoContent);
             }, Request, operationIds.CopyTo("operationIds"), methodName: "OperationsController.TerminateOperations");
         }
     }

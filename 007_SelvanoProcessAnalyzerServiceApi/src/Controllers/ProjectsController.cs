@@ -1,17 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
-using Selvano.ProcessAnalyzer.Service.Api.Models;
+using Selvano.ProcessAnalyzer.Service.Auth;
+using Selvano.ProcessAnalyzer.Service.Models;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
-using Project = Selvano.ProcessAnalyzer.Service.Api.Models.Project;
+using Project = Selvano.ProcessAnalyzer.Service.Models.Project;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
 	/// <summary>
 	/// For projects
@@ -21,7 +22,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// <summary>
 		/// For Entity Framework database access
 		/// </summary>
-		private UiContext db = new UiContext();
+		private PaContext db;
+		public ProjectsController(PaContext db) => this.db = db;
 
 		protected override void Dispose(bool disposing)
 		{
@@ -38,7 +40,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// </summary>
 		/// <returns>All projects that user has access to</returns>
 		[ProcessAnalyzerAuthorize]
-		[HttpGet]
+		[HttpGet("api/projects")]
 		public IList<Models.Project> Get()
 		{
 			return Utils.ProcessCoreInterfaceCall(parameters =>
@@ -65,10 +67,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// </summary>
 		/// <param name="id">Project id</param>
 		/// <returns>Project</returns>
-		[ResponseType(typeof(Project))]
+		[ProducesResponseType(typeof(Project), StatusCodes.Status200OK)]
 		[ProcessAnalyzerAuthorize]
-		[HttpGet]
-		public IHttpActionResult Get(long id)
+		[HttpGet("api/projects/{id}")]
+		public IActionResult Get(long id)
 		{
 			return Utils.ProcessCoreInterfaceCall(parameters =>
 			{
@@ -95,10 +97,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// <param name="id">Project id</param>
 		/// <param name="project">Project</param>
 		/// <param name="projectId">Parent project id (optional, but if it is not null, then it will be checked for edit rights)</param>
-		[ResponseType(typeof(Project))]
+		[ProducesResponseType(typeof(Project), StatusCodes.Status200OK)]
 		[ProcessAnalyzerAuthorize]
-		[HttpPut]
-		public IHttpActionResult Put(long id, Project project, long? projectId = null)
+		[HttpPut("api/projects/{id}")]
+		public IActionResult Put(long id, [FromBody] Project project, long? projectId = null)
 		{
 			return Utils.ProcessCoreInterfaceCall(parameters =>
 			{
@@ -163,10 +165,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// <param name="project">project</param>
 		/// <param name="projectId">(optional) Project id, the project is created inside project if set. If null, creates root project.</param>
 		/// <returns>Created project</returns>
-		[ResponseType(typeof(Project))]
+		[ProducesResponseType(typeof(Project), StatusCodes.Status200OK)]
 		[ProcessAnalyzerAuthorize]
-		[HttpPost]
-		public IHttpActionResult Post(Project project, long? projectId = null)
+		[HttpPost("api/projects")]
+		public IActionResult Post([FromBody] Project project, long? projectId = null)
 		{
 			return Utils.ProcessCoreInterfaceCall(parameters =>
 			{
@@ -203,10 +205,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 		/// </summary>
 		/// <param name="id">Project id</param>
 		/// <returns>Deleted project</returns>
-		[ResponseType(typeof(Project))]
+		[ProducesResponseType(typeof(Project), StatusCodes.Status200OK)]
 		[ProcessAnalyzerAuthorize]
-		[HttpDelete]
-		public IHttpActionResult Delete(long id)
+		[HttpDelete("api/projects/{id}")]
+		public IActionResult Delete(long id)
 		{
 			return Utils.ProcessCoreInterfaceCall(parameters =>
 			{
@@ -258,7 +260,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 			if (projectIdsWithPermissions == null) {
 				// The ids cover the given projects plus all their descendants, so the single
 				// lookup already answers for every child the recursion will reach.
-				allProjectIds = allProjectIds ?? projects.SelectMany(dbProject => dbProject.GetAllChildProjectIds()).ToList();
+				allProjectIds = allProjectIds ?? projects.SelectMany(dbProject => dbProject.GetAllChildProjectIds(Utils.Core)).ToList();
 				allProjectIds.AddRange(projects.Select(item => item.Id));
 				projectIdsWithPermissions = new HashSet<long>(Utils.GetAccessibleObjects(User, allProjectIds, allProjectIds.Cast<long?>().ToList(), permissionTypes));
 			}

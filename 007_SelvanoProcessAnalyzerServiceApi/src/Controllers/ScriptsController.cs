@@ -1,13 +1,13 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
+using Selvano.ProcessAnalyzer.Service.Auth;
 using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
     /// <summary>
     /// This controller is responsible for script operations
@@ -19,12 +19,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <returns>Script id</returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(long?))]
+        [ProducesResponseType(typeof(long?), StatusCodes.Status200OK)]
         [HttpPost]
         [Route("api/scripts")]
-        public IHttpActionResult CreateScript(Models.Script script)
+        public IActionResult CreateScript([FromBody] Models.Script script)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = CheckAdministrateScriptsPermission(this.User, m => Forbidden(m))) != null)
                 return result;
 
@@ -44,9 +44,9 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         [ProcessAnalyzerAuthorize]
         [HttpPut]
         [Route("api/scripts")]
-        public IHttpActionResult UpdateScript(Models.Script script)
+        public IActionResult UpdateScript([FromBody] Models.Script script)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = CheckAdministrateScriptsPermission(this.User, m => Forbidden(m))) != null)
                 return result;
 
@@ -60,7 +60,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 Utils.Core.ScriptManager.SetScript(scriptEntity);
 
-                return StatusCode(System.Net.HttpStatusCode.NoContent);
+                return StatusCode((int)System.Net.HttpStatusCode.NoContent);
             }, Request, script.CopyTo("script"), methodName: "api/scripts:UpdateScript");
         }
 
@@ -70,9 +70,9 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         [ProcessAnalyzerAuthorize]
         [HttpDelete]
         [Route("api/scripts/{id}")]
-        public IHttpActionResult DeleteScript(long id)
+        public IActionResult DeleteScript(long id)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = CheckAdministrateScriptsPermission(this.User, m => Forbidden(m))) != null)
                 return result;
 
@@ -84,7 +84,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 Utils.Core.ScriptManager.DeleteScripts(new long[] { id });
 
-                return StatusCode(System.Net.HttpStatusCode.NoContent);
+                return StatusCode((int)System.Net.HttpStatusCode.NoContent);
             }, Request, id.CopyTo("scriptId"), methodName: "api/scripts/{id}:DeleteScript");
         }
 
@@ -93,12 +93,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <returns>Script run result.</returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(Common.CoreObject.Script.ScriptResult))]
+        [ProducesResponseType(typeof(Common.CoreObject.Script.ScriptResult), StatusCodes.Status200OK)]
         [HttpPost]
         [Route("api/scripts/runsync/{id}")]
-        public IHttpActionResult RunScriptSynchronously(long id, IList<Common.CoreObject.Script.ScriptParameter> parameters)
+        public IActionResult RunScriptSynchronously(long id, [FromBody] IList<Common.CoreObject.Script.ScriptParameter> parameters)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = Validate(id, this.User, this.ModelState, p => BadRequest(p), m => Forbidden(m), () => NotFound())) != null)
                 return result;
 
@@ -169,12 +169,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <returns>Operation id.</returns>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(long?))]
+        [ProducesResponseType(typeof(long?), StatusCodes.Status200OK)]
         [HttpPost]
         [Route("api/scripts/run/{id}")]
-        public IHttpActionResult RunScript(long id)
+        public IActionResult RunScript(long id)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = Validate(id, this.User, this.ModelState, p => BadRequest(p), m => Forbidden(m), () => NotFound())) != null)
                 return result;
 
@@ -207,12 +207,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <param name="id">Script id</param>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(long?))]
+        [ProducesResponseType(typeof(long?), StatusCodes.Status200OK)]
         [HttpPost]
         [Route("api/scripts/end/{id}")]
-        public IHttpActionResult EndScript(long id)
+        public IActionResult EndScript(long id)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = Validate(id, this.User, this.ModelState, p => BadRequest(p), m => Forbidden(m), () => NotFound())) != null)
                 return result;
 
@@ -228,12 +228,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <param name="id">Script id</param>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(Models.ScriptRunLog))]
+        [ProducesResponseType(typeof(Models.ScriptRunLog), StatusCodes.Status200OK)]
         [HttpGet]
         [Route("api/scripts/runlog/current/{id}")]
-        public IHttpActionResult GetCurrentScriptRunLog(long id, int? startFromPosition = null)
+        public IActionResult GetCurrentScriptRunLog(long id, int? startFromPosition = null)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = Validate(id, this.User, this.ModelState, p => BadRequest(p), m => Forbidden(m), () => NotFound())) != null)
                 return result;
 
@@ -252,12 +252,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// </summary>
         /// <param name="id">Script id</param>
         [ProcessAnalyzerAuthorize]
-        [ResponseType(typeof(Models.ScriptRunLog))]
+        [ProducesResponseType(typeof(Models.ScriptRunLog), StatusCodes.Status200OK)]
         [HttpGet]
         [Route("api/scripts/runlog/last/{id}")]
-        public IHttpActionResult GetLastScriptRunLog(long id)
+        public IActionResult GetLastScriptRunLog(long id)
         {
-            IHttpActionResult result;
+            IActionResult result;
             if ((result = Validate(id, this.User, this.ModelState, p => BadRequest(p), m => Forbidden(m), () => NotFound())) != null)
                 return result;
 
@@ -272,15 +272,15 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
 
-        private static IHttpActionResult Validate(long id, System.Security.Principal.IPrincipal user, System.Web.Http.ModelBinding.ModelStateDictionary modelState,
-            Func<System.Web.Http.ModelBinding.ModelStateDictionary, IHttpActionResult> badRequest,
-            Func<string, IHttpActionResult> forbidden,
-            Func<IHttpActionResult> notFound)
+        private static IActionResult Validate(long id, System.Security.Principal.IPrincipal user, Microsoft.AspNetCore.Mvc.ModelBinding.ModelStateDictionary modelState,
+            Func<Microsoft.AspNetCore.Mvc.ModelBinding.ModelStateDictionary, IActionResult> badRequest,
+            Func<string, IActionResult> forbidden,
+            Func<IActionResult> notFound)
         {
             if (!modelState.IsValid)
                 return badRequest(modelState);
 
-            IHttpActionResult permissionResult = CheckAdministrateScriptsPermission(user, forbidden);
+            IActionResult permissionResult = CheckAdministrateScriptsPermission(user, forbidden);
             if (permissionResult != null)
                 return permissionResult;
 
@@ -291,7 +291,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             return null;
         }
 
-        private static IHttpActionResult CheckAdministrateScriptsPermission(System.Security.Principal.IPrincipal user, Func<string, IHttpActionResult> forbidden)
+        private static IActionResult CheckAdministrateScriptsPermission(System.Security.Principal.IPrincipal user, Func<string, IActionResult> forbidden)
         {
             if (!Utils.HasGlobalPermission(user, PermissionType.AdministrateScripts))
                 return forbidden($"You don't have global permissions {string.Join(", ", PermissionType.AdministrateScripts)} (user id: {Utils.GetUserId(user)}).");
@@ -302,7 +302,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
         private static Common.CoreObject.Script CreateScriptEntity(Models.Script script, bool isNew = false)
         {
-            return new Common.CoreObject.Script(null)
+            return new Common.CoreObject.Script((string)null)
             {
                 Id = isNew ? default(long?) : script.Id,
                 ProjectId = script.ProjectId,

@@ -1,27 +1,29 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Net;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using System.Web.Http;
-using System.Web.Http.Description;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Service.Api.Auth;
-using Selvano.ProcessAnalyzer.Service.Api.Models;
+using Selvano.ProcessAnalyzer.Service.Auth;
+using Selvano.ProcessAnalyzer.Service.Models;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 
-namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
+namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
-    using Calc;
+    using Selvano.Utils.Calc;
     using Common;
     using System.Globalization;
     using System.Security.Principal;
 
     public class UiElementsController : BaseController
     {
-        private readonly UiContext db = new UiContext();
+        private readonly PaContext db;
+        public UiElementsController(PaContext db) => this.db = db;
 
         protected override void Dispose(bool disposing)
         {
@@ -32,7 +34,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             base.Dispose(disposing);
         }
 
-        [ResponseType(typeof(ProjectContents))]
+        [ProducesResponseType(typeof(ProjectContents), StatusCodes.Status200OK)]
         [Route("api/uielements/projectcontents/{projectId}")]
         [ProcessAnalyzerAuthorize]
         [HttpGet]
@@ -50,8 +52,8 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             // Null and 0 both select elements with no project. Rows are loaded with ToList first
             // because the UiElement constructor and the sort run in memory.
             var allElements = (projectId.HasValue && projectId.Value != 0
-                    ? db.Elements.Where(dbElement => dbElement.ProjectId == projectId.Value)
-                    : db.Elements.Where(dbElement => dbElement.ProjectId == null)).ToList()
+                    ? db.Dashboards.Where(dbElement => dbElement.ProjectId == projectId.Value)
+                    : db.Dashboards.Where(dbElement => dbElement.ProjectId == null)).ToList()
                 .Select(dbElement => new UiElement(dbElement))
                 .OrderBy(item => item.Type)
                 .ThenBy(item => item.Identifier)
@@ -62,10 +64,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
         [ProcessAnalyzerAuthorize]
-        [HttpGet]
-        public IList<UiElement> Get(long? projectId = null, string identifier = null, UiElementType? type = null, bool includeContents = true)
+        [HttpGet("api/uielements")]
+        public IList<UiElement> Get(long? projectId = null, string identifier = null, WorkspaceElementType? type = null, bool includeContents = true)
         {
-            IEnumerable<DbUiElement> dbElements;
+            IEnumerable<DbDashboard> dbElements;
             if (!string.IsNullOrEmpty(identifier))
                 dbElements = db.GetElementsBehindIdentifierPath(projectId, identifier, projectId == 0);
             else
@@ -73,9 +75,9 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 // A null projectId means every project, while 0 means only elements with no
                 // project. The two must not be merged here, unlike in ProjectContents.
                 var _elements =
-                    projectId == null ? db.Elements :
-                    projectId == 0 ? db.Elements.Where(dbElement => dbElement.ProjectId == null) :
-                    db.Elements.Where(dbElement => dbElement.ProjectId == projectId.Value);
+                    projectId == null ? db.Dashboards :
+                    projectId == 0 ? db.Dashboards.Where(dbElement => dbElement.ProjectId == null) :
+                    db.Dashboards.Where(dbElement => dbElement.ProjectId == projectId.Value);
                 dbElements = _elements;
             }
             if (type != null)
@@ -103,12 +105,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             return ret;
         }
 
-        [ResponseType(typeof(UiElement))]
+        [ProducesResponseType(typeof(UiElement), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
-        [HttpGet]
-        public IHttpActionResult Get(long id)
+        [HttpGet("api/uielements/{id}")]
+        public IActionResult Get(long id)
         {
-            var dbElement = db.Elements.Find(id);
+            var dbElement = db.Dashboards.Find(id);
             if (dbElement == null)
             {
                 return NotFound();
@@ -120,12 +122,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             return Ok(new UiElement(dbElement));
         }
 
-        [ResponseType(typeof(void))]
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
-        [HttpPut]
-        public async Task<IHttpActionResult> Put(long id, UiElement element)
+        [HttpPut("api/uielements/{id}")]
+        public async Task<IActionResult> Put(long id, [FromBody] UiElement element)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 if (!ModelState.IsValid)
                 {
@@ -145,16 +147,16 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                     return result;
 
                 await db.SaveChangesAsync();
-                return StatusCode(HttpStatusCode.NoContent);
+                return StatusCode((int)HttpStatusCode.NoContent);
             }, Request, User, element.CopyTo("element", id.CopyTo("id", new Dictionary<string, string>(), false), false), null, true, "UiElementsController.Put");
         }
 
-        [ResponseType(typeof(UiElement))]
+        [ProducesResponseType(typeof(UiElement), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
-        [HttpPost]
-        public async Task<IHttpActionResult> Post(UiElement element, long? projectId = null)
+        [HttpPost("api/uielements")]
+        public async Task<IActionResult> Post([FromBody] UiElement element, long? projectId = null)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 if (!ModelState.IsValid)
                 {
@@ -179,19 +181,19 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             }, Request, User, element.CopyTo("element", projectId.CopyTo("projectId", new Dictionary<string, string>(), false), false), null, true, "UiElementsController.Post");
         }
 
-        [ResponseType(typeof(UiElement))]
+        [ProducesResponseType(typeof(UiElement), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
-        [HttpDelete]
-        public async Task<IHttpActionResult> Delete(long id)
+        [HttpDelete("api/uielements/{id}")]
+        public async Task<IActionResult> Delete(long id)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 if (!ModelState.IsValid)
                 {
                     return BadRequest(ModelState);
                 }
 
-                var dbElement = db.Elements.Find(id);
+                var dbElement = db.Dashboards.Find(id);
                 if (dbElement == null)
                 {
                     return NotFound();
@@ -200,7 +202,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 if (!dbElement.IsAccessible(User, Constants.PermissionsRequiredForUiElementModification))
                     return Unauthorized();
 
-                db.Elements.Remove(dbElement);
+                db.Dashboards.Remove(dbElement);
 
                 await db.SaveChangesAsync();
 
@@ -209,12 +211,12 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         }
 
 
-        [ResponseType(typeof(void))]
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
-        [HttpDelete]
-        public IHttpActionResult Delete(ICollection<TypedId> idContainers)
+        [HttpDelete("api/uielements")]
+        public IActionResult Delete([FromBody] ICollection<TypedId> idContainers)
         {
-            return Utils.ProcessCoreInterfaceCall<IHttpActionResult>(p =>
+            return Utils.ProcessCoreInterfaceCall<IActionResult>(p =>
             {
                 if (!ModelState.IsValid)
                 {
@@ -231,7 +233,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 TypedId.SplitList(idContainers, out var projectIds, out var uiElementIds);
 
                 // Check that we have all the given objects, and that user has permission to remove it
-                DbUiElement[] dbElements = null;
+                DbDashboard[] dbElements = null;
                 if (projectIds.Any())
                 {
                     var dbProjects = db.FindAll<DbProject>(projectIds.ToArray());
@@ -249,7 +251,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 if (uiElementIds.Any())
                 {
-                    dbElements = db.FindAll<DbUiElement>(uiElementIds.ToArray());
+                    dbElements = db.FindAll<DbDashboard>(uiElementIds.ToArray());
                     if (dbElements == null || dbElements.Length != uiElementIds.Count)
                         return NotFound();
 
@@ -274,23 +276,23 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                     // non-empty.
                     dbElements.Each(dbElement =>
                     {
-                        db.Elements.Remove(dbElement);
+                        db.Dashboards.Remove(dbElement);
                     });
                     db.SaveChanges();
                 }
 
-                return StatusCode(HttpStatusCode.NoContent);
+                return StatusCode((int)HttpStatusCode.NoContent);
             }, Request, User, idContainers.CopyTo("idContainers", new Dictionary<string, string>(), false), null, true, "UiElementsController.Delete");
         }
 
 
-        [ResponseType(typeof(string))]
+        [ProducesResponseType(typeof(string), StatusCodes.Status200OK)]
         [Route("api/uielements/identifierpath/{id}")]
         [ProcessAnalyzerAuthorize]
         [HttpGet]
-        public IHttpActionResult IdentifierPath(long id, long? projectId = null)
+        public IActionResult IdentifierPath(long id, long? projectId = null)
         {
-            var dbElement = db.Elements.Find(id);
+            var dbElement = db.Dashboards.Find(id);
             if (dbElement == null)
             {
                 return NotFound();
@@ -314,7 +316,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// Only adds the element to the context; the caller must call SaveChanges. A null return
         /// means success.
         /// </summary>
-        internal static IHttpActionResult CreateElement(IPrincipal user, DbUiElement dbElement, UiContext db, long? projectId)
+        internal static IActionResult CreateElement(IPrincipal user, DbDashboard dbElement, PaContext db, long? projectId)
         {
             // Creation and modification stamps share one local-time value and one user, so a new
             // element shows no later edit.
@@ -322,7 +324,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             dbElement.CreatedBy = dbElement.LastModifiedBy = user.GetUserId();
             dbElement.ProjectId = projectId == 0 ? null : projectId;
 
-            db.Elements.Add(dbElement);
+            db.Dashboards.Add(dbElement);
 
             return null;
         }
@@ -331,9 +333,9 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
         /// Returns an error result from the given factories, or null after staging the merge; the
         /// caller saves.
         /// </summary>
-        internal static IHttpActionResult UpdateElement(IPrincipal user, DbUiElement dbElement, UiContext db, Func<IHttpActionResult> unauthorized, Func<IHttpActionResult> notFound, Func<IHttpActionResult> badRequest)
+        internal static IActionResult UpdateElement(IPrincipal user, DbDashboard dbElement, PaContext db, Func<IActionResult> unauthorized, Func<IActionResult> notFound, Func<IActionResult> badRequest)
         {
-            var oldElement = db.Elements.Find(dbElement.Id);
+            var oldElement = db.Dashboards.Find(dbElement.Id);
             if (oldElement == null)
             {
                 return notFound.Invoke();
@@ -359,13 +361,13 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
             return null;
         }
 
-        [ResponseType(typeof(void))]
+        [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
         [ProcessAnalyzerAuthorize]
         [Route("api/uielements/setproject/{projectId}")]
         [HttpPost]
-        public async Task<IHttpActionResult> SetProject(long? projectId, ICollection<TypedId> idContainers)
+        public async Task<IActionResult> SetProject(long? projectId, [FromBody] ICollection<TypedId> idContainers)
         {
-            return await Utils.ProcessCoreInterfaceCallAsync<IHttpActionResult>(async p =>
+            return await Utils.ProcessCoreInterfaceCallAsync<IActionResult>(async p =>
             {
                 if (!ModelState.IsValid)
                 {
@@ -431,7 +433,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 if (uiElementIds.Any())
                 {
-                    var dbElements = await db.FindAllAsync<DbUiElement>(uiElementIds);
+                    var dbElements = await db.FindAllAsync<DbDashboard>(uiElementIds);
 
                     if (dbElements == null || dbElements.Length != uiElementIds.Count)
                         return NotFound();
@@ -449,7 +451,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
 
                 await db.SaveChangesAsync();
 
-                return StatusCode(HttpStatusCode.NoContent);
+                return StatusCode((int)HttpStatusCode.NoContent);
             }, Request, User, projectId.CopyTo("projectId", idContainers.CopyTo("idContainers", new Dictionary<string, string>(), false), false), null, true, "UiElementsController.SetProject");
         }
     }

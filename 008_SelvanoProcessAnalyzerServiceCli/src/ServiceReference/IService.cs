@@ -673,5 +673,35 @@ namespace Selvano.ProcessAnalyzer.Service.Client.ServiceReference {
         [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.QuotaExceeded), Action="http://www.selvano.com/ns/IService/DeleteDataTablesQuotaExceededFault", Name="QuotaExceeded")]
         [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnauthorizedAccess), Action="http://www.selvano.com/ns/IService/DeleteDataTablesUnauthorizedAccessFault", Name="UnauthorizedAccess")]
         void DeleteDataTables(string sessionId, long[] tableIds, System.Collections.Generic.Dictionary<string, string> parameters);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://www.selvano.com/ns/IService/GetIdeas", ReplyAction="http://www.selvano.com/ns/IService/GetIdeasResponse")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.InvalidSession), Action="http://www.selvano.com/ns/IService/GetIdeasInvalidSessionFault", Name="InvalidSession")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.SessionExpired), Action="http://www.selvano.com/ns/IService/GetIdeasSessionExpiredFault", Name="SessionExpired")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.OperationAborted), Action="http://www.selvano.com/ns/IService/GetIdeasOperationAbortedFault", Name="OperationAborted")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnauthorizedAccess), Action="http://www.selvano.com/ns/IService/GetIdeasUnauthorizedAccessFault", Name="UnauthorizedAccess")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnsupportedOperation), Action="http://www.selvano.com/ns/IService/GetIdeasUnsupportedOperationFault", Name="UnsupportedOperation")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.TimeOutException), Action="http://www.selvano.com/ns/IService/GetIdeasTimeOutExceptionFault", Name="TimeOutException")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.IncompatibleClientVersion), Action="http://www.selvano.com/ns/IService/GetIdeasIncompatibleClientVersionFault", Name="IncompatibleClientVersion")]
+        Idea[] GetIdeas(string sessionId, long[] ideaIds, System.Collections.Generic.Dictionary<string, string> parameters);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://www.selvano.com/ns/IService/SetIdea", ReplyAction="http://www.selvano.com/ns/IService/SetIdeaResponse")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.InvalidSession), Action="http://www.selvano.com/ns/IService/SetIdeaInvalidSessionFault", Name="InvalidSession")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.SessionExpired), Action="http://www.selvano.com/ns/IService/SetIdeaSessionExpiredFault", Name="SessionExpired")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.OperationAborted), Action="http://www.selvano.com/ns/IService/SetIdeaOperationAbortedFault", Name="OperationAborted")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnauthorizedAccess), Action="http://www.selvano.com/ns/IService/SetIdeaUnauthorizedAccessFault", Name="UnauthorizedAccess")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnsupportedOperation), Action="http://www.selvano.com/ns/IService/SetIdeaUnsupportedOperationFault", Name="UnsupportedOperation")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.TimeOutException), Action="http://www.selvano.com/ns/IService/SetIdeaTimeOutExceptionFault", Name="TimeOutException")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.IncompatibleClientVersion), Action="http://www.selvano.com/ns/IService/SetIdeaIncompatibleClientVersionFault", Name="IncompatibleClientVersion")]
+        long SetIdea(string sessionId, Idea idea, System.Collections.Generic.Dictionary<string, string> parameters);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://www.selvano.com/ns/IService/DeleteIdeas", ReplyAction="http://www.selvano.com/ns/IService/DeleteIdeasResponse")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.InvalidSession), Action="http://www.selvano.com/ns/IService/DeleteIdeasInvalidSessionFault", Name="InvalidSession")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.SessionExpired), Action="http://www.selvano.com/ns/IService/DeleteIdeasSessionExpiredFault", Name="SessionExpired")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.OperationAborted), Action="http://www.selvano.com/ns/IService/DeleteIdeasOperationAbortedFault", Name="OperationAborted")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnauthorizedAccess), Action="http://www.selvano.com/ns/IService/DeleteIdeasUnauthorizedAccessFault", Name="UnauthorizedAccess")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.UnsupportedOperation), Action="http://www.selvano.com/ns/IService/DeleteIdeasUnsupportedOperationFault", Name="UnsupportedOperation")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.TimeOutException), Action="http://www.selvano.com/ns/IService/DeleteIdeasTimeOutExceptionFault", Name="TimeOutException")]
+        [System.ServiceModel.FaultContractAttribute(typeof(Selvano.Utils.IncompatibleClientVersion), Action="http://www.selvano.com/ns/IService/DeleteIdeasIncompatibleClientVersionFault", Name="IncompatibleClientVersion")]
+        void DeleteIdeas(string sessionId, long[] ideaIds, System.Collections.Generic.Dictionary<string, string> parameters);
     }
 }

@@ -6,6 +6,9 @@ namespace Selvano.ProcessAnalyzer.Service.Client.ServiceReference {
         public ServiceClient() {
         }
         
+#if NETFRAMEWORK
+        // Endpoint configuration from app.config exists only on .NET Framework; elsewhere the
+        // client is made from a binding and an address (see Connection.GetServiceClient).
         public ServiceClient(string endpointConfigurationName) : 
                 base(endpointConfigurationName) {
         }
@@ -17,6 +20,8 @@ namespace Selvano.ProcessAnalyzer.Service.Client.ServiceReference {
         public ServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
+        
+#endif
         
         public ServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {
@@ -284,6 +289,18 @@ namespace Selvano.ProcessAnalyzer.Service.Client.ServiceReference {
         
         public void DeleteDataTables(string sessionId, long[] tableIds, System.Collections.Generic.Dictionary<string, string> parameters) {
             base.Channel.DeleteDataTables(sessionId, tableIds, parameters);
+        }
+        
+        public Idea[] GetIdeas(string sessionId, long[] ideaIds, System.Collections.Generic.Dictionary<string, string> parameters) {
+            return base.Channel.GetIdeas(sessionId, ideaIds, parameters);
+        }
+        
+        public long SetIdea(string sessionId, Idea idea, System.Collections.Generic.Dictionary<string, string> parameters) {
+            return base.Channel.SetIdea(sessionId, idea, parameters);
+        }
+        
+        public void DeleteIdeas(string sessionId, long[] ideaIds, System.Collections.Generic.Dictionary<string, string> parameters) {
+            base.Channel.DeleteIdeas(sessionId, ideaIds, parameters);
         }
     }
 }

@@ -1,6 +1,6 @@
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Domain.Utils;
-using Selvano.Utils.Calc.Language;
+using Selvano.Utils.Calc.Domain;
+using Selvano.Utils.Calc;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -7,6 +7,12 @@ namespace Selvano.Utils.Calc
 	{
 		Generic,
 		EventLog,
-		Model
+		Model,
+		Normal,
+		AllAttributes,
+		Database,
+		ModelDataSource,
+		Table,
+		Visualization
 	}
 }

@@ -345,8 +345,8 @@ namespace Selvano.Utils.Calc
 
 		public ParseException(Exception exception, int? sourceLine = null, int? sourceColumn = null) : base(exception)
 		{
-			SourceLine = sourceLine;
-			SourceColumn = sourceColumn;
+			SourceLine = sourceLine ?? SourceLine;
+			SourceColumn = sourceColumn ?? SourceColumn;
 			// Set after the base constructor, which may have copied another code from a
 			// CalculationException.
 			ExceptionCode = ExceptionCodes.ParseException;

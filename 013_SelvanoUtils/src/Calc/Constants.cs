@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
 using Selvano.Utils.Calc.Domain.Optimizations;
-using Selvano.Utils.Calc.Parser;
+using Selvano.Utils.Calc.Grammar;
 using Encoding = System.Text.Encoding;
 
 namespace Selvano.Utils.Calc

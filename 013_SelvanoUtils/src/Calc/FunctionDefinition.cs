@@ -6,7 +6,7 @@ using Antlr4.Runtime.Misc;
 using Newtonsoft.Json;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Extensions;
+using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc
 {
@@ -23,11 +23,17 @@ namespace Selvano.Utils.Calc
         [Flags]
         public enum FlagsType : int
         {
+            None                       = 0,
             IsUserSpecific             = 1,
             IsConstantFoldable         = 2,
             IsPotentiallyLongRunning   = 4,
             RequiresFullFunctionality  = 8
         }
+
+        /// <summary>
+        /// Default value of a parameter that has none, which makes the parameter mandatory.
+        /// </summary>
+        public static readonly object NotSet = new object();
 
         public FlagsType Flags;
 
@@ -190,6 +196,28 @@ namespace Selvano.Utils.Calc
                 CanRepeat = canRepeat;
                 ChildDefinitions = childDefinitions;
             }
+
+            /// <summary>
+            /// Typed form used by the built-in function registrations: a parameter is optional only
+            /// when it is given a default value other than <see cref="NotSet"/>.
+            /// </summary>
+            public ParameterDefinition(FunctionArgument additionalAvailableTypes = FunctionArgument.None, object defaultValue = null,
+                StringValueType stringValueType = StringValueType.None, bool isNotNullValueExpression = false, bool isRepeating = false,
+                string name = null, bool isDotNetFormat = false)
+                : this(name, defaultValue == null || ReferenceEquals(defaultValue, NotSet), isRepeating)
+            {
+                AdditionalAvailableTypes = additionalAvailableTypes;
+                DefaultValue = ReferenceEquals(defaultValue, NotSet) ? null : defaultValue;
+                StringValueType = stringValueType;
+                IsNotNullValueExpression = isNotNullValueExpression;
+                IsDotNetFormat = isDotNetFormat;
+            }
+
+            public FunctionArgument AdditionalAvailableTypes;
+            public object DefaultValue;
+            public StringValueType StringValueType;
+            public bool IsNotNullValueExpression;
+            public bool IsDotNetFormat;
         }
 
         public class JsonConverter : Newtonsoft.Json.JsonConverter

@@ -23,7 +23,7 @@ namespace Selvano.Utils.Calc
         public ILookup<string, BuiltInFunction> NameToFunction;
         public ILookup<string, BuiltInProperty> NameToProperty;
 
-        public void RegisterFunctions<TContextType>(IEnumerable<BuiltInFunction> functions)
+        public void RegisterFunctions<TContextType>(params IEnumerable<BuiltInFunction> functions)
         {
             var contextType = typeof(TContextType);
             var contextName = Selvano.Utils.Calc.Functions.FormatContextTypeForCalculationContext(contextType.Name);
@@ -36,7 +36,7 @@ namespace Selvano.Utils.Calc
             }
         }
 
-        public void RegisterProperties<TContextType>(IEnumerable<BuiltInProperty> properties)
+        public void RegisterProperties<TContextType>(params IEnumerable<BuiltInProperty> properties)
         {
             var contextType = typeof(TContextType);
             var contextName = Selvano.Utils.Calc.Functions.FormatContextTypeForCalculationContext(contextType.Name);

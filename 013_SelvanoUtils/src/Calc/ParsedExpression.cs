@@ -2,8 +2,8 @@ using Antlr4.Runtime;
 using System.Linq.Expressions;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Collections;
-using Selvano.Utils.Calc.Parser;
+using Selvano.Utils;
+using Selvano.Utils.Calc.Grammar;
 
 namespace Selvano.Utils.Calc
 {

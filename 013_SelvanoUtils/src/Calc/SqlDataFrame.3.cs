@@ -6,7 +6,7 @@ using Selvano.Utils.Calc.Dialect;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
-namespace Selvano.Utils.Calc
+namespace Selvano.Utils.Calc.Sql
 {
     [DebuggerDisplay("{Dialect}: {TableId}")]
     public partial class SqlDataFrame : IDataFrame, IDisposable
@@ -31,6 +31,11 @@ namespace Selvano.Utils.Calc
                 /// <param name="sqlSelect">select</param>
                 /// <returns>true or false</returns>
                 bool CanBeRemovedByOptimizer(SqlSelect sqlSelect);
+
+                /// <summary>
+                /// Renames the source columns the generated SQL reads.
+                /// </summary>
+                void RenameSourceColumns(IDictionary<ColumnReference, ColumnReference> columnRenames);
             }
         }
 
@@ -63,6 +68,11 @@ namespace Selvano.Utils.Calc
             public SqlSelect.Join.JoinColumn JoinedColumn;
             public bool AssumeJoinColumnValuesAreNotNull;
 
+            /// <summary>
+            /// Join columns are plain columns, so no expression reads columns.
+            /// </summary>
+            public IReadOnlyCollection<ColumnReference> ColumnsUsedByExpression => null;
+
             public JoinedColumns(string sourceColumn, string joinedColumn, bool assumeJoinColumnValuesAreNotNull = false)
             {
                 this.SourceColumn = new SqlSelect.Join.JoinColumn(sourceColumn);
@@ -74,7 +84,7 @@ namespace Selvano.Utils.Calc
             /// Keeps the given JoinColumn instances without copying them, so the caller's objects
             /// are shared.
             /// </summary>
-            internal JoinedColumns(SqlSelect.Join.JoinColumn sourceColumn, SqlSelect.Join.JoinColumn joinedColumn, bool assumeJoinColumnValuesAreNotNull)
+            internal JoinedColumns(SqlSelect.Join.JoinColumn sourceColumn, SqlSelect.Join.JoinColumn joinedColumn, bool assumeJoinColumnValuesAreNotNull = false)
             {
                 this.SourceColumn = sourceColumn;
                 this.JoinedColumn = joinedColumn;
@@ -85,6 +95,11 @@ namespace Selvano.Utils.Calc
             /// Copies both join columns so that changes to the new instance do not reach the
             /// source.
             /// </summary>
+            public JoinedColumns(ColumnReference sourceColumn, ColumnReference joinedColumn, bool assumeJoinColumnValuesAreNotNull)
+                : this(new SqlSelect.Join.JoinColumn(sourceColumn), new SqlSelect.Join.JoinColumn(joinedColumn), assumeJoinColumnValuesAreNotNull)
+            {
+            }
+
             public JoinedColumns(JoinedColumns other)
             {
                 this.SourceColumn = new SqlSelect.Join.JoinColumn(other.SourceColumn);
@@ -92,7 +107,9 @@ namespace Selvano.Utils.Calc
                 this.AssumeJoinColumnValuesAreNotNull = other.AssumeJoinColumnValuesAreNotNull;
             }
 
-            public static JoinedColumns ReadFrom(IDictionary dict, string leftTableName, string rightTableName)
+            /// <remarks>columnNameComparer is taken for callers that pass the dialect's comparer; join
+            /// columns are written with the names as given.</remarks>
+            public static JoinedColumns ReadFrom(IDictionary dict, string leftTableName, string rightTableName, StringComparer columnNameComparer = null)
             {
                 // Both "Left" and "Right" are required. The message lists the keys actually
                 // supplied so a malformed specification can be diagnosed.

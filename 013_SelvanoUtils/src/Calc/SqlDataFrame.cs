@@ -6,11 +6,11 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
-using Selvano.Utils.Data;
+using Selvano.Utils;
 
-namespace Selvano.Utils.Calc
+namespace Selvano.Utils.Calc.Sql
 {
-	using static Calc.SqlDataFrame;
+	using static Calc.Sql.SqlDataFrame;
 
 	public partial class SqlDataFrame : IDataFrame, IDisposable
 	{
@@ -29,7 +29,39 @@ namespace Selvano.Utils.Calc
 				Optimize = optimize; ForColumnsQuery = forColumnsQuery; Deterministic = deterministic;
 				OptimizeRowOrdering = optimizeRowOrdering;
 				Parameters = parameters == null ? new Dictionary<string, string>() : new Dictionary<string, string>(parameters);
+				OptimizationLog = new List<string>();
 			}
+
+			/// <summary>
+			/// What the optimizer did, one line per optimization and step (none for Default).
+			/// </summary>
+			public readonly List<string> OptimizationLog;
+
+			private void Write(string line)
+			{
+				if (OptimizationLog == null) return;
+				lock (OptimizationLog) OptimizationLog.Add(line);
+			}
+
+			/// <summary>
+			/// Names the optimization being tried.
+			/// </summary>
+			public void SetOptimization(string name) => Write("Optimization: " + name);
+
+			/// <summary>
+			/// Records the selects that the current optimization changed.
+			/// </summary>
+			public void AddOptimizedSelect(params SqlSelect[] selects) => Write("  changed: " + string.Join(", ", selects.Select(select => select.Id)));
+
+			public void PerformOptimizationStep(string stepName, SqlSelect root)
+			{
+				Write("Step: " + stepName + " (" + root.Id + ")");
+				Activity.Current?.AddEvent(new ActivityEvent("SqlSelect optimization: " + stepName));
+			}
+
+			public void OnOptimizationCompleted(SqlSelect root) => Write("Completed: " + root.Id);
+
+			public void HandleException(Exception exception) => Write("Failed: " + exception.Message);
 		}
 
 		[DebuggerDisplay("{Id}: {SqlString}")]
@@ -39,51 +71,10 @@ namespace Selvano.Utils.Calc
 			private string? _fromTable;
 			private SqlSelect? _fromSelect;
 
-			public SqlSelect()
-			{
-				Id = Functions.GetVariableName("df");
-			}
-
-			public SqlSelect(string tableName, bool addAllColumns = true)
-			{
-				Id = Functions.GetVariableName("df");
-				_fromTable = tableName;
-				if (addAllColumns) ColumnContainer.Add(new Column("*"));
-			}
-
-			public SqlSelect(SqlSelect fromSelect, bool addAllColumns = true)
-			{
-				Id = Functions.GetVariableName("df");
-				_fromSelect = fromSelect;
-				if (addAllColumns) ColumnContainer.Add(new Column("*"));
-			}
-
-			/// <summary>
-			/// Each input frame is copied through CreateChild so linking it into this union does
-			/// not touch the caller's frames. Output columns take their names from the first frame
-			/// only, so the inputs are assumed to share that column layout; an empty list throws on
-			/// index 0.
-			/// </summary>
-			public SqlSelect(IList<SqlDataFrame> dataFramesToCreateUnionFor)
-			{
-				Id = Functions.GetVariableName("df");
-				var copyDataFrames = dataFramesToCreateUnionFor.Select(df => df.CreateChild(true)).ToList();
-				copyDataFrames[0]._current.Columns.Each(column => ColumnContainer.Add(new Column(column.Name, null, null, Id, null)));
-				copyDataFrames.Each(sdf =>
-				{
-					var precedent = sdf._current;
-					AddPrecedent(precedent);
-					_unionOf.Add(precedent);
-					precedent._isInUnionOf = this;
-				});
-			}
-
 			public Pivot? PivotExpression;
 			public long? MaxNumberOfRows, SkipNumberOfRows, SampleSize;
 			public bool IsDistinct, IsEmptyDataFrame;
 			public string From => _fromSelect?.Id ?? _fromTable!;
-			private List<SqlSelect> _dependents = new List<SqlSelect>();
-			private List<SqlSelect> _unionOf = new List<SqlSelect>();
 			private SqlSelect? _isInUnionOf;
 			public SqlSelect? ReplacedBy;
 			internal SqlDataFrame? ParentDataFrame;
@@ -92,15 +83,16 @@ namespace Selvano.Utils.Calc
 			/// Returns true only when rows are provably unique over the given column set; any doubt
 			/// answers false. Union, pivot, unpivot or a row-adding join disqualify at once.
 			/// </summary>
-			private bool HasDistinctRowsForColumns(HashSet<string> columns, StringComparer columnNameComparer)
+			private bool HasDistinctRowsForColumns(HashSet<string> columns, StringComparer columnNameComparer = null)
 			{
+				columnNameComparer ??= ColumnNameComparer;
 				if (MayAddNewRows) return false;
 
 				// Grouped output is unique per group key, so the set qualifies when it contains
 				// every group column, even if it has extra columns.
 				if (GroupBys.Count > 0)
 				{
-					return GroupBys.All(group => columns.Contains(group.ColumnName));
+					return GroupBys.All(group => columns.Contains(group.ColumnReference?.ColumnName));
 				}
 
 				var primaryKey = ParentDataFrame?.PrimaryKey;
@@ -157,14 +149,6 @@ namespace Selvano.Utils.Calc
 			}
 
 			public ReadOnlyCollection<Column> Columns => ColumnContainer.Contents;
-			public ColumnCollection ColumnContainer = new ColumnCollection();
-
-			public List<ColumnValueFilter> ColumnFilters = new List<ColumnValueFilter>();
-			public List<RowFilterExpression> RowFilters = new List<RowFilterExpression>();
-			public List<Join> Joins = new List<Join>();
-			public List<UnPivot> UnPivots = new List<UnPivot>();
-			public List<OrderByColumn> OrderBy = new List<OrderByColumn>();
-			public List<GroupBy> GroupBys = new List<GroupBy>();
 			/// <summary>
 			/// Rebuilt on every read, so callers get a fresh list that includes the from select,
 			/// joined selects and union members, each once.
@@ -213,19 +197,6 @@ namespace Selvano.Utils.Calc
 			/// </summary>
 			public bool IsFilterable => !CreatesNewColumns && DoesNotChangeExistingColumns && Columns.All(col => col.IsSelectAll);
 
-			public bool HasSelectAllColumn => Columns.Any(col => col.IsSelectAll);
-
-			private bool IsUnionOfSelects => _unionOf.Count > 0;
-
-			private bool MayAddNewRows => IsUnionOfSelects || Joins.Any(join => join.MayAddNewRows) || UnPivots.Count > 0 || PivotExpression != null;
-
-			public bool CreatesNewColumns => (IsUnionOfSelects || PivotExpression != null || UnPivots.Count > 0 || Joins.Count > 0 || Columns.Any(col => col.Name != null && col.Name != col.SourceColumnName));
-
-			public bool GroupByAll => GroupBys.Count == 1 && GroupBys.First().GroupByAll;
-
-			private string SqlString => ToSqlString(SqlServerDialect.Instance, SqlGenerationContext.Default);
-
-			public bool HasCustomGenerator => CustomGenerator != null;
 			public ISqlGenerator? CustomGenerator;
 
 			/// <summary>
@@ -243,93 +214,6 @@ namespace Selvano.Utils.Calc
 				});
 			}
 
-			/// <summary>
-			/// Evaluation order puts the final select last; every earlier step becomes a named CTE,
-			/// so a single step yields an empty CTE part.
-			/// </summary>
-			public SqlScriptTemplate GenerateScriptTemplate(SqlDialect sqlDialect, SqlGenerationContext context)
-			{
-				// Works on a clone so ordering and optimising never change this select graph.
-				var rows = Clone(false).PrepareEvaluationOrder(sqlDialect, context);
-				var cteScript =
-					rows.Count <= 1 ? "" :
-					"\r\nwith " + string.Join(",", rows.Take(rows.Count - 1).Select(cte => sqlDialect.EncodeTableName(cte.Id) + " as \r\n(" + cte.ToSqlString(sqlDialect, context) + "\r\n)\r\n"));
-
-				var mainScript = rows.Last().ToSqlString(sqlDialect, context);
-
-				return new SqlScriptTemplate(cteScript, mainScript);
-			}
-
-			private string ToSqlString(SqlDialect sqlDialect, SqlGenerationContext context)
-			{
-				sqlDialect ??= SqlServerDialect.Instance;
-                // A custom generator overrides everything below unless it reports that the
-                // optimiser may drop it.
-                if (HasCustomGenerator && !CustomGenerator!.CanBeRemovedByOptimizer(this))
-                {
-                    return CustomGenerator!.GenerateSql(sqlDialect, context, this);
-                }
-
-                string columns;
-				if (IsUnionOfSelects)
-				{
-					columns = string.Join(",", Columns.Select(item => item.ToString(sqlDialect)));
-					return
-						$"\r\nselect {columns} from (\r\n" +
-						string.Join("\r\nunion all\r\n", _unionOf.Select(sdf => $"(\r\n-- {sdf.Id}\r\n{sdf.ToSqlString(sqlDialect, context)}\r\n)")) +
-						$"\r\n) as {sqlDialect.EncodeTableName(Id)}";
-				}
-
-				var from = _fromSelect == null ? _fromTable ?? "<undefined>" : sqlDialect.EncodeTableName(_fromSelect.Id);
-				// Sampling returns the dialect's sampling query on its own, so columns, filters,
-				// grouping and limits of this select are not part of it.
-				if (SampleSize != null)
-				{
-					return sqlDialect.GetSamplingQuery(from, SampleSize.Value);
-				}
-
-				// A group-by-all select emits no group by clause.
-				var groupBy = GroupBys.Any() && !GroupByAll ? "\r\ngroup by " + string.Join(",", GroupBys.Select(item => item.ToString(sqlDialect))) : "";
-				// Columns queries skip ordering because they only need the result shape.
-				var orderBy = context.ForColumnsQuery || OrderBy.Count == 0 ? "" : "\r\n" + sqlDialect.OrderBy(OrderBy, context.OptimizeRowOrdering);
-				// Note: TOP + ORDERBY causes unordered query which doesn't return rows in the correct order
-				// ORDER BY + OFFSET is not allowed
-				// ORDER BY with TOP requires inner query like select a, b, c from (select top (xxx) a, b, c from table order by ...)
-				// Note: We may specify inner limit whereas the user asks for larget limit -> can't set query limit to maybeSmallerLimit
-				// See few lines below
-
-				string where = "";
-				if (ColumnFilters.Any() || RowFilters.Any())
-				{
-					var columnFilters = ColumnFilters.Any() ? string.Join(" and ", ColumnFilters.Select(item => item.ToString(sqlDialect))) : "";
-					var rowFilters = RowFilters.Any() ? string.Join(" and ", RowFilters.Select(item => item.ToString())) : "";
-					where = columnFilters.Length > 0 || rowFilters.Length > 0 ?
-						"\r\nwhere " + columnFilters + (columnFilters.Length > 0 && rowFilters.Length > 0 ? " and " : "") + rowFilters : "";
-				}
-
-				// An empty frame replaces any filters with a predicate that is always false, and
-				// further down the from clause is also dropped, so only the column list is
-				// returned.
-				if (IsEmptyDataFrame) where = "\r\nwhere 0 = 1";
-				// When ordered but with neither skip nor max rows, skip defaults to 0 so dialects
-				// that need an offset to accept ORDER BY in a subquery still get one; an explicit
-				// max rows leaves skip null and the limit carries the order instead.
-				var skip = SkipNumberOfRows ?? (orderBy.Length > 0 && MaxNumberOfRows == null ? 0 : null);
-				sqlDialect.ApplyLimits(skip, MaxNumberOfRows, orderBy.Length > 0, out string top, out string limit);
-				if (!string.IsNullOrEmpty(top)) top = " " + top;
-
-				columns = string.Join(",", this.Columns.Select(item => item.ToString(sqlDialect)));
-				var pivot = PivotExpression == null ? "" : "\r\n  " + PivotExpression.ToString(sqlDialect);
-				var unPivot = string.Join("\r\n  ", UnPivots.Select(unPivot => unPivot.ToString(sqlDialect)));
-				if (unPivot.Length > 0) unPivot = "\r\n  " + unPivot;
-				var joins = string.Join("  ", Joins.Select(join => join.ToString(sqlDialect)));
-				var distinct = IsDistinct ? " distinct" : "";
-
-				string rest = IsEmptyDataFrame ? "" :
-					$"\r\nfrom {from} {pivot}{unPivot}{(joins.Length > 0 ? "\r\n  " : "")}{joins}";
-
-				return $"select{distinct}{top} {columns} {rest} {where} {groupBy} {orderBy} {limit}";
-			}
 		}
 	}
 }

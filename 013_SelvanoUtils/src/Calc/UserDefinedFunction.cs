@@ -54,7 +54,7 @@ namespace Selvano.Utils.Calc
 			{
 				// Runs in the defining context but parented to the caller; parallel mode applies
 				// only when the caller runs under a different parallel root.
-				var functionContext = this.Context.CreateChildContextForPrimitiveObject(this.Root != RemoveLeafResult.Instance ? this.Root : context.Root, allowMergingForPrimitiveObject: false, isInParallelExecutionContext: context.IsInParallelExecutionContext && this.Context.ParallelExecutionRootContext != context.ParallelExecutionRootContext, parentContextForNewContext: context);
+				var functionContext = this.Context.CreateChildContextForPrimitiveObject(this.Root != RemoveLeafResult.Instance ? this.Root : context.Root, isParallelExecutionContext: context.IsInParallelExecutionContext && this.Context.ParallelExecutionRootContext != context.ParallelExecutionRootContext, programFlowContext: context);
 				var visitor = context.Visitor;
 				return visitor.WrapPossibleContextSwitching(() => {
 					parameters.Each(item => functionContext.CreateVariable(item.Key, item.Value));

@@ -109,8 +109,8 @@ namespace Selvano.Utils.Integration
         {
             // SqlCommand is read through ExecuteStackReader; every other provider, including ODBC
             // and OLE DB, uses the standard ExecuteReader.
-            IDataReader reader = command is System.Data.SqlClient.SqlCommand
-                ? ((System.Data.SqlClient.SqlCommand)command).ExecuteStackReader()
+            IDataReader reader = command is Microsoft.Data.SqlClient.SqlCommand
+                ? ((Microsoft.Data.SqlClient.SqlCommand)command).ExecuteStackReader()
                 : command.ExecuteReader();
             // The reader is disposed when ReadData returns, so the returned streams must hold all
             // row data and none may reference the reader.

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -680,7 +680,7 @@ namespace Selvano.Utils.Integration
         /// in that column makes GetString throw. SQL errors are rethrown with context that points
         /// to the SapWhereClauseSelect parameter.
         /// </summary>
-        public void GetSelectFirstColumnResult(string selectCommand, SqlDatabaseOperationBase sandboxOperation, Action<string> add)
+        public void GetSelectFirstColumnResult(string selectCommand, ISqlDatabaseOperation sandboxOperation, Action<string> add)
         {
             var sqlSapInput = sandboxOperation.CreateCommand(selectCommand,
                 CommandType.Text, 10000);

@@ -1,6 +1,6 @@
 using Selvano.Utils;
 using System;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;

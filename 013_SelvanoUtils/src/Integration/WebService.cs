@@ -39,12 +39,19 @@ namespace Selvano.Utils.Integration
 		/// The response text is returned in the out parameter responseText. If the web service request fails, the responseText will contain the exception text.</summary>
 		public static bool CallWebService(out int statusCode, out string responseText, System.Collections.Generic.IDictionary<string, string> parameters, bool allowForwardingNetworkCredentials)
 		{
+			return CallWebService(out statusCode, out responseText, out _, parameters, allowForwardingNetworkCredentials);
+		}
+
+		/// <summary>As above, also giving the headers of the response (content headers included, values joined by ", "); null when there was no response.</summary>
+		public static bool CallWebService(out int statusCode, out string responseText, out System.Collections.Generic.Dictionary<string, string> responseHeaders, System.Collections.Generic.IDictionary<string, string> parameters, bool allowForwardingNetworkCredentials = false)
+		{
 			responseText = null;
+			responseHeaders = null;
 			statusCode = -1;
 			bool success;
 			var additionalParameters = ReadWebServiceCallParameters(parameters, out var method, out var address, out var body, out var contentType, out var timeout, out var encoding);
 
-			using (var handler = new System.Net.Http.WebRequestHandler())
+			using (var handler = new System.Net.Http.HttpClientHandler())
 			{
 				// Forwarding the process identity is opt-in per call, and it throws unless the
 				// service configuration permits it.
@@ -56,8 +63,8 @@ namespace Selvano.Utils.Integration
 					handler.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
 				}
 				// Only certificates that have no SSL policy errors are accepted.
-				handler.ServerCertificateValidationCallback =
-					(sender, certificate, chain, certErrors) => certErrors == System.Net.Security.SslPolicyErrors.None;
+				handler.ServerCertificateCustomValidationCallback =
+					(request, certificate, chain, certErrors) => certErrors == System.Net.Security.SslPolicyErrors.None;
 				// Timeout is in milliseconds, so the default 60000 is one minute.
 				var client = new System.Net.Http.HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(timeout) };
 				try
@@ -97,6 +104,8 @@ namespace Selvano.Utils.Integration
 						}
 						webResponse = task.Result;
 						statusCode = (int)webResponse.StatusCode;
+						responseHeaders = webResponse.Headers.Concat(webResponse.Content.Headers)
+							.ToDictionary(header => header.Key, header => string.Join(", ", header.Value), StringComparer.OrdinalIgnoreCase);
 						success = webResponse.IsSuccessStatusCode;
 
 						var task2 = webResponse.Content.ReadAsStringAsync();

@@ -23,6 +23,26 @@ namespace Selvano.Utils.Properties
         /// </summary>
         public string DefaultLibraryFilename { get; set; } = "library.paexpr";
 
+        public string SAP_AppServerHost { get; set; }
+
+        public string SAP_SystemNumber { get; set; }
+
+        public string SAP_User { get; set; }
+
+        public string SAP_Password { get; set; }
+
+        public string SAP_Client { get; set; }
+
+        public string SAP_SAPRouter { get; set; }
+
+        public string SAP_Language { get; set; }
+
+        public string SAP_PoolSize { get; set; }
+
+        public string SAP_PeakConnectionsLimit { get; set; }
+
+        public string SAP_ConnectionIdleTimeout { get; set; }
+
         /// <summary>
         /// A static field is not filled by configuration binding, so only code can change this
         /// value.

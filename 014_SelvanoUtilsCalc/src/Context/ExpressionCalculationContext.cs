@@ -1,4 +1,4 @@
-using Selvano.Utils.Calc.Library;
+using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Context
 {

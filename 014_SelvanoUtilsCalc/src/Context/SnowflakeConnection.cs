@@ -6,7 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using SELVANO.Common;
+using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Context
 {
@@ -66,9 +66,9 @@ on {string.Join(" and ", matchByColumns.Select(col => $"(s.{col} = t.{col})"))}
         }
 
         /// <inheritdoc />
-        protected override string GetNumberOfRowsSql(string tableName)
+        protected override string GetNumberOfRowsSql(DataSourceTableReference tableRef, DataSourceObjectTypeType dataSourceObjectType)
         {
-            var tableNameInSqlString = Functions.EscapeString(tableName);
+            var tableNameInSqlString = Functions.EscapeString(tableRef.TableName);
             // Matches on table name only, so tables with the same name in other schemas can also
             // return rows.
             return $@"
@@ -81,7 +81,7 @@ from information_schema.tables where table_name = '{tableNameInSqlString}'
         protected override void ImportDataFrameToDatabase(
             DbOperation operation,
             string targetTableName,
-            Dictionary<string, ColumnDataType?> columnTypesDict,
+            Dictionary<string, ColumnDataTypeConfiguration> columnTypesDict,
             string[] importColumns,
             SimpleDataTable dataFrame)
         {
@@ -139,7 +139,7 @@ from information_schema.tables where table_name = '{tableNameInSqlString}'
                         tempFile = fs.Name;
                     }
 
-                    Log.WriteLogEntry($"Data to be imported to table {targetTableName} (#rows={dataFrame.Rows.Count}, #columns={importColumns.Length}) compressed to {tempFileSize / 1024:F2} KB {timer.GetElapsedTimeString()}", SELVANO.Common.ErrorCode.DbDataImported);
+                    Log.WriteLogEntry($"Data to be imported to table {targetTableName} (#rows={dataFrame.Rows.Count}, #columns={importColumns.Length}) compressed to {tempFileSize / 1024:F2} KB {timer.GetElapsedTimeString()}", Selvano.Utils.ErrorCode.DbDataImported);
 
                     var stagingTableName = Functions.GetVariableName("stage");
                     operation.ExecuteNonQuery($"create temporary stage {stagingTableName}");
@@ -161,7 +161,7 @@ create or replace file format qprpa_file_format_csv
 insert into {targetTableName} ({copyIntoColumns})
 select {selectColumns} from @{stagingTableName} (file_format=>'qprpa_file_format_csv') as a
 ");
-                    Log.WriteLogEntry($"Import completed {timer.GetElapsedTimeString()}", SELVANO.Common.ErrorCode.DbDataImported);
+                    Log.WriteLogEntry($"Import completed {timer.GetElapsedTimeString()}", Selvano.Utils.ErrorCode.DbDataImported);
                 }
                 finally
                 {
@@ -175,6 +175,32 @@ select {selectColumns} from @{stagingTableName} (file_format=>'qprpa_file_format
 
         #endregion
 
+        /// <summary>
+        /// Calls the stored procedure with the arguments by name (call name(arg => ?, ...)), the
+        /// values passed as parameters. A procedure with a tabular result gives a data frame, any
+        /// other its single value.
+        /// </summary>
+        public object CallStoredProcedure(BaseContext context, string procedureName, bool hasTabularResult,
+            IDictionary<string, object> arguments, DbOperation operation)
+        {
+            var dialect = SupportedSqlDialect;
+            var argumentList = string.Join(", ", arguments.Keys.Select(name => dialect.EncodeIdentifier(name) + " => ?"));
+            using var command = operation.CreateCommand($"call {dialect.EncodeIdentifier(procedureName)}({argumentList})");
+            foreach (var argument in arguments)
+            {
+                var parameter = command.CreateParameter();
+                parameter.Value = argument.Value ?? DBNull.Value;
+                command.Parameters.Add(parameter);
+            }
+            if (!hasTabularResult)
+            {
+                var value = command.ExecuteScalar();
+                return value is DBNull ? null : value;
+            }
+            using var reader = command.ExecuteReader();
+            return new SimpleDataTable(reader);
+        }
+
         #region Constructors
 
         /// <summary>
@@ -182,13 +208,26 @@ select {selectColumns} from @{stagingTableName} (file_format=>'qprpa_file_format
         /// </summary>
         public SnowflakeConnection(IDictionary<string, string> parameters,
             Func<long, string, string> getSecureValueFunc, string defaultConnectionString,
-            DataTableConfiguration sourceConfiguration,
-            string databaseId, long projectId) :
-            base(parameters, getSecureValueFunc, defaultConnectionString,
-                sourceConfiguration ?? new DataTableConfiguration(DataSourceTypeType.Snowflake, parameters),
-                databaseId, projectId)
+            DataSourceConfiguration sourceConfiguration,
+            IUserContext context, IDataTableConnectionProvider dataTableConnectionProvider, long? projectId) :
+            base(getSecureValueFunc, defaultConnectionString,
+                sourceConfiguration ?? new DataSourceConfiguration(DataSourceTypeType.Snowflake, parameters),
+                context, dataTableConnectionProvider, projectId)
         {
             
+        }
+
+        /// <summary>
+        /// Copies the dialect and configuration of the other connection.
+        /// </summary>
+        protected SnowflakeConnection(SnowflakeConnection other) : base(other)
+        {
+        }
+
+        /// <inheritdoc />
+        public override DistributedSqlConnection MakeCopy()
+        {
+            return new SnowflakeConnection(this);
         }
         #endregion
 

@@ -7,6 +7,7 @@ using Accord.Math;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
+using Selvano.Utils.Calc.Sql;
 using static Selvano.Utils.Calc.Functions;
 using static Selvano.Utils.Calc.FunctionDefinition;
 
@@ -26,7 +27,7 @@ namespace Selvano.Utils.Calc.Context
         public static void RegisterToFunctionLibrary()
         {
             var ctx = typeof(SqlDataFrameCalculationContext);
-            FunctionLibrary.Instance.RegisterProperties(
+            FunctionLibrary.Instance.RegisterProperties<SqlDataFrameCalculationContext>(
                 new BuiltInProperty(ctx, "Connection", c => GetDataFrame(c).Connection),
                 new BuiltInProperty(ctx, "ColumnTypes", c => { 
                     var con= GetDataFrame(c).Connection; 
@@ -35,28 +36,28 @@ namespace Selvano.Utils.Calc.Context
                     var res=new object[types.Count];
                     int i = 0;
                     foreach (var t in types)
-                        res[i++] = new ConcurrentDictionary<string, object>(StringComparer.InvariantCultureIgnoreCase) { ["Name"] = t.Key, ["DataType"] = t.Value.GetValueOrDefault().ToString() };
+                        res[i++] = new ConcurrentDictionary<string, object>(StringComparer.InvariantCultureIgnoreCase) { ["Name"] = t.Key, ["DataType"] = (t.Value?.TypeInPa).GetValueOrDefault().ToString() };
                     return res;  }),
                 new BuiltInProperty(ctx, "NRows", c => { var con = GetDataFrame(c).Connection; var sdf = GetDataFrame(c); return con.GetNumberOfRows(sdf); }),
                 new BuiltInProperty(ctx, "NColumns", c => { var con = GetDataFrame(c).Connection; var sdf = GetDataFrame(c); return (long)con.GetColumnTypes(sdf).Count; })
             );
 
-            FunctionLibrary.Instance.RegisterFunctions(
+            FunctionLibrary.Instance.RegisterFunctions<SqlDataFrameCalculationContext>(
                 new BuiltInFunction(ctx, "Collect", new[] { new ParameterDefinition("parameters", false) }, 
                     (context, args) =>
                     {
                         var sdf=GetDataFrame(context);
                         // Parameters are optional. Without them an empty dictionary is passed, so
                         // the call never receives null.
-                        var parameters = args.Parameters.Length > 0 ? ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[0]), true) : new Dictionary<string,string>();
-                        return sdf.RunAndGetResultAsDataFrame(parameters);
+                        var parameters = args.Parameters.Length > 0 ? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[0]), true) : new Dictionary<string,string>();
+                        return sdf.Collect(parameters);
                     }
                 ),  
                 new BuiltInFunction(ctx, "ToSql", new[] { new ParameterDefinition("parameters", false) }, 
                     (context, args) =>
                     {
                         var sdf=GetDataFrame(context);
-                        var parameters = args.Parameters.Length > 0 ? ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[0]), true) : new Dictionary<string,string>();
+                        var parameters = args.Parameters.Length > 0 ? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[0]), true) : new Dictionary<string,string>();
                         return sdf.GetFullScript(parameters);
                     }
                 ),
@@ -79,7 +80,7 @@ namespace Selvano.Utils.Calc.Context
                         // support, so bare column names resolve through the current role mappings
                         // instead of as variables.
                         var aggregateExpr = context.CreateChildContext().EvaluateWithColumnIdentifierSupport(sdf.ColumnRoleMappings, args.Parameters[1]);
-                        return sdf.AddAggregations(columnsExpr, aggregateExpr);
+                        return sdf.AddAggregations(context, columnsExpr, aggregateExpr);
                     }
                 ),
                  new BuiltInFunction(ctx, "WithExpressionColumn",
@@ -152,8 +153,8 @@ namespace Selvano.Utils.Calc.Context
                         // The expression is serialized to SQL text through the visitor. Wrapping
                         // it in parentheses keeps its operator precedence when it is combined with
                         // other filter conditions.
-                        context.GetAsSqlExpression(args.Parameters[0]).Accept(cfv);
-                        return sdf.AddExpressionFilter($"({cfv.Result})");
+                        context.GetAsSqlExpression(context, args.Parameters[0]).Accept(cfv);
+                        return sdf.AddExpressionFilter(context, context.GetAsSqlExpression(context, args.Parameters[0]));
                     }
                 ),
                 new BuiltInFunction(ctx, "Join",new[] { new ParameterDefinition("other"),new ParameterDefinition("keyColumns"), new ParameterDefinition("joinType", false) }, 
@@ -181,7 +182,7 @@ namespace Selvano.Utils.Calc.Context
                         else jt = JoinType.Inner;
                         // Keys are not flattened and strings are not parsed, so nested key pairs
                         // keep their structure for AddJoin.
-                        var keys = ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]),parseStrings:false,flatten:false);
+                        var keys = Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]), convertObjectToArrayAutomatically: true);
                         return sdf.AddJoin(jt, other, keys);
                     }
                 ),
@@ -238,7 +239,7 @@ namespace Selvano.Utils.Calc.Context
                         var o = context.EvaluateChildExpression(args.Parameters[0]);
                         // A single SimpleDataTable is wrapped rather than converted, so it is not
                         // broken apart into rows. Any other value is treated as a list of frames.
-                        var others = o is SimpleDataTable ? new[] {o} :ConvertToArray(o, parseStrings: true, flatten: false);
+                        var others = o is SimpleDataTable ? new[] {o} :Functions.ConvertToArray(o, convertObjectToArrayAutomatically: true);
                         // An empty list leaves the frame unchanged instead of producing a
                         // one-element union.
                         if (others.Length == 0)
@@ -273,7 +274,7 @@ namespace Selvano.Utils.Calc.Context
             var columnId = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0]));
             // Column lists are evaluated in a case-insensitive, non-caching child context so
             // identifiers resolve to column names.
-            var newContext = context.CreateChildContextForPrimitiveObject(fType: typeof(GenericCalculationContext), withCaching: false, caseSensitive:false);
+            var newContext = context.CreateChildContextForPrimitiveObject(null, typeof(GenericCalculationContext));
             var orderByColsExpr =
                 newContext.EvaluateWithColumnIdentifierSupport(sdf.ColumnRoleMappings, args.Parameters[1]);
             
@@ -287,7 +288,7 @@ namespace Selvano.Utils.Calc.Context
             // With no partition the text becomes "rank() over ( order by a, b asc)". The asc
             // applies only to the last column, and earlier columns keep the database's default
             // direction.
-            return sdf.AddExpressionColumn(columnId, functionName+"() over (" + partitionByStatement+ " order by " + ascending+" asc)");
+            return sdf.AddExpressionColumn(columnId, new SqlExpressionSerializer(functionName+"() over (" + partitionByStatement+ " order by " + ascending+" asc)"));
         }
 
 
@@ -323,8 +324,8 @@ namespace Selvano.Utils.Calc.Context
             // A null or empty column name is rejected before the expression is serialized.
             if (string.IsNullOrEmpty(name))
                 throw new CalculationException(function + ": No name given for the new column", ExceptionCodes.FunctionInvalidParameterValue, null);
-            context.GetAsSqlExpression(args.Parameters[1]).Accept(v);
-            return sdf.AddExpressionColumn(name, $"({v.Result})");
+            context.GetAsSqlExpression(context, args.Parameters[1]).Accept(v);
+            return sdf.AddExpressionColumn(name, new SqlExpressionSerializer($"({v.Result})"));
         }
         
     }

@@ -29,6 +29,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using static Selvano.ProcessAnalyzer.Common.Sql.Entities.PaContext;
 using Functions = Selvano.Utils.Functions;
+using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 {

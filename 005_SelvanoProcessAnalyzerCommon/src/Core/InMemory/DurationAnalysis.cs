@@ -10,7 +10,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
     {
         internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters)
         {
-            var result = new Analysis.DurationAnalysis(core, translator, parameters);
+            var result = new Common.Analysis.DurationAnalysis(core, translator, parameters);
 
             var objectSelection = new ObjectSelection(result.Settings);
             var maximumDuration = result.Settings.MaximumDuration;
@@ -51,18 +51,18 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             EventLog.FocusFlowProcess(
                 eventLog,
                 result.Settings,
-                sourceStatistics: () =>
+                focusFlowInitialization: () =>
                 {
                 },
-                focusSourceCase: (caseId, duration) =>
-                {
-                    addDuration(Convert.ToInt64(duration));
-                },
-                focusTargetCase: (caseId, duration) =>
+                focusFlowActionOneOccurence: (caseId, duration) =>
                 {
                     addDuration(Convert.ToInt64(duration));
                 },
-                focusCalculateDuration: (fromId, toId) =>
+                focusFlowActionAllOccurences: (caseId, duration) =>
+                {
+                    addDuration(Convert.ToInt64(duration));
+                },
+                postProcessFocusFlowAction: (fromId, toId) =>
                 {
                     // This callback reads durationCount and durationList, so it has to run after
                     // the source and target cases have been added; the visible case count then
@@ -79,12 +79,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     fromName = eventLog.EventTypes[fromId.GetValueOrDefault()].Name;
                     toName = eventLog.EventTypes[toId.GetValueOrDefault()].Name;
                 },
-                calculateDurationForInvalidTransition: (fromId, toId) =>
+                invalidFlowAction: (fromId, toId) =>
                 {
                     fromName = "InvalidTransitionId";
                     toName = "InvalidTransitionId";
                 },
-                calculateDurationForStatistics: () =>
+                startEndFlowAction: () =>
                 {
                     eventLog.VisibleCaseIds.Each(item =>
                     {
@@ -98,7 +98,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     fromName = focusTransition.Item1.HasValue ? eventLog.EventTypes[focusTransition.Item1.Value].Name: "";
                     toName = focusTransition.Item2.HasValue ? eventLog.EventTypes[focusTransition.Item2.Value].Name: "";
                 },
-                calculateDurationForDefarult: () =>
+                defaultAction: () =>
                 {
                     eventLog.Cases.Values.Each(item =>
                     {
@@ -117,7 +117,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             result.Parameters["TransitionToName"] = toName;
             // The buckets are sorted by index so the histogram comes out in ascending order; each
             // count is cast to int.
-            result.Durations = durations.OrderBy(item => item.Key).Select(item => new Analysis.DurationAnalysis.Duration(item.Key, (int)item.Value))
+            result.Durations = durations.OrderBy(item => item.Key).Select(item => new Common.Analysis.DurationAnalysis.Duration(item.Key, (int)item.Value))
                 .ToList();
 
             result.ObjectCounts.OverrideWithValuesFrom(objectCounts);

@@ -14,7 +14,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             IDictionary<string, string> parameters)
         {
             var settings = new EventAnalysisSettings(parameters, false);
-            var result = new Analysis.EventAnalysis(core, translator, objectCounts, parameters);
+            var result = new Common.Analysis.EventAnalysis(core, translator, objectCounts, parameters);
             var eventAttributeList = new List<string>();
 
             List<int> selectedEventAttributeIndexs =

@@ -12,6 +12,8 @@ using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
+using ModelDataSourceParameters = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceParameters;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory;
 

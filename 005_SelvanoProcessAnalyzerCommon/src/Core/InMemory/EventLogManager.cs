@@ -13,7 +13,8 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
-using static Selvano.ProcessAnalyzer.Common.Core.InMemory.CoreCache;
+using static Selvano.ProcessAnalyzer.Common.Core.CoreCache;
+using EventLog = Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 
 #pragma warning disable CA1826 // Use property instead of Linq Enumerable method (performance)
 

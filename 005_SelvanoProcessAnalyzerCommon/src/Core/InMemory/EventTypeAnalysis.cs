@@ -41,7 +41,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             if (analysisType == AnalysisType.EventTypes)
             {
                 var settings = new EventTypeAnalysisSettings(parameters, false);
-                var result = new Analysis.EventTypeAnalysis(core, true, translator, objectCounts, parameters);
+                var result = new Common.Analysis.EventTypeAnalysis(core, true, translator, objectCounts, parameters);
 
                 foreach (var eventType in GetEventTypes(eventLog, settings))
                 {
@@ -104,9 +104,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     return;
                 }
 
-                var sums = new Hashtable<long, double>();
-                var sqSums = new Hashtable<long, double>();
-                var count = new Hashtable<long, long>();
+                var sums = new Dictionary<long, double>();
+                var sqSums = new Dictionary<long, double>();
+                var count = new Dictionary<long, long>();
                 foreach (var caseItem in eventLog.Cases)
                 {
                     // A case with no start or end time uses DateTime.MinValue for that end of the

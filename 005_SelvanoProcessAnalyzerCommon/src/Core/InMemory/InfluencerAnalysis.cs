@@ -26,7 +26,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     "Weighted by Cost analysis requires a case attribute named 'Cost'. Please create the attribute and run the analysis again.",
                     "Case costs are missing");
             }
-            var result = new Analysis.InfluencerAnalysis(core, settings.AnalysisType, true, translator, objectCounts, parameters);
+            var result = new Common.Analysis.InfluencerAnalysis(core, settings.AnalysisType, true, translator, objectCounts, parameters);
             result.InitializeDataTypes(result.Contents);
 
             AttributeType[] attributes;
@@ -129,7 +129,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             EventLog eventLog,
             IDictionary<string, string> parameters, InfluencerAnalysisSettings settings, AttributeType[] attributes,
             int[] indexes, bool weightedByCost,
-            ref Analysis.InfluencerAnalysis result)
+            ref Common.Analysis.InfluencerAnalysis result)
         {
             using (new DebugTimer())
             {
@@ -379,7 +379,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 });
             }
 
-            internal void ProcessAttributes(ref Analysis.InfluencerAnalysis result, int orderColumnIndex,
+            internal void ProcessAttributes(ref Common.Analysis.InfluencerAnalysis result, int orderColumnIndex,
                 InfluencerAnalysisSettings settings,
                 Func<AttributeType, int, List<object[]>> process, Func<object[]> createHeader)
             {
@@ -659,7 +659,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             InfluencerAnalysisSettings settings,
             AttributeType[] attributes,
             int[] indexes, bool weightedByCost,
-            ref Analysis.InfluencerAnalysis result)
+            ref Common.Analysis.InfluencerAnalysis result)
         {
             using (new DebugTimer())
             {

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Script;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Script;
 using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;

@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             }
             else
             {
-                Analysis.PathAnalysis analysis = new Analysis.PathAnalysis(core, translator, parameters, null);
+                Common.Analysis.PathAnalysis analysis = new Common.Analysis.PathAnalysis(core, translator, parameters, null);
                 using (Selvano.Utils.DebugTimer dt = new Selvano.Utils.DebugTimer("",true))
                 {
                     ObjectSelection selection = new ObjectSelection(analysisSettings);

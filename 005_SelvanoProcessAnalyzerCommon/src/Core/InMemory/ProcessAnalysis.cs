@@ -9,6 +9,9 @@ using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Activity;
+using Activity = Selvano.ProcessAnalyzer.Common.CoreObject.Activity;
+using EventLog = Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 {
@@ -20,7 +23,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 		internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters)
 		{
 			var settings = new ProcessAnalysisSettings(parameters);
-			var result = new Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), parameters);
+			var result = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), parameters);
 
 			// Activities are detached copies so that adding attribute statistics below leaves the
 			// event log's own event types untouched.
@@ -70,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 						{
 							// Only events whose event type matches this activity are counted;
 							// values with no such events are dropped rather than listed with zero.
-							var n = eav.Value.Count(ed => eventLog.EventIdToEventData[(int)ed][3] == eventType.Id);
+							var n = eav.Value.Count(ed => (long)eventLog.EventIdToEventData[(int)ed][3] == eventType.Id);
 							return n == 0 ? Enumerable.Empty<AttributeValueStatistics>() : new AttributeValueStatistics[] { new AttributeValueStatistics(ExtraAttributeType.EventAttribute, shownEventAttributeId, Convert.ToString(eav.Key, CultureInfo.InvariantCulture), n) };
 						})
 						.OrderByDescending(stat => stat.Count).ThenBy(stat => stat.StringValue)
@@ -105,7 +108,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			return Functions.GetParameterValue(result.Parameters, "ForceAnalysisResultType", 0, true) != 0 ? result : result.ConvertToTabularResult();
 		}
 
-		internal static GenericAnalysis GetAnalysisComparison(InMemoryCore core, SqlDatabaseOperation operation, EventLog eventLog, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters, EventAnalysis.PreProcessTypes minimumPreProcessTypes = EventAnalysis.PreProcessTypes.ModelLoaded)
+		internal static GenericAnalysis GetAnalysisComparison(InMemoryCore core, SqlDatabaseOperation operation, EventLog eventLog, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters, Common.Analysis.EventAnalysis.PreProcessTypes minimumPreProcessTypes = Common.Analysis.EventAnalysis.PreProcessTypes.ModelLoaded)
 		{
 			var settings = new ProcessAnalysisSettings(parameters);
 
@@ -121,16 +124,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
 			// The returned log is the second subset; the first comes back through the out
 			// parameter.
-			var eventLog2 = eventLog.GetEventLogsForComparison(core, operation, parameters, out var eventLog1, true, minimumPreProcessTypes, separateInterleavedLogTypes: true);
+			var eventLog2 = eventLog.GetEventLogsForComparison(core, operation, parameters, out var eventLog1, true, minimumPreProcessTypes);
 
 			foreach (var p in eventLog1.EventTypes) { activitiesBefore.Add(p.Value.Id, p.Value); }
 			foreach (var p in eventLog1.Flows) { transitionsBefore.Add(p.Value); }
 			foreach (var p in eventLog2.EventTypes) { activitiesAfter.Add(p.Value.Id, p.Value); }
 			foreach (var p in eventLog2.Flows) { transitionsAfter.Add(p.Value); }
 
-			var result1 = new Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), eventLog1.ObjectCounts, activitiesBefore, transitionsBefore, caseCountPercentages, parameters);
+			var result1 = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), eventLog1.ObjectCounts, activitiesBefore, transitionsBefore, caseCountPercentages, parameters);
 			// The second result gets only its visible case count and no case count percentages.
-			var result2 = new Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(),
+			var result2 = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(),
 										  new ObjectCounts { NVisibleCases = eventLog2.ObjectCounts.NVisibleCases.GetValueOrDefault() }, activitiesAfter, transitionsAfter, null, parameters);
 
 			if (settings.IncludeLayout)

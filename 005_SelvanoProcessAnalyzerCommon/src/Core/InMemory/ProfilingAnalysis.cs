@@ -41,7 +41,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			if (selectedAttributeTypeId != 0)
 				parameters["SelectedAttributeType"] = selectedAttributeTypeId.ToString(CultureInfo.InvariantCulture);
 
-			var profilingAnalysis = new Analysis.ProfilingAnalysis(core, translator, parameters, null);
+			var profilingAnalysis = new Common.Analysis.ProfilingAnalysis(core, translator, parameters, null);
 			if (selectedAttributeTypeId != 0)
 			{
 				var selectedAttributeType1 = eventLog.ModelInformation.AttributeTypes.FirstOrDefault(item => item.Id == selectedAttributeTypeId);
@@ -64,7 +64,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 					// value's id set, so duplicate ids count once.
 					profilingAnalysis.Categories =
 						attributeValues
-							.Select(item => new Analysis.ProfilingAnalysis.Category(item.Key ?? "(blank)", item.Value.Count))
+							.Select(item => new Common.Analysis.ProfilingAnalysis.Category(item.Key ?? "(blank)", item.Value.Count))
 							.ToArray();
 
 					// Order and then apply maximum count, if defined
@@ -73,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 					// maximum of 10, the last 2 are summed into "(others)".
 					if (settings.MaximumCount > 0 && settings.MaximumCount < profilingAnalysis.Categories.Count)
 					{
-						var others = new Analysis.ProfilingAnalysis.Category("(others)", profilingAnalysis.Categories.Skip(settings.MaximumCount).Sum(item => item.Count));
+						var others = new Common.Analysis.ProfilingAnalysis.Category("(others)", profilingAnalysis.Categories.Skip(settings.MaximumCount).Sum(item => item.Count));
 						// ToList is needed here because the array from above cannot accept the
 						// optional "(others)" entry.
 						profilingAnalysis.Categories = profilingAnalysis.Categories.Take(settings.MaximumCount).ToList();
@@ -85,12 +85,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 				}
 				else
 				{
-					profilingAnalysis.Categories = new List<Analysis.ProfilingAnalysis.Category>();
+					profilingAnalysis.Categories = new List<Common.Analysis.ProfilingAnalysis.Category>();
 				}
 			}
 			else
 			{
-				profilingAnalysis.Categories = new List<Analysis.ProfilingAnalysis.Category>();
+				profilingAnalysis.Categories = new List<Common.Analysis.ProfilingAnalysis.Category>();
 			}
 
 			profilingAnalysis.ObjectCounts.OverrideWithValuesFrom(objectCounts);

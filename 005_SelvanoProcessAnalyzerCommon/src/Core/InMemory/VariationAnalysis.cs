@@ -17,12 +17,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			// Event types are sorted by name so the per-type columns keep a stable order; the
 			// index map below ties each type id to its column.
 			var allEventTypes = eventLog.EventTypeNames.OrderBy(item => item.Value).ToArray();
-			var result = new Analysis.VariationAnalysis(core, translator, objectCounts, parameters, null);
+			var result = new Common.Analysis.VariationAnalysis(core, translator, objectCounts, parameters, null);
 			var activityCounts = allEventTypes.Select(item => new ActivityCount(item.Key, 0)).ToList();
 			var eventTypeNames = new List<string>();
 			foreach (var activityCount in activityCounts)
 			{
-				eventTypeNames.Add(eventLog.GetEventTypeNamesByIds(activityCount.ActivityId).First());
+				eventTypeNames.Add(eventLog.GetEventTypeNamesByIds(new[] { activityCount.ActivityId }).First());
 			}
 
 			result.Contents = result.InitializeDataTable(result, eventTypeNames);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;

@@ -1,6 +1,6 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
@@ -8,9 +8,9 @@ using System.Globalization;
 using System.Security.Cryptography;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
-using Selvano.ProcessAnalyzer.Common.TaskScheduler.Tasks;
-using Selvano.ProcessAnalyzer.Common.Core.Sql.Analysis.Reports;
-using Selvano.ProcessAnalyzer.Common.Core.Sql.Analysis.Inspectors;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory;
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.Sql
 {

@@ -1,10 +1,10 @@
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
-using Selvano.Utils.RemoteAuthenticationTypes;
+using static Selvano.Utils.RemoteAuthenticationTypes;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization.Json;
@@ -337,7 +337,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
         {
             try
             {
-                using (WebRequestHandler handler = new WebRequestHandler())
+                using (HttpClientHandler handler = new HttpClientHandler())
                 {
                     using (var client = new HttpClient(handler))
                     {
@@ -376,7 +376,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
         {
             try
             {
-                using (WebRequestHandler handler = new WebRequestHandler())
+                using (HttpClientHandler handler = new HttpClientHandler())
                 {
                     using (var client = new HttpClient(handler))
                     {

@@ -8,6 +8,8 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
     using Microsoft.EntityFrameworkCore.Migrations;
     using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
+    [DbContext(typeof(PaContextPostgres))]
+    [Migration("20241201000000_B-08581")]
     public partial class B08581 : Migration
     {
         /// <inheritdoc />
@@ -1332,9 +1334,8 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                 // The INCLUDE column stores OperationId in the index leaf entries (PostgreSQL 11
                 // or later). A query filtering on ScriptId and Type can then read OperationId
                 // without visiting the table.
-                b.HasIndex("ScriptId", "Type")
-                    .HasDatabaseName("PA_SCRIPT_LOG_TYPE")
-                    .IncludeProperties(new[] { "OperationId" });
+                NpgsqlIndexBuilderExtensions.IncludeProperties(b.HasIndex("ScriptId", "Type")
+                    .HasDatabaseName("PA_SCRIPT_LOG_TYPE"), new[] { "OperationId" });
 
                 b.HasIndex("UserId")
                     .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");

@@ -1222,8 +1222,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
 
                     b.HasIndex(new[] { "OperationId" }, "PA_SCRIPT_LOG_OPERATION_ID");
 
-                    b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties("OperationId");
+                    NpgsqlIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE"), "OperationId");
 
                     b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_LOG_USER_ID");
 

@@ -52,11 +52,11 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
             // start time of the transaction, so all backfilled rows get the same value. For
             // example, a user with USR_ID 7 ends up with both USR_CREATED_BY and
             // USR_LAST_MODIFIED_BY set to 7.
-            migrationBuilder.Sql(@"update PA_USER set
-  USR_CREATED_BY = USR_ID,
-  USR_LAST_MODIFIED_BY = USR_ID,
-  USR_CREATED_DATE = CURRENT_TIMESTAMP,
-  USR_LAST_MODIFIED_DATE = CURRENT_TIMESTAMP;");
+            migrationBuilder.Sql(@"update ""PA_USER"" set
+  ""USR_CREATED_BY"" = ""USR_ID"",
+  ""USR_LAST_MODIFIED_BY"" = ""USR_ID"",
+  ""USR_CREATED_DATE"" = CURRENT_TIMESTAMP,
+  ""USR_LAST_MODIFIED_DATE"" = CURRENT_TIMESTAMP;");
 
             // This must run after the backfill. Setting NOT NULL while any row still holds NULL
             // makes PostgreSQL reject the whole statement. The CURRENT_TIMESTAMP default only

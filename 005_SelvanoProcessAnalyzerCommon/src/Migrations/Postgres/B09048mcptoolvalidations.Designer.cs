@@ -1300,9 +1300,8 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                     b.HasIndex("OperationId")
                         .HasDatabaseName("PA_SCRIPT_LOG_OPERATION_ID");
 
-                    b.HasIndex("ScriptId", "Type")
-                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties("OperationId");
+                    NpgsqlIndexBuilderExtensions.IncludeProperties(b.HasIndex("ScriptId", "Type")
+                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE"), "OperationId");
 
                     b.HasIndex("UserId")
                         .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");

@@ -1360,8 +1360,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
 
                     b.HasIndex(new[] { "Type" }, "PA_SCRIPT_LOG_TYPE");
 
-                    b.HasIndex(new[] { "Type" }, "PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties(new[] { "ScriptId", "StartTime", "EndTime", "Result", "OperationId" });
+                    NpgsqlIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "Type" }, "PA_SCRIPT_LOG_TYPE"), new[] { "ScriptId", "StartTime", "EndTime", "Result", "OperationId" });
 
                     b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_LOG_USER_ID");
 

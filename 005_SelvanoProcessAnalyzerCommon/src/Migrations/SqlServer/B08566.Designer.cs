@@ -9,6 +9,8 @@ using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 
 namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
 {
+    [DbContext(typeof(PaContextSqlServer))]
+    [Migration("20241201000000_B-08566")]
     public partial class B08566 : Migration
     {
         protected override void BuildTargetModel(ModelBuilder modelBuilder)

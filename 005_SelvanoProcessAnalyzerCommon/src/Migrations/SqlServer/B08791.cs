@@ -1377,8 +1377,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
                     // Keyed on script and log type with OperationId stored alongside, so queries
                     // that filter by script and type and read only the operation id can be
                     // answered from the index alone without touching the table.
-                    b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties(new[] { "OperationId" });
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "ScriptId", "Type" }, "PA_SCRIPT_LOG_TYPE"), new[] { "OperationId" });
 
                     b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_LOG_USER_ID");
 

@@ -1650,8 +1650,7 @@ END
                     // This second index on Type has no database name, so EF derives one. It
                     // includes the listed columns so queries filtering by Type can read them
                     // without a key lookup.
-                    b.HasIndex("Type")
-                        .IncludeProperties(new[] { "ScriptId", "StartTime", "EndTime", "Result", "OperationId" });
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex("Type"), new[] { "ScriptId", "StartTime", "EndTime", "Result", "OperationId" });
 
                     b.HasIndex("UserId")
                         .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");

@@ -1448,9 +1448,8 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
                     b.HasIndex("Type")
                         .HasDatabaseName("PA_SCRIPT_LOG_TYPE");
 
-                    b.HasIndex("Type")
-                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties("ScriptId", "StartTime", "EndTime", "Result", "OperationId");
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex("Type")
+                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE"), "ScriptId", "StartTime", "EndTime", "Result", "OperationId");
 
                     b.HasIndex("UserId")
                         .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");

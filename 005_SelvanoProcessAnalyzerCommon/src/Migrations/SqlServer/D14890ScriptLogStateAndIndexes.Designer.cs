@@ -1319,19 +1319,16 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
                     b.HasIndex("OperationId")
                         .HasDatabaseName("PA_SCRIPT_LOG_OPERATION_ID");
 
-                    b.HasIndex("ScriptId", "Type", "Id")
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex("ScriptId", "Type", "Id")
                         .IsDescending(false, false, true)
-                        .HasDatabaseName("PA_SCRIPT_LOG_SCRIPT_TYPE_ID")
-                        .IncludeProperties("Flags", "StartTime", "EndTime", "OperationId");
+                        .HasDatabaseName("PA_SCRIPT_LOG_SCRIPT_TYPE_ID"), "Flags", "StartTime", "EndTime", "OperationId");
 
-                    b.HasIndex("StartTime", "Id")
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex("StartTime", "Id")
                         .IsDescending()
-                        .HasDatabaseName("PA_SCRIPT_LOG_START_TIME_ID")
-                        .IncludeProperties("ScriptId", "Type", "Flags", "EndTime", "UserId");
+                        .HasDatabaseName("PA_SCRIPT_LOG_START_TIME_ID"), "ScriptId", "Type", "Flags", "EndTime", "UserId");
 
-                    b.HasIndex("Type")
-                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties("ScriptId", "StartTime", "EndTime", "Result", "OperationId");
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex("Type")
+                        .HasDatabaseName("PA_SCRIPT_LOG_TYPE"), "ScriptId", "StartTime", "EndTime", "Result", "OperationId");
 
                     b.HasIndex("UserId")
                         .HasDatabaseName("PA_SCRIPT_LOG_USER_ID");

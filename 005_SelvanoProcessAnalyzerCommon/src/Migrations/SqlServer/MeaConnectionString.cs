@@ -1425,21 +1425,18 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.SqlServer
                     // Index on (ScriptId, Type, Id), with Id descending, so the newest entries for
                     // one script and type come first. The included columns let such queries read
                     // flags, times and operation ID without touching the table.
-                    b.HasIndex(new[] { "ScriptId", "Type", "Id" }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID")
-                        .IsDescending(false, false, true)
-                        .IncludeProperties(["Flags", "StartTime", "EndTime", "OperationId"]);
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "ScriptId", "Type", "Id" }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID")
+                        .IsDescending(false, false, true), ["Flags", "StartTime", "EndTime", "OperationId"]);
 
                     // IsDescending with an empty array makes every key column descending, so
                     // StartTime and Id are both sorted newest first. Passing specific bool values
                     // would instead set each column individually.
-                    b.HasIndex(new[] { "StartTime", "Id" }, "PA_SCRIPT_LOG_START_TIME_ID")
-                        .IsDescending([])
-                        .IncludeProperties(["ScriptId", "Type", "Flags", "EndTime", "UserId"]);
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "StartTime", "Id" }, "PA_SCRIPT_LOG_START_TIME_ID")
+                        .IsDescending([]), ["ScriptId", "Type", "Flags", "EndTime", "UserId"]);
 
                     // Includes SCL_RESULT, an nvarchar(max) column. Included columns may be of max
                     // types, unlike key columns.
-                    b.HasIndex(new[] { "Type" }, "PA_SCRIPT_LOG_TYPE")
-                        .IncludeProperties(["ScriptId", "StartTime", "EndTime", "Result", "OperationId"]);
+                    SqlServerIndexBuilderExtensions.IncludeProperties(b.HasIndex(new[] { "Type" }, "PA_SCRIPT_LOG_TYPE"), ["ScriptId", "StartTime", "EndTime", "Result", "OperationId"]);
 
                     b.HasIndex(new[] { "UserId" }, "PA_SCRIPT_LOG_USER_ID");
 

@@ -1,24 +1,24 @@
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
-using Selvano.Utils.Calc.AnalysisConfiguration.AnalysisSourceData;
+using static Selvano.Utils.Calc.AnalysisConfiguration.AnalysisSourceData;
 using System;
 using System.Collections.Generic;
-using Selvano.ProcessAnalyzer.Common.Sql.ModelDataSources;
+using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using Selvano.ProcessAnalyzer.Common.Sql.Services;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Integration;
-using Selvano.Utils.Filters;
+using Selvano.Utils;
 using static Selvano.Utils.StringUtils;
-using Selvano.ProcessAnalyzer.Common.Sql.Model;
-using Selvano.ProcessAnalyzer.Common.Sql.Worker;
-using Selvano.ProcessAnalyzer.Common.Integration.DataTableImport;
-using Selvano.ProcessAnalyzer.Common.Sql.DataTable;
-using Selvano.ProcessAnalyzer.Common.Integration.ModelDataSource;
-using Selvano.ProcessAnalyzer.Common.Sql.ModelDataSources.Utils;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Sql;
+using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Sql;
+using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using Newtonsoft.Json.Linq;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices

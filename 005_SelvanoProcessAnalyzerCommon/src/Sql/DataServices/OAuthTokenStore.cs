@@ -160,7 +160,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
             catch (Exception ex)
             {
                 // Logged and rethrown, so the caller still sees the failure.
-                Log.WriteLogEntryForException(ex, operation: "TryRotateAndStoreNewToken");
+                Log.WriteLogEntryForException(ex, "TryRotateAndStoreNewToken");
                 throw;
             }
         }
@@ -184,7 +184,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
             }
             catch (Exception ex)
             {
-                Log.WriteLogEntryForException(ex, operation: "CleanupExpiredTokens");
+                Log.WriteLogEntryForException(ex, "CleanupExpiredTokens");
             }
         }
     }

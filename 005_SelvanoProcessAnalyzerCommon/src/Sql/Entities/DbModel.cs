@@ -95,6 +95,14 @@ public class DbModel
     public int Flags { get; set; }
 
     /// <summary>
+    /// Bits of Flags (CoreObject.Model uses the same bit for a deleted/archived model).
+    /// </summary>
+    public static class Flag
+    {
+        public const int IsDeleted = 0x01;
+    }
+
+    /// <summary>
     /// Number of events in the model.
     /// </summary>
     [Column("MOD_NUM_EVENTS")]

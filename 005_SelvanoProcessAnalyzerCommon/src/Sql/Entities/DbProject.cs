@@ -87,6 +87,14 @@ public class DbProject
     public int? Flags { get; set; } = 0;
 
     /// <summary>
+    /// Bits of Flags (CoreObject.Project uses the same bit for a deleted project).
+    /// </summary>
+    public static class Flag
+    {
+        public const int IsDeleted = 0x01;
+    }
+
+    /// <summary>
     /// Project configuration as JSON string.
     /// </summary>
     [Column("PRO_CONFIGURATION")]

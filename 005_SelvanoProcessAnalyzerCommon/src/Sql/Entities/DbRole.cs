@@ -41,3 +41,14 @@ public class DbRole
     /// </summary>
     public virtual ICollection<DbRolePermission> RolePermissions { get; } = [];
 }
+
+/// <summary>
+/// Bits of ROL_FLAGS; they match CoreObject.Role.FlagsType (GlobalRole, ModelRole).
+/// </summary>
+[Flags]
+public enum DbRoleFlags
+{
+    None = 0,
+    SystemRole = 0x01,
+    ProjectRole = 0x02
+}

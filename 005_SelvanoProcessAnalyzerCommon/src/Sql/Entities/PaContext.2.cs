@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Npgsql;
 using Selvano.ProcessAnalyzer.Common.Core;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
 using Snowflake.Data.Client;
 using Snowflake.EntityFrameworkCore;
@@ -317,7 +318,7 @@ public abstract partial class PaContext : DbContext
                 OperationStatuses.Where(os => canceledOperations.Contains(os.Id)).ExecuteUpdate(setters =>
                 {
                     setters.SetProperty(ope => ope.EndTime, now);
-                    setters.SetProperty(ope => ope.Value, (int)ActionState.Failed);
+                    setters.SetProperty(ope => ope.Flags, ope => (ope.Flags ?? 0) | OperationStatus.FlagsType.Canceled);
                     setters.SetProperty(ope => ope.AdditionalData, scriptFinishedMessage);
                 });
             });

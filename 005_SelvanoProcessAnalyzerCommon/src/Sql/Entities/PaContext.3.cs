@@ -54,7 +54,7 @@ public abstract partial class PaContext : DbContext
 
         // ExecuteUpdate writes straight to the database, bypassing the change tracker, so tracked
         // Session or status entities in this context keep their old times.
-        dbContext.Sessions.Where(s => operationSessions.Select(os => os.SessionId).Contains(s.SessionId) && s.FinishedDate == null).ExecuteUpdate(setters => setters.SetProperty(s => s.HeartbeatTime, s => now));
+        dbContext.Sessions.Where(s => operationSessions.Select(os => os.SessionId).Contains(s.SessionId) && s.FinishedDate == null).ExecuteUpdate(setters => setters.SetProperty(s => s.LastAccess, s => now));
         dbContext.OperationStatuses.Where(o => operationSessions.Select(os => os.Id).Contains(o.Id)).ExecuteUpdate(setters => setters.SetProperty(o => o.LastPollingTime, o => now));
     }
 
@@ -82,7 +82,7 @@ public abstract partial class PaContext : DbContext
 
         // The same sensitive-data-stripped JSON feeds the log line, AdditionalData and Parameters.
         string additionalData = Utils.RemoveSensitiveData(parametersJson);
-        string activityId = Activity.Current?.Id;
+        string activityId = System.Diagnostics.Activity.Current?.Id;
         Log.WriteLogEntry($"{operationName} \t{sessionId} \t{activityId ?? "<no request id>"} \t{userId?.ToString() ?? "<no user>"} \t{ids?.ToString() ?? "<no context>"} \t{message ?? "<no message>"} \t{additionalData ?? "<no parameters>"}", ErrorCode.Info, null, identifier);
 
         using var operationLogTimer = new DebugTimer("Write operationLog entry", true, nameof(WriteOperationLogEntry));
@@ -117,7 +117,7 @@ public abstract partial class PaContext : DbContext
         OperationStatuses.Add(operationStatus);
         SaveChanges();
         // The timer covers only the insert and SaveChanges, not the text logging above.
-        var slowNessCode = SqlQueryDurationErrorCodesForLogWrite(operationLogTimer.GetElapsedTime());
+        var slowNessCode = SqlUtils.SqlQueryDurationErrorCodesForLogWrite(operationLogTimer.GetElapsedTime());
         if (slowNessCode != ErrorCode.Info)
         {
             ProgressHelper.AddMessage(identifier, "Slow SQL insert. Write operationLog entry completed " + operationLogTimer.GetElapsedTimeString() + ".", ErrorCode.Warning, true);

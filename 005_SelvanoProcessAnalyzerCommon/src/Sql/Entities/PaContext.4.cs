@@ -27,7 +27,7 @@ public abstract partial class PaContext : DbContext
         Session.ISessionManager sessionManager = core.SessionManager;
         // Only a true "DeleteFromDatabase" parameter purges rows. Otherwise the project and its
         // models are only flagged as deleted.
-        bool deleteObjectsOutsideProjectModels = Functions.GetParameterValue<bool>(parameters, "DeleteFromDatabase");
+        bool deleteObjectsOutsideProjectModels = Functions.GetParameterValue<bool>(parameters, "DeleteFromDatabase", false);
         if (checkPermissions)
         {
             // Purging is checked against model Administer with no model id rather than the
@@ -101,7 +101,7 @@ public abstract partial class PaContext : DbContext
             {
                 // Logs are removed before their scripts because they are found through the script
                 // ids. Both deletes are skipped when the project has no scripts.
-                dbContext.ScriptLogs.Where(sl => scriptIds.Contains(sl.ScriptId)).ExecuteDelete();
+                dbContext.ScriptLogs.Where(sl => sl.ScriptId != null && scriptIds.Contains(sl.ScriptId.Value)).ExecuteDelete();
                 dbContext.Scripts.Where(s => s.ProjectId == projectId).ExecuteDelete();
             }
         });

@@ -5,6 +5,7 @@ using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.Utils;
+using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql.Entities;
 
@@ -39,7 +40,7 @@ public abstract partial class PaContext : DbContext
             {
                 // Deleted projects must be included in the lookup, otherwise the project of a
                 // model in the recycle bin might not be found and First would throw.
-                var originalProject = core.GetProjects(this, [originalModel.ProjectId],
+                var originalProject = core.GetProjects([originalModel.ProjectId],
                                                        new Dictionary<string, string>
                                                            {{"IncludeDeletedProjects", bool.TrueString}}).First();
                 if (originalProject.IsDeleted)
@@ -63,9 +64,8 @@ public abstract partial class PaContext : DbContext
                 core.SessionManager.CheckUserPermissionForProject([PermissionType.DeleteModel], originalModel.ProjectId);
                 dbExistingModel.ProjectId = model.ProjectId;
 
-                // The parameter is mandatory here even though a default of true is given, so
-                // callers moving a model must state whether linked tables move along.
-                if (Functions.GetParameterValue(parameters, "MoveLinkedDatatables", mandatory: true, defaultValue: true))
+                // Linked tables move along unless the caller says otherwise.
+                if (Functions.GetParameterValue(parameters, "MoveLinkedDatatables", defaultValue: true))
                 {
                     //if events or cases is define we move trough all current non-null data sources and compare between projects
                     var currentConfiguration = originalModel.Configuration;
@@ -394,7 +394,7 @@ public abstract partial class PaContext : DbContext
 
             writeLogEntry($"Deleting model with id {modelId}. {--left} models left in delete queue.");
 
-            DeleteModel(core, modelId, deletedByUserId: null, true);
+            DeleteModel(core, modelId, userId: null, true);
         }
 
         writeLogEntry("All models found in the recycle bin have been deleted from the database.");

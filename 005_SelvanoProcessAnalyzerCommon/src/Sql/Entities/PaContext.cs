@@ -75,7 +75,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
         /// (belong to a project, and neither the model nor its project has been deleted).
         /// </summary>
         public IQueryable<DbModel> ActiveModels =>
-            Models.Where(x => x.Project != null && !x.Flags.HasFlag(DbModel.DbModelFlags.IsDeleted) && !(x.Project.Flags ?? DbProject.DbProjectFlags.None).HasFlag(DbProject.DbProjectFlags.IsDeleted));
+            Models.Where(x => x.Project != null && (x.Flags & DbModel.Flag.IsDeleted) == 0 && ((x.Project.Flags ?? 0) & DbProject.Flag.IsDeleted) == 0);
 
         protected PaContext(DbContextOptions options)
             : base(options)

@@ -24,7 +24,7 @@ public class PaContextFactoryForPostgres : IDesignTimeDbContextFactory<PaContext
 	/// Only the connection string and core are passed; the remaining arguments stay null.
 	/// </summary>
 	public Selvano.Utils.Calc.Context.DistributedSqlConnection CreateDistributedConnection(InMemoryCore core) =>
-		new Core.InMemory.Calc.PostgresConnection(null, null, core.ConnectionString, null, core, core, null);
+		new Core.InMemory.Calc.Context.PostgresConnection(null, null, core.ConnectionString, null, core, core, null);
 
 	public System.Data.Common.DbConnection CreateMetadataDatabaseConnection(string connectionString) =>
 		new NpgsqlConnection(connectionString);

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.Utils.Calc.Context;
 using Snowflake.Data.Client;
 using Snowflake.EntityFrameworkCore;
@@ -40,7 +41,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 	{
 		// The connection string comes from the core, which is also passed as both of the last two
 		// arguments.
-		return new SnowflakeDataConnection(null, null, core.ConnectionString, null, core, core);
+		return new SnowflakeDataConnection(null, null, core.ConnectionString, null, core, core, null);
 	}
 
 	public DbConnection CreateMetadataDatabaseConnection(string connectionString)

@@ -37,7 +37,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 
 	public DistributedSqlConnection CreateDistributedConnection(InMemoryCore core)
 	{
-		return new DataTableSqlConnection(core, null, core);
+		return new DataTableSqlConnection(core, null, core, null);
 	}
 
 	/// <summary>
@@ -123,7 +123,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 				Console.WriteLine($"Updating database version {dbVersion} (target version: {expectedDbVersion})");
 				// Script names must follow update{from}_{from+1}.sql for each step up to the
 				// target.
-				string setupScript = Resources.Assembly.ReadEmbeddedResource($"update{dbVersion}_{dbVersion + 1}.sql");
+				string setupScript = typeof(PaContextFactoryForSqlServer).Assembly.ReadEmbeddedResource($"update{dbVersion}_{dbVersion + 1}.sql");
 
 				if (string.IsNullOrWhiteSpace(setupScript)) // If new version cannot be read, we will be stuck in an infinite loop
 					return;

@@ -126,8 +126,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 			entity.Property(e => e.EndTime).HasColumnType("timestamp without time zone");
 
 			/* NOTE: Original constraint defined was UNIQUE, but those can't contain INCLUDE in PostgreSQL */
-			entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE")
-				.IncludeProperties(x => new
+			NpgsqlIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE"),
+				x => new
 				{
 					x.ScriptId,
 					x.StartTime,
@@ -138,8 +138,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 
 			// Included columns let queries by script and type read these fields from the index
 			// alone.
-			entity.HasIndex(e => new { e.ScriptId, e.Type, e.Id }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID")
-				.IncludeProperties(x => new
+			NpgsqlIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => new { e.ScriptId, e.Type, e.Id }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID"),
+				x => new
 				{
 					x.Flags,
 					x.StartTime,
@@ -147,8 +147,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 					x.OperationId,
 				});
 
-			entity.HasIndex(e => new { e.StartTime, e.Id }, "PA_SCRIPT_LOG_START_TIME_ID")
-				.IncludeProperties(x => new
+			NpgsqlIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => new { e.StartTime, e.Id }, "PA_SCRIPT_LOG_START_TIME_ID"),
+				x => new
 				{
 					x.ScriptId,
 					x.Type,

@@ -153,8 +153,8 @@ public class PaContextSnowflake : PaContext
             entity.Property(x => x.EndTime).HasColumnType("TIMESTAMP_NTZ");
             // The index on Type includes ScriptId, StartTime, EndTime, Result and OperationId, so
             // a lookup by Type that reads only those columns can be answered from the index.
-            entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE")
-                .IncludeProperties(x => new { x.ScriptId, x.StartTime, x.EndTime, x.Result, x.OperationId });
+            SnowflakeIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE"),
+                x => new { x.ScriptId, x.StartTime, x.EndTime, x.Result, x.OperationId });
         });
 
         modelBuilder.Entity<DbSession>(entity =>

@@ -203,8 +203,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 
                 // Covering index: queries filtering on Type can read the included columns without
                 // lookups into the base table.
-                entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE")
-                      .IncludeProperties(x => new
+                SqlServerIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => e.Type, "PA_SCRIPT_LOG_TYPE"),
+                      x => new
                       {
                           x.ScriptId,
                           x.StartTime,
@@ -215,8 +215,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 
                 // Keyed by ScriptId then Type then Id, so it serves lookups by script, or by
                 // script and type, ordered by Id.
-                entity.HasIndex(e => new { e.ScriptId, e.Type, e.Id }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID")
-                      .IncludeProperties(x => new
+                SqlServerIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => new { e.ScriptId, e.Type, e.Id }, "PA_SCRIPT_LOG_SCRIPT_TYPE_ID"),
+                      x => new
                       {
                           x.Flags,
                           x.StartTime,
@@ -225,8 +225,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
                       });
 
                 // Supports ordering or range scans over StartTime, with Id as a tiebreaker.
-                entity.HasIndex(e => new { e.StartTime, e.Id }, "PA_SCRIPT_LOG_START_TIME_ID")
-                      .IncludeProperties(x => new
+                SqlServerIndexBuilderExtensions.IncludeProperties(entity.HasIndex(e => new { e.StartTime, e.Id }, "PA_SCRIPT_LOG_START_TIME_ID"),
+                      x => new
                       {
                           x.ScriptId,
                           x.Type,
@@ -344,7 +344,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
                     {
                         Id = ++lastId,
                         RoleId = roleRunScriptsId,
-                        Permission = (PermissionType.Read | PermissionType.Write | PermissionType.Create | PermissionType.Delete)
+                        Permission = PermissionType.RunScripts
                     }
                 );
             });

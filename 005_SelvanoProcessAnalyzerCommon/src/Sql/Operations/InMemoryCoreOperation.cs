@@ -15,5 +15,11 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Operations
         /// created for each call.
         /// </summary>
         protected InMemoryCore Core { get; }
+
+        protected InMemoryCoreOperation(InMemoryCore core, int logOnlyOperationsExceedingMs = 0)
+            : base(core.ConnectionString, null, logOnlyOperationsExceedingMs)
+        {
+            Core = core;
+        }
     }
 }

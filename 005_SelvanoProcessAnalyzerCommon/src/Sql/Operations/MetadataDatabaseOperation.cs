@@ -62,7 +62,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Operations
                 if (!string.IsNullOrEmpty(operationName) && logOnlyOperationsExceedingMs <= 0)
                 {
                     ProgressHelper.AddMessage(functionName, $"Database query started: '{operationName}'", ErrorCode.DatabaseQuery,
-                        printErrorCode: true);
+                        true);
                 }
 
                 try

@@ -1,11 +1,10 @@
 using Newtonsoft.Json;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Extensions;
-using Selvano.Utils.Combinatorics.Generator;
-using Selvano.Utils.Combinatorics.Iterator;
+using Selvano.Utils;
+using Selvano.Utils;
+using Selvano.Utils;
 using Accord.Statistics;
 using Selvano.Utils.Integration;
-using Logger = Selvano.Utils.Functions.Logger;
 using Selvano.Utils.Calc.Sql;
 using System;
 using System.Collections;
@@ -27,7 +26,7 @@ using System.Threading.Tasks;
 
 namespace Selvano.Utils.Calc.Context
 {
-    public abstract partial class BaseContext : IEvaluator, Calc.Sql.DistributedSqlConnection.IUserContext
+    public abstract partial class BaseContext : IEvaluator, Calc.Context.DistributedSqlConnection.IUserContext
     {
         /// <summary>
         /// Contains the original object that is being searched and evaluated by this context.
@@ -81,7 +80,7 @@ namespace Selvano.Utils.Calc.Context
         /// <value>
         /// The functions.
         /// </value>
-        protected Dictionary<string, FunctionDefinition> Functions { get; set; }
+        protected Dictionary<string, FunctionDefinition> ContextFunctions { get; set; }
 
         /// <summary>
         /// Gets or sets the visitor.
@@ -212,9 +211,9 @@ namespace Selvano.Utils.Calc.Context
             }
             return new ConcurrentDictionary<string, object>
             {
-                { "Response", responseResult ?? responseBody },
-                { "StatusCode", responseStatus },
-                { "Headers", responseHeaders.ConvertToObjectDictionary(false, throwExceptionIfDuplicateKey: false) }
+                ["Response"] = responseResult ?? responseBody,
+                ["StatusCode"] = responseStatus,
+                ["Headers"] = responseHeaders.ConvertToObjectDictionary(false, throwExceptionIfDuplicateKey: false)
             };
 
         }
@@ -727,7 +726,7 @@ namespace Selvano.Utils.Calc.Context
             if (obj is MLModel) return typeof(MLModelCalculationContext);
             if (obj is SimpleDataTable) return typeof(DataFrameCalculationContext);
             if (obj is GroupedDataFrame) return typeof(GroupedDataFrameCalculationContext);
-            if (obj is DataProcessors.SparkProcessor.SparkConnection) return typeof(SparkConnectionCalculationContext);
+            if (obj is SparkConnection) return typeof(SparkConnectionCalculationContext);
             if (obj is BusinessCalendar) return typeof(BusinessCalendarCalculationContext);
             if (obj is Calc.Sql.SqlDataFrame) return typeof(SqlDataFrameCalculationContext);
             if (obj is SnowflakeConnection) return typeof(SnowflakeConnectionCalculationContext);
@@ -928,14 +927,8 @@ namespace Selvano.Utils.Calc.Context
             try
             {
                 var sortedRows = inParallel ? 
-                    result.Rows
-                    .AsParallel()
-                    .WithCancellation(CancelToken)
-                    .WithExceptionHandling(CancelTokenSource)
-                    .OrderByMany(ordering, result, isDimensionValueLookupArray)
-                    .ToArray()
-                : result.Rows
-                    .OrderByMany(ordering, result, isDimensionValueLookupArray).ToArray();
+                    SortRowsInParallel(result, ordering, isDimensionValueLookupArray)
+                : SortRows(result, ordering, isDimensionValueLookupArray);
                 
                 // After sorting, DimensionValue wrappers are replaced by their plain Value, so
                 // later steps see plain cells.

@@ -9,7 +9,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using Accord.Statistics.Distributions.Univariate;
+using Accord.Statistics;
 using LazyCache;
 using log4net;
 using Microsoft.Extensions.Caching.Memory;
@@ -17,10 +17,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc.Configurations;
+using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.RCode;
-using Selvano.Utils.Utils;
+using Selvano.Utils;
+using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Context
 {
@@ -354,9 +354,9 @@ namespace Selvano.Utils.Calc.Context
                         return new object[] {false};
                     case ValueType.Single:
                     case ValueType.FirstRootObject:
-                        var result = dimensionContext.EvaluateExpression(value.Expression,
-                            expressionObject: value.ParsedExpression,
-                            expressionObjectChanged: expr => value.ParsedExpression = expr);
+                        var result = dimensionContext.EvaluateExpression(dimensionContext.GetParsedExpression(value.Expression,
+                            value.ParsedExpression,
+                            expr => value.ParsedExpression = expr));
                         return new[] {result};
                     case ValueType.Pivot:
                         var results = new List<object>();
@@ -364,12 +364,12 @@ namespace Selvano.Utils.Calc.Context
                         {
                             var dimensionsContext = dimensionContext.CreateChildContext(typeof(GenericCalculationContext), true);
                             dimensionsContext.Root = value.ValueDimensions.ToArray();
+                            dimensionsContext.Visitor = new EvaluationVisitor(dimensionsContext, true);
                             var valueDimensionsFromExpression =
                                 dimensionsContext.EvaluateExpression(
                                     dimensionContext.GetParsedExpression(value.ValueDimensionExpression,
                                         value.ParsedValueDimensionExpression,
-                                        expr => value.ParsedValueDimensionExpression = expr),
-                                    visitor: new EvaluationVisitor(dimensionsContext, true));
+                                        expr => value.ParsedValueDimensionExpression = expr));
                             var valueDimensionsArrayFromExpression = Selvano.Utils.Calc.Functions.GetContextArray(valueDimensionsFromExpression);
                             // This overwrites ValueDimensions, which all rows share, from within a
                             // per-row evaluation. A null result becomes an empty array, and then

@@ -6,24 +6,21 @@ using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DistributedSqlConnection;
+using Selvano.Utils.Calc.Context;
 using LazyCache;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Extensions;
-using SELVANO.Common;
+using Selvano.Utils;
+using Selvano.Utils;
 using Action = System.Action;
-using Authentication = DistributedSqlConnection.Authentication;
-using CloudOrderingType = Selvano.Utils.Calc.Domain.CloudOrderingType;
-using CloudType = Selvano.Utils.Calc.Domain.CloudType;
-using ErrorCode = Selvano.Utils.Calc.Domain.ErrorCode;
-using ExtensionMethods = Selvano.Utils.Calc.Domain.ExtensionMethods;
+using ErrorCode = Selvano.Utils.ErrorCode;
+using ExtensionMethods = Selvano.Utils.ExtensionMethods;
 
 namespace Selvano.Utils.Calc.Context
 {
-    public abstract partial class BaseContext : IEvaluator, IUserContext
+    public abstract partial class BaseContext : IEvaluator, DistributedSqlConnection.IUserContext
     {
         /// <summary>
         /// Groups the root objects into rows keyed by their combined dimension values. Each
@@ -107,14 +104,14 @@ namespace Selvano.Utils.Calc.Context
                         firstObj,
                         type,
                         false,
-                        contextForRootFetchingAllDimensions: true);
+                        createVisitor: true);
                     var current = results[index] = new Dictionary<object, ObjectsInDimensions>();
                     foreach (var root in segment)
                     {
                         // Variables and functions are reset for each root, so definitions made
                         // while evaluating one root object never reach the next one.
                         context.Variables = null;
-                        context.Functions = null;
+                        context.ContextFunctions = null;
                         context.Root = root;
 
                         var key = "";
@@ -206,7 +203,7 @@ namespace Selvano.Utils.Calc.Context
                 return results[0].ToArray();
             }
 
-            var resultDimDict = new Dictionary<object, Calc.Domain.ObjectsInDimensions>();
+            var resultDimDict = new Dictionary<object, ObjectsInDimensions>();
             foreach (var dim in results.SelectMany(dim => dim))
             {
                 // The same dimension key can appear in several segments. Those groups are merged
@@ -331,14 +328,14 @@ namespace Selvano.Utils.Calc.Context
                 throw new CalculationException("Unable to create a function in read-only context", ExceptionCodes.CalculationException);
             }
 
-            this.Functions ??= new Dictionary<string, FunctionDefinition>();
+            this.ContextFunctions ??= new Dictionary<string, FunctionDefinition>();
             var func = new UserDefinedFunction(name, parameterNames, functionExpression, this, includeContext);
 
             if (!string.IsNullOrEmpty(name))
             {
                 // Function names are stored in lower case. GetFunction looks up the name as
                 // passed, so callers are expected to pass it already lowered.
-                this.Functions[name.ToLower()] = func;
+                this.ContextFunctions[name.ToLower()] = func;
             }
 
             return func;
@@ -346,7 +343,7 @@ namespace Selvano.Utils.Calc.Context
 
         FunctionDefinition GetFunction(string name)
         {
-            if (this.Functions != null && this.Functions.TryGetValue(name, out var val))
+            if (this.ContextFunctions != null && this.ContextFunctions.TryGetValue(name, out var val))
             {
                 return val;
             }

@@ -8,7 +8,7 @@ using Accord.Math.Distances;
 using Accord.Statistics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Selvano.Utils.Calc.Antlr4.Generated;
+using Selvano.Utils.Calc.Grammar;
 using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.Utils.Calc.Context
@@ -456,7 +456,7 @@ namespace Selvano.Utils.Calc.Context
         /// Arguments: data matrix, cluster count, optional distance name and an optional options
         /// object whose ComputeCovariance flag adds the covariance matrices to the result.
         /// </summary>
-        public virtual bool GenericKMeans(FunctionArgs args, out object result, bool balanced)
+        public virtual bool GenericKMeans(FunctionArgs args, out object result, bool balanced = false)
         {
             var arg1 = EvaluateChildExpression(args.Parameters[0]);
             var nClusters = Convert.ToInt32(EvaluateChildExpression(args.Parameters[1]));

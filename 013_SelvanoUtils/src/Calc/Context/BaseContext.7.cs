@@ -1,5 +1,5 @@
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Properties;
+using Selvano.Utils.Properties;
 using System.Collections.Concurrent;
 
 namespace Selvano.Utils.Calc.Context

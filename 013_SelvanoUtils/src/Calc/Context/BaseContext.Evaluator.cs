@@ -43,7 +43,7 @@ namespace Selvano.Utils.Calc.Context
         protected virtual string GetDistributedConnectionValue(long projectId, string key)
         {
             throw UnsupportedOperation.Make(
-                detailedMessage: "Unable to access secure storage in this context");
+                "Unable to access secure storage in this context");
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Selvano.Utils.Calc.Context
                 {
                     // Existing variables are not overwritten, so values set earlier in this
                     // context win over the role mapping.
-                    CreateVariable(roleMapping.Key.ToString(), roleMapping.Value, writeIfPresent: false);
+                    if (Variables == null || !Variables.ContainsKey(roleMapping.Key.ToString().ToLower())) CreateVariable(roleMapping.Key.ToString(), roleMapping.Value);
                 }
             }
 

@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using Selvano.Utils.Calc.Domain;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
+using static Selvano.Utils.Calc.FunctionDefinition;
 
 namespace Selvano.Utils.Calc.Context;
 
@@ -324,7 +325,7 @@ public abstract partial class BaseContext
                             }
                         }
 
-                        foundObjects.Add(newObjects);
+                        foundObjects.UnionWith(newObjects);
                         newObjects.Clear();
                     }
 
@@ -1164,7 +1165,7 @@ public abstract partial class BaseContext
             Function("OrderByTop", [AnyArray("array"), NotNullValueExpressionArg("orderExpression")],
                 (context, args) =>
                 {
-                    var objArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), strict: false);
+                    var objArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), convertObjectToArrayAutomatically: true);
                     return objArray.OrderBy(item => context.EvaluateChildExpression(args.Parameters[1], item)).ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("Percentile", [AnyArray("object"), AnyArray("percentiles"), AnythingArg("defaultValue", false)],
@@ -1195,7 +1196,7 @@ public abstract partial class BaseContext
                 }, FlagsType.IsConstantFoldable),
             OptimizedFunction("ParseJson", [StringArg("jsonString")],
                 (context, args, func) => func(context, context.EvaluateChildExpression(args.Parameters[0])),
-                (context, obj) => context.ParseJson(obj), FlagsType.IsConstantFoldable),
+                (context, obj) => DeserializeJsonValue(context, obj), FlagsType.IsConstantFoldable),
             OptimizedFunction("ToYaml", [ExpressionArg("object")],
                 (context, args, func) => func(context, context.EvaluateChildExpression(args.Parameters[0])),
                 (context, obj) => Selvano.Utils.Calc.Functions.ToYaml(obj), FlagsType.IsConstantFoldable),
@@ -1324,7 +1325,7 @@ public abstract partial class BaseContext
                     }
                     else
                     {
-                        var enumerable = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]), strict: false);
+                        var enumerable = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]), convertObjectToArrayAutomatically: true);
                         length = matrix.Length != 0 ? matrix[0].Length : 0;
                         if (matrix.Length != 0 && enumerable.Length != length)
                             throw new CalculationException(
@@ -1491,7 +1492,7 @@ public abstract partial class BaseContext
                     var param = args.Parameters.Length != 0
                         ? Selvano.Utils.Calc.Functions.ConvertToDictionary(c.EvaluateChildExpression(args.Parameters[0]))
                         : new Dictionary<string, string>();
-                    Selvano.Utils.Integration.WebService.CallWebService(out var _, out var body, out var _, param, true);
+                    Selvano.Utils.Integration.WebService.CallWebService(out var _, out var body, param, true);
                     return body;
                 }, FlagsType.IsPotentiallyLongRunning | FlagsType.RequiresFullFunctionality),
             Function("ParallelRun", [NotNullValueExpressionArg("expression"), ExpressionArg("parameters", false)],
@@ -1699,8 +1700,8 @@ public abstract partial class BaseContext
             Property("CalculationContextTypeName", context => context.GetCalculationContextTypeForObject(context.Root).Name.FormatContextTypeForCalculationContext()),
             Property("InternalTypeName", context => context.Root == null ? "null" : context.Root.GetType().Name),
             Property("UsedProcessMemory", context => GC.GetTotalMemory(false)),
-            Property("TotalPhysicalMemory", context => ComputerInfo.TotalPhysicalMemory),
-            Property("AvailablePhysicalMemory", context => ComputerInfo.AvailablePhysicalMemory)
+            Property("TotalPhysicalMemory", context => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes),
+            Property("AvailablePhysicalMemory", context => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes - GC.GetGCMemoryInfo().MemoryLoadBytes)
         ]);
 
         if (!fromProcessAnalyzerCore)

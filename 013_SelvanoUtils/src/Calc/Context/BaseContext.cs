@@ -2,7 +2,7 @@ using LazyCache;
 using LazyCache.Providers;
 using Microsoft.Extensions.Caching.Memory;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.ORMLite.Connections;
+using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 

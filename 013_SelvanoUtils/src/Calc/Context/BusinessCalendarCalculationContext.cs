@@ -1,4 +1,4 @@
-using Selvano.Utils.Calc.Properties;
+using Selvano.Utils.Properties;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
-using Selvano.Utils.Calc.Linq;
-using Selvano.Utils.Calc.Properties;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Properties;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -35,7 +35,7 @@ namespace Selvano.Utils.Calc.Context
 					select new ConcurrentDictionary<string, object>(StringComparer.InvariantCultureIgnoreCase)
 					{
 						["Name"] = col.Key,
-						["DataType"] = ((col.Value != null) ? new ColumnDataType?(col.Value.TypeInPa) : null).GetValueOrDefault().ToString(),
+						["DataType"] = (col.Value?.TypeInPa).GetValueOrDefault().ToString(),
 						["DataTypeInDataSource"] = col.Value?.TypeInDataSource,
 						["PrimaryKey"] = dataFlow.PrimaryKey.Contains(col.Key)
 					}).ToArray();

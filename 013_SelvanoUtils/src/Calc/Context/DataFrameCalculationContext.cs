@@ -1532,7 +1532,7 @@ namespace Selvano.Utils.Calc.Context
                         if (!(sumValues.First<object>() is TimeSpan))
                         {
                             return (from item in sumValues
-                                    select Convert.ToDouble(item, CultureInfo.InvariantCulture)).Sum<double>();
+                                    select Convert.ToDouble(item, CultureInfo.InvariantCulture)).Sum();
                         }
                         return new TimeSpan(Convert.ToInt64(sumValues.Sum<object>((object timeSpan) => ((TimeSpan)timeSpan).Ticks)));
                     }
@@ -1549,17 +1549,17 @@ namespace Selvano.Utils.Calc.Context
                         if (first is DateTime)
                         {
                             return new DateTime(Convert.ToInt64((from timeSpan in avgValues
-                                                                 select ((DateTime)timeSpan).Ticks).Average<long>()));
+                                                                 select ((DateTime)timeSpan).Ticks).Average()));
                         }
                         if (first is TimeSpan)
                         {
                             // TimeSpans are averaged in microseconds, so the result keeps
                             // sub-millisecond precision.
                             return TimeSpan.FromMicroseconds((from timeSpan in avgValues
-                                                              select ((TimeSpan)timeSpan).TotalMicroseconds).Average<double>());
+                                                              select ((TimeSpan)timeSpan).TotalMicroseconds).Average());
                         }
                         return (from item in avgValues
-                                select Convert.ToDouble(item, CultureInfo.InvariantCulture)).Average<double>();
+                                select Convert.ToDouble(item, CultureInfo.InvariantCulture)).Average();
                     }
                 case "datetimerange":
                     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Parsing;
+using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Context
 {

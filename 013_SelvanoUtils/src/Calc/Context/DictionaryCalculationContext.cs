@@ -103,7 +103,7 @@ namespace Selvano.Utils.Calc.Context
                     var others = context.EvaluateChildExpression(args.Parameters[0]);
                     // Each item of the argument is merged in order, so for a key present in
                     // several items the last one wins and existing keys are overwritten.
-                    others.ConvertToArray(treatPropertyContextAsObject: true, acceptNullContext: false).Each((otherItem) =>
+                    others.ConvertToArray(convertObjectToArrayAutomatically: true).Each((otherItem) =>
                     {
                         if (otherItem is IDictionary<string, object>)
                         {
@@ -122,7 +122,7 @@ namespace Selvano.Utils.Calc.Context
                             {
                                 otherItem = new[] { otherContext };
                             }
-                            otherItem.ConvertToObjectDictionary(treatPropertyContextAsObject: true, acceptNullContext: false).Each(item => dictionary[keyConverterFunc.Invoke(item.Key)] = item.Value);
+                            otherItem.ConvertToObjectDictionary(true).Each(item => dictionary[keyConverterFunc.Invoke(item.Key)] = item.Value);
                         }
                     });
                     return dictionary;

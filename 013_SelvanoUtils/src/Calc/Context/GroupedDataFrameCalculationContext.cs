@@ -115,7 +115,7 @@ namespace Selvano.Utils.Calc.Context
                 if (dic != null && dic.TryGetValue("Ordering", out var ordering) && ordering != null)
                 {
                     var orderingArray = Functions.ConvertToArray(ordering, true, false);
-                    if (orderingArray?.Count > 0)
+                    if (orderingArray?.Length > 0)
                     {
                         orderings.Add(orderingArray.Select(item =>
                         {

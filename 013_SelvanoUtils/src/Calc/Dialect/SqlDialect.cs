@@ -15,7 +15,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Selvano.Utils.Calc.Sql.SqlDataFrame;
+using static Selvano.Utils.Calc.Sql.SqlDataFrame;
 
 namespace Selvano.Utils.Calc.Dialect
 {

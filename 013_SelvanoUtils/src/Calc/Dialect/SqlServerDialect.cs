@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
 using System.Text;
-using Selvano.Utils.Calc.Sql.SqlDataFrame;
+using static Selvano.Utils.Calc.Sql.SqlDataFrame;
 using System.Linq;
-using static Selvano.Utils.Calc.Sql.SqlDataFrame.SqlFrameSqlAdapter;
+using static Selvano.Utils.Calc.Sql.SqlDataFrame.SqlSelect;
 using System.Diagnostics.CodeAnalysis;
-using static Selvano.Utils.Extension;
+using static Selvano.Utils.ExtensionMethods;
 
 namespace Selvano.Utils.Calc.Dialect
 {

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain.Optimizations;
-using Selvano.Utils.Calc.Enums;
-using Selvano.Utils.Calc.Excel;
-using Selvano.Utils.Calc.Utility;
-using Selvano.Utils.Calc.Utility.Buildin;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Domain
 {
@@ -1318,7 +1318,7 @@ namespace Selvano.Utils.Calc.Domain
             // if calc context types mismatch then we create a primitive object scope with the proper context type
             if (CurrentContext.Type != newType)
             {
-                CurrentContext = CurrentContext.CreateChildContextForPrimitiveObject(obj, type: newType);
+                CurrentContext = CurrentContext.CreateChildContextForPrimitiveObject(obj, objectType: newType);
             }
 
             CurrentContext.Root = obj;
@@ -1514,7 +1514,7 @@ namespace Selvano.Utils.Calc.Domain
             var res = visitor.Evaluate(expr);
             if (chainType == ContextChainType.StoreContext && res != RemoveLeafResult.Instance && res != EmptyResult.Instance)
             {
-                res = new HierarchicalArray(obj, (res as HierarchicalArray != null) ? new object[]{ res } : Functions.ConvertToArray(res, withoutChangingScalar: true));
+                res = new HierarchicalArray(obj, (res as HierarchicalArray != null) ? new object[]{ res } : Functions.ConvertToArray(res, convertObjectToArrayAutomatically: true));
             }
 
             return res;
@@ -1682,7 +1682,7 @@ namespace Selvano.Utils.Calc.Domain
                 var newType = CurrentContext.GetCalculationContextTypeForObject(value);
                 if (CurrentContext.Type != newType)
                 {
-                    CurrentContext = CurrentContext.CreateChildContextForPrimitiveObject(value, type: newType);
+                    CurrentContext = CurrentContext.CreateChildContextForPrimitiveObject(value, objectType: newType);
                 }
                 CurrentContext.Root = value;
 

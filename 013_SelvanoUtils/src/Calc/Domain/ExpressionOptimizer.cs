@@ -65,11 +65,11 @@ namespace Selvano.Utils.Calc.Domain {
             // An identifier carrying lookups or a chained child is not a bare events reference and
             // is left alone; a null final expression also fails here.
             if (expr?.Name.Equals("events") == true && !expr.IsExpressionIdentifier) {
-                var func = new Function(expr, new Identifier(expr, "EventsWindow"),
+                var func = new Function(null, new Identifier(null, "EventsWindow") { SourceLine = expr.SourceLine, SourceColumn = expr.SourceColumn },
                     new LogicalExpression[] {
-                        new ValueExpression(expr) { Value = FirstIndex },
-                        new ValueExpression(expr) { Value = MaxNumResultArrayElements }
-                    });
+                        new ValueExpression(FirstIndex),
+                        new ValueExpression(MaxNumResultArrayElements)
+                    }) { SourceLine = expr.SourceLine, SourceColumn = expr.SourceColumn };
 
                 // With no enclosing sequence the identifier was the root itself, so the root is
                 // replaced.

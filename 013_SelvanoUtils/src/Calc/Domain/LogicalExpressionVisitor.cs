@@ -77,7 +77,7 @@ namespace Selvano.Utils.Calc.Domain {
         protected void RecurseOneLevelOfChainingToChildExpression(
             LogicalExpression expression,
             Action<LogicalExpression> recursionAction,
-            bool useGivenExpressionAsChildExpressionItself
+            bool useGivenExpressionAsChildExpressionItself = false
         ) {
             var lastStopRecursionForExpression = _stopRecursionForExpression;
             // Marks where chain recursion stops: either the given node itself or its chained

@@ -1,12 +1,12 @@
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Exception;
-using Selvano.Utils.Calc.Models;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using static Selvano.Utils.Functions;
+using static Selvano.Utils.Calc.Functions;
 
 namespace Selvano.Utils.Calc.Domain
 {
@@ -45,7 +45,7 @@ namespace Selvano.Utils.Calc.Domain
                 if (arr == null)
                     return null;
 
-                return ConvertToArray(arr);
+                return Functions.ConvertToArray(arr);
 
             }
 
@@ -101,7 +101,7 @@ namespace Selvano.Utils.Calc.Domain
                     return;
                 }
 
-                object[] array1 = ConvertToArray(value1);
+                object[] array1 = Functions.ConvertToArray(value1);
 
                 var value2 = CurrentContext.EvaluateChildExpression(function.Expressions[1]);
                 if (value2 == null)
@@ -110,7 +110,7 @@ namespace Selvano.Utils.Calc.Domain
                     return;
                 }
 
-                var array2 = ConvertToArray(value2);
+                var array2 = Functions.ConvertToArray(value2);
 
                 Result = processArraysFunc(array1, array2);
             }
@@ -1059,7 +1059,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(arrValue);
+                        object[] arr = Functions.ConvertToArray(arrValue);
 
                         // Plain Equals with no type coercion, unlike the in-function, so boxed
                         // values of different numeric types do not match. A null value can match a
@@ -1080,7 +1080,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(arrValue);
+                        object[] arr = Functions.ConvertToArray(arrValue);
 
                         // Positions here are 0-based, unlike substring, and are returned as long.
                         // A missing value gives null, not -1.
@@ -1100,7 +1100,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(value);
+                        object[] arr = Functions.ConvertToArray(value);
 
                         Result = (long)(arr.Length);
                         break;
@@ -1117,7 +1117,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(value);
+                        object[] arr = Functions.ConvertToArray(value);
 
                         Result = arr.Distinct().ToArray();
                         break;
@@ -1134,7 +1134,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(value);
+                        object[] arr = Functions.ConvertToArray(value);
 
                         // Drops every element IsNullValue rejects, not only reference nulls.
                         Result = arr.Where(item => !IsNullValue(item)).ToArray();
@@ -1154,7 +1154,7 @@ namespace Selvano.Utils.Calc.Domain
                             break;
                         }
 
-                        object[] arr = ConvertToArray(value);
+                        object[] arr = Functions.ConvertToArray(value);
 
                         // From is inclusive and until is exclusive; negative values count back
                         // from the end. Slice of [a,b,c,d] with (1, -1) gives [b,c]. A negative

@@ -5,8 +5,8 @@ using System.Globalization;
 using System.Linq;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Dialect;
-using Selvano.Utils.Calc.Schema;
-using Selvano.Utils.Calc.SchemaManagement.Attributes;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Sql;
 
 namespace Selvano.Utils.Calc.Domain {
@@ -250,7 +250,7 @@ namespace Selvano.Utils.Calc.Domain {
                 // Data frames become their full SQL script and data tables their name in the data
                 // source, both written as string literals; other values are written as they are.
                 var literal = val is Sql.SqlDataFrame sqlDataFrame
-                    ? (object) sqlDataFrame.GetFullScript(sqlDialect: null, forToString: false)
+                    ? (object) sqlDataFrame.GetFullScript()
                     : val is IDataTable tableFrame ? tableFrame.GetNameInDataSource(_context) : expression.Value;
                 var colType = val is Sql.SqlDataFrame ? ColumnDataType.String : val is IDataTable ? ColumnDataType.String : expression.TypeAsColumnDataType;
                 var literalStr = _disableCastsFor == expression

@@ -155,7 +155,7 @@ namespace Selvano.Utils.Calc.Sql
             //Copy also column types from the previous table
             //Use dictionary to check for duplicates -> ensure that only the latest used column name is used
             var columnsAndTypes = result._current.Columns.Select((column, index) => new { column, ColumnTypes = index < this._current.Columns.Count ? this._columnTypes : other._columnTypes });
-            result._columnTypes = this.CreateColumnTypes(columnsAndTypes, this.ColumnNameComparer,
+            result._columnTypes = CreateColumnTypes(columnsAndTypes, this.ColumnNameComparer,
                 item => item.column.Name, item => item.column.Name, item => item.ColumnTypes);
             return result;
         }

@@ -2,7 +2,7 @@ using Accord.Statistics;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Extensions;
+using Selvano.Utils.Calc;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Data;
 using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Functions = Selvano.Utils.Calc.Extensions.Functions;
+using Functions = Selvano.Utils.Calc.Functions;
 using result = Selvano.Utils.Calc.Sql.SqlDataFrame;
 
 namespace Selvano.Utils.Calc.Sql

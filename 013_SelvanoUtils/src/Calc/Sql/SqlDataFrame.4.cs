@@ -1,10 +1,10 @@
 using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using Selvano.Utils.Calc.Dialect;
-using Selvano.Utils.Calc.Expressions.Syntax;
-using Selvano.Utils.Calc.Pql;
-using Selvano.Utils.Calc.Serialization;
-using Selvano.Utils.Calc.TreeWalker;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
 using Accord;
 #pragma warning disable CS8601 // Possible null reference assignment.
 
@@ -280,7 +280,7 @@ namespace Selvano.Utils.Calc.Sql
 
 					void markNamedColumn(ColumnReference colRef, SqlSelect current, SqlSelect? precedentSelect = null)
 					{
-						foreach (var targetCol in SqlSelect.FindSelectsWithColumn(colRef, current, precedentSelect))
+						foreach (var targetCol in SqlSelect.FindParentColumnsWithName(colRef.ColumnName, current, precedentSelect))
 						{
 							if (!markedColumns.TryGetValue(targetCol.Item1.Id, out var markedColumnsInSelect))
 							{

@@ -1,9 +1,9 @@
 using Microsoft.VisualBasic.CompilerServices;
 using Selvano.Utils;
-using Selvano.Utils.Calc.Data;
+using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Mathematics;
-using Selvano.Utils.Calc.Mathematics.Analysis;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Sql;
 using System;
 using System.Collections.Concurrent;

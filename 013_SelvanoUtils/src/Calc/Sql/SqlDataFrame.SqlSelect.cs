@@ -4,10 +4,10 @@ using System.Linq;
 using System;
 using Selvano.Utils.Calc.Domain;
 using System.Threading;
-using Selvano.Utils.Calc.Enums;
+using Selvano.Utils.Calc;
 using Newtonsoft.Json;
-using Selvano.Utils.Calc.Sql.SqlOptimizations;
-using Selvano.Utils.Calc.Functions;
+using Selvano.Utils.Calc.Sql;
+using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Sql
 {
@@ -137,7 +137,7 @@ namespace Selvano.Utils.Calc.Sql
                 _dependents.Each(dependent =>
                 {
                     /* Each dependent needs to use the source of the precedent instead */
-                    dependent.ReplacePrecedent(this, precedent);
+                    dependent.AddPrecedent(precedent, this);
                 });
                 /* All dependents of select no longer depends on it, other than those that are selects only using simple column select and thus
                  * also will be optimized away. They will be linked to precendent as new dependent.
@@ -255,10 +255,10 @@ namespace Selvano.Utils.Calc.Sql
 
                 // Filters, ordering and grouping are copied and rebound to this select's Id,
                 // because the precedent stops existing as a separate select.
-                precedent.ColumnFilters.Each(cp => ColumnFilters.Add(new ColumnValueFilter(Id, cp.Column, cp.Values, cp.IsIncluded)));
-                precedent.RowFilters.Each(rp => RowFilters.Add(new RowFilterExpression(rp.Expression, rp.Inputs)));
-                precedent.OrderBy.Each(rp => OrderBy.Add(new OrderByColumn(Id, rp.Column.Name!, rp.Direction)));
-                precedent.GroupBys.Each(rp => GroupBys.Add(new GroupBy(Id, rp.Column)));
+                precedent.ColumnFilters.Each(cp => { var filter = new ColumnValueFilter(cp); filter.OnPrecedentReplaced(precedent.Id, Id); ColumnFilters.Add(filter); });
+                precedent.RowFilters.Each(rp => { var filter = new RowFilterExpression(rp); filter.OnPrecedentReplaced(precedent.Id, Id); RowFilters.Add(filter); });
+                precedent.OrderBy.Each(rp => { var orderBy = new OrderByColumn(rp); orderBy.OnPrecedentReplaced(precedent.Id, Id); OrderBy.Add(orderBy); });
+                precedent.GroupBys.Each(rp => { var groupBy = new GroupBy(rp); groupBy.OnPrecedentReplaced(precedent.Id, Id); GroupBys.Add(groupBy); });
                 // The tighter row limit wins. Limits of 10 here and 50 in the precedent give 10.
                 // If only one side sets a limit, that limit is used.
                 MaxNumberOfRows = (MaxNumberOfRows != null && precedent.MaxNumberOfRows != null) ? Math.Min(MaxNumberOfRows.Value, precedent.MaxNumberOfRows.Value) : (MaxNumberOfRows ?? precedent.MaxNumberOfRows);
@@ -283,7 +283,7 @@ namespace Selvano.Utils.Calc.Sql
                 precedent._dependents.Clear();
                 // Runs only after the lists are merged, so every dependent, including those taken
                 // over from the precedent, now reads from this select.
-                _dependents.Each(dependent => dependent.ReplacePrecedent(precedent, this));
+                _dependents.Each(dependent => dependent.AddPrecedent(this, precedent));
                 /* Any of our precedents now are precedent's precedent's precedent. */
                 precedent.Precedents.Each(join => join.ReplacedBy = this);
                 precedent.ReplacedBy = this;
@@ -526,7 +526,7 @@ namespace Selvano.Utils.Calc.Sql
                 }
 
                 public Column(string? name, Selvano.Utils.Calc.Dialect.SqlDialect dialect, Selvano.Utils.Calc.Domain.SqlExpressionSerializer? serializer)
-                    : this(name, dialect, serializer: serializer)
+                    : this(name, dialect, null, null, null, serializer)
                 {
                 }
 

@@ -335,7 +335,7 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
             return _current.Columns.Count;
         }
 
-        using var op = connection.BeginDbOperation();
+        using var op = connection.BeginDbOperation(false);
         return GetColumns(op).Count;
     }
 
@@ -424,7 +424,7 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
     }
 
     public SqlDataFrame AddColumnRename(string name, string sourceColumnName) =>
-        AddColumn(name, new SqlSelect.Column(name, Dialect, sourceColumnName, sourceTableName: Id));
+        AddColumn(name, new SqlSelect.Column(name, Dialect, sourceColumnName, tableName: Id));
 
     /// <summary>
     /// Columns already in the select replace null placeholders of the same name because they are
@@ -525,7 +525,7 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
 
                 // A null or empty source name means the column is read under its own name.
                 string sourceColName = string.IsNullOrEmpty(col.Value) ? col.Key : col.Value;
-                return new SqlSelect.Column(col.Key, Dialect, sourceColName, sourceTableName: result.CurrentTableName);
+                return new SqlSelect.Column(col.Key, Dialect, sourceColName, tableName: result.CurrentTableName);
             }));
         }
 

@@ -6,9 +6,9 @@ using Accord;
 using Antlr4.Runtime.Misc;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Sql.Components;
-using Selvano.Utils.DataAccess;
-using static Selvano.Utils.Calc.ValueDataFrame;
+using Selvano.Utils.Calc.Sql;
+using Selvano.Utils;
+using static Selvano.Utils.Calc.Sql.SqlDataFrame;
 
 namespace Selvano.Utils.Calc.Sql;
 
@@ -361,30 +361,30 @@ public partial class SqlDataFrame : IDataFrame
         /// </summary>
         private List<SqlSelect> PrepareEvaluationOrder(SqlDialect dialect, SqlGenerationContext context)
         {
-            List<SqlSelect> allPrecedents = null;
             var tableRenames = new Dictionary<string, string>();
             var rootSelects = new List<SqlSelect>();
-            var tableId = 0;
-            int optimizationStepIndex = 0;
-            CollectAllPrecedents();
-            allPrecedents.Each(UpdateUseCount);
+            var optimizer = new SqlSelectOptimizer(this, context, dialect, tableRenames, rootSelects);
+            optimizer.PopulateAllSelects();
+            // The selects were given their final ids; references to them follow at once, so the
+            // optimization steps compare table names that match the ids.
+            optimizer.AllPrecedents.Each(optimizer.RenameSqlSelectTables);
             if (context.Optimize)
             {
-                SetStartColumnsMarked();
                 try
                 {
                     context.SetOptimization("Startup");
                     context.PerformOptimizationStep("Unoptimized", this);
 
-                    ExecuteOptimizationSteps(this);
+                    optimizer.OptimizeMergeDuplicates();
+                    optimizer.OptimizeRedundantSelects();
                     context.PerformOptimizationStep("Initial pruning done", this);
 
-                    ExecutePruneMark();
+                    optimizer.RemoveUnusedColumnsDownRecursively(this);
 
                     context.SetOptimization("Finalization");
                     context.PerformOptimizationStep("Steps completed", this);
 
-                    ExecuteOptimizationSteps(this);
+                    optimizer.OptimizeRedundantSelects();
                     context.OnOptimizationCompleted(this);
                 }
                 catch (Exception e)
@@ -395,6 +395,7 @@ public partial class SqlDataFrame : IDataFrame
             }
 
             var result = Collect();
+            result.Each(optimizer.RenameSqlSelectTables);
             return result;
         }
 

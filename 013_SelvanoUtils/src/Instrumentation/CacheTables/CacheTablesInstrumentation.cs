@@ -136,4 +136,38 @@ namespace Selvano.Utils.Instrumentation.CacheTables
             _counter.Add(value, tagList);
         }
     }
+
+    [GeneratedCode("Microsoft.Gen.Metrics", "10.10.0.0")]
+    public sealed class CacheTableRestorationAttemptsCounter
+    {
+        private readonly Counter<long> _counter;
+
+        public CacheTableRestorationAttemptsCounter(Counter<long> counter)
+        {
+            _counter = counter;
+        }
+
+        public void Add(long value, CacheTableTags o)
+        {
+            var tagList = new TagList() { new KeyValuePair<string, object?>("sql_dialect", o.SqlDialect), new KeyValuePair<string, object?>("cache_table", o.CacheTable) };
+            _counter.Add(value, tagList);
+        }
+    }
+
+    [GeneratedCode("Microsoft.Gen.Metrics", "10.10.0.0")]
+    public sealed class CacheTableRestorationSuccessCounter
+    {
+        private readonly Counter<long> _counter;
+
+        public CacheTableRestorationSuccessCounter(Counter<long> counter)
+        {
+            _counter = counter;
+        }
+
+        public void Add(long value, CacheTableTags o)
+        {
+            var tagList = new TagList() { new KeyValuePair<string, object?>("sql_dialect", o.SqlDialect), new KeyValuePair<string, object?>("cache_table", o.CacheTable) };
+            _counter.Add(value, tagList);
+        }
+    }
 }

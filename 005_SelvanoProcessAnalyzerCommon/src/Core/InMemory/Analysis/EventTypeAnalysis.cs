@@ -62,9 +62,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             {
                 if (eventTypes.Count == 0)
                     return;
-                var relativeStartSum = new Hashtable<long, double>();
-                var relativeStartSumSquare = new Hashtable<long, double>();
-                var relativeStartCount = new Hashtable<long, long>();
+                var relativeStartSum = new Dictionary<long, double>();
+                var relativeStartSumSquare = new Dictionary<long, double>();
+                var relativeStartCount = new Dictionary<long, long>();
 
                 foreach (var caseItem in eventLog.Cases)
                 {

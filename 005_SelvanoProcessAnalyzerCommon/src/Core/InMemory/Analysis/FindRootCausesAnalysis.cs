@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.Wrappers;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.Utils;
 using Selvano.Utils.Calc;

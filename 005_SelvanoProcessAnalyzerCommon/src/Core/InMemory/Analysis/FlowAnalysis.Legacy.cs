@@ -9,7 +9,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 {
     internal partial class FlowAnalysis
     {
-        internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, Utils.Translator translator, IDictionary<string, string> parameters)
+        internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, global::Selvano.Utils.Translator translator, IDictionary<string, string> parameters)
         {
             // Initialize result object
             var settings = new FlowAnalysisSettings(parameters, false);
@@ -142,7 +142,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                         benchmarkingStartEventAttributeIndex, benchmarkingEndEventAttributeIndex, out keyValues);
 
                     // Duration (in seconds)
-                    var duration = (!flowToNull && !flowFromNull) ? (oneFlow.To.TimeStamp - oneFlow.From.TimeStamp).TotalSeconds : 0.0;
+                    var duration = (!flowToNull && !flowFromNull) ? ((DateTime)oneFlow.To[4] - (DateTime)oneFlow.From[4]).TotalSeconds : 0.0;
                     // Costs
                     double fromCost;
                     double toCost;
@@ -225,14 +225,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             {
                 if (!startEvent)
                 {
-                    var fromCosths = oneFlow.From.AttributeValues[eventCostArrayIndex.Value];
+                    var fromCosths = oneFlow.From[eventCostArrayIndex.Value];
                     //Can be string
                     if (fromCosths != null && fromCosths.IsNumber()) fromCost = Convert.ToDouble(fromCosths);
                 }
 
                 if (!endEvent)
                 {
-                    var toCosths = oneFlow.To.AttributeValues[eventCostArrayIndex.Value];
+                    var toCosths = oneFlow.To[eventCostArrayIndex.Value];
                     if (toCosths != null && toCosths.IsNumber()) toCost = Convert.ToDouble(toCosths);
                 }
             }
@@ -420,8 +420,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             keyEventAttribute = null;
             if (benchmarkingStartEventAttributeIndex != 0 && !startEvent)
             {
-                mainKey += GetAttributeHashCode(oneFlow.From.AttributeValues[benchmarkingStartEventAttributeIndex]);
-                keyEventAttribute = oneFlow.From.AttributeValues[benchmarkingStartEventAttributeIndex];
+                mainKey += GetAttributeHashCode(oneFlow.From[benchmarkingStartEventAttributeIndex]);
+                keyEventAttribute = oneFlow.From[benchmarkingStartEventAttributeIndex];
             }
             else {
                 GetAttributeHashCode(null);
@@ -435,8 +435,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         {
             keyEndEventAttribute = null;
             if (benchmarkingEndEventAttributeIndex != 0 && !endEvent) {
-                mainKey += GetAttributeHashCode(oneFlow.To.AttributeValues[benchmarkingEndEventAttributeIndex]);
-                keyEndEventAttribute = oneFlow.To.AttributeValues[benchmarkingEndEventAttributeIndex];
+                mainKey += GetAttributeHashCode(oneFlow.To[benchmarkingEndEventAttributeIndex]);
+                keyEndEventAttribute = oneFlow.To[benchmarkingEndEventAttributeIndex];
             }
             else {
                 GetAttributeHashCode(null);
@@ -497,7 +497,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
         private static object[] AddFlow(
             Flow flow,
-            Utils.ModelViewId ids,
+            global::Selvano.Utils.ModelViewId ids,
             string filterName,
             bool showAllOccurence,
             bool averageCost,

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Common.Util;
+using Selvano.Utils;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis

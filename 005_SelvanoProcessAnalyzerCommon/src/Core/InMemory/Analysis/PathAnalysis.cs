@@ -1,6 +1,6 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Extension;
+using Selvano.Utils;
 using Selvano.Utils;
 using System.Collections.Immutable;
 

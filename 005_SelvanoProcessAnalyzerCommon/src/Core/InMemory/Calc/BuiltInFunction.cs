@@ -12,12 +12,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 	/// </summary>
 	public class BuiltInFunction : global::Selvano.Utils.Calc.BuiltInFunction, IBuiltInRequiresPreProcessing
 	{
-		public EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
+		public Common.Analysis.EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
 
 		/// <summary>
 		/// Defaults to no preprocessing, so existing callers that pass no value need none.
 		/// </summary>
-		public BuiltInFunction(Type contextType, string name, IList<FunctionDefinition.ParameterDefinition> parameters, Func<BaseContext, FunctionArgs, object> functionBody, EventAnalysis.PreProcessTypes requiredPreProcessTypes = EventAnalysis.PreProcessTypes.None) : base(contextType, name, parameters, functionBody)
+		public BuiltInFunction(Type contextType, string name, IList<FunctionDefinition.ParameterDefinition> parameters, Func<BaseContext, FunctionArgs, object> functionBody, Common.Analysis.EventAnalysis.PreProcessTypes requiredPreProcessTypes = Common.Analysis.EventAnalysis.PreProcessTypes.None) : base(contextType, name, parameters, functionBody)
+		{
+			RequiredPreProcessTypes = requiredPreProcessTypes;
+		}
+
+		public BuiltInFunction(string name, IList<FunctionDefinition.ParameterDefinition> parameters, Func<BaseContext, FunctionArgs, object> functionBody, Common.Analysis.EventAnalysis.PreProcessTypes requiredPreProcessTypes, FunctionDefinition.FlagsType flags) : base(name, parameters, functionBody, flags)
 		{
 			RequiredPreProcessTypes = requiredPreProcessTypes;
 		}

@@ -10,13 +10,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 	/// </summary>
 	public class BuiltInProperty : global::Selvano.Utils.Calc.BuiltInProperty, IBuiltInRequiresPreProcessing
 	{
-		public EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
+		public Common.Analysis.EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
 
 		/// <summary>
 		/// Both the argument-taking body and the preprocessing requirement are optional; by default
 		/// no preprocessing is required.
 		/// </summary>
-		public BuiltInProperty(Type contextType, string name, Func<BaseContext, object> functionBody, Func<BaseContext, FunctionArgs, object> functionBodyWithArgs = null, EventAnalysis.PreProcessTypes requiredPreProcessTypes = EventAnalysis.PreProcessTypes.None) : base(contextType, name, functionBody, functionBodyWithArgs)
+		public BuiltInProperty(Type contextType, string name, Func<BaseContext, object> functionBody, Func<BaseContext, FunctionArgs, object> functionBodyWithArgs = null, Common.Analysis.EventAnalysis.PreProcessTypes requiredPreProcessTypes = Common.Analysis.EventAnalysis.PreProcessTypes.None) : base(contextType, name, functionBody, functionBodyWithArgs)
 		{
 			RequiredPreProcessTypes = requiredPreProcessTypes;
 		}

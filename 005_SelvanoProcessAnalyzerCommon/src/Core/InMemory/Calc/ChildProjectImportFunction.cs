@@ -5,7 +5,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {
     class ChildProjectImportFunction : ProjectImportFunction<ProjectCalculationContext>
     {
-        public override object Invoke(ProjectCalculationContext context, Utils.Calc.FunctionArgs args)
+        public override object Invoke(ProjectCalculationContext context, global::Selvano.Utils.Calc.FunctionArgs args)
         {
             long projectId = context.Project.Id;
             context.Core.SessionManager.CheckUserPermissionForProject(PermissionType.CreatePackagesFromChild, projectId);

@@ -19,7 +19,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
         private static string GetEventLogKey(DesignModel dm, string parametersString, EventLog eventLog) =>
             $"Conformance_{eventLog.ModelId}_{eventLog.Id:N}-{parametersString}-{dm.ModelXmlStringHashCodeString}";
 
-        private static ConformanceForEventLog EnsureConformanceForEventLogExists(this Utils.Cache cache, DesignModel dm, string parameters, IVariation variation)
+        private static ConformanceForEventLog EnsureConformanceForEventLogExists(this global::Selvano.Utils.Cache cache, DesignModel dm, string parameters, IVariation variation)
         {
             var key = GetEventLogKey(dm, parameters, variation.EventLogInstance);
 
@@ -34,10 +34,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
             return value;
         }
 
-        public static object GetOrAddConformanceAnalysis(this Utils.Cache cache, DesignModel dm, string parameters, IVariation variation, Func<object> analysisFunc) => 
+        public static object GetOrAddConformanceAnalysis(this global::Selvano.Utils.Cache cache, DesignModel dm, string parameters, IVariation variation, Func<object> analysisFunc) => 
             cache.EnsureConformanceForEventLogExists(dm, parameters, variation).GetOrAddConformanceAnalysis(variation, analysisFunc);
 
-        public static void ClearModelConformanceCache(this Utils.Cache cache, long modelId)
+        public static void ClearModelConformanceCache(this global::Selvano.Utils.Cache cache, long modelId)
         {
             var regexpForFindingConformanceResults = new Regex($"^Conformance_{modelId}(_|$)");
             cache.RemoveCachedDataMatchingRegexp(regexpForFindingConformanceResults);

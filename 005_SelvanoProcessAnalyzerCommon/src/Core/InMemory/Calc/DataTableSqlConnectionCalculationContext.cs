@@ -3,15 +3,16 @@ using Selvano.Utils.Calc;
 
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Microsoft.Data.SqlClient;
-using Selvano.Utils.Collections;
+using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {
     public class DataTableSqlConnectionCalculationContext : BaseContext
     {
         public static void RegisterToFunctionLibrary() => SqlServerConnectionCalculationContext.RegisterToFunctionLibraryGeneric<DataTableSqlConnectionCalculationContext>();
-        public DataTableSqlConnectionCalculationContext(Utils.Calc.Context.BaseContext parent) : base(parent)
+        public DataTableSqlConnectionCalculationContext(global::Selvano.Utils.Calc.Context.BaseContext parent) : base(parent)
         {
         }
 

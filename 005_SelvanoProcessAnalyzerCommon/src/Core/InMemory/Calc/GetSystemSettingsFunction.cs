@@ -1,6 +1,7 @@
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

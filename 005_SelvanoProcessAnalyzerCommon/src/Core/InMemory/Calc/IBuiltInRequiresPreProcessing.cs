@@ -14,13 +14,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
         /// <summary>
         /// Data types.
         /// </summary>
-        EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
+        Common.Analysis.EventAnalysis.PreProcessTypes RequiredPreProcessTypes { get; }
     }
 
     /// <summary>
     /// Interface for CalcObject.
     /// </summary>
-    public interface ICalcObject : Utils.ICalcObject, IComparable
+    public interface ICalcObject : global::Selvano.Utils.ICalcObject, IComparable
     {
         /// <summary>
         /// Event log instance.

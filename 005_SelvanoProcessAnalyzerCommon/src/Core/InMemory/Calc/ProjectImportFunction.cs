@@ -4,10 +4,11 @@ using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.FunctionDefinition;
+using static Selvano.Utils.Calc.FunctionDefinition;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

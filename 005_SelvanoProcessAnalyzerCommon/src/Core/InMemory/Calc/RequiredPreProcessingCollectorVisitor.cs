@@ -1,4 +1,4 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;

@@ -3,6 +3,7 @@ using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.Utils.Calc;
 using System;
 using System.Collections.Generic;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

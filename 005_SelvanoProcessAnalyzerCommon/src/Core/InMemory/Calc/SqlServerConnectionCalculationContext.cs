@@ -4,26 +4,26 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 
 using Selvano.Utils;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc.FromDatabase;
+using Selvano.Utils.Calc.Sql;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using ProcessAnalyzer.Common.Calc;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using System.Linq.Expressions;
 using Selvano.ProcessAnalyzer.Common;
-using Selvano.ProcessAnalyzer.Common.Core.SqlServer.Calc.Sql;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Integration;
-using Selvano.ProcessAnalyzer.Common.Projects;
-using Selvano.ProcessAnalyzer.Common.Debugging;
-using Selvano.ProcessAnalyzer.Common.Abstractions;
-using Selvano.ProcessAnalyzer.Common.Abstractions.IDataSourceAdapter;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.Utils.Instrumentation;
+using Selvano.ProcessAnalyzer.Common.Core;
+using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc.Sql;
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Operations;
-using Selvano.Utils.Result;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory;
+using Selvano.Utils.Calc.Dialect;
 
 #endregion
 
-public class SqlServerConnectionCalculationContext : Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext
+public class SqlServerConnectionCalculationContext : Selvano.Utils.Calc.Context.BaseContext
 {
     public static void RegisterToFunctionLibrary()
     {

@@ -4,7 +4,7 @@ using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.FunctionDefinition;
+using static Selvano.Utils.Calc.FunctionDefinition;
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;

@@ -3,13 +3,13 @@ using System.Runtime.Serialization;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.ObjectResolving;
-using Selvano.Utils.Connections.MSOLAP;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Integration;
 
 using System.Xml.Serialization;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Database;
-using Selvano.Utils.Database.AdoNet;
+using Selvano.Utils.Calc.Sql;
+using System.Data.Common;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.SandboxScripting
 {

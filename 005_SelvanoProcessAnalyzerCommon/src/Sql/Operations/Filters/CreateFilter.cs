@@ -79,7 +79,7 @@ internal class CreateFilter(InMemoryCore core)
 
 		if (publishMode != PublishMode.Draft && publishMode != PublishMode.Default && publishMode != PublishMode.Test)
 		{
-			throw UnsupportedOperation.Make($"Publish mode '{publishMode}' is not supported in this operation");
+			throw global::Selvano.Utils.UnsupportedOperation.Make($"Publish mode '{publishMode}' is not supported in this operation");
 		}
 
 		// fetch model and validate permissions

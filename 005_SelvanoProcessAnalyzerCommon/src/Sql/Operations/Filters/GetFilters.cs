@@ -2,7 +2,7 @@ using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Microsoft.EntityFrameworkCore;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
-using Selvano.ProcessAnalyzer.Common.Data.Filters;
+using Selvano.ProcessAnalyzer.Common.Sql.Operations.Filters;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql.Operations.Filters;

@@ -4,7 +4,7 @@ using log4net.Util;
 
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain.Fluent;
+using Selvano.Utils.Calc.Domain;
 using System.Reflection.Metadata;
 
 

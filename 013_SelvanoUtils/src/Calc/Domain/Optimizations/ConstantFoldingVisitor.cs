@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain.Fluent;
+using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations
 {
@@ -97,7 +97,7 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
                 foreach (var tail in chain.Reverse<LogicalExpression>())
                 {
                     PushState();
-                    RecurseOneLevelOfChainingToChildExpression(tail, (expr) => expr.Accept(this), recurseLookupExpressions: true);
+                    RecurseOneLevelOfChainingToChildExpression(tail, (expr) => expr.Accept(this));
                     var isConstant = this.IsConstant;
                     PopState();
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Exceptions;
-using Selvano.Utils.Common;
+using Selvano.Utils.Calc;
+using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations;
 

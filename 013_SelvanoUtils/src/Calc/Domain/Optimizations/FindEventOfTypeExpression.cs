@@ -1,8 +1,8 @@
 using System.Runtime.CompilerServices;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Exceptions;
-using Selvano.Synchro.Calculation.AstOptimization;
-using Selvano.Utils.Common;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Domain.Optimizations;
+using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations;
 

@@ -10,6 +10,14 @@ public abstract partial class OptimizedExpression : LogicalExpression
     }
 
     /// <summary>
+    /// Optimizes the original expression, which stays available as Original.
+    /// </summary>
+    protected OptimizedExpression(LogicalExpression original) : base(original)
+    {
+        Original = original;
+    }
+
+    /// <summary>
     /// The unoptimised expression, kept for fallback evaluation and for copies.
     /// </summary>
     public LogicalExpression Original;

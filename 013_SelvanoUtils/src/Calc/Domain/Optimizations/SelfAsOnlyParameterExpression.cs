@@ -1,6 +1,6 @@
 using System.Linq;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Common;
+using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations;
 

@@ -1,4 +1,4 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
 using Selvano.Utils.Calc;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;

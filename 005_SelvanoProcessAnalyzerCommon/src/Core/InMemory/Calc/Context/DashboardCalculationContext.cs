@@ -1,9 +1,10 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
 using System;
 using System.Linq;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

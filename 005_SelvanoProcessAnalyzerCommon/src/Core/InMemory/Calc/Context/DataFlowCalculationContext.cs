@@ -1,7 +1,8 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using System;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

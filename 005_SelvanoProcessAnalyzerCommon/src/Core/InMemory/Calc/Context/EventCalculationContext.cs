@@ -1,5 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;

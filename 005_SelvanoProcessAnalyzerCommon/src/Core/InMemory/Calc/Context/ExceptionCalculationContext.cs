@@ -1,7 +1,8 @@
-using Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
+using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

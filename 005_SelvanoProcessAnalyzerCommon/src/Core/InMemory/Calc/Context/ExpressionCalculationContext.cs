@@ -1,5 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Event.Log;
+using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
 

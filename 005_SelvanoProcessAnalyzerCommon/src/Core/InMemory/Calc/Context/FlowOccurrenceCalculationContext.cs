@@ -1,5 +1,5 @@
 using System;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;

@@ -1,5 +1,5 @@
-using Selvano.ProcessAnalyzer.Common.CoreObject.Event.Log;
-using Selvano.ProcessAnalyzer.Common.CoreObject.Flow;
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using static Selvano.ProcessAnalyzer.Common.CoreObject.Flow;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
 using System;

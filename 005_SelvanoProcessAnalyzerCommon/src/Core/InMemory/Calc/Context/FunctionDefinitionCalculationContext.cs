@@ -1,6 +1,6 @@
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

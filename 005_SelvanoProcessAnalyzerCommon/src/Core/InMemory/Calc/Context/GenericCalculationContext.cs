@@ -1,5 +1,5 @@
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Language.Ast;
+using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

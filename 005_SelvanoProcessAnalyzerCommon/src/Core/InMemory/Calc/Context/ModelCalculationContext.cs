@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.FunctionDefinition;
+using static Selvano.Utils.Calc.FunctionDefinition;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

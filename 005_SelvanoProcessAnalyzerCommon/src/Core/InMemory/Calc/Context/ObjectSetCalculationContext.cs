@@ -1,9 +1,9 @@
 using Selvano.Utils.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Analysis;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc.FunctionDefinition;
+using static Selvano.Utils.Calc.FunctionDefinition;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

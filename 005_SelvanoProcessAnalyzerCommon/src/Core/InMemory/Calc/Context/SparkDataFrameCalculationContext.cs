@@ -1,6 +1,6 @@
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Functions.SparkDataFrame;
+using Selvano.Utils.Calc;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
 using Selvano.Utils.Calc;

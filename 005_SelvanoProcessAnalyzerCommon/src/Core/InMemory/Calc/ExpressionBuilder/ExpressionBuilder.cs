@@ -1,9 +1,9 @@
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.ProcessAnalyzer.Common.Models.Datamodels;
-using Selvano.ProcessAnalyzer.Common.Core.Singletons;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc.LanguageSupport;
+using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 {

@@ -13,7 +13,7 @@ using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
-using Selvano.Utils.Calc.Parser;
+using Selvano.Utils.Calc.Domain;
 using Selvano.Utils.Calc.Sql;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder;

@@ -1,7 +1,7 @@
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder.SelectQuery;
+using Selvano.Utils.Calc;
 using Selvano.Utils.Calc;
 using System.Diagnostics;
-using static Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder.SelectQuery.InMemoryQueryAnalyzer;
+using Selvano.Utils.Calc;
 using DateTime = System.DateTime;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder;

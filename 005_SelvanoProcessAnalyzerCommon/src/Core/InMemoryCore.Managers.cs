@@ -1,0 +1,123 @@
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Properties;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
+using Selvano.Utils;
+
+namespace Selvano.ProcessAnalyzer.Common.Core
+{
+    /// <summary>
+    /// The managers of the in-memory core, and the members of <see cref="CoreInterface"/> that they carry out.
+    /// </summary>
+    public partial class InMemoryCore
+    {
+        private OperationManager _operationManager;
+        private ScriptManager _scriptManager;
+        private AnalysisManager _analysisManager;
+        private TaskManager _taskManager;
+        private CoreCache _coreCache;
+        private McpServer _mcpServer;
+        private ICoreSettings<CoreSettings> _coreSettings;
+
+        public OperationManager OperationManager => LazyInitializer.EnsureInitialized(ref _operationManager, () => new OperationManager(this));
+
+        public ScriptManager ScriptManager => LazyInitializer.EnsureInitialized(ref _scriptManager, () => new ScriptManager(this));
+
+        public AnalysisManager AnalysisManager => LazyInitializer.EnsureInitialized(ref _analysisManager, () => new AnalysisManager(this));
+
+        public TaskManager TaskManager => LazyInitializer.EnsureInitialized(ref _taskManager, () => new TaskManager(this));
+
+        public CoreCache CoreCache => LazyInitializer.EnsureInitialized(ref _coreCache, () => new CoreCache(this));
+
+        public McpServer McpServer => LazyInitializer.EnsureInitialized(ref _mcpServer, () => new McpServer(this));
+
+        /// <summary>
+        /// The system settings: from the database and the environment unless the host gives its own.
+        /// </summary>
+        public ICoreSettings<CoreSettings> CoreSettings
+        {
+            get => LazyInitializer.EnsureInitialized(ref _coreSettings, () => new CoreSettingsBuilder(ConnectionString).Build());
+            set => _coreSettings = value;
+        }
+
+        public string SqlServerConnectionString => CoreSettings.Current?.SqlServerConnectionString;
+
+        public string SnowflakeConnectionString => CoreSettings.Current?.SnowflakeConnectionString;
+
+        public string RedshiftConnectionString => CoreSettings.Current?.RedshiftConnectionString;
+
+        public string SparkConnectionString => CoreSettings.Current?.SparkConnectionString;
+
+        public string OpenAiApiKey => CoreSettings.Current?.OpenAIAPIKey;
+
+        public string OpenAIDefaultModelName => CoreSettings.Current?.OpenAIDefaultModelName;
+
+        /// <summary>
+        /// The data source of new data tables (system setting "DefaultDataSource").
+        /// </summary>
+        public DataSourceTypeType DefaultDataSource => Enum.TryParse(CoreSettings.Current?.DefaultDataSource, true, out DataSourceTypeType type) ? type : default;
+
+        public override int QueryTimeout => CoreSettings.Current?.QueryTimeout ?? base.QueryTimeout;
+
+        #region Operations
+
+        public override long StartOperation(string sessionId, int? userId, string userIpAddress, ModelViewId ids, string operationName, string additionalData, long maxValue,
+            bool validateSessionTotalDuration = false, bool validateSession = true)
+            => OperationManager.StartOperation(sessionId, userId, ids, operationName, additionalData);
+
+        public override void CancelOperation(string sessionId, IEnumerable<long> operationId = null) => OperationManager.CancelOperation(sessionId, operationId);
+
+        public override void CancelQueryOperation(string sessionId, IEnumerable<string> queryIdentifiers) => OperationManager.CancelQueryOperation(sessionId, queryIdentifiers);
+
+        public override void PossiblyCancelOperationsBeforeQuery(string sessionId, IDictionary<string, string> parameters)
+            => OperationManager.PossiblyCancelOperationsBeforeQuery(sessionId, parameters);
+
+        public override void AddOperation(string sessionId, long operationId, IDictionary<string, string> parameters)
+            => OperationManager.AddOperation(sessionId, operationId, Functions.GetParameterValue(parameters, "QueryIdentifier"));
+
+        public override void RemoveOperation(string sessionId, long operationId, string queryIdentifier) => OperationManager.RemoveOperation(sessionId, operationId, queryIdentifier);
+
+        public override void EndOperation(IComplexOperationWrapper operationWrapper) => OperationManager.EndOperation(operationWrapper);
+
+        public void EndOperation(IEnumerable<long> operationIds)
+        {
+            foreach (var operationId in operationIds)
+                OperationManager.EndOperation(operationId, false, null, SessionManager.CurrentSessionId);
+        }
+
+        public override void EndClientOperation(string sessionId, int? userId, long operationId, ModelViewId ids, IDictionary<string, string> parameters)
+            => OperationManager.EndOperation(operationId, false, null, sessionId);
+
+        public override void OnOperationException(IProgressHandler progressHandler, Exception exception) => OperationManager.OnOperationException(progressHandler, exception);
+
+        public override OperationStatus GetOperationStatus(string sessionId, long operationId) => OperationManager.GetOperationStatus(sessionId, operationId);
+
+        public override void UpdateTheLastPollingTime(long operationId, DateTime time) => OperationManager.UpdateTheLastPollingTime(operationId, time);
+
+        public override void WriteOperationLogEntry(string sessionId, int? userId, ModelViewId ids, string operationName, IDictionary<string, string> parameters = null,
+            string message = null, Exception exception = null)
+            => OperationManager.WriteOperationLogEntry(sessionId, userId, ids, parameters, message, exception, caller: operationName);
+
+        protected override void WriteOperationLogEntry(string message, IDictionary<string, string> parameters = null)
+            => OperationManager.WriteOperationLogEntry(message, parameters);
+
+        protected override T CreateImplicitOperationIfNeeded<T>(Func<T> func, string methodName, IDictionary<string, string> parameters)
+            => OperationManager.CreateImplicitOperationIfNeeded(func, methodName, parameters);
+
+        private void UpdateOperationException(long operationId, Exception exception) => OperationManager.UpdateOperationException(operationId, exception);
+
+        #endregion
+
+        public override GenericAnalysis GetAnalysis(IDictionary<string, string> parameters) => AnalysisManager.GetAnalysis(parameters);
+
+        public override void DeleteProject(ModelViewId ids, IDictionary<string, string> parameters = null)
+            => PaContext.DeleteOneProject(this, ids.ProjectId.Value, parameters);
+
+        public override void ClearCache()
+        {
+            ClearInMemoryCache();
+            CoreCache.ClearInMemoryCache();
+        }
+    }
+}

@@ -1,0 +1,51 @@
+namespace Selvano.Utils
+{
+    /// <summary>
+    /// Code of an error that reaches the client (ExceptionWrapper.ExceptionCode); None is sent as no code.
+    /// </summary>
+    public enum ExceptionCodes
+    {
+        None = 0,
+        CalculationException,
+        ParseException,
+        SyntaxError,
+        EvaluationTypeError,
+        ExecutionTimeError,
+        UserException,
+        ScriptError,
+        ExternalException,
+        InvalidFunctionParameters,
+        FunctionInvalidParameterValue,
+        InvalidParameterValue,
+        InvalidAggregationConfiguration,
+        UnsupportedSqlFunctionSignature,
+        UnsupportedOperation,
+        NotSupportedOperation,
+        NotImplementedFeature,
+        LimitedModeException,
+        Unauthorized,
+        RemoveRoleWhenLastAccessRights,
+        Abort,
+        UserCancel,
+        USER_CANCELLED_OPERATION,
+        OperationCancelled,
+        CANCELED_BY_NEW_QUERY,
+        HeartBeatNotReceived,
+        BACKEND_ERROR,
+        InvalidConnectionString,
+        InputDataInvalid,
+        DataTypeMismatch,
+        ColumnDoesNotExists,
+        AttributeDoesNotExists,
+        InvalidModelType,
+        ModelNotFound,
+        ModelReferencedInModelViewWasCancelled,
+        OcelModelRequired,
+        MetadataImportFailure,
+        ErrorInMeaInterface,
+        DataTableLoadScriptReturnedWrongType,
+        DataTableLoadScriptReturnedUnknownData,
+        DataTableLoadScriptReturnedInvalidRow,
+        SELVANO_PROCESS_ANALYZER_EXPRESSION_BUILDER_NOT_A_SUPPORTED_SELECTION_EXPRESSION_UNHANDLED_ITEM,
+    }
+}
