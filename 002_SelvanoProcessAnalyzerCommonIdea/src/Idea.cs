@@ -68,7 +68,9 @@ namespace Selvano.ProcessAnalyzer.Common.IdeaFeed
             Feed = 0,
             Idea = 1,
             ModelFeed = 2,
-            ProjectFeed = 3
+            ProjectFeed = 3,
+            BugReport = 4,
+            Question = 5
         }
         public IdeaType Type
         {

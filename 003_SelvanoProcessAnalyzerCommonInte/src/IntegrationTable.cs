@@ -261,6 +261,23 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
         return result;
       }
     }
+
+    /// <summary>
+    /// The value of one of the table's own attributes (TableColumn names, custom_ prefixed or not).
+    /// </summary>
+    public QueryProperty GetQueryObjectProperty(string propertyName, IDictionary<string, string> parameters = null)
+    {
+      var name = QueryProperty.IsCustomPropertyName(propertyName, out var id) ? id : propertyName;
+      string value;
+      if (name == TableColumn.TypeName) value = ObjectType.DataTable.ToString();
+      else if (name == TableColumn.UniqueId) value = UniqueId;
+      else if (name == TableColumn.Id) return new QueryPropertyInteger { Name = propertyName, Value = (int)Id };
+      else if (name == "modifyperm") value = HasCurrentUserModifyPermissions(core).ToString();
+      else if (name == "imports") value = Imports?.ToString(CultureInfo.InvariantCulture);
+      else if (name == "rows") value = Rows?.ToString(CultureInfo.InvariantCulture);
+      else throw UnsupportedOperation.Make($"Data table {Id} has no property {propertyName}.");
+      return new QueryPropertyString { Name = propertyName, Value = value };
+    }
     #endregion
   }
 }

@@ -57,7 +57,7 @@ IF NOT EXISTS (SELECT * FROM sys.columns
 BEGIN
   ALTER TABLE {1} ADD {2} {3};
 END;
-", column.Caption.Replace("'", "''"), tableName, SanitizeDbIdentifier(column.Caption), column.SqlType)));
+", column.Caption.Replace("'", "''"), tableName, SanitizeDbIdentifier(column.Caption), column.DatabaseType)));
 
       // The IDA_ID identity key is created before the column clauses run, so those clauses always
       // find an existing table to alter.

@@ -391,7 +391,7 @@ namespace Selvano.ProcessAnalyzer.Common
             // under model 0.
             return nameCache.GetAll(modelId.GetValueOrDefault(), (type == ExtraAttributeType.Case) ? typeof(CaseAttributeType) : typeof(EventAttributeType), cache =>
             {
-                NotFoundHandlerFunc(new ModelViewId(null, modelId, viewId), cache);
+                NotFoundHandlerFunc(new ModelViewId((long?)null, modelId, viewId), cache);
             });
         }
 

@@ -74,5 +74,67 @@ namespace Selvano.ProcessAnalyzer.Common
                     .ToList();
             }, nameof(GetUserRoles));
         }
+
+        /// <summary>
+        /// T-SQL selecting the MOD_IDs of the models whose project gives the user @userId (directly or
+        /// through a group) all the permission types: a role assigned without a project holds in every
+        /// project, one assigned in a project holds there and in its sub-projects. useNoLock reads
+        /// without shared locks. Deleted models are the archived (recycle bin) ones, incompatible ones
+        /// have a compatibility version above @compatibilityVersion.
+        /// </summary>
+        public static string GetModelIdsWithPermissionsSql(IEnumerable<PermissionType> permissionTypes, bool excludeDeleted, bool excludeIncompatible,
+            bool useNoLock, string extraWhere = null)
+        {
+            var permissionIds = permissionTypes.Select(permissionType => ((int)permissionType).ToString(System.Globalization.CultureInfo.InvariantCulture)).Distinct().ToList();
+            var noLock = useNoLock ? " WITH(NOLOCK)" : "";
+            return $@"
+WITH Principals (PRINCIPAL_ID) AS (
+  SELECT @userId
+  UNION
+  SELECT USG_GROUP_ID FROM PA_USER_GROUP{noLock} WHERE USG_MEMBER_ID = @userId AND USG_GROUP_ID IS NOT NULL
+),
+ProjectAncestors (PROJECT_ID, ANCESTOR_ID) AS (
+  SELECT PRO_ID, PRO_ID FROM PA_PROJECT{noLock}
+  UNION ALL
+  SELECT ProjectAncestors.PROJECT_ID, PA_PROJECT.PRO_PARENT_ID
+  FROM ProjectAncestors INNER JOIN PA_PROJECT{noLock} ON PA_PROJECT.PRO_ID = ProjectAncestors.ANCESTOR_ID
+  WHERE PA_PROJECT.PRO_PARENT_ID IS NOT NULL
+),
+PermittedProjects (PROJECT_ID) AS (
+  SELECT ProjectAncestors.PROJECT_ID
+  FROM ProjectAncestors
+    INNER JOIN PA_USER_ROLE{noLock} ON URO_PROJECT_ID = ProjectAncestors.ANCESTOR_ID OR URO_PROJECT_ID IS NULL
+    INNER JOIN Principals ON URO_USER_ID = PRINCIPAL_ID
+    INNER JOIN PA_ROLE_PERMISSION{noLock} ON ROP_ROLE_ID = URO_ROLE_ID
+  WHERE ROP_PERMISSION_ID IN ({(permissionIds.Any() ? string.Join(",", permissionIds) : "NULL")})
+  GROUP BY ProjectAncestors.PROJECT_ID
+  HAVING COUNT(DISTINCT ROP_PERMISSION_ID) = {permissionIds.Count}
+)
+SELECT MOD_ID FROM PA_MODEL{noLock}
+WHERE MOD_PROJECT_ID IN (SELECT PROJECT_ID FROM PermittedProjects)
+{GetModelConditionsSql(excludeDeleted, excludeIncompatible, extraWhere)}";
+        }
+
+        /// <summary>
+        /// T-SQL selecting the MOD_IDs of all models, permissions not considered.
+        /// </summary>
+        public static string GetModelIdsWithoutPermissionsSql(bool excludeDeleted, bool excludeIncompatible, string extraWhere = null)
+        {
+            return $@"
+SELECT MOD_ID FROM PA_MODEL
+WHERE 1 = 1
+{GetModelConditionsSql(excludeDeleted, excludeIncompatible, extraWhere)}";
+        }
+
+        private static string GetModelConditionsSql(bool excludeDeleted, bool excludeIncompatible, string extraWhere)
+        {
+            var conditions = "";
+            if (excludeDeleted) conditions += $" AND (COALESCE(MOD_FLAGS, 0) & {(int)Sql.ModelFlags.Archived} = 0)";
+            if (excludeIncompatible) conditions += " AND (COALESCE(MOD_COMPATIBILITY_VERSION, 0) <= @compatibilityVersion)";
+            // The extra condition is given both with and without its leading AND.
+            if (!string.IsNullOrWhiteSpace(extraWhere))
+                conditions += extraWhere.TrimStart().StartsWith("AND ", StringComparison.OrdinalIgnoreCase) ? " " + extraWhere.Trim() : " AND " + extraWhere.Trim();
+            return conditions;
+        }
     }
 }

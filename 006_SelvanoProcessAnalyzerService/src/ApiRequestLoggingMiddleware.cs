@@ -97,7 +97,7 @@ public class ApiRequestLoggingMiddleware(RequestDelegate next)
 	{
         #region HandleException
 
-		Log.WriteLogEntryForException(ex, functionName: functionName, additionalMessage: "Exception occurred while processing request " + requestId);
+		Log.WriteLogEntryForException(ex, null, null, functionName: functionName, additionalMessage: "Exception occurred while processing request " + requestId);
 
 		// Intercept exception and execute ExceptionHandler middleware.
 		// What we do here is essentially the same thing that happens when the ExceptionHandler receives an exception

@@ -66,7 +66,25 @@ namespace Selvano.Utils
             }
         }
 
-        public void SetValue<T>(string cacheKey, T value, TimeSpan slidingExpiration, CacheItemPriority priority)
+        /// <summary>
+        /// The same with a System.Runtime.Caching priority: NotRemovable entries are never removed.
+        /// </summary>
+        public T Get<T>(string cacheKey, Func<T> getDataFunc, TimeSpan slidingExpiration, System.Runtime.Caching.CacheItemPriority priority) where T : class
+        {
+            return Get(cacheKey, getDataFunc, slidingExpiration, ToPriority(priority));
+        }
+
+        public void SetValue<T>(string cacheKey, T value, TimeSpan slidingExpiration, System.Runtime.Caching.CacheItemPriority priority)
+        {
+            SetValue(cacheKey, value, slidingExpiration, ToPriority(priority));
+        }
+
+        private static CacheItemPriority ToPriority(System.Runtime.Caching.CacheItemPriority priority)
+        {
+            return priority == System.Runtime.Caching.CacheItemPriority.NotRemovable ? CacheItemPriority.NeverRemove : CacheItemPriority.Normal;
+        }
+
+        public void SetValue<T>(string cacheKey, T value, TimeSpan slidingExpiration, CacheItemPriority priority = CacheItemPriority.Normal)
         {
             lock (_cache)
             {
@@ -113,7 +131,7 @@ namespace Selvano.Utils
         /// <summary>
         /// Removes every entry, of every priority.
         /// </summary>
-        public void ClearInMemoryCache(bool clearAll)
+        public void ClearInMemoryCache(bool clearAll = true)
         {
             _cache.Clear();
         }

@@ -12,8 +12,9 @@ namespace Selvano.Utils
         private readonly long? _previousSessionOperationId;
         private readonly IProgressHandler _progressHandler;
 
-        public ComplexOperationWrapper(IProgressHandler progressHandler, ModelViewId id, string operationName, string additionalData = null)
-            : this(null, progressHandler, id, operationName, additionalData)
+        /// <param name="additionalData">Text, or structured data that is written to the logs as JSON.</param>
+        public ComplexOperationWrapper(IProgressHandler progressHandler, ModelViewId id, string operationName, object additionalData = null)
+            : this(null, progressHandler, id, operationName, additionalData as string ?? (additionalData == null ? null : Newtonsoft.Json.JsonConvert.SerializeObject(additionalData)))
         {
         }
 

@@ -11,6 +11,37 @@ namespace Selvano.Utils
         /// </summary>
         public class ForeignKey
         {
+            /// <summary>
+            /// A column of this table and the column of the referenced table it points at.
+            /// </summary>
+            public class ColumnMapping
+            {
+                public string Column { get; set; }
+                public string ReferencedColumn { get; set; }
+
+                public ColumnMapping()
+                {
+                }
+
+                public ColumnMapping(string column, string referencedColumn)
+                {
+                    Column = column;
+                    ReferencedColumn = referencedColumn;
+                }
+            }
+
+            public string ReferencedTable { get; set; }
+            public List<ColumnMapping> Columns { get; set; }
+
+            public ForeignKey()
+            {
+            }
+
+            public ForeignKey(string referencedTable, List<ColumnMapping> columns)
+            {
+                ReferencedTable = referencedTable;
+                Columns = columns;
+            }
         }
 
         /// <summary>

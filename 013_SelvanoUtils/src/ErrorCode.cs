@@ -81,5 +81,6 @@ namespace Selvano.Utils
         SELVANO_SouldNotBeCalled_Internal,
         RESERVED_RANGE_IGNORE_ERROR_CODE,
         RESERVED_RANGE_OTHER_ERROR_CODE,
+        ExceptionThrown,
     }
 }

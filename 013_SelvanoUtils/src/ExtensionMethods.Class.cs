@@ -1,3 +1,4 @@
+using System.Data;
 using System.Collections;
 using System.Data.Common;
 using System.Globalization;
@@ -105,9 +106,10 @@ namespace Selvano.Utils
         /// <summary>
         /// Adds or replaces the given entries.
         /// </summary>
-        public static void AddRange<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<KeyValuePair<TKey, TValue>> items)
+        public static void AddRange<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, IEnumerable<KeyValuePair<TKey, TValue>> items, bool replaceExisting = true)
         {
-            foreach (var item in items) dictionary[item.Key] = item.Value;
+            foreach (var item in items)
+                if (replaceExisting || !dictionary.ContainsKey(item.Key)) dictionary[item.Key] = item.Value;
         }
 
         public static string GetIndentString(int level)
@@ -243,6 +245,76 @@ namespace Selvano.Utils
         public static SqlDataStackReader ExecuteStackReader(this DbCommand command)
         {
             return new SqlDataStackReader(command.ExecuteReader());
+        }
+
+        /// <summary>
+        /// Messages of the exception and of all its inner exceptions, one a line.
+        /// </summary>
+        public static string GetFullExceptionText(this Exception exception)
+        {
+            var messages = new List<string>();
+            for (var current = exception; current != null; current = current.InnerException) messages.Add(current.Message);
+            return string.Join(Environment.NewLine, messages);
+        }
+
+        /// <summary>
+        /// Runs the command; cancelling the current operation (ProgressHelper) cancels the command.
+        /// </summary>
+        public static int ExecuteCancelableNonQuery(this DbCommand command)
+        {
+            return command.ExecuteNonQueryAsync(ProgressHelper.CancellationToken).GetAwaiter().GetResult();
+        }
+
+        public static object ExecuteCancelableScalar(this DbCommand command)
+        {
+            return command.ExecuteScalarAsync(ProgressHelper.CancellationToken).GetAwaiter().GetResult();
+        }
+
+        public static void ExecuteCancelableStackReader(this DbCommand command, Action<SqlDataStackReader> readerAction)
+        {
+            using var reader = new SqlDataStackReader(command.ExecuteReaderAsync(ProgressHelper.CancellationToken).GetAwaiter().GetResult());
+            readerAction(reader);
+        }
+
+        /// <summary>
+        /// Reads without registering for cancellation of the current operation.
+        /// </summary>
+        public static SqlDataStackReader ExecuteSynchronousStackReader(this DbCommand command)
+        {
+            return command.ExecuteStackReader();
+        }
+
+        /// <summary>
+        /// Runs the operation (on a thread of its own when useOwnThread) until it ends or the current
+        /// operation is cancelled; then onCancel runs and OperationCanceledException is thrown.
+        /// </summary>
+        public static T ExecuteCancelableOperation<T>(string operationName, Func<T> operation, Action onCancel, bool useOwnThread = true)
+        {
+            var token = ProgressHelper.CancellationToken;
+            if (!useOwnThread)
+            {
+                using (token.Register(onCancel)) return operation();
+            }
+            var task = Task.Run(operation);
+            try
+            {
+                task.Wait(token);
+            }
+            catch (OperationCanceledException)
+            {
+                Log.WriteLogEntry($"Operation {operationName} canceled.", ErrorCode.Warning);
+                onCancel();
+                throw;
+            }
+            return task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Copies all rows of the reader to the destination table of the bulk copy.
+        /// </summary>
+        public static void BulkCopyToDatabase(this Microsoft.Data.SqlClient.SqlBulkCopy bulkCopy, IDataReader reader)
+        {
+            bulkCopy.WriteToServerAsync(reader, ProgressHelper.CancellationToken).GetAwaiter().GetResult();
         }
     }
 }

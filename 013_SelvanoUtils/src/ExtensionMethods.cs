@@ -45,9 +45,9 @@ namespace Selvano.Utils
 		EventType,
 		Timestamp,
 		Cost,
-		CaseIdentifier = 2,
-		EventTypeName = 3,
-		Time = 4,
+		CaseIdentifier = CaseId,
+		EventTypeName = EventType,
+		Time = Timestamp,
 	}
 
 	public enum ClientSideOperationType
@@ -140,12 +140,11 @@ namespace Selvano.Utils
 	public enum IdParameterTypes
 	{
 		/// <summary>
-		/// Explicit values are kept because these numbers may be stored or sent, which is also why
-		/// there is no 2.
+		/// Explicit values are kept because these numbers may be stored or sent.
 		/// </summary>
 		Model = 1,
 		Project = 3,
-		IdeaId = 4,
+		IdeaId = 2,
 	}
 
 	/// <summary>
@@ -195,7 +194,7 @@ namespace Selvano.Utils
 		CopyModel = 40,
 		CopyProject = 41,
 		CopyView = 42,
-		Create = 43,
+		Create = CreateModel,
 		CreateAnyScript = 44,
 		CreateChildren = 45,
 		CreateEdit = 46,
@@ -210,7 +209,7 @@ namespace Selvano.Utils
 		DataTableDelete = 55,
 		DataTableRead = 56,
 		DataTableUpdate = 57,
-		Delete = 58,
+		Delete = DeleteModel,
 		EditData = 59,
 		EditModel = 60,
 		EditScripts = 61,
@@ -219,7 +218,7 @@ namespace Selvano.Utils
 		FilterManager = 64,
 		GlobalAdminExportScripts = 65,
 		ImportData = 66,
-		ManageAdmin = 67,
+		ManageAdmin = ManageProject,
 		ManageDeleteModel = 68,
 		ManageExpressionScripts = 69,
 		ManageMcpTools = 70,
@@ -228,15 +227,15 @@ namespace Selvano.Utils
 		ModelCalculate = 73,
 		ModelDelete = 74,
 		ModelRead = 75,
-		Modify = 76,
+		Modify = GenericWrite,
 		ModifyModelDefaultAndOwnedFilters = 77,
 		Monitor = 78,
 		OpenModel = 79,
 		Own = 80,
 		OwnerRead = 81,
-		Present = 82,
+		Present = GenericRead,
 		READ_PROJECT_CONTENTS = 83,
-		Read = 84,
+		Read = GenericRead,
 		ReadData = 85,
 		ReadWrite = 86,
 		Required = 87,
@@ -250,12 +249,12 @@ namespace Selvano.Utils
 		Update = 95,
 		UpdateDocuments = 96,
 		UserManagement = 97,
-		View = 98,
+		View = GenericRead,
 		ViewDocuments = 99,
 		WRITE_PROJECT_CONTENTS = 100,
-		Write = 101,
+		Write = GenericWrite,
 		WriteOperations = 102,
-		FullAccess = 103,
+		FullAccess = ManageScripts,
 		StartProjectImportsExports = 104,
 	}
 
@@ -349,11 +348,11 @@ namespace Selvano.Utils
 		EventAttribute = 2,
 		CaseAttribute = 3,
 		Activity = 4,
-		Case = 5,
+		Case = CaseAttribute,
 		CaseAttributeWithCaseIdLink = 6,
 		CaseExtra = 7,
 		CaseExtraAttribute = 8,
-		Event = 9,
+		Event = EventAttribute,
 		EventExtra = 10,
 		EventExtraAttribute = 11,
 		TraceAttribute = 12,
@@ -375,8 +374,8 @@ namespace Selvano.Utils
 		SELVANO_ProcessAnalyzer = 5,
 		System = 6,
 		WindowsADAccount = 7,
-		Directory = 8,
-		ProcessAnalyzerDB = 9,
+		Directory = LDAP,
+		ProcessAnalyzerDB = BuiltIn,
 	}
 
 	public enum PublishMode

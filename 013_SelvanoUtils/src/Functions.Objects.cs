@@ -48,7 +48,7 @@ namespace Selvano.Utils
         }
 
         /// <summary>
-        /// The ids as text through idConverterFunc, listed as <see cref="ToPrettyString(IEnumerable{string}, string, int, int)"/> does.
+        /// The ids as text through idConverterFunc, listed as <see cref="ToPrettyString{T}(IEnumerable{T}, string, int, int, string)"/> does.
         /// </summary>
         public static string IdListToString(Type objectType, IEnumerable<long> ids, string moreTemplate, Func<Type, long, string> idConverterFunc, int maxCount)
         {
@@ -58,11 +58,11 @@ namespace Selvano.Utils
         /// <summary>
         /// The items separated by ", ": at most maxCount of them (DefaultPrettyListLength when 0),
         /// followed by moreTemplate filled with the number left out. totalCount is the number of
-        /// items there are (0: count them).
+        /// items there are (0: count them). Each item is written between the quotes.
         /// </summary>
-        public static string ToPrettyString(this IEnumerable<string> items, string moreTemplate, int totalCount, int maxCount)
+        public static string ToPrettyString<T>(this IEnumerable<T> items, string moreTemplate, int totalCount, int maxCount, string quote = "")
         {
-            var list = items.ToList();
+            var list = items.Select(item => quote + Convert.ToString(item, CultureInfo.InvariantCulture) + quote).ToList();
             if (totalCount <= 0) totalCount = list.Count;
             if (maxCount <= 0) maxCount = DefaultPrettyListLength;
             var result = string.Join(", ", list.Take(maxCount));
@@ -240,6 +240,14 @@ namespace Selvano.Utils
         }
 
         #endregion
+
+        /// <summary>
+        /// The value as JSON text.
+        /// </summary>
+        public static string ToJson(this object value, Newtonsoft.Json.Formatting formatting)
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(value, formatting);
+        }
 
         /// <summary>
         /// The JSON object overlay merged into the JSON object original (either may be empty).

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
@@ -16,9 +17,11 @@ namespace Selvano.Utils
         /// The value of the named parameter, or defaultValue when there is none. An empty value is
         /// returned as it is, except that an optional parameter which can not be empty gives the default.
         /// </summary>
-        public static string GetParameterValue(this IDictionary<string, string> parameters, string name, string defaultValue = null, bool optional = false, bool canBeEmpty = false)
+        public static string GetParameterValue(this IDictionary<string, string> parameters, string name, string defaultValue = null, bool optional = false, bool canBeEmpty = false, bool removeAfterClaimed = false)
         {
             if (parameters == null || name == null || !parameters.TryGetValue(name, out var value) || value == null) return defaultValue;
+            // A claimed parameter is read once: later readers see it missing.
+            if (removeAfterClaimed) parameters.Remove(name);
             if (optional && !canBeEmpty && string.IsNullOrWhiteSpace(value)) return defaultValue;
             return value;
         }
@@ -27,10 +30,11 @@ namespace Selvano.Utils
         /// The value of the named parameter converted to T (invariant culture), or defaultValue when
         /// there is none or it is empty. A value that does not convert is an error.
         /// </summary>
-        public static T GetParameterValue<T>(this IDictionary<string, string> parameters, string name, T defaultValue, bool optional = false, bool canBeEmpty = false)
+        public static T GetParameterValue<T>(this IDictionary<string, string> parameters, string name, T defaultValue = default, bool optional = false, bool canBeEmpty = false, bool removeAfterClaimed = false)
         {
             if (parameters == null || name == null || !parameters.TryGetValue(name, out var value) || value == null) return defaultValue;
-            if (typeof(T) == typeof(string)) return (T)(object)GetParameterValue(parameters, name, (string)(object)defaultValue, optional, canBeEmpty);
+            if (typeof(T) == typeof(string)) return (T)(object)GetParameterValue(parameters, name, (string)(object)defaultValue, optional, canBeEmpty, removeAfterClaimed);
+            if (removeAfterClaimed) parameters.Remove(name);
             if (string.IsNullOrWhiteSpace(value)) return defaultValue;
             return (T)ConvertParameterValue(value, typeof(T), name);
         }
@@ -97,6 +101,86 @@ namespace Selvano.Utils
         public static Dictionary<string, string> GetSafeParameters(this IDictionary<string, string> parameters)
         {
             return parameters != null ? new Dictionary<string, string>(parameters) : new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// A copy of the parameters without those that must not show up in logs or results
+        /// (passwords, secrets, tokens, connection strings).
+        /// </summary>
+        public static Dictionary<string, string> RemoveRestrictedParameters(this IDictionary<string, string> parameters)
+        {
+            var restricted = new[] { "password", "secret", "token", "connectionstring", "apikey" };
+            return GetSafeParameters(parameters).Where(item => !restricted.Any(part => item.Key.Contains(part, StringComparison.OrdinalIgnoreCase)))
+                .ToDictionary(item => item.Key, item => item.Value);
+        }
+
+        public static long GetFilterIdParameterValue(this IDictionary<string, string> parameters, long defaultValue)
+        {
+            return parameters.GetParameterValue("FilterId", defaultValue);
+        }
+
+        public static string GetFilterNameParameterValue(this IDictionary<string, string> parameters)
+        {
+            return parameters.GetParameterValue("FilterName", null);
+        }
+
+        /// <summary>
+        /// JSON of the value with the properties of every object in name order, so that equal contents
+        /// give equal text (as cache keys need).
+        /// </summary>
+        public static string JsonSerializeAlphabetically(this object value, Newtonsoft.Json.Formatting formatting = Newtonsoft.Json.Formatting.None)
+        {
+            return Sort(Newtonsoft.Json.Linq.JToken.FromObject(value)).ToString(formatting);
+
+            static Newtonsoft.Json.Linq.JToken Sort(Newtonsoft.Json.Linq.JToken token) => token switch
+            {
+                Newtonsoft.Json.Linq.JObject obj => new Newtonsoft.Json.Linq.JObject(obj.Properties().OrderBy(property => property.Name, StringComparer.Ordinal)
+                    .Select(property => new Newtonsoft.Json.Linq.JProperty(property.Name, Sort(property.Value)))),
+                Newtonsoft.Json.Linq.JArray array => new Newtonsoft.Json.Linq.JArray(array.Select(Sort)),
+                _ => token
+            };
+        }
+
+        /// <summary>
+        /// The first connection string with the options of the second added or replacing its own.
+        /// </summary>
+        public static string MergeConnectionStrings(string connectionString, string additionalOptions)
+        {
+            var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString ?? "" };
+            var additional = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = additionalOptions ?? "" };
+            foreach (string key in additional.Keys) builder[key] = additional[key];
+            return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// The name with the characters that file names may not hold replaced by '_'.
+        /// </summary>
+        public static string SanitizeFileName(string fileName)
+        {
+            var invalid = System.IO.Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }).ToHashSet();
+            return new string(fileName.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
+        }
+
+        public static bool IsBinaryMimeType(string mimeType)
+        {
+            return !(mimeType.StartsWith("text/", StringComparison.OrdinalIgnoreCase) || mimeType.EndsWith("json", StringComparison.OrdinalIgnoreCase) ||
+                     mimeType.EndsWith("xml", StringComparison.OrdinalIgnoreCase) || mimeType.EndsWith("javascript", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Identifier of an object unique over all object types, e.g. "DataTable:42".
+        /// </summary>
+        public static string CreateUniqueId(ObjectQuery.ObjectType objectType, long id)
+        {
+            return objectType + ":" + id;
+        }
+
+        /// <summary>
+        /// Logs a database error met where the database may be gone (e.g. on shutdown); the caller goes on.
+        /// </summary>
+        public static void CheckIfDatabaseAccessible(DbException exception)
+        {
+            Log.WriteLogEntryForException((Exception)exception, "Database is not accessible: " + exception.Message, ErrorCode.Warning);
         }
 
         /// <summary>

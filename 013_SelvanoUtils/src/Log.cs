@@ -113,10 +113,12 @@ namespace Selvano.Utils {
     /// <param name="errorCode">What kind of a log entry is this?</param>
     /// <param name="exception">Exception to be automatically extracted to string and attached to the message.</param>
     /// <param name="skipFrames">How many method frames to skip when determining the calling method.</param>
-    public static void WriteLogEntry(string message, ErrorCode errorCode = ErrorCode.Success, Exception exception = null, int skipFrames = 1) {
+    /// <param name="source">Name of the calling method to log instead of the one found on the stack (also given as functionName, nameOfCaller or context).</param>
+    public static void WriteLogEntry(string message, ErrorCode errorCode = ErrorCode.Success, Exception exception = null, int skipFrames = 1,
+      string source = null, string functionName = null, string nameOfCaller = null, string context = null) {
       // Wrappers that call this on behalf of another method pass a larger skipFrames, as
       // ProgressHelper does with 2.
-      var module = Functions.ExtractCallingMethodName(skipFrames);
+      var module = source ?? functionName ?? nameOfCaller ?? context ?? Functions.ExtractCallingMethodName(skipFrames);
       Instance.CallLogWriter(DateTime.Now, module, message, errorCode, 0, exception);
     }
 
@@ -145,6 +147,20 @@ namespace Selvano.Utils {
     /// </summary>
     public static void WriteLogEntryForException(Exception e, string logMessage, ErrorCode errorCode = ErrorCode.Error, int skipFrames = 1) {
       WriteLogEntry(logMessage, errorCode, e, skipFrames + 1);
+    }
+
+    /// <summary>
+    /// Writes given exception to the log with the message and additionalMessage, under the module and
+    /// function (or method) name when given. Without an errorCode the severity is defaultErrorCode, or
+    /// that of GetExceptionSeverity.
+    /// </summary>
+    public static void WriteLogEntryForException(Exception exception, string message, ErrorCode? errorCode, string module = null,
+      bool userErrorsAsWarnings = true, string functionName = null, ErrorCode? defaultErrorCode = null, string methodName = null,
+      string additionalMessage = null) {
+      var source = string.Join(".", new[] { module, functionName ?? methodName }.Where(part => !string.IsNullOrEmpty(part)));
+      var text = string.Join(" ", new[] { message, additionalMessage }.Where(part => !string.IsNullOrEmpty(part)));
+      Instance.CallLogWriter(DateTime.Now, source.Length > 0 ? source : Functions.ExtractCallingMethodName(1), text,
+        errorCode ?? defaultErrorCode ?? GetExceptionSeverity(exception, userErrorsAsWarnings), 0, exception);
     }
 
     /// <summary>

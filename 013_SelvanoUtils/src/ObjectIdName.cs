@@ -32,7 +32,7 @@ namespace Selvano.Utils
 		/// <param name="id">Id</param>
 		/// <param name="name">Name</param>
 		/// <param name="flags">Flags</param>
-		public ObjectIdName(long id, string name, int flags)
+		public ObjectIdName(long id, string name, int flags = 0)
 		{
 			// Deserialization fills the private setters without calling this constructor.
 			this.Id = id;

@@ -374,4 +374,11 @@ namespace Selvano.Utils {
       _logMessageFormatterFunctions.Remove(func);
     }
   }
+
+  /// <summary>
+  /// Kinds of progress messages, as the error codes that ProgressHelper.AddMessage takes.
+  /// </summary>
+  public static class ProgressMessageType {
+    public const ErrorCode Information = ErrorCode.Information, Warning = ErrorCode.Warning, Error = ErrorCode.Error;
+  }
 }

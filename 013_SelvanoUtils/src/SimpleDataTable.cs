@@ -501,6 +501,16 @@ namespace Selvano.Utils
             }
         }
 
+        /// <summary>
+        /// Makes a value read for field fieldIndex (of a reader in the given format version) ready to be
+        /// stored in a table: database nulls become null and equal strings share one instance.
+        /// </summary>
+        public static void ReadValueFromReader(int version, IDictionary<string, string> strings, int fieldIndex, ref object value)
+        {
+            if (value is DBNull) value = null;
+            OptimizeValue(ref value, strings);
+        }
+
         public bool RenameColumn(string oldName, string newName)
         {
             var column = Columns[oldName];

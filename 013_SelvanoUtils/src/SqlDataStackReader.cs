@@ -99,14 +99,14 @@ namespace Selvano.Utils
         }
 
         /// <summary>
-        /// Reads the remaining rows: the first field of each, skipping nulls.
+        /// Reads the remaining rows: the first field of each; nulls are skipped, or read as defaultValue when one is given.
         /// </summary>
-        public IEnumerable<long> GetInt64ListDef()
+        public IEnumerable<long> GetInt64ListDef(long? defaultValue = null)
         {
             var result = new List<long>();
             while (Read())
             {
-                if (GetNullableInt64() is { } value) result.Add(value);
+                if ((GetNullableInt64() ?? defaultValue) is { } value) result.Add(value);
             }
 
             return result;

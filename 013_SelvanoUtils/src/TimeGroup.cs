@@ -83,5 +83,38 @@ namespace Selvano.Utils
             TrendPeriodLevel.Quarter => (date.Year - start.Year) * 4 + (date.Month - 1) / 3 - (start.Month - 1) / 3,
             _ => date.Year - start.Year,
         };
+
+        /// <summary>
+        /// Start times and names of trend periods.
+        /// </summary>
+        public static class StartEndTimes
+        {
+            /// <summary>
+            /// Start of the period periodIndex periods after the one holding start.
+            /// </summary>
+            public static DateTime GetPeriodStart(DateTime start, TrendPeriodLevel level, int periodIndex) => level switch
+            {
+                TrendPeriodLevel.Day => start.Date.AddDays(periodIndex),
+                TrendPeriodLevel.Week => start.Date.AddDays(7 * periodIndex),
+                TrendPeriodLevel.Month => new DateTime(start.Year, start.Month, 1).AddMonths(periodIndex),
+                TrendPeriodLevel.Quarter => new DateTime(start.Year, (start.Month - 1) / 3 * 3 + 1, 1).AddMonths(3 * periodIndex),
+                _ => new DateTime(start.Year, 1, 1).AddYears(periodIndex),
+            };
+
+            /// <summary>
+            /// Name of the period periodIndex periods after the one holding start, such as 2024-05-31, 2024-05, 2024 Q2 or 2024.
+            /// </summary>
+            public static string GetPeriodName(DateTime start, TrendPeriodLevel level, int periodIndex)
+            {
+                var periodStart = GetPeriodStart(start, level, periodIndex);
+                return level switch
+                {
+                    TrendPeriodLevel.Day or TrendPeriodLevel.Week => periodStart.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                    TrendPeriodLevel.Month => periodStart.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture),
+                    TrendPeriodLevel.Quarter => $"{periodStart.Year} Q{(periodStart.Month - 1) / 3 + 1}",
+                    _ => periodStart.Year.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                };
+            }
+        }
     }
 }

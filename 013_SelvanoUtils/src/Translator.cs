@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.Serialization;
 
 namespace Selvano.Utils;
 
@@ -6,6 +7,7 @@ namespace Selvano.Utils;
 ///     Gives texts, weekday and month names of results in the language the request asks for
 ///     ("Language" parameter, a culture name); without one, in the invariant (English) culture.
 /// </summary>
+[DataContract(Namespace = "http://www.selvano.com/ns/")]
 public class Translator
 {
     private static readonly Translator DefaultTranslator = new(CultureInfo.InvariantCulture);
@@ -15,7 +17,13 @@ public class Translator
         Culture = culture ?? CultureInfo.InvariantCulture;
     }
 
-    public CultureInfo Culture { get; }
+    public CultureInfo Culture { get; private set; }
+
+    /// <summary>
+    ///     The culture as sent with a serialized result.
+    /// </summary>
+    [DataMember]
+    private string CultureName { get => Culture.Name; set => Culture = CultureInfo.GetCultureInfo(value ?? ""); }
 
     public static Translator GetDefaultTranslator()
     {

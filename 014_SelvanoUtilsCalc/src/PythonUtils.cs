@@ -12,7 +12,7 @@ namespace Selvano.Utils.Calc
     {
         public static string EscapeString(string str)
         {
-            return str.ToStringWithEncodedContent(null);
+            return str.ToStringWithEncodedContent((int?)null);
         }
 
         /// <summary>

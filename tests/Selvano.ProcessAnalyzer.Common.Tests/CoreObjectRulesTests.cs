@@ -225,3 +225,25 @@ public class ViewAndFilterRuleTests
         Assert.Equal(0, new Transition { TotalCount = 5 }.SuccessorProbability);
     }
 }
+
+public class AnalysisRulesTests
+{
+    [Fact]
+    public void KpiAnalysesAreBoundToAModelOnlyWhenTheyNameOne()
+    {
+        Assert.False(Analysis.Utils.IsAnalysisBoundToModel(AnalysisType.KPI, new Dictionary<string, string>(), out var isKpi));
+        Assert.True(isKpi);
+        Assert.True(Analysis.Utils.IsAnalysisBoundToModel(AnalysisType.KPI, new Dictionary<string, string> { { "ModelId", "4" } }, out _));
+        Assert.False(Analysis.Utils.IsAnalysisBoundToModel(AnalysisType.ModelReport, new Dictionary<string, string> { { "ModelId", "4" } }, out isKpi));
+        Assert.False(isKpi);
+    }
+
+    [Fact]
+    public void ActivityCountColumnsNameTheirEventType()
+    {
+        Assert.True(ActivityCount.TryGetActivityIdFromFieldName("CAS_ACTIVITY_COUNT_17", out var id));
+        Assert.Equal(17, id);
+        Assert.False(ActivityCount.TryGetActivityIdFromFieldName("CAS_NAME", out _));
+        Assert.False(ActivityCount.TryGetActivityIdFromFieldName("VAR_ACTIVITY_COUNT_X", out _));
+    }
+}

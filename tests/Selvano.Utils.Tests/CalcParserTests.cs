@@ -8,6 +8,8 @@ namespace Selvano.Utils.Tests;
 /// Expressions in the language's own syntax, parsed by the grammar (Calc.g4) and evaluated
 /// through BaseContext.EvaluateExpression; one test per construct group.
 /// </summary>
+// RegisterProductIndependentContextTypes must finish before another class evaluates, so classes that call it share a collection (run one after another).
+[Collection("Calc")]
 public class CalcParserTests
 {
     static CalcParserTests() => BaseContext.RegisterProductIndependentContextTypes();

@@ -51,7 +51,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         /// Blank captions become "&lt;unknown-index&gt;" and blank types become SQL_VARIANT, so
         /// every column gets a name and a type.
         /// </summary>
-        protected virtual IList<Tuple<string, string>> GetColumnDatabaseTypes() => Contents.Columns.Select((column, index) => new Tuple<string, string>(string.IsNullOrEmpty(column.Caption) ? $"<unknown-{index}>" : column.Caption, string.IsNullOrEmpty(column.SqlType) ? "SQL_VARIANT" : column.SqlType)).ToList();
+        protected virtual IList<Tuple<string, string>> GetColumnDatabaseTypes() => Contents.Columns.Select((column, index) => new Tuple<string, string>(string.IsNullOrEmpty(column.Caption) ? $"<unknown-{index}>" : column.Caption, string.IsNullOrEmpty(column.DatabaseType) ? "SQL_VARIANT" : column.DatabaseType)).ToList();
 
         /// <summary>
         /// Makes names distinct by suffixing repeats: captions A, A, A give A, A2, A3. Each new
@@ -133,7 +133,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             var type = GetColumnDatabaseTypesAndNames();
             for (var i = 0; i < type.Count; i++)
             {
-                ((List<SimpleDataTable.Column>)sdt.Columns)[i].SqlType = type[i].Item2;
+                ((List<SimpleDataTable.Column>)sdt.Columns)[i].DatabaseType = type[i].Item2;
             }
         }
 

@@ -91,7 +91,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
         protected override GenericAnalysis CreateEmptyAnalysis(ICoreInterface core, IEnumerable<GenericAnalysis> childAnalyses = null)
         {
-            return new InfluencerAnalysis(core, AnalysisType, false, Translator, parameters: this, childAnalyses : childAnalyses);
+            return new InfluencerAnalysis(core, AnalysisType, false, Translator, objectCounts: null, parameters: this, childAnalyses : childAnalyses);
         }
 
         public override int GetDefaultMaximumCount()
@@ -232,7 +232,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             }
             else
             {
-                var ids = core.SanitizeModelViewId(cache: null, parameterDictionary: parameters, throwException: false, fetchViewId: true, fetchSelectionFilter: false, fetchProcessQuery: false, throwOnMissingElement: false);
+                var ids = core.SanitizeModelViewId(null, parameters, tryToFindModelAndExpandDefaults: false, throwIfInvalid: false);
 
                 if (ids != null)
                 {

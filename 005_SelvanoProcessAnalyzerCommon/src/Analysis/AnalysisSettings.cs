@@ -504,14 +504,14 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
         /// Gets if the settings are for Report View
         /// </summary>
         public bool IsReportView {
-            get { return Utils.IsReportViewSettings(this); }
+            get { return Common.Utils.IsReportViewSettings(this); }
         }
         /// <summary>
         /// Gets the custom sheet name if any
         /// </summary>
         public string SheetName {
             get {
-                return Utils.GetSheetName(this.GetDefaultSheetName(), this);
+                return Common.Utils.GetSheetName(this.GetDefaultSheetName(), this);
             }
         }
         /// <summary>
@@ -1024,13 +1024,13 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
             if(this.BenchmarkingEnabled) {
                 bool validState = true;
                 if(this.SelectedBenchmarkCaseAttributes.Any()) {
-                    var attributes = Common.Core.ObjectCache.Instance.GetAttributeNames(ids, ExtraAttributeType.Case).Keys.ToArray();
+                    var attributes = Common.ObjectCache.Instance.GetAttributeNames(ids, ExtraAttributeType.Case).Keys.ToArray();
                     validState = SelectedBenchmarkCaseAttributes.All(item => attributes.Contains(item));
                 }
                 if(validState) {
                     // Start and end attributes are checked against the same event attribute names.
                     if(this.SelectedBenchmarkStartEventAttributes.Any() || this.SelectedBenchmarkEndEventAttributes.Any()) {
-                        var attributes = Common.Core.ObjectCache.Instance.GetAttributeNames(ids, ExtraAttributeType.Event).Keys.ToArray();
+                        var attributes = Common.ObjectCache.Instance.GetAttributeNames(ids, ExtraAttributeType.Event).Keys.ToArray();
                         validState = SelectedBenchmarkStartEventAttributes.All(item => attributes.Contains(item)) && SelectedBenchmarkEndEventAttributes.All(item => attributes.Contains(item));
                     }
                 }

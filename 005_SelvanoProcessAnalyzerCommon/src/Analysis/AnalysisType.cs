@@ -2,7 +2,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
     /// <summary>
     /// Values are explicit and not in declaration order; they may be stored or sent as numbers, so
-    /// existing values should not be renumbered. Gaps such as 15, 16, 26-28 are unused here.
+    /// existing values should not be renumbered. 28 is unused.
     /// </summary>
     public enum AnalysisType
     {
@@ -34,6 +34,10 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         FilterReport = 30,
         FilterRuleReport = 31,
         ScriptLogReport = 32,
+        IdeaFeed = 15,
+        EventTypeTrends = 16,
+        ProfilingTrends = 26,
+        DataTable = 27,
 
         DurationInfluence = 29
     }

@@ -118,11 +118,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		public override SimpleDataTable InitializeDataTable(AnalysisRowData analysis, List<string> extraColumns)
 		{
 			SimpleDataTable table = new SimpleDataTable(analysis.Translate("Cases"));
-			table.AddColumn(analysis.Translate("Name"), mode: ColumnSortMode.AlphabeticalOnly, visible: true, databaseType: "NVARCHAR(440)");
+			table.AddColumn(analysis.Translate("Name"), mode: ColumnSortMode.AlphabeticalOnly, hiddenColumn: false, databaseType: "NVARCHAR(440)");
 			table.AddColumn(analysis.Translate("#Id#"), showPercentages: true, databaseType: "BIGINT");
 			table.AddColumn(analysis.Translate("Start Time"), mode: ColumnSortMode.AlphabeticalOnly, isDateTime: true, databaseType: "DATETIME");
 			table.AddColumn(analysis.Translate("End Time"), isDateTime: true, databaseType: "DATETIME");
-			table.AddColumn(analysis.Translate("Duration Days"), digits: 2, databaseType: "FLOAT");
+			table.AddColumn(analysis.Translate("Duration Days"), numberDecimals: 2, databaseType: "FLOAT");
 			table.AddColumn(analysis.Translate("Event Count"), databaseType: "INT");
 			table.AddColumn(analysis.Translate("Event Type Count"), databaseType: "INT");
 			table.AddColumn(analysis.Translate("Event Cost"), databaseType: "FLOAT");

@@ -16,7 +16,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		/// </summary>
 		public DataTableAnalysis(ICoreInterface core, 
             IDictionary<string, string>? parameters = null, 
-            IEnumerable<GenericAnalysis>? childAnalyses = null) : base(core, AnalysisType.DataTable, null, 
+            IEnumerable<GenericAnalysis>? childAnalyses = null) : base(core, null, AnalysisType.DataTable, null, 
                 CreateParameterContainerStatic(parameters), childAnalyses)
         {
         }

@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using static Selvano.ProcessAnalyzer.Common.CoreObject.Model;
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.Utils.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Sql;
@@ -21,7 +20,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
     public partial class EventLog : EventAnalysis, Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ICalcObject, Selvano.Utils.ICalcObject, IComparable
     {
-        public void CopyEventsInCases(HashSet<long> caseIds, EventLog toEventLog, bool exludeCases, HashSet<long> hiddenEventTypes = null)
+        public void CopyEventsInCases(HashSet<long> caseIds, EventLog toEventLog, bool invert = false, HashSet<long> hiddenEventsToRemove = null)
         {
             // A null set copies nothing, even in exclude mode, where an empty set would copy every
             // case.
@@ -29,13 +28,13 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
             // The per-case fast path needs the CaseEvents preprocessing and no hidden event types,
             // because it copies each case's whole event list without looking at event type.
-            if (_hasBeenPreProcessed.HasFlag(PreProcessTypes.CaseEvents) && (hiddenEventTypes == null || !hiddenEventTypes.Any()))
+            if (_hasBeenPreProcessed.HasFlag(PreProcessTypes.CaseEvents) && (hiddenEventsToRemove == null || !hiddenEventsToRemove.Any()))
             {
                 using (var timer = new DebugTimer(""))
                 {
                     // With exclusion, the ids to copy are every case in this log minus the given
                     // ids; ids not present here are simply skipped by TryGetValue below.
-                    var finalCaseIds = exludeCases ? Cases.Values.Select(c => c.Id).Except(caseIds) : caseIds;
+                    var finalCaseIds = invert ? Cases.Values.Select(c => c.Id).Except(caseIds) : caseIds;
 
                     // Cases are copied in ascending id order so the target rows stay grouped by
                     // case and sorted by id.
@@ -66,13 +65,13 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                         // case id changes, so rows of one case must be contiguous; a case split
                         // into separate runs is tested again at each run.
                         addCase = addCase && caseId == prevCaseId ||
-                                  (caseId != prevCaseId && ((exludeCases && !caseIds.Contains(caseId)) || (!exludeCases && caseIds.Contains(caseId))));
+                                  (caseId != prevCaseId && ((invert && !caseIds.Contains(caseId)) || (!invert && caseIds.Contains(caseId))));
 
                         if (addCase)
                                 {
                                     // Hidden event types are dropped row by row, but they do not
                                     // affect whether the rest of the case is kept.
-                                    if (hiddenEventTypes == null || !hiddenEventTypes.Contains((long)evt[3]))
+                                    if (hiddenEventsToRemove == null || !hiddenEventsToRemove.Contains((long)evt[3]))
                                     {
                             toEventLog.Contents.AddRow(evt);
                             }
@@ -136,7 +135,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             // the end of this method).
             if (eventCostColumn != null)
             {
-                EventCostArrayIndex = eventCostColumn.Ordinal;
+                EventCostArrayIndex = Contents.Columns.IndexOf(eventCostColumn);
             }
 
             // Case attributes
@@ -312,12 +311,12 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
         public BaseContext CreateCalculationContext(Type type, object root = null)
         {
-            return BaseContext.Create(this, type, root);
+            return (BaseContext)BaseContext.Create(this, type, root);
         }
 
         public BaseContext CreateCalculationContext(Type type, KpiAnalysisSettings settings)
         {
-            var context = BaseContext.Create(this, type, this);
+            var context = (BaseContext)BaseContext.Create(this, type, this);
             settings.VariableDefinitions?.Each(item => context.CreateVariable(item.Key, item.Value));
             return context;
         }

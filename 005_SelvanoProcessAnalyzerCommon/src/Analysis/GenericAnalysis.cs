@@ -239,7 +239,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 {
                     // A model id without a view means the all-cases filter. This line has no
                     // leading line break, unlike the view branch.
-                    result = "Filter: " + Constants.ALL_CASES_FILTER_NAME;
+                    result = "Filter: " + Common.Constants.ALL_CASES_FILTER_NAME;
                 }
                 else
                 {

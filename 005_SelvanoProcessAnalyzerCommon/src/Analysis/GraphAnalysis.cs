@@ -513,7 +513,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 Tuple<double, double> costStatistics = null;
                 if (settings.ComparisonEnabled)
                 {
-                    costStatistics = settings.Cost == CostType.Total ? 
+                    costStatistics = settings.Cost == GraphAnalysisSettings.CostType.Total ? 
                         (shouldUseUniqueValues ? transition.ComparisonUniqueCost : transition.ComparisonTotalCost)
                         : (shouldUseUniqueValues ? transition.ComparisonUniqueAverageCost : transition.ComparisonTotalAverageCost);
                 }
@@ -525,7 +525,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 }
                 else
                 {
-                    if (settings.Cost == CostType.Total)
+                    if (settings.Cost == GraphAnalysisSettings.CostType.Total)
                     {
                         labelStr += string.Format(CultureInfo.InvariantCulture, "{0:0}", shouldUseUniqueValues ? transition.UniqueCost.GetValueOrDefault(): transition.TotalCost.GetValueOrDefault());
                     }

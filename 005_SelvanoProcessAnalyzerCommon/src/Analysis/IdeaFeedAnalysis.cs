@@ -233,7 +233,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
                 // Feed queries always cover ideas, bug reports and questions, stored as a
                 // comma-separated list of the enum's integer values, and this overwrites any
                 // IdeaType passed in the parameters.
-                this["IdeaType"] = ((int)IdeaType.Idea).ToString(CultureInfo.InvariantCulture) + "," + ((int)IdeaType.BugReport).ToString(CultureInfo.InvariantCulture) + "," + ((int)IdeaType.Question).ToString(CultureInfo.InvariantCulture);
+                this["IdeaType"] = ((int)Idea.IdeaType.Idea).ToString(CultureInfo.InvariantCulture) + "," + ((int)Idea.IdeaType.BugReport).ToString(CultureInfo.InvariantCulture) + "," + ((int)Idea.IdeaType.Question).ToString(CultureInfo.InvariantCulture);
             } else {
                 // An existing IdType is kept, so it is only defaulted when the caller gave none.
                 if (!ContainsKey("IdType")) {

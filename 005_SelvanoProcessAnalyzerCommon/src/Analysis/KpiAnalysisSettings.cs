@@ -5,6 +5,7 @@ using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.Utils;
 using Functions = Selvano.Utils.Functions;
 using Selvano.Utils.Calc;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Analysis
 {
@@ -470,7 +471,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                         // the expression would make this format call throw.
                         val = new Value
                         {
-                            Type = Selvano.Utils.Calc.ValueType.KPI,
+                            Type = Selvano.Utils.Calc.ValueType.Single,
                             Name = colName,
                             Expression = string.Format(expr, "(" + orderingExpr + ")")
                         };
@@ -780,7 +781,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             }
             else
             {
-                dimensionsArr = serializer.Serialize(dimensions.Select(item => item.Item2));
+                dimensionsArr = Newtonsoft.Json.JsonConvert.SerializeObject(dimensions.Select(item => item.Item2));
             }
 
             // TotalCount must be defined before the root expression, so it goes after any helper
@@ -792,14 +793,14 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             {
                 // Explicit sort orders come first, then every dimension ascending as a
                 // tie-breaker.
-                ordering = ordering.Concat(dimensions.Select(item => new Order { Direction = SortDirection.Asc, Name = item.Item2.Name })).ToArray();
+                ordering = ordering.Concat(dimensions.Select(item => new Order { Direction = SortDirection.Ascending, Name = item.Item2.Name })).ToArray();
             }
 
-            var orderingStr = serializer.Serialize(ordering);
-            var columnOrderingStr = serializer.Serialize(colOrdering);
+            var orderingStr = Newtonsoft.Json.JsonConvert.SerializeObject(ordering);
+            var columnOrderingStr = Newtonsoft.Json.JsonConvert.SerializeObject(colOrdering);
             // Aggregated forms are used only when grouping happens. Ungrouped values keep their
             // per-case expressions.
-            var valuesStr = serializer.Serialize(values.Select(item => (hasAllDimension || hasConfiguredDimensions) ? item.Item1.ApplyAggregation(item.Item2) : item.Item2));
+            var valuesStr = Newtonsoft.Json.JsonConvert.SerializeObject(values.Select(item => (hasAllDimension || hasConfiguredDimensions) ? item.Item1.ApplyAggregation(item.Item2) : item.Item2));
             minimumPreProcessTypesOut = minimumPreProcessTypes;
             const string dataTable = "{{\"Root\": \"{0}\",\"Dimensions\": {1},\"Values\": {2},\"Ordering\": {3}, \"ColumnOrdering\": {4}, \"MaximumRowCount\": {5}}}";
             // MaximumRowCount defaults to 10000 when not given.

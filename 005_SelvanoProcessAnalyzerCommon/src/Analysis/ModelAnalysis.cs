@@ -90,21 +90,21 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             Parameters = CreateParameterContainer(parameters);
             // The SqlCore calls below need the concrete type, so a core of any other type throws
             // InvalidCastException here.
-            SqlCore sqlCore = (SqlCore)core;
+            var sqlCore = (Selvano.ProcessAnalyzer.Common.Core.SqlCore)core;
             if (ids.ProjectId == null)
             {
                 // ToList runs the query once, because Models is read again for ModelNames below.
-                Models = sqlCore.GetModels(include: Settings).ToList();
+                Models = sqlCore.GetModels(parameters: Settings).ToList();
                 if (Settings.IncludeDataTables)
                 {
                     // With no integration service this is an empty sequence, not null. Null means
                     // data tables were not requested.
                     IntagrationTables = (sqlCore.Integration == null) ? Enumerable.Empty<IntegrationTable>()
-                        : sqlCore.Integration.GetIntegrationTables(include: new Dictionary<string, string> { { "IncludeLogs", false.ToString() } });
+                        : sqlCore.Integration.GetIntegrationTables(null, new Dictionary<string, string> { { "IncludeLogs", false.ToString() } });
                 }
                 if (Settings.IncludeProjects)
                 {
-                    Projects = sqlCore.GetProjects(include: Settings);
+                    Projects = sqlCore.GetProjects(parameters: Settings);
                 }
                 if (Settings.IncludeAllProjectNames)
                 {
@@ -132,8 +132,8 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 {
                     // Same rule as above: an empty sequence when there is no integration service.
                     IntagrationTables = (sqlCore.Integration == null) ? Enumerable.Empty<IntegrationTable>()
-                        : sqlCore.Integration.GetIntegrationTables(include: new Dictionary<string, string> { { "IncludeLogs", false.ToString() }
-                            , { "ProjectIdUsed", true.ToString() } }, ids: new[] { ids.ProjectId.Value });
+                        : sqlCore.Integration.GetIntegrationTables(new[] { ids.ProjectId.Value }, new Dictionary<string, string> { { "IncludeLogs", false.ToString() }
+                            , { "ProjectIdUsed", true.ToString() } });
                 }
                 if (Settings.IncludeProjects)
                 {
@@ -153,12 +153,12 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 // Users without the global EditScripts permission get an empty sequence. Scripts
                 // stays null only when IncludeScripts is false.
                 Scripts = sqlCore.SessionManager.UserHasGlobalPermission(PermissionType.EditScripts)
-                    ? sqlCore.GetScripts(include: new Dictionary<string, string> { { "GetAll", true.ToString(CultureInfo.InvariantCulture) } })
+                    ? sqlCore.GetScripts(null, new Dictionary<string, string> { { "GetAll", true.ToString(CultureInfo.InvariantCulture) } })
                 : Enumerable.Empty<Script>();
             }
             if (Settings.IncludeUsers)
             {
-                Users = sqlCore.GetUserPublicData(operation);
+                Users = sqlCore.GetUserPublicData(operation, null);
             }
             // A null ViewId or zero means no view is requested, and View stays null.
             if (Settings.ViewId != null && Settings.ViewId != default(long))
@@ -171,13 +171,13 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 {
                     vClientVersionCheck = sqlCore.GetView(Settings.ViewId.Value, operation.Connection, operation.Transaction);
                 }
-                catch (FaultException<IncompatibleClientVersion>) { }
+                catch (Selvano.Utils.FaultException<IncompatibleClientVersion>) { }
                 // The filter permission is checked on the loaded view's id before the full load
                 // with analysis data.
                 if (vClientVersionCheck != null
                     && core.SessionManager.UserHasPermissionForFilter(PermissionType.Filter, vClientVersionCheck.Id))
                 {
-                    View = sqlCore.GetView(Settings.ViewId.Value, operation.Connection, operation.Transaction, analysis: true);
+                    View = sqlCore.GetView(Settings.ViewId.Value, operation.Connection, operation.Transaction);
                 }
             }
         }
@@ -226,7 +226,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         static IDictionary<string, string> CreateParameterContainer(IDictionary<string, string> copyFrom = null)
         {
             // Null gives default settings. Otherwise the given keys are copied over the defaults.
-            return copyFrom == null ? new ModelAnalysisSettings(Utils.Translator.GetDefaultTranslator())
+            return copyFrom == null ? new ModelAnalysisSettings(Selvano.Utils.Translator.GetDefaultTranslator())
                 : new ModelAnalysisSettings(copyFrom);
         }
 

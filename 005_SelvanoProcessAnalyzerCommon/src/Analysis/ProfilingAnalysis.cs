@@ -92,7 +92,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             {
                 // The column order must match InitializeDataTable: value, count, then value as
                 // string.
-                contents.AddRow(Value, Count, Utils.AttributeValueToString(Value));
+                contents.AddRow(Value, Count, Common.Utils.AttributeValueToString(Value));
             }
 
             public long Id
@@ -156,10 +156,10 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             analysis.Settings = settings;
    
             var results = new SimpleDataTable(analysis.Translate("ProfilingResults"));                
-            results.AddColumn(analysis.Translate("Attribute Value"), dataType: "SQL_VARIANT");
+            results.AddColumn(analysis.Translate("Attribute Value"), databaseType: "SQL_VARIANT");
             // The count header depends on the attribute type, which may query the object cache.
-            results.AddColumn(analysis.Translate(settings.AttributeType == ExtraAttributeType.CaseAttribute ? "Case Count" : "Event Count"), dataType: "INT");
-            results.AddColumn(analysis.Translate("Attribute Value as String"), dataType: "NVARCHAR(MAX)");
+            results.AddColumn(analysis.Translate(settings.AttributeType == ExtraAttributeType.CaseAttribute ? "Case Count" : "Event Count"), databaseType: "INT");
+            results.AddColumn(analysis.Translate("Attribute Value as String"), databaseType: "NVARCHAR(MAX)");
             
             return results;
         }

@@ -45,7 +45,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 					// them, so the raw dictionary is never handed over directly.
 					var safeParams = parameters.GetSafeParameters();
 					var settings = new Analysis.KpiAnalysisSettings(safeParams, false);
-					return settings.ContextType != Analysis.Kpi.KpiAnalysisContextType.Process;
+					return settings.ContextType != Selvano.Utils.Calc.CalculationContextType.Database;
 				}
 				else return true;
 			}
@@ -97,7 +97,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		/// names no member makes Enum.Parse throw rather than fall back to the default, and the
 		/// default applies only when the key is absent.
 		/// </summary>
-		public static AnalysisType GetAnalysisTypeFromParameters(IDictionary<string, string> parameters, AnalysisType defaultAnalysisType = AnalysisType.Process)
+		public static AnalysisType GetAnalysisTypeFromParameters(this IDictionary<string, string> parameters, AnalysisType defaultAnalysisType = AnalysisType.Process)
 		{
 			var param = parameters.GetParameterValue("AnalysisType", defaultAnalysisType.ToString());
 			return (AnalysisType)Enum.Parse(typeof(AnalysisType), param, true);

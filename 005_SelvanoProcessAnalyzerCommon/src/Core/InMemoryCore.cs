@@ -11,6 +11,7 @@ using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 using ViewFilterType = Selvano.ProcessAnalyzer.Common.Analysis.ViewFilterType;
 using Functions = Selvano.Utils.Functions;
 
@@ -1006,7 +1007,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             return GetAnalysisWrapper(
                 "Flow analysis",
-                el => Core.InMemory.FlowAnalysis.GetAnalysis(this, el, translator, objectCounts, parameters),
+                el => Core.InMemory.Analysis.FlowAnalysis.GetAnalysis(this, el, translator, objectCounts, parameters),
                 operation,
                 ids,
                 objectCounts,

@@ -296,7 +296,7 @@ public partial class McpServer
             }
             
             // Get the script by ID
-            var script = _core.GetScripts(new(methodId), null).FirstOrDefault(script => script.CanBeUsedAsMcpTool);
+            var script = _core.GetScripts(new[] { methodId }, null).FirstOrDefault(script => script.CanBeUsedAsMcpTool);
 
             if (script == null)
             {
@@ -669,7 +669,7 @@ public partial class McpServer
 
             // This has the same rule as tools: the script must be enabled as a resource, not just
             // exist.
-            var script = _core.GetScripts(new(scriptId), null).FirstOrDefault(script => script.CanBeUsedAsMcpResource);
+            var script = _core.GetScripts(new[] { scriptId }, null).FirstOrDefault(script => script.CanBeUsedAsMcpResource);
             
             if (script == null)
             {
@@ -896,7 +896,7 @@ public partial class McpServer
             }
 
             // Get the script by ID
-            var script = _core.GetScripts(new(scriptId), null).FirstOrDefault(script => script.CanBeUsedAsMcpPrompt);
+            var script = _core.GetScripts(new[] { scriptId }, null).FirstOrDefault(script => script.CanBeUsedAsMcpPrompt);
             
             if (script == null)
             {

@@ -62,6 +62,18 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public override long ImportHiddenIds(ModelViewId ids, string objectTypeName, IEnumerable<long> hiddenIds, IDictionary<string, string> parameters = null)
             => throw new NotSupportedException($"{nameof(ImportHiddenIds)} is not implemented by {GetType().Name}.");
 
+        /// <summary>
+        /// Drops the metadata database's schema; with <paramref name="initialize"/> the schema is then created anew
+        /// (the standalone set-up does this on a new database).
+        /// </summary>
+        public static void ResetDatabase(string connectionString, bool initialize)
+        {
+            if (initialize)
+                Selvano.ProcessAnalyzer.Common.Sql.SqlUtils.InitializeDatabase(connectionString);
+            else
+                Selvano.ProcessAnalyzer.Common.Sql.SqlUtils.DeleteDatabase(connectionString);
+        }
+
         public override void ResetDatabase(IDictionary<string, string> parameters)
             => throw new NotSupportedException($"{nameof(ResetDatabase)} is not implemented by {GetType().Name}.");
 

@@ -92,7 +92,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
           // This dereferences contextIds, so a call without context ids reaching the new model
           // branch fails here.
-          resultProject = isExistingModel ? contextIds : new ModelViewId(null, contextIds.ModelId, null);
+          resultProject = isExistingModel ? contextIds : new ModelViewId((long?)null, contextIds.ModelId, null);
 
           break;
         }

@@ -26,6 +26,7 @@ using OperationLogAnalysis = Selvano.ProcessAnalyzer.Common.Core.Sql.OperationLo
 using UserRightAnalysis = Selvano.ProcessAnalyzer.Common.Core.Sql.UserRightAnalysis;
 using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
 using Functions = Selvano.Utils.Functions;
+using ID = Selvano.Utils.ErrorCode;
 
 #endregion
 

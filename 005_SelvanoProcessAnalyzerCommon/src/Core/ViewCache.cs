@@ -70,7 +70,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public View Get(ModelViewId ids)
             => ids?.ViewId == null ? null : _views.GetOrAdd(ids.ViewId.Value, viewId => _core.GetViews(new[] { viewId }).FirstOrDefault());
 
-        public string GetViewPrettyNameById(long viewId, Translator translator)
-            => Get(ModelViewId.CreateForFilter(viewId))?.GetPrettyName(translator);
+        public string GetViewPrettyNameById(ModelViewId ids, Translator translator)
+            => Get(ids)?.GetPrettyName(translator);
     }
 }

@@ -235,6 +235,32 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 			}
 		}
 
+		/// <summary>
+		/// The next activity row of the event type query (ACT_MODEL_ID, ACT_ID, ACT_NAME, then the
+		/// cost, count and relative start columns the query includes); null after the last row.
+		/// </summary>
+		public static Activity CreateFromDatabase(ICoreInterface core, SqlDataStackReader reader, AnalysisType analysisType, bool includeNotSelected)
+		{
+			if (!reader.Read()) return null;
+			var result = new Activity(core, reader.GetInt64Def(), reader.GetInt64(), reader.GetNullableString());
+			while (reader.HasUnreadFields)
+			{
+				switch (reader.GetName())
+				{
+					case "ACT_EVENT_COST": result.EventCost = reader.GetDoubleDef(); break;
+					case "ACT_CASE_COST": result.CaseCost = reader.GetDoubleDef(); break;
+					case "ACT_UNIQUE_EVENT_COST": result.UniqueEventCost = reader.GetDoubleDef(); break;
+					case "ACT_UNIQUE_CASE_COST": result.UniqueCaseCost = reader.GetDoubleDef(); break;
+					case "ACT_COUNT": result.Count = reader.GetInt32Def(); break;
+					case "ACT_UNIQUE_COUNT": result.UniqueCount = reader.GetInt32Def(); break;
+					case "ACT_AVG_RELATIVE_START": result.RelativeStart = reader.GetDoubleDef(); break;
+					case "ACT_STDEV_RELATIVE_START": result.StdDeviationRelativeStart = reader.GetDoubleDef(); break;
+					default: reader.Skip(); break;
+				}
+			}
+			return result;
+		}
+
 		public static Activity CreateActivityCore(ICoreInterface core, long id, long caseCount, string path)
 		{
 			// A model id of 0 is passed, so ModelId is never null on this path and the cache call

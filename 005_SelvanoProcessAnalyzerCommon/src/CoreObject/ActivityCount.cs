@@ -19,5 +19,15 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 			ActivityId = activityId;
 			Count = count;
 		}
+
+		/// <summary>
+		/// The event type id of an activity count column (CAS_ACTIVITY_COUNT_id, VAR_ACTIVITY_COUNT_id).
+		/// </summary>
+		public static bool TryGetActivityIdFromFieldName(string fieldName, out long activityId)
+		{
+			activityId = 0;
+			var index = fieldName.IndexOf("_ACTIVITY_COUNT_", System.StringComparison.Ordinal);
+			return index >= 0 && long.TryParse(fieldName.Substring(index + "_ACTIVITY_COUNT_".Length), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out activityId);
+		}
 	}
 }

@@ -74,7 +74,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             // Without a stored id, the id is a hash of the type name plus the attribute name, so
             // the same kind and name always produce the same id. The type is part of the input, so
             // a case and an event attribute with the same name get different ids.
-            Id = id ?? Utils.HashGenerator.ComputeHashFromString(type.ToString() + name);
+            Id = id ?? global::Selvano.Utils.HashGenerator.ComputeHashFromString(type.ToString() + name);
             Type = type;
             Name = name;
             // A null cache is allowed; the name is then simply not registered.

@@ -1,5 +1,8 @@
+using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.CoreObject
 {
@@ -45,6 +48,21 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 		{
 			ModelId = modelId;
 			Id = id;
+		}
+
+		/// <summary>
+		/// Reads the current column when it is an extra attribute value (CA_VALUE_id or EA_VALUE_id);
+		/// false for any other column, which is left unread.
+		/// </summary>
+		protected bool ReadExtraAttribute(SqlDataStackReader reader)
+		{
+			var fieldName = reader.GetName();
+			long attributeTypeId;
+			if (!(fieldName.StartsWith("CA_VALUE_", StringComparison.Ordinal) || fieldName.StartsWith("EA_VALUE_", StringComparison.Ordinal)) ||
+				!long.TryParse(fieldName.Substring("CA_VALUE_".Length), NumberStyles.Integer, CultureInfo.InvariantCulture, out attributeTypeId)) return false;
+			if (ExtraAttributes == null) ExtraAttributes = new List<ExtraAttribute>();
+			ExtraAttributes.Add(new ExtraAttribute(attributeTypeId, reader.GetValue()));
+			return true;
 		}
 	}
 }

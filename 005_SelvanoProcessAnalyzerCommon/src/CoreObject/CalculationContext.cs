@@ -41,8 +41,8 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// View.
         /// </summary>
         public IDictionary<long, long[]> AllVariationPaths => allVariationPaths ?? (allVariationPaths = Operation.GetVariationPaths(View.ModelViewId));
-        public HashSet<long> AllCaseAttributes => allCaseAttributes ?? (allCaseAttributes = new HashSet<long>(SqlUtils.GetAttributeTypeIds(Operation.Connection, Operation.Transaction, View.Id, View.ModelId ?? 0, $"ATY_TYPE = {(int)AttributeTypeType.CaseAttribute}", false)));
-        public HashSet<long> AllEventAttributes => allEventAttributes ?? (allEventAttributes = new HashSet<long>(SqlUtils.GetAttributeTypeIds(Operation.Connection, Operation.Transaction, View.Id, View.ModelId ?? 0, $"ATY_TYPE = {(int)AttributeTypeType.EventAttribute}", false)));
+        public HashSet<long> AllCaseAttributes => allCaseAttributes ?? (allCaseAttributes = new HashSet<long>(SqlUtils.GetAttributeTypeIds(Operation.Connection, Operation.Transaction, View.Id, View.ModelId ?? 0, $"ATY_TYPE = {(int)Selvano.Utils.ExtraAttributeType.CaseAttribute}", false)));
+        public HashSet<long> AllEventAttributes => allEventAttributes ?? (allEventAttributes = new HashSet<long>(SqlUtils.GetAttributeTypeIds(Operation.Connection, Operation.Transaction, View.Id, View.ModelId ?? 0, $"ATY_TYPE = {(int)Selvano.Utils.ExtraAttributeType.EventAttribute}", false)));
         internal bool InMemory => EventLog != null;
 
         public CalculationContext(SqlDatabaseOperation operation, View view, long initialViewIdForCalculation, HashSet<long> hiddenEventTypes, HashSet<long> hiddenCases, HashSet<long> hiddenVariations, HashSet<long> hiddenCaseAttributes, HashSet<long> hiddenEventAttributes)

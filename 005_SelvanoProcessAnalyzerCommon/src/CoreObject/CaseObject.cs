@@ -90,7 +90,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
       {
         case "VAR_HASH_STRING":
           // The path string has hidden activity ids applied before it is stored.
-          VariationPath = SqlUtils.ApplyHiddenIdsToPathString(reader.GetString(), hiddenActivities);
+          VariationPath = VariationCore.ApplyHiddenIdsToPathString(reader.GetString(), hiddenActivities);
           return true;
         default:
           // Activity count columns are kept in reading order. WriteRow and InitializeDataTable
@@ -187,7 +187,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
           attributeNames.Add(extraAttributeTypeIdToNameConverter(extraAttribute.AttributeTypeId));
       }
 
-      return ((CaseAnalysis)analysis).InitializeDataTable(analysis, dimensionColumns, attributeNames, activityNames, "Cases");
+      return ((CaseAnalysis)analysis).InitializeDataTable(analysis, dimensionColumns.Concat(activityNames).Concat(attributeNames).ToList());
     }
 
     /// <summary>

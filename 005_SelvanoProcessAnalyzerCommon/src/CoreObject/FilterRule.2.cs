@@ -563,7 +563,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
       // Remaining reads in argument order: parent id, order, flags, created date (MinValue when
       // null), created by (0 when null), source analysis type, inherited-from id, inherited-from
       // view id.
-      return CreateExpression(version, intType, id, new ModelViewId(null, modelId, viewId), reader.GetNullableInt64(), reader.GetInt32(),
+      return CreateExpression(version, intType, id, new ModelViewId((long?)null, modelId, viewId), reader.GetNullableInt64(), reader.GetInt32(),
         reader.GetInt32Def(0), reader.GetDateTime(DateTime.MinValue), reader.GetInt32Def(0), reader.GetNullableInt32(), reader.GetNullableInt64(), reader.GetNullableInt64());
     }
 
@@ -756,7 +756,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
       var settings = reader.ReadToDescendant("settings")
         ? new Dictionary<string, string>().ReadFromFlatXml(reader)
         : null;
-      var rule = CreateExpression(version, intType, id, new ModelViewId(null, modelId, viewId), parentId, order, flags, createdDate,
+      var rule = CreateExpression(version, intType, id, new ModelViewId((long?)null, modelId, viewId), parentId, order, flags, createdDate,
         createdByUserId, source, inheritedFromId, inheritedFromViewId);
       // Settings go through the filtering setter, so keys unknown to this rule type are dropped on
       // import.

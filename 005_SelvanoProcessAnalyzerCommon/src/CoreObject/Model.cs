@@ -524,7 +524,7 @@ FROM PA_MODEL AS [1] {sqlJoins}
         /// Reads the scripts of a model element written by ExportToXml into this model's project;
         /// null when it has none. The reader stays on the model element.
         /// </summary>
-        public IEnumerable<Script> ReadFromXml(XmlReader reader, Session.SessionManager sessionManager, int streamVersion)
+        public IEnumerable<Script> ReadFromXml(XmlReader reader, Session.ISessionManager sessionManager, int streamVersion)
         {
             var scripts = reader.GetAttribute("scripts");
             if (string.IsNullOrEmpty(scripts)) return null;

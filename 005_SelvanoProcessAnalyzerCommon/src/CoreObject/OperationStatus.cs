@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.Utils;
 using System;
@@ -87,8 +88,10 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         [Flags()]
         public enum FlagsType
         {
+            None = 0,
             Canceled = 1 << 0,
-            OperationCollection = 1 << 1
+            OperationCollection = 1 << 1,
+            CanceledByNewQuery = 1 << 2
         }
 
         /// <summary>
@@ -169,6 +172,23 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             LastPollingTime = lastPollingTime;
         }
 
+        /// <summary>
+        /// An operation as the metadata database's operations table holds it, with the request it
+        /// belongs to and its parameters.
+        /// </summary>
+        public OperationStatus(long id, Guid sessionId, string requestId, int userId, string userName, long viewId, long modelId, string modelName,
+            DateTime startTime, DateTime endTime, int flags, string name, string message, string additionalData, DateTime lastPollingTime, JObject parameters)
+            : this(id, sessionId, userId, userName, viewId, modelId, modelName, startTime, endTime, flags, 0, 0, name, message, additionalData, lastPollingTime)
+        {
+            RequestId = requestId;
+            Parameters = parameters;
+        }
+
+        [DataMember()]
+        public string RequestId { get; private set; }
+
+        public JObject Parameters { get; private set; }
+
         public static OperationStatus CreateFromDatabase(SqlDataStackReader reader)
         {
             // Returns null when no row is left. Columns must follow the constructor's parameter
@@ -198,7 +218,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 
         public static OperationStatus CreateFromServiceObject(Service.Client.ServiceReference.OperationStatus status)
         {
-            return new OperationStatus(status.Id, status.SessionId, status.UserId, status.UserName, status.ViewId, status.ModelId, status.ModelName, status.StartTime, status.EndTime, status.IntFlags, status.Value, status.MaximumValue, status.Name, status.Message, status.AdditionalData, status.LastPollingTime);
+            return new OperationStatus(status.Id, status.SessionId, status.UserId, status.UserName, status.ViewId ?? 0, status.ModelId ?? 0, status.ModelName, status.StartTime, status.EndTime ?? Constants.NULL_DATE_TIME, status.IntFlags, status.Value, status.MaximumValue, status.Name, status.Message, status.AdditionalData, status.LastPollingTime);
         }
 
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
-using Selvano.Utils.Calc.Context;
 
 namespace Selvano.ProcessAnalyzer.Common.CoreObject
 {

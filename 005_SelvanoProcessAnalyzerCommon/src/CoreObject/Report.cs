@@ -322,7 +322,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject {
         /// <summary>
         /// The first argument of the ModelViewId is always null here.
         /// </summary>
-        public ModelViewId ModelViewId => new ModelViewId(null, ModelId, ViewId);
+        public ModelViewId ModelViewId => new ModelViewId((long?)null, ModelId, ViewId);
 
         [DataMember]
         public string Name { get; set; }

@@ -63,6 +63,8 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 
         public static string VariationArrayToPathString(IEnumerable<long> ids) => BuildPathString(ids, true, true);
 
+        public static string VariationArrayToPathString(IEnumerable<long> ids, bool startMarker, bool endMarker) => BuildPathString(ids, startMarker, endMarker);
+
         /// <summary>
         /// The path string without the hidden event types.
         /// </summary>

@@ -9,6 +9,7 @@ using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Core;
 using ThreadStart = System.Threading.ThreadStart;
+using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Integration;
 

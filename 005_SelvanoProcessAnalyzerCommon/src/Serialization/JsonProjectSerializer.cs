@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Core;
 using static Selvano.ProcessAnalyzer.Common.CoreObject.Script;

@@ -221,7 +221,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     foreach (var attribute in evt["attributes"].OrEmptyIfNull())
                     {
                         var name = attribute["name"]?.Value<string>()!;
-                        var value = (attribute["value"])?.ToObject();
+                        var value = (attribute["value"])?.ToObject<object>();
                         var colIndex = eventAttributesDf.GetColumnIndex(name);
                         // Attribute names that are not declared on the event type are dropped
                         // silently.
@@ -307,7 +307,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                         {
                             var name = change["name"]?.Value<string>()!;
                             changedAttributes.Add(name);
-							var value = (change["value"])?.ToObject();
+							var value = (change["value"])?.ToObject<object>();
                             var colIndex = objectAttributesDf.GetColumnIndex(name);
                             if (colIndex != null)
                             {

@@ -225,6 +225,21 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation, IDisposable
         Transaction = Connection.BeginTransaction();
     }
 
+    /// <summary>
+    /// Makes the following commands run in a transaction: the open one, or a new one (when the
+    /// connection opens, if it is not open yet).
+    /// </summary>
+    public void BeginTransaction()
+    {
+        if (!IsConnectionOpen)
+        {
+            _beginTransaction = true;
+            return;
+        }
+
+        if (_transaction == null) Transaction = Connection.BeginTransaction();
+    }
+
     public SqlCommand CreateCommand(string commandStr = null, CommandType commandType = CommandType.Text,
         int timeout = 10000)
     {
@@ -238,6 +253,17 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation, IDisposable
     public string SanitizeDbIdentifier(string identifierName)
     {
         return Connection.SanitizeDbIdentifier(identifierName);
+    }
+
+    /// <summary>
+    /// The project of the data table (PA_INTEGRATION_TABLE), or null when the table is not found or belongs to no project.
+    /// </summary>
+    public long? GetProjectIdForIntegrationTableId(long tableId)
+    {
+        using var cmd = CreateCommand("SELECT ITA_PROJECT_ID FROM PA_INTEGRATION_TABLE WHERE ITA_ID = @tableId");
+        cmd.Parameters.Add(new SqlParameter("@tableId", SqlDbType.BigInt) { Value = tableId });
+        var result = cmd.ExecuteScalar();
+        return result != null && result != DBNull.Value ? Convert.ToInt64(result) : null;
     }
 
     /// <summary>

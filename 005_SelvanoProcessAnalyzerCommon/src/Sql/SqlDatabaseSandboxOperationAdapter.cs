@@ -250,15 +250,15 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
             string GetColumnType(SimpleDataTable.Column col)
             {
                 string targetColType;
-                // A known PA type takes priority. The stored SqlType is used only when the type is
-                // unknown and SqlType is not empty.
-                if ((col.DataTypeConfiguration?.TypeInPa ?? ColumnDataType.Unknown) != ColumnDataType.Unknown || string.IsNullOrEmpty(col.SqlType))
+                // A known PA type takes priority. The stored DatabaseType is used only when the type is
+                // unknown and DatabaseType is not empty.
+                if ((col.DataTypeConfiguration?.TypeInPa ?? ColumnDataType.Unknown) != ColumnDataType.Unknown || string.IsNullOrEmpty(col.DatabaseType))
                 {
                     targetColType = SqlServerDialect.GetSqlServerDataTypeForColumnDataType(col.DataTypeConfiguration);
                 }
                 else
                 {
-                    targetColType = col.SqlType;
+                    targetColType = col.DatabaseType;
                 }
 
                 // sql_variant not supported in Azure by bulkCopy https://github.com/dotnet/SqlClient/issues/1826

@@ -306,7 +306,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                 }
                 catch (Exception ex)
                 {
-                    Selvano.Utils.Log.WriteLogEntryForException(ex, message: "Error parsing ContentTranslations value");
+                    Selvano.Utils.Log.WriteLogEntryForException(ex, "Error parsing ContentTranslations value");
                     return null;
                 }
             }, Request, null, null, "api/contenttranslations:Get");

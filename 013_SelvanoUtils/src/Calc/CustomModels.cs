@@ -266,6 +266,10 @@ namespace Selvano.Utils.Calc
     /// </summary>
     public class SelectionConfiguration
     {
+        public static SelectionConfiguration Parse(string jsonString) => JsonConvert.DeserializeObject<SelectionConfiguration>(jsonString);
+
+        public string ToJsonString() => JsonConvert.SerializeObject(this);
+
         /// <summary>
         /// Sets a raw ocel perspective and control parameter for filtering. For backwards compatibility
         /// </summary>

@@ -16,6 +16,18 @@ namespace Selvano.Utils.Calc
     public static partial class Functions
     {
         /// <summary>
+        /// The value as an array, as ConvertToArray gives it; false (and null) when it is not one, unless
+        /// a single value may be wrapped into a one-element array.
+        /// </summary>
+        public static bool TryConvertToArray(object value, out object[] result, bool convertObjectToArrayAutomatically = true)
+        {
+            var primitive = SafeGetPrimitiveObject(value);
+            result = primitive is object[] or SimpleDataTable or IEnumerable<object> || (convertObjectToArrayAutomatically && primitive != null)
+                ? ConvertToArray(primitive, true) : null;
+            return result != null;
+        }
+
+        /// <summary>
         /// A column of a select: its name in the result and the source column it comes from.
         /// </summary>
         public class SelectColumnSpecification

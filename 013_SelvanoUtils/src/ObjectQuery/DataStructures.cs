@@ -34,6 +34,10 @@ namespace Selvano.Utils.ObjectQuery
 		#region  Constants
 		private const string PropertyNamePrefixCustom = "custom_";
 		private const string PropertyNameTemplateCustom = "custom_{0}";
+		/// <summary>
+		/// Class of the properties that show the object's own custom attributes.
+		/// </summary>
+		public const string CategoryCustom = "custom";
 		#endregion
 		/// <summary>
 		/// Name of the property
@@ -365,6 +369,15 @@ namespace Selvano.Utils.ObjectQuery
 				/// </summary>
 				TableColumn,
 
+				/// <summary>
+				/// Value is an attribute worked out when it is asked for
+				/// </summary>
+				DynamicAttr,
+
+				/// <summary>
+				/// Value is written as query properties of its own (e.g. the columns of a table)
+				/// </summary>
+				WriteQueryProperty,
 			}
 
 			/// <summary>
@@ -411,6 +424,18 @@ namespace Selvano.Utils.ObjectQuery
 			[DataMember]
 			public ResultType Result;
 		}
+		/// <summary>
+		/// A new collection with copies of the properties of the given one
+		/// </summary>
+		public static QueryPropertyPropertiesCollection CopyFrom(QueryPropertyPropertiesCollection other)
+		{
+			return new QueryPropertyPropertiesCollection
+			{
+				Name = other.Name, PrettyName = other.PrettyName,
+				Value = other.Value.Select(item => new Property { Type = item.Type, Name = item.Name, PrettyName = item.PrettyName, Classes = item.Classes.ToList(), Result = item.Result }).ToList()
+			};
+		}
+
 		/// <summary>
 		/// Adds readonly attribute to the collection
 		/// </summary>
@@ -552,5 +577,27 @@ namespace Selvano.Utils.ObjectQuery
 		/// </summary>
 		[DataMember]
 		public IList<QueryObject> Objects;
+	}
+
+	/// <summary>
+	/// The properties every queried table-like object has: its type name, unique id and id.
+	/// </summary>
+	public static class TableColumn
+	{
+		public const string TypeName = "typename";
+		public const string UniqueId = "uniqueid";
+		public const string Id = "id";
+
+		public static QueryPropertyPropertiesCollection TableColumnPropertiesCollection
+		{
+			get
+			{
+				var result = new QueryPropertyPropertiesCollection { Name = "properties" };
+				result.AddReadOnlyAttribute(TypeName);
+				result.AddReadOnlyAttribute(UniqueId);
+				result.AddReadOnlyAttribute(Id, QueryPropertyPropertiesCollection.Property.ResultType.Integer);
+				return result;
+			}
+		}
 	}
 }

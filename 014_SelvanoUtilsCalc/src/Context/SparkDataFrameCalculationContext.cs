@@ -12,28 +12,28 @@ namespace Selvano.Utils.Calc.Context
     {
         public static void RegisterToFunctionLibrary()
         {
-            FunctionLibrary.Instance.RegisterFunctions(new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Collect",
-               creator: (context, args) =>
+            FunctionLibrary.Instance.RegisterFunctions<SparkDataFrameCalculationContext>(new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Collect", null,
+               (context, args) =>
                {
                    return lg(context).RunAndGetResultAsDataFrame();
                }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "ToString",
-               creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "ToString", null,
+               (context, args) =>
                {
                    return lg(context).RunAndGetResultAsString();
                }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "GroupBy",
-              new FunctionDefinition.ParameterDefinition("columnId", true),
-              creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "GroupBy", new[] {
+              new FunctionDefinition.ParameterDefinition("columnId", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnIds = context.EvaluateChildExpression(args.Parameters[0]);
                   return df.AddSubScript($"groupBy({PythonUtils.GetAsPythonStringOrArrayOfStrings(columnIds)})");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Aggregate",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Aggregate", new[] {
               new FunctionDefinition.ParameterDefinition("columns", true),
-              new FunctionDefinition.ParameterDefinition("aggregationExpressions", true),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("aggregationExpressions", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var cols = context.EvaluateChildExpression(args.Parameters[0]);
@@ -93,10 +93,10 @@ namespace Selvano.Utils.Calc.Context
 
                   return df.AddSubScript(string.Format("agg({0})", sb));
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "WithExpressionColumn",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "WithExpressionColumn", new[] {
               new FunctionDefinition.ParameterDefinition("columnId", true),
-              new FunctionDefinition.ParameterDefinition("expression", true),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("expression", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var ser = new PythonSerializationVisitor(context, null);
@@ -110,11 +110,11 @@ namespace Selvano.Utils.Calc.Context
                   ae.Accept(ser);
                   return df.AddSubScript($"withColumn(\"{PythonUtils.EscapeString(columnId)}\", {ser.Result})");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "WithRankColumn",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "WithRankColumn", new[] {
               new FunctionDefinition.ParameterDefinition("columnId", true),
               new FunctionDefinition.ParameterDefinition("orderBy", true),
-              new FunctionDefinition.ParameterDefinition("partitionBy"),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("partitionBy") },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnId = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0]));
@@ -131,10 +131,10 @@ namespace Selvano.Utils.Calc.Context
                   df.AddImport( "pyspark.sql", "Window" );
                   return df.AddSubScript($"withColumn(\"{PythonUtils.EscapeString(columnId)}\", F.rank().over(Window{partitionBy.ToString()}.orderBy({orderBy})))");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "OrderByColumns",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "OrderByColumns", new[] {
               new FunctionDefinition.ParameterDefinition("columnIds", true),
-              new FunctionDefinition.ParameterDefinition("ascending", false),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("ascending", false) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnIds = context.EvaluateChildExpression(args.Parameters[0]);
@@ -144,9 +144,9 @@ namespace Selvano.Utils.Calc.Context
 
                   return df.AddSubScript( ascending == null ? $"orderBy({stringifiedColumnIds})" : $"orderBy({stringifiedColumnIds}, ascending={PythonUtils.GetAsPythonBooleanOrArrayOfBoolean(ascending)})" );
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Filter",
-              new FunctionDefinition.ParameterDefinition("sparkExpression", true),
-              creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Filter", new[] {
+              new FunctionDefinition.ParameterDefinition("sparkExpression", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   if (args.Parameters[0] is not SparkExpression e)
@@ -157,10 +157,10 @@ namespace Selvano.Utils.Calc.Context
                   e.Accept(vis);
                   return df.AddSubScript($"filter({vis.Result})");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "IncludeOnlyValues",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "IncludeOnlyValues", new[] {
               new FunctionDefinition.ParameterDefinition("columnId", true),
-              new FunctionDefinition.ParameterDefinition("values", true),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("values", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnId = PythonUtils.EscapeString(Convert.ToString(context.EvaluateChildExpression(args.Parameters[0]), CultureInfo.InvariantCulture));
@@ -169,11 +169,11 @@ namespace Selvano.Utils.Calc.Context
                   // value list passed to isin.
                   return df.AddSubScript($"filter(F.col(\"{columnId}\").isin({{{values}}}))");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Join",
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Join", new[] {
               new FunctionDefinition.ParameterDefinition("other", true),
               new FunctionDefinition.ParameterDefinition("keyColumns", true),
-              new FunctionDefinition.ParameterDefinition("joinType"),
-              creator: (context, args) =>
+              new FunctionDefinition.ParameterDefinition("joinType") },
+              (context, args) =>
               {
                   var left_self = lg(context);
                   var right_other = (SparkDataFrame)context.EvaluateChildExpression(args.Parameters[0]);
@@ -251,18 +251,18 @@ def " + getColumnName + @"(oldCols, newCols):
                   // fragment refers to the map and column list variables they create.
                   return left_self.AddSubScript(sb.ToString(), code, left_self.Id);
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Select",
-              new FunctionDefinition.ParameterDefinition("columnIds", true),
-              creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "Select", new[] {
+              new FunctionDefinition.ParameterDefinition("columnIds", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnIdsArr = Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), true, false);
                   IEnumerable<string> columnIdsAsString = columnIdsArr.Select((item) => $"F.col(\"{PythonUtils.EscapeString(Convert.ToString(item, CultureInfo.InvariantCulture))}\")");
                   return df.AddSubScript($"select({String.Join(",", columnIdsAsString)})");
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "RenameColumns",
-              new FunctionDefinition.ParameterDefinition("columnNameMappings", true),
-              creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "RenameColumns", new[] {
+              new FunctionDefinition.ParameterDefinition("columnNameMappings", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnMappings = context.EvaluateChildExpression(args.Parameters[0]);
@@ -276,9 +276,9 @@ def " + getColumnName + @"(oldCols, newCols):
                   }
                   return df;
               }
-            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "RemoveColumns",
-              new FunctionDefinition.ParameterDefinition("columnIndexes", true),
-              creator: (context, args) =>
+            ), new BuiltInFunction(typeof(SparkDataFrameCalculationContext), "RemoveColumns", new[] {
+              new FunctionDefinition.ParameterDefinition("columnIndexes", true) },
+              (context, args) =>
               {
                   var df = lg(context);
                   var columnIdsArr = Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), true, false);

@@ -8,7 +8,7 @@ namespace Selvano.Utils.Calc.Domain
     /// <summary>
     /// Evaluates the few functions that can be computed locally, outside Spark, to a plain value.
     /// </summary>
-    public class PythonCalculationVisitor : CalculationVisitor
+    public class PythonCalculationVisitor : EvaluationVisitor
     {
         ConcurrentDictionary<string, string> _lowerCaseStrings = new ConcurrentDictionary<string, string>();
 

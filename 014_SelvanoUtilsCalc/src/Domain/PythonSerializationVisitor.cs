@@ -139,18 +139,18 @@ namespace Selvano.Utils.Calc.Domain
                 case BinaryExpressionType.And:
                     // Python's & and | bind tighter than comparisons, so both sides are wrapped to
                     // keep the intended grouping.
-                    EncapsulateNoValue(expression.LeftExpression);
+                    Encapsulate(expression.LeftExpression);
                     Result.Append(" & ");
                     break;
                 case BinaryExpressionType.Or:
-                    EncapsulateNoValue(expression.LeftExpression);
+                    Encapsulate(expression.LeftExpression);
                     Result.Append(" | ");
                     break;
                 default:
                     base.Visit(expression);
                     return;
             }
-            EncapsulateNoValue(expression.RightExpression);
+            Encapsulate(expression.RightExpression);
 
             OnLogicalExpressionVisited(expression);
         }
@@ -160,17 +160,25 @@ namespace Selvano.Utils.Calc.Domain
             switch (expression.Type)
             {
                 case UnaryExpressionType.Not:
-                    // The operand is wrapped so not applies to the whole expression.
-                    Result.Append(" not ");
+                    // A PySpark column is negated with ~ (Python's not cannot take a column); the
+                    // operand is wrapped so it applies to the whole expression.
+                    Result.Append("~");
                     break;
                 default:
                     base.Visit(expression);
                     return;
             }
 
-            EncapsulateNoValue(expression.Expression);
+            Encapsulate(expression.Expression);
 
             OnLogicalExpressionVisited(expression);
+        }
+
+        private void Encapsulate(LogicalExpression expression)
+        {
+            Result.Append("(");
+            expression.Accept(this);
+            Result.Append(")");
         }
 
         public override void Visit(SparkExpression sparkExpression)

@@ -17,6 +17,11 @@ namespace Selvano.Utils.Calc.Domain
             get { return Statements; }
         }
 
+        private SparkExpression(SparkExpression copyFrom) : base(copyFrom)
+        {
+            Statements = copyFrom.Statements?.Select(item => item.MakeCopy()).ToList();
+        }
+
         public SparkExpression(ParserRuleContext context, IList<LogicalExpression> statements) : base(context, false)
         {
             Statements = statements;
@@ -43,5 +48,10 @@ namespace Selvano.Utils.Calc.Domain
         }
 
         public override void Accept(LogicalExpressionVisitor visitor) { visitor.Visit(this); }
+
+        public override LogicalExpression MakeCopy()
+        {
+            return new SparkExpression(this);
+        }
     }
 }

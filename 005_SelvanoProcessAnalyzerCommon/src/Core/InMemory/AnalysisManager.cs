@@ -31,6 +31,7 @@ using static Selvano.ProcessAnalyzer.Common.Sql.Entities.PaContext;
 using Functions = Selvano.Utils.Functions;
 using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 {
@@ -1069,7 +1070,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         // The session is captured on the calling thread and applied inside the cancelable
         // operation, which may run on another thread.
         var currentSession = _inMemoryCore.SessionManager.CurrentSession;
-        return ExtensionMethods.ExecuteCancelableOperation(name, () => OperationWrapper<T, PaContext>(
+        return global::Selvano.Utils.ExtensionMethods.ExecuteCancelableOperation(name, () => OperationWrapper<T, PaContext>(
           CreateDbContext,
           dbContext1 =>
           {

@@ -12,6 +12,7 @@ using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 using ModelDataSourceTypes = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceTypes;
 using ModelDataSourceParameters = Selvano.ProcessAnalyzer.Common.CoreObject.Model.DataSourceParameters;
 
@@ -693,7 +694,8 @@ public class EventLogDataLoader
             {
                 // Captions are matched case-insensitively. A missing Cost column is tolerated; any
                 // other missing column throws.
-                var id = columnCollection.FirstOrDefault(item => item.Caption.Equals(col2.Value, StringComparison.InvariantCultureIgnoreCase))?.Ordinal;
+                var index = columnCollection.FindIndex(item => item.Caption.Equals(col2.Value, StringComparison.InvariantCultureIgnoreCase));
+                int? id = index >= 0 ? index : null;
 
                 if (!id.HasValue)
                 {

@@ -610,7 +610,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                         // current even if the operation runs on another thread.
                         usedSession = _inMemoryCore.SessionManager.CurrentSession;
 
-                        ExtensionMethods.ExecuteCancelableOperation(
+                        global::Selvano.Utils.ExtensionMethods.ExecuteCancelableOperation(
                          operationName: operationName,
                          operation: () =>
                          {
@@ -622,7 +622,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     catch (Exception exception)
                     {
                         Log.WriteLogEntry(operationName + " failed", ErrorCode.Error, functionName: nameof(BuildInSessionOperation));
-                        Log.WriteLogEntryForException(exception, methodName: nameof(BuildInSessionOperation));
+                        Log.WriteLogEntryForException(exception, null, null, methodName: nameof(BuildInSessionOperation));
 
                         // The exception is recorded on the operation before any rethrow, so the
                         // operation row gets the error either way.
@@ -648,7 +648,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 catch (Exception e)
                 {
                     Log.WriteLogEntry(sessionName + ". Session log off fails after operation.", ErrorCode.Error, functionName: nameof(BuildInSessionOperation));
-                    Log.WriteLogEntryForException(e, methodName: nameof(BuildInSessionOperation));
+                    Log.WriteLogEntryForException(e, null, null, methodName: nameof(BuildInSessionOperation));
 
                     if (throwException)
                     {

@@ -172,7 +172,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             {
                 // The configured string is merged with fixed defaults: a 120-second connection
                 // timeout, MARS turned on, and encryption turned off.
-                return Selvano.ProcessAnalyzer.Common.Integration.Functions.MergeConnectionStrings(configuredSandboxDatabaseConnectionString, "Connection Timeout=120;MultipleActiveResultSets=True;Encrypt=no");
+                return global::Selvano.Utils.Functions.MergeConnectionStrings(configuredSandboxDatabaseConnectionString, "Connection Timeout=120;MultipleActiveResultSets=True;Encrypt=no");
             }
         }
 

@@ -71,7 +71,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
 
             if (costColumn != null)
             {
-                var costColumnIndex = costColumn.Ordinal;
+                var costColumnIndex = table.Columns.IndexOf(costColumn);
                 // The cost column is moved to index 3 by shifting the columns between index 3 and
                 // the cost column one place right. For example, with cost at index 5, row[5] takes
                 // row[4], row[4] takes row[3], and row[3] takes the cost value. When cost is

@@ -112,5 +112,13 @@ namespace Selvano.Utils.Calc.Domain {
         public virtual void Visit(ConstantExpression expr) {
             Visit((OptimizedExpression) expr);
         }
+
+        /// <summary>
+        /// A Spark expression is turned into PySpark by the Python visitors; the others see it as a
+        /// plain node.
+        /// </summary>
+        public virtual void Visit(SparkExpression expr) {
+            Visit((LogicalExpression) expr);
+        }
     }
 }

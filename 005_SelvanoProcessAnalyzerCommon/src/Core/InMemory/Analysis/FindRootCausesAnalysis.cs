@@ -6,6 +6,7 @@ using Selvano.ProcessAnalyzer.Common.Core.InMemory;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,10 +6,11 @@ using Microsoft.Data.SqlClient;
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {
-    public class DataTableSqlConnectionCalculationContext : BaseContext
+    public class DataTableSqlConnectionCalculationContext : Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext
     {
         public static void RegisterToFunctionLibrary() => SqlServerConnectionCalculationContext.RegisterToFunctionLibraryGeneric<DataTableSqlConnectionCalculationContext>();
         public DataTableSqlConnectionCalculationContext(global::Selvano.Utils.Calc.Context.BaseContext parent) : base(parent)

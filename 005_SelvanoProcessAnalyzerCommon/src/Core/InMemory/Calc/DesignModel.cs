@@ -897,8 +897,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
       Dictionary<NonConformanceReason, IList<IList<object>>> reasons = null)
     {
       var eventLog = @var.EventLogInstance;
-      bool ignoreMissingInModel = (Functions.GetParameterValueAsBool(parameters, "IgnoreEventTypesMissingInModel", false));
-      bool ignoreIncompleteCases = (Functions.GetParameterValueAsBool(parameters, "IgnoreIncompleteCases", false));
+      bool ignoreMissingInModel = (parameters.GetParameterValueAsBool("IgnoreEventTypesMissingInModel", false));
+      bool ignoreIncompleteCases = (parameters.GetParameterValueAsBool("IgnoreIncompleteCases", false));
       var path = @var.EventTypeIds.Select(item => eventLog.EventTypes[item].Name.Trim()).ToArray();
 
       // Every start event is tried in turn; reasons is cleared before each attempt so only the

@@ -4,6 +4,7 @@ using Selvano.Utils.Calc;
 
 using System;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

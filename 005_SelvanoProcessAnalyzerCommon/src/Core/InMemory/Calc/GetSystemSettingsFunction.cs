@@ -2,6 +2,7 @@ using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

@@ -4,6 +4,7 @@ using Selvano.Utils.Calc;
 using System;
 using System.Collections.Generic;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 {

@@ -123,7 +123,7 @@ public class SqlServerConnection : DistributedSqlConnection
     {
         var tableName = GetNewTemporaryTableName();
 
-        var cols = string.Join(", ", columns.Select(item => $"{operation.Connection.SanitizeDbIdentifier(item.Caption)} {DataTableManager.SqlServerGetColumnTypeAsString(item.DataTypeConfiguration, item.SqlType)}"));
+        var cols = string.Join(", ", columns.Select(item => $"{operation.Connection.SanitizeDbIdentifier(item.Caption)} {DataTableManager.SqlServerGetColumnTypeAsString(item.DataTypeConfiguration, item.DatabaseType)}"));
 
         operation.ExecuteNonQuery(
             $@"

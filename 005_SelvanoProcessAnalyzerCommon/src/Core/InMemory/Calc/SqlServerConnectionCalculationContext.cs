@@ -20,10 +20,11 @@ using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc.Sql;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory;
 using Selvano.Utils.Calc.Dialect;
+using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 #endregion
 
-public class SqlServerConnectionCalculationContext : Selvano.Utils.Calc.Context.BaseContext
+public class SqlServerConnectionCalculationContext : Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext
 {
     public static void RegisterToFunctionLibrary()
     {

@@ -303,7 +303,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			object value = context.EvaluateChildExpression(args.Parameters[parameterIndex], null);
 			// An array argument is joined with commas, so ids [12, 34] become "12,34"; any other
 			// value, including a single id, is converted to its string as is.
-			if (Functions.TryConvertToArray(value, out object[] idObjects, false))
+			if (global::Selvano.Utils.Calc.Functions.TryConvertToArray(value, out object[] idObjects, false))
 				return string.Join(",", idObjects.Select(id => Convert.ToString(id, CultureInfo.InvariantCulture)));
 			return Convert.ToString(value, CultureInfo.InvariantCulture);
 		}

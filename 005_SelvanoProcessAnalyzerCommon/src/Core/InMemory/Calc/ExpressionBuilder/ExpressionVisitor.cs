@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Selvano.Utils.Calc.Context;
+using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 {

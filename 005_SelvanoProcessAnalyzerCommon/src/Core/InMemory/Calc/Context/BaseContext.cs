@@ -1,0 +1,118 @@
+using Selvano.ProcessAnalyzer.Common.Analysis;
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Domain;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
+
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
+{
+    /// <summary>
+    /// Base of the server's calculation contexts: the calculation context of the expression language
+    /// with the event log and the core it evaluates against. A child context gets both from its
+    /// parent; the core is otherwise the event log's or the root's.
+    /// </summary>
+    public abstract class BaseContext : Selvano.Utils.Calc.Context.BaseContext
+    {
+        private InMemoryCore _core;
+
+        protected BaseContext(Selvano.Utils.Calc.Context.BaseContext parent) : base(parent)
+        {
+            if (parent is BaseContext parentContext)
+            {
+                EventLog = parentContext.EventLog;
+                _core = parentContext._core;
+                DefaultPreProcessTypes = parentContext.DefaultPreProcessTypes;
+                ComparisonEventLogLazy = parentContext.ComparisonEventLogLazy;
+            }
+        }
+
+        /// <summary>
+        /// The event log the context's objects belong to.
+        /// </summary>
+        public EventLog EventLog { get; set; }
+
+        public InMemoryCore Core
+        {
+            get => _core ?? EventLog?.Core as InMemoryCore ?? Root as InMemoryCore ?? (ParentContext as BaseContext)?.Core;
+            set => _core = value;
+        }
+
+        /// <summary>
+        /// Pre-processing the event logs reached from this context get before they are evaluated.
+        /// </summary>
+        public PreProcessTypes DefaultPreProcessTypes { get; set; }
+
+        /// <summary>
+        /// The event log compared against, loaded when first used.
+        /// </summary>
+        public Lazy<EventLog> ComparisonEventLogLazy { get; set; }
+
+        /// <summary>
+        /// A context of the given type for an object of the event log.
+        /// </summary>
+        public static BaseContext Create(EventLog eventLog, Type type, object root)
+        {
+            var context = (BaseContext)Selvano.Utils.Calc.Context.BaseContext.Create(type, root);
+            context.EventLog = eventLog;
+            return context;
+        }
+
+        /// <summary>
+        /// A context of the given type for an object of the core (a model, a project...).
+        /// </summary>
+        public static BaseContext Create(Type type, InMemoryCore core, object root)
+        {
+            var context = (BaseContext)Selvano.Utils.Calc.Context.BaseContext.Create(type, root);
+            context.Core = core;
+            return context;
+        }
+
+        /// <summary>
+        /// A generic context (no root object) evaluating against the core.
+        /// </summary>
+        public static BaseContext CreateGenericContext(InMemoryCore core, Selvano.Utils.Calc.Context.BaseContext parent = null)
+        {
+            var context = (BaseContext)Selvano.Utils.Calc.Context.BaseContext.CreateGenericContext(null, parent);
+            context.Core = core;
+            return context;
+        }
+
+        /// <summary>
+        /// The value of a calculated event attribute for each event of the event log, in the order of its rows.
+        /// </summary>
+        public object[] CalculateEventAttribute(CalculatedAttributeConfiguration config)
+            => CalculateForObjects(config, EventLog.Contents.Rows.Select(row => (object)new EventWrapper(EventLog, row)));
+
+        /// <summary>
+        /// The value of a calculated case attribute for each case of the event log, in the order of its cases.
+        /// </summary>
+        public object[] CalculateCaseAttribute(CalculatedAttributeConfiguration config)
+            => CalculateForObjects(config, EventLog.Cases.Values);
+
+        private object[] CalculateForObjects(CalculatedAttributeConfiguration config, IEnumerable<object> objects)
+        {
+            var expression = Expression.Compile(config.Expression);
+            Visitor ??= new EvaluationVisitor(this, true);
+            return objects.Select(obj => EvaluateChildExpression(expression.Root, obj)).ToArray();
+        }
+
+        /// <summary>
+        /// The pre-processing that the built-in functions and properties of the expression need;
+        /// <paramref name="description"/> names the expression in the error when it does not compile.
+        /// </summary>
+        public static PreProcessTypes GetPreProcessTypesForExpression(string expression, Func<string> description)
+        {
+            ParsedExpression parsed;
+            try
+            {
+                parsed = Expression.Compile(expression);
+            }
+            catch (Exception ex)
+            {
+                throw new CalculationException($"Error in {description()}: {ex.Message}", ex);
+            }
+            var visitor = new RequiredPreProcessingCollectorVisitor();
+            parsed?.Root?.Accept(visitor);
+            return visitor.RequiredPreProcessing;
+        }
+    }
+}
