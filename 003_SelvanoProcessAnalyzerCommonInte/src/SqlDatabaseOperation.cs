@@ -22,7 +22,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       this.activationManager = activationManager;
     }
 
-    public SqlDatabaseOperation(SqlDatabaseOperationBase baseOperation, ISessionManagerBase sessionManager, IActivationManager activationManager)
+    public SqlDatabaseOperation(SqlDatabaseOperationBase baseOperation, ISessionManagerBase sessionManager, IActivationManager activationManager = null)
       : base(baseOperation.Connection, baseOperation.Transaction, false)
     {
       this.sessionManager = sessionManager;

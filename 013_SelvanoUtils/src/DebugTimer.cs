@@ -11,11 +11,11 @@ public class DebugTimer : IDisposable
 {
     private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
 
-    public DebugTimer(string name = "", bool detailed = false, string ctxt = null, bool trace = false)
+    public DebugTimer(string name = "", bool detailed = false, string ctxt = null, bool trace = false, string nameOfCaller = null)
     {
         Name = name;
         Detailed = detailed || trace;
-        Context = ctxt ?? new StackFrame(1).GetMethod()?.Name;
+        Context = ctxt ?? nameOfCaller ?? new StackFrame(1).GetMethod()?.Name;
     }
 
     public string Name { get; }

@@ -96,6 +96,22 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// Reads the text as a date and time as ConvertToDateTime does; false when it is none.
+        /// </summary>
+        public static bool TryConvertToDateTime(this string value, out DateTime result)
+        {
+            return DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
+        }
+
+        /// <summary>
+        /// The text in the user's language; key names the text among the translations.
+        /// </summary>
+        public static string Ln(this string text, string key)
+        {
+            return Translator.DefaultTranslate(text);
+        }
+
+        /// <summary>
         /// The given text when this string is not empty, else the otherwise text.
         /// </summary>
         public static string IfNotEmptyReturn(this string value, string result, string otherwise = "")

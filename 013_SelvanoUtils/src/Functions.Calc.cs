@@ -57,6 +57,33 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// Runs the action on the thread pool without waiting for it; its failure is written to the log
+        /// under the task's name.
+        /// </summary>
+        public static Task RunBackgroundTask(Action action, string taskName = null)
+        {
+            return Task.Run(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception exception)
+                {
+                    Log.WriteLogEntry($"Background task {taskName} failed: " + exception.Message, ErrorCode.Error, exception);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A timer for the calling block, named after the calling method.
+        /// </summary>
+        public static DebugTimer StartDebugTimer([System.Runtime.CompilerServices.CallerMemberName] string nameOfCaller = null)
+        {
+            return new DebugTimer(nameOfCaller, nameOfCaller: nameOfCaller);
+        }
+
+        /// <summary>
         /// Throws OperationCanceledException when the current operation has been cancelled.
         /// </summary>
         public static void CheckForCancellation()

@@ -147,6 +147,16 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// The text of an encoded string (<see cref="ToStringWithEncodedContent(string, string)"/>) with its escapes read back.
+        /// </summary>
+        public static string ToDecodedString(this string value)
+        {
+            if (value == null) return null;
+            value.ExtractEncodedString(out var decoded, "");
+            return decoded;
+        }
+
+        /// <summary>
         /// The pairs of a dictionary written by ExtensionMethods.ToStringWithEncodedContent
         /// (key="value", ...) or of key=value;key=value text, where a plain value runs to the next ';'.
         /// </summary>

@@ -211,32 +211,25 @@ namespace Selvano.Utils {
     /// Message will be sent to current thread's progress handler and
     /// notifications will be sent to all other clients too.
     /// </remarks>
-    public static void AddMessage(string message, ErrorCode errorCode = ErrorCode.Notification) {
+    /// <param name="source">Name of the calling method the log entry is written under (methodName is the same).</param>
+    public static void AddMessage(string message, ErrorCode errorCode = ErrorCode.Notification, string source = null, string methodName = null) {
       message = ProcessMessage(message);
-      Log.WriteLogEntry(message, errorCode, null, 2);
+      var module = source ?? methodName;
+      if (module == null) Log.WriteLogEntry(message, errorCode, null, 2);
+      else Log.WriteLogEntry(message, errorCode, null, module);
       var outputMesage = OperationProgress.CreateMessage(message, errorCode);
 
       handler?.AddMessage("Client:", outputMesage);
     }
 
     /// <summary>
-    /// Adds a message as AddMessage does, logged under the given module name.
-    /// </summary>
-    public static void AddMessage(string message, ErrorCode errorCode, string module) {
-      message = ProcessMessage(message);
-      Log.WriteLogEntry(message, errorCode, null, module);
-      var outputMessage = OperationProgress.CreateMessage(message, errorCode);
-
-      handler?.AddMessage("Client:", outputMessage);
-    }
-
-    /// <summary>
     /// Adds a message as AddMessage does, logged under the given module name; a forced message
-    /// reaches the client even when the handler would leave it out.
+    /// reaches the client even when the handler would leave it out, a hidden one only goes to the log.
     /// </summary>
-    public static void AddMessage(string module, string message, ErrorCode errorCode, bool forced) {
+    public static void AddMessage(string module, string message, ErrorCode errorCode = ErrorCode.Notification, bool forced = false, bool hideMessage = false) {
       message = ProcessMessage(message);
       Log.WriteLogEntry(message, errorCode, null, module);
+      if (hideMessage) return;
       var outputMessage = OperationProgress.CreateMessage(message, errorCode);
 
       handler?.AddMessage("Client:", outputMessage, forced);

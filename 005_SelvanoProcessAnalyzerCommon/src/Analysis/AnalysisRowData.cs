@@ -53,6 +53,9 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         /// </summary>
         protected virtual IList<Tuple<string, string>> GetColumnDatabaseTypes() => Contents.Columns.Select((column, index) => new Tuple<string, string>(string.IsNullOrEmpty(column.Caption) ? $"<unknown-{index}>" : column.Caption, string.IsNullOrEmpty(column.DatabaseType) ? "SQL_VARIANT" : column.DatabaseType)).ToList();
 
+        // Lets the sandbox adapter read the (possibly overridden) column types.
+        internal IList<Tuple<string, string>> ColumnDatabaseTypes => GetColumnDatabaseTypes();
+
         /// <summary>
         /// Makes names distinct by suffixing repeats: captions A, A, A give A, A2, A3. Each new
         /// name is also recorded, so a later caption that equals a generated name is suffixed

@@ -16,8 +16,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         private ScriptManager _scriptManager;
         private AnalysisManager _analysisManager;
         private TaskManager _taskManager;
+        private DataTableManager _dataTableManager;
+        private ModelManager _modelManager;
         private CoreCache _coreCache;
         private McpServer _mcpServer;
+        private InMemory.Calc.ExpressionBuilder.ModelFilterCache _modelFilterCache;
         private ICoreSettings<CoreSettings> _coreSettings;
 
         public OperationManager OperationManager => LazyInitializer.EnsureInitialized(ref _operationManager, () => new OperationManager(this));
@@ -28,9 +31,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public TaskManager TaskManager => LazyInitializer.EnsureInitialized(ref _taskManager, () => new TaskManager(this));
 
+        public DataTableManager DataTableManager => LazyInitializer.EnsureInitialized(ref _dataTableManager, () => new DataTableManager(this));
+
+        public ModelManager ModelManager => LazyInitializer.EnsureInitialized(ref _modelManager, () => new ModelManager(this));
+
+        public Model GetModelInformation(long modelId) => ModelManager.GetModelInformation(modelId);
+
         public CoreCache CoreCache => LazyInitializer.EnsureInitialized(ref _coreCache, () => new CoreCache(this));
 
         public McpServer McpServer => LazyInitializer.EnsureInitialized(ref _mcpServer, () => new McpServer(this));
+
+        public InMemory.Calc.ExpressionBuilder.ModelFilterCache ModelFilterCache => LazyInitializer.EnsureInitialized(ref _modelFilterCache, () => new InMemory.Calc.ExpressionBuilder.ModelFilterCache(this));
 
         /// <summary>
         /// The system settings: from the database and the environment unless the host gives its own.
@@ -50,6 +61,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public string SparkConnectionString => CoreSettings.Current?.SparkConnectionString;
 
         public string OpenAiApiKey => CoreSettings.Current?.OpenAIAPIKey;
+
+        public bool CacheOnlyPrimaryKeysForFilters => CoreSettings.Current?.CacheOnlyPrimaryKeysForFilters ?? false;
 
         public string OpenAIDefaultModelName => CoreSettings.Current?.OpenAIDefaultModelName;
 

@@ -67,6 +67,27 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
         /// <summary>
+        /// Called after the periodic update has finished expired sessions in the database: the
+        /// session objects and the data cached for those sessions are dropped.
+        /// </summary>
+        public void OnSessionsExpired(IEnumerable<string> sessionIds)
+        {
+            SessionManager.OnSessionsFinished(sessionIds);
+            CoreCache.RemoveCachedDataForSessions(sessionIds);
+        }
+
+        /// <summary>
+        /// Called when a project is changed or deleted: what is kept of its models (which carry
+        /// the project) is read again when next needed.
+        /// </summary>
+        public void OnProjectMetadataChanged(long projectId)
+        {
+            var modelIds = Selvano.ProcessAnalyzer.Common.Sql.Entities.PaContext.OperationWrapper(this, dbContext => dbContext.Models.Where(model => model.ProjectId == projectId).Select(model => model.Id).ToList());
+            foreach (var modelId in modelIds)
+                ModelManager.OnModelMetadataChanged(modelId);
+        }
+
+        /// <summary>
         /// Gets analysis wrapper.
         /// </summary>
         /// <param name="analysisName">
@@ -670,7 +691,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
             // Generic KPI calculations run without an event log, so el may be null inside the
             // lambda; both the context and the object counts have a null branch.
-            bool eventLogRequired = kpiSettings.ContextType != CalculationType.Generic;
+            bool eventLogRequired = kpiSettings.ContextType != CalculationContextType.Generic;
 
             return GetAnalysisWrapper(
                 $"KPI analysis",

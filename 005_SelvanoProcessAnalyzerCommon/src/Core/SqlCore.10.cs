@@ -454,6 +454,16 @@ USR_LOGON_NAME = @userName" + (allowInactiveUser ? "" : @" AND COALESCE(USR_FLAG
             return RemoteAuthentication.GetSessionStatus(sessionId, ipAddress, parameters);
         }
 
+        /// <summary>
+        /// Creates a session row for the user on the given connection, with the client address and
+        /// versions taken from the parameters (ClientIPAddress, ClientVersion, ServerVersion).
+        /// </summary>
+        internal void CreateSession(SqlConnection connection, int userId, out string sessionId, IDictionary<string, string> parameters)
+        {
+            string Parameter(string key) => parameters != null && parameters.TryGetValue(key, out var value) ? value : null;
+            sessionId = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils.CreateSession(connection, null, userId, Parameter("ClientIPAddress"), Parameter("ClientVersion"), Parameter("ServerVersion"), null).ToString();
+        }
+
         /// <summary>FOR INTERNAL USE ONLY! Authenticates a login session</summary>
         /// <param name="sessionId">ID of the session to authenticate</param>
         /// <param name="serverSessionId">Output; SessionId in the case if the session ID was regenerated (option in the configuration file)</param>

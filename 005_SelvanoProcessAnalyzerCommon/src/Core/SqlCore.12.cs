@@ -129,7 +129,7 @@ INNER JOIN {modelIdsTempTable}
 
             long? includeEventTypesForFilterId = getModel.HasFlag(CoreObject.GetModel.IncludeEventTypes) ? ids?.ViewId : null;
 
-            using (DatabaseOperationBase operation = CreateOperation())
+            using (SqlDatabaseOperationBase operation = CreateOperation())
             {
                 {
                     foreach (Model model in result.Values)

@@ -639,14 +639,14 @@ FROM
       }
     }
 
-    public IEnumerable<User> GetUserPublicData(SqlDatabaseOperationBase operation, IEnumerable<int> userIds)
+    public IEnumerable<User> GetUserPublicData(SqlDatabaseOperationBase operation, IEnumerable<int> userIds = null)
     {
       if (userIds != null && !userIds.Any())
         return Enumerable.Empty<User>();
       // Public data always filters out inaccessible ids instead of throwing, and returns only the
       // public columns.
       bool isUserManager = SessionManager.UserHasGlobalPermission(PermissionType.UserManagement);
-      return GetUsersWithoutPermissionCheck(operation.Connection, operation.Transaction, userIds, null, isUserManager, true, true);
+      return GetUsersWithoutPermissionCheck((SqlConnection)operation.Connection, (SqlTransaction)operation.Transaction, userIds, null, isUserManager, true, true);
     }
 
     public IEnumerable<User> GetUserPublicData(IEnumerable<int> userIds)

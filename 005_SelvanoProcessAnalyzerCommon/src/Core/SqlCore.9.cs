@@ -22,8 +22,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
     public void RemoveCases(long modelId, List<string> caseNames = null, Action<string, ErrorCode> writeToLogAction = null)
     {
       SqlDatabaseOperation.OperationWrapper(
-        createOperationAction: () => SqlDatabaseOperation.GetSafeOperation(ConnectionString),
-        func: (operation) =>
+        operationConstructor: () => SqlDatabaseOperation.GetSafeOperation(ConnectionString),
+        action: (operation) =>
         {
           // Models whose event data comes from a data source cannot have cases or events removed.
           // The same check runs before the operation's model id is set.
@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
           operation.ModelId = modelId;
           RemoveCases(operation, caseNames, writeToLogAction);
         },
-        operationName: "RemoveCases"
+        dbOperationName: "RemoveCases"
         );
     }
 

@@ -71,6 +71,10 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
         public ISessionManager SessionManager { get; set; }
         public bool ModelCreated { get; private set; }
 
+        // Bulk copy settings for writing results into the sandbox database (defaults as in PA_CONFIGURATION).
+        public int SandboxBulkCopyTimeout { get; set; } = 600;
+        public int SandboxBulkCopyBatchSize { get; set; } = 5000;
+
         public SqlDatabaseOperation(
             string connectionString,            
             long modelId = 0,
@@ -706,32 +710,6 @@ DELETE TOP ({chunkSize}) FROM {tableName} {withs ?? ""} WHERE {modelFieldName} =
         public long GetOrCreateViewForModel(long modelId, int userId, string name, DateTime createdDate, long caseSampleSize)
         {
             return SqlUtils.GetOrCreateViewForModel(Connection, Transaction, modelId, userId, name, createdDate, caseSampleSize);
-        }
-
-        /// <summary>
-        /// Query for the project of the model given by modelIdSql (a parameter name).
-        /// </summary>
-        private static string GetProjectIdByModelIdSql(string modelIdSql)
-        {
-            return $"SELECT MOD_PROJECT_ID FROM {SqlUtils.MODEL_TABLE} WHERE MOD_ID = {modelIdSql}";
-        }
-
-        /// <summary>
-        /// The projects of the given models, one for each model found (models without a project are left out).
-        /// </summary>
-        public List<long> GetProjectIdsForModelIds(IEnumerable<long> modelIds)
-        {
-            var ids = modelIds.ToList();
-            var result = new List<long>();
-            for (int i = 0; i < ids.Count; i++)
-            {
-                using var cmd = CreateCommand(GetProjectIdByModelIdSql("@modelId"));
-                cmd.Parameters.Add(new SqlParameter("@modelId", SqlDbType.BigInt) { Value = ids[i] });
-                var projectId = cmd.ExecuteScalar();
-                if (projectId != null && projectId != DBNull.Value)
-                    result.Add(Convert.ToInt64(projectId));
-            }
-            return result;
         }
 
         public long? GetProjectIdForModelId(long modelId)
@@ -2918,6 +2896,40 @@ WHERE
         #endregion
 
         #region Read from database
+
+        /// <summary>
+        /// Reads the reports (without settings) named reportName in the view of ids, or in its model
+        /// when ids has no view. When more than one matches, ambiguous is set and the first one (lowest
+        /// id) is returned only if returnFirstIfAmbiguous is set.
+        /// </summary>
+        public Report GetSimpleReportsByNameInView(string reportName, ModelViewId ids, bool returnFirstIfAmbiguous, out bool ambiguous, bool includeHiddenReports)
+        {
+            var cmd = CreateCommand($@"
+SELECT
+  REP_MODEL_ID, REP_VIEW_ID, REP_ID, REP_NAME, REP_SHEET_NAME, REP_DESCRIPTION, REP_FLAGS,
+  REP_CREATED_DATE, REP_CREATED_BY, REP_LAST_MODIFIED_DATE, REP_LAST_MODIFIED_BY, REP_PUBLISH_MODE, REP_NUM_OPENS
+FROM
+  PA_REPORT
+WHERE
+  REP_NAME = @reportName AND {(ids.ViewId.HasValue ? "REP_VIEW_ID = @viewId" : "REP_MODEL_ID = @modelId")}{(includeHiddenReports ? "" : " AND REP_PUBLISH_MODE <> @hiddenPublishMode")}
+ORDER BY
+  REP_ID;
+", CommandType.Text);
+            cmd.Parameters.AddWithValue("@reportName", reportName);
+            cmd.Parameters.AddWithValue("@viewId", (object)ids.ViewId ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@modelId", (object)ids.ModelId ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@hiddenPublishMode", (int)PublishMode.Hidden);
+
+            var reports = new List<Report>();
+            using (var reader = cmd.ExecuteStackReader())
+            {
+                while (reader.Read())
+                    reports.Add(Report.CreateFromDatabase(null, reader));
+            }
+
+            ambiguous = reports.Count > 1;
+            return ambiguous && !returnFirstIfAmbiguous ? null : reports.FirstOrDefault();
+        }
 
         public ICollection<View> GetViews(Core.SqlCore core, IEnumerable<long> viewIdsEnum, IDictionary<string, string> parameters = null, Action<View> onViewAddedAction = null)
         {

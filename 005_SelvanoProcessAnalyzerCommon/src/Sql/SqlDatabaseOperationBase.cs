@@ -240,6 +240,41 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation, IDisposable
         if (_transaction == null) Transaction = Connection.BeginTransaction();
     }
 
+    /// <summary>
+    /// Query for the project of the model given by modelIdSql (a parameter or column name).
+    /// </summary>
+    public static string GetProjectIdByModelIdSql(string modelIdSql)
+    {
+        return $"SELECT MOD_PROJECT_ID FROM {SqlUtils.MODEL_TABLE} WHERE MOD_ID = {modelIdSql}";
+    }
+
+    /// <summary>
+    /// The projects of the given models, one for each model found (models without a project are left out).
+    /// </summary>
+    public List<long> GetProjectIdsForModelIds(IEnumerable<long> modelIds)
+    {
+        var ids = modelIds.ToList();
+        var result = new List<long>();
+        for (int i = 0; i < ids.Count; i++)
+        {
+            using var cmd = CreateCommand(GetProjectIdByModelIdSql("@modelId"));
+            cmd.Parameters.Add(new SqlParameter("@modelId", SqlDbType.BigInt) { Value = ids[i] });
+            var projectId = cmd.ExecuteScalar();
+            if (projectId != null && projectId != DBNull.Value)
+                result.Add(Convert.ToInt64(projectId));
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Runs the procedure on the command and disposes the command afterwards.
+    /// </summary>
+    public static T SqlCommandWrapper<T>(SqlCommand command, Func<SqlCommand, T> procedure)
+    {
+        using (command)
+            return procedure(command);
+    }
+
     public SqlCommand CreateCommand(string commandStr = null, CommandType commandType = CommandType.Text,
         int timeout = 10000)
     {

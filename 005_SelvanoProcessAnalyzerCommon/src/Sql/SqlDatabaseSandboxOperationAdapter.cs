@@ -177,7 +177,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                 return;
             }
 
-            IList<Tuple<string, string>> columnDatabaseTypes = rowData.GetColumnDatabaseTypes();
+            IList<Tuple<string, string>> columnDatabaseTypes = rowData.ColumnDatabaseTypes;
             var columnNameCounts = new Dictionary<string, int>();
             // Repeated column names get a numeric suffix so the CREATE TABLE below does not fail
             // on duplicates. For example, "Name","Name" becomes "Name","Name2".

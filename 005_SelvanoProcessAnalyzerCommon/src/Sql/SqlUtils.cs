@@ -1,6 +1,6 @@
 namespace Selvano.ProcessAnalyzer.Common.Sql
 {
-    using Microsoft.SqlServer.Server;
+    using Microsoft.Data.SqlClient.Server;
     using Selvano.ProcessAnalyzer.Common.Properties;
     using Selvano.Utils;
     using System;

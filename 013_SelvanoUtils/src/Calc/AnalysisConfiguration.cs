@@ -27,6 +27,11 @@ namespace Selvano.Utils.Calc
             {
                 public string Expression;
                 public string Filter;
+
+                /// <summary>
+                /// Column name mappings of the source (role name to column name); null when not configured.
+                /// </summary>
+                public Dictionary<string, string> Columns;
             }
 
             public DataSource Cases;
@@ -36,12 +41,27 @@ namespace Selvano.Utils.Calc
         public string Name;
         public string Root;
         public string FromRootLevel;
-        public ProcessingMethodType ProcessingMethod;
+        /// <summary>
+        /// Null when not given: a sub-query then takes the processing method of its root query.
+        /// </summary>
+        public ProcessingMethodType? ProcessingMethod;
         public CalculationContextType ContextType;
         public AnalysisSourceData SourceData;
         public List<Dimension> Dimensions;
         public List<Value> Values;
         public List<ColumnDefinition> Columns;
+
+        /// <summary>
+        /// Selection applied to the event log before the analysis is calculated.
+        /// </summary>
+        public SelectionConfiguration Filter;
+
+        /// <summary>
+        /// Sub-queries, each merged over this configuration and calculated in turn.
+        /// </summary>
+        public object[] Queries;
+
+        public bool ExpressionsEnableFullFunctionality;
 
         /// <summary>
         /// Expression evaluated for each result row; rows for which it is false are left out.

@@ -27,7 +27,21 @@ namespace Selvano.Utils.Calc
             IsUserSpecific             = 1,
             IsConstantFoldable         = 2,
             IsPotentiallyLongRunning   = 4,
-            RequiresFullFunctionality  = 8
+            RequiresFullFunctionality  = 8,
+            CalculationShared          = 0x10,
+            LibraryShared              = 0x20,
+            CalculationPrivate         = 0x40,
+            CalculationIndependent     = 0x80,
+            ContainsSecurityInformation = 0x100,
+            ContainsSecurityCriticalInformation = 0x200,
+            ReturnType                 = 0x400,
+            Immediate                  = 0x800,
+            Internal                   = 0x1000,
+            MayModifyRecords           = 0x2000,
+            ProperParentRequired       = 0x4000,
+            ProjectReadRequired        = 0x8000,
+            ProjectWriteRequired       = 0x10000,
+            ContainsUserSpecificLogic  = 0x20000
         }
 
         /// <summary>

@@ -36,6 +36,16 @@ namespace Selvano.Utils.Calc
             }
         }
 
+        /// <summary>
+        /// Registers functions whose constructors have set their context.
+        /// </summary>
+        public void RegisterFunctions(params IEnumerable<BuiltInFunction> functions) => Functions.AddRange(functions);
+
+        /// <summary>
+        /// Registers properties whose constructors have set their context.
+        /// </summary>
+        public void RegisterProperties(params IEnumerable<BuiltInProperty> properties) => Properties.AddRange(properties);
+
         public void RegisterProperties<TContextType>(params IEnumerable<BuiltInProperty> properties)
         {
             var contextType = typeof(TContextType);

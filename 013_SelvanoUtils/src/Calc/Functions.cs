@@ -77,12 +77,12 @@ namespace Selvano.Utils.Calc
         /// <summary>
         /// The text for use inside a single-quoted SQL string literal (quotes doubled).
         /// </summary>
-        public static string EscapeString(string value) => value?.Replace("'", "''");
+        public static string EscapeString(this string value) => value?.Replace("'", "''");
 
         /// <summary>
         /// The label encoded for use inside a double-quoted JSON string.
         /// </summary>
-        public static string EncodeLabel(string label) => Selvano.Utils.Functions.JsonStringEncode(label, '"');
+        public static string EncodeLabel(this string label) => Selvano.Utils.Functions.JsonStringEncode(label, '"');
 
         /// <summary>
         /// The context's type (without "CalculationContext") and its root, e.g. "DataFrame: df_...".

@@ -560,7 +560,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             { }
         }
 
-        internal T CreateImplicitOperationIfNeeded<T>(Func<T> func, string functionName, IDictionary<string, string> parameters)
+        internal T CreateImplicitOperationIfNeeded<T>(Func<T> func, string methodNameForLogging, IDictionary<string, string> executionParameters)
         {
             var session = _inMemoryCore.SessionManager.CurrentSession;
 
@@ -571,13 +571,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             {
                 if (!session.OperationId.HasValue)
                 {
-                    var ids = _inMemoryCore.ModelManager.GetModelViewId(parameters);
+                    var ids = _inMemoryCore.ModelManager.GetModelViewId(executionParameters);
                     var client = new CoreClient(session, _inMemoryCore);
                     using var _ = new ComplexOperationWrapper(
                         progressHandler: client,
                         id: ids,
-                        operationName: functionName,
-                        additionalData: parameters);
+                        operationName: methodNameForLogging,
+                        additionalData: executionParameters);
 
                     return func();
                 }

@@ -36,7 +36,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
       string tableName;
       SimpleDataTable ret = ReadDataFrame(operation, iParameters, out tableName);
 
-      GenericAnalysis genericAnalysis = new AnalysisRowData(_sqlCore, translator,
+      AnalysisRowData genericAnalysis = new AnalysisRowData(_sqlCore, translator,
                                                             AnalysisType.IntegrationTable,
                                                             null,
                                                             iParameters,
@@ -143,7 +143,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
         {
           ProgressHelper.AddMessage("Getting data frame with full caching support.");
           // Only a read of the whole table is stored in the cache, keyed by the table id.
-          return _sqlCore.CacheGet<SimpleDataTable>(SqlCore.CacheTypes.DataTables, SqlCore.GetDataTableCacheKey(settings.TableId.Value), dataTableCreate);
+          return _sqlCore.CacheGet<SimpleDataTable>(SqlCore.CacheTypes.DataTables, SqlCore.GetDataTableCacheKey(settings.TableId.Value), dataTableCreate, null);
         }
 
         //This is just some part of the data frame. It will not be cached

@@ -424,7 +424,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
             // version and client IP. Copying into a new dictionary leaves _sqlCore.Parameters
             // unchanged.
             var parameters = new Dictionary<string, string>(_sqlCore.Parameters);
-            parameters.AddClientEnvironmentParameters();
+            Utils.AddClientEnvironmentParameters(parameters);
             parameters["ServerVersion"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             parameters["ClientIPAddress"] = ipAddress;
 

@@ -116,17 +116,36 @@ public abstract partial class PaContext : DbContext
         return session.SessionId;
     }
 
-    public static TResult OperationWrapper<TResult>(string connectionString, Func<PaContext, TResult> func, string? dbOperationName, int? logOnlyOperationsExceedingMs = null)
+    /// <summary>
+    /// Rebuilds a session object from its unfinished row in the session table, or returns null
+    /// when the id is malformed, unknown or already finished.
+    /// </summary>
+    internal Selvano.ProcessAnalyzer.Common.Session.Session CreateSessionFromDatabase(InMemoryCore core, string sessionId, string userIpAddress)
+    {
+        if (!Guid.TryParse(sessionId, out var sessionGuid))
+            return null;
+
+        var dbSession = Sessions.AsNoTracking().FirstOrDefault(session => session.SessionId == sessionGuid && session.FinishedDate == null);
+        if (dbSession == null)
+            return null;
+
+        return new Selvano.ProcessAnalyzer.Common.Session.Session(dbSession.UserId, dbSession.UserLogonName, sessionId, userIpAddress)
+        {
+            LastAccess = dbSession.LastAccess ?? DateTime.Now
+        };
+    }
+
+    public static TResult OperationWrapper<TResult>(string connectionString, Func<PaContext, TResult> func, string? methodNameForLogging, int? logOnlyOperationsExceedingMs = null)
     {
         return OperationWrapper<TResult, PaContext>(() =>
         {
             return PaContext.CreateContextForConnectionString(connectionString);
-        }, func, dbOperationName, logOnlyOperationsExceedingMs);
+        }, func, methodNameForLogging, logOnlyOperationsExceedingMs);
     }
 
     public static void OperationWrapper(InMemoryCore core, 
         Action<PaContext> action, 
-        string? dbOperationName, 
+        string? methodNameForLogging, 
         int? logOnlyOperationsExceedingMs = null)
     {
         OperationWrapper(() =>
@@ -138,41 +157,44 @@ public abstract partial class PaContext : DbContext
             action(dbContext);
             return 0;
         }, 
-        dbOperationName, logOnlyOperationsExceedingMs);
+        methodNameForLogging, logOnlyOperationsExceedingMs);
     }
 
-    public static TResult OperationWrapper<TResult>(InMemoryCore core, Func<PaContext, TResult> func, [CallerMemberName] string? dbOperationName = null, int? logOnlyOperationsExceedingMs = null)
+    public static TResult OperationWrapper<TResult>(InMemoryCore core, Func<PaContext, TResult> func, [CallerMemberName] string? methodNameForLogging = null, int? logOnlyOperationsExceedingMs = null, int? commandTimeout = null)
     {
         return OperationWrapper(() =>
         {
-            return PaContext.CreateContextForConnectionString(core.ConnectionString);
-        }, func, dbOperationName, logOnlyOperationsExceedingMs);
+            var context = PaContext.CreateContextForConnectionString(core.ConnectionString);
+            if (commandTimeout != null)
+                context.Database.SetCommandTimeout(commandTimeout);
+            return context;
+        }, func, methodNameForLogging, logOnlyOperationsExceedingMs);
     }
 
-    public static void OperationWrapper(string connectionString, Action<PaContext> action, string? dbOperationName, int? logOnlyOperationsExceedingMs = null)
+    public static void OperationWrapper(string connectionString, Action<PaContext> action, string? methodNameForLogging, int? logOnlyOperationsExceedingMs = null)
     {
         OperationWrapper(() =>
         {
             return PaContext.CreateContextForConnectionString(connectionString);
-        }, action, dbOperationName, logOnlyOperationsExceedingMs);
+        }, action, methodNameForLogging, logOnlyOperationsExceedingMs);
     }
 
-    public static void OperationWrapper<TOperation>(Func<TOperation> operationConstructor, Action<TOperation> action, string? dbOperationName, int? logOnlyOperationsExceedingMs = null) where TOperation : IDisposable
+    public static void OperationWrapper<TOperation>(Func<TOperation> operationConstructor, Action<TOperation> action, string? methodNameForLogging, int? logOnlyOperationsExceedingMs = null) where TOperation : IDisposable
     {
         OperationWrapper<int, TOperation>(operationConstructor, (context) =>
         {
             action(context);
             return 0;
-        }, dbOperationName, logOnlyOperationsExceedingMs);
+        }, methodNameForLogging, logOnlyOperationsExceedingMs);
     }
 
     /// <summary>
     /// Core wrapper. It builds the operation, runs func, logs the start and completion or failure
-    /// under dbOperationName, and always rethrows failures.
+    /// under methodNameForLogging, and always rethrows failures.
     /// </summary>
-    public static TResult OperationWrapper<TResult, TOperation>(Func<TOperation> operationConstructor, Func<TOperation, TResult> func, string? dbOperationName, int? logOnlyOperationsExceedingMs = null) where TOperation : IDisposable
+    public static TResult OperationWrapper<TResult, TOperation>(Func<TOperation> operationConstructor, Func<TOperation, TResult> func, string? methodNameForLogging, int? logOnlyOperationsExceedingMs = null) where TOperation : IDisposable
     {
-        // This is the name of this wrapper, not of the caller, so dbOperationName is what tells
+        // This is the name of this wrapper, not of the caller, so methodNameForLogging is what tells
         // log entries apart.
         var functionName = MethodBase.GetCurrentMethod()!.GetMethodNameForLogging();
         using var timer = new DebugTimer("", true, functionName);
@@ -180,15 +202,15 @@ public abstract partial class PaContext : DbContext
         void AddExceptionMessage(Exception ex, bool aborted)
         {
             ProgressHelper.AddMessage(functionName,
-                $"Database query {(aborted ? "aborted" : "failed")}: '{dbOperationName ?? "<unknown>"}'  {timer.GetElapsedTimeString()}. {ex.Message}",
+                $"Database query {(aborted ? "aborted" : "failed")}: '{methodNameForLogging ?? "<unknown>"}'  {timer.GetElapsedTimeString()}. {ex.Message}",
                 Selvano.Utils.Log.GetExceptionSeverity(ex, false), false);
         }
 
         // With a threshold set, the start message is skipped and only slow operations are logged.
-        if (!String.IsNullOrEmpty(dbOperationName) && logOnlyOperationsExceedingMs == null)
+        if (!String.IsNullOrEmpty(methodNameForLogging) && logOnlyOperationsExceedingMs == null)
         {
             ProgressHelper.AddMessage(functionName,
-            "Database query started: '" + dbOperationName + "'",
+            "Database query started: '" + methodNameForLogging + "'",
             ErrorCode.Updated, true);
         }
 
@@ -199,7 +221,7 @@ public abstract partial class PaContext : DbContext
             using var context = operationConstructor();
             var result = func(context);
 
-            if (!String.IsNullOrEmpty(dbOperationName))
+            if (!String.IsNullOrEmpty(methodNameForLogging))
             {
                 if (logOnlyOperationsExceedingMs != null)
                 {
@@ -208,13 +230,13 @@ public abstract partial class PaContext : DbContext
                     // 500 ms.
                     if (timer.DurationAsTimeSpan.TotalMilliseconds > logOnlyOperationsExceedingMs.Value)
                         ProgressHelper.AddMessage(functionName,
-                            $"Database query took longer than {logOnlyOperationsExceedingMs} ms to finish: '{dbOperationName}' {timer.GetElapsedTimeString()}.",
+                            $"Database query took longer than {logOnlyOperationsExceedingMs} ms to finish: '{methodNameForLogging}' {timer.GetElapsedTimeString()}.",
                             ErrorCode.Warning, true);
                 }
                 else
                 {
                     ProgressHelper.AddMessage(functionName,
-                        $"Database query completed: '{dbOperationName}' {timer.GetElapsedTimeString()}.",
+                        $"Database query completed: '{methodNameForLogging}' {timer.GetElapsedTimeString()}.",
                         ErrorCode.Updated, true);
                 }
             }

@@ -110,6 +110,11 @@ namespace Selvano.Utils.Calc.Context
         }
 
         /// <summary>
+        /// The expression that gives this context's object again; null for contexts with no object of their own.
+        /// </summary>
+        public virtual string ContextAsExpression => null;
+
+        /// <summary>
         /// This function helps to create BuiltInFunction instances
         /// </summary>
         /// <param name="name"></param>

@@ -20,5 +20,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 		{
 			RequiredPreProcessTypes = requiredPreProcessTypes;
 		}
+
+		public BuiltInProperty(string name, Func<BaseContext, object> functionBody, Func<BaseContext, FunctionArgs, object> functionBodyWithArgs, Common.Analysis.EventAnalysis.PreProcessTypes requiredPreProcessTypes, FunctionDefinition.FlagsType flags) : base(name, functionBody, functionBodyWithArgs, flags)
+		{
+			RequiredPreProcessTypes = requiredPreProcessTypes;
+		}
 	}
 }

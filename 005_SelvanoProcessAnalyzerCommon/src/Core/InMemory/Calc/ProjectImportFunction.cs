@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 		{
 			// The global import/export permission is checked before the argument is even
 			// evaluated, so an unauthorized call does no work.
-			context.Core.SessionManager.CheckGlobalUserPermission(Utils.PermissionType.StartProjectImportsExports);
+			context.Core.SessionManager.CheckGlobalUserPermission(Selvano.Utils.PermissionType.StartProjectImportsExports);
 
 			return this.Import(null, context, args);
 		}

@@ -21,7 +21,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
             FunctionDefinition.FlagsType.ContainsSecurityCriticalInformation;
         public override object Invoke(BaseContext context, FunctionArgs args)
         {
-            var settings = Functions.ConvertToStringObjectDictionary(
+            var settings = Selvano.Utils.Calc.Functions.ConvertToStringObjectDictionary(
                 context.EvaluateChildExpression(args.Parameters[0]), 
                 comparer: StringComparer.OrdinalIgnoreCase);
 

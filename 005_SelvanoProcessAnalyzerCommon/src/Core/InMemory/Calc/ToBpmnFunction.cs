@@ -30,7 +30,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 		{
 			var configObject = context.EvaluateChildExpression(args.Parameters[0]);
 			var configuration = EvaluationVisitor.IsNullValue(configObject) ? null
-				: Functions.ConvertToStringObjectDictionary(configObject, true, StringComparer.InvariantCultureIgnoreCase);
+				: Selvano.Utils.Calc.Functions.ConvertToStringObjectDictionary(configObject, true, StringComparer.InvariantCultureIgnoreCase);
 			if (configuration == null)
 			{
 				throw UnsupportedOperation.Make($"Function {Name} requires a non-null configuration dictionary as its argument.");

@@ -48,7 +48,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
                     attrIdToRef
                     .Keys
                     .ToArray();
-            }, precalculationNeeds: PreProcessTypes.Cases),
+            }, requiredPreProcessTypes: PreProcessTypes.Cases),
             new BuiltInProperty(typeof(AttributeTypeCalculationContext), "UniqueCount", c =>
             {
                 var context = CastContext(c);
@@ -57,7 +57,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 
                 return
                     context.EventLog.GetAttributeValueCount(attributeType.Type, attributeType.Id);
-            }, precalculationNeeds: PreProcessTypes.Cases),
+            }, requiredPreProcessTypes: PreProcessTypes.Cases),
             new BuiltInProperty(typeof(AttributeTypeCalculationContext), "CalculationExpression", context =>
             {
                 var c = CastContext(context);
@@ -131,7 +131,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
                                 return new object[] { };
                             }
                         }
-                    }, precalculationNeeds: PreProcessTypes.Cases),
+                    }, requiredPreProcessTypes: PreProcessTypes.Cases),
 
                 /*
                  * Can return an event list.
@@ -189,7 +189,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
                                 return new object[] { };
                             }
                         }
-                    }, precalculationNeeds: PreProcessTypes.CaseEvents)
+                    }, requiredPreProcessTypes: PreProcessTypes.CaseEvents)
                 );
         }
 

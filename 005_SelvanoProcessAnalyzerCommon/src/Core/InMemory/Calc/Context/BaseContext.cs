@@ -67,6 +67,45 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         }
 
         /// <summary>
+        /// A function that needs the given pre-processing of the event log.
+        /// </summary>
+        public static Selvano.Utils.Calc.BuiltInFunction Function(string name, IList<FunctionDefinition.ParameterDefinition> parameters,
+            Func<Selvano.Utils.Calc.Context.BaseContext, FunctionArgs, object> functionBody, PreProcessTypes requiredPreProcessTypes, FunctionDefinition.FlagsType flags)
+            => new Calc.BuiltInFunction(name, parameters, functionBody, requiredPreProcessTypes, flags);
+
+        /// <summary>
+        /// A property that needs the given pre-processing of the event log.
+        /// </summary>
+        public static Selvano.Utils.Calc.BuiltInProperty Property(string name, Func<Selvano.Utils.Calc.Context.BaseContext, object> functionBody,
+            Func<Selvano.Utils.Calc.Context.BaseContext, FunctionArgs, object> functionBodyWithArgs, PreProcessTypes requiredPreProcessTypes, FunctionDefinition.FlagsType flags)
+            => new Calc.BuiltInProperty(name, functionBody, functionBodyWithArgs, requiredPreProcessTypes, flags);
+
+        /// <summary>
+        /// A context of the given type for a model, with the variables the settings define.
+        /// </summary>
+        public static BaseContext CreateCalculationContext(CoreObject.Model model, Type type, KpiAnalysisSettings settings, Selvano.Utils.Calc.Context.BaseContext parent, InMemoryCore core)
+        {
+            var context = (BaseContext)Selvano.Utils.Calc.Context.BaseContext.Create(type, model, parent);
+            context.Core = core;
+            if (settings?.VariableDefinitions != null)
+                foreach (var item in settings.VariableDefinitions)
+                    context.CreateVariable(item.Key, item.Value);
+            return context;
+        }
+
+        /// <summary>
+        /// A generic context for the in-model permission expressions, in which the initialization
+        /// expression has run.
+        /// </summary>
+        public static BaseContext CreatePermissionCalculationContext(InMemoryCore core, string initialization)
+        {
+            var context = CreateGenericContext(core);
+            if (!string.IsNullOrWhiteSpace(initialization))
+                context.EvaluateExpression(initialization);
+            return context;
+        }
+
+        /// <summary>
         /// A generic context (no root object) evaluating against the core.
         /// </summary>
         public static BaseContext CreateGenericContext(InMemoryCore core, Selvano.Utils.Calc.Context.BaseContext parent = null)

@@ -23,7 +23,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return ((Case) context.Root).Events
 							.Select(item => new EventWrapper(context.EventLog, item as object[])).Cast<object>()
 							.ToArray();
-					}, preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
+					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
 				new BuiltInProperty(typeof(CaseCalculationContext), "FirstEvent",
 					c =>
 					{
@@ -32,7 +32,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// An empty case gives null rather than an event wrapper.
 						if (item == null) return null;
 						return new EventWrapper(context.EventLog, item);
-					}, preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
+					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
 				new BuiltInProperty(typeof(CaseCalculationContext), "LastEvent",
 					c =>
 					{
@@ -40,10 +40,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						var item = ((Case) context.Root).Events.LastOrDefault();
 						if (item == null) return null;
 						return new EventWrapper(context.EventLog, item);
-					}, preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
+					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
 				new BuiltInProperty(typeof(CaseCalculationContext), "Flows",
 					context => ((Case) ((BaseContext) context).Root).GetFlows().Cast<object>().ToArray(),
-					preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes
 						.FlowsAndEventTypes),
 				new BuiltInProperty(typeof(CaseCalculationContext), "FlowOccurrences",
 					context =>
@@ -55,7 +55,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							.SelectMany(item1 => item1.GetOccurrences(item.Id))
 							.Cast<object>()
 							.ToArray();
-					}, preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
+					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
 					                        ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes
 						                        .FlowOccurrences),
 				new BuiltInProperty(typeof(CaseCalculationContext), "Name",
@@ -85,14 +85,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// The case's VariationId indexes the log's variation collection, so
 						// variations must be pre-processed; this property declares that.
 						return context.EventLog.Variations[((Case) context.Root).VariationId];
-					}, preProcessingNeeded: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations)
+					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations)
 			});
 
 			FunctionLibrary.Instance.RegisterFunctions(new[]
 			{
 				new BuiltInFunction(typeof(CaseCalculationContext), "EventTimeStampsByType",
-					args: new FunctionDefinition.ParameterDefinition("type"),
-					func: (c, args) =>
+					parameters: new[] { new FunctionDefinition.ParameterDefinition("type") },
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -102,17 +102,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return context.EventLog.GetEventDataByTypes(type, item.Events).Select(item1 =>
 							(DateTime) item1[(int) EventDataElement.Timestamp]).Cast<object>().ToArray();
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
 				new BuiltInFunction(typeof(CaseCalculationContext), "DurationBetweenEvents",
-					args: new[]
+					parameters: new[]
 					{
 						new FunctionDefinition.ParameterDefinition("fromEventTypes"),
 						new FunctionDefinition.ParameterDefinition("toEventTypes", false),
 						new FunctionDefinition.ParameterDefinition("fromIndex", false),
 						new FunctionDefinition.ParameterDefinition("toIndex", false)
 					},
-					func: (c, args) =>
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -142,11 +142,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						if (val.Ticks < 0) return null;
 						return val;
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
 				new BuiltInFunction(typeof(CaseCalculationContext), "EventsByType",
-					args: new FunctionDefinition.ParameterDefinition("type"),
-					func: (c, args) =>
+					parameters: new[] { new FunctionDefinition.ParameterDefinition("type") },
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -154,11 +154,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return context.EventLog.GetEventWrappersByTypes(type, item.Events);
 					}
 					,
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
 				new BuiltInFunction(typeof(CaseCalculationContext), "FlowOccurrencesByType",
-					args: new FunctionDefinition.ParameterDefinition("type"),
-					func: (c, args) =>
+					parameters: new[] { new FunctionDefinition.ParameterDefinition("type") },
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -179,11 +179,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						if (!item.GetFlows().Contains(flow)) return new object[0];
 						return flow.GetOccurrences(item.Id).Cast<object>().ToArray();
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowOccurrences),
 				new BuiltInFunction(typeof(CaseCalculationContext), "Attribute",
-					args: new FunctionDefinition.ParameterDefinition("attributeId"),
-					func: (c, args) =>
+					parameters: new[] { new FunctionDefinition.ParameterDefinition("attributeId") },
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -209,12 +209,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return val;
 					}),
 				new BuiltInFunction(typeof(CaseCalculationContext), "IsConformant",
-					args: new[]
+					parameters: new[]
 					{
 						new FunctionDefinition.ParameterDefinition("designModel"),
 						new FunctionDefinition.ParameterDefinition("parameters", false)
 					},
-					func: (c, args) =>
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -225,20 +225,20 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// The optional parameters argument becomes a dictionary; when omitted,
 						// null is passed to the design model.
 						var additionalParameters = args.Parameters.Length > 1
-							? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
+							? Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
 							: null;
 
 						return designModel.IsConformant(item, additionalParameters);
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
 				new BuiltInFunction(typeof(CaseCalculationContext), "AnalyzeConformance",
-					args: new[]
+					parameters: new[]
 					{
 						new FunctionDefinition.ParameterDefinition("designModel"),
 						new FunctionDefinition.ParameterDefinition("parameters", false)
 					},
-					func: (c, args) =>
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -248,16 +248,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 								"AnalyzeConformance requires first parameter to be a conformance model");
 
 						var additionalParameters = args.Parameters.Length > 1
-							? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
+							? Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
 							: null;
 
 						return designModel.AnalyzeConformanceAsArray(item, additionalParameters);
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
 				new BuiltInFunction(typeof(CaseCalculationContext), "EventCountByType",
-					args: new FunctionDefinition.ParameterDefinition("type"),
-					func: (c, args) =>
+					parameters: new[] { new FunctionDefinition.ParameterDefinition("type") },
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var item = (Case) context.Root;
@@ -265,7 +265,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// Counts the matching event rows without wrapping them.
 						return context.EventLog.GetEventDataByTypes(type, item.Events).Count();
 					},
-					PPN: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
+					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes)
 			});
 		}

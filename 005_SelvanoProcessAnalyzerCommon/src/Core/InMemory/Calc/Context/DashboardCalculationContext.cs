@@ -1,4 +1,4 @@
-using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
@@ -97,7 +97,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 
 						// Keys are matched case-insensitively, so a dictionary holding both "Name"
 						// and "name" collides rather than yielding two updates.
-						var parameters=Functions.ConvertToStringObjectDictionary(context.EvaluateChildExpression(args.Parameters[0]), false,  StringComparer.InvariantCultureIgnoreCase);
+						var parameters=Selvano.Utils.Calc.Functions.ConvertToStringObjectDictionary(context.EvaluateChildExpression(args.Parameters[0]), false,  StringComparer.InvariantCultureIgnoreCase);
 						return context.Core.UpdateDashboard(GetDashboard(context).Id, parameters);
 					},
 					PreProcessTypes.None,

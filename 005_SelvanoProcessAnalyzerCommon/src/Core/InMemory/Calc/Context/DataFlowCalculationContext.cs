@@ -1,4 +1,4 @@
-using static Selvano.ProcessAnalyzer.Common.Analysis.EventLog;
+using static Selvano.ProcessAnalyzer.Common.Analysis.EventAnalysis;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using System;

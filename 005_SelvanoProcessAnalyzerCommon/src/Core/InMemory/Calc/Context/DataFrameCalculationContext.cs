@@ -16,17 +16,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			Selvano.Utils.Calc.Context.DataFrameCalculationContext.RegisterToFunctionLibrary();
 			FunctionLibrary.Instance.RegisterFunctions(new[]
 			{
-				new BuiltInFunction(typeof(DataFrameCalculationContext), "Persist", args: new[]
+				new BuiltInFunction(typeof(DataFrameCalculationContext), "Persist", parameters: new[]
 						{
 							new FunctionDefinition.ParameterDefinition("dataTableName"),
 							new FunctionDefinition.ParameterDefinition("parameters", false)
 						},
-					func: (c, args) =>
+					functionBody: (c, args) =>
 					{
 						var context = (BaseContext) c;
 						var dataFrame = (SimpleDataTable) context.Root;
 						var dataTableName = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0]), System.Globalization.CultureInfo.InvariantCulture);
-						var parameters = args.Parameters.Length > 1 ? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1])) : new Dictionary<string, string>();
+						var parameters = args.Parameters.Length > 1 ? Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1])) : new Dictionary<string, string>();
 						// FilterId and ProjectId default from the current event log only when one
 						// is present and the caller gave no value.
 						if (!parameters.ContainsKey("FilterId") && context.EventLog != null) parameters["FilterId"] = context.EventLog.ViewId.ToString();

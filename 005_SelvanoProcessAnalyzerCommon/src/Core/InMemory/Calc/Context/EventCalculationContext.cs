@@ -29,14 +29,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           BaseContext context = EventCalculationContext.AsContext(c);
           // EventData[3] holds the event type id, used as the key into EventTypes.
           return (object) context.EventLog.EventTypes[(long) EventCalculationContext.GetEvent(context).EventData[3]];
-        }), PreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        }), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
         new BuiltInProperty(typeof (EventCalculationContext), "TypeName", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           return (object) context.EventLog.EventTypeNames[(long) EventCalculationContext.GetEvent(context).EventData[3]];
-        }), PreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        }), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
         new BuiltInProperty(typeof (EventCalculationContext), "TimeStamp", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetEvent(EventCalculationContext.AsContext(context)).EventData[4])),
-        new BuiltInProperty(typeof (EventCalculationContext), "Case", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetCase(EventCalculationContext.AsContext(context))), PreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventCalculationContext), "Case", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetCase(EventCalculationContext.AsContext(context))), requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventCalculationContext), "NextInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
@@ -47,7 +47,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // The neighbour lookup can cross into another case when events are not filtered, so a
           // result from a different case id becomes EmptyResult.
           return nextEventData != null && (long) nextEventData[2] == @case.Id ? (object) new EventWrapper(context.EventLog, nextEventData) : (object) EmptyResult.Instance;
-        }), PreProcessTypes: PreProcessTypes.Cases),
+        }), requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventCalculationContext), "PreviousInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
@@ -55,7 +55,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           Selvano.ProcessAnalyzer.Common.Analysis.EventLog.Case @case = context.EventLog.Cases[(long) root.EventData[2]];
           object[] previousEventData = EventCalculationContext.GetPreviousEventData(context.EventLog, @case, (int) root.EventData[0]);
           return previousEventData != null && (long) previousEventData[2] == @case.Id ? (object) new EventWrapper(context.EventLog, previousEventData) : (object) EmptyResult.Instance;
-        }), PreProcessTypes: PreProcessTypes.Cases),
+        }), requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventCalculationContext), "OutgoingFlowOccurrence", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
@@ -68,7 +68,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // Matches occurrences by reference to this event's data array, so the first occurrence
           // leaving exactly this event is returned, or null when none exists.
           return (object) context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsOutbound.Where<Selvano.ProcessAnalyzer.Common.CoreObject.Transition>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Transition, bool>) (item => item.ToId == nextEventTypeId)).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, System.Collections.Generic.IEnumerable<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>>) (item => item.GetOccurrences(new long?(@case.Id)).Where<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence, bool>) (occurrence => occurrence.From == evt.EventData)))).FirstOrDefault<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>();
-        }), PreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
+        }), requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
         new BuiltInProperty(typeof (EventCalculationContext), "IncomingFlowOccurrence", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
@@ -79,7 +79,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           long previousEventTypeId = previousEventData != null && (long) previousEventData[2] == @case.Id ? (long) previousEventData[3] : 0L;
           // Occurrence.To is compared by reference with this event's data array.
           return (object) context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsInbound.Where<Selvano.ProcessAnalyzer.Common.CoreObject.Transition>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Transition, bool>) (item => item.FromId == previousEventTypeId)).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, System.Collections.Generic.IEnumerable<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>>) (item => item.GetOccurrences(new long?(@case.Id)).Where<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence, bool>) (occurrence => occurrence.To == evt.EventData)))).FirstOrDefault<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>();
-        }), PreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
+        }), requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
         new BuiltInProperty(typeof (EventCalculationContext), "IndexInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
@@ -95,7 +95,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             ++num;
           }
           return (object) num;
-        }), PreProcessTypes: PreProcessTypes.Cases),
+        }), requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventCalculationContext), "Model", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c => (object) EventCalculationContext.AsContext(c).EventLog.ModelInformation))
       });
       Selvano.Utils.Calc.FunctionLibrary.Instance.RegisterFunctions(new BuiltInFunction[1]

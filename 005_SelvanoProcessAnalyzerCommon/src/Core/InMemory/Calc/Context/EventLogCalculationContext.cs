@@ -22,16 +22,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
       {
         new BuiltInProperty(typeof (EventLogCalculationContext), "Id", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.ModelInformation.ModelId.GetValueOrDefault())),
         new BuiltInProperty(typeof (EventLogCalculationContext), "Name", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.ModelInformation.Name)),
-        new BuiltInProperty(typeof (EventLogCalculationContext), "Cases", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Cases.Values.Cast<object>().ToArray<object>()), PreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventLogCalculationContext), "Cases", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Cases.Values.Cast<object>().ToArray<object>()), requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventLogCalculationContext), "Events", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
         {
           BaseContext context = EventLogCalculationContext.AsContext(c);
           // Wraps every row of the log, in row order; a new wrapper is created per call.
           return (object) context.EventLog.Contents.Rows.Select<object[], EventWrapper>((Func<object[], EventWrapper>) (item => new EventWrapper(context.EventLog, item))).Cast<object>().ToArray<object>();
         })),
-        new BuiltInProperty(typeof (EventLogCalculationContext), "EventTypes", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.EventTypes.Values.Cast<object>().ToArray<object>()), PreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
-        new BuiltInProperty(typeof (EventLogCalculationContext), "Variations", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Variations.Values.Cast<object>().ToArray<object>()), PreProcessTypes: PreProcessTypes.Variations),
-        new BuiltInProperty(typeof (EventLogCalculationContext), "Flows", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Flows.Values.Cast<object>().ToArray<object>()), PreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        new BuiltInProperty(typeof (EventLogCalculationContext), "EventTypes", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.EventTypes.Values.Cast<object>().ToArray<object>()), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        new BuiltInProperty(typeof (EventLogCalculationContext), "Variations", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Variations.Values.Cast<object>().ToArray<object>()), requiredPreProcessTypes: PreProcessTypes.Variations),
+        new BuiltInProperty(typeof (EventLogCalculationContext), "Flows", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Flows.Values.Cast<object>().ToArray<object>()), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
         new BuiltInProperty(typeof (EventLogCalculationContext), "EventAttributes", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.VisibleEventAttributes.Cast<object>().ToArray<object>())),
         new BuiltInProperty(typeof (EventLogCalculationContext), "CaseAttributes", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.VisibleCaseAttributes.Cast<object>().ToArray<object>())),
         new BuiltInProperty(typeof (EventLogCalculationContext), "Model", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.ModelInformation)),
@@ -53,7 +53,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           return (object) context.Core.GetProject(context.EventLog.ModelInformation.ProjectId, null, true);
         })),
         new BuiltInProperty(typeof (EventLogCalculationContext), "EventCount", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Contents.Rows.Count)),
-        new BuiltInProperty(typeof (EventLogCalculationContext), "CaseCount", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Cases.Keys.Count), PreProcessTypes: PreProcessTypes.Cases)
+        new BuiltInProperty(typeof (EventLogCalculationContext), "CaseCount", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => (object) EventLogCalculationContext.AsContext(context).EventLog.Cases.Keys.Count), requiredPreProcessTypes: PreProcessTypes.Cases)
       });
       Selvano.Utils.Calc.FunctionLibrary.Instance.RegisterFunctions(new BuiltInFunction[3]
       {

@@ -18,10 +18,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 	{
 		public static void RegisterToFunctionLibrary()
 		{
-			FunctionLibrary.Instance.RegisterFunctions<MeaConnectionCalculationContext>(new BuiltInFunction[]
+			FunctionLibrary.Instance.RegisterFunctions<MeaConnectionCalculationContext>(new Selvano.Utils.Calc.BuiltInFunction[]
 			{
 				Function("GetAttribute", new[] { new ParameterDefinition("objectId", true), new ParameterDefinition("attribute", true), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string objectId = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0], null), CultureInfo.InvariantCulture);
@@ -45,7 +45,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					});
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
 				Function("GetGraphImage", new[] { new ParameterDefinition("objectId", true), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string objectId = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0], null), CultureInfo.InvariantCulture);
@@ -70,7 +70,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
 				Function("SetAttribute",
 					new[] { new ParameterDefinition("objectIds", true), new ParameterDefinition("attribute", true), new ParameterDefinition("value", true), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string objectIds = GetObjectIdsParameter(context, args, 0);
@@ -94,7 +94,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 				}, FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationPrivate),
 				Function("QueryObjects",
 					new[] { new ParameterDefinition("query", true), new ParameterDefinition("attributes", true), new ParameterDefinition("sortBy"), new ParameterDefinition("criteria"), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string query = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0], null), CultureInfo.InvariantCulture);
@@ -119,7 +119,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
 				Function("CreateObject",
 					new[] { new ParameterDefinition("namespaceId", true), new ParameterDefinition("objectTypeName", true), new ParameterDefinition("name", true), new ParameterDefinition("parentIds", true), new ParameterDefinition("attributes", true), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string namespaceId = Convert.ToString(context.EvaluateChildExpression(args.Parameters[0], null), CultureInfo.InvariantCulture);
@@ -130,7 +130,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					// A null attributes argument becomes an empty dictionary, so the request
 					// always carries an attributes array.
 					var attributesDict = attributesObject != null
-						? Functions.ConvertToDictionary(attributesObject, true)
+						? Selvano.Utils.Calc.Functions.ConvertToDictionary(attributesObject, true)
 						: new Dictionary<string, string>();
 					string options = args.Parameters.Length > 5 ? Convert.ToString(context.EvaluateChildExpression(args.Parameters[5], null), CultureInfo.InvariantCulture) : null;
 					return context.WrapMeaWsCall((sessionId, meaUrl, client) =>
@@ -151,7 +151,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					});
 				}, FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationPrivate),
 				Function("DeleteObject", new[] { new ParameterDefinition("objectIds", true), new ParameterDefinition("options") },
-					(BaseContext ctx, FunctionArgs args) =>
+					(Selvano.Utils.Calc.Context.BaseContext ctx, FunctionArgs args) =>
 				{
 					var context = (MeaConnectionCalculationContext)ctx;
 					string objectIds = GetObjectIdsParameter(context, args, 0);

@@ -30,17 +30,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			FunctionLibrary.Instance.RegisterProperties(new[]
 			{
 				new BuiltInProperty(typeof(ModelCalculationContext), "Id",
-					context => GetModel(GetContext(context)).ModelId ?? 0, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).ModelId ?? 0, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "DefaultFilterId",
-					context => GetModel(GetContext(context)).DefaultViewId, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).DefaultViewId, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "ProjectId",
-					context => GetModel(GetContext(context)).ProjectId, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).ProjectId, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "Name",
-					context => GetModel(GetContext(context)).Name, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).Name, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "Description",
-					context => GetModel(GetContext(context)).Description, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).Description, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "ConfigurationJson",
-					context => GetModel(GetContext(context)).ConfigurationJson, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).ConfigurationJson, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "EventLog",
 					c =>
                     {
@@ -53,10 +53,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// itself declares PreProcessTypes.None.
 						eventLog.PreProcess(context.DefaultPreProcessTypes, false);
 						return eventLog;
-                    }, propertyType:PreProcessTypes.None),
+                    }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "DefaultFilterEventLog",
 					c => { var context = GetContext(c); return context.Core.GetEventLog(GetModel(context).ModelViewId,
-							"Expression: DefaultFilterEventLog"); }, propertyType:PreProcessTypes.None),
+							"Expression: DefaultFilterEventLog"); }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "EventAttributes", 
 					c =>
 					{
@@ -66,7 +66,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return context.Core.GetEventLog(GetModel(context).ModelViewId.ReplaceViewId(null),
                             "Expression: EventAttributes").VisibleEventAttributes?.Cast<object>().ToArray() ??
                                new object[] {};
-                    }, propertyType:PreProcessTypes.None),
+                    }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "CaseAttributes",
 					c =>
 					{
@@ -76,13 +76,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						return context.Core.GetEventLog(GetModel(context).ModelViewId.ReplaceViewId(null),
 							"Expression: CaseAttributes").VisibleCaseAttributes?.Cast<object>().ToArray() ??
                                new object[] {};
-                    }, propertyType:PreProcessTypes.None),
+                    }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "Project",
 					c =>
 					{
 						var context = GetContext(c);
 						return context.Core.GetProject(GetModel(context).ProjectId);
-                    }, propertyType:PreProcessTypes.None),
+                    }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "Status",
 					c =>
 					{
@@ -96,9 +96,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						if (context.Core.GetCacheStatus(model.Id).ModelEventLogCount >= 1)
 							return "Online";
 						return "Offline";
-                    }, propertyType:PreProcessTypes.None),
+                    }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NCache", 
-					c => { var context = GetContext(c); return context.Core.GetCacheStatus(GetModel(context).Id).ItemCount; }, propertyType:PreProcessTypes.None),
+					c => { var context = GetContext(c); return context.Core.GetCacheStatus(GetModel(context).Id).ItemCount; }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "EstimatedMemory",
 					c => {
 						var context = GetContext(c);
@@ -116,29 +116,29 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							model.NCases, model.NCaseAttributes, model.NEventTypes, estVariationCount);
 						// The estimate is also written as a debug progress message.
 						ProgressHelper.AddMessage($"In-memory: EventLog size estimation {estimate} bytes.", ErrorCode.DebugMessage);
-						return estimate; }, propertyType:PreProcessTypes.None),
+						return estimate; }, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NCases", 
-					context => GetModelOrDefault(context)?.NCases, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NCases, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NEvents", 
-					context => GetModelOrDefault(context)?.NEvents, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NEvents, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NEventTypes", 
-					context => GetModelOrDefault(context)?.NEventTypes, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NEventTypes, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NCaseAttributes", 
-					context => GetModelOrDefault(context)?.NCaseAttributes, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NCaseAttributes, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NEventAttributes", 
-					context => GetModelOrDefault(context)?.NEventAttributes, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NEventAttributes, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NFilters", 
-					context => GetModelOrDefault(context)?.NViews, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NViews, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NBookmarks", 
-					context => GetModelOrDefault(context)?.NReports, propertyType:PreProcessTypes.None),
+					context => GetModelOrDefault(context)?.NReports, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "NOpens", 
-					context => GetModel(GetContext(context)).NAnalyses, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).NAnalyses, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "CreatedDate", 
-					context => GetModel(GetContext(context)).CreatedDate, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).CreatedDate, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "LastModifiedDate", 
-					context => GetModel(GetContext(context)).LastModifiedDate, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).LastModifiedDate, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "LastImportDate", 
-					context => GetModel(GetContext(context)).LastImportDate, propertyType:PreProcessTypes.None),
+					context => GetModel(GetContext(context)).LastImportDate, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "CasesDatatable",
 					c =>
 					{
@@ -147,14 +147,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						var context = GetContext(c);
 						var model = GetModel(context);
 						return GetDataTable(context, model.ProjectId, model.Configuration?.DataSource?.Cases);
-					}, propertyType:PreProcessTypes.None),
+					}, requiredPreProcessTypes: PreProcessTypes.None),
 				new BuiltInProperty(typeof(ModelCalculationContext), "EventsDatatable",
 					c =>
 					{
 						var context = GetContext(c);
 						var model = GetModel(context);
 						return GetDataTable(context, model.ProjectId, model.Configuration?.DataSource?.Events);
-					}, propertyType:PreProcessTypes.None),
+					}, requiredPreProcessTypes: PreProcessTypes.None),
 			});
 
 			#region Functions
@@ -181,7 +181,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 				c.Core.ResetModelCache(modelId, parameters);
 				// Returns the model itself so the call can be chained in expressions.
 				return model;
-			}, propertyType: PreProcessTypes.None)
+			}, requiredPreProcessTypes: PreProcessTypes.None)
 			});
 
 			#endregion
@@ -199,7 +199,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 				return null;
 			// Assumes the integration is a SqlCore; any other integration type throws
 			// InvalidCastException.
-			var sqlCore = (SqlCore)context.Core.Integration;
+			var sqlCore = (Integration.SqlCore)context.Core.Integration;
 			var tableId = sqlCore.GetTableIdByName(projectId, parameters.DataTableName);
 			if (tableId == null)
 				return null;
@@ -212,6 +212,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 		{
 			return (BaseContext)context;
 		}
+
+		/// <summary>
+		/// The model this context is rooted at.
+		/// </summary>
+		public Model Model => GetModel(this);
 
 		internal static Model GetModel(BaseContext context)
 		{

@@ -89,7 +89,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // Viewing your own permissions needs no check; viewing another user's needs
           // BrowsePermissions, which CheckUserPermissions enforces before any data is read.
           if (ctx.Core.SessionManager.CurrentUserId != (Int32)origUser.IdAsInteger)
-            ctx.CheckUserPermissions(new Utils.PermissionType[] { PermissionType.BrowsePermissions });
+            ctx.CheckUserPermissions(new Selvano.Utils.PermissionType[] { PermissionType.BrowsePermissions });
           var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger);
           return permissions.Select(p => p.ToString()).ToArray();
         })
@@ -107,7 +107,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             throw new CalculationException("EffectivePermissionsFor() requires it's parameter to be a Project entity");
           // if the requested permissions are from a different user, test that the current user is allowed to browse permissions
           if (ctx.Core.SessionManager.CurrentUserId != (Int32)origUser.IdAsInteger)
-            ctx.CheckUserPermissions(new Utils.PermissionType[] { PermissionType.BrowsePermissions });
+            ctx.CheckUserPermissions(new Selvano.Utils.PermissionType[] { PermissionType.BrowsePermissions });
           var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger, project.Id);
           return permissions.Select(p => p.ToString()).ToArray();
         })

@@ -63,7 +63,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // receives null and applies its own defaults.
           var param =
             args.Parameters.Length > 1
-              ? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
+              ? Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
               : null;
           return model.IsConformant(variation, param);
         }, PreProcessTypes.FlowsAndEventTypes),
@@ -77,7 +77,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             throw new CalculationException("AnalyzeConformance requires first parameter to be a conformance model");
           var param =
             args.Parameters.Length > 1
-              ? Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
+              ? Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(args.Parameters[1]))
               : null;
           // Same argument handling as IsConformant, but returns the detailed analysis as an array
           // instead of a boolean.

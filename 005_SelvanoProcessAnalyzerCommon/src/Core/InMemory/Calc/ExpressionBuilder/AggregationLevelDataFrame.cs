@@ -133,7 +133,7 @@ internal class AggregationLevelDataFrame
         var colConfigs = string.Join(",", cols.Select(col => col.AggregationConfigurationExpression));
         var colConfigsExtra = "";
         var extraColumnsSB = new StringBuilder();
-        var colNames = string.Join(",", cols.Select(col => $"\"{Functions.EncodeLabel(col.Configuration.Name)}\""));
+        var colNames = string.Join(",", cols.Select(col => $"\"{Selvano.Utils.Calc.Functions.EncodeLabel(col.Configuration.Name)}\""));
         // The leading comma lets the names follow existing arguments in the template, e.g.
         // ",\"A\",\"B\"", or nothing when no columns exist.
         if (!string.IsNullOrEmpty(colNames)) colNames = "," + colNames;
@@ -287,7 +287,7 @@ internal class AggregationLevelDataFrame
             // Column names come from the parent frame, since the join carries the parent's
             // aggregated columns along.
             var cols = _parent._aggregatedValueColumns.Values;
-            var colNames = string.Join(",", cols.Select(col => $"\"{Functions.EncodeLabel(col.Configuration.Name)}\""));
+            var colNames = string.Join(",", cols.Select(col => $"\"{Selvano.Utils.Calc.Functions.EncodeLabel(col.Configuration.Name)}\""));
             if (!string.IsNullOrEmpty(colNames)) colNames = "," + colNames;
             return exprTemplate.Replace(TAG_AGGREGATED_COLUMN_NAMES, colNames);
         }
@@ -302,13 +302,13 @@ internal class AggregationLevelDataFrame
         /// the bare name is given.
         /// </summary>
         public string ColumnMappingExpression => (!string.IsNullOrEmpty(Configuration.SourceColumn)) ?
-                $"\"{Functions.EncodeLabel(Configuration.Name)}\":\"{Functions.EncodeLabel(Configuration.SourceColumn)}\"" :
-                $"\"{Functions.EncodeLabel(Configuration.Name)}\"";
+                $"\"{Selvano.Utils.Calc.Functions.EncodeLabel(Configuration.Name)}\":\"{Selvano.Utils.Calc.Functions.EncodeLabel(Configuration.SourceColumn)}\"" :
+                $"\"{Selvano.Utils.Calc.Functions.EncodeLabel(Configuration.Name)}\"";
 
         /// <summary>
         /// An explicit configuration expression overrides the quoted function name.
         /// </summary>
-        public string AggregationConfigurationExpression => Configuration.AggregationConfigurationExpression ?? $"\"{Functions.EncodeLabel(Configuration.AggregationFunction)}\"";
+        public string AggregationConfigurationExpression => Configuration.AggregationConfigurationExpression ?? $"\"{Selvano.Utils.Calc.Functions.EncodeLabel(Configuration.AggregationFunction)}\"";
 
         public AggregatedValueColumn(Value val, ExpressionColumn exprColumn)
         {

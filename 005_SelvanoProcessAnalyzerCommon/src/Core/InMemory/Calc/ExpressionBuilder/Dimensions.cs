@@ -66,11 +66,11 @@ internal class Dimensions
         public ExpressionColumn ExpressionColumn { get; set; }
         public AggregationLevelDataFrame LevelDataSource { get; set; }
 
-        public IEnumerable<string> ColumnSourceNames => Name == null ? JoinColumns.ColumnMapping.Select(cm => cm.Key) : [Functions.EncodeLabel(Name)];
+        public IEnumerable<string> ColumnSourceNames => Name == null ? JoinColumns.ColumnMapping.Select(cm => cm.Key) : [Selvano.Utils.Calc.Functions.EncodeLabel(Name)];
         public IEnumerable<string> ColumnRenames
             => Name == null
-                ? JoinColumns.ColumnMapping.Select(cm => cm.Key == cm.Value.RightColumnName ? Functions.EncodeLabel(cm.Key) : $"{Functions.EncodeLabel(cm.Value.RightColumnName)}\":\"{Functions.EncodeLabel(cm.Key)}")
-                : [Functions.EncodeLabel(Name)];
+                ? JoinColumns.ColumnMapping.Select(cm => cm.Key == cm.Value.RightColumnName ? Selvano.Utils.Calc.Functions.EncodeLabel(cm.Key) : $"{Selvano.Utils.Calc.Functions.EncodeLabel(cm.Value.RightColumnName)}\":\"{Selvano.Utils.Calc.Functions.EncodeLabel(cm.Key)}")
+                : [Selvano.Utils.Calc.Functions.EncodeLabel(Name)];
 
         public DimensionColumn(ExpressionColumn exprColumn, Dimension configuration, string sourceColumn, AggregationLevelDataFrame dimensionLds)
         {

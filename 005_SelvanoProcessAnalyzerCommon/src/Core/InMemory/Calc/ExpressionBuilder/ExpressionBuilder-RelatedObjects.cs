@@ -301,7 +301,7 @@ $@"  let {outgoingRelations} = {currentObjectToObjectVar}{sharedFilters};
             var filteredVar = "dfRelatedFilteredObjects";
             // Rules are serialized to JSON and string-escaped so they can sit inside a quoted
             // literal in the generated script.
-            var serializedRules = Functions.JsonStringEncode(JsonConvert.SerializeObject(relatedObjectFilterRules), '"');
+            var serializedRules = Selvano.Utils.Functions.JsonStringEncode(JsonConvert.SerializeObject(relatedObjectFilterRules), '"');
             objectFilterStep = $@"  let {rulesVar} = ParseJson(""{serializedRules}"");
   let {filteredVar} = {MODEL_VARIABLE_NAME}.CacheTableSqlDataFrame(#{{ ""Perspective"": #{{}}, ""OcelItems"": {rulesVar}, ""CacheTableType"": ""Objects"" }});
   {currentCaseVar} = {currentCaseVar}

@@ -33,6 +33,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 
         private sealed partial class adk
         {
+            internal delegate string kdx(Selvano.Utils.Calc.SelectionItem selectionItem, string escapedAttribute, out string preparationExpression);
+
+            public ExpressionBuilder kdq;
+            public Selvano.Utils.Calc.SelectionConfiguration selection;
+            public Action<string> kdr;
+            public Action<AggregationLevel, Selvano.Utils.Calc.SelectionItem, bool> kdu;
+            public kdx kdw;
+
             internal void kdz(Selvano.Utils.Calc.SelectionOperation selectionOperation)
             {
                 bool includeOnly = selectionOperation.Type == SelectionOperation.ConfigurationExpressionType.DoesInclude;

@@ -149,7 +149,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                     columnsOut[crm.Key.ToString()] = crm.Value;
                 });
 
-    if (modelDataTableType == ModelDataTableType.EventData)
+    if (modelDataTableType == ModelDataTableType.Events)
                 {
                     // Only event data defines a primary key; other table types leave
                     // EventDataPrimaryKey unchanged.

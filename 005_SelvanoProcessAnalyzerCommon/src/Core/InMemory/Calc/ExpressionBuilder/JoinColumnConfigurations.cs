@@ -12,7 +12,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
          var (l, r) = reversed ? (l: "Right", r: "Left") : (l: "Left", r: "Right");
          // Emits an expression object literal, for example #{"Left": "a", "Right": "b", "NotNull":
          // false}; doubled braces produce the literal braces.
-         return $@"#{{""{l}"": ""{Functions.EncodeLabel(leftColumnName)}"", ""{r}"": ""{Functions.EncodeLabel(RightColumnName)}"", ""NotNull"": {(AssumeJoinColumnValuesAreNotNull ? "true" : "false")}}}";
+         return $@"#{{""{l}"": ""{Selvano.Utils.Calc.Functions.EncodeLabel(leftColumnName)}"", ""{r}"": ""{Selvano.Utils.Calc.Functions.EncodeLabel(RightColumnName)}"", ""NotNull"": {(AssumeJoinColumnValuesAreNotNull ? "true" : "false")}}}";
       }
    }
 

@@ -8,5 +8,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
         Any = 0,
         Outgoing = 1,
         Incoming = 2,
+        // Both directions, duplicates dropped: what Any follows.
+        Combined = Any,
     }
 }

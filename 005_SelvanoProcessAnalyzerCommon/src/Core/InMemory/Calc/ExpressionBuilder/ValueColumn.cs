@@ -22,10 +22,10 @@ internal class ValueColumn : IRuntimeColumn
       /// placement inside a quoted label so it reads as a name/source pair.
       /// </summary>
       public string ValueExpression => string.IsNullOrEmpty(this.Configuration.SourceColumn)
-            ? Functions.EncodeLabel(this.Configuration.Name)
+            ? Selvano.Utils.Calc.Functions.EncodeLabel(this.Configuration.Name)
             : this.Configuration.Name == this.Configuration.SourceColumn
-                     ? Functions.EncodeLabel(this.Configuration.Name)
-                     : Functions.EncodeLabel(this.Configuration.Name) + @""":""" + Functions.EncodeLabel(this.Configuration.SourceColumn);
+                     ? Selvano.Utils.Calc.Functions.EncodeLabel(this.Configuration.Name)
+                     : Selvano.Utils.Calc.Functions.EncodeLabel(this.Configuration.Name) + @""":""" + Selvano.Utils.Calc.Functions.EncodeLabel(this.Configuration.SourceColumn);
 
       /// <summary>
       /// Configurations are compared only when both columns read from the same source frame;
@@ -45,7 +45,7 @@ internal class ValueColumn : IRuntimeColumn
       /// the function name is emitted as a quoted encoded label, and null means no aggregation.
       /// </summary>
       public string AggregationExpression => string.IsNullOrEmpty(this.Configuration.AggregationConfigurationExpression)
-            ? (string.IsNullOrEmpty(this.Configuration.AggregationFunction) ? null : "\"" + Functions.EncodeLabel(this.Configuration.AggregationFunction) + "\"")
+            ? (string.IsNullOrEmpty(this.Configuration.AggregationFunction) ? null : "\"" + Selvano.Utils.Calc.Functions.EncodeLabel(this.Configuration.AggregationFunction) + "\"")
             : Configuration.AggregationConfigurationExpression;
 
       /// <summary>

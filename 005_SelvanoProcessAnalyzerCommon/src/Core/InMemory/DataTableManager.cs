@@ -1,0 +1,168 @@
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
+using Selvano.Utils;
+using Selvano.Utils.Calc.Context;
+using Selvano.Utils.Calc.Dialect;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
+{
+    /// <summary>
+    /// The data tables (PA_INTEGRATION_TABLE rows) of the in-memory core: listing, creating and
+    /// deleting them, and their metadata kept in memory.
+    /// </summary>
+    public class DataTableManager
+    {
+        private readonly InMemoryCore _inMemoryCore;
+        private readonly ConcurrentDictionary<long, DataTable> _dataTables = new ConcurrentDictionary<long, DataTable>();
+
+        public DataTableManager(InMemoryCore inMemoryCore)
+        {
+            _inMemoryCore = inMemoryCore;
+        }
+
+        public long? GetTableIdByName(long projectId, string tableName)
+        {
+            return PaContext.OperationWrapper(_inMemoryCore, dbContext =>
+                dbContext.IntegrationTables.AsNoTracking().Where(t => t.ProjectId == projectId && t.Name == tableName).Select(t => (long?)t.Id).FirstOrDefault());
+        }
+
+        /// <summary>
+        /// The data tables the current user may see: the given ones (the tables of the given
+        /// projects with parameter ProjectIdUsed), or all when no ids are given.
+        /// </summary>
+        public IEnumerable<DataTable> GetDataTables(IEnumerable<long> ids, IDictionary<string, string> parameters = null)
+        {
+            var tables = _inMemoryCore.Integration.GetIntegrationTables(ids, parameters).ToList();
+            var tableIds = tables.Select(t => t.Id).ToList();
+            var configurations = PaContext.OperationWrapper(_inMemoryCore, dbContext =>
+                dbContext.IntegrationTables.AsNoTracking().Where(t => tableIds.Contains(t.Id)).ToDictionary(t => t.Id, t => t.Configuration));
+            return tables.Select(t => new DataTable(t, configurations.GetValueOrDefault(t.Id))).ToList();
+        }
+
+        /// <summary>
+        /// Without permission check the metadata kept in memory is returned, read first when
+        /// loadIfNotLoaded.
+        /// </summary>
+        public DataTable GetDataTableById(long id, IDictionary<string, string> parameters = null, bool loadIfNotLoaded = true, bool checkPermissions = true)
+        {
+            if (checkPermissions)
+                return GetDataTables(new[] { id }, parameters).FirstOrDefault();
+
+            if (_dataTables.TryGetValue(id, out var dataTable) || !loadIfNotLoaded)
+                return dataTable;
+
+            var table = PaContext.OperationWrapper(_inMemoryCore, dbContext => dbContext.IntegrationTables.AsNoTracking().FirstOrDefault(t => t.Id == id));
+            return table == null ? null : _dataTables[id] = new DataTable(table);
+        }
+
+        public DataTable CreateDataTable(long projectId, string name, string configuration, string description, bool checkPermissions = true)
+        {
+            if (checkPermissions)
+                _inMemoryCore.SessionManager.CheckUserPermissionForProject(new[] { PermissionType.CanEdit }, projectId);
+
+            var table = PaContext.OperationWrapper(_inMemoryCore, dbContext =>
+            {
+                var now = DateTime.Now;
+                var userId = _inMemoryCore.SessionManager.CurrentUserId;
+                var newTable = new DbIntegrationTable
+                {
+                    ProjectId = projectId,
+                    Name = name,
+                    Description = description,
+                    Configuration = configuration,
+                    Flags = 0,
+                    CreatedDate = now,
+                    CreatedById = userId,
+                    LastModifiedDate = now,
+                    LastModifiedById = userId
+                };
+                dbContext.IntegrationTables.Add(newTable);
+                dbContext.SaveChanges();
+                return newTable;
+            });
+            return new DataTable(table);
+        }
+
+        /// <summary>
+        /// Creates a data table in the project with the columns and foreign keys of the data frame,
+        /// and imports its rows into the data source.
+        /// </summary>
+        public DataTable PersistToDataTable(string dataTableName, SimpleDataTable dataFrame, IDictionary<string, string> parameters, long projectId, DistributedSqlConnection dataSource)
+        {
+            var configuration = new DataTableConfiguration
+            {
+                Type = dataSource.SourceConfiguration?.Type ?? _inMemoryCore.DefaultDataSource,
+                Columns = dataFrame.ColumnTypes.Select(column => new DataTableConfiguration.Column { Name = column.Key, DataType = column.Value }).ToList(),
+                ForeignKeys = dataFrame.ForeignKeys?.ToList()
+            };
+            var dataTable = CreateDataTable(projectId, dataTableName, JsonConvert.SerializeObject(configuration), null);
+
+            var tableName = dataSource.GetDatabaseTableNamePrefix() + dataTable.Id;
+            var tableRef = new DataSourceTableReference { TableId = dataTable.Id, TableName = tableName, FullName = dataSource.SupportedSqlDialect.EncodeTableName(tableName) };
+            dataSource.Import(tableRef, dataFrame, new List<KeyValuePair<string, ColumnDataTypeConfiguration>>(), false, parameters);
+            DropCachedDataTableMetadata(dataTable.Id, true);
+            return dataTable;
+        }
+
+        /// <summary>
+        /// Whether results calculated at analysisTime from the data tables of the model are still
+        /// valid: none of its events and cases tables was imported into or changed since.
+        /// </summary>
+        public bool VerifyDataTableCache(ModelViewId ids, DateTime analysisTime)
+        {
+            var model = ids.ModelId == null ? null : _inMemoryCore.ModelManager.GetModelInformation(ids.ModelId.Value);
+            var dataSource = model?.Configuration?.DataSource;
+            var tableNames = new[] { dataSource?.Events?.DataTableName, dataSource?.Cases?.DataTableName }.Where(name => name != null).ToList();
+            if (!tableNames.Any()) return true;
+            return PaContext.OperationWrapper(_inMemoryCore, dbContext => !dbContext.IntegrationTables.AsNoTracking()
+                .Any(t => t.ProjectId == model.ProjectId && tableNames.Contains(t.Name) && (t.LastImportDate > analysisTime || t.LastModifiedDate > analysisTime)));
+        }
+
+        /// <summary>
+        /// Keeps the metadata of all data tables of the project in memory.
+        /// </summary>
+        public void EnsureProjectDataTablesCached(long projectId)
+        {
+            var tables = PaContext.OperationWrapper(_inMemoryCore, dbContext => dbContext.IntegrationTables.AsNoTracking().Where(t => t.ProjectId == projectId).ToList());
+            foreach (var table in tables)
+                _dataTables.TryAdd(table.Id, new DataTable(table));
+        }
+
+        /// <summary>
+        /// The SQL Server type of a column: from its PA type when known or when no database type is
+        /// given, otherwise the database type.
+        /// </summary>
+        public static string SqlServerGetColumnTypeAsString(ColumnDataTypeConfiguration dataTypeConfiguration, string databaseType)
+            => (dataTypeConfiguration?.TypeInPa ?? ColumnDataType.Unknown) != ColumnDataType.Unknown || string.IsNullOrEmpty(databaseType)
+                ? SqlServerDialect.GetSqlServerDataTypeForColumnDataType(dataTypeConfiguration)
+                : databaseType;
+
+        /// <summary>
+        /// Deletes the data tables of a project that is being deleted.
+        /// </summary>
+        public void DeleteProjectTables(PaContext dbContext, long projectId)
+        {
+            var tableIds = dbContext.IntegrationTables.AsNoTracking().Where(t => t.ProjectId == projectId).Select(t => t.Id).ToList();
+            if (!tableIds.Any()) return;
+            _inMemoryCore.Integration.DeleteDataTables(tableIds);
+            foreach (var tableId in tableIds)
+                DropCachedDataTableMetadata(tableId, true);
+        }
+
+        /// <summary>
+        /// Forgets the metadata of the data table; with dropCachedData also its cached contents.
+        /// </summary>
+        public void DropCachedDataTableMetadata(long dataTableId, bool dropCachedData)
+        {
+            _dataTables.TryRemove(dataTableId, out _);
+            if (dropCachedData)
+                _inMemoryCore.RemoveCachedDataTables(dataTableId);
+        }
+    }
+}
