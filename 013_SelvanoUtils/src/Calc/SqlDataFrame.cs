@@ -31,6 +31,16 @@ namespace Selvano.Utils.Calc.Sql
 				Parameters = parameters == null ? new Dictionary<string, string>() : new Dictionary<string, string>(parameters);
 				OptimizationLog = new List<string>();
 			}
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+		}
+
+		[DebuggerDisplay("{Id}: {SqlString}")]
+		public partial class SqlSelect
+		{
+			public string Id;
+			private string? _fromTable;
+			private SqlSelect? _fromSelect;
+#endif
 
 			/// <summary>
 			/// What the optimizer did, one line per optimization and step (none for Default).
@@ -149,6 +159,16 @@ namespace Selvano.Utils.Calc.Sql
 			}
 
 			public ReadOnlyCollection<Column> Columns => ColumnContainer.Contents;
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+			public ColumnCollection ColumnContainer = new ColumnCollection();
+
+			public List<ColumnValueFilter> ColumnFilters = new List<ColumnValueFilter>();
+			public List<RowFilterExpression> RowFilters = new List<RowFilterExpression>();
+			public List<Join> Joins = new List<Join>();
+			public List<UnPivot> UnPivots = new List<UnPivot>();
+			public List<OrderByColumn> OrderBy = new List<OrderByColumn>();
+			public List<GroupBy> GroupBys = new List<GroupBy>();
+#endif
 			/// <summary>
 			/// Rebuilt on every read, so callers get a fresh list that includes the from select,
 			/// joined selects and union members, each once.
@@ -197,6 +217,21 @@ namespace Selvano.Utils.Calc.Sql
 			/// </summary>
 			public bool IsFilterable => !CreatesNewColumns && DoesNotChangeExistingColumns && Columns.All(col => col.IsSelectAll);
 
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+			public bool HasSelectAllColumn => Columns.Any(col => col.IsSelectAll);
+
+			private bool IsUnionOfSelects => _unionOf.Count > 0;
+
+			private bool MayAddNewRows => IsUnionOfSelects || Joins.Any(join => join.MayAddNewRows) || UnPivots.Count > 0 || PivotExpression != null;
+
+			public bool CreatesNewColumns => (IsUnionOfSelects || PivotExpression != null || UnPivots.Count > 0 || Joins.Count > 0 || Columns.Any(col => col.Name != null && col.Name != col.SourceColumnName));
+
+			public bool GroupByAll => GroupBys.Count == 1 && GroupBys.First().GroupByAll;
+
+			private string SqlString => ToSqlString(SqlServerDialect.Instance, SqlGenerationContext.Default);
+
+			public bool HasCustomGenerator => CustomGenerator != null;
+#endif
 			public ISqlGenerator? CustomGenerator;
 
 			/// <summary>
@@ -214,6 +249,95 @@ namespace Selvano.Utils.Calc.Sql
 				});
 			}
 
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+			/// <summary>
+			/// Evaluation order puts the final select last; every earlier step becomes a named CTE,
+			/// so a single step yields an empty CTE part.
+			/// </summary>
+			public SqlScriptTemplate GenerateScriptTemplate(SqlDialect sqlDialect, SqlGenerationContext context)
+			{
+				// Works on a clone so ordering and optimising never change this select graph.
+				var rows = Clone(false).PrepareEvaluationOrder(sqlDialect, context);
+				var cteScript =
+					rows.Count <= 1 ? "" :
+					"\r\nwith " + string.Join(",", rows.Take(rows.Count - 1).Select(cte => sqlDialect.EncodeTableName(cte.Id) + " as \r\n(" + cte.ToSqlString(sqlDialect, context) + "\r\n)\r\n"));
+
+				var mainScript = rows.Last().ToSqlString(sqlDialect, context);
+
+				return new SqlScriptTemplate(cteScript, mainScript);
+			}
+
+			private string ToSqlString(SqlDialect sqlDialect, SqlGenerationContext context)
+			{
+				sqlDialect ??= SqlServerDialect.Instance;
+                // A custom generator overrides everything below unless it reports that the
+                // optimiser may drop it.
+                if (HasCustomGenerator && !CustomGenerator!.CanBeRemovedByOptimizer(this))
+                {
+                    return CustomGenerator!.GenerateSql(sqlDialect, context, this);
+                }
+
+                string columns;
+				if (IsUnionOfSelects)
+				{
+					columns = string.Join(",", Columns.Select(item => item.ToString(sqlDialect)));
+					return
+						$"\r\nselect {columns} from (\r\n" +
+						string.Join("\r\nunion all\r\n", _unionOf.Select(sdf => $"(\r\n-- {sdf.Id}\r\n{sdf.ToSqlString(sqlDialect, context)}\r\n)")) +
+						$"\r\n) as {sqlDialect.EncodeTableName(Id)}";
+				}
+
+				var from = _fromSelect == null ? _fromTable ?? "<undefined>" : sqlDialect.EncodeTableName(_fromSelect.Id);
+				// Sampling returns the dialect's sampling query on its own, so columns, filters,
+				// grouping and limits of this select are not part of it.
+				if (SampleSize != null)
+				{
+					return sqlDialect.GetSamplingQuery(from, SampleSize.Value);
+				}
+
+				// A group-by-all select emits no group by clause.
+				var groupBy = GroupBys.Any() && !GroupByAll ? "\r\ngroup by " + string.Join(",", GroupBys.Select(item => item.ToString(sqlDialect))) : "";
+				// Columns queries skip ordering because they only need the result shape.
+				var orderBy = context.ForColumnsQuery || OrderBy.Count == 0 ? "" : "\r\n" + sqlDialect.OrderBy(OrderBy, context.OptimizeRowOrdering);
+				// Note: TOP + ORDERBY causes unordered query which doesn't return rows in the correct order
+				// ORDER BY + OFFSET is not allowed
+				// ORDER BY with TOP requires inner query like select a, b, c from (select top (xxx) a, b, c from table order by ...)
+				// Note: We may specify inner limit whereas the user asks for larget limit -> can't set query limit to maybeSmallerLimit
+				// See few lines below
+
+				string where = "";
+				if (ColumnFilters.Any() || RowFilters.Any())
+				{
+					var columnFilters = ColumnFilters.Any() ? string.Join(" and ", ColumnFilters.Select(item => item.ToString(sqlDialect))) : "";
+					var rowFilters = RowFilters.Any() ? string.Join(" and ", RowFilters.Select(item => item.ToString())) : "";
+					where = columnFilters.Length > 0 || rowFilters.Length > 0 ?
+						"\r\nwhere " + columnFilters + (columnFilters.Length > 0 && rowFilters.Length > 0 ? " and " : "") + rowFilters : "";
+				}
+
+				// An empty frame replaces any filters with a predicate that is always false, and
+				// further down the from clause is also dropped, so only the column list is
+				// returned.
+				if (IsEmptyDataFrame) where = "\r\nwhere 0 = 1";
+				// When ordered but with neither skip nor max rows, skip defaults to 0 so dialects
+				// that need an offset to accept ORDER BY in a subquery still get one; an explicit
+				// max rows leaves skip null and the limit carries the order instead.
+				var skip = SkipNumberOfRows ?? (orderBy.Length > 0 && MaxNumberOfRows == null ? 0 : null);
+				sqlDialect.ApplyLimits(skip, MaxNumberOfRows, orderBy.Length > 0, out string top, out string limit);
+				if (!string.IsNullOrEmpty(top)) top = " " + top;
+
+				columns = string.Join(",", this.Columns.Select(item => item.ToString(sqlDialect)));
+				var pivot = PivotExpression == null ? "" : "\r\n  " + PivotExpression.ToString(sqlDialect);
+				var unPivot = string.Join("\r\n  ", UnPivots.Select(unPivot => unPivot.ToString(sqlDialect)));
+				if (unPivot.Length > 0) unPivot = "\r\n  " + unPivot;
+				var joins = string.Join("  ", Joins.Select(join => join.ToString(sqlDialect)));
+				var distinct = IsDistinct ? " distinct" : "";
+
+				string rest = IsEmptyDataFrame ? "" :
+					$"\r\nfrom {from} {pivot}{unPivot}{(joins.Length > 0 ? "\r\n  " : "")}{joins}";
+
+				return $"select{distinct}{top} {columns} {rest} {where} {groupBy} {orderBy} {limit}";
+			}
+#endif
 		}
 	}
 }
