@@ -146,6 +146,17 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     #region Object conversion
 
+    /// <summary>
+    /// From a data table of the REST service (api/datatables/{id}): id, projectId, name, description, createdDate, creatorId,
+    /// lastModifiedDate, lastModifierId, lastImportedDate, lastImporterId, log, nColumns and nRows.
+    /// </summary>
+    public static IntegrationTable CreateFromJson(Newtonsoft.Json.Linq.JObject json)
+    {
+      return new IntegrationTable(null, (long)json["id"], (long)json["projectId"], (string)json["name"], (string)json["description"], 0,
+        (DateTime?)json["createdDate"] ?? default, (int?)json["creatorId"] ?? 0, (DateTime?)json["lastModifiedDate"] ?? default, (int?)json["lastModifierId"] ?? 0,
+        (DateTime?)json["lastImportedDate"], (int?)json["lastImporterId"] ?? 0, (string)json["log"], (long?)json["nColumns"], null, (long?)json["nRows"]);
+    }
+
     public static IntegrationTable CreateFromServiceObject(Selvano.ProcessAnalyzer.Service.Client.ServiceReference.IntegrationTable table)
     {
       // The arguments are passed in the order columns, imports, rows to match the constructor's

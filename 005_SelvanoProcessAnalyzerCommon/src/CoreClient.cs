@@ -119,12 +119,26 @@ namespace Selvano.ProcessAnalyzer.Common
                     RemoveGroups
                 }
             }
+
+            /// <summary>
+            /// Parameter names of the user's own calls (SetUser with a new password).
+            /// </summary>
+            public enum TeamsCommands
+            {
+                Password
+            }
         }
 
         /// <summary>
         /// Runs a call of the session as an operation of the core: the session is the current one of the thread,
         /// the operation gets the function name and the request parameters, and the function gets the operation id.
         /// In the background the call is registered in <see cref="Client.Workers"/> while it runs, and the default value is returned.
+        /// </summary>
+        public static long? GetOperationIdByWorkerOperationId(string workerOperationId)
+            => workerOperationId != null && Client.Workers.TryGetValue(workerOperationId, out var worker) ? worker.Operation.OperationId : null;
+
+        /// <summary>
+        /// Runs a call of the session as an operation of the core (see above).
         /// </summary>
         public static T CoreInterfaceCallWrapper<T>(Func<long?, T> func, Session.Session session, ModelViewId ids, string additionalData, string functionName,
             bool runInBackground, bool startOperation, InMemoryCore core, int timeout, object requestBody, bool logRequestBody, IDictionary<string, string> requestParameters)

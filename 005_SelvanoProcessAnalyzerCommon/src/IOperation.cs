@@ -4,7 +4,11 @@ namespace Selvano.ProcessAnalyzer.Common
     {
         Events,
         CaseData,
-        Table
+        Table,
+        // the names the service's import calls use for the same modes
+        Append = Events,
+        AppendCaseColumns = CaseData,
+        AppendDataTable = Table
     }
 
     /// <summary>

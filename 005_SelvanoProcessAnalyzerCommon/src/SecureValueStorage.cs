@@ -27,17 +27,17 @@ namespace Selvano.ProcessAnalyzer.Common
         /// </summary>
         public enum ItemType
         {
-            Generic, Odbc, Sap, Salesforce, Sql, OleDb
+            Generic, Odbc, Sap, Salesforce, Sql, OleDb, SelvanoMea
         }
 
         /// <summary>
         /// Gets secure value matching actual value.
         /// </summary>
-        public string GetSecureValue(ItemType itemType, long projectId, string key)
+        public string GetSecureValue(ItemType itemType, long projectId, string key, bool beginTransaction = false)
         {
             // The query is wrapped so that a deadlock is handled by
             // SqlUtils.ExecuteDeadlockingAction rather than surfacing directly to the caller.
-            return SqlUtils.ExecuteDeadlockingAction(() => SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_core.ConnectionString), operation =>
+            return SqlUtils.ExecuteDeadlockingAction(() => SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_core.ConnectionString, null, beginTransaction), operation =>
             {
                 SqlCommand command = operation.CreateCommand(@"
 SELECT TOP 1 
@@ -61,7 +61,7 @@ SELECT TOP 1
 
                     return stackReader.GetNullableString();
                 }
-            }));
+            }, nameof(GetSecureValue)));
         }
 
         /// <summary>

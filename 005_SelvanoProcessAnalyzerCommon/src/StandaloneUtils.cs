@@ -203,15 +203,13 @@ GO;", databaseName, oldDatabaseCopied ? PreviousVersionPaDatabase : databaseName
                 instancePipeName,
                 databaseName);
 
-            // The sandbox connection string is repointed to the LocalDB ETL instance for every
-            // known type except EtlDeveloper, which is left as configured. Any other type also
-            // falls through unchanged.
+            // The sandbox connection string is repointed to the LocalDB ETL instance when it is
+            // missing or a LocalDB one; a custom one is left as configured.
             var current = SqlUtils.GetConnectionStringType(SqlUtils.GetSandboxConnectionString(conn));
             switch (current)
             {
-                case SqlUtils.ConnectionStringType.PaNormalOrLocalDb:
-                case SqlUtils.ConnectionStringType.EtlNormalOrLocalDb:
-                case SqlUtils.ConnectionStringType.PaDeveloper:
+                case SqlUtils.ConnectionStringType.Missing:
+                case SqlUtils.ConnectionStringType.LocalDb:
                     Log.WriteLogEntry("Sandbox connection string updated to LocalDB ETL instance.", ErrorCode.Info);
                     SqlUtils.SetSandboxConnectionString(
                         conn,
@@ -219,7 +217,7 @@ GO;", databaseName, oldDatabaseCopied ? PreviousVersionPaDatabase : databaseName
                             sandboxPipeName,
                             EtlDatabaseName));
                     break;
-                case SqlUtils.ConnectionStringType.EtlDeveloper:
+                case SqlUtils.ConnectionStringType.Custom:
                     break;
             }
 

@@ -33,7 +33,7 @@ public class ApiRequestLoggingMiddleware(RequestDelegate next)
 		// Falls back to an all-zero GUID string when no activity is current, so the id is never
 		// null.
 		var requestId = Activity.Current?.Id ?? Guid.Empty.ToString();
-		var sw = new Stopwatch();
+		var sw = new DebugTimer();
 		sw.Start();
 
 		string? reasonPhrase = null;

@@ -6,6 +6,7 @@ using System.Security.Claims;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 using Selvano.ProcessAnalyzer.Common;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.Properties;
@@ -105,13 +106,14 @@ namespace Selvano.ProcessAnalyzer.Service
         /// <paramref name="startOperation"/> or <paramref name="runInBackground"/> (in the background the function's parameters
         /// carry "WorkerOperationId"), with the request's parameters.
         /// </summary>
-        public static T ProcessCoreInterfaceCall<T>(Func<IDictionary<string, string>, T> func, HttpRequest request,
+        public static T ProcessCoreInterfaceCall<T>(Func<Dictionary<string, string>, T> func, HttpRequest request,
             IDictionary<string, string> parameters = null, ModelViewId ids = null, string functionName = null, bool runInBackground = false,
             int timeout = 0, object requestData = null, bool logRequestData = false, bool startOperation = false,
             object requestBody = null, bool returnProcessing = false, Type respType = null, long? modelId = null, string methodKey = null,
             string methodName = null, IDictionary<string, string> additionalInfo = null)
         {
-            parameters = new Dictionary<string, string>(parameters ?? new Dictionary<string, string>());
+            var callParameters = new Dictionary<string, string>(parameters ?? new Dictionary<string, string>());
+            parameters = callParameters;
             if (additionalInfo != null)
                 foreach (var (key, value) in additionalInfo)
                     parameters[key] = value;
@@ -136,7 +138,7 @@ namespace Selvano.ProcessAnalyzer.Service
                     {
                         if (operationId.HasValue)
                             parameters["WorkerOperationId"] = operationId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        return func(parameters);
+                        return func(callParameters);
                     }, session, ids, null, functionName, runInBackground, startOperation || runInBackground, Core, timeout,
                     requestData ?? requestBody, logRequestData, parameters);
                 if (returnProcessing && requestId != null)
@@ -158,7 +160,7 @@ namespace Selvano.ProcessAnalyzer.Service
         /// <summary>
         /// The form for actions whose branches answer with different results.
         /// </summary>
-        public static IActionResult ProcessCoreInterfaceCall(Func<IDictionary<string, string>, IActionResult> func, HttpRequest request,
+        public static IActionResult ProcessCoreInterfaceCall(Func<Dictionary<string, string>, IActionResult> func, HttpRequest request,
             IDictionary<string, string> parameters = null, ModelViewId ids = null, string functionName = null, bool runInBackground = false,
             int timeout = 0, object requestData = null, bool logRequestData = false, bool startOperation = false,
             object requestBody = null, bool returnProcessing = false, Type respType = null, long? modelId = null, string methodKey = null,
@@ -169,7 +171,7 @@ namespace Selvano.ProcessAnalyzer.Service
         /// <summary>
         /// The form for calls with no result.
         /// </summary>
-        public static void ProcessCoreInterfaceCall(Action<IDictionary<string, string>> action, HttpRequest request,
+        public static void ProcessCoreInterfaceCall(Action<Dictionary<string, string>> action, HttpRequest request,
             IDictionary<string, string> parameters = null, ModelViewId ids = null, string functionName = null)
             => ProcessCoreInterfaceCall<object>(p =>
             {
@@ -180,11 +182,11 @@ namespace Selvano.ProcessAnalyzer.Service
         /// <summary>
         /// The form the older controllers call: the user's session as above.
         /// </summary>
-        public static T ProcessCoreInterfaceCall<T>(Func<IDictionary<string, string>, T> func, HttpRequest request, IPrincipal user,
+        public static T ProcessCoreInterfaceCall<T>(Func<Dictionary<string, string>, T> func, HttpRequest request, IPrincipal user,
             IDictionary<string, string> parameters, ModelViewId ids, bool startOperation, string functionName)
             => ProcessCoreInterfaceCall(func, request, parameters, ids, functionName, startOperation: startOperation);
 
-        public static void ProcessCoreInterfaceCall(Action<IDictionary<string, string>> action, HttpRequest request, IPrincipal user,
+        public static void ProcessCoreInterfaceCall(Action<Dictionary<string, string>> action, HttpRequest request, IPrincipal user,
             IDictionary<string, string> parameters, ModelViewId ids, bool startOperation, string functionName)
             => ProcessCoreInterfaceCall<object>(p =>
             {
@@ -195,13 +197,27 @@ namespace Selvano.ProcessAnalyzer.Service
         /// <summary>
         /// The older controllers' form for actions that await the database: the function runs in the call as above.
         /// </summary>
-        public static Task<T> ProcessCoreInterfaceCallAsync<T>(Func<IDictionary<string, string>, Task<T>> func, HttpRequest request, IPrincipal user,
+        public static Task<T> ProcessCoreInterfaceCallAsync<T>(Func<Dictionary<string, string>, Task<T>> func, HttpRequest request, IPrincipal user,
             IDictionary<string, string> parameters, ModelViewId ids, bool startOperation, string functionName)
             => Task.FromResult(ProcessCoreInterfaceCall(p => func(p).GetAwaiter().GetResult(), request, user, parameters, ids, startOperation, functionName));
 
-        public static IActionResult ProcessCoreInterfaceCall(Func<IDictionary<string, string>, IActionResult> func, HttpRequest request, IPrincipal user,
+        public static Task<T> ProcessCoreInterfaceCallAsync<T>(Func<Dictionary<string, string>, Task<T>> func, HttpRequest request,
+            IDictionary<string, string> parameters, ModelViewId ids, bool startOperation, string functionName)
+            => ProcessCoreInterfaceCallAsync(func, request, request.HttpContext.User, parameters, ids, startOperation, functionName);
+
+        public static IActionResult ProcessCoreInterfaceCall(Func<Dictionary<string, string>, IActionResult> func, HttpRequest request, IPrincipal user,
             IDictionary<string, string> parameters, ModelViewId ids, bool startOperation, string functionName)
             => ProcessCoreInterfaceCall<IActionResult>(func, request, user, parameters, ids, startOperation, functionName);
+
+        /// <summary>
+        /// Puts the value into the parameters under the key, as 013's form for texts does: a number or other simple value
+        /// as its invariant text, an object as its JSON. These are the request's parameters that the core call logs.
+        /// </summary>
+        public static T CopyTo<T>(this object value, string key, T target, bool overwrite = true) where T : IDictionary<string, string>
+            => (value is IConvertible || value == null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
+                : Newtonsoft.Json.JsonConvert.SerializeObject(value)).CopyTo(key, target, overwrite);
+
+        public static Dictionary<string, string> CopyTo(this object value, string key) => value.CopyTo(key, new Dictionary<string, string>());
 
         /// <summary>
         /// A project may be created at the top level with the global right to create projects, in a project with that right there.
@@ -227,6 +243,44 @@ namespace Selvano.ProcessAnalyzer.Service
             => HasPermissionForProject(user, element.ProjectId, permissionTypes);
 
         /// <summary>
+        /// The entities of the ids that exist.
+        /// </summary>
+        public static T[] FindAll<T>(this DbContext db, params long[] ids) where T : class
+            => ids.Select(id => db.Set<T>().Find(id)).Where(entity => entity != null).ToArray();
+
+        public static async Task<T[]> FindAllAsync<T>(this DbContext db, IEnumerable<long> ids) where T : class
+        {
+            var entities = new List<T>();
+            foreach (var id in ids)
+                if (await db.Set<T>().FindAsync(id) is T entity)
+                    entities.Add(entity);
+            return entities.ToArray();
+        }
+
+        /// <summary>
+        /// The projects the user of the session can read: those a project path may go through.
+        /// </summary>
+        public static HashSet<long> GetReadableProjectIds(PaContext db)
+            => db.GetProjectIdsWithPermissions(new[] { PermissionType.Read }, Core.SessionManager, false).ToHashSet();
+
+        /// <summary>
+        /// The folder path of the element's project from the context project on (see Models.Project.GetProjectPath);
+        /// false when a project on the way is not readable.
+        /// </summary>
+        public static bool GetProjectPath(this DbDashboard element, IPrincipal user, out string projectPath, long? contextProjectId = null)
+        {
+            string path = null;
+            var found = PaContext.OperationWrapper(Core, db => Models.Project.GetProjectPath(db, element.ProjectId, GetReadableProjectIds(db), out path, contextProjectId));
+            projectPath = path;
+            return found;
+        }
+
+        /// <summary>
+        /// The elements a dashboard is made of. A dashboard is stored as one element (its view), so it is all there is.
+        /// </summary>
+        public static IReadOnlyCollection<DbDashboard> GetRelatedElements(this DbDashboard element, PaContext db) => new[] { element };
+
+        /// <summary>
         /// Moves the data tables a model reads (its cases and events data tables) with the model to another project.
         /// False when the model has no target project or a data table is not in the model's project.
         /// </summary>
@@ -250,5 +304,13 @@ namespace Selvano.ProcessAnalyzer.Service
             }
             return true;
         }
+    }
+
+    /// <summary>
+    /// The user id of the request's user as an extension, as the older controllers call it.
+    /// </summary>
+    public static class PrincipalExtensions
+    {
+        public static int GetUserId(this IPrincipal user) => Utils.GetUserId(user);
     }
 }

@@ -45,6 +45,16 @@ namespace Selvano.Utils
         /// </summary>
         public JToken OperationData { get; set; }
 
+        /// <summary>
+        /// Adds the properties of the object to the operation's data.
+        /// </summary>
+        public void AppendData(object data)
+        {
+            var operationData = OperationData as JObject ?? new JObject();
+            operationData.Merge(JObject.FromObject(data));
+            OperationData = operationData;
+        }
+
         public bool OnException(Exception exception)
         {
             return ProgressHelper.OnException(exception);

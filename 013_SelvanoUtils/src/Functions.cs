@@ -61,6 +61,7 @@ namespace Selvano.Utils
 
         private static object ConvertParameterValue(string value, Type type, string name)
         {
+            type = Nullable.GetUnderlyingType(type) ?? type;
             try
             {
                 if (type == typeof(bool)) return StringToBool(value);

@@ -440,6 +440,51 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// Reads the query result as the event log loader reads its sources: filterRow drops
+        /// rows, getColumns tells how many empty runtime columns to append to each row, and
+        /// manipulateRow rewrites each row (a null result drops it).
+        /// </summary>
+        public static SimpleDataTable ReadOdbcTable(string connectionString, string query, Func<object[], bool> filterRow,
+            Func<ColumnCollection, int> getColumns, Func<object[], long, IDictionary<string, string>, object[]> manipulateRow)
+        {
+            var table = ReadOdbcTable(connectionString, query);
+            table.ApplyRowFunctions(filterRow, getColumns, manipulateRow);
+            return table;
+        }
+
+        /// <summary>
+        /// Applies the loader's row functions to the rows in place, as described at ReadOdbcTable.
+        /// </summary>
+        public void ApplyRowFunctions(Func<object[], bool> filterRow, Func<ColumnCollection, int> getColumns,
+            Func<object[], long, IDictionary<string, string>, object[]> manipulateRow)
+        {
+            IEnumerable<object[]> rows = filterRow == null ? Rows : Rows.Where(filterRow);
+            var runtimeColumns = getColumns?.Invoke(Columns) ?? 0;
+            if (runtimeColumns > 0)
+                rows = rows.Select(row => row.Concat(new object[runtimeColumns]).ToArray());
+            if (manipulateRow != null)
+            {
+                var strings = new Dictionary<string, string>();
+                rows = rows.Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null);
+            }
+            Rows = rows.ToList();
+        }
+
+        /// <summary>
+        /// Reads all rows of the reader into a new table and applies the row functions as ApplyRowFunctions does; manipulateRow gets
+        /// the row numbers from firstRowNumber on, as a read split over several readers numbers each part from its own start.
+        /// The table keeps all columns of a row together, so firstAttributeColumnIndex and parameters change nothing here.
+        /// </summary>
+        public static void ReadDataFromDataSource(IDataReader reader, Func<object[], bool> filterRow, int? firstAttributeColumnIndex, out SimpleDataTable table,
+            IDictionary<string, string> parameters, Func<ColumnCollection, int> getColumns, Func<object[], long, object[]> manipulateRow, string readerName, long firstRowNumber)
+        {
+            table = new SimpleDataTable(reader);
+            while (table.ReadChunk(reader, 200000))
+                ProgressHelper.AddMessage($"{readerName}: {table.Rows.Count} rows read.");
+            table.ApplyRowFunctions(filterRow, getColumns, manipulateRow == null ? null : (row, rowNumber, _) => manipulateRow(row, firstRowNumber + rowNumber));
+        }
+
+        /// <summary>
         /// The value as a cell of a ';'-separated file whose fields may be enclosed in double quotes:
         /// null as empty, dates in the given format, text quoted when it holds a separator, quote or line break.
         /// </summary>

@@ -5,7 +5,7 @@ namespace Selvano.Utils;
 /// </summary>
 public class TemporaryFileStream : FileStream
 {
-    public TemporaryFileStream(string namePrefix)
+    public TemporaryFileStream(string namePrefix = "TemporaryFileStream")
         : base(ImprovedTempFileName(namePrefix, "tmp"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 4096,
             FileOptions.DeleteOnClose)
     {

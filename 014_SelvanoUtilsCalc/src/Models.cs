@@ -163,6 +163,14 @@ namespace Selvano.Utils.Calc {
         public string RootEventType;
 
         /// <summary>
+        /// Rounding of a numeric attribute, or truncation of a date attribute, before its values
+        /// are compared; null when not applied.
+        /// </summary>
+        public int? NumberPrecision;
+
+        public string DatetimeTruncation;
+
+        /// <summary>
         /// The case and event data the selection reads, when not the model's own.
         /// </summary>
         public AnalysisConfiguration.AnalysisSourceData SourceData;
@@ -190,6 +198,8 @@ namespace Selvano.Utils.Calc {
             CaseAttributeTrend,
             EventTypeTrend,
             ExpressionValue,            
+            // Events of a time window in each case, kept in a cache table of their own.
+            TimeBasedEventSequenceSlice,
         }
     }
     

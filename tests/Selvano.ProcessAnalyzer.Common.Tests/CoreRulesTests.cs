@@ -74,11 +74,11 @@ namespace Selvano.ProcessAnalyzer.Common.Tests
         [Fact]
         public void RootProjectGrantsOnlyOpenModelWithoutAskingTheCore()
         {
-            var (manager, askedProjects) = CreateManager(PermissionType.GenericRead);
+            var (manager, askedProjects) = CreateManager(PermissionType.GenericRead, PermissionType.GenericWrite);
             manager.CreateSession(3, "user", Session.Session.CreateId(), "10.0.0.1");
 
             Assert.True(manager.UserHasPermissionForProject(new[] { PermissionType.OpenModel }, -1));
-            Assert.False(manager.UserHasPermissionForProject(new[] { PermissionType.GenericRead }, -1));
+            Assert.False(manager.UserHasPermissionForProject(new[] { PermissionType.GenericWrite }, -1));
             Assert.Empty(askedProjects);
         }
 

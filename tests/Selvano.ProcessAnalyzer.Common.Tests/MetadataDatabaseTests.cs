@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
+using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Properties;
+using Selvano.ProcessAnalyzer.Common.Serialization;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 using Xunit;
@@ -103,6 +105,81 @@ namespace Selvano.ProcessAnalyzer.Common.Tests
             }
             finally
             {
+                DropDatabase(connectionString);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreReadFromTheConfigurationTableAndInvalidRowsAreSkipped()
+        {
+            var connectionString = CreateConnectionString();
+            var settings = Settings.Default;
+            Settings.Default = Options(true, false);
+            try
+            {
+                PaContext.UpdateDatabaseAtStartup(Settings.Default, connectionString);
+                var loaded = new DatabaseCoreSettingsProvider(connectionString).LoadCoreSettings();
+                Assert.Equal(106, loaded.DatabaseVersion);
+                Assert.True(loaded.IsSystemSettingConfigured(nameof(CoreSettings.DatabaseVersion)));
+
+                using (var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString))
+                {
+                    context.Configuration.Single(setting => setting.Key == "DatabaseVersion").Value = "x";
+                    context.SaveChanges();
+                }
+                loaded = new DatabaseCoreSettingsProvider(connectionString).LoadCoreSettings(new CoreSettings { DatabaseVersion = 5 });
+                Assert.Equal(5, loaded.DatabaseVersion);
+                Assert.False(loaded.IsSystemSettingConfigured(nameof(CoreSettings.DatabaseVersion)));
+            }
+            finally
+            {
+                Settings.Default = settings;
+                DropDatabase(connectionString);
+            }
+        }
+
+        [Fact]
+        public void ExportedProjectIsRestoredAsANewProjectOfTheImporter()
+        {
+            var connectionString = CreateConnectionString();
+            var settings = Settings.Default;
+            Settings.Default = Options(true, false);
+            try
+            {
+                PaContext.UpdateDatabaseAtStartup(Settings.Default, connectionString);
+                long projectId;
+                using (var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString))
+                {
+                    var project = new DbProject { Name = "sales", Description = "", ConfigurationJson = @"{""a"":1}" };
+                    var model = new DbModel { Project = project, Name = "orders", Description = "", Configuration = @"{""DataSource"":{}}" };
+                    context.AddRange(project, model,
+                        new DbFilter { Model = model, Name = "open", PublishMode = PublishMode.Public, RulesJson = @"{""Items"":[]}" },
+                        new DbFilter { Model = model, Name = "mine", PublishMode = PublishMode.Private },
+                        new DbDashboard { Project = project, Name = "board", Identifier = "b1", Type = WorkspaceElementType.View, PropertiesString = @"{""x"":1}" },
+                        new DbScript { Project = project, Name = "tool", Text = "1 + 1", Language = (int)Script.ScriptLanguage.Expression, McpPrimitiveType = Script.McpPrimitiveTypeType.Tool });
+                    context.SaveChanges();
+                    projectId = project.Id;
+                }
+
+                var serializer = new JsonProjectSerializer(connectionString);
+                var report = serializer.Deserialize(null, 1, serializer.Serialize(projectId), []);
+
+                using (var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString))
+                {
+                    var copy = context.Projects.Single(project => project.Id == report.ProjectIds.Single());
+                    Assert.NotEqual(projectId, copy.Id);
+                    Assert.Equal("sales", copy.Name);
+                    var model = context.Models.Single(item => item.ProjectId == copy.Id);
+                    // Only the published filter travels with the model.
+                    Assert.Equal(["open"], context.Filters.Where(filter => filter.ModelId == model.Id).Select(filter => filter.Name));
+                    Assert.Equal(1, (int)context.Dashboards.Single(dashboard => dashboard.ProjectId == copy.Id && dashboard.Identifier == "b1").Properties["x"]);
+                    Assert.Equal(Script.McpPrimitiveTypeType.Tool, context.Scripts.Single(script => script.ProjectId == copy.Id).McpPrimitiveType);
+                    Assert.Contains(context.UserRoles, userRole => userRole.ProjectId == copy.Id && userRole.UserId == 1 && userRole.RoleId == 1);
+                }
+            }
+            finally
+            {
+                Settings.Default = settings;
                 DropDatabase(connectionString);
             }
         }

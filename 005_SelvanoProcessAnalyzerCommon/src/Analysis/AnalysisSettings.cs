@@ -526,6 +526,15 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
             }
         }
         /// <summary>
+        /// Preprocessing the caller asks for on top of what the analysis needs (flags of
+        /// EventAnalysis.PreProcessTypes); null when not given.
+        /// </summary>
+        public EventAnalysis.PreProcessTypes? MinimumPreProcessTypes {
+            get {
+                return ContainsKey("MinimumPreProcessTypes") ? (EventAnalysis.PreProcessTypes)this.GetParameterValue("MinimumPreProcessTypes", 0L) : null;
+            }
+        }
+        /// <summary>
         /// Gets or sets the force analysis result type
         /// </summary>
         public AnalysisResultType ForceAnalysisResultType {

@@ -33,6 +33,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         public bool? EnableFilteredEventDataCaching;
 
         /// <summary>
+        /// Whether the result is collected into memory; sub-queries of a union set it themselves.
+        /// </summary>
+        public bool IncludeCollect = true;
+
+        /// <summary>
         /// Left null unless the caller supplies query parameters.
         /// </summary>
         public Dictionary<string, object>? Parameters = null;
@@ -44,6 +49,15 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         [DefaultValue(true)]
         public override bool EnableResultCaching { get; set; } = true;
 
+        /// <summary>
+        /// The fields as texts, as <see cref="ExpressionConfiguration.ToStringDictionary"/> gives them.
+        /// </summary>
+        public Dictionary<string, string> ToStringDictionary()
+        {
+            return JsonConvert.DeserializeObject<Dictionary<string, object>>(this.ToJson())
+                .Where(item => item.Value != null)
+                .ToDictionary(item => item.Key, item => Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
+        }
 
 	    /// <summary>
 	    /// Two configurations with no values and no dimensions on either side never count as the

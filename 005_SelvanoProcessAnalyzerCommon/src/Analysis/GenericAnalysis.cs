@@ -428,6 +428,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         public Translator Translator { get; private set; }
 
         /// <summary>
+        /// When this result was calculated; cached results older than their data tables are dropped.
+        /// </summary>
+        public DateTime AnalysisTime { get; } = DateTime.Now;
+
+        /// <summary>
         /// Makes a shallow copy of the object, i.e. reference members are references to the source object
         /// </summary>
         /// <returns>Copy of the analysis</returns>

@@ -48,14 +48,15 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
             // A null id list asks for whole feeds; a single id is used only when feeds are not
             // queried and id is non-zero, so id 0 also queries feeds.
             long[] ids = Settings.QueryFeeds || id == 0 ? null : new long[] { id };
-            Ideas = core.IdeaFeed.GetIdeas(ids, Parameters, operation);
+            var sqlCore = (Selvano.ProcessAnalyzer.Common.Core.SqlCore)core;
+            Ideas = sqlCore.IdeaFeed.GetIdeas(ids, Parameters, operation);
             // Creator, last modifier and related object creator of every idea are gathered, nulls
             // dropped and duplicates removed, so each user's public data is fetched once; two
             // ideas made by user 7 and changed by user 9 give { 7, 9 }.
             int[] allRelatedUserIds =
                 Ideas.SelectMany(item => new int?[] { item.CreatedByUserId, item.LastModifiedByUserId, item.RelatedToObjectCreatedByUserId }).
                     Where(item => item != null).Distinct().Cast<int>().ToArray();
-            Users = core.GetUserPublicData(operation, allRelatedUserIds);
+            Users = sqlCore.GetUserPublicData(operation, allRelatedUserIds);
         }
 
         /// <summary>

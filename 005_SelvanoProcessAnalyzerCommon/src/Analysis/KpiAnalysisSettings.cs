@@ -41,6 +41,15 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         }
 
         /// <summary>
+        /// The fields of an expression query as parameters, with the query itself as Configuration.
+        /// </summary>
+        public KpiAnalysisSettings(ExpressionQueryConfiguration configuration)
+            : this(configuration.ToStringDictionary())
+        {
+            this["Configuration"] = Newtonsoft.Json.JsonConvert.SerializeObject(configuration);
+        }
+
+        /// <summary>
         /// Deserialization constructor.
         /// </summary>
         protected KpiAnalysisSettings(System.Runtime.Serialization.SerializationInfo info,
@@ -73,6 +82,21 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             {
                 this["QueryConfiguration"] = value;
             }
+        }
+
+        /// <summary>
+        /// Whether the query may run on SQL data frames instead of loading the event log.
+        /// </summary>
+        public bool PreferSqlDataFrame => Functions.GetParameterValue(this, "PreferSqlDataFrame", false);
+
+        /// <summary>
+        /// A result is user-specific when it reads a model or view (in-model permissions filter
+        /// them per user) or its configuration refers to the current user.
+        /// </summary>
+        public bool IsAnalysisResultUserSpecific()
+        {
+            GetConfigurationAndProcessingRequirements(out _, out var configurationJson);
+            return ModelId.HasValue || ViewId.HasValue || configurationJson.Contains("CurrentUser", StringComparison.Ordinal);
         }
 
         public CalculationContextType ContextType

@@ -17,7 +17,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		/// <summary>
 		/// Checking if an analysis is bound to views and analysis model
 		/// </summary>
-		public static bool IsAnalysisBoundToModel(AnalysisType analysisType)
+		public static bool IsAnalysisBoundToModel(this AnalysisType analysisType)
 		{
 			// Undefined enum values are never bound, and Timeline and Etl are excluded here on top
 			// of the set, so adding a kind to the set is not the only way to unbind it.
@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		/// every other bound kind is bound unconditionally. isKpiAnalysis is true only for KPI
 		/// analyses that passed the first check.
 		/// </summary>
-		public static bool IsAnalysisBoundToModel(AnalysisType analysisType, IDictionary<string, string> parameters, out bool isKpiAnalysis)
+		public static bool IsAnalysisBoundToModel(this AnalysisType analysisType, IDictionary<string, string> parameters, out bool isKpiAnalysis)
 		{
 			isKpiAnalysis = false;
 			if (IsAnalysisBoundToModel(analysisType))

@@ -330,14 +330,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// getDataFunc runs only when the key is not already cached; the expiration is worked out
         /// on every call.
         /// </summary>
-        internal T CacheGet<T>(CacheTypes cacheType, string cacheKey, Func<T> getDataFunc, Model modelInformation, bool startupModelLoading) where T : class
+        internal T CacheGet<T>(CacheTypes cacheType, string cacheKey, Func<T> getDataFunc, Model modelInformation = null, bool startupModelLoading = false) where T : class
         {
             var cachePriority = GetCachePriorityAndExpirationTime(cacheType, modelInformation, startupModelLoading, out var expirationTimeSpan);
 
             return Cache.Get<T>(cacheKey, getDataFunc, expirationTimeSpan, cachePriority);
         }
 
-        internal void CacheSet<T>(CacheTypes cacheType, string cacheKey, T val, Model modelInformation)
+        internal void CacheSet<T>(CacheTypes cacheType, string cacheKey, T val, Model modelInformation = null)
         {
             // Never uses the startup-loading rule, so models set directly get NeverRemove only if
             // preserved by the setting.

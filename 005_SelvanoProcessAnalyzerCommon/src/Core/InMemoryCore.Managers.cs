@@ -35,7 +35,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public ModelManager ModelManager => LazyInitializer.EnsureInitialized(ref _modelManager, () => new ModelManager(this));
 
-        public Model GetModelInformation(long modelId) => ModelManager.GetModelInformation(modelId);
+        public override Model GetModelInformation(long modelId) => ModelManager.GetModelInformation(modelId);
 
         public CoreCache CoreCache => LazyInitializer.EnsureInitialized(ref _coreCache, () => new CoreCache(this));
 
@@ -112,6 +112,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             string message = null, Exception exception = null)
             => OperationManager.WriteOperationLogEntry(sessionId, userId, ids, parameters, message, exception, caller: operationName);
 
+        /// <summary>
+        /// Writes the log entry of an operation that started at <paramref name="startTime"/> (as the sign-in handlers log theirs).
+        /// </summary>
+        public void WriteOperationLogEntry(string sessionId, int? userId, ModelViewId ids, string operationName, IDictionary<string, string> parameters,
+            string message, Exception exception, DateTime? startTime)
+            => OperationManager.WriteOperationLogEntry(sessionId, userId, ids, parameters, message, exception, startTime, operationName);
+
         protected override void WriteOperationLogEntry(string message, IDictionary<string, string> parameters = null)
             => OperationManager.WriteOperationLogEntry(message, parameters);
 
@@ -132,5 +139,29 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             ClearInMemoryCache();
             CoreCache.ClearInMemoryCache();
         }
+
+        #region Filters
+
+        /// <summary>
+        /// Creates a filter in the model of the ids for the current user; returns its id.
+        /// </summary>
+        public long CreateFilter(ModelViewId ids, FilterDefinition filter)
+            => new Common.Sql.Operations.Filters.CreateFilter(this).Execute(new Common.Sql.Operations.Filters.CreateFilter.Request
+            {
+                ModelId = ids.SafeModelId, Name = filter.Name, Description = filter.Description, Rules = filter.Rules, PublishMode = filter.PublishMode,
+                UserId = SessionManager.CurrentUserId
+            }).GetAwaiter().GetResult().Filter.Id;
+
+        /// <summary>
+        /// Overwrites the filter with the given definition for the current user.
+        /// </summary>
+        public void UpdateFilter(long filterId, FilterDefinition filter)
+            => new Common.Sql.Operations.Filters.UpdateFilter(this).Execute(new Common.Sql.Operations.Filters.UpdateFilter.Request
+            {
+                Id = filterId, ModelId = filter.ModelId, Name = filter.Name, Description = filter.Description, Rules = filter.Rules, PublishMode = filter.PublishMode,
+                UserId = SessionManager.CurrentUserId
+            }).GetAwaiter().GetResult();
+
+        #endregion
     }
 }

@@ -20,6 +20,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public string GetCacheTableNamePrefix(long? modelId = null, string hashValue = null) =>
             ModelFilterCache.GetCacheTableNamePrefix(modelId, hashValue);
 
+        /// <summary>
+        /// The prefix of the names of the database objects of a type this server creates, e.g. PA_CACHE.
+        /// </summary>
+        public string GetTypedDatabaseObjectNamePrefix(string objectType) => "PA_" + objectType.ToUpperInvariant();
+
         public object GetSession() => SessionManager.CurrentSession;
 
         public void SetSessionForChildThread(object session) =>

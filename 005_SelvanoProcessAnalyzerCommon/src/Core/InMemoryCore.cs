@@ -715,11 +715,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                             // reason the wrapper is told not to apply the object selection when
                             // RuntimeComparison is on; the comparison call receives the raw
                             // parameters itself.
-                            el = el.GetEventLogsForComparison(this, operation, parameters, out var comparisonEl, preProcessTypes: minimumPreProcessTypes);
-                            calculationContext.ComparisonEventLog = comparisonEl;
+                            el = el.GetEventLogsForComparison(this, operation, parameters, out var comparisonEl, minimumPreProcessTypes: minimumPreProcessTypes);
+                            calculationContext.ComparisonEventLogLazy = new Lazy<EventLog>(() => comparisonEl);
                         }
 
-                        result.Contents = calculationContext.GetAnalysis(configuration, el, result.Parameters);
+                        result.Contents = calculationContext.GetAnalysis(configuration, result.Parameters).Collect();
                         result.Parameters["Configuration"] = configurationJson;
                         result.Parameters["ActualPreProcessingTypes"] = minimumPreProcessTypes.ToString();
                         return result;
@@ -1028,7 +1028,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             return GetAnalysisWrapper(
                 "Flow analysis",
-                el => Core.InMemory.Analysis.FlowAnalysis.GetAnalysis(this, el, translator, objectCounts, parameters),
+                el => Core.InMemory.Analysis.FlowAnalysis.GetAnalysis(this, el, translator, parameters),
                 operation,
                 ids,
                 objectCounts,
@@ -1739,12 +1739,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                         .ToArray();
                     Log.WriteLogEntry($"Startup: Load {models.Length} models. Ids: {string.Join(",", models.Select(i => i.Id))}");
 
-                    Functions.ParallelForEach(models, model =>
+                    Parallel.ForEach(models, new ParallelOptions { MaxDegreeOfParallelism = StartupModelLoadingMaxParallelism, CancellationToken = ProgressHelper.CancellationToken }, model =>
                     {
                         // This increment is not atomic under parallel execution, so the logged
                         // count can be lower than the real number of models loaded.
                         modelsLoaded += LoadModel(model) ? 1 : 0;
-                    }, maxParallelism: StartupModelLoadingMaxParallelism);
+                    });
 
                     Log.WriteLogEntry($"Startup: Model loading complete. {modelsLoaded} models loaded.");
                 }
@@ -1882,6 +1882,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 ((InMemoryCore) CoreInterface.Instance).GetEventLog(ModelViewId.CreateForModel(modelId: modelId), "Reload", false);
                 ProgressHelper.AddMessage("In-memory: Event log reloaded " + timer.GetElapsedTimeString() + ".",ProgressMessageType.Information);
             }
+#if INMEMORYCORE_OLDER_GETSINGLEANALYSIS // older GetSingleAnalysis; nothing calls it, AnalysisManager.GetSingleAnalysis builds
         }
 
         /// <inheritdoc />
@@ -1905,6 +1906,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             }
 
             return OnAnalysisCreated(result, operation, ids, parameters);
+#endif
         }
 
         protected override ObjectCounts GetObjectCounts(SqlDatabaseOperation operation, ModelViewId ids, IDictionary<string, string> parameters = null)
@@ -2051,7 +2053,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 var eventLog = CacheGetIfAvailable<EventLog>(GetModelEventLogCacheKey(view.ModelId.Value));
                 if (eventLog != null)
                 {
-                    modelInfo.UpdateFromEventLog(eventLog.TopModelEventLog, true);
+                    modelInfo.UpdateFromEventLog(eventLog.TopModelEventLog);
                 }
 
                 // InMemory: The SqlCore has already updated the changes in the database that we are caching 

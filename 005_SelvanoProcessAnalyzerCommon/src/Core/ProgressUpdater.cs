@@ -73,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                   {
                     // Copy into a local so the lambda captures this iteration's item.
                     WorkItem item2 = item;
-                    SqlUtils.ExecuteDeadlockingAction(() => item2.Execute(operation), "ProgressUpdaterWorkItem");
+                    SqlUtils.ExecuteDeadlockingAction(() => item2.Execute(operation));
                     success = true;
                   }
                   catch (SqlException e)

@@ -366,7 +366,7 @@ USR_LOGON_NAME = @userName" + (allowInactiveUser ? "" : @" AND COALESCE(USR_FLAG
             // The @userFlags parameter is added only when the clause that uses it is in the SQL.
             // Adding it always would be harmless, but leaving it out when the clause is present
             // would fail.
-            if (!allowInactiveUser) cmd.Parameters.Add(new SqlParameter("@userFlags", SqlDbType.Int) { Value = (int)UserFlagFieldBitMask.USER_INACTIVE });
+            if (!allowInactiveUser) cmd.Parameters.Add(new SqlParameter("@userFlags", SqlDbType.Int) { Value = CoreObject.User.FLAG_INACTIVE });
             using (var stackReader = cmd.ExecuteStackReader())
             {
                 // Only the first row is read. If duplicate logon names exist, the id returned

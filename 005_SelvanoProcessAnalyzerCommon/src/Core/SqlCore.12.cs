@@ -93,8 +93,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             {
                 // The collected model ids are put into a temporary table so the view query can
                 // join on them instead of building a long IN list.
-                CreateSqlInTemporaryTable("#ModelIdList", operation.Connection, operation.Transaction, "VALUE_1",
-                    result.Select(kv => kv.Key), out string modelIdsTempTable, out string initTemporaryTableSql, out string finalizeTemporaryTableSql, out SqlParameter[] sqlParameters);
+                string modelIdsTempTable = null, initTemporaryTableSql = "", finalizeTemporaryTableSql = "";
+                Common.Sql.SqlUtils.CopyIdsToTemporaryTable(result.Select(kv => kv.Key), ref modelIdsTempTable, out SqlParameter[] sqlParameters, ref initTemporaryTableSql, ref finalizeTemporaryTableSql);
 
                 View.ReadViewsFromDatabase(operation, sqlWheres,
                         view =>
@@ -281,8 +281,7 @@ INNER JOIN {modelIdsTempTable}
             if (SessionManager?.CurrentUser == null)
                 return;
 
-            // A null user id becomes 0, and the cast to int truncates ids beyond the int range.
-            int userId = (int)SessionManager.CurrentUserId.GetValueOrDefault();
+            int userId = SessionManager.CurrentUserId;
 
             //Store default ids and increment analyses numbers
             using (var operation = CreateWritableOperation())

@@ -1,7 +1,10 @@
+using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
+using System.DirectoryServices.Protocols;
+using Functions = Selvano.Utils.Functions;
 using SqlDatabaseOperation = Selvano.ProcessAnalyzer.Common.Sql.SqlDatabaseOperation;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
@@ -53,6 +56,21 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public bool ValidateActiveLoginName(string userName, out int? userId) => ValidateLoginName(userName, out userId);
 
         public bool IsValidUserName(string userName) => ValidateLoginName(userName, out _);
+
+        /// <summary>
+        /// Whether a user has the log-on name, also when inactive; <paramref name="isActive"/> tells which.
+        /// </summary>
+        public bool ValidateLoginName(string userName, out int? userId, out bool isActive)
+        {
+            isActive = ValidateLoginName(userName, out userId);
+            return isActive || ValidateLoginName(userName, out userId, true);
+        }
+
+        /// <summary>
+        /// Stores a setting of the user; with a model or project it holds only there.
+        /// </summary>
+        public void SetUserAttribute(int userId, long? modelId, long? projectId, string key, string value)
+            => SetUserAttribute(userId, new ModelViewId(projectId, modelId, null), key, value);
 
         public void DeleteDataTables(IEnumerable<long> tableIds, IDictionary<string, string> parameters = null) => Integration.DeleteDataTables(tableIds, parameters);
 
@@ -127,6 +145,37 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             }, nameof(DeleteGroup));
         }
 
+        /// <summary>
+        /// Checks the password of a user who is already signed in (as a password change asks for the current one), without starting a session.
+        /// </summary>
+        public bool TryAuthenticateWithinExistingSession(string logOnName, string password)
+        {
+            if (string.IsNullOrEmpty(password))
+                return false;
+            var passwordHash = PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.Users.Where(user => user.LogOnName == logOnName)
+                .Select(user => user.PasswordHash).FirstOrDefault(), nameof(TryAuthenticateWithinExistingSession));
+            return !string.IsNullOrEmpty(passwordHash) && CryptoUtils.VerifyPassword(password, Convert.FromBase64String(passwordHash));
+        }
+
+        /// <summary>
+        /// Makes the user a member of exactly those groups that the identity provider names (by the groups' log-on names): memberships of
+        /// other groups end, names of groups that do not exist are skipped.
+        /// </summary>
+        public void SynchronizeUserGroups(int userId, IEnumerable<string> groupNames)
+        {
+            var names = new HashSet<string>(groupNames, StringComparer.OrdinalIgnoreCase);
+            PaContext.OperationWrapper(ConnectionString, dbContext =>
+            {
+                var groupIds = dbContext.Users.Where(user => ((user.Flags ?? 0) & (int)User.Type.Group) != 0).ToList()
+                    .Where(group => names.Contains(group.LogOnName)).Select(group => group.Id).ToHashSet();
+                var memberships = dbContext.UserGroups.Where(membership => membership.MemberId == userId && membership.GroupId != null).ToList();
+                dbContext.UserGroups.RemoveRange(memberships.Where(membership => !groupIds.Contains(membership.GroupId.Value)));
+                foreach (var groupId in groupIds.Except(memberships.Select(membership => membership.GroupId.Value)))
+                    dbContext.UserGroups.Add(new DbUserGroup { GroupId = groupId, MemberId = userId });
+                dbContext.SaveChanges();
+            }, nameof(SynchronizeUserGroups));
+        }
+
         #region Progress
 
         public override void AdvanceProgress(long operationId, long amount) => progressUpdater?.AdvanceProgress(operationId, amount);
@@ -195,6 +244,197 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             }, nameof(SetProject));
         }
 
+        #endregion
+
+        #region Models and imports of the SQL pieces
+
+        /// <summary>
+        /// The model's metadata as the core keeps it.
+        /// </summary>
+        public abstract Model GetModelInformation(long modelId);
+
+        /// <summary>
+        /// Gets the models with the given ids that the current user may see, read within the given operation; <paramref name="includeDeleted"/>
+        /// also gives models in the recycle bin.
+        /// </summary>
+        private List<Model> GetModels(SqlDatabaseOperation operation, IEnumerable<long> modelIds, IDictionary<string, string> parameters = null, bool includeDeleted = false)
+        {
+            var ids = modelIds.ToHashSet();
+            return Model.ReadModelsFromDatabase(operation, null, null, parameters, includeDeleted, null, CoreObject.GetModel.None)
+                .Where(model => ids.Contains(model.Id) && SessionManager.UserHasPermissionForModel(new[] { PermissionType.Present }, model.Id))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Creates a model with its default view for the current user, in the given project or, without one, in a new project named
+        /// <paramref name="projectName"/>. <paramref name="overwrite"/> names the model that the new one replaces (see
+        /// <see cref="SqlDatabaseOperation.CreateModel"/>).
+        /// </summary>
+        private ModelViewId CreateEmptyModel(SqlDatabaseOperation operation, string modelName, long? projectId, string overwrite, string projectName, string configurationJson)
+        {
+            var userId = SessionManager.CurrentUserId;
+            projectId ??= operation.CreateProject(projectName ?? modelName, "", 0, userId);
+            var modelId = operation.CreateModel(modelName, overwrite, projectId.Value, userId,
+                (deletingUserId, replacedModelId) => SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Delete }, replacedModelId), configurationJson);
+            operation.ProjectId = projectId;
+            operation.ModelId = modelId;
+            operation.DefaultViewId = operation.GetOrCreateViewForModel(modelId, userId, "", DateTime.Now, GetDefaultCaseSampleSize());
+            return new ModelViewId(projectId, modelId, operation.DefaultViewId);
+        }
+
+        /// <summary>
+        /// Gives the project that an import goes to: the one of the context ids or of parameter "TargetProjectId", or else a new project
+        /// named by parameter "ProjectName", which is then set as "TargetProjectId".
+        /// </summary>
+        private ProjectIdContainer CreateEmptyProjectIfNeeded(ModelViewId contextIds, IDictionary<string, string> parameters)
+        {
+            var projectId = contextIds?.ProjectId ?? parameters.GetNullableParameterValue<long>("TargetProjectId");
+            if (projectId.GetValueOrDefault() == 0)
+            {
+                projectId = SqlDatabaseOperation.OperationWrapper(CreateWritableOperation,
+                    operation => operation.CreateProject(parameters.GetParameterValue("ProjectName", "Unnamed"), "", 0, SessionManager.CurrentUserId), nameof(CreateEmptyProjectIfNeeded));
+                parameters["TargetProjectId"] = projectId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return new ProjectIdContainer(projectId);
+        }
+
+        /// <summary>
+        /// Tells a case data import which case attribute columns its target model already has: parameter "CaseColumns" lists them,
+        /// comma-separated and in upper case as the import matches them.
+        /// </summary>
+        private static void PopulateParametersWithCaseColumnInfo(SqlImportDatabaseOperation operation, IDictionary<string, string> parameters)
+            => parameters["CaseColumns"] = string.Join(",", operation.CaseAttributeTypeNameToId.Keys);
+
+        private SqlImportDatabaseOperation CreateSqlImportDatabaseOperation(string connectionString) => new SqlImportDatabaseOperation(this, connectionString);
+
+        /// <summary>
+        /// The project id when it is given (not zero) and the current user may read the project, else null.
+        /// </summary>
+        private long? ValidateAccessibleProjectId(long projectId)
+            => projectId != 0 && SessionManager.UserHasPermissionForProject(new[] { PermissionType.Read }, projectId) ? projectId : null;
+
+        /// <summary>
+        /// The first model of the project that the current user may read, or null when there is none.
+        /// </summary>
+        private ModelViewId GetFirstAccessibleModelIdInProject(long? projectId)
+        {
+            var model = GetModelsWithoutPermissionCheck(null).FirstOrDefault(m => m.ProjectId == projectId && SessionManager.UserHasPermissionForModel(new[] { PermissionType.Read }, m.Id));
+            return model == null ? null : new ModelViewId(projectId, model.Id, null);
+        }
+
+        /// <summary>
+        /// Adds the processing log entry to an analysis made by the SQL pieces (as <see cref="InMemory.AnalysisManager"/> does for its own).
+        /// </summary>
+        private void WriteProcessingLog(SqlDatabaseOperation operation, GenericAnalysis result, ModelViewId ids, Model model, DebugTimer processingTimer, ObjectCounts objectCounts,
+            AnalysisType analysisType, bool boundToModel, int userId, string userName = null)
+        {
+            if (boundToModel && ids?.ModelId != null)
+                model ??= GetModelInformation(ids.ModelId.Value);
+            var projectId = boundToModel ? model?.ProjectId : null;
+            userName ??= SessionManager.CurrentUser?.Name ?? "";
+            result.AddProcessingLog(processingTimer?.GetElapsedTime() ?? 0, ids, model, projectId, projectId == null ? "" : GetProjectNameByProjectId(projectId.Value), objectCounts, userId, userName);
+        }
+
+
+        /// <summary>
+        /// Checks the password against the directory of the system settings LDAP*: the user whose LDAPUserIdAttributeName is the log-on
+        /// name (and who matches LDAPUserFilter) is looked up under LDAPUserSearchBase with the server account, then bound to with the
+        /// password. A known user (<paramref name="userId"/>) who passes gets a new session.
+        /// </summary>
+        private bool AuthenticateAgainstLdap(string logOnName, string password, int? userId, out string sessionId, IDictionary<string, string> parameters)
+        {
+            sessionId = null;
+            var settings = ((InMemoryCore)this).CoreSettings.Current;
+            var uri = new Uri(settings.LDAPConnectionString);
+            var secure = string.Equals(uri.Scheme, "ldaps", StringComparison.OrdinalIgnoreCase);
+            using var connection = new LdapConnection(new LdapDirectoryIdentifier(uri.Host, uri.Port > 0 ? uri.Port : secure ? 636 : 389)) { AuthType = AuthType.Basic };
+            connection.SessionOptions.ProtocolVersion = 3;
+            connection.SessionOptions.SecureSocketLayer = secure;
+            connection.Bind(new System.Net.NetworkCredential(settings.LDAPServerUserName, settings.LDAPServerPassword));
+
+            // RFC 4515: the special characters of a filter value are written as \xx.
+            var escapedLogOnName = string.Concat(logOnName.Select(c => c is '\\' or '*' or '(' or ')' or '\0' ? $"\\{(int)c:x2}" : c.ToString()));
+            var userFilter = $"({settings.LDAPUserIdAttributeName}={escapedLogOnName})";
+            var filter = string.IsNullOrEmpty(settings.LDAPUserFilter) ? userFilter : $"(&{settings.LDAPUserFilter}{userFilter})";
+            var response = (SearchResponse)connection.SendRequest(new SearchRequest(settings.LDAPUserSearchBase, filter, SearchScope.Subtree));
+            if (response.Entries.Count != 1)
+                return false;
+            try
+            {
+                connection.Bind(new System.Net.NetworkCredential(response.Entries[0].DistinguishedName, password));
+            }
+            catch (LdapException)
+            {
+                return false;
+            }
+
+            using (var sqlConnection = Functions.CreateSqlConnection(ConnectionString, System.Reflection.MethodBase.GetCurrentMethod()))
+            {
+                sqlConnection.Open();
+                CreateSession(sqlConnection, userId.Value, out sessionId, parameters);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the metadata of the models with the given function in an operation of its own. The cache type names the slot of the brief
+        /// reads, but the models are read anew each time: the caller adds the views and types of this read to them.
+        /// </summary>
+        private List<Model> GetModelMetadataList(long? cacheType, string sqlWheres, string sqlJoins, Func<SqlDatabaseOperation, List<Model>> readModels)
+            => SqlDatabaseOperation.OperationWrapper(CreateOperation, readModels, nameof(GetModelMetadataList));
+
+        /// <summary>
+        /// The parameters with those of the report named by parameter "ReportId" added: the report's settings and its model and view ids.
+        /// The parameters given by the caller win over the report's.
+        /// </summary>
+        private IDictionary<string, string> ExpandAllReportParameters(IDictionary<string, string> parameters)
+        {
+            var report = GetReports(new[] { parameters.GetParameterValue("ReportId", 0L) }).FirstOrDefault() ?? throw UnauthorizedAccess.Make();
+            var expanded = new Dictionary<string, string>(report.Settings ?? new Dictionary<string, string>());
+            report.ModelViewId.AddIdsToParameterContainer(expanded);
+            foreach (var parameter in parameters)
+                expanded[parameter.Key] = parameter.Value;
+            return expanded;
+        }
+
+        /// <summary>
+        /// Completes the ids from what is given: a view gives its model and project, a model its project, a data table its project, and
+        /// names are looked up among the projects, models and filters the current user sees. Ids of a project the user may not read give
+        /// empty ids. <paramref name="strictArgCompatibility"/> tells that some id or name was given, so none may be replaced by defaults.
+        /// </summary>
+        private ModelViewId GetSymbolicId(long? viewId, string filterName, long? modelId, string modelName, long? projectId, string projectName, long? tableId,
+            out bool strictArgCompatibility)
+        {
+            strictArgCompatibility = viewId != null || filterName != null || modelId != null || modelName != null || projectId != null || projectName != null || tableId != null;
+
+            var ids = viewId != null ? GetIdsByFilterId(viewId.Value)
+                : modelId != null ? new ModelViewId(GetProjectIdByModelId(modelId.Value), modelId, null)
+                : new ModelViewId(projectId, null, null);
+            if (ids.ProjectId == null && tableId != null)
+                ids.ProjectId = PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.GetProjectIdForDataTableId(tableId.Value), nameof(GetSymbolicId));
+            if (ids.ProjectId == null && projectName != null)
+                ids.ProjectId = GetProjects().FirstOrDefault(project => project.Name == projectName)?.ProjectId;
+            if (ids.ModelId == null && modelName != null)
+            {
+                var model = GetModels().FirstOrDefault(item => item.Name == modelName && (ids.ProjectId == null || item.ProjectId == ids.ProjectId));
+                ids.ModelId = model?.Id;
+                ids.ProjectId ??= model?.ProjectId;
+            }
+            if (ids.ViewId == null && filterName != null && ids.ModelId != null)
+                ids.ViewId = GetViewsForModel(ids.ModelId.Value, false).FirstOrDefault(view => view.Name == filterName)?.Id;
+
+            if (ids.ProjectId != null && !SessionManager.UserHasPermissionForProject(new[] { PermissionType.Read }, ids.ProjectId.Value))
+                return new ModelViewId();
+            return ids;
+        }
+
+        /// <summary>
+        /// The filters of the model that the current user may see (with <paramref name="visibleOnly"/>, only the active ones).
+        /// </summary>
+        public IEnumerable<View> GetViewsForModel(long modelId, bool visibleOnly)
+            => new Common.Sql.Operations.Filters.GetFiltersForModel((InMemoryCore)this)
+                .Execute(new Common.Sql.Operations.Filters.GetFiltersForModel.Request { UserId = SessionManager.CurrentUserId, ModelId = modelId, VisibleOnly = visibleOnly, CheckPermissions = true })
+                .GetAwaiter().GetResult().Filters;
         #endregion
     }
 }

@@ -325,7 +325,8 @@ SELECT CONNECTIONPROPERTY('client_net_address');
 
             // The session manager must start before the schema upgrade, because DatabaseUpdater
             // needs CurrentServerSessionId.
-            bool success = SessionManager.InitializeSessionManager( this, 0, null, clientIPAddress, out message, out string errorMessage, Selvano.Utils.AuthenticationMethod.ProcessAnalyzerDB );
+            bool success = SessionManager.InitializeSessionManager( this, 0, null, clientIPAddress, out string errorMessage );
+            message = errorMessage;
             IsFunctional = success;
             if( !success )
             {
@@ -344,7 +345,8 @@ SELECT CONNECTIONPROPERTY('client_net_address');
 
                 // The updater returns the version the database reached. It is compared with the
                 // starting value only to decide whether to log and whether to retry.
-                DatabaseVersion = DatabaseUpdater.Update( DatabaseAvailabilityMode, initialDatabaseVersion, ConnectionString, SessionManager.CurrentServerSessionId );
+                // The schema is updated by the migrations of the configured provider (Settings CreateDatabase / UpdateDatabaseIfNeeded).
+                Common.Sql.Entities.PaContext.UpdateDatabaseAtStartup( Properties.Settings.Default, ConnectionString );
                 if( initialDatabaseVersion != DatabaseVersion )
                 {
                     WriteOperationLogEntry( String.Format( "DatabaseSchema was updated from version {0} to version {1}.", initialDatabaseVersion, DatabaseVersion ) );
@@ -389,7 +391,7 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                     { "MainModule", currentASMVersion.ToString() },
                     { "DatabaseVersion", DatabaseVersion.ToString( System.Globalization.CultureInfo.InvariantCulture ) },
                 };
-                Selvano.ProcessAnalyzer.Service.Client.Utils.AddClientEnvironmentParameters( parameterStrings );
+                Common.Utils.AddClientEnvironmentParameters( parameterStrings );
 
                 WriteOperationLogEntry( string.Format( "Initialized. Activation: {0}", ServiceActivationType ), parameterStrings );
                 #endregion WriteOperationLogEntry
@@ -465,7 +467,7 @@ FROM
                     // Session idle timeout is permanent init setting loaded when the DatabaseId changes..
                     sessionIdleTimeout = Convert.ToInt32( SqlUtils.GetConfigurationParameter( ConnectionString, "SessionIdleTimeout", 3600 ) );
                 }
-            } );
+            }, nameof( CheckDatabaseIdChange ) );
         }
 
         /// <summary>
@@ -556,7 +558,7 @@ FROM
 	GROUP BY
       ATY_MODEL_ID
   ) AS x;
-", "PA_MODEL", "PA_EVENT", "PA_ATTRIBUTE_TYPE", ( (int)PACoreDataTableType.EventAttributeType ).ToString( System.Globalization.CultureInfo.InvariantCulture ), ( (int)PACoreDataTableType.CaseAttributeType ).ToString( System.Globalization.CultureInfo.InvariantCulture ) ) );
+", "PA_MODEL", "PA_EVENT", "PA_ATTRIBUTE_TYPE", ( (int)ExtraAttributeType.EventAttribute ).ToString( System.Globalization.CultureInfo.InvariantCulture ), ( (int)ExtraAttributeType.CaseAttribute ).ToString( System.Globalization.CultureInfo.InvariantCulture ) ) );
                         using( SqlDataStackReader reader = cmd.ExecuteStackReader() )
                         {
                             QuotaExceeded.Test( reader, quotas.MaxNumModels, QuotaExceeded.Type.Models,
@@ -857,7 +859,7 @@ WHERE
                 if( authValid && createSession )
                 {
                     //Log on accepted, create new session for client
-                    CreateSession( connection, userId, out sessionId, parameters );
+                    CreateSession( connection, userId.Value, out sessionId, parameters );
                 }
             }
 

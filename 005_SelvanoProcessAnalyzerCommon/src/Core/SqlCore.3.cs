@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       // refused.
       if(ServiceActivationType == ActivationType.Limited)
       {
-        if(importMode == ImportMode.NotDefined || importMode == ImportMode.CaseData)
+        if(importMode == ImportMode.Events || importMode == ImportMode.CaseData)
         {
           throw UnsupportedOperation.Make("SELVANO ProcessAnalyzer functionality is not enabled", "Unsupported operation.");
         }
@@ -188,7 +188,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       }
       // Each referenced table must pass both the integration check and the project write
       // permission check before any SQL runs.
-      var tableId = Integration.VerifyTableId(dataTableId);
+      var tableId = ((Integration.SqlCore)Integration).VerifyTableId(dataTableId);
       if (tableId == null)
       {
         throw UnauthorizedAccess.Make();
@@ -199,7 +199,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       if(deletedEventsDataTableId != 0)
       {
         writeToLogAction($"Log deletions ({"DeletedEvents_DataTableId"}): {deletedEventsDataTableId}", ErrorCode.Info);
-        tableId = Integration.VerifyTableId(deletedEventsDataTableId);
+        tableId = ((Integration.SqlCore)Integration).VerifyTableId(deletedEventsDataTableId);
         if (tableId == null)
         {
           throw UnauthorizedAccess.Make();
@@ -211,7 +211,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       if(addedEventsDataTableId != 0)
       {
         writeToLogAction($"Log additions ({"AddedEvents_DataTableId"}): {addedEventsDataTableId}", ErrorCode.Info);
-        tableId = Integration.VerifyTableId(addedEventsDataTableId);
+        tableId = ((Integration.SqlCore)Integration).VerifyTableId(addedEventsDataTableId);
         if (tableId == null)
         {
           throw UnauthorizedAccess.Make();
@@ -222,7 +222,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       var appliedEventAttributesParameter = Functions.GetParameterValue<string>(parameters, "AppliedEventAttributes", "");
       writeToLogAction("AppliedEventAttributes: '" + appliedEventAttributesParameter + "'", ErrorCode.Info);
 
-      var userColumnNames = Integration.GetUserColumnNames(dataTableId);
+      var userColumnNames = ((Integration.SqlCore)Integration).GetUserColumnNames(dataTableId);
 
       // The event table needs at least case, activity and start time columns.
       if (userColumnNames.Count < 3)
@@ -238,7 +238,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
       var attributeTableName = "PA_ATTRIBUTE_" + "EVENT" + "_" + modelId + "_" + 1;
 
       //Dictionary containing the attribute names and the corresponding ID values for the specific model.
-      var attributeTypes = operation.GetAttributeTypeNames(modelId);
+      var attributeTypes = operation.GetAttributeTypeNames(modelId, null);
 
       //Dictionary containing attribute names and corresponding ID's.
       //Used for verifying applied event attribute names.
@@ -459,14 +459,14 @@ CREATE NONCLUSTERED INDEX TempEventTable_DbAction ON #TempEventTable ( DbAction 
           {
             if (deletedEventsDataTableId != 0)
             {
-              Integration.OnImportFinished(db, deletedEventsDataTableId, $"{DateTime.Now} \t" +
+              ((Integration.SqlCore)Integration).OnImportFinished(db, deletedEventsDataTableId, $"{DateTime.Now} \t" +
               $"User id: {SessionManager.CurrentUserId} \t" +
               $"Incremental loading deleted events updated.");
             }
 
             if (addedEventsDataTableId != 0)
             {
-              Integration.OnImportFinished(db, addedEventsDataTableId, $"{DateTime.Now} \t" +
+              ((Integration.SqlCore)Integration).OnImportFinished(db, addedEventsDataTableId, $"{DateTime.Now} \t" +
               $"User id: {SessionManager.CurrentUserId} \t" +
               $"Incremental loading added events updated.");
             }
@@ -595,7 +595,7 @@ SELECT
         operation.ImportCaseExtraData(table);
         break;
       case ImportMode.Table:
-        operation.TableId = Integration.ImportRows(operation, operation.ProjectId.GetValueOrDefault(), table, parameters);
+        operation.TableId = ((Integration.SqlCore)Integration).ImportRows(operation, operation.ProjectId.GetValueOrDefault(), table, parameters);
         break;
       // Unknown import modes do nothing.
       default:

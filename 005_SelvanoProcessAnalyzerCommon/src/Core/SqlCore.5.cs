@@ -315,7 +315,7 @@ WHERE
                     }
                     
                     // Query newly created model so that GetModels is used and the result is similar to as if it were queried using ModelCollection query.
-                    verificationModel = GetModels(operation.Connection, operation.Transaction, new[] { modelId }).FirstOrDefault();
+                    verificationModel = GetModels(operation, new[] { modelId }).FirstOrDefault();
                     
                     // If right user could not query the created mode -> no need to continue, will throw exception now
                     if (verificationModel == null) throw UnauthorizedAccess.Make();
@@ -333,13 +333,13 @@ WHERE
                     // compatibility version is checked before it is read.
                     SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Admin }, model.Id);
                 	operation.CheckModelCompatibilityVersion(model.Id);
-                    verificationModel = GetModels(operation.Connection, operation.Transaction, new[] { model.Id }, null, true).FirstOrDefault();
+                    verificationModel = GetModels(operation, new[] { model.Id }, null, true).FirstOrDefault();
                     // If right user could not query the specified mode -> not found to caller
                     if (verificationModel == null) throw UnauthorizedAccess.Make();
                 }
 
                 // Cache needs to be cleared also if model.IsDeleted status was changed as the GetModels filter has been changed.
-                if (operation.SetModel(model, verificationModel, SessionManager.CurrentUserId, parameters, Integration) || verificationModel.IsDeleted != model.IsDeleted)
+                if (operation.SetModel(model, verificationModel, SessionManager.CurrentUserId, parameters, (Integration.SqlCore)Integration) || verificationModel.IsDeleted != model.IsDeleted)
                 {
                     ResetModelCache(model.Id);
                 }
@@ -348,6 +348,7 @@ WHERE
                 return;
 
             }, "SetModel");
+#if SQLCORE_OLDER_RUNSCRIPT // older RunScript generation; RunScript(long, ...) calls SqlCore.12's, which builds
         }
 
 
@@ -471,6 +472,7 @@ WHERE
                     return new EtlReportIdContainer(0, operationId: null, etlAnalysis: analysis);
                 }, Functions.ExtractCallingMethodName(), parameters);
             }
+#endif
         }
 
 
@@ -498,7 +500,7 @@ WHERE
             // Parameter validation failures are returned as an analysis, not thrown.
             if (errorAnalysis != null) return errorAnalysis;
 
-            var run = RunScript(script.ScriptText, context, safeParameters, script);
+            var run = RunScript(script.ScriptText, script, context, safeParameters);
 
             bool storeResultsAsStream = safeParameters.GetParameterValueAsBool("StoreResultsAsStream");
 

@@ -33,7 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         private ModelViewId ExtendModelViewIdsFromParameters(ModelViewId originalIds, bool tryToFindModelAndExpandDefaults, IDictionary<string, string> parameters, out bool reportApplied, bool throwIfInvalid = true)
         {
-            ModelViewId ids = new ModelViewId(originalIds);
+            ModelViewId ids = new ModelViewId(originalIds, null, null);
 
             long reportId = parameters.GetParameterValue("ReportId", 0L);
             if (reportId != 0)
@@ -55,7 +55,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             if (ids.ViewId == 0 || ids.ModelId == 0 || ids.ProjectId == 0)
             {
                 // user gave empty 0 as value for ids
-                validIds = GetDefaultModelViewIdForCurrentUser(ids);
+                validIds = GetCurrentIdsOrDefaultIds(ids);
             }
             else
             {
@@ -69,7 +69,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 {
                     // When the arguments are not strictly compatible and no model was found,
                     // the defaults of the current user are expanded.
-                    validIds = GetDefaultModelViewIdForCurrentUser(validIds);
+                    validIds = GetCurrentIdsOrDefaultIds(validIds);
                 }
             }
 
@@ -268,6 +268,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             return SanitizeModelViewId(ids, parameters, true, false, true, true, false);
         }
 
+#if SQLCORE_OLDER_DEFAULT_VIEW // older GetDefaultModelViewIdForCurrentUser; callers use SqlCore.12's GetCurrentIdsOrDefaultIds
         private ModelViewId GetDefaultModelViewIdForCurrentUser(ModelViewId ids)
         {
             return SqlUtils.ExecuteDeadlockingAction(() =>
@@ -410,9 +411,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
 
+#endif
         private ModelViewId GetDefaultIdsForModel(SqlConnection connection, SqlTransaction transaction, long modelId, bool preferUserDefaultView = true)
         {
-            if (!SessionManager.UserHasPermissionForModel(PermissionType.ModelRead, modelId))
+            if (!SessionManager.UserHasPermissionForModel(new[] { PermissionType.ModelRead }, modelId))
             {
                 return null;
             }
@@ -423,7 +425,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 long? viewId = GetStoredDefaultViewId(connection, transaction, modelId);
                 if (viewId != null)
                 {
-                    return GetIdsForViewIdWithoutPermissionCheck(viewId.Value);
+                    return GetIdsByFilterId(viewId.Value);
                 }
             }
 
@@ -614,7 +616,7 @@ INSERT INTO PA_USER_ROLE (URO_USER_ID, URO_ROLE_ID) VALUES (@userId, @roleId)
         /// </summary>
         protected long AddFilterRules(ModelViewId ids, SqlDatabaseOperation operation, bool inheritFromParent, IEnumerable<FilterRule> filterRules, IDictionary<string, string> parameters = null)
         {
-            SessionManager.CheckUserPermission(PermissionType.ModelCalculate, ModelViewId.CreateForModel(ids.ModelId));
+            SessionManager.CheckUserPermissionForModel(new[] { PermissionType.ModelCalculate }, ModelViewId.CreateForModel(ids.ModelId));
 
             using (new DebugTimer("Add filter rules"))
             {

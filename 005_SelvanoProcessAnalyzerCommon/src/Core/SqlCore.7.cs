@@ -50,7 +50,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             // Changing another user, or adding anyone (yourself included) to groups, does.
             if (!skipAccessCheck && (user.IdAsInteger != currentUserId || userGroups.Any()))
               SessionManager.CheckUserPermissionForUserModification(
-                user.IdAsInteger != 0 ? (int?) user.IdAsInteger : null, user.IsGroup, userGroups);
+                user.IdAsInteger != 0 ? (int?) user.IdAsInteger : null, user.IsGroup, userGroups.ToArray());
 
             string sql;
             var password = Functions.GetParameterValue<string>(parameters, "Password", "", true);
@@ -133,7 +133,7 @@ WHERE USR_ID={2}
               {
                 try
                 {
-                  user.IdAsInteger = Convert.ToInt32(command.ExecuteScalar()); // insert
+                  user.Id = Convert.ToInt32(command.ExecuteScalar()); // insert
                 }
                 catch (SqlException exc)
                 {
@@ -194,7 +194,7 @@ WHERE USR_ID={2}
             // non-short-circuit & has no effect here because both operands are plain bools.
             if (user.IsGroup & newUser)
             {
-              string addToken = string.Format("{0}:{1}:{2}", currentUserId, user.IdAsInteger, (int)ProcessAnalyzer.Common.CoreObject.Role.BuiltIn.Owner);
+              string addToken = string.Format("{0}:{1}:{2}", currentUserId, user.IdAsInteger, (int)User.GroupRole.Administrator);
               operation.ModifyUserRelations(SessionManager, new Dictionary<string, string> {{"AddGroups", addToken}}, true);
             }
 
@@ -269,7 +269,7 @@ UNION
       )
     )
 )
-", SqlDatabaseDefs.TN_USER_GROUP, (int)ProcessAnalyzer.Common.CoreObject.Role.BuiltIn.ClassicGroupMember, (int)ProcessAnalyzer.Common.CoreObject.Role.BuiltIn.Owner)); //all members or 1st level group owners)
+", SqlDatabaseDefs.TN_USER_GROUP, (int)User.GroupRole.Member, (int)User.GroupRole.Administrator)); //all members or 1st level group owners)
       // The statement is executed once here and run again for reading below.
       command.Parameters.Add(new SqlParameter("@userId", SqlDbType.Int) { Value = userId });
       command.ExecuteNonQuery();
@@ -315,7 +315,7 @@ UNION
       HashSet<int> acceptedIds = null;
 
       //filter users related to model
-      var modelId = Functions.GetParameterValue<long>(parameters, "UsersRelatedToModel", cacheStatementParameters: true);
+      var modelId = Functions.GetParameterValue<long>(parameters, "UsersRelatedToModel");
       // Model-related users are added to any explicitly requested ids. Inaccessible ones are then
       // always filtered out instead of raising an error.
       if (modelId != 0)
@@ -380,13 +380,13 @@ UNION
 (
   USG_GROUP_ID IN ({string.Join(",", acceptedIds)})
   AND
-  (COALESCE(USG_ROLE_ID, 0) <> {(int)ProcessAnalyzer.Common.CoreObject.Role.BuiltIn.ClassicGroupMember} OR 
+  (COALESCE(USG_ROLE_ID, 0) <> {(int)User.GroupRole.Member} OR 
     (USG_GROUP_ID IN 
       (
         SELECT
           USG_GROUP_ID
         FROM {SqlDatabaseDefs.TN_USER_GROUP}
-        WHERE USG_MEMBER_ID = @currentUserId AND COALESCE(USG_ROLE_ID, 0) = {(int)ProcessAnalyzer.Common.CoreObject.Role.BuiltIn.Owner}
+        WHERE USG_MEMBER_ID = @currentUserId AND COALESCE(USG_ROLE_ID, 0) = {(int)User.GroupRole.Administrator}
       )
     )
   )
@@ -446,16 +446,16 @@ UNION
       }
 
       // When roles are included, a third result set of project roles is read after the relations.
-      var includeRoles = Functions.GetParameterValue(parameters, "IncludeRoles", defaultValue: false, cacheStatementParameters: true);
+      var includeRoles = Functions.GetParameterValue(parameters, "IncludeRoles", defaultValue: false);
 
       //filter only normal users
-      if (Functions.GetParameterValue(parameters, "UsersOnly", defaultValue: false, cacheStatementParameters: true))
+      if (Functions.GetParameterValue(parameters, "UsersOnly", defaultValue: false))
       {
         userIdFilter += userIdFilter.IfNotEmptyReturn(" AND ", "") +
                         $"(COALESCE(USR_FLAGS, 0) & {(int)User.Type.Group} = 0)";
       }
       //filter only groups
-      if (Functions.GetParameterValue(parameters, "GroupsOnly", defaultValue: false, cacheStatementParameters: true))
+      if (Functions.GetParameterValue(parameters, "GroupsOnly", defaultValue: false))
       {
         userIdFilter += userIdFilter.IfNotEmptyReturn(" AND ", "") + 
           $"(COALESCE(USR_FLAGS, 0) & {(int)User.Type.Group} = {(int)User.Type.Group})";
@@ -662,6 +662,11 @@ FROM
             return GetUsersWithoutPermissionCheck(operation.Connection, operation.Transaction, userIds, null, isUserManager, true, true);
           }, "GetUserPublicData");
     }
+
+    /// <summary>
+    /// Idea feed store of this core's database.
+    /// </summary>
+    public Selvano.ProcessAnalyzer.Common.IdeaFeed.SqlCore IdeaFeed => new Selvano.ProcessAnalyzer.Common.IdeaFeed.SqlCore(SessionManager, ConnectionString);
 
     public IEnumerable<Role> GetUserRoles(IDictionary<string, string> parameters = null)
     {

@@ -20,6 +20,8 @@ using DataSourceTypes = Selvano.Utils.DataSourceTypes;
 using Functions = Selvano.Utils.Functions;
 using SqlUtils = Selvano.ProcessAnalyzer.Common.Sql.SqlUtils;
 
+using Resources = Selvano.ProcessAnalyzer.Common.Properties.Resources;
+
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
     /// <summary>
@@ -554,7 +556,7 @@ WHERE
 
             // For data table sources all rows of the integration table named "<model name> events"
             // are deleted, whatever eventIds holds, and no case ids are returned.
-            if (modelConfiguration?.DataSource?.Events?.DataSourceType == DataSourceTypes.DataTable)
+            if (modelConfiguration?.DataSource?.Events?.DataSourceType == Model.DataSourceTypes.DataTable)
             {
                 writeToLogAction("Remove all events", ErrorCode.Info);
 
@@ -612,7 +614,7 @@ WHERE
   AND EVT_ID IN (SELECT * FROM " + table + @");
 
 SELECT ROWCOUNT_BIG();
-", CommandType.Text, commandTimeout: 10000);
+", CommandType.Text, timeout: 10000);
                     command.Parameters.AddRange(parameters);
                     command.Parameters.AddWithValue("@modelId", operation.ModelId);
                     command.ExecuteCancelableStackReader(reader =>
@@ -655,7 +657,7 @@ DELETE FROM PA_EVENT
 WHERE 
   EVT_MODEL_ID = @modelId;
 
-", CommandType.Text, commandTimeout: 10000);
+", CommandType.Text, timeout: 10000);
                     command.Parameters.AddWithValue("@modelId", operation.ModelId);
                     command.ExecuteNonQuery();
                 }
@@ -685,13 +687,13 @@ WHERE
                     // no cases, so this branch can queue nothing.
                     command = operation.CreateCommand(SqlImportDatabaseOperation.GetVariationUpdateSql(SessionManager.CurrentOperationId, SessionManager.CurrentUserId, $@"
 (SELECT DISTINCT EVT_CASE_ID AS CAS_ID FROM PA_EVENT WHERE EVT_MODEL_ID = @modelId) AS cleanupCases
-", "CAS_ID"), CommandType.Text, commandTimeout: 10000);
+", "CAS_ID"), CommandType.Text, timeout: 10000);
                 }
                 else if (modifiedCaseIds != null && modifiedCaseIds.Any())
                 {
                     string table = null;
                     SqlUtils.CopyIdsToTableVariable(modifiedCaseIds, ref table, out SqlParameter[] parameters);
-                    command = operation.CreateCommand(SqlImportDatabaseOperation.GetVariationUpdateSql(SessionManager.CurrentOperationId, SessionManager.CurrentUserId, table, "VALUE_1"), CommandType.Text, commandTimeout: 10000);
+                    command = operation.CreateCommand(SqlImportDatabaseOperation.GetVariationUpdateSql(SessionManager.CurrentOperationId, SessionManager.CurrentUserId, table, "VALUE_1"), CommandType.Text, timeout: 10000);
                     command.Parameters.AddRange(parameters);
                 }
                 else { return; }

@@ -47,12 +47,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
     {
       // The model is loaded before deleting so the "before" counts can be logged. It is loaded
       // again after the commit to report the "after" counts.
-      var model = GetModel(operation.ModelId, loadCoreParameters: true);
+      var model = GetModel(operation.ModelId);
 
       // The default logger writes every message as Information and ignores the error code it is
       // passed.
       if (writeToLogAction == null)
-        writeToLogAction = (message, errorCode) => Utils.ProgressHelper.AddMessage(message, ErrorCode.Information);
+        writeToLogAction = (message, errorCode) => ProgressHelper.AddMessage(message, ErrorCode.Information);
 
       writeToLogAction($"Remove cases for model id={model.Id} started", ErrorCode.Information);
       writeToLogAction($"Number of cases in model (before): {model.NCases}", ErrorCode.Information);
@@ -202,7 +202,7 @@ WHERE
       // Commit is called here with true, while the script methods below call it with false.
       operation.Commit(true);
 
-      model = GetModel(operation.ModelId, loadCoreParameters: true);
+      model = GetModel(operation.ModelId);
       writeToLogAction($"Number of cases in model (after): {model.NCases}", ErrorCode.Information);
       writeToLogAction($"Number of events in model (after): {model.NEvents}", ErrorCode.Information);
     }
@@ -215,11 +215,11 @@ WHERE
       // Drop and re-create existing attributes tables and models
       if (modelConfiguration?.DataSource?.Cases?.DataSourceType == CoreObject.Model.DataSourceTypes.DataTable)
       {
-        var model = GetModel(operation.ModelId, loadCoreParameters: true);
-        var integrationTableId = Integration.GetTableIdByName(model.ProjectId, $"{model.Name} cases");
+        var model = GetModel(operation.ModelId);
+        var integrationTableId = ((Integration.SqlCore)Integration).GetTableIdByName(model.ProjectId, $"{model.Name} cases");
         if (!integrationTableId.HasValue)
           return;
-        Integration.DeleteDataFromIntegrationTable(operation, integrationTableId.Value);
+        ((Integration.SqlCore)Integration).DeleteDataFromIntegrationTable(operation, integrationTableId.Value);
       }
       else
       {
@@ -252,7 +252,7 @@ CA_CASE_ID BIGINT PRIMARY KEY WITH FILLFACTOR = 80
 DELETE FROM {SqlConstants.TableAttributeType}
 WHERE 
   ATY_MODEL_ID = @modelId
-  AND ATY_TYPE = {Convert.ToInt32(Attribute.AttributeType.Case).ToString(CultureInfo.InvariantCulture)};
+  AND ATY_TYPE = {Convert.ToInt32(ExtraAttributeType.Case).ToString(CultureInfo.InvariantCulture)};
 ");
         command.Parameters.AddWithValue("@modelId", operation.ModelId);
         command.ExecuteNonQuery();

@@ -175,7 +175,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public DatabaseAvailabilityMode DatabaseAvailabilityMode { get; private set; }
 
-        public bool IsSandboxAvailable { get; private set; }
+        public bool IsSandboxAvailable { get; internal set; }
 
         /// <summary>
         /// Returns false if it it possible to upgrade the database / for many users to use the system at the same time.
@@ -618,7 +618,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             return _cache.Get<T>(cacheKey, getDataFunc, expirationtime, priority);
         }
 
-        public void CacheSet<T>(CacheTypes cacheType, string cacheKey, T val, Model modelInformation)
+        public void CacheSet<T>(CacheTypes cacheType, string cacheKey, T val, Model modelInformation = null)
         {
             var expirationtime = GetCacheExpirationTime(cacheType, modelInformation);
             // This passes false so values stored with CacheSet never get the startup NotRemovable
@@ -767,7 +767,6 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         // 2. we don't want everyone to poke their hands in operation objects.
         internal abstract Func<Type, long, string> GetObjectNameCache(SqlDatabaseOperation operation, long modelId);
 
-        public abstract GenericAnalysis GetSingleAnalysis(SqlDatabaseOperation operation, ModelViewId ids, Model model, ObjectCounts objectCounts, bool boundToModel, IDictionary<string, string> parameters, EventLog eventLog = null);
         protected abstract bool CoreTypeSupportsResultCaching();
 
         /// Creates a list of filter rules for use in selection in this model

@@ -606,7 +606,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
                         if (clientSideOperationType == ClientSideOperationType.WebServiceCall)
                         {
-                            throw ClientSideExecution.MakeWebServiceCall(operationId, dict);
+                            throw ClientSideExecution.MakeWebSericeCall(operationId, dict);
                         }
 
                         // For imports, the server's SapWhereClauseSelect array is passed on as the
@@ -621,7 +621,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 // Reached only on success, because every failure path above throws.
                 result = JObject.Parse(response.Content.ReadAsStringAsync().Result);
                 return new Script.ScriptResult(this, result);
-            }, id);
+            }, $"{nameof(RunScriptSimple)} {id}");
         }
 
         /// <summary>
@@ -895,7 +895,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 if (user.IdAsInteger == 0)
                 {
                     var result = Post("api/users", json).Content.ReadAsStringAsync().Result;
-                    user.IdAsInteger = int.Parse(result);
+                    user.Id = int.Parse(result);
                 }
                 else
                 {

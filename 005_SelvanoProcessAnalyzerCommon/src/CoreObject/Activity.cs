@@ -274,6 +274,12 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
 			return activity;
 		}
 
+		/// <summary>
+		/// From an event type of the REST service's expression result (WebApiCore.GetActivities): id and name.
+		/// </summary>
+		public static Activity CreateFromJson(Newtonsoft.Json.Linq.JToken json, long modelId)
+			=> new Activity(null, modelId, (long)json["id"], (string)json["name"]);
+
 		public static Activity CreateFromServiceObject(ICoreInterface core, Service.Client.ServiceReference.Activity activity)
 		{
 			var result = new Activity(core, activity.ModelId, activity.Id, activity.Name, activity.EventCost, activity.CaseCost, activity.UniqueEventCost, activity.UniqueCaseCost, activity.Count, activity.UniqueCount, activity.RelativeStart,activity.StdDeviationRelativeStart)

@@ -118,6 +118,21 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             return null;
         }
 
+        /// <summary>
+        /// From an attribute of the REST service's expression result (WebApiCore.GetAttributeTypes): id, type ("event" or "case"), name,
+        /// valueOrigin and calculationExpression.
+        /// </summary>
+        public static AttributeType CreateFromJson(Newtonsoft.Json.Linq.JToken json, long modelId)
+        {
+            var id = (long?)json["id"];
+            var name = (string)json["name"];
+            var calculationExpression = (string)json["calculationExpression"];
+            Enum.TryParse((string)json["valueOrigin"], true, out AttributeValueOrigin valueOrigin);
+            return string.Equals((string)json["type"], "case", StringComparison.OrdinalIgnoreCase)
+                ? new CaseAttributeType(null, modelId, id, name, null, calculationExpression, valueOrigin)
+                : new EventAttributeType(null, modelId, id, name, null, calculationExpression, valueOrigin);
+        }
+
         public static AttributeType CreateFromServiceObject(Core.ICoreInterface core, Service.Client.ServiceReference.AttributeType other)
         {
             // Anything that is not a case attribute, including the base type itself, becomes an

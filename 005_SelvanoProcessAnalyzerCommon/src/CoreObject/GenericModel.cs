@@ -39,6 +39,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         [DataMember] public long NModels { get; set; }
         [DataMember] public long NViews { get; set; }
         [DataMember] public long NAnalyses { get; set; }
+        [DataMember] public long NReports { get; set; }
         [DataMember] public long? NEvents { get; set; }
         [DataMember] public long? NCases { get; set; }
         [DataMember] public long? NEventTypes { get; set; }
@@ -73,7 +74,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             CreatedDate = other.CreatedDate; CreatedByUserId = other.CreatedByUserId;
             LastModifiedDate = other.LastModifiedDate; LastModifiedByUserId = other.LastModifiedByUserId;
             DeletedDate = other.DeletedDate; DeletedByUserId = other.DeletedByUserId;
-            NModels = other.NModels; NViews = other.NViews; NAnalyses = other.NAnalyses; NEvents = other.NEvents; NCases = other.NCases;
+            NModels = other.NModels; NViews = other.NViews; NAnalyses = other.NAnalyses; NReports = other.NReports; NEvents = other.NEvents; NCases = other.NCases;
             NEventTypes = other.NEventTypes; NEventAttributes = other.NEventAttributes; NCaseAttributes = other.NCaseAttributes;
         }
     }

@@ -131,6 +131,8 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             public CacheUsageConfiguration CacheUsage { get; set; }
             public PermissionsConfiguration Permissions { get; set; }
             public List<string> MasterDataObjectTypes { get; set; }
+            /// <summary>Whether the service loads the model's event log when it starts (InMemoryCore.LoadModelsOnStartup).</summary>
+            public bool LoadOnStartup { get; set; }
 
             /// <summary>
             /// Null for a null or blank text; invalid JSON throws.
@@ -203,6 +205,18 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         public bool UsesPaDatabaseAsDataSource => !IsDataSourceDefined && !IsOcelModel;
 
         public bool HasInModelPermissions => !string.IsNullOrEmpty(Configuration?.Permissions?.Case);
+
+        /// <summary>
+        /// Key suffix of the current user's permission-filtered event log: EventLogKey evaluated
+        /// after Initialization, as ApplyModelPermissionsToEventLog sets it. Null without in-model
+        /// permissions and while models load at startup, where there is no user.
+        /// </summary>
+        public string GetEventLogKeySuffix(InMemoryCore core, bool startupModelLoading = false)
+        {
+            if (!HasInModelPermissions || startupModelLoading) return null;
+            var context = global::Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext.CreatePermissionCalculationContext(core, Configuration.Permissions.Initialization);
+            return Convert.ToString(context.EvaluateExpression(Configuration.Permissions.EventLogKey), CultureInfo.InvariantCulture);
+        }
         public bool HasCalculatedCaseAttributes => Configuration?.CaseAttributes?.Any() == true;
         public bool HasCalculatedAttributes => HasCalculatedCaseAttributes || Configuration?.EventAttributes?.Any() == true;
 
@@ -375,7 +389,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             var tableId = tableName == null ? null : core.DataTableManager.GetTableIdByName(ProjectId, tableName);
             if (tableId == null) return Enumerable.Empty<string>();
             var connection = core.DataTableManager.GetDataTableById(tableId.Value, loadIfNotLoaded: true, checkPermissions: false)?.GetSqlDataSourceConnection(core);
-            return connection?.GetTableNamesMatchingPatterns(new[] { $"{core.GetTypedDatabaseObjectNamePrefix("cache")}_{Id}_%" }) ?? Enumerable.Empty<string>();
+            return connection?.GetTableNamesMatchingPatterns(new[] { core.ModelFilterCache.GetCacheTableNamePrefix(Id) + "%" }) ?? Enumerable.Empty<string>();
         }
 
         /// <summary>

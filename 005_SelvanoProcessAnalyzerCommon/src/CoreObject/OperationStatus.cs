@@ -173,6 +173,34 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         }
 
         /// <summary>
+        /// From a row of the operation log analysis as <see cref="WriteRow"/> writes it: with end time and duration, or in the
+        /// open-only layout (16 values) with the seconds since start instead.
+        /// </summary>
+        public OperationStatus(object[] row)
+        {
+            var openOnly = row.Length == 16;
+            var o = openOnly ? 0 : 1;
+            DateTime DateOrNull(object value) => value == null ? Constants.NULL_DATE_TIME : Convert.ToDateTime(value, System.Globalization.CultureInfo.InvariantCulture);
+            Id = Convert.ToInt64(row[0]);
+            Name = row[1]?.ToString();
+            SessionId = Guid.Parse(row[2].ToString());
+            UserId = Convert.ToInt32(row[3]);
+            UserName = row[4]?.ToString();
+            ViewId = Convert.ToInt64(row[5]);
+            ModelId = Convert.ToInt64(row[6]);
+            ModelName = row[7]?.ToString();
+            StartTime = DateOrNull(row[8]);
+            EndTime = openOnly ? Constants.NULL_DATE_TIME : DateOrNull(row[9]);
+            LastPollingTime = DateOrNull(row[10 + o]);
+            if (Convert.ToInt32(row[11 + o]) == 1)
+                Flags |= FlagsType.Canceled;
+            Value = Convert.ToInt64(row[12 + o]);
+            MaximumValue = Convert.ToInt64(row[13 + o]);
+            Message = row[14 + o]?.ToString();
+            AdditionalData = row[15 + o]?.ToString();
+        }
+
+        /// <summary>
         /// An operation as the metadata database's operations table holds it, with the request it
         /// belongs to and its parameters.
         /// </summary>

@@ -82,7 +82,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             project.DeletedByUserId = reader.GetNullableInt32();
             project.Flags = reader.GetInt32Def(0);
             project.NViews = reader.GetInt64Def(0);
-            reader.GetInt64Def(0); // reports
+            project.NReports = reader.GetInt64Def(0); // reports
             project.NAnalyses = reader.GetInt64Def(0);
             project.NEvents = reader.GetNullableInt64();
             project.NCases = reader.GetNullableInt64();

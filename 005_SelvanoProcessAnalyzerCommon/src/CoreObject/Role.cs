@@ -2,6 +2,7 @@ using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Newtonsoft.Json.Linq;
 
 namespace Selvano.ProcessAnalyzer.Common.CoreObject
 {
@@ -50,6 +51,14 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         public long? MaxNModelCaseAttributes { get; private set; }
         [DataMember()]
         public HashSet<int> Permissions { get; private set; }
+
+        /// <summary>
+        /// From a role of the REST service (api/users/roles): id, name, isGlobal, isProject.
+        /// </summary>
+        public static Role CreateFromJson(JToken json)
+            => new Role((long)(json["id"] ?? json["Id"]), (string)(json["name"] ?? json["Name"]),
+                (((bool?)(json["isGlobal"] ?? json["IsGlobal"]) ?? false) ? (int)FlagsType.GlobalRole : 0)
+                | (((bool?)(json["isProject"] ?? json["IsProject"]) ?? false) ? (int)FlagsType.ModelRole : 0));
 
         public Role(long id, string name, int flags = (int)Role.FlagsType.Default, long? maxNModels = null, long? maxNModelEvents = null, long? maxNModelEventAttributes = null, long? maxNModelCaseAttributes = null)
         {

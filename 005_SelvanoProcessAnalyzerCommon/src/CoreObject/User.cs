@@ -227,6 +227,15 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         }
 
         /// <summary>
+        /// The user as the REST service takes it (api/users): the fields that CreateFromJson reads.
+        /// </summary>
+        public JObject ToJson() => new JObject
+        {
+            ["id"] = Id, ["loginName"] = Name, ["fullName"] = FullName, ["email"] = EMail, ["description"] = Description,
+            ["isGroup"] = IsGroup, ["isActive"] = IsActive, ["defaultDashboard"] = DefaultDashboard
+        };
+
+        /// <summary>
         /// From a user of the REST service: id, loginName, fullName, email, description, isGroup, isActive.
         /// </summary>
         public static User CreateFromJson(JToken json)

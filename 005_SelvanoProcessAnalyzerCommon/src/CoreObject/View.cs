@@ -154,6 +154,16 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
             return view;
         }
 
+        /// <summary>
+        /// A copy of the view (same id) with copies of its rules.
+        /// </summary>
+        public View MakeCopy(ICoreInterface core)
+        {
+            var copy = MakeCopy();
+            copy.Rules = Rules.Select(item => item.MakeCopy(core)).ToList();
+            return copy;
+        }
+
         private View MakeCopy()
         {
             var copy = new View(Id, ModelId, Name);

@@ -67,6 +67,56 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     public DistributedSqlConnection GetSqlDataSourceConnection(InMemoryCore core) => GetSqlDataSourceConnection(core, Configuration, ProjectId);
 
     /// <summary>
+    /// The roles of the columns named as the roles (CaseId, EventType, TimeStamp) in this table.
+    /// </summary>
+    public Dictionary<ColumnRole, string> ColumnRoleMappings
+      => new[] { ColumnRole.CaseId, ColumnRole.EventType, ColumnRole.TimeStamp }
+        .Where(role => ColumnTypes?.Any(column => column.Key.Equals(role.ToString(), StringComparison.OrdinalIgnoreCase)) == true)
+        .ToDictionary(role => role, role => ColumnTypes.First(column => column.Key.Equals(role.ToString(), StringComparison.OrdinalIgnoreCase)).Key);
+
+    /// <summary>
+    /// A table of this data table's data source: the data table's own table, or the one named.
+    /// </summary>
+    public DataSourceTableReference GetDataSourceTableReference(InMemoryCore core, string tableNamePrefix, string tableName = null)
+      => new DataSourceTableReference { TableId = Id, TableName = tableName ?? tableNamePrefix + Id };
+
+    public DataSourceObjectTypeType GetDataSourceObjectType(InMemoryCore core)
+    {
+      var connection = GetSqlDataSourceConnection(core);
+      return connection.GetDataSourceObjectType(GetDataSourceTableReference(core, connection.GetDatabaseTableNamePrefix()));
+    }
+
+    /// <summary>
+    /// The rows of the data table: a data frame querying its table, or the rows read.
+    /// </summary>
+    public object GetDataTableContents(InMemoryCore core, bool asSqlDataFrame)
+    {
+      var connection = GetSqlDataSourceConnection(core);
+      var dataFrame = new Selvano.Utils.Calc.Sql.SqlDataFrame(connection, GetDataSourceTableReference(core, connection.GetDatabaseTableNamePrefix()), ColumnTypes) { ColumnRoleMappings = ColumnRoleMappings };
+      return asSqlDataFrame ? dataFrame : connection.Process(dataFrame, null);
+    }
+
+    /// <summary>
+    /// The columns a filter cache table made of this data table has: the data table's columns.
+    /// </summary>
+    public ICollection<KeyValuePair<string, ColumnDataTypeConfiguration>> GetCacheColumnTypes(InMemoryCore core) => ColumnTypes;
+
+    /// <summary>
+    /// A filter cache table made of this data table, in the data table's data source, read with the
+    /// given column roles and types.
+    /// </summary>
+    public Selvano.Utils.Calc.Sql.SqlDataFrame GetCacheTableSqlDataFrame(InMemoryCore core, IDictionary<ColumnRole, string> columnRoleMappings, string cacheTableName, bool isOcelModel,
+      ICollection<KeyValuePair<string, ColumnDataTypeConfiguration>> columnTypes, bool forceCacheTableGeneration)
+    {
+      var connection = GetSqlDataSourceConnection(core);
+      return new Selvano.Utils.Calc.Sql.SqlDataFrame(connection, GetDataSourceTableReference(core, connection.GetDatabaseTableNamePrefix(), cacheTableName), columnTypes)
+      {
+        ColumnRoleMappings = isOcelModel || columnRoleMappings == null ? null : new Dictionary<ColumnRole, string>(columnRoleMappings),
+        ForceCacheTableGeneration = forceCacheTableGeneration
+      };
+    }
+
+    /// <summary>
     /// The connection to where data tables of the configured data source keep their data: the
     /// Snowflake or SQL Server data source, otherwise the tables of this server.
     /// </summary>

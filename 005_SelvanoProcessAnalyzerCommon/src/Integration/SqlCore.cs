@@ -238,7 +238,7 @@ ORDER BY
           var dataReader = rows.GetDataTableReader();
           // KeepNulls writes source nulls as NULL instead of letting destination column defaults
           // replace them.
-          using(var bulkCopy = new SqlBulkCopy(operation.Connection, SqlBulkCopyOptions.KeepNulls, operation.Transaction)
+          using(var bulkCopy = new SqlBulkCopy((SqlConnection)operation.Connection, SqlBulkCopyOptions.KeepNulls, (SqlTransaction)operation.Transaction)
           {
             BulkCopyTimeout = _bulkCopyTimeout,
             BatchSize = _bulkCopyBatchSize

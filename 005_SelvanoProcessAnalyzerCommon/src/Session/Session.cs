@@ -31,6 +31,12 @@ namespace Selvano.ProcessAnalyzer.Common.Session
 
         public bool IsBuiltInSession { get; private set; } = false;
 
+        /// <summary>
+        /// Strongly typed fault exceptions break REST connections, so only the sessions that are not of a REST client (the built-in ones,
+        /// used in process) get them.
+        /// </summary>
+        public bool AllowStronglyTypedFaultExceptions => IsBuiltInSession;
+
         private class RequestResultCache
         {
             private readonly Cache _cache = new Cache();

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Service.Controllers;
+using Selvano.ProcessAnalyzer.Common.Core;
 
 namespace Selvano.ProcessAnalyzer.Service.Auth;
 

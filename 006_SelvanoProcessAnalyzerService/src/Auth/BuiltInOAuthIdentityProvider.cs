@@ -11,6 +11,7 @@ using Microsoft.IdentityModel.Tokens;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Common.Sql.DataServices;
 using Selvano.Utils;
+using Selvano.ProcessAnalyzer.Common.Core;
 
 namespace Selvano.ProcessAnalyzer.Service.Auth;
 

@@ -107,7 +107,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             Utils.ProcessCoreInterfaceCall(_ =>
             {
                 Utils.Core.UpdateFilter(filterId, filter);
-            }, Request, parameters: filterId.CopyTo("id", Functions.GetSafeParameters(new Dictionary<string, string>())), ids: new ModelViewId(null, null, filterId), "FiltersController.Put");
+            }, Request, parameters: filterId.CopyTo("id", Functions.GetSafeParameters(new Dictionary<string, string>())), ids: ModelViewId.CreateForFilter(filterId), "FiltersController.Put");
 
             // Put and Delete answer 204 with no body on success.
             return StatusCode(204);
@@ -123,7 +123,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
         {
             // The new id comes back from CopyView and is returned as the response body; the audit
             // ids name the source filter.
-            var filterIdNew = Utils.ProcessCoreInterfaceCall(p => Utils.Core.CopyView(filterId), Request, parameters: filterId.CopyTo("id", Functions.GetSafeParameters(new Dictionary<string, string>())), ids: new ModelViewId(null, null, filterId), "FiltersController.Copy");
+            var filterIdNew = Utils.ProcessCoreInterfaceCall(p => Utils.Core.CopyView(filterId), Request, parameters: filterId.CopyTo("id", Functions.GetSafeParameters(new Dictionary<string, string>())), ids: ModelViewId.CreateForFilter(filterId), "FiltersController.Copy");
 
             return Ok(filterIdNew);
         }
@@ -160,7 +160,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                 // Deletes through the batch call with a one-element array; the null second
                 // argument is passed as it stands.
                 Utils.Core.DeleteViews(new[] { filterId }, null);
-            }, Request, parameters: new Dictionary<string, string> { { "id", filterId.ToString() } }, ids: new ModelViewId(null, null, filterId), "FiltersController.Delete");
+            }, Request, parameters: new Dictionary<string, string> { { "id", filterId.ToString() } }, ids: ModelViewId.CreateForFilter(filterId), "FiltersController.Delete");
 
             return StatusCode(204);
         }

@@ -24,9 +24,8 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             return Utils.ProcessCoreInterfaceCall(
                 _ =>
                 {
-                    // The write also updates the assembly parameters path, as the write option
-                    // requests.
-                    SystemSettingsService.Set(Utils.Core, settings, writeOptions: SystemSettingsWriteOptions.UpdateAssemblyParametersPath);
+                    // The write through the API keeps the API's restrictions and allows no secrets.
+                    SystemSettingsService.Set(Utils.Core, settings);
                     return Ok();
                 },
                 Request,

@@ -327,9 +327,9 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                 Description = user.Description,
                 DefaultDashboard = user.DefaultDashboard,
                 CreatedBy = user.CreatedByUserId,
-                CreatedDate = user.CreatedDate,
+                CreatedDate = user.CreatedDate.GetValueOrDefault(),
                 LastModifiedBy = user.LastModifiedByUserId,
-                LastModifiedDate = user.LastModifiedDate
+                LastModifiedDate = user.LastModifiedDate.GetValueOrDefault()
             };
         }
 

@@ -38,6 +38,7 @@ using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Service.Properties;
+using ServiceActivationType = Selvano.Utils.ActivationType;
 
 namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
@@ -75,7 +76,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
 
             var remoteHost = Selvano.ProcessAnalyzer.Common.Utils.GetClientIpAddress(Request, Properties.Settings.Default.UseXForwardedForAsClientIp);
             
-            Utils.Core.SessionManager.LogOff(currentSessionId, remoteHost, methodCaller: "SignOut");
+            Utils.Core.SessionManager.LogOff(currentSessionId, remoteHost, caller: "SignOut");
             return StatusCode((int)HttpStatusCode.NoContent);
         }
 

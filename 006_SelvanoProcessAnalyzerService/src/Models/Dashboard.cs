@@ -31,6 +31,14 @@ namespace Selvano.ProcessAnalyzer.Service.Models
             }
         }
 
+        private IList<DbDashboard> _dbUiElements;
+
+        /// <summary>
+        /// The elements of the dashboard to store: made from the views once, so that saving them gives them their ids.
+        /// </summary>
+        [JsonIgnore]
+        public IList<DbDashboard> DbUiElements => _dbUiElements ??= Views.Select(view => view.ToDbElement()).ToList();
+
         public Dashboard(IReadOnlyCollection<DbDashboard> dbElements)
         {
             // Views is materialized once. With null input Views is empty and DbUiElement stays

@@ -44,10 +44,10 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             var dashboard = new Dashboard(elements);
             // The element itself may be readable while a related element of the dashboard is not,
             // so the assembled dashboard is checked again.
-            if (!dashboard.IsAccessible(User, PermissionType.Read))
+            if (!dashboard.IsAccessible(User, new[] { PermissionType.Read }))
                 return Unauthorized();
 
-            dashboard.AddPermissionsAndProjectPath(User, includeProjectPath);
+            dashboard.AddPermissionsAndProjectPath(db, User, Utils.GetReadableProjectIds(db), includeProjectPath);
             return Ok(dashboard);
         }
 
@@ -84,9 +84,9 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                     // Several matching elements can resolve to the same dashboard, so the Contains
                     // check keeps only the first copy. This relies on the equality Dashboard
                     // defines.
-                    if (dashboard.IsAccessible(User, PermissionType.Read) && !dashboards.Contains(dashboard))
+                    if (dashboard.IsAccessible(User, new[] { PermissionType.Read }) && !dashboards.Contains(dashboard))
                     {
-                        dashboard.AddPermissionsAndProjectPath(User, includeProjectPath);
+                        dashboard.AddPermissionsAndProjectPath(db, User, Utils.GetReadableProjectIds(db), includeProjectPath);
                         dashboards.Add(dashboard);
                     }
                 });

@@ -15,8 +15,6 @@ using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
-    using Selvano.Utils.Calc;
-    using Common;
     using System.Globalization;
     using System.Security.Principal;
 

@@ -251,6 +251,16 @@ select {selectColumns} from @{stagingTableName} (file_format=>'qprpa_file_format
             /// </summary>
             Put = 2,
         }
+
+        /// <summary>
+        /// Reads the OAuth token that Snowflake gives a service running in a Snowpark container.
+        /// </summary>
+        public static class OauthTokenReader
+        {
+            public const string TokenFilePath = "/snowflake/session/token";
+
+            public static string Read() => File.ReadAllText(TokenFilePath).Trim();
+        }
         #endregion
     }
 

@@ -54,7 +54,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
       {
         var parameters = GetAnalysisParameters(origParameters, out var analysisType, out var boundToModel, out var ids);
         if (eventLog != null)
-          ids = new ModelViewId(eventLog.ModelViewId);
+          ids = eventLog.ModelViewId;
 
         var analysisName = $"{nameof(GetAnalysis)}: {analysisType}";
 
@@ -130,8 +130,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
     private string GeneratePrettySelection(PaContext dbContext, ModelViewId ids, IDictionary<string, string> parameters)
     {
-      var selection = GetObjectSelection(ids, parameters, ids => _inMemoryCore.GetDefaultProcessStarterActivityId(dbContext, ids));
-      return selection.ToPrettyDictionary(ids is { ModelId: not null } && !selection.IsEmpty() ? _inMemoryCore.GetObjectNameCache(dbContext, ids.ModelId.Value) : null).ToStringWithEncodedContent();
+      using var operation = SqlDatabaseOperation.GetSafeOperation(_inMemoryCore.ConnectionString, _inMemoryCore.SessionManager);
+      var selection = GetObjectSelection(ids, parameters, ids => _inMemoryCore.GetDefaultProcessStarterActivityId(operation, ids));
+      return selection.ToPrettyDictionary(Translator.GetTranslator(parameters), ids is { ModelId: not null } && !selection.IsEmpty() ? _inMemoryCore.GetObjectNameCache(operation, ids.ModelId.Value) : null).ToStringWithEncodedContent();
     }
 
     public ObjectSelection GetObjectSelection(ModelViewId ids, IDictionary<string, string> parameters, Func<ModelViewId, long> getDefaultProcessStarterActivityIdFunc)
@@ -379,7 +380,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
     private void OnAnalysisUpdateParameters(ModelViewId ids, IDictionary<string, string> parameters)
     {
       ids?.AddIdsToParameterContainer(parameters);
-      parameters["DatabaseId"] = _inMemoryCore.DatabaseId;
+      parameters["DatabaseId"] = _inMemoryCore.DatabaseId.ToString();
     }
 
     private GenericAnalysis GetScriptLogReportAnalysis(PaContext dbContext, IDictionary<string, string> parameters = null)
@@ -589,7 +590,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         objectCounts = eventLog?.ObjectCounts ?? new ObjectCounts(objectCounts);
         return GetAnalysisWrapper("KPI analysis", eventLog1 =>
           {
-            var analysisData = new Common.Analysis.AnalysisRowData(_inMemoryCore, AnalysisType.KPI, objectCounts, settings)
+            var analysisData = new Common.Analysis.AnalysisRowData(_inMemoryCore, settings.Translator, AnalysisType.KPI, objectCounts, settings.ToDictionary())
             {
               Contents = WrapKpiExceptions(() => PerformQuery(ids, settings, config, configurationJson, eventLogRequired, minimumPreProcessTypes, eventLog1)?.Collect()),
               Parameters =
@@ -681,7 +682,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         {
           if (el == null)
             throw UnsupportedOperation.Make("Unable to perform runtime comparison on generic context");
-          el = el.GetEventLogsForComparison(_inMemoryCore, settings, out var comparisonEventLog, false, minimumPreProcessTypes, false);
+          el = el.GetEventLogsForComparison(_inMemoryCore, null, settings, out var comparisonEventLog, false, minimumPreProcessTypes, false);
           return comparisonEventLog;
         });
         if (parentCalculationContext != null)
@@ -771,7 +772,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         {
           if (!includeCollect)
             throw UnsupportedOperation.Make("Mixed sub-query result types are not supported when IncludeCollect is false");
-          resultDataFrameItems = resultDataFrameItems.Select(resultDf => resultDf.Collect()).ToList();
+          resultDataFrameItems = resultDataFrameItems.Select(resultDf => resultDf.Collect()).ToList<IDataFrame>();
           sqlDataFrameUsed = false;
         }
         IDataFrame result;
@@ -784,7 +785,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
           }
           else
           {
-            var newResultDataFrame = ((SqlDataFrame)resultDataFrameItems[0]).AddUnionAll(lastCalculationContext, resultDataFrameItems.Cast<SqlDataFrame>().ToList(), !expressionsHaveSameColumns);
+            var newResultDataFrame = ((SqlDataFrame)resultDataFrameItems[0]).AddUnionAll(resultDataFrameItems.Cast<SqlDataFrame>().ToList());
             
             result = newResultDataFrame;
           }
@@ -808,7 +809,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
               firstColumnRows.Add(new object[] { $"({rdf.Rows[0][0]}).WithExpressionColumn(\"_QueryId\", #sql{{0}}).Append([\r\n  {string.Join(",", rdf.Rows.Skip(1).Select((object[] row, int rowIndex) => $"{{{row[0]}}}.WithExpressionColumn(\"_QueryId\", #sql{{{rowIndex + 1}}})"))}\r\n  ],\r\n  true\r\n)" });
               rdf.Rows = firstColumnRows;
             }
-            rdf.ColumnLabels = rdf.ColumnLabels.Take(1).ToArray();
+            rdf.Columns = new SimpleDataTable.ColumnCollection(rdf.Columns.Take(1));
           }
         }
 
@@ -975,7 +976,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
     {
       const EventLog.PreProcessTypes minimumPreProcessTypes = EventLog.PreProcessTypes.CaseEvents | EventLog.PreProcessTypes.Variations | EventLog.PreProcessTypes.FlowsAndEventTypes;
 
-      var analysis = GetAnalysisWrapper("Path analysis", el => PathAnalysis.GetAnalysis(_inMemoryCore, el, parameters), dbContext, ids, objectCounts, parameters, minimumPreProcessTypes, eventLog: eventLog);
+      var analysis = GetAnalysisWrapper("Path analysis", el => global::Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis.PathAnalysis.GetAnalysis(_inMemoryCore, el, parameters), dbContext, ids, objectCounts, parameters, minimumPreProcessTypes, eventLog: eventLog);
 
       return analysis;
     }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
@@ -108,6 +109,63 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             dataSource.Import(tableRef, dataFrame, new List<KeyValuePair<string, ColumnDataTypeConfiguration>>(), false, parameters);
             DropCachedDataTableMetadata(dataTable.Id, true);
             return dataTable;
+        }
+
+        /// <summary>
+        /// Writes the rows of the data flow into a new data table of the flow's project (else the
+        /// project of the context's model or the ProjectId parameter) in the default data source;
+        /// the optional expression gives the parameters of the import.
+        /// </summary>
+        public DataTable Persist(Calc.Context.BaseContext context, string dataTableName, DataFlow dataFlow, Selvano.Utils.Calc.Domain.LogicalExpression parametersExpression)
+        {
+            var parameters = parametersExpression == null ? new Dictionary<string, string>() : Selvano.Utils.Calc.Functions.ConvertToDictionary(context.EvaluateChildExpression(parametersExpression));
+            var projectId = dataFlow.ProjectId ?? context.EventLog?.ModelInformation?.ProjectId ?? Selvano.Utils.Functions.GetParameterValue(parameters, "ProjectId", 0L);
+            if (projectId == 0)
+                throw UnsupportedOperation.Make($"No project to persist data table '{dataTableName}' in.");
+            return PersistToDataTable(dataTableName, dataFlow.Collect(), parameters, projectId, DataTable.GetSqlDataSourceConnection(_inMemoryCore, null, projectId));
+        }
+
+        /// <summary>
+        /// The data table analysis: the rows of the data table the parameters name (DataTableId,
+        /// or DataTableName in ProjectId).
+        /// </summary>
+        public GenericAnalysis GetDataTableAnalysis(PaContext dbContext, IDictionary<string, string> parameters)
+        {
+            var settings = new DataTableAnalysisSettings(parameters, _inMemoryCore, false);
+            return new DataTableAnalysis(_inMemoryCore, settings) { Contents = ReadDataFrame(settings, false, out _, null, null, null, null, false) };
+        }
+
+        /// <summary>
+        /// Hands the rows of the data table to the action; false when the parameters name none.
+        /// </summary>
+        public bool GetDataTableAnalysisWithReaderAction(IDictionary<string, string> parameters, Action<SimpleDataTable> resultHandlingAction)
+        {
+            var settings = new DataTableAnalysisSettings(parameters, _inMemoryCore, false);
+            if (settings.TableId == null)
+                return false;
+            resultHandlingAction(ReadDataFrame(settings, false, out _, null, null, null, null, false));
+            return true;
+        }
+
+        /// <summary>
+        /// The rows of the data table of the settings as read from its data source, at most
+        /// RealMaximumCount of them when that is positive, with the loader's row functions applied
+        /// (see SimpleDataTable.ApplyRowFunctions); metadata is the table's configuration.
+        /// </summary>
+        public SimpleDataTable ReadDataFrame(DataTableAnalysisSettings settings, bool useExpressionBuilder, out string metadata,
+            ICollection<KeyValuePair<string, ColumnDataTypeConfiguration>> columnTypes, Func<SimpleDataTable.ColumnCollection, int> getColumns,
+            Func<object[], bool> filterRow, Func<object[], long, IDictionary<string, string>, object[]> manipulateRow, bool fromStartupModelLoading)
+        {
+            var dataTable = settings.TableId == null ? null : GetDataTableById(settings.TableId.Value, loadIfNotLoaded: true, checkPermissions: !fromStartupModelLoading);
+            if (dataTable == null)
+                throw UnsupportedOperation.Make("Unable to find data table with given parameters", "Unsupported operation.");
+            metadata = dataTable.ConfigurationJson;
+            var contents = (SimpleDataTable)dataTable.GetDataTableContents(_inMemoryCore, false);
+            if (settings.RealMaximumCount > 0 && contents.Rows.Count > settings.RealMaximumCount)
+                contents.Rows = contents.Rows.Take(settings.RealMaximumCount).ToList();
+            contents.ApplyRowFunctions(filterRow, getColumns, manipulateRow);
+            contents.Name = dataTable.Name;
+            return contents;
         }
 
         /// <summary>

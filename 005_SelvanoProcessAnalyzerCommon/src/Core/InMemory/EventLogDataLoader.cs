@@ -372,8 +372,8 @@ public class EventLogDataLoader
 
         // These two labels are inserted after GetAttributesFromColumns has run, so they describe
         // the generated index and case hash cells and never become extra attributes.
-        events.Columns.Insert(0, new SimpleDataTable.Column("_EventIndex", 0, ColumnSortMode.None, false, false, false, maxLength: 3));
-        events.Columns.Insert(1, new SimpleDataTable.Column("_CaseNameHash", 1, ColumnSortMode.None, false, false, false, maxLength: 3));
+        events.Columns.Insert(0, new SimpleDataTable.Column("_EventIndex"));
+        events.Columns.Insert(1, new SimpleDataTable.Column("_CaseNameHash"));
 
         if (skippedRowsCaseName > 0 || skippedRowsTimeNull > 0 || skippedRowsTimeInvalid > 0 || skippedRowsEventTypeNull > 0)
         {
@@ -410,7 +410,7 @@ public class EventLogDataLoader
 
                     try
                     {
-                        loadedValue = context.EvaluateExpression(configuration.Expression, () => "data source expression");
+                        loadedValue = context.EvaluateExpression(configuration.Expression);
                     }
                     catch (CalculationException exception)
                     {
@@ -647,7 +647,7 @@ public class EventLogDataLoader
         var context = (ModelCalculationContext?)BaseContext.Create(typeof(ModelCalculationContext), _inMemoryCore, _modelInformation);
 
         // For events, the case names already collected restrict the query to known cases.
-        ExpressionBuilder expressionBuilder = new ExpressionBuilder(context, eventLogSampleSize, dataType == ModelDataTableType.Cases ? AggregationLevel.Case : AggregationLevel.Event, caseNameToIdMap?.Keys);
+        ExpressionBuilder expressionBuilder = new ExpressionBuilder(context, eventLogSampleSize, dataType == ModelDataTableType.Cases ? AggregationLevel.Cases : AggregationLevel.Events, caseNameToIdMap?.Keys);
 
         string evenCaseDataExpression = expressionBuilder.ToExpressionString(true, true);
 
@@ -786,10 +786,10 @@ public class EventLogDataLoader
             switch (attributeType)
             {
                 case ExtraAttributeType.EventExtraAttribute:
-                    attributeColumnInfo = new EventAttributeType(_modelInformation.ModelId.Value, attributeId: null, name, attributeOrder++, displayName: null, AttributeValueOrigin.SourceExpression, attributeColumn.DataTypeConfiguration?.TypeInPa);
+                    attributeColumnInfo = new EventAttributeType(_inMemoryCore.ObjectCache, _modelInformation.ModelId.Value, null, name, attributeOrder++, null, AttributeValueOrigin.SourceExpression);
                     break;
                 case ExtraAttributeType.CaseExtraAttribute:
-                    attributeColumnInfo = new CaseAttributeType(_modelInformation.ModelId.Value, attributeId: null, name, attributeOrder++, displayName: null, AttributeValueOrigin.SourceExpression, attributeColumn.DataTypeConfiguration?.TypeInPa);
+                    attributeColumnInfo = new CaseAttributeType(_inMemoryCore.ObjectCache, _modelInformation.ModelId.Value, null, name, attributeOrder++, null, AttributeValueOrigin.SourceExpression);
                     break;
                 default:
                     continue;

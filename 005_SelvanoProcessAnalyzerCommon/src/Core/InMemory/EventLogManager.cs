@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Npgsql;
+using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
@@ -8,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
@@ -209,7 +211,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			if (applyObjectSelection && (parameters != null))
 			{
 				var before = GC.GetTotalMemory(false);
-				returnValue = returnValue.ApplyObjectSelection(_inMemoryCore, parameters, false, null, false, minimumPreProcessTypes);
+				returnValue = returnValue.ApplyObjectSelection(_inMemoryCore, null, parameters, false, null, false, minimumPreProcessTypes);
 				var after = GC.GetTotalMemory(false);
 				ProgressHelper.AddMessage($"In-memory: Memory usage after applying runtime filter: {after} bytes. Delta: {after - before} bytes.");
 			}
@@ -218,7 +220,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			{
 				// don't check if obsolete as we want to run the preprocessing for the case where a missing case url column has been fixed
 				// in the data to be able to properly regenerate cases
-				_ = returnValue.PreProcess(minimumPreProcessTypes, false);
+				returnValue.PreProcess(minimumPreProcessTypes, false);
 			}
 
 			objectCounts.OverrideWithValuesFrom(returnValue.ObjectCounts);
@@ -244,7 +246,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 						var eventLog = GetModelEventLogForUser(objectCounts, modelId, startupModelLoading, cacheGet, eventLogKeySuffix, modelInformation, eventLogParameters, ref usedMem);
 						if (eventLog == null) return null;
 
-						var viewInformation = _inMemoryCore.GetView(viewId!.Value, !startupModelLoading);
+						var viewInformation = SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_inMemoryCore.ConnectionString, _inMemoryCore.SessionManager),
+							operation => _inMemoryCore.GetView(viewId!.Value, operation.Connection, operation.Transaction, new Dictionary<string, string> { { "IncludeFilterRules", true.ToString(CultureInfo.InvariantCulture) } }, !startupModelLoading), "GetView");
 
 						return viewInformation?.ProcessFilterRulesForFilter(_inMemoryCore, eventLog);
 					}, modelInformation, false);
@@ -328,7 +331,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 			// with different suffixes get separate permissioned event logs.
 			var permissionedModelEventLog = _inMemoryCore.CoreCache.CacheGet(CacheTypes.Filters, GetModelEventLogCacheKey(modelId, eventLogKeySuffix), () =>
 			{
-				var eventLog = modelEventLog.ApplyModelPermissionsToEventLog();
+				var eventLog = modelEventLog.ApplyModelPermissionsToEventLog(null);
 
 				eventLog.SetAccessed();
 				eventLog.IsModelEventLogForUser = true;

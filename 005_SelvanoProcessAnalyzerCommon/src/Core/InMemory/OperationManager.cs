@@ -297,7 +297,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
                         // Cancel all script logs that are not yet cancelled
                         dbContext.ScriptLogs
-                            .Where(log => log.OperationId.HasValue && operationIdsToCancel.Contains(log.OperationId.Value) && log.Type == ScriptLog.TypeType.Script)
+                            .Where(log => log.OperationId.HasValue && operationIdsToCancel.Contains(log.OperationId.Value) && log.Type == (int)ScriptLog.TypeType.Script)
                             .ExecuteUpdate(update => update
                             .SetProperty(log => log.Flags, log => (log.Flags ?? 0) | (int)LogEntry.FlagsType.Canceled));
 
@@ -349,7 +349,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
         internal void AddOperation(string sessionId, long operationId, string queryIdentifier)
         {
-            OperationRegistry.AddOperation(sessionId, operationId, queryIdentifier);
+            OperationRegistry.AddOperation(sessionId, operationId, new Dictionary<string, string> { { "QueryIdentifier", queryIdentifier } });
         }
 
         internal void RemoveOperation(string sessionId, long operationId, string queryIdentifier)
@@ -403,7 +403,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                                 .SetProperty(o => o.Message, o => cancelled ? o.Message ?? message : o.Message));
 
                             dbContext.ScriptLogs
-                                .Where(log => log.OperationId == operationId && log.Type == ScriptLog.TypeType.Script)
+                                .Where(log => log.OperationId == operationId && log.Type == (int)ScriptLog.TypeType.Script)
                                 .ExecuteUpdate(update => update
                                 .SetProperty(log => log.Flags, log => (log.Flags ?? 0) | (int)scriptLogFlags)
                                 .SetProperty(log => log.EndTime, log => log.EndTime ?? now));
@@ -446,12 +446,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 if (flags.HasFlag(OperationStatus.FlagsType.CanceledByNewQuery))
                 {
                     Log.WriteLogEntry($"Operation canceled by another query. Operation id: {operationId} will be aborted.", ErrorCode.Warning, functionName: nameof(CheckIfOperationCancelled));
-                    throw OperationAborted.Make("Operation was cancelled because it was replaced by a new operation.", ExceptionCodes.CANCELED_BY_NEW_QUERY, nameof(CheckIfOperationCancelled));
+                    throw OperationAborted.Make("Operation was cancelled because it was replaced by a new operation.", ExceptionCodes.CANCELED_BY_NEW_QUERY);
                 }
                 else 
                 {
                     Log.WriteLogEntry($"Operation cancel detected. Operation id: {operationId} will be aborted.", ErrorCode.Warning, functionName: nameof(CheckIfOperationCancelled));
-                    throw OperationAborted.Make("Operation was cancelled by a user.", ExceptionCodes.USER_CANCELLED_OPERATION, nameof(CheckIfOperationCancelled));
+                    throw OperationAborted.Make("Operation was cancelled by a user.", ExceptionCodes.USER_CANCELLED_OPERATION);
                 }
             }
         }

@@ -315,7 +315,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     // 86400 converts them to days.
                     var median = statistics[1] / 86400;
                     var average = statistics[3] / 86400;
-                    if (settings.Duration == PathAnalysisDurationType.Median)
+                    if (settings.Duration == GraphAnalysisSettings.DurationType.Median)
                     {
                         t.MedianDuration = t.UniqueMedianDuration = median;
                     }

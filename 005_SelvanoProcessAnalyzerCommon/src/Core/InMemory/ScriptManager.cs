@@ -232,6 +232,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             }, methodNameForLogging: nameof(GetCurrentRunIdentifier), commandTimeout: 1000);
         }
 
+        /// <summary>
+        /// The operation of the script's run that has not ended; null when the script is not running.
+        /// </summary>
+        public long? GetScriptOperationId(long id) => GetCurrentRunIdentifier(id)?.OperationId;
+
         internal void CheckAndSetSandboxAvailability()
         {
             // The same result is also put in the core parameters as "True" or "False", formatted

@@ -143,7 +143,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     var errorCode = default(ErrorCode);
                     foreach (var logRecord in logRecords.Cast<Newtonsoft.Json.Linq.JObject>())
                     {
-                        DataFlow.ExtractLogEntryParts(logRecord, ref time, ref logEntry, ref errorCode);
+                        DataFlow.ExtractLogEntryParts(logRecord, out time, out logEntry, out errorCode);
                         string_builder.AppendLine($"RemoteClient: \t{time:O} \t{errorCode} \t{logEntry}");
                     }
                     message += string_builder;
@@ -236,13 +236,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 _core.CancelOperation(null, new[] { ProgressHelper.Handler.GetCurrentOperationId() });
                 throw OperationAborted.Make(
                     string.Format(message, Constants.ClientSideOperationWithoutHeartbeatTimeout),
-                    Utils.ExceptionCodes.HeartBeatNotReceived);
+                    global::Selvano.Utils.ExceptionCodes.HeartBeatNotReceived);
             }
             if (dataFlow.HasError)
             {
                 addErrorLogEntryAction("Client side execution had error.");
                 var exception = PasqlError.Make("Client Exception", "Pasql error.");
-                exception.HandleSubClassedFaultExceptionDetail<ErrorContext>(detail => detail.Context = dataFlow.Error);
+                ExceptionUtils.HandleSubclassedFaultExceptionDetail<ErrorContext>(exception, detail => detail.Context = dataFlow.Error);
                 throw exception;
             }
 

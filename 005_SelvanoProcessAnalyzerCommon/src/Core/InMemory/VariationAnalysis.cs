@@ -113,7 +113,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 						return VariationCore.CreateForChart(variation, eventLog, optimizeContentLength ? null : es);
 					})
 					.OrderByDescending(item => item.CaseCount)
-					.ToList();
+					.ToList<VariationCore>();
 			}
 
 			// Trimming happens after sorting by case count, so the most common groups are the ones

@@ -213,7 +213,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
                         // so an empty result leaves Contents as the constructor set it.
                         if (first)
                         {
-                            analysis.Contents = new SimpleDataTable(reader, createColumns: true);
+                            analysis.Contents = new SimpleDataTable(reader);
                             // Extra runtime columns are appended after the read columns and
                             // numbered from 1, for example "Runtime column #1" and "Runtime column
                             // #2" when two are requested.
@@ -227,8 +227,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
 
                         // The shared string cache lets repeated text values across rows reuse one
                         // entry while the table is filled.
-                        analysis.Contents.AddRow(reader, numberOfAdditionalRuntimeDataColumns,
-                            defaultColumnsCount: 5, cache: strings);
+                        var row = new object[reader.FieldCount + numberOfAdditionalRuntimeDataColumns];
+                        reader.GetValues(row);
+                        analysis.Contents.AddRow(row.Select(value => value == DBNull.Value ? null : value is string text ? strings.TryGetValue(text, out var shared) ? shared : strings[text] = text : value).ToArray());
 
                         return true;
                     },

@@ -502,4 +502,17 @@ public abstract partial class PaContext : DbContext
         ("ContentTranslations", ""),
         ("DefaultCortexAgentsModelName", ""),
     ];
+    /// <summary>
+    /// Corrects the stored sizes of a model (events, cases, activities, attribute types) from a
+    /// loaded event log, as SqlUtils.UpdateModelInformation does on the raw-SQL path.
+    /// </summary>
+    public void UpdateModelInformation(long modelId, ObjectCounts objectCounts, int eventAttributeCount, int caseAttributeCount)
+    {
+        Models.Where(m => m.Id == modelId).ExecuteUpdate(setters => setters
+            .SetProperty(m => m.NEvents, objectCounts.NTotalEvents)
+            .SetProperty(m => m.NCases, objectCounts.NTotalCases)
+            .SetProperty(m => m.NEventTypes, objectCounts.NTotalEventTypes)
+            .SetProperty(m => m.NEventAttributes, eventAttributeCount)
+            .SetProperty(m => m.NCaseAttributes, caseAttributeCount));
+    }
 }

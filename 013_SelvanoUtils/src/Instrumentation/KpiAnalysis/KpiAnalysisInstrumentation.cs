@@ -109,6 +109,15 @@ namespace Selvano.Utils.Instrumentation.KpiAnalysis
         [TagName("filter_id")]
         public string FilterId { get; }
 
+        public KpiAnalysisTags(CalculationContextType contextType, bool preferSqlDataFrame, long? projectId, long? modelId, long? filterId)
+        {
+            ContextType = contextType;
+            PreferSqlDataFrame = preferSqlDataFrame.ToString();
+            ProjectId = projectId?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            ModelId = modelId?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            FilterId = filterId?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         public TagList ToTagList()
         {
             TagList tags = new TagList();

@@ -17,7 +17,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, IDictionary<string, string> parameters)
         {
             var settings = new CaseAnalysisSettings(parameters, false);
-            var result = new Common.Analysis.CaseAnalysis(core, eventLog.ObjectCounts, parameters, null);
+            var result = new Common.Analysis.CaseAnalysis(core, Translator.GetTranslator(parameters), eventLog.ObjectCounts, parameters, null);
             List<string> caseAttributeList;
             var selectedCaseAttributeIndexs = GetSelectedCaseAttributeIndexs(eventLog, settings, out caseAttributeList);
             List<string> eventAttributeList;
@@ -168,7 +168,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             // all zero.
             eventLog.CaseIdToVariationIdMap.TryGetValue((long)itemCase[0], out variationId);
 
-            var caseEventTypeIds = caseInfo.Events?.Select(item => item.EventTypeId).ToArray();
+            var caseEventTypeIds = caseInfo.Events?.Select(item => (long)item[3]).ToArray();
             var eventsCount = caseEventTypeIds?.Length ?? 0;
             var distinctEventsCount = caseEventTypeIds?.Distinct().Count() ?? 0;
             var eventCost = GetEventCost(eventLog, caseInfo);
@@ -278,7 +278,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             {
                 // Each event attribute is joined into one text of distinct values separated by
                 // ";", so the values A, B, A give "A;B".
-                variables.AddRange(selectedEventAttributeIndexs.Select(index => string.Join(";", caseInfo.Events.Select(item => item.AttributeValues[index]).Distinct())));
+                variables.AddRange(selectedEventAttributeIndexs.Select(index => string.Join(";", caseInfo.Events.Select(item => item[index]).Distinct())));
             }
             return variables;
         }
@@ -295,7 +295,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 int eventCostArrayIndex = eventLog.EventCostArrayIndex.Value;
                 foreach (var item in caseInfo.Events)
                 {
-                    object[] values = item.AttributeValues;
+                    object[] values = item;
                     if (values[eventCostArrayIndex] != null && values[eventCostArrayIndex].IsNumber())
                     {
                         eventCost += Convert.ToDouble(values[eventCostArrayIndex]);
@@ -327,16 +327,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 {
                     // If one side of the flow is missing, both start and end take the other side's
                     // timestamp.
-                    endTime = startTime = nFlow.Item2.TimeStamp;
+                    endTime = startTime = (DateTime)nFlow.Item2[4];
                 }
                 else if (nFlow.Item2 == null)
                 {
-                    endTime = startTime = nFlow.Item1.TimeStamp;
+                    endTime = startTime = (DateTime)nFlow.Item1[4];
                 }
                 else
                 {
-                    startTime = nFlow.Item1.TimeStamp;
-                    endTime = nFlow.Item2.TimeStamp;
+                    startTime = (DateTime)nFlow.Item1[4];
+                    endTime = (DateTime)nFlow.Item2[4];
                 }
             }
             return startTime;

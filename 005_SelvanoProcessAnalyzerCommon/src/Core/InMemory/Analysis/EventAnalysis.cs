@@ -78,6 +78,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         private static List<object> AddEvent(EventLog eventLog, EventWrapper evt, EventAnalysisSettings settings, List<int> selectedAttributeIndexesForEvent)
         {
             var list = new List<object>();
+            // The event as a row of the event log, which the cost and attribute indexes refer to.
+            var row = new object[] { evt.EventArrayIndex, null, evt.CaseId, evt.EventTypeId, evt.TimeStamp }.Concat(evt.AttributeValues).ToArray();
 
             var caseId = Convert.ToInt64(evt.CaseId);
 
@@ -103,7 +105,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 list.Add(Convert.ToDateTime(evt.TimeStamp));
 
             
-            var eventCost = EventLog.GetEventCost(eventLog, evt);
+            var eventCost = EventLog.GetEventCost(eventLog, row);
             list.Add(eventCost ?? 0);
 
             var caseCost = EventLog.GetCaseCost(eventLog, caseId);
@@ -113,7 +115,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
 
             if (selectedAttributeIndexesForEvent.Count > 0)
-                list.AddRange(selectedAttributeIndexesForEvent.Select(item => evt.AttributeValues[item]));
+                list.AddRange(selectedAttributeIndexesForEvent.Select(item => row[item]));
 
             return list;
         }

@@ -18,7 +18,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
             var settings = new EventTypeAnalysisSettings(parameters, false);
 
-            var analysis = new Common.Analysis.EventTypeAnalysis(core, true, eventLog.ObjectCounts, parameters);
+            var analysis = new Common.Analysis.EventTypeAnalysis(core, true, Translator.GetTranslator(parameters), eventLog.ObjectCounts, parameters);
 
             var eventTypes = GetEventTypes(eventLog, settings);
 
@@ -78,14 +78,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                     foreach (var eventItem in eventTypes)
                     {
                         var eventsWithTypeItem =
-                            caseItem.Value.Events.Where(evt => evt.EventTypeId == eventItem.Id).ToList();
+                            caseItem.Value.Events.Where(evt => (long)evt[3] == eventItem.Id).ToList();
                         if (!eventsWithTypeItem.Any())
                             continue;
 
                         // This is the mean relative position of the type's events within the case,
                         // from 0 at the start to 1 at the end. For a 10-day case with events on
                         // days 2 and 4 it gives (0.2+0.4)/2 = 0.3.
-                        var rStart = eventsWithTypeItem.Select(ev => ev.TimeStamp)
+                        var rStart = eventsWithTypeItem.Select(ev => (DateTime)ev[4])
                             .Select(eventTime => (eventTime - (caseItem.Value.StartTime ?? DateTime.MinValue)).TotalDays/dur).Sum()/eventsWithTypeItem.Count;
 
                         // Each case adds one sample per type, however many events of that type it

@@ -13,7 +13,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         {
             // Initialize result object
             var settings = new FlowAnalysisSettings(parameters, false);
-            var objectCounts = new Utils.ObjectCounts(eventLog.ObjectCounts);
+            var objectCounts = new global::Selvano.Utils.ObjectCounts(eventLog.ObjectCounts);
             var result = new Selvano.ProcessAnalyzer.Common.Analysis.FlowAnalysis(core, true, translator, objectCounts, parameters, null);
 
             var resultTable = new List<Tuple<string, object[]>>();
@@ -88,7 +88,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             result.Contents.Rows = sortedResults;
 
             // Legacy
-            if (Utils.Functions.GetParameterValue(result.Parameters, "ForceAnalysisResultType", 0, true) != 0)
+            if (global::Selvano.Utils.Functions.GetParameterValue(result.Parameters, "ForceAnalysisResultType", 0, true) != 0)
                 return result;
 
             return result.ConvertToTabularResult();
@@ -447,12 +447,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
         private static void ThrowTooManyAttributeException(EventLog eventLog, string attributeText, IEnumerable<long> attribute)
         {
-            throw Utils.UnsupportedOperation.Make($"Too many {attributeText} attribute selected:'{attribute}'. FilterId: {eventLog.ViewId}. Please use one attribute and run the analysis again.", "Invalid parameter");
+            throw global::Selvano.Utils.UnsupportedOperation.Make($"Too many {attributeText} attribute selected:'{attribute}'. FilterId: {eventLog.ViewId}. Please use one attribute and run the analysis again.", "Invalid parameter");
         }
 
         private static void ThrowAttributeNotFoundException(EventLog eventLog, string text, long attribute)
         {
-            throw Utils.UnsupportedOperation.Make($"{text} Attribute:'{attribute}' not found in model. FilterId: {eventLog.ViewId}. Please use correct attribute and run the analysis again.", "Invalid parameter");
+            throw global::Selvano.Utils.UnsupportedOperation.Make($"{text} Attribute:'{attribute}' not found in model. FilterId: {eventLog.ViewId}. Please use correct attribute and run the analysis again.", "Invalid parameter");
         }
 
         /// <summary>
@@ -463,8 +463,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         {
             // Update merged flow statistics.
             var durations = showAllOccurence ?
-                Utils.Functions.CalculateDurationStatistics(flow.PreProcessUniqueDurations) :
-                Utils.Functions.CalculateDurationStatistics(flow.PreProcessDurations);
+                global::Selvano.Utils.Functions.CalculateDurationStatistics(flow.PreProcessUniqueDurations) :
+                global::Selvano.Utils.Functions.CalculateDurationStatistics(flow.PreProcessDurations);
 
             if (showAllOccurence) {
                 flow.UniqueMedianDuration = durations[1] / 86400;

@@ -28,7 +28,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             IDictionary<string, string> parameters)
         {
             var settings = new InfluencerAnalysisSettings(parameters);
-            var result = new Common.Analysis.InfluencerAnalysis(core, settings.AnalysisType, true, eventLog.ObjectCounts, parameters);
+            var result = new Common.Analysis.InfluencerAnalysis(core, settings.AnalysisType, true, Translator.GetTranslator(parameters), eventLog.ObjectCounts, parameters);
             result.InitializeDataTypes(result.Contents);
             List<string> caseAttributes = null;
             if (!string.IsNullOrEmpty(settings.CaseAttributeTypes))
@@ -564,10 +564,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 var collectTotalWeight = 0.0;
                 Dictionary<long, CaseAttributesWithDurationResult> collection = null;
                 EventLog.FocusFlowProcess(eventLog, result.Settings,
-                    start: () => collection = new Dictionary<long, CaseAttributesWithDurationResult>(),
-                    end: (caseId, duration) => { collection.Add(caseId, GetCaseAttributeValuesWithDuration(eventLog, caseId, duration, weightedByCost,
+                    () => collection = new Dictionary<long, CaseAttributesWithDurationResult>(),
+                    (caseId, duration) => { collection.Add(caseId, GetCaseAttributeValuesWithDuration(eventLog, caseId, duration, weightedByCost,
                         ref collectWeightedDurationSum, ref collectTotalWeight)); },
-                    transition: (caseId, duration) =>
+                    (caseId, duration) =>
                     {
                         // A case can pass through several transitions, but only its first sighting
                         // is recorded, so each case is counted once.
@@ -575,20 +575,20 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                             collection.Add(caseId, GetCaseAttributeValuesWithDuration(eventLog, caseId, duration, weightedByCost,
                                 ref collectWeightedDurationSum, ref collectTotalWeight));
                     },
-                    transitionException: (fromId, toId) =>
+                    (fromId, toId) =>
                     {
                         // NOP
                     },
-                    transitionNotExists: (fromId, toId) =>
+                    (fromId, toId) =>
                     {
                         // A transition that does not exist stops the analysis instead of being
                         // skipped.
                         throw new InvalidOperationException($"Invalid transitionId from '{fromId}' to '{toId}'");
                     },
-                    endOpen: () => collection =
+                    () => collection =
                         eventLog.VisibleCaseIds.ToDictionary(key => key, val => GetCaseAttributeValuesWithDuration(eventLog, val, 0, weightedByCost,
                             ref collectWeightedDurationSum, ref collectTotalWeight)),
-                    endClosed: () => collection =
+                    () => collection =
                         eventLog.VisibleCaseIds.ToDictionary(key => key, val => GetCaseAttributeValuesWithDuration(eventLog, val,
                             eventLog.Cases[val].Duration, weightedByCost, ref collectWeightedDurationSum, ref collectTotalWeight)));
                 // Total weights within Tolerance of zero count as "no duration", so tiny

@@ -106,7 +106,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 parameters["RootEventType"] = (processstarter != 0 ? processstarter : -1).ToString();
                 return GetAnalysis(core, eventLog, parameters, true);
             }
-            var analysisResult = new Selvano.ProcessAnalyzer.Common.Analysis.PathAnalysis(core, parameters);
+            var analysisResult = new Selvano.ProcessAnalyzer.Common.Analysis.PathAnalysis(core, Translator.GetTranslator(parameters), parameters);
             using (var t = new DebugTimer())
             {
                 var objectSelection = new ObjectSelection(settings);
@@ -144,7 +144,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 ProgressHelper.AddMessage($"In-memory: Variations analysed in path analysis {t.GetElapsedTimeString()}.");
                 t.Start();
 
-                var transitionOrdersInVariations = analysisResult.TransitionOrdersInVariations.ToList();
+                var transitionOrdersInVariations = analysisResult.transitionOrdersInVariations.ToList();
                 Dictionary<long, Dictionary<long, TransitionKeyList>> variationIdTransitionMap;
                 var transitionOrdersInVariationsValues = CreateTransitionAndVariationsMaps(transitionOrdersInVariations, out variationIdTransitionMap);
 
@@ -222,12 +222,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 order++;
                 // Once the root position is reached every later event is counted as well.
                 if (order >= rootTransitionOrder) rootOrderReached = true;
-                var eventType = e.EventTypeId;
+                var eventType = (long)e[3];
                 var eventCost = calculatedCost ? EventLog.GetEventCost(eventLog, e) ?? 0 : 0;
 
                 // For the first event prevTimeStamp is DateTime.MinValue, so this duration spans
                 // back to that minimum; fractional seconds are dropped.
-                duration = (long)(e.TimeStamp - prevTimeStamp).TotalSeconds;
+                duration = (long)((DateTime)e[4] - prevTimeStamp).TotalSeconds;
                 if (direction == PathAnalysisDirectionType.Predecessors)
                 {
                     // Events run backwards in this direction, so the difference comes out negative
@@ -250,7 +250,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                 }
                 prevEventType = eventType;
                 prevEventCost = eventCost;
-                prevTimeStamp = e.TimeStamp;
+                prevTimeStamp = (DateTime)e[4];
             }
 
             // The closing merge uses order -1 with no end event cost and repeats the last computed
@@ -360,7 +360,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                     var durationStats = Functions.CalculateDurationStatistics(values.Durations);
                     var medianDuration = durationStats[1] / 86400.0;
                     var avgDuration = durationStats[3] / 86400.0;
-                    if (settings.Duration == PathAnalysisDurationType.MedianDuration)
+                    if (settings.Duration == GraphAnalysisSettings.DurationType.Median)
                     {
                         transitionCore.MedianDuration = transitionCore.UniqueMedianDuration = medianDuration;
                     }
@@ -393,12 +393,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         /// The successor order returns the case's own list; the predecessor order returns a
         /// reversed copy so the case stays unchanged.
         /// </summary>
-        private static List<EventWrapper> GetEventListInOrder(EventLog.Case c, PathAnalysisDirectionType direction)
+        private static List<object[]> GetEventListInOrder(EventLog.Case c, PathAnalysisDirectionType direction)
         {
-            List<EventWrapper> events;
+            List<object[]> events;
             if (direction == PathAnalysisDirectionType.Predecessors)
             {
-                events = new List<EventWrapper>(c.Events);
+                events = new List<object[]>(c.Events);
                 events.Reverse();
                 events = events.ToList();
             }

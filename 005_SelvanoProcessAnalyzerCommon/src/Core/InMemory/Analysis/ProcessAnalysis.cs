@@ -63,7 +63,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
             settings.ShownEventAttributes?.Each(shownEventAttributeId =>
             {
-                var eaVals = eventLog.GetEventAttributeValuesAsObjects(shownEventAttributeId, false);
+                var eaVals = eventLog.GetEventAttributeValuesAsObjects(shownEventAttributeId);
                 eventTypes.Values.Each(eventType =>
                 {
                     eaVals.SelectMany(eav =>
@@ -121,7 +121,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
             // The result is tabular unless ForceAnalysisResultType names another representation; a
             // missing parameter falls back to the tabular type.
-            if (Functions.GetParameterValue(output.Parameters, "ForceAnalysisResultType", (int)GenericAnalysis.AnalysisResultRepresentationType.TabularTable) != (int)GenericAnalysis.AnalysisResultRepresentationType.TabularTable)
+            if (Functions.GetParameterValue(output.Parameters, "ForceAnalysisResultType", (int)AnalysisResultType.Table) != (int)AnalysisResultType.Table)
             {
                 return output;
             }
@@ -178,7 +178,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             // logs.
             ret.ObjectCounts = oc;
 
-            if (Functions.GetParameterValue(ret.Parameters, "ForceAnalysisResultType", (int)GenericAnalysis.AnalysisResultRepresentationType.TabularTable) != (int)GenericAnalysis.AnalysisResultRepresentationType.TabularTable)
+            if (Functions.GetParameterValue(ret.Parameters, "ForceAnalysisResultType", (int)AnalysisResultType.Table) != (int)AnalysisResultType.Table)
             {
                 return ret;
             }

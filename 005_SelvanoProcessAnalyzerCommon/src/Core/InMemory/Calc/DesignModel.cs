@@ -602,6 +602,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
     }
 
     // ReSharper disable once UnusedMember.Global
+    /// <summary>
+    /// Hash code of the BPMN XML the model was read from; conformance results are cached under it.
+    /// </summary>
+    public string ModelXmlStringHashCodeString { get; private set; }
+
     public static DesignModel CreateFromXml(EventLog eventLog, string serializedModel)
     {
       var model = new DesignModel(eventLog);
@@ -641,6 +646,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 
     private void ReadFromXml(string xmlModelString)
     {
+      ModelXmlStringHashCodeString = xmlModelString.GetHashCode().ToString(System.Globalization.CultureInfo.InvariantCulture);
       // Every BPMN process element in the document is merged into the same model, so ids must be
       // unique across processes.
       IEnumerable<XElement> processElems = XDocument.Parse(xmlModelString)

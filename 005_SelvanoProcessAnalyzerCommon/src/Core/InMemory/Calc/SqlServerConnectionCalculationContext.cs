@@ -35,9 +35,9 @@ public class SqlServerConnectionCalculationContext : Selvano.ProcessAnalyzer.Com
     {
         // Registers ToSqlDataFrame for context type T, so derived contexts can reuse the same
         // function through the generic entry point.
-        FunctionLibrary.Instance.RegisterFunctions<T>(new BuiltInFunction[]
+        FunctionLibrary.Instance.RegisterFunctions<T>(new Selvano.Utils.Calc.BuiltInFunction[]
             {
-                Function("ToSqlDataFrame", new FunctionDefinition.ParameterDefinition("dataFrame"), (context, args) =>
+                Function("ToSqlDataFrame", new[] { new FunctionDefinition.ParameterDefinition("dataFrame") }, (context, args) =>
                 {
 
                     var sqlServerConnection = GetSqlServerConnection<T>(context);

@@ -50,7 +50,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
 			
 			try
 			{
-				var bpmn = connection.CallStoredProcedure(context, "qprpa_sp_to_bpmn", returnJson : false, parameters: configuration, dbOperation: dbOp, closeConnection: true, useTransaction: true) as string;
+				var bpmn = connection.CallStoredProcedure(context, "qprpa_sp_to_bpmn", false, configuration, dbOp) as string;
 				return bpmn;
 			}
 			catch(OdbcException ex)

@@ -153,5 +153,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             parsed?.Root?.Accept(visitor);
             return visitor.RequiredPreProcessing;
         }
+
+        /// <summary>
+        /// The same for an expression that is already parsed, such as the body of a user defined function.
+        /// </summary>
+        public static PreProcessTypes GetPreProcessTypesForExpression(Expression expression, Func<string> description)
+        {
+            var visitor = new RequiredPreProcessingCollectorVisitor();
+            expression?.ParsedExpression?.Root?.Accept(visitor);
+            return visitor.RequiredPreProcessing;
+        }
     }
 }

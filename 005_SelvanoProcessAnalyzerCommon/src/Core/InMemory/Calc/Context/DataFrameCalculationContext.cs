@@ -37,10 +37,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// The table name and the import mode always override any values of the
 						// same key given in parameters.
 						parameters["DataTableName"] = dataTableName;
-						parameters["ImportMode"] = ((int) DataImporter.ImportModes.ImportIntoBaseLevel).ToString();
+						parameters["ImportMode"] = ((int) ImportMode.Table).ToString();
 						// A missing DataTableId becomes 0, and the integration table is then
 						// looked up by that id.
-						var id = context.Core.Import(dataFrame, parameters).DataTableId.GetValueOrDefault();
+						var id = (context.Core.Import(dataFrame, parameters) as ProjectTableId)?.DataTableId ?? 0;
 						return context.Core.Integration.GetIntegrationTables(new[] {id}).First();
 					})
 			});

@@ -191,7 +191,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			// A project-specific key takes precedence; without one the default connection string
 			// is used, and either way an empty result stops before any network traffic.
 			string connectionStringJson = me.ConnectionStringKey != null
-				? Core.SecureValueStorage.GetSecureValue(SecureValueStorage.ItemType.SelvanoMea, me.ProjectId, me.ConnectionStringKey, false)
+				? Core.SecureValueStorage.GetSecureValue(SecureValueStorage.ItemType.SelvanoMea, me.ProjectId.GetValueOrDefault(), me.ConnectionStringKey, false)
 				: GetDefaultMeaConnectionString();
 			if (string.IsNullOrEmpty(connectionStringJson))
 			{

@@ -112,8 +112,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							    .GetEventLog(model.ModelViewId.ReplaceViewId(null), "Expression: EstimateMemory").ModelEventLog
 							    .Variations.Count
 							: (int) (1 + model.NCases * 0.2);
-						var estimate = EventLog.GetMemoryUsageEstimateForEventLog(model.NEvents, model.NEventAttributes,
-							model.NCases, model.NCaseAttributes, model.NEventTypes, estVariationCount);
+						var estimate = EventLog.GetMemoryUsageEstimateForEventLog(model.NEvents ?? 0, model.NEventAttributes ?? 0,
+							model.NCases ?? 0, model.NCaseAttributes ?? 0, model.NEventTypes ?? 0, estVariationCount);
 						// The estimate is also written as a debug progress message.
 						ProgressHelper.AddMessage($"In-memory: EventLog size estimation {estimate} bytes.", ErrorCode.DebugMessage);
 						return estimate; }, requiredPreProcessTypes: PreProcessTypes.None),
@@ -222,6 +222,20 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 		{
 			// The context root must be a Model; any other root throws InvalidCastException.
 			return (Model)context.Root;
+		}
+
+		/// <summary>
+		/// The events of this OCEL model seen from the perspective's object type: each event of its
+		/// event types once for each object of the type. Without an object type there is no
+		/// perspective to apply; earlyReturn is then set and the model's events are returned as they are.
+		/// </summary>
+		internal Selvano.Utils.Calc.Sql.SqlDataFrame OcelApplyPerspective(SelectionConfiguration configuration, bool supportsVariantColumnDataType, out bool earlyReturn)
+		{
+			var objectType = configuration?.Perspective?.ObjectType;
+			earlyReturn = objectType == null;
+			var events = earlyReturn ? "_model.OcelEvents.SqlDataFrame"
+				: InMemory.Calc.ExpressionBuilder.ModelFilterCache.OcelGetEventsDataExpression(objectType, configuration.Perspective.EventTypes);
+			return (Selvano.Utils.Calc.Sql.SqlDataFrame)EvaluateExpression($"let _model = ModelById({Model.Id});\r\n{events}");
 		}
 
 		/// <summary>

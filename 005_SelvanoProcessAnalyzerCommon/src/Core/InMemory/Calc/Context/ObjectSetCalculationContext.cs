@@ -34,7 +34,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 		public override bool EvaluatePropertyFromChildContext(Selvano.Utils.Calc.Context.BaseContext childContext, string name, out object result)
 		{
 			result = null;
-			return _parentContext?.EvaluatePropertyFromChildContext(childContext, name, out result) ?? false;
+			return ParentContext?.EvaluatePropertyFromChildContext(childContext, name, out result) ?? false;
 		}
 
 		/// <summary>
@@ -45,7 +45,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			out object result)
 		{
 			result = null;
-			return _parentContext?.EvaluateFunctionFromChildContext(childContext, name, args, out result) ?? false;
+			return ParentContext?.EvaluateFunctionFromChildContext(childContext, name, args, out result) ?? false;
 		}
 	}
 }

@@ -90,7 +90,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // BrowsePermissions, which CheckUserPermissions enforces before any data is read.
           if (ctx.Core.SessionManager.CurrentUserId != (Int32)origUser.IdAsInteger)
             ctx.CheckUserPermissions(new Selvano.Utils.PermissionType[] { PermissionType.BrowsePermissions });
-          var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger);
+          var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger, 0L);
           return permissions.Select(p => p.ToString()).ToArray();
         })
       });

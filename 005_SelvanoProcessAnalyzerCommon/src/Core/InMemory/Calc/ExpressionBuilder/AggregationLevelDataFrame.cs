@@ -82,6 +82,11 @@ internal class AggregationLevelDataFrame
     public ValueColumn HasValueDefinedInLevelDataSource { get; set; }
 
     /// <summary>
+    /// The frames this frame's expression reads, which must be bound before it.
+    /// </summary>
+    internal IEnumerable<AggregationLevelDataFrame> DependsOn => new[] { _parent }.Concat(_levelJoins.Keys).Concat(_joinedLevelDataFrame.Select(join => join.JoinedLevelDataFrame)).Where(lds => lds != null);
+
+    /// <summary>
     /// True when the emitted text is a bare self-assignment such as "X=X", meaning the frame adds
     /// nothing to its parent.
     /// </summary>

@@ -178,10 +178,10 @@ public partial class ExpressionBuilder
 
         return items
             .Where(operation => operation != null && !operation.Disabled &&
-                (operation.Type == SelectionOperation.ConfigurationExpressionType.EventAttribute ||
-                operation.Type == SelectionOperation.ConfigurationExpressionType.EventOtherAttribute ||
-                operation.Type == SelectionOperation.ConfigurationExpressionType.EventDuration ||
-                operation.Type == SelectionOperation.ConfigurationExpressionType.EventIndex))
+                (operation.Type == SelectionOperation.ConfigurationExpressionType.IncludeEvents ||
+                operation.Type == SelectionOperation.ConfigurationExpressionType.ExcludeEvents ||
+                operation.Type == SelectionOperation.ConfigurationExpressionType.IncludeEventAttributes ||
+                operation.Type == SelectionOperation.ConfigurationExpressionType.ExcludeEventAttributes))
             .ToList();
     }
 

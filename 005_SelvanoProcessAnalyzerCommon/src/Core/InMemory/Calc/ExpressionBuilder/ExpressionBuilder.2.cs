@@ -38,12 +38,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
             public ExpressionBuilder kdq;
             public Selvano.Utils.Calc.SelectionConfiguration selection;
             public Action<string> kdr;
+            public Action<bool, string, string, SelectionItemFilter> kds;
             public Action<AggregationLevel, Selvano.Utils.Calc.SelectionItem, bool> kdu;
             public kdx kdw;
 
             internal void kdz(Selvano.Utils.Calc.SelectionOperation selectionOperation)
             {
-                bool includeOnly = selectionOperation.Type == SelectionOperation.ConfigurationExpressionType.DoesInclude;
+                bool includeOnly = selectionOperation.Type is SelectionOperation.ConfigurationExpressionType.IncludeCases or SelectionOperation.ConfigurationExpressionType.IncludeCaseAttributes;
                 var columnFilterExpression = includeOnly ? "IncludeOnlyValues" : "ExcludeValues";
                 object? cellValue = null;
 
@@ -53,7 +54,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 
                     switch (selectionItem.Type)
                     {
-                        case SelectionItem.ConfigurationSelectionType.ExecutionSelect:
+                        case SelectionItem.ConfigurationSelectionType.Case:
                             // When every parent builder aggregates at the case level, this builder
                             // is at the case level and the selection has only case filters, the
                             // case id filter is added after grouping on the case filtering frame.
@@ -77,7 +78,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                                 break;
                             }
 
-                        case SelectionItem.ConfigurationSelectionType.RootCaseFilter:
+                        case SelectionItem.ConfigurationSelectionType.Variation:
                             kdq.NonCaseDataAccessed();
                             // The case id is projected under a unique alias, so the inner join
                             // never meets two columns with the same name.
@@ -101,7 +102,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 }}")); // Note! there must not be semicolon at the end of the LINQ expression because it is used as an argument for dataFrame operations!
                             break;
 
-                        case SelectionItem.ConfigurationSelectionType.CaseAttributeSelect:
+                        case SelectionItem.ConfigurationSelectionType.CaseAttributeValue:
                             // Case attribute filters need the root case rows. They are prepared on
                             // first use, and this builder is registered as one of their users.
                             if (kdq.RootCaseRows == null)
@@ -155,9 +156,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                                 var parsedValues = new List<object>();
                                 foreach (var valueStr in selectionItem.StringifiedValues)
                                 {
-                                    // The cellValue buffer is reused across entries and is passed
-                                    // by ref.
-                                    if (SimpleDataTable.TryGetObjectFromSerializableCellValue(valueStr, ref cellValue))
+                                    // The cellValue buffer is reused across entries.
+                                    if (SimpleDataTable.TryGetObjectFromSerializableCellValue(valueStr, out cellValue))
                                         parsedValues.Add(cellValue!);
                                 }
                                 values = parsedValues;
@@ -220,7 +220,7 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
 }}");
                             break;
 
-                        case SelectionItem.ConfigurationSelectionType.EventTypeSelect:
+                        case SelectionItem.ConfigurationSelectionType.EventType:
                             {
                                 kdq.NonCaseDataAccessed();
                                 var srcE = selectionItem.SourceData?.Events?.Expression;
@@ -231,7 +231,7 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
                                 break;
                             }
 
-                        case SelectionItem.ConfigurationSelectionType.EventAttributeSelect:
+                        case SelectionItem.ConfigurationSelectionType.EventAttributeValue:
                             {
                                 kdq.NonCaseDataAccessed();
                                 var srcE = selectionItem.SourceData?.Events?.Expression;
@@ -265,7 +265,7 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
                             }
                             break;
 
-                        case SelectionItem.ConfigurationSelectionType.FlowSelect:
+                        case SelectionItem.ConfigurationSelectionType.Flow:
                             {
                                 kdq.NonCaseDataAccessed();
                                 var src = selectionItem.SourceData?.Events?.Expression;
@@ -288,7 +288,7 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
                                 break;
                             }
                             
-                        case SelectionItem.ConfigurationSelectionType.AdvancedCaseCoveredTimepointsConfiguration:
+                        case SelectionItem.ConfigurationSelectionType.ExpressionValue:
                             kdu(AggregationLevel.Cases, selectionItem, includeOnly);
                             break;
                         default:

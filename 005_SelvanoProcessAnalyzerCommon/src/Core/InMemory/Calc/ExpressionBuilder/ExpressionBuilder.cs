@@ -9,6 +9,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 {
     public partial class ExpressionBuilder
     {
+#if QL_EVENT_DEFINITION // another version's generator: nothing calls it, and what it reads (_runtimeColumns' roles, Encode.Delimiter, the event type/event querying data frames, the end time, file name and variation count columns) exists nowhere
     /// <summary>
     /// Generate an expression for all events, enriched with an initializer for events. This expression may not be exact and may need modifications afterwards
     /// </summary>
@@ -32,6 +33,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
     return $"EventExpression{string.Join(",", systemColumns.Select(s => $"(\"{Encode(s.Value)}\", \"{Encode(s.Key)}\")"))}.Define(\"{Encode(EventCaseIdColumn)}\", \"{Encode(EventEventTypeColumn)}\", \"{Encode(EventEndTimeColumn)}\", \"{Encode(EventFilenameColumn)}\", \"{Encode(EventVariationCountInDataColumn)}\"{(EventDataPrimaryKey != null ? $",PrimaryKey=[{string.Join(",", EventDataPrimaryKey.Select(s => $"'{Encode(s)}'"))}]" : "")}).DefineInitialization(c => c{Encode.Delimiter}{items});";
     }
 
+#endif
         /// <summary>
         /// Generates an initialization statement for each of the given column roles and adds it to the existing rootInitialization expression
         /// Initialization is returned as by its columnName in datasource.
@@ -188,6 +190,34 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                 ? $"dfRoot.Join({variableName}, [{GenerateColumnJoinExpression(Encode(EventCaseIdColumn), caseIdColumn, true)}], \"inner\")"
                 : $"dfRoot.Join({variableName}, [{GenerateColumnJoinExpression(Encode(EventCaseIdColumn), caseIdColumn, true)}], \"leftouter\").Where(#sql{{Column(\"{caseIdColumn}\") == null}})";
             AddFilter(selectionItemFilter.GenerateFilterExpression($"{{\r\n  let dfRoot = _;\r\n  let {variableName} = dfRoot.{eventFilterExpression}.Select([\"{caseIdColumn}\": \"{Encode(EventCaseIdColumn)}\"]){groupByCaseId};\r\n  {join}\r\n}}"));
+        }
+
+        // Each enabled operation adds its filters: case level ones through the closure's kdz, event
+        // and event type level ones through their own methods.
+        var closure = new adk { kdq = this, selection = selection, kdr = AddFilter, kds = AddCaseJoinFilter, kdu = IncludeOnlyByExpressionValue, kdw = GetAttributeExpressionColumnName };
+        foreach (var operation in (selection?.Items).OrEmptyIfNull().Where(operation => operation != null && !operation.Disabled))
+        {
+            switch (operation.Type)
+            {
+                case SelectionOperation.ConfigurationExpressionType.IncludeCases:
+                case SelectionOperation.ConfigurationExpressionType.ExcludeCases:
+                case SelectionOperation.ConfigurationExpressionType.IncludeCaseAttributes:
+                case SelectionOperation.ConfigurationExpressionType.ExcludeCaseAttributes:
+                    closure.kdz(operation);
+                    break;
+                case SelectionOperation.ConfigurationExpressionType.IncludeEvents:
+                case SelectionOperation.ConfigurationExpressionType.ExcludeEvents:
+                case SelectionOperation.ConfigurationExpressionType.IncludeEventAttributes:
+                case SelectionOperation.ConfigurationExpressionType.ExcludeEventAttributes:
+                    IncludeOnlyByProcessValue(operation);
+                    break;
+                case SelectionOperation.ConfigurationExpressionType.IncludeEventTypes:
+                case SelectionOperation.ConfigurationExpressionType.ExcludeEventTypes:
+                    IncludeOnlyByEventType(operation);
+                    break;
+                default:
+                    throw new CalculationException($"Attempted to use unsupported selection operation type {operation.Type} in data frame-based KPI analysis", ExceptionCodes.NotImplementedFeature);
+            }
         }
 
         // If a set is passed in, the grouping columns are added to that caller-owned set.

@@ -116,19 +116,19 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 				{
 					string prefix = comp switch
 					{
-						ComparisonType.Eq => "",
-						ComparisonType.Neq => "!",
+						ComparisonType.Equal => "",
+						ComparisonType.NotEqual => "!",
 						ComparisonType.GreaterThan => ">",
 						ComparisonType.LessThan => "<",
-						ComparisonType.GreaterOrEqualThan => ">=",
-						ComparisonType.LessOrEqualThan => "<=",
+						ComparisonType.GreaterThanOrEqual => ">=",
+						ComparisonType.LessThanOrEqual => "<=",
 						_ => ""
 					};
 					
-					// Eq and Neq test membership in the whole value list, Neq negating the In call
+					// Equal and NotEqual test membership in the whole value list, NotEqual negating the In call
 					// with "!". The ordered comparisons instead compare against a single value, so
 					// for GreaterThan with values [5, 9] the filter becomes Column(...) > 5.
-					if (comp >= 0 && comp <= ComparisonType.Neq)
+					if (comp >= 0 && comp <= ComparisonType.NotEqual)
 					{
 						secondaryFilterExpr = $"{prefix}In(Column(\"{uniqueCondition}\"), {GenerateExpressionLanguageArray((sce.StringifiedValues == null ? (List<object>)sce.Values : sce.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue).ToList()), false, false, true)})";
 					}
@@ -334,15 +334,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 		{
 			NonCaseDataAccessed();
 
-			// AllowEvents selects inclusion; every other operation type excludes.
-			bool inclusion = selectionOperation.Type == SelectionOperation.ConfigurationExpressionType.AllowEvents;
+			// IncludeEvents and IncludeEventAttributes select inclusion; every other operation type excludes.
+			bool inclusion = selectionOperation.Type is SelectionOperation.ConfigurationExpressionType.IncludeEvents or SelectionOperation.ConfigurationExpressionType.IncludeEventAttributes;
 			string inverse = inclusion ? "IncludeOnlyValues" : "ExcludeValues";
 
 			foreach (var item in selectionOperation.Items)
 			{
 				switch (item.Type)
 				{
-					case SelectionItem.ConfigurationSelectionType.EventAttribute:
+					case SelectionItem.ConfigurationSelectionType.EventAttributeValue:
 						IEnumerable<object> values = item.StringifiedValues == null ? (List<object>)item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
 						string attrByColumnRoleName = Encode(item.Attribute);
 						var attrByColumnRole = GetAttributeExpressionColumnName(item, attrByColumnRoleName, out var attrByColumnRoleExpr);
@@ -352,7 +352,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 						SetCachedRootExpression($"{(item.SourceData?.Events?.Expression != null ? $"{item.SourceData?.Events?.Expression}." : String.Empty)}{attrByColumnRoleExpr}{inverse}(\"{attrByColumnRole}\", {GenerateExpressionLanguageArray(values, true, false, false)})");
 						break;
 
-					case SelectionItem.ConfigurationSelectionType.SelectionItem:
+					case SelectionItem.ConfigurationSelectionType.ExpressionValue:
 						IncludeOnlyByExpressionValue(AggregationLevel.Events, item, inclusion);
 						break;
 
@@ -366,8 +366,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 		{
 			NonCaseDataAccessed();
 
-			// Here the inclusion type is AllowItems rather than AllowEvents.
-			bool inclusion = selectionOperation.Type == SelectionOperation.ConfigurationExpressionType.AllowItems;
+			// Here the inclusion type is IncludeEventTypes rather than IncludeEvents.
+			bool inclusion = selectionOperation.Type == SelectionOperation.ConfigurationExpressionType.IncludeEventTypes;
 			string inverse = inclusion ? "IncludeOnlyValues" : "ExcludeValues";
 
 			foreach (var item in selectionOperation.Items)
@@ -375,12 +375,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 				var filterExpressionBuilder = SelectionItemFilterBuilder.Create(this, item);
 				switch (item.Type)
 				{
-					case SelectionItem.ConfigurationSelectionType.Activity:
+					case SelectionItem.ConfigurationSelectionType.EventType:
 						IEnumerable<object> values = item.StringifiedValues == null ? (List<object>)item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
 						AddRootExpression(filterExpressionBuilder.GenerateFilterExpression($"{(item.SourceData?.Events?.Expression != null ? $"{item.SourceData?.Events?.Expression}." : String.Empty)}{inverse}(\"{Encode(filterExpressionBuilder.EventTypeColumn)}\", {GenerateExpressionLanguageArray(values, true, false, false)})"));
 						break;
 
-					case SelectionItem.ConfigurationSelectionType.SelectionItem:
+					case SelectionItem.ConfigurationSelectionType.ExpressionValue:
 						IncludeOnlyByExpressionValue(AggregationLevel.EventTypes, item, inclusion);
 						break;
 

@@ -29,6 +29,12 @@ internal class ExpressionColumn
     public Dimensions.DimensionColumn InDimensionColumn { get; set; }
     public AggregationLevelDataFrame.AggregatedValueColumn InAggregatedValueColumn { get; set; }
 
+    /// <summary>
+    /// The definition the column is generated from: that of the runtime column it ended up in, else
+    /// the builder's.
+    /// </summary>
+    public ColumnDefinition ConfigurationForGeneration => (ColumnDefinition)InValueColumn?.Configuration ?? (ColumnDefinition)InDimensionColumn?.Configuration ?? InAggregatedValueColumn?.Configuration ?? BuilderColumnDefinition;
+
     public ExpressionColumn(ExpressionBuilder builder, ColumnDefinition columnDefinition, string columnName, bool isRootExpression, LogicalExpression function)
     {
         Builder = builder;

@@ -54,6 +54,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
             try
             {
                 _valueExpression = context.CreateExpression(_column.Expression, new EvaluationVisitor(context, false));
+                // The formula is parsed now, as it is visited before anything evaluates it; the
+                // visit rewrites the tree, so it works on a copy of the shared compiled one.
+                _valueExpression.ParsedExpression ??= new ParsedExpression(Expression.Compile(_column.Expression).Root.MakeCopy());
             }
             finally
             {
@@ -429,15 +432,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 
             public bool ForceMappingToSourceColumns = false;
 
-            public ColumnFunction(string columnName, Function originalFunction) : base(originalFunction, new Identifier(originalFunction.Identifier, "Column"), new LogicalExpression[1])
+            public ColumnFunction(string columnName, Function originalFunction) : base((Antlr4.Runtime.ParserRuleContext)null, new Identifier((Antlr4.Runtime.ParserRuleContext)null, "Column"), new LogicalExpression[1])
             {
+                (SourceLine, SourceColumn) = (originalFunction.SourceLine, originalFunction.SourceColumn);
                 ColumnName = columnName;
             }
             /// <summary>
             /// A column made from an event property always forces mapping to source columns.
             /// </summary>
-            public ColumnFunction(string columnName, Property property) : base(property, new Identifier(property, "Column"), new LogicalExpression[1])
+            public ColumnFunction(string columnName, Property property) : base((Antlr4.Runtime.ParserRuleContext)null, new Identifier((Antlr4.Runtime.ParserRuleContext)null, "Column"), new LogicalExpression[1])
             {
+                (SourceLine, SourceColumn) = (property.SourceLine, property.SourceColumn);
                 ColumnName = columnName;
                 ForceMappingToSourceColumns = true;
             }

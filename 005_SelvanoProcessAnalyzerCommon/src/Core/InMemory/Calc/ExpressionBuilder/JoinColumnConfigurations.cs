@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 {
-   public record ColumnMappingConfiguration( string RightColumnName, bool AssumeJoinColumnValuesAreNotNull )
+   public record ColumnMappingConfiguration( string RightColumnName, bool AssumeJoinColumnValuesAreNotNull = false )
    {
       public string ToExpressionString(string leftColumnName, bool reversed)
       {

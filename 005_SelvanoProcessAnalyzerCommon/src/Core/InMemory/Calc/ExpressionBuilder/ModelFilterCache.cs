@@ -458,6 +458,24 @@ $$"""
     }
     
     /// <summary>
+    /// The events of an OCEL model seen from an object type: each event (of the event types given)
+    /// once for each object of the type it relates to, with that object's id as OcelObjectId.
+    /// </summary>
+    public static string OcelGetEventsDataExpression(string objectType, IList<string> eventTypes = null)
+    {
+        string Encode(string label) => Selvano.Utils.Functions.JsonStringEncode(label, '"');
+        string eventTypeFiltering = eventTypes == null ? "" : $".IncludeOnlyValues(\"OcelEventType\", [{string.Join(", ", eventTypes.Select(eventType => $"\"{Encode(eventType)}\""))}])";
+        return
+$$"""
+{
+  let objectsOfType = _model.OcelObjects.SqlDataFrame.Select(["_OcelObjectId": "OcelObjectId", "OcelObjectType"]).IncludeOnlyValues("OcelObjectType", ["{{Encode(objectType)}}"]);
+  let eventToObject = _model.OcelEventToObject.SqlDataFrame.Join(objectsOfType, ["OcelObjectId": "_OcelObjectId"], "inner").Select(["_OcelEventId": "OcelEventId", "OcelObjectId"]);
+  _model.OcelEvents.SqlDataFrame{{eventTypeFiltering}}.Join(eventToObject, ["OcelEventId": "_OcelEventId"], "inner").RemoveColumns(["_OcelEventId"])
+}
+""";
+    }
+
+    /// <summary>
     /// gets the case data for a specific object type in an OCEL model.
     /// </summary>
     /// <param name="context"></param>
@@ -512,7 +530,7 @@ $$"""
 
         // Only discrete OCEL rules on a Cases table disable creation here; such tables are instead
         // generated through ForceCacheTableGeneration set in DataGenerator.
-        if (isOcelModel && filterConfiguration.CacheTableType == CacheTableType.Cases && (filterConfiguration.OcelItems?.Count > 0))
+        if (isOcelModel && filterConfiguration.CacheTableType == CacheTableType.CaseData && (filterConfiguration.OcelItems?.Count > 0))
         {
             // Because the name of the cached table has to match the name of the object one is filtering, so that the discrete rule filtering is aware it does not have to refilter the objects, each one of these cached tables can only handle the discrete rules filter rules attached to one of the object type's perspective
             // Therefore, there should be no logic that could end up with a different discrete rule being applied to a table under the same name and it is generated, so there must not be tables with filters on objects which then nullifies the effect of the discrete rules which cause the cached entities to disappear (could happen if only the hash is used to find an appropriate cached table).
@@ -1053,7 +1071,7 @@ $$"""
                     eventsDfTask = context.OcelApplyPerspective(filterConfiguration, connection.SupportsVariantColumnDataType, out bool earlyReturn);
                     // OCEL Cases tables with discrete rules are generated on demand; everything
                     // else is marked for forced generation.
-                    eventsDfTask.ForceCacheTableGeneration = filterConfiguration.CacheTableType != CacheTableType.Cases || !(filterConfiguration.OcelItems?.Count > 0);
+                    eventsDfTask.ForceCacheTableGeneration = filterConfiguration.CacheTableType != CacheTableType.CaseData || !(filterConfiguration.OcelItems?.Count > 0);
                     // When applying the perspective returns early, the frame is returned without
                     // the column types, filters or logging below.
                     if (earlyReturn)
@@ -1217,7 +1235,7 @@ $$"""
                 // The table is named after this request's hash even when it was built on top of a
                 // partial table.
                 var dataSourceTableRef = sourceEventsDataTable.GetDataSourceTableReference(core, connection.GetDatabaseTableNamePrefix(), cacheTableName);
-                var scriptTemplate = df.GenerateScriptTemplate(generateDropTableIfExistsCommand:false);
+                var scriptTemplate = df.GenerateScriptTemplate();
                 var modelFilterCache = core.ModelFilterCache;
                 var createNewCacheTableContainer = DebugCacheTableContainer.Enabled
                     ? new DebugCacheTableContainer(new CachedDataFrame(dataSourceTableRef, scriptTemplate, df, modelFilterCache), $"{filterConfiguration.DebugType};{filterConfiguration.JsonSerializeAlphabetically()};{eventColumnRoleMappings.ToJson()}")
@@ -1252,7 +1270,7 @@ $$"""
                     return GetDataFrame(redirectedContainer, allowNewCacheTableCreation, blockUntilCacheTableCreated);
                 }
                 var dataSourceTableRef = sourceEventsDataTable.GetDataSourceTableReference(core, connection.GetDatabaseTableNamePrefix(), cacheTable.CacheTableName);
-                var scriptTemplate = df.GenerateScriptTemplate(generateDropTableIfExistsCommand:false);
+                var scriptTemplate = df.GenerateScriptTemplate();
                 container.SetCacheTable(new CachedDataFrame(dataSourceTableRef, scriptTemplate, df, core.ModelFilterCache), true);
             }
             // Checks the flag of the table read before any replacement above, so a just-marked
@@ -1266,5 +1284,17 @@ $$"""
             // Column types come from the container; a placeholder with no query would pass null.
             return container.CacheTable.GetOrCreateDataFrame((cacheTableName, columnTypes) => sourceEventsDataTable.GetCacheTableSqlDataFrame(core, eventColumnRoleMappings, cacheTableName, isOcelModel, columnTypes, false));
         }
+    }
+}
+
+/// <summary>
+/// Every subset of a sequence, the empty one included, each keeping the sequence's order.
+/// </summary>
+internal static class SubSetExtensions
+{
+    public static IEnumerable<List<T>> SubSetsOf<T>(this IList<T> items)
+    {
+        for (long mask = 0; mask < 1L << items.Count; mask++)
+            yield return items.Where((_, index) => (mask & (1L << index)) != 0).ToList();
     }
 }
