@@ -486,7 +486,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
         /// </summary>
         internal AggregationLevelDataFrame PrepareDataFrameForModel(AggregationLevel level, IList<AggregationLevel> parentLevels, string sourceExpression, bool returnAllCases, bool includeRootScope)
         {
-            var effectiveLevel = _currentAggregationLevelOverride == null || level != AggregationLevel.Events ? level : level;
+            var effectiveLevel = level;
             var dataFrame = returnAllCases ? RootCaseRows : GetLevelDataSource(effectiveLevel, parentLevels, includeRootScope);
             if (dataFrame == null)
             {
@@ -501,6 +501,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                 else
                 {
                     SetLevelDataSource(dataFrame, effectiveLevel, parentLevels);
+                    // The first case rows of the root scope are the root case rows the case
+                    // attribute filters read.
+                    if (effectiveLevel == AggregationLevel.Cases && _rootBuilder._rootCaseRows == null && _dataSourceScopeBuilder == _rootBuilder)
+                        _rootBuilder._rootCaseRows = dataFrame;
                 }
             }
             dataFrame.Users.Add(this);
@@ -538,8 +542,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
             var caseId = Encode(EventCaseIdColumn);
             var eventType = Encode(EventEventTypeColumn);
             var timeStamp = Encode(EventTimeStampColumn);
-            var groupedTemplate = $"{AggregationLevelDataFrame.TAG_VARIABLE_NAME}{AggregationLevelDataFrame.TAG_FILTERS_JOINS_EXTRA_COLUMNS}.GroupBy([{{0}}]).Aggregate([{AggregationLevelDataFrame.TAG_COLUMN_MAPPINGS}], [{AggregationLevelDataFrame.TAG_COLUMN_CONFIGURATIONS}])";
-            string Grouped(params string[] columns) => string.Format(CultureInfo.InvariantCulture, groupedTemplate, string.Join(", ", columns.Select(col => $"\"{col}\"")));
+            // The parent frame grouped by the columns, its aggregated columns filling the tags.
+            string Grouped(params string[] columns) => $"{AggregationLevelDataFrame.TAG_VARIABLE_NAME}{AggregationLevelDataFrame.TAG_FILTERS_JOINS_EXTRA_COLUMNS}.GroupBy([{string.Join(", ", columns.Select(col => $"\"{col}\""))}]).Aggregate([{AggregationLevelDataFrame.TAG_COLUMN_MAPPINGS}], [{AggregationLevelDataFrame.TAG_COLUMN_CONFIGURATIONS}])";
             switch (level)
             {
                 case AggregationLevel.Events:
