@@ -39,7 +39,7 @@ namespace Selvano.ProcessAnalyzer.Service
 			PaContext.UpdateDatabaseAtStartup(Common.Properties.Settings.Default, connectionString);
 
 			var coreSettings = new CoreSettingsBuilder(connectionString).Build();
-			var core = new InMemoryCore(new Dictionary<string, string> { ["ConnectionString"] = connectionString }, new LinuxActivationManager());
+			var core = new InMemoryCore(new Dictionary<string, string> { ["ConnectionType"] = "Database", ["ConnectionString"] = connectionString }, new LinuxActivationManager());
 			core.InitializeConnection("Service", new ServiceSessionManager(core), out _);
 			core.SetUseXForwardedForAsClientIp(Properties.Settings.Default.UseXForwardedForAsClientIp);
 			CoreInterface.Instance = core;

@@ -1,4 +1,12 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.Http.Headers;
+using System.Text;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
@@ -12,13 +20,11 @@ public class ScriptLauncherTests
     {
         var directory = Directory.CreateTempSubdirectory("launcher").FullName;
         var logFilePath = Path.Combine(directory, "ScriptLauncher.log");
-        var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
+        var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = directory };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Selvano.ProcessAnalyzer.ScriptLauncher.dll"));
         startInfo.ArgumentList.Add("--Application:LogFilePath=" + logFilePath);
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);
         using var process = Process.Start(startInfo);
-        process.StandardOutput.ReadToEnd();
-        process.StandardError.ReadToEnd();
         Assert.True(process.WaitForExit(120_000));
         return (process.ExitCode, File.Exists(logFilePath) ? File.ReadAllText(logFilePath) : "");
     }
@@ -34,15 +40,59 @@ public class ScriptLauncherTests
         Assert.DoesNotContain("Connection successful.", log);
     }
 
-    [Fact] // SQL: the core opens the database in process; a database that does not answer fails the connection, the launcher exits with 1
-    public void SqlWithUnreachableDatabaseLogsTheErrorAndExitsWith1()
+    [Fact] // SQL: the core opens the database in process; a server that is no SQL Server fails the connection, the launcher exits with 1
+    public void SqlWithoutDatabaseServerLogsTheErrorAndExitsWith1()
     {
-        var (exitCode, log) = RunLauncher("--Application:ConnectionType=SQL", "--Application:ScriptId=1",
-            "--Application:SqlDatabaseConnectionString=Server=127.0.0.1,1;Database=processanalyzer;User Id=pa;Password=pa;Connect Timeout=2;Encrypt=false");
+        // Accepts each connection and closes it, so the client's handshake fails at once.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true) (await listener.AcceptTcpClientAsync()).Dispose();
+        });
+        try
+        {
+            var (exitCode, log) = RunLauncher("--Application:ConnectionType=SQL", "--Application:ScriptId=1",
+                $"--Application:SqlDatabaseConnectionString=Server=127.0.0.1,{((IPEndPoint)listener.LocalEndpoint).Port};Database=processanalyzer;User Id=pa;Password=pa;Encrypt=false");
 
-        Assert.Equal(1, exitCode);
-        Assert.Contains("Initialize connection to database", log);
-        Assert.Contains("Unable to connect to configured database", log);
-        Assert.DoesNotContain("Connection successful.", log);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Initialize connection to database", log);
+            Assert.Contains("Unable to connect to configured database", log);
+            Assert.DoesNotContain("Connection successful.", log);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact] // WebAPI: a script of the running service runs by id; its run log goes to the launcher's log and the launcher exits with 0
+    public async Task WebApiRunsScriptByIdIntoTheLog()
+    {
+        using var service = new ServiceOnKestrel();
+        var url = service.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+        using var client = new HttpClient { BaseAddress = new Uri(url) };
+        var token = await client.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["username"] = "Administrator", ["password"] = ServiceOnKestrel.Password
+        }));
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
+        async Task<long> PostAsync(string path, object body)
+        {
+            var response = await client.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return (long)JToken.Parse(text);
+        }
+        var projectId = await PostAsync("api/projects", new { name = "Launcher" });
+        var scriptId = await PostAsync("api/scripts", new { name = "Launcher", projectId, code = "1 + 1", language = "Expression" });
+
+        var (exitCode, log) = RunLauncher("--Application:ConnectionType=WebAPI", "--Application:ServiceUrl=" + url, "--Application:LogOnName=Administrator",
+            "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=" + scriptId);
+
+        Assert.True(exitCode == 0, log);
+        Assert.Contains("Connection successful.", log);
+        Assert.Contains("Script was successfully run", log);
+        Assert.Contains("Result: 2", log);
     }
 }

@@ -9,7 +9,6 @@ using Selvano.ProcessAnalyzer.Common.Properties;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.ProcessAnalyzer.Service.Auth;
 using Selvano.Utils;
-using Selvano.ProcessAnalyzer.Common.Core;
 
 namespace Selvano.ProcessAnalyzer.Service.Controllers;
 

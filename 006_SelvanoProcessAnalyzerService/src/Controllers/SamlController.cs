@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Web;
-using Selvano.ProcessAnalyzer.Common.Core;
 
 namespace Selvano.ProcessAnalyzer.Service.Controllers
 {

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Service.Auth;
 using Selvano.ProcessAnalyzer.Service.Model.BuiltIn;
-using Selvano.ProcessAnalyzer.Common.Core;
 
 namespace Selvano.ProcessAnalyzer.Service.Controllers
 {
