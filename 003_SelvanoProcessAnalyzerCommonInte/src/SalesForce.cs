@@ -4,7 +4,8 @@ using System.ServiceModel;
 using Selvano.Utils;
 using System.Xml;
 using System.Web.Services.Protocols;
-using Selvano.ProcessAnalyzer.Common.Integration.SalesForceWebReference;
+using Selvano.Utils.SalesForceWebReference;
+using Selvano.ProcessAnalyzer.Common.Sql;
 
 namespace Selvano.ProcessAnalyzer.Common.Integration
 {
@@ -42,15 +43,15 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     public SalesForce(string logContextName, string sfPassword, Action<string, ErrorCode> writeToLogAction, IDictionary<string, string> parameters = null)
     {
       this.LogContextName = logContextName;
-      string sfUserName = Functions.GetParameterValue(parameters, "SalesforceUser", "", true);
+      string sfUserName = Selvano.Utils.Functions.GetParameterValue(parameters, "SalesforceUser", "", true);
       if (String.IsNullOrEmpty(sfUserName))
       {
         throw UnsupportedOperation.Make(this.LogContextName + ": 'SalesforceUser' parameter missing", "Unsupported operation.");
       }
-      string sfUrl = Functions.GetParameterValue(parameters, "SalesforceUrl", "", true);
+      string sfUrl = Selvano.Utils.Functions.GetParameterValue(parameters, "SalesforceUrl", "", true);
       if (String.IsNullOrEmpty(sfUrl))
       {
-        sfUrl = Properties.Settings.Default.Selvano_ProcessAnalyzer_Common_Integration_SalesForceWebReference_SforceService;
+        sfUrl = Selvano.Utils.Properties.Settings.Default.Selvano_ProcessAnalyzer_Common_Integration_SalesForceWebReference_SforceService;
       }
       this.WriteToLogAction = writeToLogAction;
       // Login runs last, after the log action is set, because it writes to the log.
@@ -88,14 +89,14 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     public void SalesForceQueryImport(Action<IDataTableReader, IDictionary<string, string>> importOperation, SqlDatabaseOperationBase sandboxOperation, bool allowNonTemporaryTables, IDictionary<string, string> parameters)
     {
-      string sfQueryStr = Functions.GetParameterValue(parameters, "SalesforceQuery", "", true);
+      string sfQueryStr = Selvano.Utils.Functions.GetParameterValue(parameters, "SalesforceQuery", "", true);
       if (String.IsNullOrEmpty(sfQueryStr))
       {
         throw UnsupportedOperation.Make(this.LogContextName + ": 'SalesforceQuery' parameter missing", "Unsupported operation.");
       }
-      string targetTable = (string)Functions.GetParameterValue(parameters, "TargetTable", (string)null, true);
+      string targetTable = (string)Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", (string)null, true);
       // An absent mode means QueryAll.
-      QueryMode queryMode = (QueryMode)Functions.GetParameterValue<int>(parameters, "SalesforceQueryMode", (int)QueryMode.QueryAll, true);
+      QueryMode queryMode = (QueryMode)Selvano.Utils.Functions.GetParameterValue<int>(parameters, "SalesforceQueryMode", (int)QueryMode.QueryAll, true);
       SimpleDataTable table;
       switch (queryMode)
       {
@@ -125,7 +126,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     private void VerifyTargetAndWriteToDatabase(SqlDatabaseOperationBase operation, SimpleDataTable table, bool allowNonTemporaryTables, IDictionary<string, string> parameters)
     {
-      string targetTableName = (string)Functions.GetParameterValue(parameters, "TargetTable", "#AnalysisResult", true);
+      string targetTableName = (string)Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", "#AnalysisResult", true);
       // The name needs at least 2 characters. Unless non-temporary tables are allowed, it must be
       // a local temp table: "#T" passes, while "##T", "T" and "#" are rejected.
       if (((targetTableName.Length < 2) || (!allowNonTemporaryTables && ((targetTableName[0] != '#') || (targetTableName.StartsWith("##"))))))
@@ -134,7 +135,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       }
       if ((table != null))
       {
-        table.WriteTableToDatabase(operation, targetTableName, true, true);
+        SqlDatabaseSandboxOperationAdapter.WriteTableToDatabase(operation, table, targetTableName, true, true);
       }
     }
 
@@ -149,7 +150,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
         int searchTimeout = GetAndVerifyParameter("SalesforceQueryRetryWait", 3000, 100, 100000, parameters);
         int batchSize = GetAndVerifyParameter("SalesforceBatchSize", 500, 1, 100000, parameters);
         // Every mode except Query uses queryAll, including when the parameter is absent.
-        bool sfQueryAll = (Functions.GetParameterValue<int>(parameters, "SalesforceQueryMode", (int)QueryMode.QueryAll, true) != (int)QueryMode.Query);
+        bool sfQueryAll = (Selvano.Utils.Functions.GetParameterValue<int>(parameters, "SalesforceQueryMode", (int)QueryMode.QueryAll, true) != (int)QueryMode.Query);
         SFWriteToLog($"SOQL Query: \"{queryStr}\" ...", ErrorCode.INFO_NONE);
         // Set on the binding, so the batch size applies to the first query and to every queryMore
         // page.
@@ -198,7 +199,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
           }
           else
           {
-            Utils.ProgressHelper.CheckOperationAborted();
+            Selvano.Utils.ProgressHelper.CheckOperationAborted();
             try
             {
               qr = SFExecuteQueryMore(qr, out timeout, true, searchRetries, searchTimeout);
@@ -224,7 +225,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     /// </summary>
     private int GetAndVerifyParameter(string parameterName, int defaultValue, int minValue, int maxValue, IDictionary<string, string> parameters)
     {
-      string valueParam = Functions.GetParameterValue(parameters, parameterName, defaultValue.ToString(), true);
+      string valueParam = Selvano.Utils.Functions.GetParameterValue(parameters, parameterName, defaultValue.ToString(), true);
       int valueInt;
       try
       {
@@ -295,7 +296,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
         throw new ArgumentNullException("queryStr");
       }
       QueryResult qr = null;
-      Functions.RetryAction(() =>
+      Selvano.Utils.Functions.RetryAction(() =>
       {
         qr = sfQueryAll ? binding.queryAll(queryStr) : binding.query(queryStr);
       }, numRetries, retryTimeout, (ex =>
@@ -315,7 +316,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       {
         throw new ArgumentNullException("query");
       }
-      Functions.RetryAction(() =>
+      Selvano.Utils.Functions.RetryAction(() =>
       {
         // A failed call leaves qr unchanged, so each retry asks for the same locator again.
         qr = binding.queryMore(qr.queryLocator);

@@ -193,6 +193,26 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// Runs action; a failure that retryDecider accepts is retried after retryWaitMilliseconds, up to
+        /// numRetries times. Any other failure, or the one after the last retry, is thrown.
+        /// </summary>
+        public static void RetryAction(Action action, int numRetries, int retryWaitMilliseconds, Func<Exception, bool> retryDecider)
+        {
+            for (var retry = 0; ; retry++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (Exception ex) when (retryDecider(ex) && retry < numRetries)
+                {
+                    Thread.Sleep(retryWaitMilliseconds);
+                }
+            }
+        }
+
+        /// <summary>
         /// The value of a "-name value" command line argument, else the setting of that name, else defaultValue.
         /// </summary>
         public static string GetApplicationParameter(ApplicationSettingsBase applicationConfiguration, string name, string defaultValue)

@@ -246,6 +246,14 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
         }
 
         public void WriteTableToDatabase(SimpleDataTable dataTable, string targetTableName, bool append = true, bool allowSqlVariants = true)
+            => WriteTableToDatabase(operation, dataTable, targetTableName, append, allowSqlVariants, SandboxBulkCopyTimeout, SandboxBulkCopyBatchSize);
+
+        /// <summary>
+        /// The same write into a sandbox operation the caller holds (the import sources get theirs passed in);
+        /// the bulk copy settings default to those of PA_CONFIGURATION.
+        /// </summary>
+        internal static void WriteTableToDatabase(SqlDatabaseOperationBase operation, SimpleDataTable dataTable, string targetTableName, bool append, bool allowSqlVariants,
+            int sandboxBulkCopyTimeout = 600, int sandboxBulkCopyBatchSize = 5000)
         {
             string GetColumnType(SimpleDataTable.Column col)
             {
@@ -317,11 +325,11 @@ END;
 
             using var dataReader = dataTable.GetDataTableReader();
 
-            using var bulkCopy = new SqlBulkCopy(SqlConnection,
-                SqlBulkCopyOptions.KeepNulls, SqlTransaction)
+            using var bulkCopy = new SqlBulkCopy((SqlConnection)operation.Connection,
+                SqlBulkCopyOptions.KeepNulls, (SqlTransaction)operation.Transaction)
             {
-                BulkCopyTimeout = SandboxBulkCopyTimeout,
-                BatchSize = SandboxBulkCopyBatchSize
+                BulkCopyTimeout = sandboxBulkCopyTimeout,
+                BatchSize = sandboxBulkCopyBatchSize
             };
             // Mapping is by name, not position. An appended table may hold extra columns or
             // columns in a different order from this chunk.
