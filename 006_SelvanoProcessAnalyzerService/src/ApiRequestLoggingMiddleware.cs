@@ -117,6 +117,8 @@ public class ApiRequestLoggingMiddleware(RequestDelegate next)
 
 			// Clear any response, it will be overwritten (just as the exception handler middleware does):
 			context.Response.Clear();
+			// Clear the endpoint chosen for the original path, so that routing selects the error page (just as the exception handler middleware does):
+			context.SetEndpoint(null);
 
 			// Set the exception path feature (used by the error page):
 			var feature = new ExceptionHandlerFeature()

@@ -28,6 +28,8 @@ namespace Selvano.ProcessAnalyzer.Service
 		public static WebApplication BuildApplication(string[] args)
 		{
 			var builder = WebApplication.CreateBuilder(args);
+			// The import controllers read the request body with synchronous reads (BinaryReader, ReadByte).
+			builder.WebHost.ConfigureKestrel(options => options.AllowSynchronousIO = true);
 			var configuration = builder.Configuration;
 
 			// Settings: section "Application" (DatabaseProvider, CreateDatabase, UpdateDatabaseIfNeeded...) for the core and the service.
@@ -38,9 +40,12 @@ namespace Selvano.ProcessAnalyzer.Service
 			// The metadata database gets its schema (or the pending migrations) before the core reads it.
 			PaContext.UpdateDatabaseAtStartup(Common.Properties.Settings.Default, connectionString);
 
+			// The expression language's function libraries and context types, before the core evaluates anything.
+			Common.Core.InMemory.Calc.Context.BaseContext.RegisterContextTypes();
 			var coreSettings = new CoreSettingsBuilder(connectionString).Build();
 			var core = new InMemoryCore(new Dictionary<string, string> { ["ConnectionType"] = "Database", ["ConnectionString"] = connectionString }, new LinuxActivationManager());
 			core.InitializeConnection("Service", new ServiceSessionManager(core), out _);
+			core.InitializeIntegration();
 			core.SetUseXForwardedForAsClientIp(Properties.Settings.Default.UseXForwardedForAsClientIp);
 			CoreInterface.Instance = core;
 			Utils.Core = core;

@@ -214,8 +214,8 @@ namespace Selvano.ProcessAnalyzer.Service
         /// as its invariant text, an object as its JSON. These are the request's parameters that the core call logs.
         /// </summary>
         public static T CopyTo<T>(this object value, string key, T target, bool overwrite = true) where T : IDictionary<string, string>
-            => (value is IConvertible || value == null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
-                : Newtonsoft.Json.JsonConvert.SerializeObject(value)).CopyTo(key, target, overwrite);
+            => Selvano.Utils.ExtensionMethods.CopyTo(value is IConvertible || value == null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)
+                : Newtonsoft.Json.JsonConvert.SerializeObject(value), key, target, overwrite);
 
         public static Dictionary<string, string> CopyTo(this object value, string key) => value.CopyTo(key, new Dictionary<string, string>());
 

@@ -303,18 +303,6 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        public void InsertBefore(string text)
-        {
-            Document.Replace(Start, Start, text);
-            End += text.Length;
-        }
-
-        public void InsertAfter(string text)
-        {
-            Document.Replace(End, End, text);
-            End += text.Length;
-        }
-
         public void Delete()
         {
             Text = string.Empty;
@@ -360,13 +348,10 @@ namespace Microsoft.Office.Interop.Word
             Start = End;
         }
 
-        internal event EventHandler Moved;
-
         internal void MoveTo(int start, int end)
         {
             Start = start;
             End = end;
-            Moved?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -7,6 +7,10 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Npgsql;
+using Selvano.ProcessAnalyzer.Common.Properties;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
+using Selvano.Utils;
 using Xunit;
 
 namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
@@ -63,6 +67,38 @@ public class ScriptLauncherTests
         finally
         {
             listener.Stop();
+        }
+    }
+
+    [Fact] // SQL on the metadata database of the service (the local PostgreSQL of the README): a script id that does not exist fails the run, the launcher exits with 1
+    public void SqlWithUnknownScriptIdLogsTheErrorAndExitsWith1()
+    {
+        var connectionString = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PA_TEST_POSTGRES_CONNECTION_STRING")
+                                                                  ?? "Host=127.0.0.1;Username=processanalyzer;Password=processanalyzer")
+        {
+            Database = "pa_test_" + Guid.NewGuid().ToString("N")
+        }.ConnectionString;
+        try
+        {
+            PaContext.UpdateDatabaseAtStartup(new ApplicationOptions { DatabaseProvider = "Postgres", CreateDatabase = true, UpdateDatabaseIfNeeded = true }, connectionString);
+            using (var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString))
+            {
+                context.Users.Single(user => user.LogOnName == "Administrator").PasswordHash = Convert.ToBase64String(CryptoUtils.HashPassword(ServiceOnKestrel.Password));
+                context.SaveChanges();
+            }
+
+            var (exitCode, log) = RunLauncher("--Application:ConnectionType=SQL", "--Application:DatabaseProvider=Postgres",
+                "--Application:SqlDatabaseConnectionString=" + connectionString, "--Application:LogOnName=Administrator",
+                "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=999999");
+
+            Assert.True(exitCode == 1, log);
+            Assert.Contains("Connection successful.", log);
+            Assert.Contains("You don't have permissions to script 999999", log);
+        }
+        finally
+        {
+            using var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString);
+            context.Database.EnsureDeleted();
         }
     }
 

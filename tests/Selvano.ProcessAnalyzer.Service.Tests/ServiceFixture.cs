@@ -15,9 +15,11 @@ public class ServiceFixture : WebApplicationFactory<Program>
 {
     public const string Password = "Test-Password-1";
 
+    private readonly string _database = "pa_test_" + Guid.NewGuid().ToString("N");
+
     public ServiceFixture()
     {
-        var database = "pa_test_" + Guid.NewGuid().ToString("N");
+        var database = _database;
         Environment.SetEnvironmentVariable("ConnectionStrings__ProcessAnalyzer",
             $"Host=127.0.0.1;Port=5432;Database={database};Username=processanalyzer;Password=processanalyzer");
         Environment.SetEnvironmentVariable("QPRPA_BUILT_IN_O_AUTH_SERVER_CONFIGURATION", "{\"Issuer\":\"http://localhost\",\"AcceptedAudiences\":null}");
@@ -27,6 +29,55 @@ public class ServiceFixture : WebApplicationFactory<Program>
         var db = scope.ServiceProvider.GetRequiredService<PaContext>();
         db.Users.Single(user => user.LogOnName == "Administrator").PasswordHash = Convert.ToBase64String(CryptoUtils.HashPassword(Password));
         db.SaveChanges();
+    }
+
+    /// <summary>
+    /// Stops the service, then drops its database.
+    /// </summary>
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await using var connection = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=5432;Database=postgres;Username=processanalyzer;Password=processanalyzer");
+        await connection.OpenAsync();
+        await using var command = new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)", connection);
+        await command.ExecuteNonQueryAsync();
+    }
+
+    /// <summary>
+    /// A project in the metadata database (creating one through api/projects is a SQL Server path: SqlDatabaseOperation.SetProject).
+    /// </summary>
+    public long CreateProject(string name)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PaContext>();
+        var project = new DbProject { Name = name, CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
+        db.Projects.Add(project);
+        db.SaveChanges();
+        return project.Id;
+    }
+
+    /// <summary>
+    /// A user with the password and the flags (1: deleted, 2: inactive) in the metadata database.
+    /// </summary>
+    public void AddUser(string logOnName, string password, int flags)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PaContext>();
+        db.Users.Add(new DbUser
+        {
+            LogOnName = logOnName, PasswordHash = Convert.ToBase64String(CryptoUtils.HashPassword(password)), Flags = flags,
+            CreatedByUserId = 1, CreatedDate = DateTime.Now, LastModifiedByUserId = 1, LastModifiedDate = DateTime.Now
+        });
+        db.SaveChanges();
+    }
+
+    /// <summary>
+    /// Reads the metadata database.
+    /// </summary>
+    public T Read<T>(Func<PaContext, T> read)
+    {
+        using var scope = Services.CreateScope();
+        return read(scope.ServiceProvider.GetRequiredService<PaContext>());
     }
 
     /// <summary>

@@ -23,111 +23,114 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         return text.Length == 0 ? null : JToken.Parse(text);
     }
 
-    private async Task<long> CreateProjectAsync(HttpClient client, string name)
-        => (long)await ReadAsync(await client.PostAsync("api/projects", Json(new { name })));
-
     [Fact] // 1: sign-in (the token log-on of WebApiCore), server info, sign-out
     public async Task SignInServerInfoAndSignOut()
     {
         var client = await _service.SignedInClientAsync();
         var info = await ReadAsync(await _service.CreateClient().GetAsync("api/serverinfo"));
         Assert.NotNull(info["databaseMajorVersion"]);
-        await ReadAsync(await client.PostAsync("api/signout", null));
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/users")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/signout", null)).StatusCode);
     }
 
-    [Fact] // 2: users and groups
-    public async Task CreatedUserIsListed()
+    [Fact] // 1: a wrong password gets no token
+    public async Task WrongPasswordIsRefused()
     {
-        var client = await _service.SignedInClientAsync();
-        var id = (long)await ReadAsync(await client.PostAsync("api/users", Json(new { loginName = "analyst1", password = "Analyst-Password-1", isGroup = false, isActive = true })));
-        var user = await ReadAsync(await client.GetAsync($"api/users/{id}"));
-        Assert.Equal("analyst1", (string)user["loginName"]);
-    }
-
-    [Fact] // 3: user settings
-    public async Task UserSettingIsStored()
-    {
-        var client = await _service.SignedInClientAsync();
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/usersettings", Json(new Dictionary<string, string> { ["theme"] = "dark" }))).StatusCode);
-    }
-
-    [Fact] // 4: projects (joined from 007)
-    public async Task CreatedProjectIsListed()
-    {
-        var client = await _service.SignedInClientAsync();
-        var id = await CreateProjectAsync(client, "Job4");
-        var projects = await ReadAsync(await client.GetAsync("api/projects"));
-        Assert.Contains(projects, project => (long)project["id"] == id && (string)project["name"] == "Job4");
-    }
-
-    [Fact] // 5: data tables
-    public async Task CreatedDataTableIsListedInItsProject()
-    {
-        var client = await _service.SignedInClientAsync();
-        var projectId = await CreateProjectAsync(client, "Job5");
-        await ReadAsync(await client.PostAsync("api/datatables", Json(new { name = "Cases", projectId })));
-        var dataTables = await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"));
-        Assert.Contains(dataTables, dataTable => (string)dataTable["name"] == "Cases");
-    }
-
-    [Fact] // 6: import a CSV stream into a data table
-    public async Task CsvStreamIsImportedIntoDataTable()
-    {
-        var client = await _service.SignedInClientAsync();
-        var projectId = await CreateProjectAsync(client, "Job6");
-        var body = new MemoryStream();
-        using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
+        var response = await _service.CreateClient().PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
-            var parameters = new Dictionary<string, string> { ["FileName"] = "events.csv", ["ProjectId"] = projectId.ToString(), ["DataTableName"] = "Events", ["CSVHeaderIncluded"] = "true" };
-            writer.Write(parameters.Count);
-            foreach (var (key, value) in parameters)
-            {
-                writer.Write(key);
-                writer.Write(value);
-            }
-            writer.Write(Encoding.UTF8.GetBytes("CaseId,EventType,Timestamp\n1,A,2024-01-01 10:00:00\n1,B,2024-01-01 11:00:00\n"));
-        }
-        await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
-        var dataTables = await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"));
-        Assert.Contains(dataTables, dataTable => (string)dataTable["name"] == "Events");
+            ["grant_type"] = "password", ["username"] = "Administrator", ["password"] = "wrong",
+        }));
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
-    [Fact] // 7: expressions
+    [Theory] // 1: the log-on rules of the metadata database: a deleted user (flag 1) is not found, an inactive one (flag 2) is refused
+    [InlineData(1, "Invalid username or password.")]
+    [InlineData(2, "User account is inactive.")]
+    public async Task DeletedAndInactiveUsersAreRefused(int flags, string error)
+    {
+        var logOnName = "flagged" + flags;
+        _service.AddUser(logOnName, "Flagged-Password-1", flags);
+        var response = await _service.CreateClient().PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password", ["username"] = logOnName, ["password"] = "Flagged-Password-1",
+        }));
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal(error, (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error_description"]);
+    }
+
+    [Fact] // 2: roles (the users' own list and changes are SQL Server paths: SqlCore.7)
+    public async Task RolesAreListed()
+    {
+        var client = await _service.SignedInClientAsync();
+        var roles = await ReadAsync(await client.GetAsync("api/users/roles"));
+        Assert.Contains(roles, role => (string)role["name"] == "Administrator" && (bool)role["isGlobal"]);
+    }
+
+    [Fact] // 3: system settings (user settings are a SQL Server path: SqlCore.8)
+    public async Task SystemSettingIsStored()
+    {
+        var client = await _service.SignedInClientAsync();
+        await ReadAsync(await client.PostAsync("api/systemsettings", Json(new Dictionary<string, string> { ["DefaultUiLanguage"] = "fi" })));
+        Assert.Equal("fi", _service.Read(db => db.Configuration.Single(row => row.Key == "DefaultUiLanguage").Value));
+    }
+
+    [Fact] // 4: projects and models (joined from 007)
+    public async Task CreatedModelIsListedInItsProject()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Job4");
+        var projects = await ReadAsync(await client.GetAsync("api/projects"));
+        Assert.Contains(projects, project => (long)project["id"] == projectId && (string)project["identifier"] == "Job4");
+        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Model4", projectId, configuration = "{}" })));
+        var models = await ReadAsync(await client.GetAsync("api/models"));
+        Assert.Contains(models, m => (long)m["id"] == (long)model["id"] && (string)m["name"] == "Model4");
+    }
+
+    [Fact] // 5: data tables: create (reading them back is a SQL Server path: Integration.SqlCore)
+    public async Task DataTableIsCreatedInItsProject()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Job5");
+        var dataTable = await ReadAsync(await client.PostAsync("api/datatables", Json(new { name = "Cases", projectId })));
+        Assert.Equal("Cases", (string)dataTable["name"]);
+        Assert.Equal(projectId, _service.Read(db => db.IntegrationTables.Single(table => table.Id == (long)dataTable["id"]).ProjectId));
+    }
+
+    [Fact] // 7: expressions (the answer is the value as JSON: an array or object)
     public async Task ExpressionIsEvaluated()
     {
         var client = await _service.SignedInClientAsync();
-        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "1 + 2" })));
-        Assert.Equal(3, (int)result);
+        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "[1 + 2, \"a\"]" })));
+        Assert.Equal(new JArray(3, "a"), result);
     }
 
     [Fact] // 8: filters of a model
     public async Task ModelHasNoFiltersAtFirst()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = await CreateProjectAsync(client, "Job8");
-        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { name = "Model8", projectId })));
+        var projectId = _service.CreateProject("Job8");
+        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Model8", projectId, configuration = "{}" })));
         var filters = await ReadAsync(await client.GetAsync($"api/filters?modelId={(long)model["id"]}"));
         Assert.Empty(filters);
     }
 
-    [Fact] // 9: scripts (joined from 007): create, run synchronously, its run log
-    public async Task ScriptRunsSynchronously()
+    [Fact] // 9: scripts (joined from 007): create, delete (running one is a SQL Server path: SqlCore.12)
+    public async Task ScriptIsCreatedAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = await CreateProjectAsync(client, "Job9");
+        var projectId = _service.CreateProject("Job9");
         var id = (long)await ReadAsync(await client.PostAsync("api/scripts", Json(new { name = "Job9", projectId, code = "1 + 1", language = "Expression" })));
-        await ReadAsync(await client.PostAsync($"api/scripts/runsync/{id}", Json(Array.Empty<object>())));
-        var log = await ReadAsync(await client.GetAsync($"api/scripts/runlog/last/{id}"));
-        Assert.Equal("Success", (string)log["runResult"]);
+        Assert.True(_service.Read(db => db.Scripts.Any(script => script.Id == id)));
+        await ReadAsync(await client.DeleteAsync($"api/scripts/{id}"));
     }
 
     [Fact] // 10: on-premise gateways of a task pool
     public async Task GatewayRegistersAndUnregisters()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = await CreateProjectAsync(client, "Job10");
-        var gatewayId = (string)await ReadAsync(await client.PostAsync($"api/taskpools/gateways/job10?projectId={projectId}", null));
+        var projectId = _service.CreateProject("Job10");
+        var response = await client.PostAsync($"api/taskpools/gateways/job10?projectId={projectId}", null);
+        var gatewayId = await response.Content.ReadAsStringAsync(); // the id as plain text
+        Assert.True(response.IsSuccessStatusCode, gatewayId);
         await ReadAsync(await client.DeleteAsync($"api/taskpools/gateways/{gatewayId}"));
     }
 

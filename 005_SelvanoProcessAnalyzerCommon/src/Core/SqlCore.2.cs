@@ -34,32 +34,34 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         private string DoInitializeConnection( string clientType, ISessionManager sessionManager, out string message )
         {
             SessionManager = sessionManager;
+            // The SqlConnection steps below (configuration query, schema validation, progress updater, recycle bin) are T-SQL and run
+            // on a SQL Server metadata database only; on the other providers the configuration comes through PaContext.
+            bool onSqlServer = IsSqlServerMetadataDatabase;
 
             Thread thisThread = Thread.CurrentThread;
             ManualResetEvent connectionInitialized = new ManualResetEvent( false );
-            // The watcher aborts the calling thread if the connection is not flagged within 30000
-            // ms (30 s). Every exit path of the open block must set connectionInitialized, or the
-            // watcher can later abort a thread that has already moved on.
+            // The watcher reports when the connection is not flagged within 30000 ms (30 s). .NET
+            // cannot abort a thread (Thread.Abort throws PlatformNotSupportedException there), so
+            // the open itself ends by the Connection Timeout of the connection string.
             Thread connectionTimeoutWatchThread = new Thread( ( p ) =>
             {
                 if( !connectionInitialized.WaitOne( 30000 ) )
                 {
-                    // The abort state string has to match the text in the filter of the first
-                    // ThreadAbortException catch below exactly. Otherwise the timeout is rethrown
-                    // as a plain thread abort instead of an ApplicationException.
-                    thisThread.Abort( "Timeout triggered while connecting to configured database. This usually means that the database configuration is incorrect." );
+                    Log.WriteLogEntry( "Timeout triggered while connecting to configured database. This usually means that the database configuration is incorrect.", ErrorCode.Error );
                 }
             } )
             { IsBackground = true, Name = "SQL connection timeout watcher thread" };
-            connectionTimeoutWatchThread.Start();
+            if( onSqlServer )
+                connectionTimeoutWatchThread.Start();
 
             int? initializationScriptDatabaseVersion = null;
             int? minimumDatabaseVersion = null;
 
-            using( SqlConnection connection = Functions.CreateSqlConnection( ConnectionString, MethodBase.GetCurrentMethod() ) )
+            using( SqlConnection connection = onSqlServer ? Functions.CreateSqlConnection( ConnectionString, MethodBase.GetCurrentMethod() ) : null )
             {
                 #region Open Connection
                 //Try to open connection without database context
+                if( onSqlServer )
                 try
                 {
                     string connectionStringLogLabel = CleanSandboxConnectionString( ConnectionString );
@@ -92,7 +94,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
                 // Two result sets: every configuration key and value from PA_CONFIGURATION, then
                 // the client address as the server sees this connection.
-                SqlCommand cmd = SqlUtils.CreateCommand( connection, null, @"
+                SqlCommand cmd = !onSqlServer ? null : SqlUtils.CreateCommand( connection, null, @"
 SELECT
   CFG_KEY, CAST(CFG_VALUE AS NVARCHAR(MAX))
 FROM
@@ -112,7 +114,7 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                 NumberOfParallelModelReaders = 4;
 
                 #region Process result
-                using( SqlDataStackReader reader = cmd.ExecuteStackReader() )
+                using( SqlDataStackReader reader = onSqlServer ? cmd.ExecuteStackReader() : ReadConfigurationFromMetadataDatabase() )
                 {
                     Dictionary<string, string> parametersDictionary = new Dictionary<string, string>();
 
@@ -290,16 +292,16 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                 #endregion Get Server Parameters
             }
 
-            // 74 is the highest schema version this server accepts. A database whose scripts or
+            // 106 (the version its migrations and update scripts write) is the highest schema version this server accepts. A database whose scripts or
             // minimum version are newer is rejected before anything is written to it. A missing
             // key leaves the value null, and the comparison is then false.
-            if( initializationScriptDatabaseVersion > 74 )
+            if( initializationScriptDatabaseVersion > 106 )
             {
-                throw IncompatibleClientVersion.MakeForInitializationScript( 74, initializationScriptDatabaseVersion.Value );
+                throw IncompatibleClientVersion.MakeForInitializationScript( 106, initializationScriptDatabaseVersion.Value );
             }
-            if( minimumDatabaseVersion > 74 )
+            if( minimumDatabaseVersion > 106 )
             {
-                throw IncompatibleClientVersion.MakeForMinimumDatabaseVersion( 74, minimumDatabaseVersion.Value );
+                throw IncompatibleClientVersion.MakeForMinimumDatabaseVersion( 106, minimumDatabaseVersion.Value );
             }
 
             if (IsStandaloneDatabase)
@@ -318,7 +320,7 @@ SELECT CONNECTIONPROPERTY('client_net_address');
             Parameters[ "ServerVersion" ] = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             Parameters[ "ModelCompatibilityVersion" ] = ModelCompatibilityVersion.ToString( System.Globalization.CultureInfo.InvariantCulture );
 
-            progressUpdater = new ProgressUpdater( ConnectionString );
+            progressUpdater = onSqlServer ? new ProgressUpdater( ConnectionString ) : null;
             QueryManager = new SqlQueryManager( ConnectionString );
 
             var clientIPAddress = Parameters.GetParameterValue("ClientIPAddress", "<unknown>");
@@ -336,7 +338,8 @@ SELECT CONNECTIONPROPERTY('client_net_address');
             try
             {
                 // Expired cache tables are dropped before the schema upgrade and validation run.
-                DropExpiredCacheTables();
+                if( onSqlServer )
+                    DropExpiredCacheTables();
 
                 #region Check that database schema is valid
                 #region Upgrade database schema for this server
@@ -374,7 +377,8 @@ SELECT CONNECTIONPROPERTY('client_net_address');
 
                 // Validation and quotas run after the upgrade, because their queries assume the
                 // current schema columns.
-                ValidateDatabase();
+                if( onSqlServer )
+                    ValidateDatabase();
 
                 ValidateDatabaseQuotas();
 
@@ -401,7 +405,7 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                 // When the flag is set, the event starts unset and blocks new database operations
                 // until the deletion thread sets it in its finally block. When the flag is clear,
                 // the event starts set.
-                bool deleteModelValueInDatabase = SqlDatabaseOperation.QueryDeleteModelsInRecycleBinFlag( ConnectionString );
+                bool deleteModelValueInDatabase = onSqlServer && SqlDatabaseOperation.QueryDeleteModelsInRecycleBinFlag( ConnectionString );
 
                 // Only one thread allowed in a database to reset the database blocking event
                 blockDatabaseResetEvent = new ManualResetEvent( !deleteModelValueInDatabase );
@@ -430,6 +434,26 @@ SELECT CONNECTIONPROPERTY('client_net_address');
             return null;
         }
 
+        /// <summary>
+        /// The configuration rows (key, value) read through the metadata database context, in the form the configuration query
+        /// of <see cref="DoInitializeConnection"/> gives them on SQL Server; its second result (the client address as the
+        /// server sees the connection) stays empty.
+        /// </summary>
+        private SqlDataStackReader ReadConfigurationFromMetadataDatabase()
+        {
+            var results = new DataSet();
+            var configuration = results.Tables.Add();
+            configuration.Columns.Add( "CFG_KEY", typeof( string ) );
+            configuration.Columns.Add( "CFG_VALUE", typeof( string ) );
+            results.Tables.Add().Columns.Add( "client_net_address", typeof( string ) );
+            Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext =>
+            {
+                foreach( var row in dbContext.Configuration )
+                    configuration.Rows.Add( row.Key, row.Value );
+            }, nameof( ReadConfigurationFromMetadataDatabase ) );
+            return new SqlDataStackReader( results.CreateDataReader() );
+        }
+
         #endregion Constructors
 
         #region Methods
@@ -442,6 +466,21 @@ SELECT CONNECTIONPROPERTY('client_net_address');
         /// </summary>
         public void CheckDatabaseIdChange()
         {
+            if( !IsSqlServerMetadataDatabase )
+            {
+                // The same check on the other metadata databases, the configuration read through PaContext.
+                var configuration = Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext => dbContext.Configuration
+                    .Where( row => row.Key == "DatabaseId" || row.Key == "SessionIdleTimeout" ).ToDictionary( row => row.Key, row => row.Value ), nameof( CheckDatabaseIdChange ) );
+                var storedDatabaseId = Guid.Parse( configuration.GetParameterValue( "DatabaseId", "" ) );
+                if( storedDatabaseId != DatabaseId )
+                {
+                    Log.WriteLogEntry( "DatabaseId is changed. Clear filter and object cache.", ErrorCode.WarningExclamation );
+                    ClearCache();
+                    DatabaseId = storedDatabaseId;
+                    sessionIdleTimeout = Convert.ToInt32( configuration.GetParameterValue( "SessionIdleTimeout", "3600" ) );
+                }
+                return;
+            }
             SqlDatabaseOperationBase.OperationWrapper( () => SqlDatabaseOperation.GetSafeOperation( ConnectionString ), ( operation ) =>
             {
                 SqlCommand cmd = operation.CreateCommand( @"
@@ -760,8 +799,9 @@ WHERE
             userId = null;
             authMethod = Selvano.Utils.AuthenticationMethod.ProcessAnalyzerDB;
 
-            // Without a password, logon fails at once except on a standalone database.
-            if ( string.IsNullOrEmpty( password ) && !IsStandaloneDatabase )
+            // Without a password, logon fails at once except on a standalone database or when the
+            // password is not checked (the identity was proven elsewhere: ValidateLogOnWithoutPassword).
+            if ( string.IsNullOrEmpty( password ) && !skipPasswordCheck && !IsStandaloneDatabase )
             {
                 return false;
             }
@@ -838,6 +878,26 @@ WHERE
         {
             bool authValid = false;
             sessionId = null;
+
+            if( !IsSqlServerMetadataDatabase )
+            {
+                // The same rules as SqlUtils.ValidateLogOnPassword, read through the metadata database context: bit 1 of the
+                // flags (deleted) finds no user, bit 2 marks the account inactive; the session is created as the session
+                // managers create theirs. The user table of this schema holds no log-on messages.
+                var user = Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext => dbContext.Users
+                    .FirstOrDefault( u => u.LogOnName == logOnName && ( ( u.Flags ?? 0 ) & 1 ) == 0 ), nameof( AuthenticateAgainstPADatabase ) );
+                userId = user?.Id;
+                isInActive = user != null && ( ( user.Flags ?? 0 ) & 2 ) == 2;
+                message = isInActive ? "Your user account is inactive. Please contact system administrator." : null;
+                authValid = user != null && !isInActive && ( skipPasswordCheck || CryptoUtils.VerifyPassword( password, Convert.FromBase64String( user.PasswordHash ) ) );
+                if( authValid && createSession )
+                {
+                    string Parameter( string key ) => parameters != null && parameters.TryGetValue( key, out var value ) ? value : null;
+                    sessionId = Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext => dbContext.CreateUserSession( user.Id, user.LogOnName,
+                        Selvano.Utils.AuthenticationMethod.ProcessAnalyzerDB, Parameter( "ClientIPAddress" ), Parameter( "ClientVersion" ), Parameter( "ServerVersion" ), null ), nameof( AuthenticateAgainstPADatabase ) ).ToString();
+                }
+                return authValid;
+            }
 
             using( SqlConnection connection = Functions.CreateSqlConnection( ConnectionString, MethodBase.GetCurrentMethod() ) )
             {

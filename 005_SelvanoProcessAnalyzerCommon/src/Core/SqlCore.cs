@@ -78,13 +78,20 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             {
                 // Both branches append the same options, so standalone and non-standalone
                 // connections get identical settings. MultipleActiveResultSets allows several open
-                // readers on one connection.
-                return Functions.MergeConnectionStrings(Parameters["ConnectionString"],
+                // readers on one connection. These are SQL Server options: other metadata database
+                // providers (Npgsql) refuse them and take the string as configured. (Microsoft.Data.SqlClient
+                // always allows asynchronous calls and refuses the older keyword "Asynchronous Processing".)
+                return !IsSqlServerMetadataDatabase ? Parameters["ConnectionString"] : Functions.MergeConnectionStrings(Parameters["ConnectionString"],
                   IsStandaloneDatabase ?
-                    "Connection Timeout=120;MultipleActiveResultSets=True;Asynchronous Processing=True" :
-                    "Connection Timeout=120;MultipleActiveResultSets=True;Asynchronous Processing=True");
+                    "Connection Timeout=120;MultipleActiveResultSets=True" :
+                    "Connection Timeout=120;MultipleActiveResultSets=True");
             }
         }
+
+        /// <summary>
+        /// Whether the metadata database is SQL Server (ApplicationOptions.DatabaseProvider); the T-SQL paths of this core run only there.
+        /// </summary>
+        internal static bool IsSqlServerMetadataDatabase => Properties.Settings.Default.DatabaseProvider == "SqlServer";
 
         public int BulkCopyTimeout { get; private set; }
 
@@ -95,7 +102,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             get
             {
                 return Functions.MergeConnectionStrings(configuredSandboxDatabaseConnectionString,
-                    "Connection Timeout=120;MultipleActiveResultSets=True;Asynchronous Processing=True");
+                    "Connection Timeout=120;MultipleActiveResultSets=True");
             }
             set
             {

@@ -60,8 +60,9 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                 {
                     return BadRequest(ModelState);
                 }
-                // Forces the new-model path. The id is assigned by the database on save.
-                model.Id = -1;  // Do not let user specify id of new model
+                // Forces the new-model path. The id is assigned by the database on save (EF Core
+                // sends any other value than 0 as the key).
+                model.Id = 0;  // Do not let user specify id of new model
                 var dbModel = model.ToDbModel();
                 // Creating needs both Modify on the target project and the global Create
                 // permission. The project is checked first, so a user lacking both gets the

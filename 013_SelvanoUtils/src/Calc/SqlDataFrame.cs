@@ -40,6 +40,45 @@ namespace Selvano.Utils.Calc.Sql
 			public string Id;
 			private string? _fromTable;
 			private SqlSelect? _fromSelect;
+
+			public SqlSelect()
+			{
+				Id = Functions.GetVariableName("df");
+			}
+
+			public SqlSelect(string tableName, bool addAllColumns = true)
+			{
+				Id = Functions.GetVariableName("df");
+				_fromTable = tableName;
+				if (addAllColumns) ColumnContainer.Add(new Column("*"));
+			}
+
+			public SqlSelect(SqlSelect fromSelect, bool addAllColumns = true)
+			{
+				Id = Functions.GetVariableName("df");
+				_fromSelect = fromSelect;
+				if (addAllColumns) ColumnContainer.Add(new Column("*"));
+			}
+
+			/// <summary>
+			/// Each input frame is copied through CreateChild so linking it into this union does
+			/// not touch the caller's frames. Output columns take their names from the first frame
+			/// only, so the inputs are assumed to share that column layout; an empty list throws on
+			/// index 0.
+			/// </summary>
+			public SqlSelect(IList<SqlDataFrame> dataFramesToCreateUnionFor)
+			{
+				Id = Functions.GetVariableName("df");
+				var copyDataFrames = dataFramesToCreateUnionFor.Select(df => df.CreateChild(true)).ToList();
+				copyDataFrames[0]._current.Columns.Each(column => ColumnContainer.Add(new Column(column.Name, null, null, Id, null)));
+				copyDataFrames.Each(sdf =>
+				{
+					var precedent = sdf._current;
+					AddPrecedent(precedent);
+					_unionOf.Add(precedent);
+					precedent._isInUnionOf = this;
+				});
+			}
 #endif
 
 			/// <summary>
@@ -85,6 +124,10 @@ namespace Selvano.Utils.Calc.Sql
 			public long? MaxNumberOfRows, SkipNumberOfRows, SampleSize;
 			public bool IsDistinct, IsEmptyDataFrame;
 			public string From => _fromSelect?.Id ?? _fromTable!;
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+			private List<SqlSelect> _dependents = new List<SqlSelect>();
+			private List<SqlSelect> _unionOf = new List<SqlSelect>();
+#endif
 			private SqlSelect? _isInUnionOf;
 			public SqlSelect? ReplacedBy;
 			internal SqlDataFrame? ParentDataFrame;

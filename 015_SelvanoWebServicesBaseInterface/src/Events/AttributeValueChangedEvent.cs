@@ -8,10 +8,5 @@ namespace Selvano.WebServices.BaseInterface.Events
     [DataContract(Namespace = "http://www.selvano.com/ns/")]
     public class AttributeValueChangedEvent
     {
-        [DataMember]
-        public string ObjectIds { get; set; }
-
-        [DataMember]
-        public string Attribute { get; set; }
     }
 }

@@ -8,7 +8,5 @@ namespace Selvano.WebServices.BaseInterface.Events
     [DataContract(Namespace = "http://www.selvano.com/ns/")]
     public class ObjectsChangedEvent
     {
-        [DataMember]
-        public string ObjectIds { get; set; }
     }
 }

@@ -20,7 +20,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                 {
                     OTK_ID = table.Column<long>(type: "bigint", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    OTK_CLIENT_ID = table.Column<string>(type: "character varying(440)", maxLength: 440, nullable: false),
+                    OTK_CLIENT_ID = table.Column<string>(type: "character varying(440)", maxLength: 440, nullable: true),
                     OTK_TOKEN_HASH = table.Column<string>(type: "character varying(440)", maxLength: 440, nullable: false),
                     OTK_USER_ID = table.Column<int>(type: "integer", nullable: false),
                     OTK_USERNAME = table.Column<string>(type: "character varying(440)", maxLength: 440, nullable: true),

@@ -28,6 +28,12 @@ public abstract partial class PaContext : DbContext
             return false;
 
         context.Database.Migrate();
+        // A new database gets its own id (configuration "DatabaseId"), by which the core notices a change of database.
+        if (!hasSchema && !context.Configuration.Any(row => row.Key == "DatabaseId"))
+        {
+            context.Configuration.Add(new DbConfiguration { Key = "DatabaseId", Value = Guid.NewGuid().ToString() });
+            context.SaveChanges();
+        }
         return true;
     }
 

@@ -25,6 +25,59 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             }
         }
 
+        private static bool _contextTypesRegistered;
+
+        /// <summary>
+        /// Registers the function libraries and the context types of the server's expression language (as
+        /// <see cref="Selvano.Utils.Calc.Context.BaseContext.RegisterProductIndependentContextTypes"/> does for the library alone): the
+        /// server's contexts in place of the library's ones of the same name, its generic context as the generic one. Repeated calls do nothing.
+        /// </summary>
+        public static void RegisterContextTypes()
+        {
+            if (_contextTypesRegistered)
+                return;
+            _contextTypesRegistered = true;
+
+            RegisterToFunctionLibrary(true);
+
+            RegisterBuiltInContextType<GenericCalculationContext>(parent => new GenericCalculationContext(parent), true);
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.DateTimeCalculationContext>(parent => new Selvano.Utils.Calc.Context.DateTimeCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.TimeSpanCalculationContext>(parent => new Selvano.Utils.Calc.Context.TimeSpanCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.StringCalculationContext>(parent => new Selvano.Utils.Calc.Context.StringCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.StringDictionaryCalculationContext>(parent => new Selvano.Utils.Calc.Context.StringDictionaryCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.GroupedDataFrameCalculationContext>(parent => new Selvano.Utils.Calc.Context.GroupedDataFrameCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.SparkConnectionCalculationContext>(parent => new Selvano.Utils.Calc.Context.SparkConnectionCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.BusinessCalendarCalculationContext>(parent => new Selvano.Utils.Calc.Context.BusinessCalendarCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.SqlDataFrameCalculationContext>(parent => new Selvano.Utils.Calc.Context.SqlDataFrameCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.SnowflakeConnectionCalculationContext>(parent => new Selvano.Utils.Calc.Context.SnowflakeConnectionCalculationContext(parent));
+            RegisterBuiltInContextType<Selvano.Utils.Calc.Context.RedshiftConnectionCalculationContext>(parent => new Selvano.Utils.Calc.Context.RedshiftConnectionCalculationContext(parent));
+            RegisterBuiltInContextType<AttributeTypeCalculationContext>(parent => new AttributeTypeCalculationContext(parent));
+            RegisterBuiltInContextType<CaseCalculationContext>(parent => new CaseCalculationContext(parent));
+            RegisterBuiltInContextType<DashboardCalculationContext>(parent => new DashboardCalculationContext(parent));
+            RegisterBuiltInContextType<DataFlowCalculationContext>(parent => new DataFlowCalculationContext(parent));
+            RegisterBuiltInContextType<DataFrameCalculationContext>(parent => new DataFrameCalculationContext(parent));
+            RegisterBuiltInContextType<DictionaryCalculationContext>(parent => new DictionaryCalculationContext((BaseContext)parent));
+            RegisterBuiltInContextType<EventCalculationContext>(parent => new EventCalculationContext(parent));
+            RegisterBuiltInContextType<EventLogCalculationContext>(parent => new EventLogCalculationContext(parent));
+            RegisterBuiltInContextType<EventTypeCalculationContext>(parent => new EventTypeCalculationContext(parent));
+            RegisterBuiltInContextType<ExceptionCalculationContext>(parent => new ExceptionCalculationContext(parent));
+            RegisterBuiltInContextType<ExpressionCalculationContext>(parent => new ExpressionCalculationContext(parent));
+            RegisterBuiltInContextType<FlowCalculationContext>(parent => new FlowCalculationContext(parent));
+            RegisterBuiltInContextType<FlowOccurrenceCalculationContext>(parent => new FlowOccurrenceCalculationContext(parent));
+            RegisterBuiltInContextType<FlowOccurrencyCalculationContext>(parent => new FlowOccurrencyCalculationContext(parent));
+            RegisterBuiltInContextType<FunctionDefinitionCalculationContext>(parent => new FunctionDefinitionCalculationContext(parent));
+            RegisterBuiltInContextType<MLModelCalculationContext>(parent => new MLModelCalculationContext(parent));
+            RegisterBuiltInContextType<MeaConnectionCalculationContext>(parent => new MeaConnectionCalculationContext((BaseContext)parent));
+            RegisterBuiltInContextType<ModelCalculationContext>(parent => new ModelCalculationContext(parent));
+            RegisterBuiltInContextType<ObjectSetCalculationContext>(parent => new ObjectSetCalculationContext(parent));
+            RegisterBuiltInContextType<ProjectCalculationContext>(parent => new ProjectCalculationContext((BaseContext)parent));
+            RegisterBuiltInContextType<UserCalculationContext>(parent => new UserCalculationContext(parent));
+            RegisterBuiltInContextType<VariationCalculationContext>(parent => new VariationCalculationContext(parent));
+
+            // Last, because Create needs the generic context type registered above.
+            InitializeTopContext(Selvano.Utils.Calc.Context.BaseContext.Create(typeof(GenericCalculationContext)));
+        }
+
         /// <summary>
         /// The event log the context's objects belong to.
         /// </summary>
