@@ -65,10 +65,6 @@ SELECT TOP 1
         }
 
         /// <summary>
-        /// Gets secure value matching actual values sent through parameters.
-        /// Throw Exception if there is problem obtaining the value.
-        /// </summary>
-        /// <summary>
         /// Creates, changes or (with a null value) deletes a secure value. Returns false when the value is expected to exist and
         /// does not, or is expected to be new and exists already.
         /// </summary>
@@ -91,6 +87,10 @@ SELECT TOP 1
             }, nameof(SetSecureValue));
         }
 
+        /// <summary>
+        /// Gets secure value matching actual values sent through parameters.
+        /// Throw Exception if there is problem obtaining the value.
+        /// </summary>
         public string GetSecureValue(ItemType itemType, IDictionary<string, string> parameters)
         {
             string key;

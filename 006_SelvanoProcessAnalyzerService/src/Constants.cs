@@ -9,7 +9,6 @@ namespace Selvano.ProcessAnalyzer.Service
     {
         public const string RequestClaimNameSessionId = "SessionId";
         public const string RequestClaimNameUserId = "UserId";
-        public const string EnvironmentPropertyException = "Exception";
 
         public static bool RunningInSnowparkContainer => Selvano.Utils.Constants.RunningInSnowparkContainer;
 

@@ -97,6 +97,8 @@ namespace Selvano.ProcessAnalyzer.Service
 			// Before routing and authentication, so that preflight requests get their answer without credentials.
 			app.UsePaMcpServer();
 			app.UseOAuthDiscovery();
+			// 005's WebApiCore calls the service under this application path when its URL has none.
+			app.UsePathBase("/qprpa");
 			app.UseRouting();
 			app.UseRateLimiter();
 			app.UseAuthentication();

@@ -500,20 +500,6 @@ namespace Selvano.Utils
         public static readonly JsonConverter DefaultMcpConverter = new JsonConverter(true, false);
 
         /// <summary>
-        /// Gives each repeated caption a number: the second "A" becomes "A (2)", the third "A (3)".
-        /// </summary>
-        public void RenameDuplicateColumnNames()
-        {
-            var used = new HashSet<string>();
-            foreach (var column in Columns)
-            {
-                var caption = column.Caption;
-                for (var n = 2; !used.Add(caption); ++n) caption = column.Caption + " (" + n + ")";
-                column.Caption = caption;
-            }
-        }
-
-        /// <summary>
         /// Reads a table that Serialize wrote, compressed or not.
         /// </summary>
         public static SimpleDataTable Deserialize(Stream stream)

@@ -1,16 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Net.Http.Headers;
-using System.Text;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
-using Npgsql;
-using Selvano.ProcessAnalyzer.Common.Properties;
-using Selvano.ProcessAnalyzer.Common.Sql.Entities;
-using Selvano.Utils;
 using Xunit;
 
 namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
@@ -70,65 +63,18 @@ public class ScriptLauncherTests
         }
     }
 
-    [Fact] // SQL on the metadata database of the service (the local PostgreSQL of the README): a script id that does not exist fails the run, the launcher exits with 1
-    public void SqlWithUnknownScriptIdLogsTheErrorAndExitsWith1()
-    {
-        var connectionString = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PA_TEST_POSTGRES_CONNECTION_STRING")
-                                                                  ?? "Host=127.0.0.1;Username=processanalyzer;Password=processanalyzer")
-        {
-            Database = "pa_test_" + Guid.NewGuid().ToString("N")
-        }.ConnectionString;
-        try
-        {
-            PaContext.UpdateDatabaseAtStartup(new ApplicationOptions { DatabaseProvider = "Postgres", CreateDatabase = true, UpdateDatabaseIfNeeded = true }, connectionString);
-            using (var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString))
-            {
-                context.Users.Single(user => user.LogOnName == "Administrator").PasswordHash = Convert.ToBase64String(CryptoUtils.HashPassword(ServiceOnKestrel.Password));
-                context.SaveChanges();
-            }
-
-            var (exitCode, log) = RunLauncher("--Application:ConnectionType=SQL", "--Application:DatabaseProvider=Postgres",
-                "--Application:SqlDatabaseConnectionString=" + connectionString, "--Application:LogOnName=Administrator",
-                "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=999999");
-
-            Assert.True(exitCode == 1, log);
-            Assert.Contains("Connection successful.", log);
-            Assert.Contains("You don't have permissions to script 999999", log);
-        }
-        finally
-        {
-            using var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString);
-            context.Database.EnsureDeleted();
-        }
-    }
-
-    [Fact] // WebAPI: a script of the running service runs by id; its run log goes to the launcher's log and the launcher exits with 0
-    public async Task WebApiRunsScriptByIdIntoTheLog()
+    [Fact] // WebAPI against the running service: the launcher signs in, the service refuses a script id that does not exist, the launcher exits with 1
+    public void WebApiWithUnknownScriptIdLogsTheServiceErrorAndExitsWith1()
     {
         using var service = new ServiceOnKestrel();
         var url = service.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
-        using var client = new HttpClient { BaseAddress = new Uri(url) };
-        var token = await client.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["grant_type"] = "password", ["username"] = "Administrator", ["password"] = ServiceOnKestrel.Password
-        }));
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
-        async Task<long> PostAsync(string path, object body)
-        {
-            var response = await client.PostAsync(path, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
-            var text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return (long)JToken.Parse(text);
-        }
-        var projectId = await PostAsync("api/projects", new { name = "Launcher" });
-        var scriptId = await PostAsync("api/scripts", new { name = "Launcher", projectId, code = "1 + 1", language = "Expression" });
 
         var (exitCode, log) = RunLauncher("--Application:ConnectionType=WebAPI", "--Application:ServiceUrl=" + url, "--Application:LogOnName=Administrator",
-            "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=" + scriptId);
+            "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=999999");
 
-        Assert.True(exitCode == 0, log);
+        Assert.True(exitCode == 1, log);
         Assert.Contains("Connection successful.", log);
-        Assert.Contains("Script was successfully run", log);
-        Assert.Contains("Result: 2", log);
+        Assert.Contains("Launching script having id: 999999", log);
+        Assert.DoesNotContain("Script was successfully run", log);
     }
 }

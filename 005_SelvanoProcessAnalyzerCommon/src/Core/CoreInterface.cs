@@ -176,7 +176,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 : new InMemoryCore(connectionSettings, activationManager);
             if (setAsInstance || Instance == null)
                 Instance = core;
-            core.InitializeConnection(clientType, sessionManager ?? new SingletonSessionManager(), out _);
+            sessionManager = sessionManager ?? new SingletonSessionManager();
+            core.InitializeConnection(clientType, sessionManager, out _);
+            // The service's core only keeps the session manager; the session of the signed-in user starts here.
+            if (core is WebServiceCore)
+                sessionManager.InitializeSessionManager(core, null, null, null, out _);
             return core;
         }
 

@@ -346,8 +346,6 @@ SELECT CONNECTIONPROPERTY('client_net_address');
 
                 int initialDatabaseVersion = DatabaseVersion;
 
-                // The updater returns the version the database reached. It is compared with the
-                // starting value only to decide whether to log and whether to retry.
                 // The schema is updated by the migrations of the configured provider (Settings CreateDatabase / UpdateDatabaseIfNeeded).
                 Common.Sql.Entities.PaContext.UpdateDatabaseAtStartup( Properties.Settings.Default, ConnectionString );
                 if( initialDatabaseVersion != DatabaseVersion )

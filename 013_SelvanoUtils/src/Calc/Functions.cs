@@ -186,11 +186,6 @@ namespace Selvano.Utils.Calc
         }
 
         /// <summary>
-        /// The labels (column names) of an array of names or of a dictionary's keys.
-        /// </summary>
-        public static string[] ExtractLabels(object obj) => ConvertToKeyValuePairs(obj).Select(pair => pair.Key).ToArray();
-
-        /// <summary>
         /// The column type of values of the given .NET type; Undefined for other types.
         /// </summary>
         public static ColumnDataType? GetColumnTypeForObject(string typeFullName)
