@@ -113,13 +113,16 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Empty(filters);
     }
 
-    [Fact] // 9: scripts (joined from 007): create, delete (running one is a SQL Server path: SqlCore.12)
-    public async Task ScriptIsCreatedAndDeleted()
+    [Fact] // 9: scripts (joined from 007): create, run in its project, delete (a run without context ids takes the user's defaults: a SQL Server path, SqlCore.12)
+    public async Task ScriptIsCreatedRunAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
         var projectId = _service.CreateProject("Job9");
         var id = (long)await ReadAsync(await client.PostAsync("api/scripts", Json(new { name = "Job9", projectId, code = "1 + 1", language = "Expression" })));
         Assert.True(_service.Read(db => db.Scripts.Any(script => script.Id == id)));
+        var run = await ReadAsync(await client.PostAsync($"api/scripts/runsync/{id}", Json(new[] { new { Key = "ProjectId", Value = projectId.ToString() } })));
+        Assert.Null((string)run["error"]);
+        Assert.Contains("Result: 2", (string)run["log"]);
         await ReadAsync(await client.DeleteAsync($"api/scripts/{id}"));
     }
 

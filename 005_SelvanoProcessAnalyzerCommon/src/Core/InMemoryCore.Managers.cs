@@ -77,7 +77,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public override long StartOperation(string sessionId, int? userId, string userIpAddress, ModelViewId ids, string operationName, string additionalData, long maxValue,
             bool validateSessionTotalDuration = false, bool validateSession = true)
-            => OperationManager.StartOperation(sessionId, userId, ids, operationName, additionalData);
+            => OperationManager.StartOperation(sessionId, userId, ids, operationName, new Dictionary<string, string> { ["AdditionalData"] = additionalData });
 
         public override void CancelOperation(string sessionId, IEnumerable<long> operationId = null) => OperationManager.CancelOperation(sessionId, operationId);
 
@@ -130,6 +130,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         #endregion
 
         public override GenericAnalysis GetAnalysis(IDictionary<string, string> parameters) => AnalysisManager.GetAnalysis(parameters);
+
+        /// <summary>
+        /// The model's process starter activity, as <see cref="AnalysisManager"/> asks for it within its metadata database context
+        /// (which gives the model of a filter id).
+        /// </summary>
+        internal long GetDefaultProcessStarterActivityId(PaContext dbContext, ModelViewId ids)
+            => GetDefaultProcessStarterActivityId((Common.Sql.SqlDatabaseOperation)null, ids.ModelId == null ? dbContext.GetIdsForViewId(ids.ViewId.Value) ?? ids : ids);
+
+        internal Func<Type, long, string> GetObjectNameCache(PaContext dbContext, long modelId) => GetObjectNameCache((Common.Sql.SqlDatabaseOperation)null, modelId);
 
         public override void DeleteProject(ModelViewId ids, IDictionary<string, string> parameters = null)
             => PaContext.DeleteOneProject(this, ids.ProjectId.Value, parameters);

@@ -283,12 +283,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
         /// <summary>
-        /// Gives the project that an import goes to: the one of the context ids or of parameter "TargetProjectId", or else a new project
-        /// named by parameter "ProjectName", which is then set as "TargetProjectId".
+        /// Gives the project that an import goes to: the one of the context ids, of parameter "TargetProjectId" or of the model of
+        /// parameter "TargetModelId", or else a new project named by parameter "ProjectName", which is then set as "TargetProjectId".
         /// </summary>
         private ProjectIdContainer CreateEmptyProjectIfNeeded(ModelViewId contextIds, IDictionary<string, string> parameters)
         {
-            var projectId = contextIds?.ProjectId ?? parameters.GetNullableParameterValue<long>("TargetProjectId");
+            var targetModelId = parameters.GetNullableParameterValue<long>("TargetModelId");
+            var projectId = contextIds?.ProjectId ?? parameters.GetNullableParameterValue<long>("TargetProjectId") ?? (targetModelId > 0 ? GetProjectIdByModelId(targetModelId.Value) : null);
             if (projectId.GetValueOrDefault() == 0)
             {
                 projectId = SqlDatabaseOperation.OperationWrapper(CreateWritableOperation,

@@ -1,11 +1,12 @@
 using System.Collections.Concurrent;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core
 {
     /// <summary>
-    /// Caches the views of a core and the id mappings view -> model -> project, asking the core for what it does not hold.
+    /// Caches the views of a core and the id mappings view -> model -> project, reading what it does not hold from the metadata database.
     /// </summary>
     public class ViewCache
     {
@@ -37,7 +38,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             if (_modelIdByViewId.TryGetValue(viewId, out var modelId))
                 return modelId;
-            var ids = _core.GetIdsForModels(new[] { viewId }, ModelType.Generic, GenericModel.SetIdTypeToParameters(GenericModel.IdType.Filter)).FirstOrDefault();
+            var ids = PaContext.OperationWrapper(_core.ConnectionString, dbContext => dbContext.GetIdsForViewId(viewId), nameof(GetModelIdByViewId));
             AddIdMapping(ids);
             return ids?.ModelId;
         }
@@ -46,9 +47,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             if (_projectIdByModelId.TryGetValue(modelId, out var projectId))
                 return projectId;
-            var ids = _core.GetIdsForModels(new[] { modelId }, ModelType.Generic).FirstOrDefault();
+            var ids = new ModelViewId(PaContext.OperationWrapper(_core.ConnectionString, dbContext => dbContext.GetProjectIdForModelId(modelId), nameof(GetProjectIdByModelId)), modelId, null);
             AddIdMapping(ids);
-            return ids?.ProjectId;
+            return ids.ProjectId;
         }
 
         public void ClearModelIdCache(long modelId)

@@ -130,9 +130,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
     private string GeneratePrettySelection(PaContext dbContext, ModelViewId ids, IDictionary<string, string> parameters)
     {
-      using var operation = SqlDatabaseOperation.GetSafeOperation(_inMemoryCore.ConnectionString, _inMemoryCore.SessionManager);
-      var selection = GetObjectSelection(ids, parameters, ids => _inMemoryCore.GetDefaultProcessStarterActivityId(operation, ids));
-      return selection.ToPrettyDictionary(Translator.GetTranslator(parameters), ids is { ModelId: not null } && !selection.IsEmpty() ? _inMemoryCore.GetObjectNameCache(operation, ids.ModelId.Value) : null).ToStringWithEncodedContent();
+      var selection = GetObjectSelection(ids, parameters, ids => _inMemoryCore.GetDefaultProcessStarterActivityId(dbContext, ids));
+      return selection.ToPrettyDictionary(Translator.GetTranslator(parameters), ids is { ModelId: not null } && !selection.IsEmpty() ? _inMemoryCore.GetObjectNameCache(dbContext, ids.ModelId.Value) : null).ToStringWithEncodedContent();
     }
 
     public ObjectSelection GetObjectSelection(ModelViewId ids, IDictionary<string, string> parameters, Func<ModelViewId, long> getDefaultProcessStarterActivityIdFunc)
