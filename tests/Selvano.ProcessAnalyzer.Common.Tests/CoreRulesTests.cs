@@ -5,6 +5,9 @@ using Selvano.ProcessAnalyzer.Common.Session;
 using Selvano.Utils;
 using Xunit;
 
+// The core's settings, the calculation context registrations and the environment are process-wide: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selvano.ProcessAnalyzer.Common.Tests
 {
     /// <summary>

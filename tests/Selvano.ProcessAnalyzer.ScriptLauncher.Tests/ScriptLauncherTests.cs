@@ -1,9 +1,13 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Xunit;
 
 namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
@@ -76,5 +80,38 @@ public class ScriptLauncherTests
         Assert.Contains("Connection successful.", log);
         Assert.Contains("Launching script having id: 999999", log);
         Assert.DoesNotContain("Script was successfully run", log);
+    }
+
+    [Fact] // 13: a script run by id through the service, in its project: the script's run log goes to the launcher's log, exit code 0
+    public async Task WebApiRunsTheScriptByIdAndLogsItsResult()
+    {
+        using var service = new ServiceOnKestrel();
+        var url = service.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First() + "/";
+        long projectId;
+        using (var scope = service.Services.CreateScope())
+        {
+            // Creating a project over HTTP goes to SQL Server only (README): the project is made in the metadata database.
+            var db = scope.ServiceProvider.GetRequiredService<PaContext>();
+            var project = new DbProject { Name = "Job13", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
+            db.Projects.Add(project);
+            db.SaveChanges();
+            projectId = project.Id;
+        }
+        using var http = new HttpClient { BaseAddress = new Uri(url) };
+        var token = await http.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["grant_type"] = "password", ["username"] = "Administrator", ["password"] = ServiceOnKestrel.Password }));
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString());
+        var script = await http.PostAsync("api/scripts", new StringContent(
+            JsonSerializer.Serialize(new { name = "Job13", projectId, code = "1 + 1", language = "Expression" }), Encoding.UTF8, "application/json"));
+        var scriptId = await script.Content.ReadAsStringAsync();
+        Assert.True(script.IsSuccessStatusCode, scriptId);
+
+        var (exitCode, log) = RunLauncher("--Application:ConnectionType=WebAPI", "--Application:ServiceUrl=" + url, "--Application:LogOnName=Administrator",
+            "--Application:Password=" + ServiceOnKestrel.Password, "--Application:ScriptId=" + scriptId, "--Application:ProjectId=" + projectId);
+
+        Assert.True(exitCode == 0, log);
+        Assert.Contains("Script was successfully run", log);
+        Assert.Contains("Result: 2", log);
     }
 }
