@@ -469,14 +469,8 @@ SELECT CONNECTIONPROPERTY('client_net_address');
                 // The same check on the other metadata databases, the configuration read through PaContext.
                 var configuration = Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext => dbContext.Configuration
                     .Where( row => row.Key == "DatabaseId" || row.Key == "SessionIdleTimeout" ).ToDictionary( row => row.Key, row => row.Value ), nameof( CheckDatabaseIdChange ) );
-                var storedDatabaseId = Guid.Parse( configuration.GetParameterValue( "DatabaseId", "" ) );
-                if( storedDatabaseId != DatabaseId )
-                {
-                    Log.WriteLogEntry( "DatabaseId is changed. Clear filter and object cache.", ErrorCode.WarningExclamation );
-                    ClearCache();
-                    DatabaseId = storedDatabaseId;
-                    sessionIdleTimeout = Convert.ToInt32( configuration.GetParameterValue( "SessionIdleTimeout", "3600" ) );
-                }
+                OnDatabaseIdRead( Guid.Parse( configuration.GetParameterValue( "DatabaseId", "" ) ),
+                    () => Convert.ToInt32( configuration.GetParameterValue( "SessionIdleTimeout", "3600" ) ) );
                 return;
             }
             SqlDatabaseOperationBase.OperationWrapper( () => SqlDatabaseOperation.GetSafeOperation( ConnectionString ), ( operation ) =>
@@ -493,18 +487,26 @@ FROM
                 // A missing DatabaseId row gives an empty string, and Guid.Parse throws on it.
                 var databaseId = Guid.Parse(parameters.GetParameterValue("DatabaseId", ""));
 
-                if ( databaseId != DatabaseId )
-                {
-                    Log.WriteLogEntry( "DatabaseId is changed. Clear filter and object cache.", ErrorCode.WarningExclamation );
-
-                    // Must clear Filter and Object cache. Otherwise the cached model is used by the second connection.
-                    ClearCache();
-
-                    DatabaseId = databaseId;
-                    // Session idle timeout is permanent init setting loaded when the DatabaseId changes..
-                    sessionIdleTimeout = Convert.ToInt32( SqlUtils.GetConfigurationParameter( ConnectionString, "SessionIdleTimeout", 3600 ) );
-                }
+                OnDatabaseIdRead( databaseId, () => Convert.ToInt32( SqlUtils.GetConfigurationParameter( ConnectionString, "SessionIdleTimeout", 3600 ) ) );
             }, nameof( CheckDatabaseIdChange ) );
+        }
+
+        /// <summary>
+        /// Takes the DatabaseId read from the configuration; readSessionIdleTimeout reads the session idle timeout of the new database.
+        /// </summary>
+        private void OnDatabaseIdRead( Guid databaseId, Func<int> readSessionIdleTimeout )
+        {
+            if ( databaseId != DatabaseId )
+            {
+                Log.WriteLogEntry( "DatabaseId is changed. Clear filter and object cache.", ErrorCode.WarningExclamation );
+
+                // Must clear Filter and Object cache. Otherwise the cached model is used by the second connection.
+                ClearCache();
+
+                DatabaseId = databaseId;
+                // Session idle timeout is permanent init setting loaded when the DatabaseId changes..
+                sessionIdleTimeout = readSessionIdleTimeout();
+            }
         }
 
         /// <summary>
