@@ -45,6 +45,10 @@ namespace Selvano.ProcessAnalyzer.ScriptLauncher
             if (options.ModelId.HasValue) parameters["ModelId"] = options.ModelId.Value.ToString(CultureInfo.InvariantCulture);
             if (options.FilterId.HasValue) parameters["FilterId"] = options.FilterId.Value.ToString(CultureInfo.InvariantCulture);
 
+            // In SQL mode the core runs here: the expression language's function libraries and context types, as the service registers them.
+            if (options.ConnectionType == "SQL")
+                Common.Core.InMemory.Calc.Context.BaseContext.RegisterContextTypes();
+
             Common.Utils.RunScriptAndOutputToLog(connectionSettings, parameters, null, result => WriteResults(result, options.OutputDirectory));
         }
 

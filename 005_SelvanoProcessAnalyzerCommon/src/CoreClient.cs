@@ -35,7 +35,14 @@ namespace Selvano.ProcessAnalyzer.Common
         public override void IncreaseProgressMaximum(long amount, bool ensureMinimumRemainingSteps = false)
             => _core.IncreaseProgressMaximum(_operationId, amount, ensureMinimumRemainingSteps);
 
-        public override void AdvanceProgress(long amount = 1) => _core.AdvanceProgress(_operationId, amount);
+        /// <summary>
+        /// An advance (also by zero, as ProgressHelper.CheckOperationAborted makes it) first aborts an operation that was cancelled.
+        /// </summary>
+        public override void AdvanceProgress(long amount = 1)
+        {
+            CheckIfOperationCanceled();
+            _core.AdvanceProgress(_operationId, amount);
+        }
 
         public override void PushProgressLevel() => _core.PushProgressLevel(_operationId);
 

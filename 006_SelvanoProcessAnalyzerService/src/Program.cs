@@ -88,6 +88,8 @@ namespace Selvano.ProcessAnalyzer.Service
 			builder.Logging.AddSnowflake();
 
 			var app = builder.Build();
+			// The core's classes that log through Microsoft.Extensions.Logging (McpServer) take the host's loggers.
+			Selvano.Utils.Log.Factory = app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
 			// First, so that it logs every request and turns any exception into an error reply.
 			app.UseMiddleware<ApiRequestLoggingMiddleware>();
 			if (httpLogging)

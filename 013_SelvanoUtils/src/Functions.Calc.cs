@@ -84,11 +84,11 @@ namespace Selvano.Utils
         }
 
         /// <summary>
-        /// Throws OperationCanceledException when the current operation has been cancelled.
+        /// Throws the operation's abort error when the current operation has been cancelled (ProgressHelper.CheckOperationAborted).
         /// </summary>
         public static void CheckForCancellation()
         {
-            ProgressHelper.CancellationToken.ThrowIfCancellationRequested();
+            ProgressHelper.CheckOperationAborted(ProgressHelper.CancellationToken);
         }
 
         /// <summary>

@@ -99,11 +99,14 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         }
 
         /// <summary>
-        /// Takes the log and the start time of a finished sandbox run; the run ends now.
+        /// Takes the log, the start time, the error and the message of a finished sandbox run; the run ends now.
         /// </summary>
         public void CopyScriptRunData(SandboxScript script)
         {
             Log = script.Log?.ToString();
+            RunTimePasqlError = script.Error;
+            IsCancellationRequested = script.IsCancellationRequested;
+            if (script.Message != null) Result["MessageText"] = script.Message;
             StartTime = script.StartTime;
             EndTime = DateTime.Now;
             Duration = (EndTime.Value - StartTime.Value).TotalSeconds;

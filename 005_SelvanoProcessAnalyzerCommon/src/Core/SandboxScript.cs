@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
+using Selvano.ProcessAnalyzer.Common.Core.InMemory.SandboxScripting;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
 using GenericContext = Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context.BaseContext;
@@ -51,6 +52,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public string LanguageCulture { get; set; }
         public string GUID { get; set; } = Guid.NewGuid().ToString("N");
         public bool IsCancellationRequested { get; set; }
+
+        /// <summary>
+        /// The error the run ended with; null when it succeeded.
+        /// </summary>
+        public SandboxError Error { get; private set; }
+
+        /// <summary>
+        /// The value the script returned when it is not a table or an analysis (the run's message).
+        /// </summary>
+        public string Message { get; private set; }
 
         public SandboxScript()
         {
@@ -110,34 +121,58 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             var core = _core ?? (SqlCore)CoreInterface.Instance;
             WriteLog($"Script run started: {ScriptName ?? Id?.ToString()}", logWriter);
 
-            if (_scriptObject?.Language == Script.ScriptLanguage.SQL)
+            try
             {
-                if (!core.IsSandboxAvailable)
-                    throw UnsupportedOperation.Make("SQL scripts need the sandbox database, which is not available.");
-                SqlUtils.RunSqlScript(core.SandboxConnectionString, ScriptText, consumeExceptions: false, operationName: "RunScript " + ScriptName);
+                if (_scriptObject?.Language == Script.ScriptLanguage.SQL)
+                {
+                    if (!core.IsSandboxAvailable)
+                        throw UnsupportedOperation.Make("SQL scripts need the sandbox database, which is not available.");
+                    SqlUtils.RunSqlScript(core.SandboxConnectionString, ScriptText, consumeExceptions: false, operationName: "RunScript " + ScriptName);
+                }
+                else
+                {
+                    var context = GenericContext.CreateGenericContext((InMemoryCore)core);
+                    // WriteLog of the script writes to the run's log.
+                    context.ScriptLogWriter = (message, errorCode, scriptId) =>
+                    {
+                        WriteLog(message, logWriter);
+                        return message;
+                    };
+                    // The script's declared inputs are its variables, valued from the run's parameters.
+                    var variables = _scriptObject?.Parameters
+                        .Where(name => parameters != null && parameters.ContainsKey(name))
+                        .ToDictionary(name => name, name => (object)parameters[name]);
+                    AddResult(core, context.EvaluateExpression(ScriptText, variables), logWriter);
+                }
             }
-            else
+            catch (Exception exception)
             {
-                var context = GenericContext.CreateGenericContext((InMemoryCore)core);
-                // The script's declared inputs are its variables, valued from the run's parameters.
-                var variables = _scriptObject?.InputParameters?
-                    .Where(p => parameters != null && parameters.ContainsKey(p.Name))
-                    .ToDictionary(p => p.Name, p => (object)parameters[p.Name]);
-                AddResult(context.EvaluateExpression(ScriptText, variables), logWriter);
+                // A failed or aborted run ends with its error in the log; the error is the run's result (EtlAnalysis.RunTimePasqlError).
+                IsCancellationRequested = exception is FaultException<OperationAborted>;
+                Error = new SandboxError(Id, new ErrorContext(exception.Message, exception), null);
+                WriteLog(exception.Message, logWriter);
+                return;
             }
 
             WriteLog("Script run finished.", logWriter);
         }
 
         /// <summary>
-        /// Analyses the script returns become the run's analyses; any other value goes to the log.
+        /// Analyses the script returns become the run's analyses, a table it returns a row data
+        /// analysis of them; any other value is the run's message and goes to the log.
         /// </summary>
-        private void AddResult(object result, Func<string, ErrorCode, long?, string> logWriter)
+        private void AddResult(SqlCore core, object result, Func<string, ErrorCode, long?, string> logWriter)
         {
             if (result is GenericAnalysis analysis) Analyses.Add(analysis);
             else if (result is IEnumerable items && result is not string && items.OfType<GenericAnalysis>().Any())
                 Analyses.AddRange(items.OfType<GenericAnalysis>());
-            else if (result != null) WriteLog("Result: " + result, logWriter);
+            else if (result is IDataFrame dataFrame)
+                Analyses.Add(new AnalysisRowData(core, Translator.GetDefaultTranslator(), AnalysisType.Etl, null, new AnalysisSettings(AnalysisType.Etl)) { Contents = dataFrame.Collect() });
+            else if (result != null)
+            {
+                Message = result.ToString();
+                WriteLog("Result: " + result, logWriter);
+            }
         }
 
         private void WriteLog(string message, Func<string, ErrorCode, long?, string> logWriter)

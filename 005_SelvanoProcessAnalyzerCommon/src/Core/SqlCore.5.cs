@@ -481,6 +481,12 @@ WHERE
         /// </summary>
         public EtlAnalysis RunScript(long scriptId, IDictionary<string, string> parameters)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // On the other metadata databases the script runs as the service runs it.
+                return ((InMemoryCore)this).ScriptManager.RunScript(scriptId, parameters);
+            }
+
             // No explicit ids are passed, so the context comes from the parameters, and a project
             // without a model is accepted.
             var context = SanitizeModelViewId(null, parameters, allowReturningWithoutModelWhenTryingToFindModel: true);
@@ -612,6 +618,12 @@ WHERE
                 // Reading scripts requires the global ManageScripts permission, checked before the
                 // database is opened.
                 SessionManager.CheckGlobalUserPermission(PermissionType.ManageScripts);
+
+                if (!IsSqlServerMetadataDatabase)
+                {
+                    // The same read through the metadata database context.
+                    return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => Script.GetScripts(this, dbContext, scriptIds, parameters, false), nameof(GetScripts));
+                }
 
                 return SqlDatabaseOperation.OperationWrapper(() => new SqlDatabaseOperation(ConnectionString, false) { SessionManager = this.SessionManager }, operation =>
                 {

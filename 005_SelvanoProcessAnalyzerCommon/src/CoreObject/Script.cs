@@ -285,9 +285,13 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         public ScriptConfiguration Configuration => ScriptConfiguration.Parse(ConfigurationJson);
 
         /// <summary>
-        /// The parameters of a run named by the declared inputs.
+        /// The parameters of a run named by the declared inputs: the input parameters and the
+        /// properties of the configuration's input schema.
         /// </summary>
-        public IEnumerable<string> Parameters => InputParameters.Select(item => item.Name);
+        public IEnumerable<string> Parameters => InputParameters.Select(item => item.Name)
+            .Concat(Configuration?.InputSchema is JsonElement schema && schema.TryGetProperty("properties", out var properties) && properties.ValueKind == JsonValueKind.Object
+                ? properties.EnumerateObject().Select(item => item.Name) : Enumerable.Empty<string>())
+            .Distinct();
 
         /// <summary>
         /// The log row of the run started last (OnScriptRunStarted).
@@ -601,19 +605,20 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// </summary>
         public void OnScriptRunStarted(PaContext dbContext, DateTime startTime, IDictionary<string, string> parameters, long? operationId, int userId)
         {
-            var row = new DbScriptLog { ScriptId = Id, StartTime = startTime, UserId = userId, OperationId = operationId, Flags = 0, Type = (int)Language };
+            var row = new DbScriptLog { ScriptId = Id, StartTime = startTime, UserId = userId, OperationId = operationId, Flags = 0, Type = (int)ScriptLog.TypeType.Script };
             dbContext.ScriptLogs.Add(row);
             dbContext.SaveChanges();
             RunLogId = row.Id;
         }
 
         /// <summary>
-        /// Ends the log row of the run with the log, the message (or the error) of the result.
+        /// Ends the log row of the run with the log, the run's result (Success, Error or Aborted) and the error.
+        /// The result column is kept short: the log-type index of PA_SCRIPT_LOG includes it.
         /// </summary>
         public void OnScriptRunFinished(PaContext dbContext, EtlAnalysis analysis, IDictionary<string, string> parameters, bool isExpression)
         {
-            var message = analysis.Result != null && analysis.Result.TryGetValue("MessageText", out var text) ? text : null;
-            UpdateLogRecord(dbContext, RunLogId, DateTime.Now, analysis.Log, analysis.RunSuccessful ? message ?? RunResult.Success.ToString() : analysis.RunTimePasqlError?.SafeToString(),
+            var result = analysis.RunSuccessful ? RunResult.Success : analysis.IsCancellationRequested ? RunResult.Aborted : RunResult.Error;
+            UpdateLogRecord(dbContext, RunLogId, DateTime.Now, analysis.Log, result.ToString(),
                 analysis.RunSuccessful ? null : analysis.RunTimePasqlError?.ToString(), false, analysis.IsCancellationRequested);
         }
 

@@ -39,6 +39,14 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
 			throw new ErrorResultException(HttpStatusCode.BadRequest, "Bad request");
 		}
 
+		/// <summary>
+		/// 404 Not Found, with its error for the client (the controllers joined from 007 answer a missing object so).
+		/// </summary>
+		public override NotFoundResult NotFound()
+		{
+			throw new ErrorResultException(HttpStatusCode.NotFound, "Not found");
+		}
+
 		public override UnauthorizedResult Unauthorized()
 		{
 			throw new ErrorResultException(HttpStatusCode.Unauthorized, "Unauthorized");

@@ -309,7 +309,9 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                 Title = script.Name,
                 Description = script.Description,
                 ScriptText = script.Code,
-                Language = (Common.CoreObject.Script.ScriptLanguage)Enum.Parse(typeof(Common.CoreObject.Script.ScriptLanguage), script.Language, true)
+                Language = (Common.CoreObject.Script.ScriptLanguage)Enum.Parse(typeof(Common.CoreObject.Script.ScriptLanguage), script.Language, true),
+                McpPrimitiveType = Enum.TryParse(script.McpPrimitiveType, true, out Common.CoreObject.Script.McpPrimitiveTypeType mcpPrimitiveType) ? mcpPrimitiveType : null,
+                ConfigurationJson = script.Configuration == null ? null : script.Configuration as string ?? Newtonsoft.Json.JsonConvert.SerializeObject(script.Configuration)
             };
         }
     }

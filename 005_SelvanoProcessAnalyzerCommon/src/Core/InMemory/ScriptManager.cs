@@ -415,7 +415,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 {
                     PaContext.OperationWrapper(_inMemoryCore, dbContext =>
                     {
-                        scriptObject.OnScriptRunStarted(dbContext, startTime, parameters, sessionManager.CurrentOperationId, sessionManager.CurrentUserId);
+                        scriptObject.OnScriptRunStarted(dbContext, startTime, parameters, sessionManager.CurrentOperationId ?? ProgressHelper.Handler?.GetCurrentOperationId(), sessionManager.CurrentUserId);
 
                     }, methodNameForLogging: nameof(RunScript) + " (RunStarted)");
                 }

@@ -90,6 +90,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         }
 
         /// <summary>
+        /// Where the script run in this context writes its log lines (WriteLog); the contexts under it hand theirs up to it.
+        /// </summary>
+        public Func<string, Selvano.Utils.ErrorCode, long?, string> ScriptLogWriter { get; set; }
+
+        protected override string WriteScriptLog(string message, Selvano.Utils.ErrorCode errorCode = Selvano.Utils.ErrorCode.Information, long? scriptId = null)
+            => ScriptLogWriter != null ? ScriptLogWriter(message, errorCode, scriptId) : base.WriteScriptLog(message, errorCode, scriptId);
+
+        /// <summary>
         /// Pre-processing the event logs reached from this context get before they are evaluated.
         /// </summary>
         public PreProcessTypes DefaultPreProcessTypes { get; set; }
