@@ -143,7 +143,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// Gets the flags of a model, null when the model is not found.
         /// </summary>
         public static FlagsType? GetModelFlags(ICoreInterface core, long modelId)
-            => core.GetObjectFlags(new[] { modelId }).TryGetValue(modelId, out var flags) ? (FlagsType?)flags : null;
+            => core.GetObjectFlags(new[] { modelId }, new Dictionary<string, string> { { "ObjectType", typeof(Model).ToString() } })
+                .TryGetValue(modelId, out var flags) ? (FlagsType?)flags : null;
 
         /// <summary>
         /// Runs an action as an operation of the current session of <see cref="Instance"/>.

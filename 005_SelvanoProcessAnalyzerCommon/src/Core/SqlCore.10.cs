@@ -300,6 +300,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <returns>Whether the current release has accessible compatibility version</returns>
         public bool HasAccessibleModelCompatibilityVersion(long modelId)
         {
+            if (!IsSqlServerMetadataDatabase) return GetModelCompatibilityVersionInContext(modelId) <= ModelCompatibilityVersion;
             return SqlDatabaseOperation.OperationWrapper(ConnectionString, false, operation => operation.HasAccessibleModelCompatibilityVersion(modelId), nameof(HasAccessibleModelCompatibilityVersion));
         }
 
@@ -307,6 +308,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <param name="ids">ModelViewId object to check</param>
         public void CheckModelCompatibilityVersion(ModelViewId ids)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The same checks through the metadata database context: the model of the view, then the model.
+                var viewModelId = ids.ViewId.HasValue ? Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.GetModelIdForViewId(ids.ViewId.Value), nameof(CheckModelCompatibilityVersion)) : null;
+                foreach (var modelId in new[] { viewModelId, ids.ModelId }.Where(modelId => modelId.HasValue))
+                {
+                    var modelCompatibilityVersion = GetModelCompatibilityVersionInContext(modelId.Value);
+                    if (modelCompatibilityVersion > ModelCompatibilityVersion) throw IncompatibleClientVersion.MakeForModelCompatibility(ModelCompatibilityVersion, modelCompatibilityVersion);
+                }
+                return;
+            }
             // A view id and a model id are both checked when both are set, each on its own
             // connection. A failure on the view throws before the model is checked.
             if (ids.ViewId.HasValue) CheckModelCompatibilityVersionByViewId(ids.ViewId.Value);
@@ -317,8 +329,18 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <param name="viewId">ViewId to check</param>
         public void CheckModelCompatibilityVersionByViewId(long viewId)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                CheckModelCompatibilityVersion(new ModelViewId((long?)null, null, viewId));
+                return;
+            }
             SqlDatabaseOperation.OperationWrapper(ConnectionString, false, operation => operation.CheckModelCompatibilityVersionByViewId(viewId), nameof(CheckModelCompatibilityVersionByViewId));
         }
+
+        /// <summary>The compatibility version of the model as <see cref="SqlDatabaseOperation.GetModelCompatibilityVersion"/> reads it, in a metadata
+        /// database of another provider: its model table keeps no version, so a model is version 0 and a missing model int.MaxValue.</summary>
+        private int GetModelCompatibilityVersionInContext(long modelId)
+            => Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.Models.Any(model => model.Id == modelId), nameof(GetModelCompatibilityVersionInContext)) ? 0 : int.MaxValue;
 
         /// <summary>Gets a list of projects that are marked as deleted (PRJ_DELETE_DATE is not NULL)</summary>
         /// <param name="projectIds">Project ids to check</param>

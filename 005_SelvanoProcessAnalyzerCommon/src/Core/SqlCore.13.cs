@@ -228,6 +228,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public List<Model> GetModelsWithoutPermissionCheck(IEnumerable<long> modelIds, IDictionary<string, string> parameters = null)
         {
             var ids = modelIds?.ToHashSet();
+            if (!IsSqlServerMetadataDatabase)
+            {
+                var idList = ids?.ToList();
+                return PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.Models
+                    .Where(model => (model.Flags & DbModel.Flag.IsDeleted) == 0 && (idList == null || idList.Contains(model.Id)))
+                    .OrderBy(model => model.Id).ToList(), nameof(GetModelsWithoutPermissionCheck))
+                    .Select(Model.CreateFromDatabase).ToList();
+            }
             return SqlDatabaseOperation.OperationWrapper(CreateOperation, operation =>
                 Model.ReadModelsFromDatabase(operation, null, null, parameters, false, null, CoreObject.GetModel.None)
                     .Where(model => ids == null || ids.Contains(model.Id))

@@ -751,6 +751,10 @@ WHERE
             // handling of a null dictionary decides what happens with the default argument.
             if( parameters.GetParameterValue( "ObjectType", "" ).Equals( typeof( Model ).ToString() ) )
             {
+                if( !IsSqlServerMetadataDatabase )
+                {
+                    return Common.Sql.Entities.PaContext.OperationWrapper( ConnectionString, dbContext => dbContext.GetModelFlags( objectIds ), nameof( GetObjectFlags ) );
+                }
                 return SqlDatabaseOperationBase.OperationWrapper( () => SqlDatabaseOperation.GetSafeOperation( ConnectionString ), ( operation ) =>
                 {
                     return operation.GetModelFlags( objectIds ).ToDictionary( key => key.Key, value => value.Value );

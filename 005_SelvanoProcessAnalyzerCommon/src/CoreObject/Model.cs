@@ -405,6 +405,30 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         }
 
         /// <summary>
+        /// The model of a row of the metadata database context, with the values <see cref="ReadModelsFromDatabase"/> reads from the same columns.
+        /// </summary>
+        public static Model CreateFromDatabase(Sql.Entities.DbModel dbModel)
+        {
+            var model = new Model(dbModel.Id, dbModel.ProjectId ?? 0, dbModel.Name ?? "", dbModel.Description ?? "", 0, null);
+            model.CreatedDate = dbModel.CreatedDate ?? DateTime.MinValue;
+            model.CreatedByUserId = dbModel.CreatorId ?? 0;
+            model.LastModifiedDate = dbModel.LastModifiedDate ?? model.CreatedDate;
+            model.LastModifiedByUserId = dbModel.LastModifierId ?? model.CreatedByUserId;
+            model.LastImportDate = dbModel.LastImportDate;
+            model.LastImportByUserId = dbModel.LastImporterId;
+            model.DeletedDate = dbModel.ArchivedDate;
+            model.DeletedByUserId = dbModel.ArchivedByUserId;
+            model.Flags = dbModel.Flags;
+            model.NEvents = dbModel.NEvents;
+            model.NEventTypes = dbModel.NEventTypes;
+            model.NCases = dbModel.NCases;
+            model.NEventAttributes = dbModel.NEventAttributes;
+            model.NCaseAttributes = dbModel.NCaseAttributes;
+            model.ConfigurationJson = dbModel.Configuration;
+            return model;
+        }
+
+        /// <summary>
         /// Reads the models matching the SQL conditions (alias [1] for PA_MODEL). Unless raw, deleted
         /// models are left out.
         /// </summary>
