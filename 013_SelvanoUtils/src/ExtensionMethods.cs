@@ -378,6 +378,11 @@ namespace Selvano.Utils
 		ProcessAnalyzerDB = BuiltIn,
 	}
 
+	/// <summary>
+	/// The names of the filter operations point at the stored modes they mean: the model's default filter (Default, Undefined)
+	/// is 0 and is demoted to 1 (Draft, Normal), as the older layer demotes 0 to Public; a test filter (Test, Protected,
+	/// PublishedAndHidden, the mode of a new filter) is published and hidden.
+	/// </summary>
 	public enum PublishMode
 	{
 		/// <summary>
@@ -391,20 +396,20 @@ namespace Selvano.Utils
 		AllConent = 4,
 		BookmarkAfterwards = 5,
 		Closed = 6,
-		Default = 7,
-		Draft = 8,
-		Normal = 9,
+		Default = ModelDefault,
+		Draft = Public,
+		Normal = Draft,
 		PrivateRestricted = 10,
 		PrivateView = 11,
-		Protected = 12,
+		Protected = Test,
 		PublicFilterPrivateData = 13,
 		Published = 14,
 		Revision = 15,
 		Shared = 16,
-		Test = 17,
-		Undefined = 18,
+		Test = Hidden,
+		Undefined = Default,
 		UnsupportedByServerVersion = 19,
-		PublishedAndHidden = 20,
+		PublishedAndHidden = Test,
 	}
 
 	public interface ICalcObject : IComparable

@@ -350,6 +350,7 @@ VIE_ID = @viewId
 
         public override ModelViewId GetCurrentIdsOrDefaultIds(ModelViewId ids)
         {
+            if (!IsSqlServerMetadataDatabase) return GetCurrentIdsOrDefaultIdsFromContext(ids);
             try
             {
                 bool userHasAccessToDeletedModels = SessionManager.UserHasAccessToDeletedModels();
@@ -482,6 +483,91 @@ VIE_ID = @viewId
                         return GetDefaultIdsForModel(operation.Connection, operation.Transaction, modelIds.First());
                     }
                 }
+            }
+            catch (FaultException<UnauthorizedAccess>)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// <see cref="GetCurrentIdsOrDefaultIds"/> on the metadata databases of the other providers: the same steps, read through the
+        /// metadata database context.
+        /// </summary>
+        private ModelViewId GetCurrentIdsOrDefaultIdsFromContext(ModelViewId ids)
+        {
+            try
+            {
+                bool userHasAccessToDeletedModels = SessionManager.UserHasAccessToDeletedModels();
+
+                //If certain model or project is selected make sure user has permission to view it
+                if (ids != null && ids.ModelId != null && ids.ModelId != 0)
+                {
+                    var modelId = ids.ModelId.Value;
+                    if (ids.ProjectId != null && ids.ProjectId != 0 &&
+                        SessionManager.UserHasPermissionForProject(new[] { PermissionType.Read }, ids.ProjectId.Value))
+                    {
+                        if (!HasAccessibleModelCompatibilityVersion(modelId) ||
+                            (!userHasAccessToDeletedModels && Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.IsDeletedModel(modelId), nameof(GetCurrentIdsOrDefaultIds))))
+                        {
+                            ids = ModelViewId.CreateForProject(ids.ProjectId.Value);
+                        }
+                    }
+                    else if (ids.ProjectId != null)
+                    {
+                        ids = null;
+                    }
+                }
+
+                var storedIds = GetStoredDefaultProjectModelAndViewId();
+                bool modelFoundInProject = false;
+
+                //Project is defined so we redefine model based on that, and override any viewId
+                if (ids?.ProjectId != null && ids.ProjectId != 0 && (ids.ModelId == null || ids.ModelId == 0) && storedIds?.ProjectId != ids.ProjectId)
+                {
+                    if (!SessionManager.UserHasPermissionForProject(new[] { PermissionType.Read }, ids.ProjectId.Value))
+                    {
+                        return new ModelViewId();
+                    }
+
+                    //dynamically finds first possible model in project
+                    ids = GetFirstAccessibleModelIdInProject(ids.ProjectId) ?? ModelViewId.CreateForProject(ids.ProjectId);
+                    if (ids.ModelId == null)
+                        return ids;
+                    modelFoundInProject = true;
+                }
+
+                //Fall back to stored defaults
+                if (!modelFoundInProject && storedIds?.ModelId != null && storedIds.ModelId != 0 &&
+                    !(ids?.ModelId != null && ids.ModelId != 0 && ids.ModelId != storedIds.ModelId))
+                {
+                    if (ids != null && ids.ViewId == 0)
+                    {
+                        ids = GetDefaultIdsForModel(storedIds.ModelId.Value);
+                    }
+                    else
+                    {
+                        ids = storedIds;
+                        ids.ViewId = null;
+                    }
+                }
+
+                //Last assure: user must have permission to selected
+                if (ids?.ProjectId != null && SessionManager.UserHasPermissionForProject(new[] { PermissionType.Read }, ids.ProjectId.Value) &&
+                    ids.ModelId != null && ids.ModelId != 0 && HasAccessibleModelCompatibilityVersion(ids.ModelId.Value))
+                {
+                    //Add viewId for base ModelId if it is not There
+                    return ids.ViewId == null || ids.ViewId == 0 ? GetDefaultIdsForModel(ids.ModelId.Value, false) : ids;
+                }
+
+                var modelIds = GetModelIdsWithPermissions(new[] { PermissionType.Read });
+                if (!modelIds.Any())
+                {
+                    var projectIds = GetProjectIdsWithPermissions(new[] { PermissionType.Read });
+                    // The user can read no model and no project.
+                    return projectIds.Any() ? new ModelViewId(projectIds.First(), null, null) : null;
+                }
+                return GetDefaultIdsForModel(modelIds.First());
             }
             catch (FaultException<UnauthorizedAccess>)
             {

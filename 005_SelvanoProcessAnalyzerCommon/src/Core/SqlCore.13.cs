@@ -32,13 +32,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         protected abstract T CreateImplicitOperationIfNeeded<T>(Func<T> func, string methodName, IDictionary<string, string> parameters);
 
         public List<long> GetModelIdsWithPermissions(IEnumerable<PermissionType> permissionTypes)
-            => SqlDatabaseOperation.OperationWrapper(CreateOperation, operation => operation.GetModelIdsWithPermissions(permissionTypes, true, true), nameof(GetModelIdsWithPermissions));
+            => !IsSqlServerMetadataDatabase
+                ? PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.GetModelIdsWithPermissions(SessionManager, permissionTypes, true), nameof(GetModelIdsWithPermissions))
+                : SqlDatabaseOperation.OperationWrapper(CreateOperation, operation => operation.GetModelIdsWithPermissions(permissionTypes, true, true), nameof(GetModelIdsWithPermissions));
 
         public List<long> GetModelIdsWithoutPermissions(bool excludeDeletedModels, bool excludeIncompatibleModels)
             => SqlDatabaseOperation.OperationWrapper(CreateOperation, operation => operation.GetModelIdsWithoutPermissions(excludeDeletedModels, excludeIncompatibleModels), nameof(GetModelIdsWithoutPermissions));
 
         public List<long> GetProjectIdsWithPermissions(IEnumerable<PermissionType> permissionTypes)
-            => SqlDatabaseOperation.OperationWrapper(CreateOperation, operation => operation.GetProjectIdsWithPermissions(permissionTypes), nameof(GetProjectIdsWithPermissions));
+            => !IsSqlServerMetadataDatabase
+                ? PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.GetProjectIdsWithPermissions(permissionTypes, SessionManager, true), nameof(GetProjectIdsWithPermissions))
+                : SqlDatabaseOperation.OperationWrapper(CreateOperation, operation => operation.GetProjectIdsWithPermissions(permissionTypes), nameof(GetProjectIdsWithPermissions));
 
         #endregion
 

@@ -21,14 +21,28 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
 		public IEnumerable<View> GetViews(IEnumerable<long> viewIds, IDictionary<string, string> parameters = null)
 		{
+			if (!IsSqlServerMetadataDatabase) return GetViewsFromContext(viewIds, true);
 			return SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(ConnectionString, SessionManager), 
 				(operation) => GetViews(viewIds, parameters, operation.Connection, operation.Transaction, true), "GetViews (viewIds, no connection)");
 		}
 
 		public View GetView(long viewId)
 		{
+			if (!IsSqlServerMetadataDatabase) return GetViewsFromContext(new[] { viewId }, true).FirstOrDefault() ?? throw UnauthorizedAccess.Make($"Unable to access filter with id {viewId}");
 			return SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(ConnectionString, SessionManager), 
 				(operation) => { var result = GetView(viewId, operation.Connection, operation.Transaction, null, true); if (result == null) throw UnauthorizedAccess.Make($"Unable to access filter with id {viewId}"); return result; }, "GetView");
+		}
+
+		/// <summary>
+		/// The filters read through the metadata database context (on the other providers than SQL Server), kept in the view cache as the
+		/// views read by SQL are.
+		/// </summary>
+		internal View[] GetViewsFromContext(IEnumerable<long> viewIds, bool checkPermissions)
+		{
+			var views = new Common.Sql.Operations.Filters.GetFilters((InMemoryCore)this).Execute(new Common.Sql.Operations.Filters.GetFilters.Request
+				{ UserId = SessionManager.CurrentUserId, FilterIds = viewIds, CheckPermissions = checkPermissions }).GetAwaiter().GetResult().Filters;
+			views.Each(view => view.RefreshCache(this));
+			return views;
 		}
 
 		public View GetView(long viewId, SqlConnection connection, SqlTransaction transaction = null, IDictionary<string, string> parameters = null, bool checkPermissions = true)
@@ -245,6 +259,12 @@ WHERE
 
 		public void DeleteViews(IEnumerable<long> viewIds, IDictionary<string, string> parameters = null)
 		{
+			if (!IsSqlServerMetadataDatabase)
+			{
+				new Common.Sql.Operations.Filters.DeleteFilters((InMemoryCore)this).Execute(new Common.Sql.Operations.Filters.DeleteFilters.Request
+					{ UserId = SessionManager.CurrentUserId, FilterIds = viewIds }).GetAwaiter().GetResult();
+				return;
+			}
 			using (new DebugTimer("", true))
 			{
 

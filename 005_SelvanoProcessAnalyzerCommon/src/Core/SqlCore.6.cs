@@ -412,6 +412,25 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
 
 #endif
+        /// <summary>
+        /// <see cref="GetDefaultIdsForModel(SqlConnection, SqlTransaction, long, bool)"/> with the stored default view read through the metadata
+        /// database context.
+        /// </summary>
+        private ModelViewId GetDefaultIdsForModel(long modelId, bool preferUserDefaultView = true)
+        {
+            if (!SessionManager.UserHasPermissionForModel(new[] { PermissionType.ModelRead }, modelId))
+            {
+                return null;
+            }
+            long? viewId = preferUserDefaultView ? Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => GetStoredDefaultViewId(dbContext, modelId), nameof(GetDefaultIdsForModel)) : null;
+            if (viewId != null)
+            {
+                return GetIdsByFilterId(viewId.Value);
+            }
+            Model model = GetModel(modelId, new Dictionary<string, string> {{"PublicViewsOnly", "true"}}, true);
+            return model == null ? null : new ModelViewId(model.ProjectId, model.Id, model.DefaultViewId);
+        }
+
         private ModelViewId GetDefaultIdsForModel(SqlConnection connection, SqlTransaction transaction, long modelId, bool preferUserDefaultView = true)
         {
             if (!SessionManager.UserHasPermissionForModel(new[] { PermissionType.ModelRead }, modelId))

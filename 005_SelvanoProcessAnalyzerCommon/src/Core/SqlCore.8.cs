@@ -190,6 +190,23 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
             SessionManager.CheckUserPermissionForFilter(new[] { PermissionType.CopyView }, viewId);
 
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The copy through the metadata database context: a draft of the current user with the original's rules, named as
+                // the context names copies of a filter.
+                var original = GetViewsFromContext(new[] { viewId }, true).FirstOrDefault();
+                if (original == null)
+                {
+                    return viewId;
+                }
+                return new Common.Sql.Operations.Filters.CreateFilter((InMemoryCore)this).Execute(new Common.Sql.Operations.Filters.CreateFilter.Request
+                {
+                    ModelId = original.ModelId.GetValueOrDefault(), Name = original.Name, Description = original.Description, PublishMode = PublishMode.Draft,
+                    Rules = original.RulesJson == null ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<SelectionConfiguration>(original.RulesJson),
+                    UserId = SessionManager.CurrentUserId, GenerateNewName = true
+                }).GetAwaiter().GetResult().Filter.Id;
+            }
+
             using (new DebugTimer("", true))
             {
                 return SqlDatabaseOperation.OperationWrapper(ConnectionString, true, operation =>
@@ -497,10 +514,34 @@ WHERE
         }
 
         /// <summary>
+        /// The stored default view of the model for the current user, read through the metadata database context.
+        /// </summary>
+        private long? GetStoredDefaultViewId(Common.Sql.Entities.PaContext dbContext, long modelId)
+        {
+            var userId = SessionManager.CurrentUserId;
+            var value = dbContext.UserAttributes.Where(attribute => attribute.UserId == userId && attribute.ModelId == modelId && attribute.Key == "DefaultViewId")
+                .Select(attribute => attribute.Value).FirstOrDefault();
+            return long.TryParse(value, out var viewId) ? viewId : null;
+        }
+
+        /// <summary>
         /// Executes Sql script to get user default ids from UserAttributes
         /// </summary>
         private ModelViewId GetStoredDefaultProjectModelAndViewId()
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The same read through the metadata database context: the stored default model, when it exists in a project and is
+                // not private, with the stored default view of that model.
+                var userId = SessionManager.CurrentUserId;
+                return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext =>
+                {
+                    var modelIds = dbContext.UserAttributes.Where(attribute => attribute.UserId == userId && attribute.ModelId == null && attribute.Key == "DefaultModelId")
+                        .Select(attribute => attribute.Value).ToList().Select(value => long.TryParse(value, out var id) ? id : 0).ToList();
+                    var model = dbContext.Models.FirstOrDefault(item => modelIds.Contains(item.Id) && item.ProjectId != null && (item.Flags & (int)ModelFlags.PrivateModel) == 0);
+                    return model == null ? null : new ModelViewId(model.ProjectId, model.Id, GetStoredDefaultViewId(dbContext, model.Id));
+                }, nameof(GetStoredDefaultProjectModelAndViewId));
+            }
             return SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(ConnectionString), operation => GetStoredDefaultProjectModelAndViewId(operation.Connection, operation.Transaction, SessionManager.CurrentUserId), "GetStoredDefaultProjectModelAndViewId");
         }
 

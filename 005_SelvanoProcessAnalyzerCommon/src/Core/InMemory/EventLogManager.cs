@@ -246,7 +246,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 						var eventLog = GetModelEventLogForUser(objectCounts, modelId, startupModelLoading, cacheGet, eventLogKeySuffix, modelInformation, eventLogParameters, ref usedMem);
 						if (eventLog == null) return null;
 
-						var viewInformation = SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_inMemoryCore.ConnectionString, _inMemoryCore.SessionManager),
+						var viewInformation = !SqlCore.IsSqlServerMetadataDatabase ? _inMemoryCore.GetViewsFromContext(new[] { viewId!.Value }, !startupModelLoading).FirstOrDefault() : SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_inMemoryCore.ConnectionString, _inMemoryCore.SessionManager),
 							operation => _inMemoryCore.GetView(viewId!.Value, operation.Connection, operation.Transaction, new Dictionary<string, string> { { "IncludeFilterRules", true.ToString(CultureInfo.InvariantCulture) } }, !startupModelLoading), "GetView");
 
 						return viewInformation?.ProcessFilterRulesForFilter(_inMemoryCore, eventLog);
