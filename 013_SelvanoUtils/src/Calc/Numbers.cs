@@ -5,7 +5,8 @@ namespace Selvano.Utils.Calc
     /// <summary>
     /// Arithmetic on boxed numbers of any type: integers stay 64-bit integers, anything with a
     /// decimal, double or float becomes that type; strings are read as numbers (invariant
-    /// culture). A null operand gives null.
+    /// culture). A null operand gives null. A date plus or minus a time span is a date, and a date
+    /// minus a date the time span between them.
     /// </summary>
     public static class Numbers
     {
@@ -55,9 +56,12 @@ namespace Selvano.Utils.Calc
             };
         }
 
-        public static object Add(object a, object b) => Apply(a, b, (x, y) => x + y, (x, y) => x + y, (x, y) => x + y);
+        public static object Add(object a, object b) => a is DateTime date && b is TimeSpan span ? date + span
+            : Apply(a, b, (x, y) => x + y, (x, y) => x + y, (x, y) => x + y);
 
-        public static object Subtract(object a, object b) => Apply(a, b, (x, y) => x - y, (x, y) => x - y, (x, y) => x - y);
+        public static object Subtract(object a, object b) => a is DateTime date && b is DateTime other ? date - other
+            : a is DateTime start && b is TimeSpan span ? start - span
+            : Apply(a, b, (x, y) => x - y, (x, y) => x - y, (x, y) => x - y);
 
         public static object Multiply(object a, object b) => Apply(a, b, (x, y) => x * y, (x, y) => x * y, (x, y) => x * y);
 

@@ -37,7 +37,7 @@ namespace Selvano.Utils.Calc.Context
             };
 
         public static ParameterDefinition AnythingArg(string name, bool isMandatory = true) => Arg(name, isMandatory, FunctionArgument.AllWithoutArrays | FunctionArgument.AnyArray);
-        public static ParameterDefinition AnythingArgRepeating(string name) => Arg(name, true, FunctionArgument.AllWithoutArrays | FunctionArgument.AnyArray, isRepeating: true);
+        public static ParameterDefinition AnythingArgRepeating(string name) => Arg(name, false, FunctionArgument.AllWithoutArrays | FunctionArgument.AnyArray, isRepeating: true);
         public static ParameterDefinition ExpressionArg(string name, bool isMandatory = true, bool isRepeating = false) => Arg(name, isMandatory, FunctionArgument.None, isRepeating);
         public static ParameterDefinition ExpressionsArg(string name) => Arg(name, true, FunctionArgument.None, isRepeating: true);
         public static ParameterDefinition NotNullValueExpressionArg(string name, bool isMandatory = true) => Arg(name, isMandatory, FunctionArgument.None, isNotNullValueExpression: true);

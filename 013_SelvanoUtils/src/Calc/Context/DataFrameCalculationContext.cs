@@ -1599,7 +1599,8 @@ namespace Selvano.Utils.Calc.Context
 
         /// <summary>
         /// Handles column(name) inside a row context by returning that row's cell. Exactly one
-        /// argument is allowed and an unknown name throws.
+        /// argument is allowed and an unknown name throws. A name that matches no column exactly
+        /// matches one of another case: SqlExpressionCalculationVisitor passes names lowercased.
         /// </summary>
         public static bool EvaluateFunctionFromChildContext(BaseContext context, SimpleDataTable dataFrame, BaseContext childContext, string name, FunctionArgs args, out object result)
         {
@@ -1612,7 +1613,7 @@ namespace Selvano.Utils.Calc.Context
                     throw new CalculationException("Column() takes exactly 1 argument", ExceptionCodes.CalculationException, null);
                 }
                 string columnRef = Convert.ToString(childContext.EvaluateChildExpression(args.Parameters[0], childContext.Visitor), CultureInfo.InvariantCulture);
-                int? colIndex = dataFrame.GetColumnIndex(columnRef, false);
+                int? colIndex = dataFrame.GetColumnIndex(columnRef, true);
                 if (colIndex != null)
                 {
                     result = childValues[colIndex.Value];

@@ -1445,7 +1445,10 @@ namespace Selvano.Utils.Calc.Domain
                         }
                         else
                         {
+                            // Each item's evaluation walks the rest of the chain itself, so the
+                            // walk ends here.
                             Result = EvaluateForArrayRoot(chainedExpression, array, harray, chainType, nullConditional);
+                            break;
                         }
 
                         expression = chainedExpression;
