@@ -41,24 +41,19 @@ namespace Selvano.Utils.Calc.Domain
         }
 
         /// <summary>
-        /// The template with {i} replaced by the SQL of argument i: the arguments are
-        /// expression-language expressions over the columns of table tableName, each given with
-        /// the column type its value is cast to (no cast when null). Only the first list of
-        /// arguments fills the template.
+        /// The template with {i} replaced by argument i: the arguments are columns of table
+        /// tableName, each given with the column type it is cast to (no cast when null). Only the
+        /// first list of arguments fills the template.
         /// </summary>
         public SqlExpressionSerializer(BaseContext context, SqlDialect dialect, Dictionary<ColumnRole, string> columnRoleMappings,
             string template, List<List<Tuple<string, ColumnDataTypeConfiguration>>> arguments, string cacheKey, string tableName)
             : this(resolve =>
             {
-                var used = new HashSet<ColumnReference>();
-                var sqls = arguments.FirstOrDefault()?.Select(argument =>
-                {
-                    var expression = new Expression(argument.Item1).ParsedExpression.Root;
-                    var (sql, columns) = Serialize(context, dialect, columnRoleMappings, expression, tableName, resolve);
-                    used.UnionWith(columns);
-                    return argument.Item2 == null ? sql : dialect.GenerateCastIfNeeded(argument.Item2, sql);
-                }).ToArray<object>() ?? Array.Empty<object>();
-                return (string.Format(CultureInfo.InvariantCulture, template, sqls), used);
+                var first = arguments.FirstOrDefault() ?? new List<Tuple<string, ColumnDataTypeConfiguration>>();
+                var used = first.Select(argument => resolve(new ColumnReference(argument.Item1, tableName, dialect.ColumnNameComparer))).ToList();
+                var sqls = used.Select((column, i) => first[i].Item2 == null ? column.ToString(dialect) : dialect.GenerateCastIfNeeded(first[i].Item2, column.ToString(dialect)))
+                    .ToArray<object>();
+                return (string.Format(CultureInfo.InvariantCulture, template, sqls), used.ToHashSet());
             }, new Dictionary<string, string>())
         {
         }

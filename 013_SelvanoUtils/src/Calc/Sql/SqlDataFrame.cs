@@ -112,7 +112,8 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
 
     private readonly bool _optimizeRowOrdering;
 
-    public string CurrentTableName => _current.From;
+    // A select that reads a table straight (no precedent select) names it by its alias: from orders as "df_1".
+    public string CurrentTableName => _current.Precedents.Count == 0 ? Id : _current.From;
 
     public SqlDataFrame(DistributedSqlConnection connection, DataSourceTableReference tableRef, ICollection<KeyValuePair<string, ColumnDataTypeConfiguration>> columnsHint = null)
         : this(connection, tableRef, new SqlSelect(connection.SupportedSqlDialect, tableRef.FullName, columnsHint == null), columnsHint)

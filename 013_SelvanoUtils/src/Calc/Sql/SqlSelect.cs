@@ -327,7 +327,7 @@ public partial class SqlDataFrame : IDataFrame
             var unpivot = string.Join("\r\n  ", UnPivots.Select(unPivot => unPivot.ToString(sqlDialect)));
             if (unpivot.Length > 0)
                 unpivot = "\r\n  "+unpivot;
-            var joins = string.Join("\r\n  ", Joins.Select(join => join.ToString()));
+            var joins = string.Join("\r\n  ", Joins.Select(join => join.ToString(sqlDialect)));
             var distinct = IsDistinct
                                ? " distinct"
                                : "";
