@@ -49,7 +49,7 @@ namespace Accord.MachineLearning
             var covariances = ComputeCovariances
                 ? centroids.Select((centroid, c) => Covariance(x.Where((_, i) => labels[i] == c).ToArray(), centroid)).ToArray()
                 : null;
-            return new KMeansClusterCollection(centroids, Distance, covariances);
+            return new KMeansClusterCollection(centroids, Assign, covariances);
         }
 
         /// <summary>Index of the nearest centroid for each row.</summary>
@@ -89,14 +89,17 @@ namespace Accord.MachineLearning
 
         protected override int[] Assign(double[][] x, double[][] centroids)
         {
-            // Greedy: the closest (point, centroid) pairs are taken first, while the centroid has room.
-            var capacity = (int)System.Math.Ceiling((double)x.Length / centroids.Length);
+            // Greedy: the closest (point, centroid) pairs are taken first, while the centroid has room:
+            // each cluster takes size points, and the first x.Length % k clusters to fill take one more.
+            var size = x.Length / centroids.Length;
+            var larger = x.Length % centroids.Length;
             var counts = new int[centroids.Length];
             var labels = Enumerable.Repeat(-1, x.Length).ToArray();
             var pairs = x.SelectMany((row, i) => centroids.Select((c, j) => (i, j, d: Distance.Distance(row, c)))).OrderBy(p => p.d);
             foreach (var (i, j, _) in pairs)
             {
-                if (labels[i] >= 0 || counts[j] >= capacity) continue;
+                if (labels[i] >= 0 || counts[j] > size || (counts[j] == size && larger == 0)) continue;
+                if (counts[j] == size) larger--;
                 labels[i] = j;
                 counts[j]++;
             }
@@ -109,16 +112,18 @@ namespace Accord.MachineLearning
         public double[][] Centroids { get; }
         /// <summary>Covariance matrix of each cluster, when the learner computed them.</summary>
         public double[][][] Covariances { get; }
-        private readonly IDistance<double[]> _distance;
+        private readonly Func<double[][], double[][], int[]> _assign;
 
-        public KMeansClusterCollection(double[][] centroids, IDistance<double[]> distance, double[][][] covariances)
+        /// <param name="assign">the learner's assignment of rows to centroids (nearest, or balanced)</param>
+        public KMeansClusterCollection(double[][] centroids, Func<double[][], double[][], int[]> assign, double[][][] covariances)
         {
             Centroids = centroids;
-            _distance = distance;
+            _assign = assign;
             Covariances = covariances;
         }
 
-        public int[] Decide(double[][] x) => x.Select(row => KMeans.Nearest(row, Centroids, _distance)).ToArray();
+        /// <summary>The cluster of each row, assigned as the learner assigns them.</summary>
+        public int[] Decide(double[][] x) => _assign(x, Centroids);
     }
 
     public class KModes<T>
