@@ -173,11 +173,13 @@ namespace Selvano.Utils.Calc
 		}
 
 		/// <summary>
-		/// The visitor's context is the one the constant folding of the compilation uses.
+		/// Parsed at once, so callers read ParsedExpression straight away; the visitor's context is
+		/// the one the constant folding of the compilation uses.
 		/// </summary>
 		public Expression(string expression, EvaluationVisitor visitorForParsing) : this(expression)
 		{
 			_visitorForParsing = visitorForParsing;
+			ParsedExpression = Compile(OriginalExpression, visitor: visitorForParsing);
 		}
 
 		private readonly EvaluationVisitor _visitorForParsing;

@@ -42,8 +42,8 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
         _ =>
         {
           var result = Core.AnalysisManager.RunExpressionQuery(configuration, out _)?.Collect();
-          var asObjects = responseType.Equals("object", StringComparison.OrdinalIgnoreCase);
-          var converter = new SimpleDataTable.JsonConverter(asObjects, stringifyValues);
+          // The table is written with its columns and rows, whatever the response type.
+          var converter = new SimpleDataTable.JsonConverter(true, stringifyValues);
           var json = result == null ? null : JsonConvert.SerializeObject(result, converter);
           var settings = new JsonSerializerSettings();
           if (stringifyValues) settings.DateParseHandling = DateParseHandling.None;
@@ -73,7 +73,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
       timeout = timeout == 0 ? CoreInterface.Instance.QueryTimeout : timeout;
       configuration.ExpressionsEnableFullFunctionality = enableFullFunctionality;
       return ProcessCoreInterfaceCall(
-        _ => Ok(JToken.Parse(Selvano.Utils.Calc.Functions.ToJson(Core.AnalysisManager.RunExpression(configuration)))),
+        _ => Ok(JToken.Parse(Selvano.Utils.Calc.Functions.ToJson(Core.AnalysisManager.RunExpression(configuration), Formatting.None, false, false))),
         Request, configuration.ToStringDictionary(), null, "ExpressionController.RunExpression", false, timeout, requestData: new { configuration });
     }
   }
