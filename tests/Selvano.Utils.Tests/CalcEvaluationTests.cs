@@ -1,0 +1,68 @@
+using Selvano.Utils.Calc;
+using Selvano.Utils.Calc.Context;
+using Xunit;
+
+namespace Selvano.Utils.Tests;
+
+/// <summary>
+/// Job 14: evaluation rules the language's callers rest on (date arithmetic, chains over arrays,
+/// optional arguments, #sql over in-memory data frames, the in-memory query, balanced clustering).
+/// </summary>
+[Collection("Calc")]
+public class CalcEvaluationTests
+{
+    static CalcEvaluationTests() => BaseContext.RegisterProductIndependentContextTypes();
+
+    private static object Eval(string expression) => BaseContext.CreateGenericContext().EvaluateExpression(expression);
+
+    [Fact]
+    public void DatesSubtractToTimeSpansAndMoveByTimeSpans()
+    {
+        Assert.Equal(TimeSpan.FromDays(60), Eval("DateTime(2024, 3, 1) - DateTime(2024, 1, 1)"));
+        Assert.Equal(new DateTime(2024, 3, 1), Eval("DateTime(2024, 2, 28) + TimeSpan(2)"));
+        Assert.Equal(new DateTime(2024, 2, 29), Eval("DateTime(2024, 3, 1) - TimeSpan(1)"));
+    }
+
+    [Fact]
+    public void EachChainedStepOnAnArrayRunsOnce()
+    {
+        Assert.Equal(new object[] { 102L, 103L, 104L }, Eval("[1, 2, 3].(_ + 1).(_ + 100)"));
+        Assert.Equal(new object[] { 1102L, 1103L }, Eval("[1, 2, 3].Where(_ > 1).(_ + 100).(_ + 1000)"));
+    }
+
+    [Fact]
+    public void MinAndMaxTakeTheirSecondArgumentAsOptional()
+    {
+        Assert.Equal(2, Convert.ToInt32(Eval("Min([3, 9, 2])")));
+        Assert.Equal(9, Convert.ToInt32(Eval("Max([3, 9, 2])")));
+    }
+
+    [Fact]
+    public void SqlColumnOnAnInMemoryDataFrameFindsItsColumn()
+    {
+        const string df = "let df = ToDataFrame([[\"FI\", 10], [\"SE\", 5], [\"NO\", 2]], [\"Country\", \"Amount\"]); ";
+        Assert.Equal(new object[] { "FI", "SE" }, Eval(df + "df.Where(#sql{Column(\"Amount\") > 4}).Column(\"Country\")"));
+        Assert.Equal(new object[] { 20L, 10L, 4L }, Eval(df + "df.WithColumn(\"Double\", #sql{Column(\"Amount\") * 2}).Column(\"Double\")"));
+    }
+
+    [Fact]
+    public void QueryGroupsRootObjectsByDimension()
+    {
+        var configuration = new AnalysisConfiguration
+        {
+            Root = "[1, 2, 3, 4, 5]",
+            Dimensions = [new Dimension { Name = "Odd", Expression = "_ % 2" }],
+            Values = [new Value { Name = "N", Expression = "Count(_)" }],
+        };
+        var result = (SimpleDataTable)BaseContext.CreateGenericContext().GetAnalysis(configuration, new Dictionary<string, string>());
+        Assert.Equal(["0:2", "1:3"], result.Rows.Select(row => $"{row[0]}:{row[1]}").Order());
+    }
+
+    [Fact]
+    public void BalancedKMeansGivesClustersOfEqualSize()
+    {
+        var labels = (object[])((object[])Eval("BalancedKMeans([[0], [1], [2], [10], [11], [12]], 3)"))[0];
+        Assert.All(labels.GroupBy(label => label), cluster => Assert.Equal(2, cluster.Count()));
+        Assert.Equal(3, labels.Distinct().Count());
+    }
+}
