@@ -95,12 +95,12 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(projectId, _service.Read(db => db.IntegrationTables.Single(table => table.Id == (long)dataTable["id"]).ProjectId));
     }
 
-    [Fact] // 7: expressions (the answer is the value as JSON: an array or object)
+    [Fact] // 7: expressions (the answer is the value as JSON, a single number too)
     public async Task ExpressionIsEvaluated()
     {
         var client = await _service.SignedInClientAsync();
-        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "[1 + 2, \"a\"]" })));
-        Assert.Equal(new JArray(3, "a"), result);
+        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "1 + 2 * 3" })));
+        Assert.Equal(new JValue(7), result);
     }
 
     [Fact] // 8: filters of a model
