@@ -44,6 +44,8 @@ namespace Selvano.ProcessAnalyzer.Service
 			Common.Core.InMemory.Calc.Context.BaseContext.RegisterContextTypes();
 			var coreSettings = new CoreSettingsBuilder(connectionString).Build();
 			var core = new InMemoryCore(new Dictionary<string, string> { ["ConnectionType"] = "Database", ["ConnectionString"] = connectionString }, new LinuxActivationManager());
+			// One settings object for the core and the service, so that a system settings change (which refreshes the core's) shows at once.
+			core.CoreSettings = coreSettings;
 			core.InitializeConnection("Service", new ServiceSessionManager(core), out _);
 			core.InitializeIntegration();
 			core.SetUseXForwardedForAsClientIp(Properties.Settings.Default.UseXForwardedForAsClientIp);

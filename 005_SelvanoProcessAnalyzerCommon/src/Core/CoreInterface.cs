@@ -177,7 +177,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             if (setAsInstance || Instance == null)
                 Instance = core;
             sessionManager = sessionManager ?? new SingletonSessionManager();
-            core.InitializeConnection(clientType, sessionManager, out _);
+            var error = core.InitializeConnection(clientType, sessionManager, out _);
+            // A connection whose log-on the session manager refused is not handed out: its error goes to the caller.
+            if (!string.IsNullOrEmpty(error))
+            {
+                core.Dispose();
+                throw AuthenticationFailed.Make(error);
+            }
             // The service's core only keeps the session manager; the session of the signed-in user starts here.
             if (core is WebServiceCore)
                 sessionManager.InitializeSessionManager(core, null, null, null, out _);

@@ -335,6 +335,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <returns>Whether the given login name is found from the database</returns>
         public bool ValidateLoginName(string userName, out int? userId, bool allowInactiveUser = false)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The same look-up on the metadata database context: a NULL flags column counts as active.
+                userId = Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.Users
+                    .Where(user => user.LogOnName == userName && (allowInactiveUser || ((user.Flags ?? 0) & CoreObject.User.FLAG_INACTIVE) == 0))
+                    .Select(user => (int?)user.Id).FirstOrDefault(), nameof(ValidateLoginName));
+                return userId.HasValue;
+            }
+
             // Each call opens and disposes its own connection, so this is not part of any ambient
             // operation or transaction.
             using (var connection = Functions.CreateSqlConnection(ConnectionString, MethodInfo.GetCurrentMethod()))

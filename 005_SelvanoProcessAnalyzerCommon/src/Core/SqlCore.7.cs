@@ -9,6 +9,7 @@ using System.Runtime.Caching;
 using System.Text.RegularExpressions;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
+using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.ProcessAnalyzer.Service.Client;
 using Selvano.Utils;
 
@@ -23,6 +24,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
     public int SetUser(User user, bool skipAccessCheck, IDictionary<string, string> parameters = null)
     {
+      if (!IsSqlServerMetadataDatabase)
+        return SetUserInMetadataDatabase(user, skipAccessCheck, parameters);
       using (new DebugTimer("", true))
         return
           SqlDatabaseOperation.OperationWrapper(ConnectionString, true, operation =>
@@ -212,6 +215,94 @@ WHERE USR_ID={2}
 
             return userId;
           }, "SetUser");
+    }
+    /// <summary>
+    /// SetUser on the metadata database context, in one transaction: the same permission checks and rules, the user row (a
+    /// repeated log-on name gets the same error), the groups of AddGroups, the creator of a new group as its administrator, and
+    /// the sessions of an account made inactive end. The user table of this schema holds no log-on messages or join tokens, which
+    /// the users api neither sends nor shows; they are not stored.
+    /// </summary>
+    private int SetUserInMetadataDatabase(User user, bool skipAccessCheck, IDictionary<string, string> parameters)
+    {
+      var addUserToGroups = Functions.GetParameterValue<string>(parameters, "AddGroups", "", true);
+      var addUserToGroupsList = string.IsNullOrWhiteSpace(addUserToGroups)
+        ? new List<int[]>()
+        : addUserToGroups.Split(',').Select(item => item.Split(':').Select(int.Parse).ToArray()).ToList();
+      var userGroups = addUserToGroupsList.Select(item => item[0]).ToArray();
+      var currentUserId = SessionManager.CurrentUserId;
+      if (!skipAccessCheck && (user.IdAsInteger != currentUserId || userGroups.Any()))
+        SessionManager.CheckUserPermissionForUserModification(user.IdAsInteger != 0 ? (int?)user.IdAsInteger : null, user.IsGroup, userGroups);
+      if (string.IsNullOrEmpty(user.Name))
+        throw new ApplicationException("Attempted set empty logon name for user.".Ln("WhiteList.EmptyGivenParameterForUser"));
+
+      var password = Functions.GetParameterValue<string>(parameters, "Password", "", true);
+      bool hasLogMessagePermission = SessionManager.UserHasGlobalPermission(PermissionType.UserManagement);
+      bool newUser = user.IdAsInteger == 0;
+      bool hasBeenInactiveAccount = false;
+      if (!newUser)
+      {
+        var userFromDb = GetUsersFromMetadataDatabase(new[] { user.IdAsInteger }, null, true).FirstOrDefault();
+        if (userFromDb == null || (!hasLogMessagePermission && userFromDb.IsActive != user.IsActive))
+          throw UnauthorizedAccess.Make();
+        hasBeenInactiveAccount = !user.IsGroup && userFromDb.IsActive && !user.IsActive && user.IdAsInteger != currentUserId;
+      }
+
+      return PaContext.OperationWrapper(ConnectionString, dbContext =>
+      {
+        using var transaction = dbContext.Database.BeginTransaction();
+        var now = DateTime.Now;
+        var dbUser = newUser ? new DbUser { CreatedDate = now } : dbContext.Users.Single(item => item.Id == user.IdAsInteger);
+        // The signed-in user creates or modifies the row. A user that a sign-in creates (nobody signed in) is its own creator, as
+        // the audit columns' migration records the users it finds; the foreign keys let the row name itself only once it exists.
+        var modifiedBy = currentUserId != 0 ? currentUserId : newUser ? dbContext.Users.Min(item => item.Id) : user.IdAsInteger;
+        if (newUser)
+          dbUser.CreatedByUserId = modifiedBy;
+        dbUser.LastModifiedByUserId = modifiedBy;
+        dbUser.LastModifiedDate = now;
+        dbUser.LogOnName = user.Name;
+        dbUser.FullName = user.FullName;
+        dbUser.Email = user.EMail;
+        dbUser.Description = user.Description;
+        dbUser.Flags = user.Flags;
+        // On update an empty password keeps the stored hash; groups get an empty hash.
+        if (newUser || !string.IsNullOrEmpty(password))
+          dbUser.PasswordHash = user.IsGroup ? "" : Convert.ToBase64String(CryptoUtils.HashPassword(password));
+        if (newUser)
+          dbContext.Users.Add(dbUser);
+        try
+        {
+          dbContext.SaveChanges();
+        }
+        catch (Exception exception) when (exception.GetBaseException().IsUniqueIndexViolation())
+        {
+          throw UnsupportedOperation.Make("A user with that name already exists. Please use another name.".Ln("WhiteList.UserNameAlreadyTaken"),
+            "Unsupported operation.".Ln("WhiteList.UnsupportedOperation"));
+        }
+        if (newUser && currentUserId == 0)
+        {
+          dbUser.CreatedByUserId = dbUser.LastModifiedByUserId = dbUser.Id;
+          dbContext.SaveChanges();
+        }
+        user.Id = dbUser.Id;
+        var userId = dbUser.Id;
+
+        if (userGroups.Any())
+          dbContext.ModifyUserRelations(SessionManager, new Dictionary<string, string> { { "AddGroups",
+            string.Join(",", addUserToGroupsList.Select(item => string.Format("{0}:{1}:{2}", userId, item[0], item.Length > 1 ? item[1] : 0))) } }, true);
+        if (user.IsGroup && newUser)
+          dbContext.ModifyUserRelations(SessionManager, new Dictionary<string, string> { { "AddGroups",
+            string.Format("{0}:{1}:{2}", currentUserId, userId, (int)User.GroupRole.Administrator) } }, true);
+        SessionManager.OnUserPermissionsChanged(userId);
+
+        if (hasBeenInactiveAccount)
+        {
+          foreach (var session in dbContext.Sessions.Where(session => session.UserId == userId && session.FinishedDate == null))
+            session.FinishedDate = session.LastAccess = now;
+          dbContext.SaveChanges();
+        }
+        transaction.Commit();
+        return userId;
+      }, nameof(SetUser));
     }
     #endregion
 
@@ -620,12 +711,79 @@ FROM
       // An empty id list returns at once without opening a database operation.
       if (userIds != null && !userIds.Any())
         return Enumerable.Empty<User>();
+      if (!IsSqlServerMetadataDatabase)
+        return GetUsersFromMetadataDatabase(userIds, parameters, isUserManager);
 
       return SqlDatabaseOperation.OperationWrapper(
         () => SqlDatabaseOperation.GetSafeOperation(ConnectionString, SessionManager), operation =>
         {
           return GetUsersWithoutPermissionCheck(operation.Connection, operation.Transaction, userIds, parameters, isUserManager);
         }, "GetUsersWithoutPermissionCheck");
+    }
+
+    /// <summary>
+    /// The users on the metadata database context, by the same rules: a non-manager sees only itself, its groups and the members
+    /// of the groups it administers (GetQueriableUsersForUser), and asking for others fails; the filters that callers pass
+    /// (UsersOnly, GroupsOnly, OnlyUsersOfProject); the memberships of the users read (a non-manager's only within the groups it
+    /// sees, plain members only where it administers the group) and, with IncludeRoles, their role assignments.
+    /// </summary>
+    private IEnumerable<User> GetUsersFromMetadataDatabase(IEnumerable<int> userIds, IDictionary<string, string> parameters, bool isUserManager)
+    {
+      int currentUserId = SessionManager.CurrentUserId;
+      return PaContext.OperationWrapper(ConnectionString, dbContext =>
+      {
+        var userIdsList = userIds?.ToList();
+        IQueryable<DbUserGroup> relations = dbContext.UserGroups;
+        if (!isUserManager)
+        {
+          var memberships = dbContext.UserGroups.Where(membership => membership.MemberId == currentUserId).ToList();
+          var nonMemberRoleGroupIds = memberships.Where(membership => (membership.RoleId ?? 0) != (int)User.GroupRole.Member).Select(membership => membership.GroupId).ToList();
+          var administeredGroupIds = memberships.Where(membership => (membership.RoleId ?? 0) == (int)User.GroupRole.Administrator).Select(membership => membership.GroupId).ToList();
+          var acceptedIds = new[] { currentUserId }
+            .Concat(memberships.Select(membership => membership.GroupId ?? 0))
+            .Concat(dbContext.UserGroups.Where(membership =>
+                ((membership.RoleId ?? 0) != (int)User.GroupRole.Member && nonMemberRoleGroupIds.Contains(membership.GroupId)) ||
+                ((membership.RoleId ?? 0) == (int)User.GroupRole.Member && administeredGroupIds.Contains(membership.GroupId)))
+              .Select(membership => membership.MemberId ?? 0).ToList()).Distinct().ToList();
+          if (userIdsList != null && userIdsList.Any(id => !acceptedIds.Contains(id)))
+            throw UnauthorizedAccess.Make();
+          userIdsList ??= acceptedIds;
+          relations = relations.Where(membership => acceptedIds.Contains(membership.GroupId ?? 0)
+            && ((membership.RoleId ?? 0) != (int)User.GroupRole.Member || administeredGroupIds.Contains(membership.GroupId)));
+        }
+
+        IQueryable<DbUser> users = dbContext.Users;
+        if (userIdsList != null)
+          users = users.Where(user => userIdsList.Contains(user.Id));
+        var projectId = Functions.GetParameterValue<int>(parameters, "OnlyUsersOfProject", 0, true);
+        if (projectId != 0)
+          users = users.Where(user => dbContext.UserRoles.Any(userRole => userRole.ProjectId == projectId && userRole.UserId == user.Id));
+        if (Functions.GetParameterValue(parameters, "UsersOnly", defaultValue: false))
+          users = users.Where(user => ((user.Flags ?? 0) & (int)User.Type.Group) == 0);
+        if (Functions.GetParameterValue(parameters, "GroupsOnly", defaultValue: false))
+          users = users.Where(user => ((user.Flags ?? 0) & (int)User.Type.Group) == (int)User.Type.Group);
+        var includeRoles = Functions.GetParameterValue(parameters, "IncludeRoles", defaultValue: false);
+
+        var items = users.OrderBy(user => user.Id).ToList().ToDictionary(user => user.Id, user => new User(user.Id, user.LogOnName ?? "", user.FullName, user.Email,
+          user.Description, 0, null, user.DefaultDashboard, user.CreatedByUserId, user.LastModifiedByUserId, user.CreatedDate, user.LastModifiedDate)
+        {
+          Flags = user.Flags ?? 0,
+          Roles = includeRoles ? new List<User.ProjectRole>() : null
+        });
+        var itemIds = items.Keys.ToList();
+        // Each membership goes to whichever side was read: the member's groups and the group's members.
+        foreach (var membership in relations.Where(membership => itemIds.Contains(membership.MemberId ?? 0) || itemIds.Contains(membership.GroupId ?? 0)).ToList())
+        {
+          if (items.TryGetValue(membership.MemberId ?? 0, out var member))
+            member.InUserGroups.Add(membership.GroupId ?? 0, membership.RoleId ?? 0);
+          if (items.TryGetValue(membership.GroupId ?? 0, out var group))
+            group.GroupMembers.Add(membership.MemberId ?? 0, membership.RoleId ?? 0);
+        }
+        if (includeRoles)
+          foreach (var userRole in dbContext.UserRoles.Where(userRole => itemIds.Contains(userRole.UserId ?? 0)).ToList())
+            items[userRole.UserId.Value].Roles.Add(new User.ProjectRole(userRole.Id, userRole.ProjectId ?? 0, userRole.RoleId ?? 0));
+        return items.Values.ToList();
+      }, nameof(GetUsersWithoutPermissionCheck));
     }
 
     public IEnumerable<User> GetUsers(IEnumerable<int> ids, IDictionary<string, string> parameters = null)

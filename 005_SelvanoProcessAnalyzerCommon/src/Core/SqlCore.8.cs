@@ -37,6 +37,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <param name="parameters">Parameters for modifying user relations</param>
         public void ModifyUserRelations(IDictionary<string, string> parameters)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The metadata database context's version of the same changes.
+                Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.ModifyUserRelations(SessionManager, parameters), nameof(ModifyUserRelations));
+                return;
+            }
             using (new DebugTimer("", true))
             {
                 SqlDatabaseOperation.OperationWrapper(ConnectionString, true, operation =>
@@ -276,6 +282,19 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public void SetUserAttribute(int userId, ModelViewId ids, string key, object value, IDictionary<string, string> parameters = null)
         {
             ids = SanitizeModelViewId(ids, parameters, false, true);
+            if (!IsSqlServerMetadataDatabase)
+            {
+                // The same replace (a null value only deletes) on the metadata database context, whose table keeps the value as text.
+                long? projectId = ids?.ProjectId, modelId = ids?.ModelId;
+                Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext =>
+                {
+                    dbContext.UserAttributes.RemoveRange(dbContext.UserAttributes.Where(attribute => attribute.UserId == userId && attribute.ModelId == modelId && attribute.ProjectId == projectId && attribute.Key == key));
+                    if (value != null)
+                        dbContext.UserAttributes.Add(new Common.Sql.Entities.DbUserAttribute { UserId = userId, ProjectId = projectId, ModelId = modelId, Key = key, Value = Convert.ToString(value, CultureInfo.InvariantCulture) });
+                    dbContext.SaveChanges();
+                }, nameof(SetUserAttribute));
+                return;
+            }
             SqlDatabaseOperation.OperationWrapper(ConnectionString, true, operation =>
             {
                 SqlUtils.SetUserAttribute(operation.Connection, operation.Transaction, userId, ids, key, value);
