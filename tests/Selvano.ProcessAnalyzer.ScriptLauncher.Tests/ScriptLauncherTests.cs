@@ -15,7 +15,7 @@ namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
 /// <summary>
 /// The built launcher run as a process, as the README runs it: its exit code and its log file.
 /// </summary>
-public class ScriptLauncherTests
+public partial class ScriptLauncherTests
 {
     private static (int ExitCode, string Log) RunLauncher(params string[] args)
     {

@@ -5,6 +5,9 @@ using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 
+// The service keeps its core and settings in process-wide places (Program sets them): one service runs at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
 /// <summary>

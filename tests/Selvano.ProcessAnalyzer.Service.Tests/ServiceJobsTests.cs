@@ -57,7 +57,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(error, (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error_description"]);
     }
 
-    [Fact] // 2: roles (the users' own list and changes are SQL Server paths: SqlCore.7)
+    [Fact] // 2: roles (users, memberships and role assignments: UsersAndSignInTests)
     public async Task RolesAreListed()
     {
         var client = await _service.SignedInClientAsync();
@@ -65,7 +65,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Contains(roles, role => (string)role["name"] == "Administrator" && (bool)role["isGlobal"]);
     }
 
-    [Fact] // 3: system settings (user settings are a SQL Server path: SqlCore.8)
+    [Fact] // 3: system settings (user settings: UsersAndSignInTests)
     public async Task SystemSettingIsStored()
     {
         var client = await _service.SignedInClientAsync();
