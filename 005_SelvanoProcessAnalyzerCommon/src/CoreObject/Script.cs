@@ -363,7 +363,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// </summary>
         public Task<object> McpCallHandler(string name, ICoreInterface core, IDictionary<string, object> arguments, CancellationToken cancellationToken, bool readOnlyHint)
         {
-            return Task.Run<object>(() =>
+            object Run()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var parameters = arguments.ToDictionary(item => item.Key, item => item.Value switch
@@ -381,7 +381,10 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
                 if (analysis.Result != null && analysis.Result.TryGetValue("MessageText", out var message)) return message;
                 var table = analysis.ChildAnalyses?.OfType<AnalysisRowData>().FirstOrDefault()?.Contents;
                 return table == null ? null : JsonConvert.SerializeObject(table);
-            }, cancellationToken);
+            }
+
+            // On the calling thread: the session and the operation of the MCP call are that thread's.
+            return Task.FromResult(Run());
         }
 
         #endregion
