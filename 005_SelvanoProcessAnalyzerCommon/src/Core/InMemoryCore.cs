@@ -1092,6 +1092,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// </returns>
         public EventLog GetEventLog(ModelViewId ids, string operationName, bool startupModelLoading = false)
         {
+            // The other providers' metadata databases are read through the context.
+            if (!IsSqlServerMetadataDatabase) return ModelManager.EventLogManager.GetEventLog(ids, operationName, startupModelLoading);
             // The permission check is skipped during startup loading, because that runs in a
             // built-in session. Any other caller needs at least one permission on the model.
             if (!startupModelLoading)

@@ -248,12 +248,83 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
         public override void SetProject(Project project, IDictionary<string, string> parameters = null)
         {
+            if (!IsSqlServerMetadataDatabase)
+            {
+                SetProjectInContext(project);
+                return;
+            }
             SqlDatabaseOperation.OperationWrapper(ConnectionString, true, operation =>
             {
                 operation.SessionManager = SessionManager;
                 operation.SetProject(project, parameters);
                 operation.Commit();
             }, nameof(SetProject));
+        }
+
+        /// <summary>
+        /// <see cref="SqlDatabaseOperation.SetProject"/> on the metadata databases of the other providers: id 0 creates the project, its
+        /// creator getting the project owner role (1) in it; else the name, description and parent are updated, a deleted project is restored
+        /// when the new flags are not deleted, and a project whose new flags are deleted is deleted.
+        /// </summary>
+        private void SetProjectInContext(Project project)
+        {
+            if (project.ParentProjectId != null)
+            {
+                SessionManager.CheckUserPermissionForProject(new[] { PermissionType.Present }, project.ParentProjectId.Value);
+            }
+            var userId = SessionManager.CurrentUserId;
+            var now = DateTime.Now;
+            if (project.Id == 0)
+            {
+                SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Create });
+                project.ProjectId = project.Id = PaContext.OperationWrapper(ConnectionString, dbContext =>
+                {
+                    var dbProject = new DbProject
+                    {
+                        Name = project.Name, Description = project.Description, Flags = project.Flags, ParentId = project.ParentProjectId,
+                        CreatedDate = now, CreatedBy = userId, LastModifiedDate = now, LastModifiedBy = userId
+                    };
+                    dbContext.Projects.Add(dbProject);
+                    dbContext.SaveChanges();
+                    dbContext.GrantRole(userId, 1, dbProject.Id);
+                    return dbProject.Id;
+                }, nameof(SetProject));
+                SessionManager.OnProjectPermissionsChanged(project.Id);
+                return;
+            }
+
+            var existingFlags = PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.Projects.Where(item => item.Id == project.Id)
+                .Select(item => (int?)(item.Flags ?? 0)).FirstOrDefault(), nameof(SetProject)) ?? throw UnauthorizedAccess.Make();
+            var existingIsDeleted = (existingFlags & DbProject.Flag.IsDeleted) != 0;
+            if (existingIsDeleted)
+            {
+                SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Undelete, PermissionType.Create });
+            }
+            else
+            {
+                SessionManager.CheckUserPermissionForProject(new[] { PermissionType.Undelete }, project.Id);
+            }
+
+            PaContext.OperationWrapper(ConnectionString, dbContext =>
+            {
+                var dbProject = dbContext.Projects.Find(project.Id);
+                dbProject.Name = project.Name;
+                dbProject.Description = project.Description;
+                dbProject.ParentId = project.ParentProjectId;
+                if (existingIsDeleted && !project.IsDeleted)
+                {
+                    dbProject.Flags = project.Flags;
+                    dbProject.DeletedDate = null;
+                    dbProject.DeletedBy = null;
+                }
+                dbContext.SaveChanges();
+            }, nameof(SetProject));
+            SessionManager.OnProjectPermissionsChanged(project.Id);
+
+            if (!existingIsDeleted && project.IsDeleted)
+            {
+                DeleteProject(ModelViewId.CreateForProject(project.Id));
+            }
         }
 
         #endregion

@@ -613,6 +613,8 @@ WHERE
                 // database is opened.
                 SessionManager.CheckGlobalUserPermission(PermissionType.ManageScripts);
 
+                if (!IsSqlServerMetadataDatabase) return ((InMemoryCore)this).ScriptManager.GetScripts(scriptIds, parameters);
+
                 return SqlDatabaseOperation.OperationWrapper(() => new SqlDatabaseOperation(ConnectionString, false) { SessionManager = this.SessionManager }, operation =>
                 {
                     return Script.GetScripts(operation, scriptIds, parameters, false);

@@ -566,6 +566,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             {
                 ResetModelCache(ids.ModelId.Value);
                 var deleteFromDatabase = Functions.GetParameterValue(parameters, "DeleteFromDatabase", false);
+                if (!IsSqlServerMetadataDatabase)
+                {
+                    Common.Sql.Entities.PaContext.DeleteModel((InMemoryCore)this, ids.ModelId.Value, SessionManager.CurrentUserId, deleteFromDatabase);
+                    return;
+                }
                 SqlDatabaseOperationBase.OperationWrapper(() => new SqlDatabaseOperation(ConnectionString)
                     {
                         SessionManager = SessionManager
