@@ -276,9 +276,55 @@ namespace Selvano.ProcessAnalyzer.Service
         }
 
         /// <summary>
-        /// The elements a dashboard is made of. A dashboard is stored as one element (its view), so it is all there is.
+        /// The element with the elements that its sub-elements reference by "identifierPath" (found from the element's project, from the root
+        /// projects when it has none), each reference given the found element's id as "elementId"; the found elements are walked in turn.
         /// </summary>
-        public static IReadOnlyCollection<DbDashboard> GetRelatedElements(this DbDashboard element, PaContext db) => new[] { element };
+        public static IReadOnlyCollection<DbDashboard> GetRelatedElements(this DbDashboard element, PaContext db)
+        {
+            var result = new List<DbDashboard> { element };
+            var toCheckForIdentifierPaths = new Queue<DbDashboard>(result);
+            var returnedIds = new HashSet<long> { element.Id };
+
+            bool ProcessElement(Newtonsoft.Json.Linq.JObject properties)
+            {
+                bool reserialize = false;
+                if (properties["subElements"] is Newtonsoft.Json.Linq.JArray subElements)
+                {
+                    foreach (var item in subElements.OfType<Newtonsoft.Json.Linq.JObject>())
+                    {
+                        if (item.ContainsKey("identifierPath"))
+                        {
+                            var identifierPathElement = db.GetElementBehindIdentifierPath(element.ProjectId, (string)item["identifierPath"], !element.ProjectId.HasValue);
+                            if (identifierPathElement != null)
+                            {
+                                item["elementId"] = identifierPathElement.Id;
+                                reserialize = true;
+                                if (returnedIds.Add(identifierPathElement.Id))
+                                {
+                                    result.Add(identifierPathElement);
+                                    toCheckForIdentifierPaths.Enqueue(identifierPathElement);
+                                }
+                            }
+                        }
+                        else if (item["element"] is Newtonsoft.Json.Linq.JObject subElement)
+                        {
+                            reserialize |= ProcessElement(subElement);
+                        }
+                    }
+                }
+                return reserialize;
+            }
+
+            while (toCheckForIdentifierPaths.TryDequeue(out var current))
+            {
+                var properties = current.Properties;
+                if (properties != null && ProcessElement(properties))
+                {
+                    current.PropertiesString = properties.ToString(Newtonsoft.Json.Formatting.None);
+                }
+            }
+            return result;
+        }
 
         /// <summary>
         /// Moves the data tables a model reads (its cases and events data tables) with the model to another project.

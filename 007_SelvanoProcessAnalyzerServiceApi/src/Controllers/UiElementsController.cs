@@ -323,6 +323,10 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             dbElement.ProjectId = projectId == 0 ? null : projectId;
 
             db.Dashboards.Add(dbElement);
+            // The negative id that numbers a new element within its dashboard is temporary: the database gives the id when the element
+            // is saved (as it does for id 0).
+            if (dbElement.Id < 0)
+                db.Entry(dbElement).Property(element => element.Id).IsTemporary = true;
 
             return null;
         }
