@@ -613,7 +613,11 @@ WHERE
                 // database is opened.
                 SessionManager.CheckGlobalUserPermission(PermissionType.ManageScripts);
 
-                if (!IsSqlServerMetadataDatabase) return ((InMemoryCore)this).ScriptManager.GetScripts(scriptIds, parameters);
+                if (!IsSqlServerMetadataDatabase)
+                {
+                    // The same read through the metadata database context.
+                    return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => Script.GetScripts(this, dbContext, scriptIds, parameters, false), nameof(GetScripts));
+                }
 
                 return SqlDatabaseOperation.OperationWrapper(() => new SqlDatabaseOperation(ConnectionString, false) { SessionManager = this.SessionManager }, operation =>
                 {

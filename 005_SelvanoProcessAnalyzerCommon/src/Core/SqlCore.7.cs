@@ -318,22 +318,6 @@ WHERE USR_ID={2}
     /// groups in which the user is Owner. Members of groups the user joined as ClassicGroupMember
     /// stay hidden unless they hold a different role.
     /// </summary>
-    /// <summary>
-    /// <see cref="GetQueriableUsersForUser(SqlConnection, SqlTransaction, int)"/> read through the metadata database context: the user, his
-    /// groups, the administrators of the groups where he is not a plain member and the members of the groups he administers.
-    /// </summary>
-    public static IEnumerable<int> GetQueriableUsersForUser(Common.Sql.Entities.PaContext dbContext, int userId)
-    {
-      var memberships = dbContext.UserGroups.Where(membership => membership.MemberId == userId && membership.GroupId != null)
-        .Select(membership => new { GroupId = membership.GroupId.Value, RoleId = membership.RoleId ?? 0 }).ToList();
-      var nonMemberGroupIds = memberships.Where(membership => membership.RoleId != (int)User.GroupRole.Member).Select(membership => membership.GroupId).ToList();
-      var administeredGroupIds = memberships.Where(membership => membership.RoleId == (int)User.GroupRole.Administrator).Select(membership => membership.GroupId).ToList();
-      var visibleMemberIds = dbContext.UserGroups.Where(membership => membership.MemberId != null && membership.GroupId != null &&
-          ((membership.RoleId ?? 0) != (int)User.GroupRole.Member ? nonMemberGroupIds.Contains(membership.GroupId.Value) : administeredGroupIds.Contains(membership.GroupId.Value)))
-        .Select(membership => membership.MemberId.Value).ToList();
-      return new[] { userId }.Concat(memberships.Select(membership => membership.GroupId)).Concat(visibleMemberIds).Distinct().ToList();
-    }
-
     public static IEnumerable<int> GetQueriableUsersForUser(SqlConnection connection, SqlTransaction transaction, int userId)
     {
       var command = connection.CreateCommand(
@@ -831,20 +815,10 @@ FROM
 
       if (!IsSqlServerMetadataDatabase)
       {
-        // The public columns read through the metadata database context; without user management only the users the current
-        // user may see are returned, the others are left out.
-        var currentUserId = SessionManager.CurrentUserId;
-        return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext =>
-        {
-          var ids = userIds?.ToList();
-          if (!isUserManager)
-          {
-            var acceptedIds = GetQueriableUsersForUser(dbContext, currentUserId).ToHashSet();
-            ids = ids?.Where(acceptedIds.Contains).ToList() ?? acceptedIds.ToList();
-          }
-          return dbContext.Users.Where(user => ids == null || ids.Contains(user.Id)).ToList()
-            .Select(user => new User(user.Id, user.LogOnName, user.FullName, user.Email, user.Description) { Flags = (user.Flags ?? 0) & (int)User.Type.Group }).ToList();
-        }, nameof(GetUserPublicData));
+        // The public columns of the users read through the metadata database context; those the current user may not see are left out.
+        var ids = userIds?.ToList();
+        return GetUsersFromMetadataDatabase(isUserManager ? ids : null, null, isUserManager).Where(user => ids == null || ids.Contains(user.IdAsInteger))
+          .Select(user => new User(user.Id, user.Name, user.FullName, user.EMail, user.Description) { Flags = user.Flags & (int)User.Type.Group }).ToList();
       }
 
       return
