@@ -47,7 +47,7 @@ public class ServiceFixture : WebApplicationFactory<Program>
     }
 
     /// <summary>
-    /// A project in the metadata database (creating one through api/projects is a SQL Server path: SqlDatabaseOperation.SetProject).
+    /// A project in the metadata database, made there directly.
     /// </summary>
     public long CreateProject(string name)
     {

@@ -113,7 +113,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Empty(filters);
     }
 
-    [Fact] // 9: scripts (joined from 007): create, run in its project, delete (a run without context ids takes the user's defaults: a SQL Server path, SqlCore.12)
+    [Fact] // 9: scripts (joined from 007): create, run in its project, delete (a run without context ids: ProjectsModelsFiltersTests)
     public async Task ScriptIsCreatedRunAndDeleted()
     {
         var client = await _service.SignedInClientAsync();

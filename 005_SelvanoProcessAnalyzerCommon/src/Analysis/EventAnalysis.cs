@@ -31,7 +31,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 			FlowsAndEventTypes = 0x0008,
 			FlowOccurrences = 0x0010,
 			FlowchartCosts = 0x0020,
-			CaseObjectRelated = 0x0040,
+			CaseObjectRelated = Cases | CaseEvents,
 			DurationStatistics = 0x0080,
 			AttributeTypeMaps = 0x0100,
 			Focus = 0x0200,
