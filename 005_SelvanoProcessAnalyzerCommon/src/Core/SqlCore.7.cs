@@ -813,6 +813,14 @@ FROM
         return Enumerable.Empty<User>();
       bool isUserManager = SessionManager.UserHasGlobalPermission(PermissionType.UserManagement);
 
+      if (!IsSqlServerMetadataDatabase)
+      {
+        // The public columns of the users read through the metadata database context; those the current user may not see are left out.
+        var ids = userIds?.ToList();
+        return GetUsersFromMetadataDatabase(isUserManager ? ids : null, null, isUserManager).Where(user => ids == null || ids.Contains(user.IdAsInteger))
+          .Select(user => new User(user.Id, user.Name, user.FullName, user.EMail, user.Description) { Flags = user.Flags & (int)User.Type.Group }).ToList();
+      }
+
       return
         SqlDatabaseOperation.OperationWrapper(
           () => SqlDatabaseOperation.GetSafeOperation(ConnectionString, SessionManager), operation =>
