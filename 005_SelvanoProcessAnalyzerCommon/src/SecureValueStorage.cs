@@ -35,6 +35,13 @@ namespace Selvano.ProcessAnalyzer.Common
         /// </summary>
         public string GetSecureValue(ItemType itemType, long projectId, string key, bool beginTransaction = false)
         {
+            // Other metadata databases than SQL Server are read through the metadata context
+            if (!Core.SqlCore.IsSqlServerMetadataDatabase)
+            {
+                return Sql.Entities.PaContext.OperationWrapper(_core.ConnectionString, dbContext => dbContext.KeyValueStore
+                    .Where(row => row.Type == (int)itemType && row.ProjectId == projectId && row.Key == key).Select(row => row.Value).FirstOrDefault(), nameof(GetSecureValue));
+            }
+
             // The query is wrapped so that a deadlock is handled by
             // SqlUtils.ExecuteDeadlockingAction rather than surfacing directly to the caller.
             return SqlUtils.ExecuteDeadlockingAction(() => SqlDatabaseOperation.OperationWrapper(() => SqlDatabaseOperation.GetSafeOperation(_core.ConnectionString, null, beginTransaction), operation =>

@@ -551,6 +551,21 @@ namespace Selvano.Utils
         }
 
         /// <summary>
+        /// Gives a column whose name an earlier column already has (case ignored) the name with the
+        /// first free number after it, e.g. the second "Name" becomes "Name 2".
+        /// </summary>
+        public void RenameDuplicateColumnNames()
+        {
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var column in Columns)
+            {
+                var name = column.Caption;
+                for (var n = 2; !names.Add(name); ++n) name = column.Caption + " " + n.ToString(CultureInfo.InvariantCulture);
+                column.Caption = name;
+            }
+        }
+
+        /// <summary>
         /// Renames each column by the template, which gets the current name as {0}.
         /// </summary>
         public void RenameAllColumns(string template)

@@ -67,9 +67,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public string OpenAIDefaultModelName => CoreSettings.Current?.OpenAIDefaultModelName;
 
         /// <summary>
-        /// The data source of new data tables (system setting "DefaultDataSource").
+        /// The data source of new data tables (system setting "DefaultDataSource"); when it names an
+        /// outside data source whose connection string is not set, the tables of this server.
         /// </summary>
-        public DataSourceTypeType DefaultDataSource => Enum.TryParse(CoreSettings.Current?.DefaultDataSource, true, out DataSourceTypeType type) ? type : default;
+        public DataSourceTypeType DefaultDataSource => Enum.TryParse(CoreSettings.Current?.DefaultDataSource, true, out DataSourceTypeType type) && !string.IsNullOrEmpty(type switch
+        {
+            DataSourceTypeType.Snowflake => SnowflakeConnectionString,
+            DataSourceTypeType.SqlServer => SqlServerConnectionString,
+            DataSourceTypeType.Redshift => RedshiftConnectionString,
+            DataSourceTypeType.Spark => SparkConnectionString,
+            _ => type.ToString()
+        }) ? type : DataSourceTypeType.Table;
 
         public override int QueryTimeout => CoreSettings.Current?.QueryTimeout ?? base.QueryTimeout;
 

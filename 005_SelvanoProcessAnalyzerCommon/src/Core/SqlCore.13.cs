@@ -72,7 +72,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         public void SetUserAttribute(int userId, long? modelId, long? projectId, string key, string value)
             => SetUserAttribute(userId, new ModelViewId(projectId, modelId, null), key, value);
 
-        public void DeleteDataTables(IEnumerable<long> tableIds, IDictionary<string, string> parameters = null) => Integration.DeleteDataTables(tableIds, parameters);
+        /// <summary>
+        /// On other metadata databases than SQL Server through the data table manager (the tables' data sources and the
+        /// metadata context).
+        /// </summary>
+        public void DeleteDataTables(IEnumerable<long> tableIds, IDictionary<string, string> parameters = null)
+        {
+            if (!IsSqlServerMetadataDatabase)
+                ((InMemoryCore)this).DataTableManager.DeleteDataTables(tableIds);
+            else
+                Integration.DeleteDataTables(tableIds, parameters);
+        }
 
         /// <summary>
         /// Not done by the SQL cores in this version (as in <see cref="WebApiCore"/>); nothing calls it.
@@ -280,6 +290,59 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             operation.ModelId = modelId;
             operation.DefaultViewId = operation.GetOrCreateViewForModel(modelId, userId, "", DateTime.Now, GetDefaultCaseSampleSize());
             return new ModelViewId(projectId, modelId, operation.DefaultViewId);
+        }
+
+        /// <summary>
+        /// The import of a CSV or XES stream on other metadata databases than SQL Server: the rows go into data tables through the
+        /// import service, into a data table of a project (CSV import mode Table) or as events and case data into the data tables of
+        /// the model of parameter "TargetModelId", or else of a new one named "ModelName" in project "TargetProjectId".
+        /// </summary>
+        private ProjectIdContainer ImportToDataTables(Stream stream, IDictionary<string, string> parameters, bool isCsvFile)
+        {
+            var core = (InMemoryCore)this;
+            using var importContext = Common.Sql.DataServices.ImportOperationContext.Create(ConnectionString);
+            var importService = new Common.Sql.DataServices.ImportService(importContext);
+            if (isCsvFile && (ImportMode)Functions.GetParameterValue(parameters, "ImportMode", 0, true) == ImportMode.Table)
+            {
+                var projectId = parameters.GetParameterValue("ProjectId", 0L, true);
+                core.DataTableManager.GetSymbolicDataTableId(parameters, ref projectId);
+                SessionManager.CheckUserPermissionForProject(PermissionType.Required | PermissionType.Update, projectId);
+                importContext.ProjectId = projectId;
+                importService.ImportSimpleDataTable(core, Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out _, parameters), parameters);
+                return new ProjectTableId(projectId, importContext.TableId);
+            }
+
+            var modelId = parameters.GetParameterValue("TargetModelId", 0L, true);
+            if (modelId == 0)
+            {
+                var projectId = parameters.GetParameterValue("TargetProjectId", 0L, true);
+                if ((ValidateAccessibleProjectId(projectId) ?? 0) != projectId)
+                    throw UnsupportedOperation.Make($"Invalid ProjectId: {projectId}.", "Invalid ProjectId");
+                modelId = importContext.DbContext.CreateModel(core, parameters.GetParameterValue("ModelName", "Unnamed"), "", parameters.GetParameterValue("Overwrite", ""), projectId,
+                    "{\"DataSource\": {\"Cases\": {\"DataSourceType\": \"datatable\"}, \"Events\": {\"DataSourceType\": \"datatable\"}}}");
+            }
+            else
+            {
+                SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Write, PermissionType.ImportData }, ModelViewId.CreateForModel(modelId));
+            }
+
+            var model = core.ModelManager.GetModels(importContext.DbContext, new[] { modelId }, true).First();
+            importContext.ModelId = model.Id;
+            importContext.ProjectId = model.ProjectId;
+            if (isCsvFile)
+            {
+                var table = Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out var importMode, parameters);
+                if (importMode == ImportMode.CaseData)
+                    importService.ImportCaseExtraData(core, table, model);
+                else
+                    importService.ImportEvents(core, table, model);
+            }
+            else
+            {
+                new XesFile(this).ImportFromStream((eventData, caseExtraData) => importService.ImportTables(core, model, eventData, caseExtraData), stream, parameters);
+            }
+            ClearModelCache(model.Id);
+            return new ModelViewId(model.ProjectId, model.Id, null);
         }
 
         /// <summary>

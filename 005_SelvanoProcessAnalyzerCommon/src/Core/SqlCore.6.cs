@@ -491,6 +491,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
             try
             {
+                // On other metadata databases the rows go into data tables
+                if (!IsSqlServerMetadataDatabase && (isCsvFile || isXesFile))
+                {
+                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
+                }
+
                 using (new DebugTimer("Import from stream."))
                 {
                     return new EtlReportIdContainer(Importer(parameters, operation =>

@@ -78,7 +78,8 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     /// A table of this data table's data source: the data table's own table, or the one named.
     /// </summary>
     public DataSourceTableReference GetDataSourceTableReference(InMemoryCore core, string tableNamePrefix, string tableName = null)
-      => new DataSourceTableReference { TableId = Id, TableName = tableName ?? tableNamePrefix + Id };
+      => new DataSourceTableReference { TableId = Id, TableName = tableName ?? tableNamePrefix + Id,
+        FullName = GetSqlDataSourceConnection(core).SupportedSqlDialect.EncodeTableName(tableName ?? tableNamePrefix + Id) };
 
     public DataSourceObjectTypeType GetDataSourceObjectType(InMemoryCore core)
     {
@@ -118,7 +119,8 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     /// <summary>
     /// The connection to where data tables of the configured data source keep their data: the
-    /// Snowflake or SQL Server data source, otherwise the tables of this server.
+    /// Snowflake or SQL Server data source, otherwise the tables of this server (the metadata
+    /// database's connection of the database provider).
     /// </summary>
     public static DistributedSqlConnection GetSqlDataSourceConnection(InMemoryCore core, DataSourceConfiguration configuration, long? projectId)
     {
@@ -130,7 +132,9 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
         case DataSourceTypeType.SqlServer:
           return new SqlServerConnection(core, configuration, core, core, projectId, null);
         default:
-          return new DataTableSqlConnection(core, configuration, core, projectId);
+          var connection = Common.Properties.Settings.Default.DatabaseConnectionFactory.CreateDistributedConnection(core);
+          connection.ProjectId = projectId;
+          return connection;
       }
     }
 
@@ -172,9 +176,21 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
     /// </summary>
     public void CopyFrom(InMemoryCore core, DataTable source)
     {
+      if (!Core.SqlCore.IsSqlServerMetadataDatabase)
+      {
+        var contents = (SimpleDataTable)source.GetDataTableContents(core, false);
+        core.DataTableManager.ImportToDataTableWithTableId(Id, contents, null, new Dictionary<string, string> { ["Append"] = false.ToString() }, false);
+        return;
+      }
       var rows = new Core.Sql.IntegrationTable(core).ReadDataFrame(source.Id);
       core.Integration.ImportRows(ProjectId, Name, rows);
       core.DataTableManager.DropCachedDataTableMetadata(Id, true);
     }
+
+    /// <summary>
+    /// Imports the case data rows into this data table as the configuration (Append) says.
+    /// </summary>
+    public void ImportCaseData(Sql.DataServices.ImportOperationContext importContext, InMemoryCore core, SimpleDataTable table, IDictionary<string, string> configuration)
+      => core.DataTableManager.ImportToDataTableWithTableId(Id, table, importContext, configuration, false);
   }
 }

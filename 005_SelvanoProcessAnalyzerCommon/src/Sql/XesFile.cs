@@ -55,7 +55,13 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 			Selvano.Utils.ProgressHelper.AdvanceProgress(1);
 		}
 
-		public void ImportFromStream(SqlImportDatabaseOperation operation, Stream iStream, IDictionary<String, String> parameters = null) {
+		public void ImportFromStream(SqlImportDatabaseOperation operation, Stream iStream, IDictionary<String, String> parameters = null) =>
+			ImportFromStream((eventData, caseExtraData) => ImportTables(operation, eventData, caseExtraData), iStream, parameters);
+
+		/// <summary>
+		/// Reads the log and hands its events and case data to importTables in batches.
+		/// </summary>
+		public void ImportFromStream(Action<Selvano.Utils.SimpleDataTable, Selvano.Utils.SimpleDataTable> importTables, Stream iStream, IDictionary<String, String> parameters = null) {
 			using(new Selvano.Utils.DebugTimer("", true)) {
 				var includeLifecycleTransitionsInLabels = Selvano.Utils.Functions.GetParameterValueAsBool(parameters, "IncludeLifeCycleTransitionsInLabels", false);
 				int cellCount = 0;
@@ -182,7 +188,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 									caseExtraData.AddRow(caseData);
 								//Import tables after every X cell
 								if(cellCount > 200000) {
-									ImportTables(operation, eventData, caseExtraData);
+									importTables(eventData, caseExtraData);
 									cellCount = 0;
 								}
 							}
@@ -200,7 +206,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 					}
 				}
 				// Sends whatever is left after the last batch.
-				ImportTables(operation, eventData, caseExtraData);
+				importTables(eventData, caseExtraData);
 			}
 		}
 	}

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Integration;
+using Selvano.ProcessAnalyzer.Common.Sql.DataServices;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
 using Selvano.Utils.Calc.Context;
@@ -39,12 +40,48 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         /// </summary>
         public IEnumerable<DataTable> GetDataTables(IEnumerable<long> ids, IDictionary<string, string> parameters = null)
         {
+            if (!SqlCore.IsSqlServerMetadataDatabase)
+                return GetDataTablesFromMetadataContext(ids, parameters);
+
             var tables = _inMemoryCore.Integration.GetIntegrationTables(ids, parameters).ToList();
             var tableIds = tables.Select(t => t.Id).ToList();
             var configurations = PaContext.OperationWrapper(_inMemoryCore, dbContext =>
                 dbContext.IntegrationTables.AsNoTracking().Where(t => tableIds.Contains(t.Id)).ToDictionary(t => t.Id, t => t.Configuration));
             return tables.Select(t => new DataTable(t, configurations.GetValueOrDefault(t.Id))).ToList();
         }
+
+        /// <summary>
+        /// The data tables of <see cref="GetDataTables(IEnumerable{long}, IDictionary{string, string})"/> read from the metadata
+        /// database (PA_INTEGRATION_TABLE), with the numbers of rows their data sources hold.
+        /// </summary>
+        private List<DataTable> GetDataTablesFromMetadataContext(IEnumerable<long> ids, IDictionary<string, string> parameters)
+        {
+            var idList = ids?.ToList();
+            var projectIdUsed = parameters.GetParameterValue("ProjectIdUsed", false, true);
+            var tables = PaContext.OperationWrapper(_inMemoryCore, dbContext =>
+            {
+                var query = dbContext.IntegrationTables.AsNoTracking();
+                if (idList != null)
+                    query = projectIdUsed ? query.Where(t => idList.Contains(t.ProjectId)) : query.Where(t => idList.Contains(t.Id));
+                return query.OrderBy(t => t.Name).ToList();
+            });
+            return tables.Where(t => _inMemoryCore.SessionManager.UserHasPermissionForProject(new[] { PermissionType.View }, t.ProjectId)).Select(t =>
+            {
+                var dataTable = new DataTable(t);
+                var connection = dataTable.GetSqlDataSourceConnection(_inMemoryCore);
+                dataTable.Rows = connection.GetNumberOfRows(dataTable.GetDataSourceTableReference(_inMemoryCore, connection.GetDatabaseTableNamePrefix()), DataSourceObjectTypeType.Table);
+                return dataTable;
+            }).ToList();
+        }
+
+        /// <summary>
+        /// The data tables with the given ids as <see cref="GetDataTableById"/> gives them; an unknown one is an error when
+        /// <paramref name="throwErrorIfNotFound"/>, otherwise left out.
+        /// </summary>
+        public IEnumerable<DataTable> GetDataTables(IEnumerable<long> ids, IDictionary<string, string> parameters, bool loadIfNotLoaded, bool checkPermissions, bool throwErrorIfNotFound)
+            => ids.Select(id => GetDataTableById(id, parameters, loadIfNotLoaded, checkPermissions)
+                    ?? (throwErrorIfNotFound ? throw UnsupportedOperation.Make($"Data table {id} not found.") : null))
+                .Where(dataTable => dataTable != null).ToList();
 
         /// <summary>
         /// Without permission check the metadata kept in memory is returned, read first when
@@ -62,10 +99,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             return table == null ? null : _dataTables[id] = new DataTable(table);
         }
 
-        public DataTable CreateDataTable(long projectId, string name, string configuration, string description, bool checkPermissions = true)
+        /// <summary>
+        /// Without a configuration the table is of the default data source with no columns yet;
+        /// <paramref name="cacheMetadata"/> keeps its metadata in memory.
+        /// </summary>
+        public DataTable CreateDataTable(long projectId, string name, string configuration, string description, bool checkPermissions = true, bool cacheMetadata = false)
         {
             if (checkPermissions)
                 _inMemoryCore.SessionManager.CheckUserPermissionForProject(new[] { PermissionType.CanEdit }, projectId);
+            configuration ??= JsonConvert.SerializeObject(new DataTableConfiguration { Type = _inMemoryCore.DefaultDataSource, Columns = [] });
 
             var table = PaContext.OperationWrapper(_inMemoryCore, dbContext =>
             {
@@ -87,7 +129,106 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 dbContext.SaveChanges();
                 return newTable;
             });
-            return new DataTable(table);
+            return cacheMetadata ? _dataTables[table.Id] = new DataTable(table) : new DataTable(table);
+        }
+
+        /// <summary>
+        /// Imports the rows into the data table the parameters name (DataTableId, else DataTableName in the project, made
+        /// when there is none); returns its id.
+        /// </summary>
+        public long? Import(long projectId, SimpleDataTable table, ImportOperationContext importContext, IDictionary<string, string> parameters,
+            bool importExistingColumnsOnly)
+        {
+            var tableId = GetSymbolicDataTableId(parameters, ref projectId);
+            if (tableId == null)
+                return ImportToDataTableWithTableName(projectId, parameters.GetParameterValue("DataTableName", "DataTable", true), importContext, table,
+                    parameters, importExistingColumnsOnly);
+
+            ImportToDataTableWithTableId(tableId.Value, table, importContext, parameters, importExistingColumnsOnly);
+            return tableId;
+        }
+
+        /// <summary>
+        /// The data table the parameters name: DataTableId (then projectId becomes its project), else the table named
+        /// DataTableName in the project; null when there is none.
+        /// </summary>
+        public long? GetSymbolicDataTableId(IDictionary<string, string> parameters, ref long projectId)
+        {
+            var tableId = parameters.GetParameterValue("DataTableId", 0L, true);
+            if (tableId == 0)
+            {
+                var tableName = parameters.GetParameterValue("DataTableName", null, true);
+                return tableName == null ? null : GetTableIdByName(projectId, tableName);
+            }
+
+            projectId = GetDataTableById(tableId, loadIfNotLoaded: true, checkPermissions: false)?.ProjectId ?? throw UnauthorizedAccess.Make();
+            return tableId;
+        }
+
+        /// <summary>
+        /// Imports the rows into the table named in the project, made when there is none; returns its id.
+        /// </summary>
+        public long? ImportToDataTableWithTableName(long projectId, string tableName, ImportOperationContext importContext, SimpleDataTable table,
+            IDictionary<string, string> parameters, bool importExistingColumnsOnly)
+        {
+            if (string.IsNullOrEmpty(tableName))
+                throw UnsupportedOperation.Make($"Invalid TableName '{tableName ?? "<null>"}' was given as parameter.", "Unsupported operation.");
+            _inMemoryCore.SessionManager.CheckUserPermissionForProject(new[] { PermissionType.Create }, projectId);
+
+            var tableId = GetTableIdByName(projectId, tableName) ?? CreateDataTable(projectId, tableName, null, null, false).Id;
+            ImportToDataTableWithTableId(tableId, table, importContext, parameters, importExistingColumnsOnly);
+            return tableId;
+        }
+
+        /// <summary>
+        /// Imports the rows into the data table through its data source (replacing its rows unless Append, the default),
+        /// then saves its columns and the import in its metadata.
+        /// </summary>
+        public void ImportToDataTableWithTableId(long tableId, SimpleDataTable table, ImportOperationContext importContext,
+            IDictionary<string, string> parameters, bool importExistingColumnsOnly)
+        {
+            var dataTable = GetDataTableById(tableId, loadIfNotLoaded: true, checkPermissions: false) ?? throw UnauthorizedAccess.Make();
+            if (!parameters.GetParameterValueAsBool("Append", true))
+                _inMemoryCore.SessionManager.CheckUserPermissionForProject(new[] { PermissionType.Delete }, dataTable.ProjectId);
+
+            var connection = dataTable.GetSqlDataSourceConnection(_inMemoryCore);
+            var tableRef = dataTable.GetDataSourceTableReference(_inMemoryCore, connection.GetDatabaseTableNamePrefix());
+            connection.Import(tableRef, table, dataTable.ColumnTypes?.ToList() ?? new List<KeyValuePair<string, ColumnDataTypeConfiguration>>(), importExistingColumnsOnly, parameters);
+            var columns = connection.GetColumnsForTable(tableRef);
+
+            PaContext.OperationWrapper(_inMemoryCore, dbContext =>
+            {
+                var dbTable = dbContext.IntegrationTables.Single(t => t.Id == tableId);
+                var configuration = DataTable.GetConfigurationFromJson(dbTable.Configuration) ?? new DataTableConfiguration { Type = _inMemoryCore.DefaultDataSource };
+                configuration.Columns = columns.Select(column => new DataTableConfiguration.Column { Name = column.Key, DataType = column.Value }).ToList();
+                dbTable.Configuration = JsonConvert.SerializeObject(configuration);
+                dbTable.LastImportDate = DateTime.Now;
+                dbTable.LastImportById = _inMemoryCore.SessionManager.CurrentUserId;
+                dbTable.Log += $"{DateTime.Now} \tUser id: {dbTable.LastImportById} \tSuccessfully imported {table.Rows.Count} rows having {table.Columns.Count} columns.{Environment.NewLine}";
+                dbContext.SaveChanges();
+            }, nameof(ImportToDataTableWithTableId));
+            DropCachedDataTableMetadata(tableId, true);
+        }
+
+        /// <summary>
+        /// Deletes the data tables, their data in their data sources included, after checking the Delete permission on
+        /// their projects.
+        /// </summary>
+        public void DeleteDataTables(IEnumerable<long> tableIds)
+        {
+            var dataTables = tableIds.Select(tableId => GetDataTableById(tableId, loadIfNotLoaded: true, checkPermissions: false) ?? throw UnauthorizedAccess.Make()).ToList();
+            foreach (var projectId in dataTables.Select(dataTable => dataTable.ProjectId).Distinct())
+                _inMemoryCore.SessionManager.CheckUserPermissionForProject(new[] { PermissionType.Delete }, projectId);
+
+            foreach (var dataTable in dataTables)
+            {
+                var connection = dataTable.GetSqlDataSourceConnection(_inMemoryCore);
+                connection.DeleteExternalData(dataTable.GetDataSourceTableReference(_inMemoryCore, connection.GetDatabaseTableNamePrefix()));
+            }
+            var ids = dataTables.Select(dataTable => dataTable.Id).ToList();
+            PaContext.OperationWrapper(_inMemoryCore, dbContext => dbContext.IntegrationTables.Where(t => ids.Contains(t.Id)).ExecuteDelete(), nameof(DeleteDataTables));
+            foreach (var id in ids)
+                DropCachedDataTableMetadata(id, true);
         }
 
         /// <summary>
@@ -208,6 +349,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         {
             var tableIds = dbContext.IntegrationTables.AsNoTracking().Where(t => t.ProjectId == projectId).Select(t => t.Id).ToList();
             if (!tableIds.Any()) return;
+            if (!SqlCore.IsSqlServerMetadataDatabase)
+            {
+                DeleteDataTables(tableIds);
+                return;
+            }
             _inMemoryCore.Integration.DeleteDataTables(tableIds);
             foreach (var tableId in tableIds)
                 DropCachedDataTableMetadata(tableId, true);

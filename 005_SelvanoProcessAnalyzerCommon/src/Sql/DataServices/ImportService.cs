@@ -109,7 +109,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
                 importContext.DbContext.SetModel(core, model, model, core.SessionManager.CurrentUserId);
             }
 
-            if (model.Configuration?.DataSource?.Events?.DataSourceType == ModelDataSourceTypes.SqlQuery )
+            if (model.Configuration?.DataSource?.Events?.DataSourceType == ModelDataSourceTypes.DataTable)
             {
                 // With no events table name configured yet, missing captions of the first three
                 // columns get default names. The table name and the column mapping are then
@@ -176,7 +176,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
             }
             else
             {
-                // Only the SqlQuery events data source accepts imported rows, and any other type
+                // Only the data table events data source accepts imported rows, and any other type
                 // is rejected.
                 throw UnsupportedOperation.Make($"Unable to import event data to model {model.Id} as the configured event data source does not support importing event data");
             }
@@ -245,7 +245,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
                 importContext.DbContext.SetModel(core, model, model, core.SessionManager.CurrentUserId);
             }
 
-            if (model.Configuration?.DataSource?.Cases?.DataSourceType == ModelDataSourceTypes.SqlQuery)
+            if (model.Configuration?.DataSource?.Cases?.DataSourceType == ModelDataSourceTypes.DataTable)
             {
                 // Case data follows the same rule as events. On the first import, the table name
                 // "{model.Name} cases" and the CaseId mapping are written and always persisted.

@@ -15,7 +15,7 @@ public abstract partial class PaContext : DbContext
     ///     Valid parameters "MoveLinkedDatatables"
     /// </param>
     public void SetModel(InMemoryCore core, CoreObject.Model model, CoreObject.Model originalModel, int userId,
-                         IDictionary<string, string> parameters)
+                         IDictionary<string, string> parameters = null)
     {
         var dataSourceChangedEvents = false;
         var dataSourceChangedCases = false;
