@@ -4,6 +4,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
+using Xunit;
+
+// Each fixture sets the process-wide environment (its database) and the service's static core: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 

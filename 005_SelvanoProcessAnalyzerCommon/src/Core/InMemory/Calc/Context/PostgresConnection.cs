@@ -39,6 +39,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 		}
 
 		/// <summary>
+		/// PostgreSQL's truncate has no "if exists" (the table is there when this runs).
+		/// </summary>
+		protected override string GetTruncateTableQuery(DataSourceTableReference tableRef) => $"truncate table {tableRef.FullName}";
+
+		/// <summary>
 		/// The Redshift dialect, reading the columns of a table from PostgreSQL's information schema
 		/// (Redshift's pg_table_def is not there).
 		/// </summary>

@@ -1,0 +1,153 @@
+using System.Net;
+using System.Text;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Selvano.ProcessAnalyzer.Common;
+using Selvano.ProcessAnalyzer.Common.Core;
+using Xunit;
+
+namespace Selvano.ProcessAnalyzer.Service.Tests;
+
+/// <summary>
+/// The service of <see cref="ServiceFixture"/>, whose test server lets the import controllers read request bodies synchronously,
+/// as the program lets Kestrel.
+/// </summary>
+public class ImportServiceFixture : ServiceFixture
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.ConfigureServices(services => services.Configure<TestServerOptions>(options => options.AllowSynchronousIO = true));
+    }
+}
+
+/// <summary>
+/// Jobs 5 and 6 on the PostgreSQL metadata database: data tables keep their rows there (the metadata database's distributed
+/// connection), CSV and XES imports go into data tables, and models read their events from them.
+/// </summary>
+public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
+{
+    private const string Events = "CaseId;EventType;TimeStamp;Amount\nc1;Order;2024-01-01 10:00:00;100\nc1;Ship;2024-01-02 10:00:00;100\n" +
+        "c2;Order;2024-01-03 09:00:00;250\nc2;Cancel;2024-01-03 12:00:00;250\n";
+
+    private readonly ServiceFixture _service;
+
+    public DataTablesAndImportTests(ImportServiceFixture service) => _service = service;
+
+    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+
+    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return text.Length == 0 ? null : JToken.Parse(text);
+    }
+
+    private static Task<HttpResponseMessage> ImportAsync(HttpClient client, string query, string content) =>
+        client.PostAsync("api/importFile?" + query, new StringContent(content, Encoding.UTF8, "text/csv"));
+
+    private static async Task<long?> RowsAsync(HttpClient client, long projectId, string name) =>
+        (long?)(await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"))).Single(table => (string)table["name"] == name)["nRows"];
+
+    [Fact] // 5: two data tables created, listed, read, renamed, one copied with its rows, one deleted
+    public async Task DataTablesAreListedReadRenamedCopiedAndDeleted()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Tables");
+        var orders = await ReadAsync(await client.PostAsync("api/datatables", Json(new { name = "Orders", projectId })));
+        var customers = await ReadAsync(await client.PostAsync("api/datatables", Json(new { name = "Customers", projectId })));
+        Assert.Equal("Table", (string)orders["configuration"]["type"]); // kept in the metadata database, not in the seeded default Snowflake
+        await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&objectId={orders["id"]}&csvDelimiter=%3B", Events));
+
+        var list = await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"));
+        Assert.Equal(new[] { "Customers", "Orders" }, list.Select(table => (string)table["name"]));
+        Assert.Equal("Orders", (string)(await ReadAsync(await client.GetAsync($"api/datatables/{orders["id"]}")))["name"]);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync($"api/datatables/{orders["id"]}", Json(new { id = orders["id"], projectId, name = "Orders2" }))).StatusCode);
+        await ReadAsync(await client.PostAsync($"api/datatables/copy/{orders["id"]}", Json(new { projectId, name = "OrdersCopy" })));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/datatables/{customers["id"]}")).StatusCode);
+
+        list = await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"));
+        Assert.Equal(new[] { "Orders2", "OrdersCopy" }, list.Select(table => (string)table["name"]));
+        Assert.Equal(4, await RowsAsync(client, projectId, "OrdersCopy"));
+    }
+
+    [Fact] // 6: a CSV of events into a new model, whose events are read from its data table; a CSV into a new data table, read back as the data table analysis
+    public async Task CsvImportsIntoNewModelAndNewDataTable()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Import");
+        var ids = await ReadAsync(await ImportAsync(client,
+            $"fileType=csv&importMode=events&projectId={projectId}&newObjectName=Orders&csvDelimiter=%3B&csvTimeFormat=yyyy-MM-dd%20HH:mm:ss", Events));
+        var counts = await ReadAsync(await client.PostAsync("api/expression", Json(new
+        {
+            Expression = "#{\"cases\": CountTop(Cases), \"events\": CountTop(Events), \"activities\": OrderByValue(EventTypes.Name)}",
+            ModelId = (long)ids["modelId"], ContextType = "EventLog"
+        })));
+        Assert.Equal(2, (int)counts["cases"]);
+        Assert.Equal(4, (int)counts["events"]);
+        Assert.Equal(new JArray("Cancel", "Order", "Ship"), counts["activities"]);
+
+        var table = await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&projectId={projectId}&newObjectName=Lines&csvDelimiter=%3B", Events));
+        var analysis = await ReadAsync(await client.PostAsync("api/analysis/DataTable", Json(new { DataTableId = table["dataTableId"].ToString(), ProjectId = projectId.ToString() })));
+        Assert.Contains("c2", analysis.ToString());
+    }
+
+    [Fact] // 6: an XES log into a new model: its events and their attributes go into the model's events data table
+    public async Task XesImportsIntoNewModel()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Xes");
+        const string log = """
+            <log>
+              <global scope="event"><string key="org:resource" value=""/></global>
+              <trace><string key="concept:name" value="t1"/>
+                <event><string key="concept:name" value="A"/><date key="time:timestamp" value="2024-01-01T10:00:00"/><string key="org:resource" value="Ann"/></event>
+                <event><string key="concept:name" value="B"/><date key="time:timestamp" value="2024-01-01T11:00:00"/></event>
+              </trace>
+              <trace><string key="concept:name" value="t2"/>
+                <event><string key="concept:name" value="A"/><date key="time:timestamp" value="2024-01-02T10:00:00"/></event>
+              </trace>
+            </log>
+            """;
+        await ReadAsync(await client.PostAsync($"api/importFile?fileType=xes&projectId={projectId}&newObjectName=Log", new StringContent(log, Encoding.UTF8, "application/xml")));
+        Assert.Equal(3, await RowsAsync(client, projectId, "Log events"));
+        Assert.Equal(new[] { "Case Name", "Event Type", "Start Time", "org:resource" },
+            _service.Read(db => Common.Integration.DataTable.GetConfigurationFromJson(db.IntegrationTables.Single(t => t.Name == "Log events").Configuration)).Columns.Select(c => c.Name));
+    }
+
+    [Theory] // 6: into an existing data table the rows are appended, or replace its rows
+    [InlineData(true, 8)]
+    [InlineData(false, 4)]
+    public async Task CsvIntoExistingDataTableAppendsOrReplaces(bool append, long rows)
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Append" + append);
+        var table = await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&projectId={projectId}&newObjectName=T&csvDelimiter=%3B", Events));
+        await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&objectId={table["dataTableId"]}&append={append}&csvDelimiter=%3B", Events));
+        Assert.Equal(rows, await RowsAsync(client, projectId, "T"));
+    }
+
+    [Theory] // 6: the service's own refusals come before any import
+    [InlineData("fileType=csv&importMode=datatable&projectId=1&newObjectName=E", "", "Empty content data stream.")]
+    [InlineData("fileType=csv&importMode=foo&objectId=1", Events, "Invalid importMode parameter value: foo.")]
+    [InlineData("fileType=csv&importMode=datatable&objectId=0", Events, "Invalid objectId parameter value: 0.")]
+    public async Task ImportMistakesAreRefused(string query, string content, string message)
+    {
+        var client = await _service.SignedInClientAsync();
+        var response = await ImportAsync(client, query, content);
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains(message, await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact] // the secure value that api/secrets stores is the one the ODBC, SAP and SQL imports read
+    public async Task SecretIsReadByTheImports()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Secrets");
+        await ReadAsync(await client.PostAsync("api/secrets", Json(new { projectId, type = "Odbc", name = "Source", value = "Driver=x" })));
+        var core = _service.Services.GetRequiredService<InMemoryCore>();
+        Assert.Equal("Driver=x", core.GetSecureValue(SecureValueStorage.ItemType.Odbc, new Dictionary<string, string> { ["OdbcConnectionStringKey"] = "Source", ["ProjectId"] = projectId.ToString() }));
+    }
+}
