@@ -4,10 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Selvano.Utils;
-using Xunit;
 
-// Each fixture sets the process-wide environment (its database) and the service's static core: the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The service keeps its core and settings in process-wide places (Program sets them): one service runs at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 

@@ -57,7 +57,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(error, (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error_description"]);
     }
 
-    [Fact] // 2: roles (the users' own list and changes are SQL Server paths: SqlCore.7)
+    [Fact] // 2: roles (users, memberships and role assignments: UsersAndSignInTests)
     public async Task RolesAreListed()
     {
         var client = await _service.SignedInClientAsync();
@@ -65,7 +65,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Contains(roles, role => (string)role["name"] == "Administrator" && (bool)role["isGlobal"]);
     }
 
-    [Fact] // 3: system settings (user settings are a SQL Server path: SqlCore.8)
+    [Fact] // 3: system settings (user settings: UsersAndSignInTests)
     public async Task SystemSettingIsStored()
     {
         var client = await _service.SignedInClientAsync();
@@ -95,12 +95,12 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(projectId, _service.Read(db => db.IntegrationTables.Single(table => table.Id == (long)dataTable["id"]).ProjectId));
     }
 
-    [Fact] // 7: expressions (the answer is the value as JSON: an array or object)
+    [Fact] // 7: expressions (the answer is the value as JSON, a single number too)
     public async Task ExpressionIsEvaluated()
     {
         var client = await _service.SignedInClientAsync();
-        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "[1 + 2, \"a\"]" })));
-        Assert.Equal(new JArray(3, "a"), result);
+        var result = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "1 + 2 * 3" })));
+        Assert.Equal(new JValue(7), result);
     }
 
     [Fact] // 8: filters of a model

@@ -143,7 +143,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// Gets the flags of a model, null when the model is not found.
         /// </summary>
         public static FlagsType? GetModelFlags(ICoreInterface core, long modelId)
-            => core.GetObjectFlags(new[] { modelId }).TryGetValue(modelId, out var flags) ? (FlagsType?)flags : null;
+            => core.GetObjectFlags(new[] { modelId }, new Dictionary<string, string> { { "ObjectType", typeof(Model).ToString() } })
+                .TryGetValue(modelId, out var flags) ? (FlagsType?)flags : null;
 
         /// <summary>
         /// Runs an action as an operation of the current session of <see cref="Instance"/>.
@@ -177,7 +178,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             if (setAsInstance || Instance == null)
                 Instance = core;
             sessionManager = sessionManager ?? new SingletonSessionManager();
-            core.InitializeConnection(clientType, sessionManager, out _);
+            var error = core.InitializeConnection(clientType, sessionManager, out _);
+            // A connection whose log-on the session manager refused is not handed out: its error goes to the caller.
+            if (!string.IsNullOrEmpty(error))
+            {
+                core.Dispose();
+                throw AuthenticationFailed.Make(error);
+            }
             // The service's core only keeps the session manager; the session of the signed-in user starts here.
             if (core is WebServiceCore)
                 sessionManager.InitializeSessionManager(core, null, null, null, out _);

@@ -613,6 +613,12 @@ WHERE
                 // database is opened.
                 SessionManager.CheckGlobalUserPermission(PermissionType.ManageScripts);
 
+                if (!IsSqlServerMetadataDatabase)
+                {
+                    // The same read through the metadata database context.
+                    return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => Script.GetScripts(this, dbContext, scriptIds, parameters, false), nameof(GetScripts));
+                }
+
                 return SqlDatabaseOperation.OperationWrapper(() => new SqlDatabaseOperation(ConnectionString, false) { SessionManager = this.SessionManager }, operation =>
                 {
                     return Script.GetScripts(operation, scriptIds, parameters, false);
