@@ -458,7 +458,7 @@ namespace Selvano.Utils
         public void ApplyRowFunctions(Func<object[], bool> filterRow, Func<ColumnCollection, int> getColumns,
             Func<object[], long, IDictionary<string, string>, object[]> manipulateRow)
         {
-            IEnumerable<object[]> rows = filterRow == null ? Rows : Rows.Where(filterRow);
+            IEnumerable<object[]> rows = filterRow == null ? Rows : Rows.Where(row => !filterRow(row));
             var runtimeColumns = getColumns?.Invoke(Columns) ?? 0;
             if (runtimeColumns > 0)
                 rows = rows.Select(row => row.Concat(new object[runtimeColumns]).ToArray());

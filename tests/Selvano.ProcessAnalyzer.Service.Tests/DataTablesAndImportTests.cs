@@ -73,7 +73,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(4, await RowsAsync(client, projectId, "OrdersCopy"));
     }
 
-    [Fact] // 6: a CSV of events into a new model, whose events are read from its data table; a CSV into a new data table, read back as the data table analysis
+    [Fact] // 6: a CSV of events into a new model, which reads its events from its data table; a CSV into a new data table, read back by the data table analysis
     public async Task CsvImportsIntoNewModelAndNewDataTable()
     {
         var client = await _service.SignedInClientAsync();
@@ -90,8 +90,8 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(new JArray("Cancel", "Order", "Ship"), counts["activities"]);
 
         var table = await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&projectId={projectId}&newObjectName=Lines&csvDelimiter=%3B", Events));
-        var analysis = await ReadAsync(await client.PostAsync("api/analysis/DataTable", Json(new { DataTableId = table["dataTableId"].ToString(), ProjectId = projectId.ToString() })));
-        Assert.Contains("c2", analysis.ToString());
+        var analysis = await ReadAsync(await client.PostAsync("api/analysis/DataTable", Json(new { DataTableId = table["dataTableId"].ToString(), ModelId = ids["modelId"].ToString() })));
+        Assert.Equal(new[] { "c1", "c1", "c2", "c2" }, analysis["contents"]["rows"].Select(row => (string)row[0]));
     }
 
     [Fact] // 6: an XES log into a new model: its events and their attributes go into the model's events data table

@@ -49,14 +49,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         public List<Model> GetModels(PaContext dbContext, IEnumerable<long> modelIds, bool throwErrorIfNotFound = false)
         {
             var ids = modelIds.ToList();
-            var models = dbContext.Models.AsNoTracking().Where(m => ids.Contains(m.Id)).ToList()
-                .Select(m => new Model(m.Id, m.ProjectId ?? 0, m.Name, m.Description, m.Flags, m.Configuration)
-                {
-                    CreatedDate = m.CreatedDate ?? default, CreatedByUserId = m.CreatorId ?? 0, LastModifiedDate = m.LastModifiedDate ?? default,
-                    LastModifiedByUserId = m.LastModifierId ?? 0, LastImportDate = m.LastImportDate, LastImportByUserId = m.LastImporterId,
-                    DeletedDate = m.ArchivedDate, DeletedByUserId = m.ArchivedByUserId, NEvents = m.NEvents, NEventTypes = m.NEventTypes, NCases = m.NCases,
-                    NEventAttributes = m.NEventAttributes, NCaseAttributes = m.NCaseAttributes
-                }).ToList();
+            var models = dbContext.Models.AsNoTracking().Where(m => ids.Contains(m.Id)).ToList().Select(Model.CreateFromDatabase).ToList();
             var missingId = ids.Except(models.Select(model => model.Id)).ToList();
             if (throwErrorIfNotFound && missingId.Any())
                 throw UnsupportedOperation.Make($"Model {missingId.First()} not found.");

@@ -100,6 +100,19 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         public Lazy<EventLog> ComparisonEventLogLazy { get; set; }
 
         /// <summary>
+        /// The objects of the event log (its event types, cases, events and variations) have the contexts of their own, whose
+        /// properties read them as their root; other objects as in the library.
+        /// </summary>
+        public override Type GetCalculationContextTypeForObject(object obj) => obj switch
+        {
+            CoreObject.EventType => typeof(EventTypeCalculationContext),
+            EventLog.Case => typeof(CaseCalculationContext),
+            EventWrapper => typeof(EventCalculationContext),
+            EventLog.Variation => typeof(VariationCalculationContext),
+            _ => base.GetCalculationContextTypeForObject(obj)
+        };
+
+        /// <summary>
         /// A context of the given type for an object of the event log.
         /// </summary>
         public static BaseContext Create(EventLog eventLog, Type type, object root)
