@@ -117,6 +117,39 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
             _service.Read(db => Common.Integration.DataTable.GetConfigurationFromJson(db.IntegrationTables.Single(t => t.Name == "Log events").Configuration)).Columns.Select(c => c.Name));
     }
 
+    [Fact] // 6: a CSV of events into an existing model adds to its events
+    public async Task CsvIntoExistingModelAddsItsEvents()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Existing");
+        const string format = "csvDelimiter=%3B&csvTimeFormat=yyyy-MM-dd%20HH:mm:ss";
+        var ids = await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&projectId={projectId}&newObjectName=M&{format}", Events));
+        await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&objectId={ids["modelId"]}&{format}", Events));
+        var events = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "CountTop(Events)", ModelId = (long)ids["modelId"], ContextType = "EventLog" })));
+        Assert.Equal(8, (int)events);
+    }
+
+    [Fact] // 6: api/importStream: the parameters in the stream's header, then the file
+    public async Task StreamImportsIntoNewDataTable()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Stream");
+        using var body = new MemoryStream();
+        using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
+        {
+            var parameters = new Dictionary<string, string> { ["FileType"] = "csv", ["ImportMode"] = "2", ["ProjectId"] = projectId.ToString(), ["DataTableName"] = "S", ["CSVDelimiter"] = ";" };
+            writer.Write(parameters.Count);
+            foreach (var parameter in parameters)
+            {
+                writer.Write(parameter.Key);
+                writer.Write(parameter.Value);
+            }
+            writer.Write(Encoding.UTF8.GetBytes(Events));
+        }
+        await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
+        Assert.Equal(4, await RowsAsync(client, projectId, "S"));
+    }
+
     [Theory] // 6: into an existing data table the rows are appended, or replace its rows
     [InlineData(true, 8)]
     [InlineData(false, 4)]
