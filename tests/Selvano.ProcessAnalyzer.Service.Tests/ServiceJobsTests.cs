@@ -85,7 +85,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Contains(models, m => (long)m["id"] == (long)model["id"] && (string)m["name"] == "Model4");
     }
 
-    [Fact] // 5: data tables: create (reading them back is a SQL Server path: Integration.SqlCore)
+    [Fact] // 5: data tables: create (the other data table calls: DataTablesAndImportTests)
     public async Task DataTableIsCreatedInItsProject()
     {
         var client = await _service.SignedInClientAsync();
