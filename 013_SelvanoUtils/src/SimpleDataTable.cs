@@ -458,7 +458,7 @@ namespace Selvano.Utils
         public void ApplyRowFunctions(Func<object[], bool> filterRow, Func<ColumnCollection, int> getColumns,
             Func<object[], long, IDictionary<string, string>, object[]> manipulateRow)
         {
-            IEnumerable<object[]> rows = filterRow == null ? Rows : Rows.Where(filterRow);
+            IEnumerable<object[]> rows = filterRow == null ? Rows : Rows.Where(row => !filterRow(row));
             var runtimeColumns = getColumns?.Invoke(Columns) ?? 0;
             if (runtimeColumns > 0)
                 rows = rows.Select(row => row.Concat(new object[runtimeColumns]).ToArray());
@@ -548,6 +548,21 @@ namespace Selvano.Utils
             if (column == null || (oldName != newName && Columns.Contains(newName))) return false;
             column.Caption = newName;
             return true;
+        }
+
+        /// <summary>
+        /// Gives a column whose name an earlier column already has (case ignored) the name with the
+        /// first free number after it, e.g. the second "Name" becomes "Name 2".
+        /// </summary>
+        public void RenameDuplicateColumnNames()
+        {
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var column in Columns)
+            {
+                var name = column.Caption;
+                for (var n = 2; !names.Add(name); ++n) name = column.Caption + " " + n.ToString(CultureInfo.InvariantCulture);
+                column.Caption = name;
+            }
         }
 
         /// <summary>
