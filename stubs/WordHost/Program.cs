@@ -26,6 +26,11 @@ namespace WordHost
                 return 2;
             }
 
+            // Mono's web requests go on with their steps through the synchronization context of the thread that started
+            // them: with WinForms' context on this thread, a SOAP call the add-in makes from a button or a pane blocks this
+            // thread waiting for a step queued to this same thread, until the call times out. Without it the steps run on
+            // the thread pool, as the framework's web requests do.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.ThreadException += (sender, e) => HostForm.Run(() => { throw e.Exception; });
             var application = new Word.Application();
