@@ -258,6 +258,13 @@ namespace Selvano.Reporting.Word.BusinessLogic
                             loop = true;
                         }
                     }
+                    catch (Exception)
+                    {
+                        // Whatever else ends OpenSession (a timeout, ...) may have left a session whose
+                        // license was not checked, so the provider is released before the rethrow too.
+                        ReleaseDataProvider();
+                        throw;
+                    }
                 }
             }
 

@@ -76,7 +76,8 @@ namespace Selvano.ReportHostExample
             var manager = new Manager();
             manager.Init(server, server.Authenticate("host", "secret"), "word.log", TemplateId, reportFileFormatId);
             generated = manager.Generate(PublisherId);
-            saved = manager.SaveReport(PublisherId);
+            // The manager saves whatever Generate left, so only a generated report is saved.
+            saved = generated && manager.SaveReport(PublisherId);
             return store.Objects.Values.FirstOrDefault(o => o.Attributes.ContainsKey("initiatingreporttemplate"));
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the SELVANO data server (015 IService): sessions, queries and object operations over an ObjectStore; CheckLicense always answers no.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
@@ -14,15 +15,21 @@ namespace Selvano.DataServer
 {
     /// <summary>
     /// Answers the operations the Word reporting parts call from the objects of a store. A query is
-    /// an object id in brackets followed by reference attributes to follow, e.g.
-    /// "[UM].Users" or "[PG.1].Model.Period(Date=...)" (arguments are not evaluated); criteria
-    /// take the form attribute = "value". Other operations are not served.
+    /// object ids in brackets (comma separated) followed by reference attributes to follow, e.g.
+    /// "[UM].Users", "[UM.5,UM.6]" or "[SC.1.1].PeriodLevel.Period(date=...)"; of the arguments only
+    /// date is evaluated: it keeps the objects whose StartDate and EndDate hold that day. Criteria take
+    /// the form attribute = "value", "value" = attribute, attribute or NOT attribute (an attribute
+    /// holding 1 or true). Other operations are not served.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class DataServer : IService
     {
-        private static readonly Regex QueryPattern = new Regex(@"^\[(?<root>[^\]]+)\](?:\.(?<step>\w+)(?:\([^)]*\))?)*$");
-        private static readonly Regex CriteriaPattern = new Regex("^\\s*(?<attribute>[\\w.]+)\\s*=\\s*\"(?<value>[^\"]*)\"\\s*$");
+        private static readonly Regex QueryPattern = new Regex(@"^\[(?<root>[^\]]+)\](?<steps>(?:\.\w+(?:\([^)]*\))?)*)$");
+        private static readonly Regex StepPattern = new Regex(@"\.(?<attribute>\w+)(?:\((?<arguments>[^)]*)\))?");
+        private static readonly Regex DateArgumentPattern = new Regex("\\bdate\\s*=\\s*\"(?<date>[^\"]*)\"", RegexOptions.IgnoreCase);
+        private static readonly Regex CriteriaPattern = new Regex(
+            "^\\s*(?:(?<attribute>[\\w.]+)\\s*=\\s*\"(?<value>[^\"]*)\"|\"(?<value>[^\"]*)\"\\s*=\\s*(?<attribute>[\\w.]+)|(?<not>NOT\\s+)?(?<flag>[\\w.]+))\\s*$",
+            RegexOptions.IgnoreCase);
 
         private readonly ObjectStore store;
         private readonly HashSet<string> sessions = new HashSet<string>();
@@ -81,12 +88,18 @@ namespace Selvano.DataServer
                 throw Fault(ExceptionSeverity.UserError, "Query not supported: " + query);
             }
 
-            IEnumerable<string> ids = new[] { match.Groups["root"].Value };
-            foreach (Capture step in match.Groups["step"].Captures)
+            IEnumerable<string> ids = SplitIds(match.Groups["root"].Value);
+            foreach (Match step in StepPattern.Matches(match.Groups["steps"].Value))
             {
-                var attribute = step.Value;
+                var attribute = step.Groups["attribute"].Value;
                 ids = ids.Select(Find).Where(o => o != null && o.Attributes.ContainsKey(attribute))
                          .SelectMany(o => SplitIds(o.Attributes[attribute])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var date = DateArgumentPattern.Match(step.Groups["arguments"].Value);
+                if (date.Success)
+                {
+                    var day = DateTime.Parse(date.Groups["date"].Value, CultureInfo.InvariantCulture).Date;
+                    ids = ids.Select(Find).Where(o => o != null && Date(o, "StartDate") <= day && day <= Date(o, "EndDate")).Select(o => o.Id).ToList();
+                }
             }
 
             var objects = ids.Select(Find).Where(o => o != null);
@@ -98,7 +111,15 @@ namespace Selvano.DataServer
                     throw Fault(ExceptionSeverity.UserError, "Criteria not supported: " + criteria);
                 }
 
-                objects = objects.Where(o => string.Equals(Value(o, condition.Groups["attribute"].Value), condition.Groups["value"].Value, StringComparison.OrdinalIgnoreCase));
+                if (condition.Groups["flag"].Success)
+                {
+                    var value = !condition.Groups["not"].Success;
+                    objects = objects.Where(o => new[] { "1", "true" }.Contains(Value(o, condition.Groups["flag"].Value) ?? string.Empty, StringComparer.OrdinalIgnoreCase) == value);
+                }
+                else
+                {
+                    objects = objects.Where(o => string.Equals(Value(o, condition.Groups["attribute"].Value), condition.Groups["value"].Value, StringComparison.OrdinalIgnoreCase));
+                }
             }
 
             foreach (var key in SplitIds(sortBy ?? string.Empty).Reverse())
@@ -218,6 +239,15 @@ namespace Selvano.DataServer
             }
 
             return stored.Attributes.TryGetValue(attribute, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// The day a date attribute holds; an object without it holds no day.
+        /// </summary>
+        private static DateTime? Date(StoredObject stored, string attribute)
+        {
+            DateTime value;
+            return DateTime.TryParse(Value(stored, attribute), CultureInfo.InvariantCulture, DateTimeStyles.None, out value) ? value.Date : (DateTime?)null;
         }
 
         private void CheckSession(string sessionId)

@@ -108,8 +108,9 @@ namespace WordHost
             close.Click += (s, e) => pane.Visible = false;
             header.Controls.Add(new Label { Text = pane.Title, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Font, FontStyle.Bold) });
             header.Controls.Add(close);
-            var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
-            pane.Control.Location = Point.Empty;
+            // As in Word, the pane's control fills the pane; a pane smaller than the control's own size scrolls.
+            var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, AutoScrollMinSize = pane.Control.Size };
+            pane.Control.Dock = DockStyle.Fill;
             body.Controls.Add(pane.Control);
             frame.Controls.Add(body);
             frame.Controls.Add(header);

@@ -66,7 +66,8 @@ namespace Selvano.Reporting.Word.Tests
                 .ToArray(), out generated, out saved);
 
             Assert.False(generated);
-            Assert.Empty(report.BinaryAttributes["reportdata"].Content);
+            Assert.False(saved);
+            Assert.Null(report);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model
 
             // The stored comma-separated id list is wrapped in brackets to form the query, then
             // split into users ("NOT isgroup") and groups ("isgroup") by two separate queries.
-            var visibleUsersAndGroups = dataProvider.ExecuteQuery(string.Format("[{0}]", visibleForUsers), "NOT isgroup");
+            var visibleUsersAndGroups = dataProvider.ExecuteQuery(string.Format("[{0}]", visibleForUsers), "NOT isgroup", string.Empty, string.Empty, string.Empty);
             // Users and Groups are only assigned when the query returns rows, otherwise they keep
             // the Visibility defaults.
             if (visibleUsersAndGroups.TotalResultsReturned > 0)
@@ -104,7 +104,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model
                 visibility.Users = visibleUsersAndGroups.ChildElements.OfType<ResultObject>().Cast<ResultObject>().Select(resultObject => new User(resultObject.Id)).ToList();
             }
 
-            visibleUsersAndGroups = dataProvider.ExecuteQuery(string.Format("[{0}]", visibleForUsers), "isgroup");
+            visibleUsersAndGroups = dataProvider.ExecuteQuery(string.Format("[{0}]", visibleForUsers), "isgroup", string.Empty, string.Empty, string.Empty);
             if (visibleUsersAndGroups.TotalResultsReturned > 0)
             {
                 visibility.Groups = visibleUsersAndGroups.ChildElements.OfType<ResultObject>().Cast<ResultObject>().Select(resultObject => new Group(resultObject.Id)).ToList();

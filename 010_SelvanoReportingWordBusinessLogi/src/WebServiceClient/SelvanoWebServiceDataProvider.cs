@@ -178,6 +178,10 @@ namespace Selvano.Reporting.Word.BusinessLogic.WebServiceClient
             {
                 logger.Error(ex, "Communication error while closing the session.");
             }
+            catch (TimeoutException ex)
+            {
+                logger.Error(ex, "Timeout while closing the session.");
+            }
 
             // Runs even when LogOff fails, so the channel is always released.
             CloseServiceClient();
