@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -78,7 +79,10 @@ namespace WordHost
         public static void Save(WordDocument document, string path)
         {
             var comments = document.Comments.ToList();
-            using (var package = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+            // The package is built in memory and written in one go: on Mono a package created on the file is written
+            // there first with empty parts, which a reader may find until the package is closed.
+            var stream = new MemoryStream();
+            using (var package = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
             {
                 var mainPart = package.AddMainDocumentPart();
                 var body = new Body();
@@ -139,6 +143,7 @@ namespace WordHost
                 mainPart.Document.Save();
                 commentsPart.Comments.Save();
             }
+            File.WriteAllBytes(path, stream.ToArray());
         }
 
         private static void AppendEnd(Paragraph paragraph, int index)
