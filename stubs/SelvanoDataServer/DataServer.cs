@@ -16,16 +16,20 @@ namespace Selvano.DataServer
     /// <summary>
     /// Answers the operations the Word reporting parts call from the objects of a store. A query is
     /// object ids in brackets (comma separated) followed by reference attributes to follow, e.g.
-    /// "[UM].Users", "[UM.5,UM.6]" or "[SC.1.1].PeriodLevel.Period(date=...)"; of the arguments only
-    /// date is evaluated: it keeps the objects whose StartDate and EndDate hold that day. Criteria take
-    /// the form attribute = "value", "value" = attribute, attribute or NOT attribute (an attribute
-    /// holding 1 or true). Other operations are not served.
+    /// "[UM].Users", "[UM.5,UM.6]" or "[SC.1.1].PeriodLevel.Period(date=...)", or a script of such
+    /// paths: "@A = path; @B = path; @A -= @B; @A". Criteria take the form attribute = "value",
+    /// "value" = attribute, attribute or NOT attribute (an attribute holding 1 or true); a sort key
+    /// with a leading "-" sorts descending. Other operations are not served.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class DataServer : IService
     {
         private static readonly Regex QueryPattern = new Regex(@"^\[(?<root>[^\]]+)\](?<steps>(?:\.\w+(?:\([^)]*\))?)*)$");
         private static readonly Regex StepPattern = new Regex(@"\.(?<attribute>\w+)(?:\((?<arguments>[^)]*)\))?");
+        private static readonly Regex AssignmentPattern = new Regex(@"^(?<variable>@\w+)\s*(?<operator>-?=)\s*(?<value>.+)$");
+        private static readonly Regex RecursivePattern = new Regex("\\bRecursive\\s*=\\s*\"?1", RegexOptions.IgnoreCase);
+        private static readonly Regex RecursionCountPattern = new Regex("\\bRecursionCount\\s*=\\s*\"?(?<count>\\d+)", RegexOptions.IgnoreCase);
+        private static readonly Regex KeepOriginalsPattern = new Regex("\\bKeepOriginals\\s*=\\s*\"?1", RegexOptions.IgnoreCase);
         private static readonly Regex DateArgumentPattern = new Regex("\\bdate\\s*=\\s*\"(?<date>[^\"]*)\"", RegexOptions.IgnoreCase);
         private static readonly Regex CriteriaPattern = new Regex(
             "^\\s*(?:(?<attribute>[\\w.]+)\\s*=\\s*\"(?<value>[^\"]*)\"|\"(?<value>[^\"]*)\"\\s*=\\s*(?<attribute>[\\w.]+)|(?<not>NOT\\s+)?(?<flag>[\\w.]+))\\s*$",
@@ -82,23 +86,23 @@ namespace Selvano.DataServer
         public ResultSet QueryObjects(string sessionId, string query, string criteria, string sortBy, string attributes, string options)
         {
             CheckSession(sessionId);
-            var match = QueryPattern.Match((query ?? string.Empty).Trim().TrimEnd(';').Trim());
-            if (!match.Success)
+            var variables = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
+            IList<string> ids = new List<string>();
+            foreach (var statement in (query ?? string.Empty).Split(';').Select(part => part.Trim()).Where(part => part.Length > 0))
             {
-                throw Fault(ExceptionSeverity.UserError, "Query not supported: " + query);
-            }
-
-            IEnumerable<string> ids = SplitIds(match.Groups["root"].Value);
-            foreach (Match step in StepPattern.Matches(match.Groups["steps"].Value))
-            {
-                var attribute = step.Groups["attribute"].Value;
-                ids = ids.Select(Find).Where(o => o != null && o.Attributes.ContainsKey(attribute))
-                         .SelectMany(o => SplitIds(o.Attributes[attribute])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                var date = DateArgumentPattern.Match(step.Groups["arguments"].Value);
-                if (date.Success)
+                var assignment = AssignmentPattern.Match(statement);
+                if (!assignment.Success)
                 {
-                    var day = DateTime.Parse(date.Groups["date"].Value, CultureInfo.InvariantCulture).Date;
-                    ids = ids.Select(Find).Where(o => o != null && Date(o, "StartDate") <= day && day <= Date(o, "EndDate")).Select(o => o.Id).ToList();
+                    ids = Ids(statement, variables, query);
+                }
+                else if (assignment.Groups["operator"].Value == "=")
+                {
+                    variables[assignment.Groups["variable"].Value] = Ids(assignment.Groups["value"].Value, variables, query);
+                }
+                else
+                {
+                    var removed = Ids(assignment.Groups["value"].Value, variables, query);
+                    variables[assignment.Groups["variable"].Value] = Ids(assignment.Groups["variable"].Value, variables, query).Except(removed, StringComparer.OrdinalIgnoreCase).ToList();
                 }
             }
 
@@ -124,7 +128,9 @@ namespace Selvano.DataServer
 
             foreach (var key in SplitIds(sortBy ?? string.Empty).Reverse())
             {
-                objects = objects.OrderBy(o => Value(o, key), StringComparer.OrdinalIgnoreCase);
+                var attribute = key.TrimStart('-');
+                objects = key.StartsWith("-") ? objects.OrderByDescending(o => Value(o, attribute), StringComparer.OrdinalIgnoreCase)
+                                              : objects.OrderBy(o => Value(o, attribute), StringComparer.OrdinalIgnoreCase);
             }
 
             var requested = SplitIds(attributes ?? string.Empty);
@@ -239,6 +245,51 @@ namespace Selvano.DataServer
             }
 
             return stored.Attributes.TryGetValue(attribute, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// The ids a script variable holds, or that a path gives: its root ids, then for each step the ids its
+        /// attribute lists; with Recursive=1 the step is followed again (at most RecursionCount times) from what it
+        /// reached, with KeepOriginals=1 the ids it started from stay, with date=... only periods holding that day stay.
+        /// </summary>
+        private IList<string> Ids(string path, IDictionary<string, IList<string>> variables, string query)
+        {
+            IList<string> ids;
+            if (variables.TryGetValue(path, out ids))
+            {
+                return ids;
+            }
+
+            var match = QueryPattern.Match(path);
+            if (!match.Success)
+            {
+                throw Fault(ExceptionSeverity.UserError, "Query not supported: " + query);
+            }
+
+            ids = SplitIds(match.Groups["root"].Value).ToList();
+            foreach (Match step in StepPattern.Matches(match.Groups["steps"].Value))
+            {
+                var attribute = step.Groups["attribute"].Value;
+                var arguments = step.Groups["arguments"].Value;
+                var count = RecursionCountPattern.Match(arguments);
+                var steps = !RecursivePattern.IsMatch(arguments) ? 1 : count.Success ? int.Parse(count.Groups["count"].Value, CultureInfo.InvariantCulture) : int.MaxValue;
+                var reached = new List<string>();
+                for (IList<string> current = ids; steps-- > 0 && current.Count > 0; reached.AddRange(current))
+                {
+                    current = current.Select(Find).Where(o => o != null && o.Attributes.ContainsKey(attribute)).SelectMany(o => SplitIds(o.Attributes[attribute]))
+                                     .Distinct(StringComparer.OrdinalIgnoreCase).Except(reached, StringComparer.OrdinalIgnoreCase).ToList();
+                }
+
+                ids = (KeepOriginalsPattern.IsMatch(arguments) ? ids.Concat(reached) : reached).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var date = DateArgumentPattern.Match(arguments);
+                if (date.Success)
+                {
+                    var day = DateTime.Parse(date.Groups["date"].Value, CultureInfo.InvariantCulture).Date;
+                    ids = ids.Select(Find).Where(o => o != null && Date(o, "StartDate") <= day && day <= Date(o, "EndDate")).Select(o => o.Id).ToList();
+                }
+            }
+
+            return ids;
         }
 
         /// <summary>

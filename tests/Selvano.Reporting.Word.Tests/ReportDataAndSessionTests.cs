@@ -26,10 +26,11 @@ namespace Selvano.Reporting.Word.Tests
         private static ObjectStore Store(byte[] template)
         {
             var store = Program.CreateStore(template);
-            store.Add("SC.1").Set("Period", "SC.1.P1,SC.1.P2");
-            store.Add("SC.1.L").Set("Period", "SC.1.P1,SC.1.P2");
-            store.Add("SC.1.P1").Set("Name", "Q1").Set("StartDate", "2024-01-01").Set("EndDate", "2024-03-31");
-            store.Add("SC.1.P2").Set("Name", "Q2").Set("StartDate", "2024-04-01").Set("EndDate", "2024-06-30");
+            store.Add("SC.1").Set("Period", "SC.1.P1,SC.1.P2,SC.1.P3");
+            store.Add("SC.1.L").Set("Period", "SC.1.P1,SC.1.P2,SC.1.P3").Set("PeriodLevelType", "400");
+            store.Add("SC.1.P1").Set("Name", "Q1").Set("StartDate", "2024-01-01").Set("EndDate", "2024-03-31").Set("NextPeriod", "SC.1.P2");
+            store.Add("SC.1.P2").Set("Name", "Q2").Set("StartDate", "2024-04-01").Set("EndDate", "2024-06-30").Set("NextPeriod", "SC.1.P3").Set("PreviousPeriod", "SC.1.P1");
+            store.Add("SC.1.P3").Set("Name", "Q3").Set("StartDate", "2024-07-01").Set("EndDate", "2024-09-30").Set("PreviousPeriod", "SC.1.P2");
             store.Objects["SC.1.1"].Set("Model", "SC.1").Set("PeriodLevel", "SC.1.L")
                 .Set("measure.ValueWithoutSymbol(Period=\"SC.1.P1\")", "1100").Set("measure.ValueWithoutSymbol(Period=\"SC.1.P2\")", "1250");
             store.Objects["SC.1.2"].Set("Model", "SC.1").Set("measure.ValueWithoutSymbol(Period=\"SC.1.P1\")", "17");
@@ -52,6 +53,23 @@ namespace Selvano.Reporting.Word.Tests
             {
                 Assert.Equal(new[] { "Margin Q1: 17", "Revenue Q1: 1100", "May: 1250" },
                              document.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+            }
+        }
+
+        [Fact]
+        public void APeriodLoopRunsOverThePeriodsFromItsStartDateToItsEndDate()
+        {
+            bool generated, saved;
+            var report = Program.Publish(Store(new TemplateBuilder()
+                .Paragraph().Tag("SELVANOForEach; LoopType=Periods; FullId=SC.1.L; StartDate=2024-05-01; EndDate=2024-08-15; SortBy=-startdate; VariableName=p", "[loop]")
+                .Paragraph().Tag("SELVANOProperty; FullId={p}; PropertyName=Name", "[name]")
+                .Paragraph().Tag("SELVANOForEachEnd", "[end]")
+                .ToArray()), out generated, out saved);
+
+            Assert.True(generated && saved);
+            using (var document = WordprocessingDocument.Open(new MemoryStream(report.BinaryAttributes["reportdata"].Content), false))
+            {
+                Assert.Equal(new[] { "Q3", "Q2" }, document.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
             }
         }
 
