@@ -1,6 +1,7 @@
 // Stand-in for the SELVANO data server (015 IService): sessions, queries and object operations over an ObjectStore; CheckLicense always answers no.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
@@ -14,15 +15,25 @@ namespace Selvano.DataServer
 {
     /// <summary>
     /// Answers the operations the Word reporting parts call from the objects of a store. A query is
-    /// an object id in brackets followed by reference attributes to follow, e.g.
-    /// "[UM].Users" or "[PG.1].Model.Period(Date=...)" (arguments are not evaluated); criteria
-    /// take the form attribute = "value". Other operations are not served.
+    /// object ids in brackets (comma separated) followed by reference attributes to follow, e.g.
+    /// "[UM].Users", "[UM.5,UM.6]" or "[SC.1.1].PeriodLevel.Period(date=...)", or a script of such
+    /// paths: "@A = path; @B = path; @A -= @B; @A". Criteria take the form attribute = "value",
+    /// "value" = attribute, attribute or NOT attribute (an attribute holding 1 or true); a sort key
+    /// with a leading "-" sorts descending. Other operations are not served.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class DataServer : IService
     {
-        private static readonly Regex QueryPattern = new Regex(@"^\[(?<root>[^\]]+)\](?:\.(?<step>\w+)(?:\([^)]*\))?)*$");
-        private static readonly Regex CriteriaPattern = new Regex("^\\s*(?<attribute>[\\w.]+)\\s*=\\s*\"(?<value>[^\"]*)\"\\s*$");
+        private static readonly Regex QueryPattern = new Regex(@"^\[(?<root>[^\]]+)\](?<steps>(?:\.\w+(?:\([^)]*\))?)*)$");
+        private static readonly Regex StepPattern = new Regex(@"\.(?<attribute>\w+)(?:\((?<arguments>[^)]*)\))?");
+        private static readonly Regex AssignmentPattern = new Regex(@"^(?<variable>@\w+)\s*(?<operator>-?=)\s*(?<value>.+)$");
+        private static readonly Regex RecursivePattern = new Regex("\\bRecursive\\s*=\\s*\"?1", RegexOptions.IgnoreCase);
+        private static readonly Regex RecursionCountPattern = new Regex("\\bRecursionCount\\s*=\\s*\"?(?<count>\\d+)", RegexOptions.IgnoreCase);
+        private static readonly Regex KeepOriginalsPattern = new Regex("\\bKeepOriginals\\s*=\\s*\"?1", RegexOptions.IgnoreCase);
+        private static readonly Regex DateArgumentPattern = new Regex("\\bdate\\s*=\\s*\"(?<date>[^\"]*)\"", RegexOptions.IgnoreCase);
+        private static readonly Regex CriteriaPattern = new Regex(
+            "^\\s*(?:(?<attribute>[\\w.]+)\\s*=\\s*\"(?<value>[^\"]*)\"|\"(?<value>[^\"]*)\"\\s*=\\s*(?<attribute>[\\w.]+)|(?<not>NOT\\s+)?(?<flag>[\\w.]+))\\s*$",
+            RegexOptions.IgnoreCase);
 
         private readonly ObjectStore store;
         private readonly HashSet<string> sessions = new HashSet<string>();
@@ -75,18 +86,24 @@ namespace Selvano.DataServer
         public ResultSet QueryObjects(string sessionId, string query, string criteria, string sortBy, string attributes, string options)
         {
             CheckSession(sessionId);
-            var match = QueryPattern.Match((query ?? string.Empty).Trim().TrimEnd(';').Trim());
-            if (!match.Success)
+            var variables = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
+            IList<string> ids = new List<string>();
+            foreach (var statement in (query ?? string.Empty).Split(';').Select(part => part.Trim()).Where(part => part.Length > 0))
             {
-                throw Fault(ExceptionSeverity.UserError, "Query not supported: " + query);
-            }
-
-            IEnumerable<string> ids = new[] { match.Groups["root"].Value };
-            foreach (Capture step in match.Groups["step"].Captures)
-            {
-                var attribute = step.Value;
-                ids = ids.Select(Find).Where(o => o != null && o.Attributes.ContainsKey(attribute))
-                         .SelectMany(o => SplitIds(o.Attributes[attribute])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var assignment = AssignmentPattern.Match(statement);
+                if (!assignment.Success)
+                {
+                    ids = Ids(statement, variables, query);
+                }
+                else if (assignment.Groups["operator"].Value == "=")
+                {
+                    variables[assignment.Groups["variable"].Value] = Ids(assignment.Groups["value"].Value, variables, query);
+                }
+                else
+                {
+                    var removed = Ids(assignment.Groups["value"].Value, variables, query);
+                    variables[assignment.Groups["variable"].Value] = Ids(assignment.Groups["variable"].Value, variables, query).Except(removed, StringComparer.OrdinalIgnoreCase).ToList();
+                }
             }
 
             var objects = ids.Select(Find).Where(o => o != null);
@@ -98,12 +115,22 @@ namespace Selvano.DataServer
                     throw Fault(ExceptionSeverity.UserError, "Criteria not supported: " + criteria);
                 }
 
-                objects = objects.Where(o => string.Equals(Value(o, condition.Groups["attribute"].Value), condition.Groups["value"].Value, StringComparison.OrdinalIgnoreCase));
+                if (condition.Groups["flag"].Success)
+                {
+                    var value = !condition.Groups["not"].Success;
+                    objects = objects.Where(o => new[] { "1", "true" }.Contains(Value(o, condition.Groups["flag"].Value) ?? string.Empty, StringComparer.OrdinalIgnoreCase) == value);
+                }
+                else
+                {
+                    objects = objects.Where(o => string.Equals(Value(o, condition.Groups["attribute"].Value), condition.Groups["value"].Value, StringComparison.OrdinalIgnoreCase));
+                }
             }
 
             foreach (var key in SplitIds(sortBy ?? string.Empty).Reverse())
             {
-                objects = objects.OrderBy(o => Value(o, key), StringComparer.OrdinalIgnoreCase);
+                var attribute = key.TrimStart('-');
+                objects = key.StartsWith("-") ? objects.OrderByDescending(o => Value(o, attribute), StringComparer.OrdinalIgnoreCase)
+                                              : objects.OrderBy(o => Value(o, attribute), StringComparer.OrdinalIgnoreCase);
             }
 
             var requested = SplitIds(attributes ?? string.Empty);
@@ -218,6 +245,60 @@ namespace Selvano.DataServer
             }
 
             return stored.Attributes.TryGetValue(attribute, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// The ids a script variable holds, or that a path gives: its root ids, then for each step the ids its
+        /// attribute lists; with Recursive=1 the step is followed again (at most RecursionCount times) from what it
+        /// reached, with KeepOriginals=1 the ids it started from stay, with date=... only periods holding that day stay.
+        /// </summary>
+        private IList<string> Ids(string path, IDictionary<string, IList<string>> variables, string query)
+        {
+            IList<string> ids;
+            if (variables.TryGetValue(path, out ids))
+            {
+                return ids;
+            }
+
+            var match = QueryPattern.Match(path);
+            if (!match.Success)
+            {
+                throw Fault(ExceptionSeverity.UserError, "Query not supported: " + query);
+            }
+
+            ids = SplitIds(match.Groups["root"].Value).ToList();
+            foreach (Match step in StepPattern.Matches(match.Groups["steps"].Value))
+            {
+                var attribute = step.Groups["attribute"].Value;
+                var arguments = step.Groups["arguments"].Value;
+                var count = RecursionCountPattern.Match(arguments);
+                var steps = !RecursivePattern.IsMatch(arguments) ? 1 : count.Success ? int.Parse(count.Groups["count"].Value, CultureInfo.InvariantCulture) : int.MaxValue;
+                var reached = new List<string>();
+                for (IList<string> current = ids; steps-- > 0 && current.Count > 0; reached.AddRange(current))
+                {
+                    current = current.Select(Find).Where(o => o != null && o.Attributes.ContainsKey(attribute)).SelectMany(o => SplitIds(o.Attributes[attribute]))
+                                     .Distinct(StringComparer.OrdinalIgnoreCase).Except(reached, StringComparer.OrdinalIgnoreCase).ToList();
+                }
+
+                ids = (KeepOriginalsPattern.IsMatch(arguments) ? ids.Concat(reached) : reached).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                var date = DateArgumentPattern.Match(arguments);
+                if (date.Success)
+                {
+                    var day = DateTime.Parse(date.Groups["date"].Value, CultureInfo.InvariantCulture).Date;
+                    ids = ids.Select(Find).Where(o => o != null && Date(o, "StartDate") <= day && day <= Date(o, "EndDate")).Select(o => o.Id).ToList();
+                }
+            }
+
+            return ids;
+        }
+
+        /// <summary>
+        /// The day a date attribute holds; an object without it holds no day.
+        /// </summary>
+        private static DateTime? Date(StoredObject stored, string attribute)
+        {
+            DateTime value;
+            return DateTime.TryParse(Value(stored, attribute), CultureInfo.InvariantCulture, DateTimeStyles.None, out value) ? value.Date : (DateTime?)null;
         }
 
         private void CheckSession(string sessionId)
