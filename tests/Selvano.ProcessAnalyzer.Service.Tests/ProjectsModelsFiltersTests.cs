@@ -102,6 +102,21 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(new JArray(2), shippedCases);
     }
 
+    [Fact] // 7: a query with a filter id has a row for each case of the filtered event log, its values evaluated in the case's context
+    public async Task QueryOfAFilterHasARowForEachCase()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateOrdersModelAsync(client, _service.CreateProject("Query"));
+        var filterId = (long)await ReadAsync(await client.PostAsync($"api/filters/{modelId}", Json(new { ModelId = modelId, Name = "Shipped", Rules = ShippedRules })));
+
+        var result = await ReadAsync(await client.PostAsync("api/expression/query?responseType=object", Json(new
+        {
+            FilterId = filterId, ContextType = "EventLog", Root = "Cases",
+            Values = new[] { new { Name = "Case", Expression = "Name" }, new { Name = "N", Expression = "Count(Events)" } }
+        })));
+        Assert.Equal(JArray.Parse("[[\"c1\",1],[\"c3\",1]]"), result["Rows"]);
+    }
+
     [Fact] // 9: a script runs without context ids (the user's default ids: none here)
     public async Task ScriptRunsWithoutContextIds()
     {

@@ -121,6 +121,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         };
 
         /// <summary>
+        /// The rows of an analysis are evaluated under the server's object set context, so their objects get the contexts above
+        /// and the event log.
+        /// </summary>
+        protected override Selvano.Utils.Calc.Context.BaseContext CreateDimensionContext() => new ObjectSetCalculationContext(this);
+
+        /// <summary>
         /// A context of the given type for an object of the event log.
         /// </summary>
         public static BaseContext Create(EventLog eventLog, Type type, object root)
