@@ -8,6 +8,8 @@ using Selvano.ProcessAnalyzer.Common;
 using Selvano.ProcessAnalyzer.Common.Core;
 using Xunit;
 
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
+
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
 /// <summary>
@@ -35,15 +37,6 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
     private readonly ServiceFixture _service;
 
     public DataTablesAndImportTests(ImportServiceFixture service) => _service = service;
-
-    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
 
     private static Task<HttpResponseMessage> ImportAsync(HttpClient client, string query, string content) =>
         client.PostAsync("api/importFile?" + query, new StringContent(content, Encoding.UTF8, "text/csv"));

@@ -1,9 +1,10 @@
 using System.IO.Compression;
 using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Sql.Entities;
 using Xunit;
+
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
@@ -16,15 +17,6 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
     private readonly ServiceFixture _service;
 
     public ProjectsModelsFiltersTests(ServiceFixture service) => _service = service;
-
-    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
 
     /// <summary>
     /// A model whose events (cases c1, c2 and c3; c1 and c3 shipped) come from an expression.

@@ -1,11 +1,12 @@
 using System.Net;
-using System.Text;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Xunit;
+
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
@@ -37,15 +38,6 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     private readonly McpServiceFixture _service;
 
     public ScriptsGatewaysMcpTests(McpServiceFixture service) => _service = service;
-
-    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
 
     private async Task<(HttpClient Client, long ProjectId)> ProjectAsync(string name)
         => (await _service.SignedInClientAsync(), _service.CreateProject(name));

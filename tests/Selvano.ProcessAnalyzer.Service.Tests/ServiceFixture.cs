@@ -18,6 +18,21 @@ public class ServiceFixture : WebApplicationFactory<Program>
 {
     public const string Password = "Test-Password-1";
 
+    /// <summary>
+    /// A JSON request body.
+    /// </summary>
+    public static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), System.Text.Encoding.UTF8, "application/json");
+
+    /// <summary>
+    /// The JSON of a successful answer (null when it has no body); any other answer fails the test with its text.
+    /// </summary>
+    public static async Task<JToken> ReadAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Xunit.Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return text.Length == 0 ? null : JToken.Parse(text);
+    }
+
     private readonly string _database = "pa_test_" + Guid.NewGuid().ToString("N");
 
     public ServiceFixture()

@@ -1,7 +1,8 @@
 using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
+
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
@@ -13,15 +14,6 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
     private readonly ServiceFixture _service;
 
     public ServiceJobsTests(ServiceFixture service) => _service = service;
-
-    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
 
     [Fact] // 1: sign-in (the token log-on of WebApiCore), server info, sign-out
     public async Task SignInServerInfoAndSignOut()

@@ -1,10 +1,11 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Selvano.ProcessAnalyzer.Common.Properties;
 using Xunit;
+
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
@@ -31,15 +32,6 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
     private readonly ClientCredentialsServiceFixture _service;
 
     public UsersAndSignInTests(ClientCredentialsServiceFixture service) => _service = service;
-
-    private static StringContent Json(object body) => new(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
-        return text.Length == 0 ? null : JToken.Parse(text);
-    }
 
     private async Task<HttpResponseMessage> TokenAsync(string userName, string password) =>
         await _service.CreateClient().PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
