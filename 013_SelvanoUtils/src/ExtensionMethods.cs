@@ -350,11 +350,11 @@ namespace Selvano.Utils
 		Activity = 4,
 		Case = CaseAttribute,
 		CaseAttributeWithCaseIdLink = 6,
-		CaseExtra = 7,
-		CaseExtraAttribute = 8,
+		CaseExtra = CaseAttribute,
+		CaseExtraAttribute = CaseAttribute,
 		Event = EventAttribute,
-		EventExtra = 10,
-		EventExtraAttribute = 11,
+		EventExtra = EventAttribute,
+		EventExtraAttribute = EventAttribute,
 		TraceAttribute = 12,
 	}
 

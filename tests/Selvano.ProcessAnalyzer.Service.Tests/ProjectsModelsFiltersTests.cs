@@ -21,24 +21,9 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
     /// <summary>
     /// A model whose events (cases c1, c2 and c3; c1 and c3 shipped) come from an expression.
     /// </summary>
-    private static async Task<long> CreateOrdersModelAsync(HttpClient client, long projectId)
-    {
-        var configuration = new JObject
-        {
-            ["DataSource"] = new JObject
-            {
-                ["Events"] = new JObject
-                {
-                    ["DataSourceType"] = "Expression",
-                    ["Columns"] = new JObject { ["CaseId"] = "Case", ["EventType"] = "Activity", ["Timestamp"] = "Time" },
-                    ["Expression"] = "ToDataFrame([[\"c1\",\"Order\",DateTime(2024,1,1)],[\"c1\",\"Ship\",DateTime(2024,1,3)],[\"c2\",\"Order\",DateTime(2024,1,2)]," +
-                        "[\"c3\",\"Order\",DateTime(2024,1,5)],[\"c3\",\"Ship\",DateTime(2024,1,6)]],[\"Case\",\"Activity\",\"Time\"])"
-                }
-            }
-        };
-        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Orders", projectId, configuration = configuration.ToString() })));
-        return (long)model["id"];
-    }
+    private static Task<long> CreateOrdersModelAsync(HttpClient client, long projectId) => CreateModelAsync(client, projectId,
+        "ToDataFrame([[\"c1\",\"Order\",DateTime(2024,1,1)],[\"c1\",\"Ship\",DateTime(2024,1,3)],[\"c2\",\"Order\",DateTime(2024,1,2)]," +
+        "[\"c3\",\"Order\",DateTime(2024,1,5)],[\"c3\",\"Ship\",DateTime(2024,1,6)]],[\"C\",\"A\",\"T\"])");
 
     private static object ShippedRules => new { Items = new[] { new { Type = "IncludeEventTypes", Items = new[] { new { Type = "EventType", Values = new[] { "Ship" } } } } } };
 

@@ -33,6 +33,27 @@ public class ServiceFixture : WebApplicationFactory<Program>
         return text.Length == 0 ? null : JToken.Parse(text);
     }
 
+    /// <summary>
+    /// A model whose events come from an expression giving a data frame with the columns C (case), A (event type), T (time) and
+    /// any event attributes; the cases' attributes, when given, from one with the column C and the attributes.
+    /// </summary>
+    public static async Task<long> CreateModelAsync(HttpClient client, long projectId, string events, string cases = null)
+    {
+        var dataSource = new JObject
+        {
+            ["Events"] = new JObject
+            {
+                ["DataSourceType"] = "Expression", ["Expression"] = events,
+                ["Columns"] = new JObject { ["CaseId"] = "C", ["EventType"] = "A", ["Timestamp"] = "T" }
+            }
+        };
+        if (cases != null)
+            dataSource["Cases"] = new JObject { ["DataSourceType"] = "Expression", ["Expression"] = cases, ["Columns"] = new JObject { ["CaseId"] = "C" } };
+        var configuration = new JObject { ["DataSource"] = dataSource };
+        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Orders", projectId, configuration = configuration.ToString() })));
+        return (long)model["id"];
+    }
+
     private readonly string _database = "pa_test_" + Guid.NewGuid().ToString("N");
 
     public ServiceFixture()

@@ -1,0 +1,39 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
+
+namespace Selvano.ProcessAnalyzer.Service.Tests;
+
+/// <summary>
+/// Jobs 7 and 9 on a model's event log, as expressions, analyses and scripts read it, on the PostgreSQL metadata database.
+/// </summary>
+public class EventLogTests : IClassFixture<ServiceFixture>
+{
+    private readonly ServiceFixture _service;
+
+    public EventLogTests(ServiceFixture service) => _service = service;
+
+    /// <summary>
+    /// Cases c1 (North, 100), c2 (South, 200), c3 (North, 50); events Order, Check, Ship or Cancel with the event attribute User.
+    /// </summary>
+    private async Task<long> CreateModelWithAttributesAsync(HttpClient client, string project) => await CreateModelAsync(client, _service.CreateProject(project),
+        "ToDataFrame([[\"c1\",\"Order\",DateTime(2024,1,1),\"alice\"],[\"c1\",\"Check\",DateTime(2024,1,2),\"bob\"],[\"c1\",\"Ship\",DateTime(2024,1,4),\"carol\"]," +
+        "[\"c2\",\"Order\",DateTime(2024,1,5),\"alice\"],[\"c2\",\"Ship\",DateTime(2024,1,9),\"carol\"]," +
+        "[\"c3\",\"Order\",DateTime(2024,1,10),\"alice\"],[\"c3\",\"Check\",DateTime(2024,1,11),\"dave\"],[\"c3\",\"Cancel\",DateTime(2024,1,12),\"dave\"]],[\"C\",\"A\",\"T\",\"User\"])",
+        "ToDataFrame([[\"c1\",\"North\",100],[\"c2\",\"South\",200],[\"c3\",\"North\",50]],[\"C\",\"Region\",\"Amount\"])");
+
+    private static async Task<JToken> EvaluateAsync(HttpClient client, long modelId, string expression) =>
+        await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = expression, ModelId = modelId, ContextType = "EventLog" })));
+
+    [Fact] // 7: the columns of the cases' and events' data sources beside the mapped ones are the model's case and event attributes
+    public async Task CaseAndEventAttributesAreLoaded()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelWithAttributesAsync(client, "Attributes");
+
+        Assert.Equal(JArray.Parse("[2,1]"), await EvaluateAsync(client, modelId, "[Count(CaseAttributes), Count(EventAttributes)]"));
+        Assert.Equal(JArray.Parse("[\"South\"]"), await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")"));
+        Assert.Equal(JArray.Parse("[\"dave\"]"), await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")"));
+    }
+}
