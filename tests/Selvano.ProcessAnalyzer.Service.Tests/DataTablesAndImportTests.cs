@@ -176,4 +176,18 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         var core = _service.Services.GetRequiredService<InMemoryCore>();
         Assert.Equal("Driver=x", core.GetSecureValue(SecureValueStorage.ItemType.Odbc, new Dictionary<string, string> { ["OdbcConnectionStringKey"] = "Source", ["ProjectId"] = projectId.ToString() }));
     }
+
+    [Fact] // 5: a data table id that names no table (deleted, or never made) gets the manager's own error on each route
+    public async Task WrongDataTableIdIsRefused()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("WrongTableIds");
+        var gone = (long)(await ReadAsync(await client.PostAsync("api/datatables", Json(new { projectId, name = "Gone" }))))["id"];
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/datatables/{gone}")).StatusCode);
+        foreach (var id in new[] { gone, 999999 })
+            foreach (var response in new[] { await client.GetAsync($"api/datatables/{id}"), await client.PutAsync($"api/datatables/{id}", Json(new { id, projectId, name = "x" })),
+                await client.PostAsync($"api/datatables/copy/{id}", Json(new { projectId, name = "x" })), await client.DeleteAsync($"api/datatables/{id}") })
+                Assert.Contains($"Data table {id} not found.", await response.Content.ReadAsStringAsync());
+        Assert.Empty(await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}")));
+    }
 }

@@ -183,4 +183,15 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(chart, (long)dashboard["views"][0]["subElements"][0]["elementId"]);
         Assert.Null(dashboard["views"][0]["subElements"][1]["element"]["subElements"][0]["elementId"]);
     }
+
+    [Fact] // 7, 8: a filter id that names no filter gets the code's own access refusal, not a SQL Server-only look-up
+    public async Task WrongFilterIdIsRefused()
+    {
+        var client = await _service.SignedInClientAsync();
+        var copy = await client.PutAsync("api/filters/copy/999999", Json(new { }));
+        Assert.Equal(HttpStatusCode.Forbidden, copy.StatusCode);
+        var query = await client.PostAsync("api/expression/query", Json(new { FilterId = 999999, ContextType = "EventLog", Root = "Cases", Values = new[] { new { Name = "Case", Expression = "Name" } } }));
+        foreach (var body in new[] { await copy.Content.ReadAsStringAsync(), await query.Content.ReadAsStringAsync() })
+            Assert.Contains("\"UnauthorizedAccess\"", body);
+    }
 }

@@ -492,9 +492,13 @@ public abstract class SessionManager
       // Test project access rights when filterId is given
       var modelIds = Core.GetIdsByFilterId(ids.ViewId ?? 0);
       // Without a model id for the filter, the project is resolved by querying the filter id
-      // itself. A result that is missing or has no project rejects the request.
+      // itself. A result that is missing or has no project rejects the request. On other metadata
+      // databases than SQL Server GetIdsByFilterId has read the filter through the metadata context
+      // already, so there is no such filter.
       if (modelIds.ModelId == null)
       {
+        if (!SqlCore.IsSqlServerMetadataDatabase)
+          return true;
         var filterCore = Core.GetIdsForModels(new long[] {ids.ViewId ?? 0}, ModelType.BaseModel,
           GenericModel.SetIdTypeToParameters(GenericModel.IdType.Filter)).FirstOrDefault();
         // Actually, should never enter here, since by definition filter should have modelViewId

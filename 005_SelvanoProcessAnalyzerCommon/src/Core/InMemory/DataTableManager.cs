@@ -84,13 +84,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                 .Where(dataTable => dataTable != null).ToList();
 
         /// <summary>
-        /// Without permission check the metadata kept in memory is returned, read first when
-        /// loadIfNotLoaded.
+        /// With permission check a table that is not there or not visible to the user is an error; without it the
+        /// metadata kept in memory is returned, read first when loadIfNotLoaded.
         /// </summary>
         public DataTable GetDataTableById(long id, IDictionary<string, string> parameters = null, bool loadIfNotLoaded = true, bool checkPermissions = true)
         {
             if (checkPermissions)
-                return GetDataTables(new[] { id }, parameters).FirstOrDefault();
+                return GetDataTables(new[] { id }, parameters).FirstOrDefault() ?? throw UnsupportedOperation.Make($"Data table {id} not found.");
 
             if (_dataTables.TryGetValue(id, out var dataTable) || !loadIfNotLoaded)
                 return dataTable;
