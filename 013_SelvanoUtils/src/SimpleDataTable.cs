@@ -504,8 +504,15 @@ namespace Selvano.Utils
         /// </summary>
         public static SimpleDataTable Deserialize(Stream stream)
         {
-            var buffered = stream.CanSeek ? stream : new BufferedStream(stream);
-            var start = buffered.CanSeek ? buffered.Position : 0;
+            var buffered = stream;
+            if (!stream.CanSeek)
+            {
+                // The first bytes are read twice: a stream that can't seek back (a gzip stream) is read into memory first.
+                buffered = new MemoryStream();
+                stream.CopyTo(buffered);
+                buffered.Position = 0;
+            }
+            var start = buffered.Position;
             var first = buffered.ReadByte();
             var second = buffered.ReadByte();
             buffered.Position = start;

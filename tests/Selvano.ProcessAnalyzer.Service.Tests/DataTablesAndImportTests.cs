@@ -176,4 +176,48 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         var core = _service.Services.GetRequiredService<InMemoryCore>();
         Assert.Equal("Driver=x", core.GetSecureValue(SecureValueStorage.ItemType.Odbc, new Dictionary<string, string> { ["OdbcConnectionStringKey"] = "Source", ["ProjectId"] = projectId.ToString() }));
     }
+
+    [Fact] // 6: an OCEL log into a new model: its tables hold the log's rows and the model's OCEL configuration names them
+    public async Task OcelImportsIntoNewModel()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Ocel");
+        const string log = """
+            {"eventTypes": [{"name": "Order", "attributes": []}], "objectTypes": [{"name": "item", "attributes": []}],
+             "events": [{"id": "e1", "type": "Order", "time": "2024-03-01T10:00:00Z", "relationships": [{"objectId": "i1", "qualifier": "q"}, {"objectId": "i2", "qualifier": "q"}]}],
+             "objects": [{"id": "i1", "type": "item"}, {"id": "i2", "type": "item"}]}
+            """;
+        var ids = await ReadAsync(await client.PostAsync($"api/importFile?fileType=ocel&projectId={projectId}&newObjectName=L", new StringContent(log, Encoding.UTF8, "application/json")));
+        var model = (await ReadAsync(await client.GetAsync($"api/models?projectId={projectId}"))).Single(m => (long)m["id"] == (long)ids["modelId"]);
+        Assert.Equal("L - event-to-object", (string)JObject.Parse((string)model["configuration"])["OcelDataSource"]["EventToObject"]);
+        Assert.Equal(2, await RowsAsync(client, projectId, "L - event-to-object"));
+    }
+
+    [Fact] // 6: api/importStream of a simple data table, gzip-compressed as by default, as the events of a new model
+    public async Task SimpleDataTableStreamImportsIntoNewModel()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("SimpleTable");
+        var table = new Selvano.Utils.SimpleDataTable();
+        table.AddColumn("CaseId", Selvano.Utils.ColumnDataType.String);
+        table.AddColumn("EventType", Selvano.Utils.ColumnDataType.String);
+        table.AddColumn("Timestamp", Selvano.Utils.ColumnDataType.DateTime);
+        table.AddRow("c1", "A", new DateTime(2024, 1, 1));
+        table.AddRow("c2", "B", new DateTime(2024, 1, 2));
+        using var body = new MemoryStream();
+        using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
+        {
+            var parameters = new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetProjectId"] = projectId.ToString(), ["ModelName"] = "T" };
+            writer.Write(parameters.Count);
+            foreach (var parameter in parameters)
+            {
+                writer.Write(parameter.Key);
+                writer.Write(parameter.Value);
+            }
+        }
+        table.Serialize(body, true);
+        var ids = await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
+        var cases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "OrderByValue(Cases.Name)", ModelId = (long)ids["modelId"], ContextType = "EventLog" })));
+        Assert.Equal(new JArray("c1", "c2"), cases);
+    }
 }

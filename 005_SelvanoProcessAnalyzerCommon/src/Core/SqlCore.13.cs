@@ -376,22 +376,28 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
         /// <summary>
-        /// The import of a CSV or XES stream on other metadata databases than SQL Server: the rows go into data tables through the
-        /// import service, into a data table of a project (CSV import mode Table) or as events and case data into the data tables of
-        /// the model of parameter "TargetModelId", or else of a new one named "ModelName" in project "TargetProjectId".
+        /// The import of a CSV, XES or simple data table stream on other metadata databases than SQL Server, and of an OCEL log: the
+        /// rows go into data tables through the import service, into a data table of a project (CSV or simple data table import mode
+        /// Table) or as events and case data (an OCEL log's tables) into the data tables of the model of parameter "TargetModelId",
+        /// or else of a new one named "ModelName" in project "TargetProjectId".
         /// </summary>
         private ProjectIdContainer ImportToDataTables(Stream stream, IDictionary<string, string> parameters, bool isCsvFile)
         {
             var core = (InMemoryCore)this;
             using var importContext = Common.Sql.DataServices.ImportOperationContext.Create(ConnectionString);
             var importService = new Common.Sql.DataServices.ImportService(importContext);
-            if (isCsvFile && (ImportMode)Functions.GetParameterValue(parameters, "ImportMode", 0, true) == ImportMode.Table)
+            var fileType = Functions.GetParameterValue(parameters, "FileType", "");
+            var isSimpleDataTable = fileType.Equals("simpledatatable", StringComparison.InvariantCultureIgnoreCase);
+            if ((isCsvFile || isSimpleDataTable) && (ImportMode)Functions.GetParameterValue(parameters, "ImportMode", 0, true) == ImportMode.Table)
             {
                 var projectId = parameters.GetParameterValue("ProjectId", 0L, true);
                 core.DataTableManager.GetSymbolicDataTableId(parameters, ref projectId);
                 SessionManager.CheckUserPermissionForProject(PermissionType.Required | PermissionType.Update, projectId);
                 importContext.ProjectId = projectId;
-                importService.ImportSimpleDataTable(core, Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out _, parameters), parameters);
+                if (isSimpleDataTable)
+                    importService.ImportSimpleDataTableFromStream(core, stream, parameters);
+                else
+                    importService.ImportSimpleDataTable(core, Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out _, parameters), parameters);
                 return new ProjectTableId(projectId, importContext.TableId);
             }
 
@@ -412,7 +418,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             var model = core.ModelManager.GetModels(importContext.DbContext, new[] { modelId }, true).First();
             importContext.ModelId = model.Id;
             importContext.ProjectId = model.ProjectId;
-            if (isCsvFile)
+            if (isSimpleDataTable)
+            {
+                importService.ImportSimpleDataTableFromStream(core, stream, parameters);
+            }
+            else if (fileType.Equals("ocel", StringComparison.InvariantCultureIgnoreCase))
+            {
+                new Serialization.OcelFile(core).ImportFromStream(importContext, stream, parameters);
+            }
+            else if (isCsvFile)
             {
                 var table = Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out var importMode, parameters);
                 if (importMode == ImportMode.CaseData)

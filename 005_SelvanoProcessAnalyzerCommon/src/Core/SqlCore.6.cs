@@ -500,6 +500,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             bool useDefaultType = !isCsvFile && !isXesFile;
             bool isCompressed = Functions.GetParameterValueAsBool(parameters, "Compress", forceFellows ? maybeCompressed : useDefaultType);
             bool isSimpleDataTable = fileType.Equals("simpledatatable", StringComparison.InvariantCultureIgnoreCase);
+            bool isOcelFile = fileType.Equals("ocel", StringComparison.InvariantCultureIgnoreCase);
             // If compress given as param, use that. Otherwise, if filename given, check that. Otherwise, used pa log type.
 
             Stream zipStream = isCompressed
@@ -512,6 +513,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             {
                 // On other metadata databases the rows go into data tables
                 if (!IsSqlServerMetadataDatabase && (isCsvFile || isXesFile))
+                {
+                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
+                }
+                // An OCEL log (on every metadata database: OcelFile works through PaContext) and a simple data table go the same way
+                if (isOcelFile || (!IsSqlServerMetadataDatabase && isSimpleDataTable))
                 {
                     return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
                 }

@@ -269,11 +269,11 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         public Model CreateCopy() => new Model(this);
 
         /// <summary>
-        /// A copy with another name; a null name keeps the name. The copy is not in the database (id 0).
+        /// A copy with another name; a null name keeps the name. The copy keeps the ids, so saving it updates the model.
         /// </summary>
         public Model CreateCopy(string name)
         {
-            var copy = new Model(this) { Id = 0, ModelId = 0, Views = null, Reports = null, UpdatedFromEventLog = false };
+            var copy = new Model(this) { Views = null, Reports = null, UpdatedFromEventLog = false };
             if (name != null) copy.Name = name;
             return copy;
         }
