@@ -248,14 +248,12 @@ namespace Selvano.ProcessAnalyzer.Service
         public static T[] FindAll<T>(this DbContext db, params long[] ids) where T : class
             => ids.Select(id => db.Set<T>().Find(id)).Where(entity => entity != null).ToArray();
 
-        public static async Task<T[]> FindAllAsync<T>(this DbContext db, IEnumerable<long> ids) where T : class
-        {
-            var entities = new List<T>();
-            foreach (var id in ids)
-                if (await db.Set<T>().FindAsync(id) is T entity)
-                    entities.Add(entity);
-            return entities.ToArray();
-        }
+        /// <summary>
+        /// The entities of the ids that exist, found on the calling thread: the callers (in ProcessCoreInterfaceCallAsync) check
+        /// permissions after it through the session of the request's thread, which another thread does not have.
+        /// </summary>
+        public static Task<T[]> FindAllAsync<T>(this DbContext db, IEnumerable<long> ids) where T : class
+            => Task.FromResult(db.FindAll<T>(ids.ToArray()));
 
         /// <summary>
         /// The projects the user of the session can read: those a project path may go through.

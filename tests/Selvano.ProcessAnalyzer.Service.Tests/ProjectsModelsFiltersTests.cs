@@ -183,4 +183,40 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(chart, (long)dashboard["views"][0]["subElements"][0]["elementId"]);
         Assert.Null(dashboard["views"][0]["subElements"][1]["element"]["subElements"][0]["elementId"]);
     }
+
+    [Fact] // 4: a child project is nested under its parent in the list and listed in the parent's childProjects
+    public async Task ChildProjectIsListedUnderItsParent()
+    {
+        var client = await _service.SignedInClientAsync();
+        var parent = (long)(await ReadAsync(await client.PostAsync("api/projects", Json(new { identifier = "TreeParent" }))))["id"];
+        var child = (long)(await ReadAsync(await client.PostAsync($"api/projects?projectId={parent}", Json(new { identifier = "TreeChild" }))))["id"];
+
+        var projects = await ReadAsync(await client.GetAsync("api/projects"));
+        Assert.DoesNotContain(projects, project => (long)project["id"] == child);
+        Assert.Equal(new[] { child }, projects.Single(project => (long)project["id"] == parent)["childProjects"].Select(project => (long)project["id"]));
+        var one = await ReadAsync(await client.GetAsync($"api/projects/{parent}"));
+        Assert.Equal(new[] { child }, one["childProjects"].Select(project => (long)project["id"]));
+    }
+
+    [Fact] // 4: a UI element is moved between projects each time; a project is not moved under its own child
+    public async Task MovesBetweenProjectsSucceedAndACycleIsRefused()
+    {
+        var client = await _service.SignedInClientAsync();
+        var parent = (long)(await ReadAsync(await client.PostAsync("api/projects", Json(new { identifier = "MoveParent" }))))["id"];
+        var child = (long)(await ReadAsync(await client.PostAsync($"api/projects?projectId={parent}", Json(new { identifier = "MoveChild" }))))["id"];
+        var element = (long)(await ReadAsync(await client.PostAsync($"api/uielements?projectId={parent}", Json(new { id = 0, name = "Chart", identifier = "chart", typeName = "View" }))))["id"];
+
+        for (var i = 0; i < 8; i++)
+        {
+            var target = i % 2 == 0 ? child : parent;
+            var response = await client.PostAsync($"api/uielements/setproject/{target}", Json(new[] { new { id = element, type = "uielement" } }));
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+            Assert.Equal(target, _service.Read(db => db.Dashboards.Single(item => item.Id == element).ProjectId));
+        }
+
+        var cycle = await client.PostAsync($"api/uielements/setproject/{child}", Json(new[] { new { id = parent, type = "project" } }));
+        Assert.Equal(HttpStatusCode.BadRequest, cycle.StatusCode);
+        Assert.Contains("would have caused a cycle", await cycle.Content.ReadAsStringAsync());
+        Assert.Null(_service.Read(db => db.Projects.Single(project => project.Id == parent).ParentId));
+    }
 }

@@ -105,6 +105,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
     {
       using (new DebugTimer())
       {
+        // The T-SQL version is for SQL Server; other metadata databases walk the projects through their context.
+        if (!IsSqlServerMetadataDatabase) return Common.Sql.Entities.PaContext.OperationWrapper(ConnectionString, dbContext => dbContext.GetChildProjectIds(parentProjectId), nameof(GetChildProjectIds));
         return SqlDatabaseOperation.OperationWrapper(ConnectionString, false, operation =>
         {
           return operation.GetChildProjectIds(parentProjectId);

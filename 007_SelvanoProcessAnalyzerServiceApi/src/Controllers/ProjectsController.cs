@@ -300,7 +300,9 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
 		private ICollection<DbProject> GetAccessibleProjects(IQueryable<DbProject> from, ICollection<PermissionType> permissionTypes)
 		{
 			// Only root projects start the walk. Descendants are reached through ChildProjects, so
-			// a non-root project appears nested under its parent rather than at top level.
+			// a non-root project appears nested under its parent rather than at top level. The
+			// given projects are loaded first: the context fills ChildProjects of the rows it holds.
+			from.Load();
 			var fromAtRoot = from.Where(project => project.ParentId == null);
 			// All ids in the source are passed in, so children are not collected again from the
 			// navigation properties.
@@ -323,6 +325,8 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
 				return null;
 			}
 
+			// The projects are loaded, so the context fills ChildProjects of this one and its descendants.
+			db.Projects.Load();
 			return RecurseGetAccessible(new[] { dbProject }, permissionTypes).FirstOrDefault();
 		}
 

@@ -403,7 +403,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                     // A set, so each ancestor check is a constant-time lookup however many
                     // projects are moved.
                     HashSet<long> setProjectIds = new HashSet<long>(projectIds);
-                    // Walks up from the target through ParentProject links to the root; if any
+                    // Walks up from the target through the parent ids to the root; if any
                     // ancestor of the target, or the target itself, is one of the projects being
                     // moved, the move would put a project under its own descendant and is refused
                     // before anything changes.
@@ -414,7 +414,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                             return BadRequest($"Changing parent project for project {projectId} to be project {targetProject.Id} would have caused a cycle.");
                         }
 
-                        targetProject = targetProject.ParentProject;
+                        targetProject = targetProject.ParentId.HasValue ? db.Projects.Find(targetProject.ParentId.Value) : null;
                     }
 
                     var dbProjects = await db.FindAllAsync<DbProject>(projectIds);
