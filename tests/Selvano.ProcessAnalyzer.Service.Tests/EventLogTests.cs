@@ -36,4 +36,32 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal(JArray.Parse("[\"South\"]"), await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")"));
         Assert.Equal(JArray.Parse("[\"dave\"]"), await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")"));
     }
+
+    [Fact] // 7: flows, the model and a data frame made of the cases have their own contexts (not the generic one)
+    public async Task FlowsModelAndDataFrameHaveTheirContexts()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelWithAttributesAsync(client, "Objects");
+
+        var flows = await EvaluateAsync(client, modelId, "Flows.Where(From != null && To != null).[From.Name + \">\" + To.Name, Count(Cases)]");
+        Assert.Equal(new[] { "Check>Cancel 1", "Check>Ship 1", "Order>Check 2", "Order>Ship 1" }, flows.Select(flow => $"{flow[0]} {flow[1]}").Order());
+        Assert.Equal("Orders", (string)await EvaluateAsync(client, modelId, "Model.Name"));
+        Assert.Equal(JArray.Parse("[[\"c1\",3.0],[\"c2\",4.0]]"),
+            await EvaluateAsync(client, modelId, "ToDataFrame(Cases.[Name, Duration.TotalDays], [\"Case\", \"Days\"]).Where(Column(\"Days\") > 2.5).OrderByColumns([\"Case\"], [true]).Rows"));
+    }
+
+    [Fact] // 9: a script run with a model's id reads the model through ModelById, whose EventLog is the model's log
+    public async Task ScriptRunWithModelIdReadsTheModel()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("ScriptModel");
+        var modelId = await CreateModelAsync(client, projectId, "ToDataFrame([[\"k1\",\"Open\",DateTime(2024,1,1)],[\"k2\",\"Open\",DateTime(2024,1,2)]],[\"C\",\"A\",\"T\"])");
+        var id = (long)await ReadAsync(await client.PostAsync("api/scripts", Json(new { name = "Cases", projectId, language = "Expression", code = $"Count(ModelById({modelId}).EventLog.Cases)" })));
+
+        var run = await ReadAsync(await client.PostAsync($"api/scripts/runsync/{id}",
+            Json(new[] { new { Key = "ModelId", Value = modelId.ToString() }, new { Key = "ProjectId", Value = projectId.ToString() } })));
+
+        Assert.Null((string)run["error"]);
+        Assert.Contains("Result: 2", (string)run["log"]);
+    }
 }

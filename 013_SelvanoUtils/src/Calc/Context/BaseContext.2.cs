@@ -317,7 +317,7 @@ namespace Selvano.Utils.Calc.Context
         {
             BaseContext bc;
             // An unregistered type falls back to the generic context instead of throwing.
-            if (ContextTypes.TryGetValue(type, out var ct))
+            if (TryGetContextType(type, out var ct))
                 bc = ct.Constructor(parent);
             else
                 bc = CreateGenericContext(root, parent);
@@ -325,6 +325,18 @@ namespace Selvano.Utils.Calc.Context
             bc.Root = root;
 
             return bc;
+        }
+
+        /// <summary>
+        /// The registration of the context type, else of the registered one of the same name that replaces it (a product's own context in
+        /// place of the library's, as GetCalculationContextTypeForObject of the library's contexts still names the library's).
+        /// </summary>
+        private static bool TryGetContextType(Type type, out CalculationType calculationType)
+        {
+            if (ContextTypes.TryGetValue(type, out calculationType))
+                return true;
+            calculationType = ContextTypes.Values.FirstOrDefault(item => item.TypeName == type.Name);
+            return calculationType != null;
         }
 
         public static BaseContext CreateGenericContext(object root = null, BaseContext parent = null)
@@ -617,7 +629,7 @@ namespace Selvano.Utils.Calc.Context
                 type = Type;
 
             BaseContext child;
-            if (ContextTypes.TryGetValue(type, out CalculationType ct))
+            if (TryGetContextType(type, out CalculationType ct))
             {
                 child = ct.Constructor(this);
                 // A registered child shares the parent's root. The generic fallback below passes

@@ -39,6 +39,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             _contextTypesRegistered = true;
 
             RegisterToFunctionLibrary(true);
+            FunctionLibrary.Instance.RegisterFunctions(Function("ModelById", new[] { new FunctionDefinition.ParameterDefinition("id") }, (c, args) =>
+            {
+                // The model the user may read, as its event log is read (EventLogManager).
+                var context = (BaseContext)c;
+                var modelId = Convert.ToInt64(context.EvaluateChildExpression(args.Parameters[0]), System.Globalization.CultureInfo.InvariantCulture);
+                context.Core.SessionManager.CheckUserPermissionForModel(new[] { Selvano.Utils.PermissionType.Read }, modelId);
+                return context.Core.GetModelInformation(modelId) ?? throw new CalculationException($"Model {modelId} not found.");
+            }, PreProcessTypes.None, FunctionDefinition.FlagsType.IsUserSpecific));
 
             RegisterBuiltInContextType<GenericCalculationContext>(parent => new GenericCalculationContext(parent), true);
             RegisterBuiltInContextType<Selvano.Utils.Calc.Context.DateTimeCalculationContext>(parent => new Selvano.Utils.Calc.Context.DateTimeCalculationContext(parent));
@@ -79,9 +87,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         }
 
         /// <summary>
-        /// The event log the context's objects belong to.
+        /// The event log the context's objects belong to: the root itself when it is an event log.
         /// </summary>
-        public EventLog EventLog { get; set; }
+        public EventLog EventLog { get => Root as EventLog ?? _eventLog; set => _eventLog = value; }
+
+        private EventLog _eventLog;
 
         public InMemoryCore Core
         {
@@ -108,8 +118,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         public Lazy<EventLog> ComparisonEventLogLazy { get; set; }
 
         /// <summary>
-        /// The objects of the event log (its event types, cases, events and variations) have the contexts of their own, whose
-        /// properties read them as their root; other objects as in the library.
+        /// The objects of the event log (its event types, cases, events, variations, flows, flow occurrences, attribute types, model,
+        /// project and the event log itself) have the contexts of their own, whose properties read them as their root; data frames and
+        /// dictionaries the server's contexts, which replace the library's ones (RegisterContextTypes); other objects as in the library.
         /// </summary>
         public override Type GetCalculationContextTypeForObject(object obj) => obj switch
         {
@@ -117,6 +128,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             EventLog.Case => typeof(CaseCalculationContext),
             EventWrapper => typeof(EventCalculationContext),
             EventLog.Variation => typeof(VariationCalculationContext),
+            CoreObject.Flow => typeof(FlowCalculationContext),
+            CoreObject.Flow.FlowOccurrence => typeof(FlowOccurrenceCalculationContext),
+            CoreObject.AttributeType => typeof(AttributeTypeCalculationContext),
+            CoreObject.Model => typeof(ModelCalculationContext),
+            CoreObject.Project => typeof(ProjectCalculationContext),
+            Selvano.ProcessAnalyzer.Common.Analysis.EventLog => typeof(EventLogCalculationContext),
+            Selvano.Utils.SimpleDataTable => typeof(DataFrameCalculationContext),
+            IDictionary<object, object> => typeof(DictionaryCalculationContext),
             _ => base.GetCalculationContextTypeForObject(obj)
         };
 

@@ -16,15 +16,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
     {
         public static void RegisterToFunctionLibrary()
         {
-            // Cases needs case preprocessing because it looks each case id up in EventLog.Cases;
-            // the other properties read the event type directly and need none.
+            // Cases needs case preprocessing because it looks each case id up in EventLog.Cases, Events
+            // the flow occurrences it is read from; the other properties read the event type directly and need none.
             FunctionLibrary.Instance.RegisterProperties(new[]
             {
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "Id", context => ER(BC(context)).Id),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "Name", context => ER(BC(context)).Name),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "Count", context => ER(BC(context)).Count),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "UniqueCount", context => ER(BC(context)).UniqueCount),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Events", context => ER(BC(context)).Events.Select(item => new EventWrapper(BC(context).EventLog, item)).Cast<object>().ToArray()),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Events", context => ER(BC(context)).Events.Select(item => new EventWrapper(BC(context).EventLog, item)).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.FlowOccurrences),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "Cases", c => ER(BC(c)).CaseIds.Select(item => BC(c).EventLog.Cases[item]).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.Cases),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "OutgoingFlows", context => ER(BC(context)).TransitionsOutbound.ToArray()),
                 new BuiltInProperty(typeof(EventTypeCalculationContext), "IncomingFlows", context => ER(BC(context)).TransitionsInbound.ToArray()),
