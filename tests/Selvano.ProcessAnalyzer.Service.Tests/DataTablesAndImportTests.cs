@@ -176,4 +176,47 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         var core = _service.Services.GetRequiredService<InMemoryCore>();
         Assert.Equal("Driver=x", core.GetSecureValue(SecureValueStorage.ItemType.Odbc, new Dictionary<string, string> { ["OdbcConnectionStringKey"] = "Source", ["ProjectId"] = projectId.ToString() }));
     }
+
+    private static async Task<string> CountsAsync(HttpClient client, long modelId, string expression = "[CountTop(Cases), CountTop(Events)]") =>
+        (await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = expression, ModelId = modelId, ContextType = "EventLog" })))).ToString(Newtonsoft.Json.Formatting.None);
+
+    [Fact] // 4, 6: a model's export writes its cases with their attributes and events; imported back as pacm, new and into an existing model, it takes the
+           // model's configuration; as pam of a model whose events came from no configured source, its cases go into the new model's data tables
+    public async Task NativeExportImportsBack()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Native");
+        var source = await CreateModelAsync(client, projectId,
+            "ToDataFrame([[\"k1\",\"Open\",DateTime(2023,5,1),\"North\"],[\"k1\",\"Close\",DateTime(2023,5,4),\"South\"],[\"k2\",\"Open\",DateTime(2023,6,2),\"North\"]],[\"C\",\"A\",\"T\",\"Region\"])",
+            "ToDataFrame([[\"k1\",\"Gold\"],[\"k2\",\"Silver\"]],[\"C\",\"Tier\"])");
+        var pacm = await client.GetByteArrayAsync($"api/models/export/{source}");
+        using var unpacked = new MemoryStream();
+        new System.IO.Compression.GZipStream(new MemoryStream(pacm), System.IO.Compression.CompressionMode.Decompress).CopyTo(unpacked);
+        var log = System.Xml.Linq.XDocument.Parse(Encoding.UTF8.GetString(unpacked.ToArray()).TrimStart('\uFEFF'));
+        Assert.Equal(new[] { "k1 Gold Open North Close South", "k2 Silver Open North" }, log.Descendants("case").Select(c => string.Join(" ",
+            new[] { (string)c.Attribute("name") }.Concat(c.Descendants().Select(e => (string)(e.Attribute("name") ?? e.Attribute("value")))))).OrderBy(c => c));
+
+        var copy = await ReadAsync(await client.PostAsync($"api/importFile?fileType=pacm&projectId={projectId}&newObjectName=Copy", new ByteArrayContent(pacm)));
+        var target = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Target", projectId, configuration = "{}" })));
+        await ReadAsync(await client.PostAsync($"api/importFile?fileType=pacm&objectId={target["id"]}", new ByteArrayContent(pacm)));
+        log.Root.Element("model").SetAttributeValue("configuration", "");
+        var cases = await ReadAsync(await client.PostAsync($"api/importFile?fileType=pam&projectId={projectId}&newObjectName=Cases", new ByteArrayContent(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(log.ToString())).ToArray())));
+        const string read = "[CountTop(Cases), CountTop(Events), OrderByValue(Cases.Tier), Events.Region]";
+        Assert.Equal("[2,3,[\"Gold\",\"Silver\"],[\"North\",\"South\",\"North\"]]", await CountsAsync(client, source, read));
+        Assert.Equal(await CountsAsync(client, source, read), await CountsAsync(client, (long)copy["modelId"], read));
+        Assert.Equal(await CountsAsync(client, source, read), await CountsAsync(client, (long)target["id"], read));
+        Assert.Equal(await CountsAsync(client, source, read), await CountsAsync(client, (long)cases["modelId"], read));
+    }
+
+    [Fact] // 6: events appended to a model whose event log has been read show in its counts at once
+    public async Task AppendedEventsShowInCounts()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Counts");
+        const string format = "csvDelimiter=%3B&csvTimeFormat=yyyy-MM-dd%20HH:mm:ss";
+        var modelId = (long)(await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&projectId={projectId}&newObjectName=M&{format}", Events)))["modelId"];
+        Assert.Equal("[2,4]", await CountsAsync(client, modelId));
+        await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&objectId={modelId}&{format}", "CaseId;EventType;TimeStamp\nc3;Order;2024-01-05 09:00:00\n"));
+        Assert.Equal("[3,5]", await CountsAsync(client, modelId));
+    }
 }

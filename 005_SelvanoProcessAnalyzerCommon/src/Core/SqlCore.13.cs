@@ -126,6 +126,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             ViewCache.ClearModelIdCache(modelId);
             RemoveCachedDataForModel(modelId);
+            (this as InMemoryCore)?.CoreCache.RemoveCachedDataForModel(modelId);
         }
 
         public override void ClearProjectCache(long projectId) => ViewCache.ClearProjectIdCache(projectId);
@@ -376,11 +377,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
         /// <summary>
-        /// The import of a CSV or XES stream on other metadata databases than SQL Server: the rows go into data tables through the
-        /// import service, into a data table of a project (CSV import mode Table) or as events and case data into the data tables of
-        /// the model of parameter "TargetModelId", or else of a new one named "ModelName" in project "TargetProjectId".
+        /// The import of a CSV, XES or native model stream on other metadata databases than SQL Server: the rows go into data tables
+        /// through the import service, into a data table of a project (CSV import mode Table) or as events and case data into the data
+        /// tables of the model of parameter "TargetModelId", or else of a new one named "ModelName" in project "TargetProjectId" (a
+        /// native stream's model takes its configuration, see <see cref="Serialization.XesLike.ImportToDataTables"/>).
         /// </summary>
-        private ProjectIdContainer ImportToDataTables(Stream stream, IDictionary<string, string> parameters, bool isCsvFile)
+        private ProjectIdContainer ImportToDataTables(Stream stream, IDictionary<string, string> parameters, bool isCsvFile, bool isXesFile = true)
         {
             var core = (InMemoryCore)this;
             using var importContext = Common.Sql.DataServices.ImportOperationContext.Create(ConnectionString);
@@ -395,23 +397,29 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 return new ProjectTableId(projectId, importContext.TableId);
             }
 
-            var modelId = parameters.GetParameterValue("TargetModelId", 0L, true);
-            if (modelId == 0)
+            Model GetModel(string configurationJson)
             {
-                var projectId = parameters.GetParameterValue("TargetProjectId", 0L, true);
-                if ((ValidateAccessibleProjectId(projectId) ?? 0) != projectId)
-                    throw UnsupportedOperation.Make($"Invalid ProjectId: {projectId}.", "Invalid ProjectId");
-                modelId = importContext.DbContext.CreateModel(core, parameters.GetParameterValue("ModelName", "Unnamed"), "", parameters.GetParameterValue("Overwrite", ""), projectId,
-                    "{\"DataSource\": {\"Cases\": {\"DataSourceType\": \"datatable\"}, \"Events\": {\"DataSourceType\": \"datatable\"}}}");
-            }
-            else
-            {
-                SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Write, PermissionType.ImportData }, ModelViewId.CreateForModel(modelId));
+                var modelId = parameters.GetParameterValue("TargetModelId", 0L, true);
+                if (modelId == 0)
+                {
+                    var projectId = parameters.GetParameterValue("TargetProjectId", 0L, true);
+                    if ((ValidateAccessibleProjectId(projectId) ?? 0) != projectId)
+                        throw UnsupportedOperation.Make($"Invalid ProjectId: {projectId}.", "Invalid ProjectId");
+                    modelId = importContext.DbContext.CreateModel(core, parameters.GetParameterValue("ModelName", "Unnamed"), "", parameters.GetParameterValue("Overwrite", ""), projectId,
+                        configurationJson ?? "{\"DataSource\": {\"Cases\": {\"DataSourceType\": \"datatable\"}, \"Events\": {\"DataSourceType\": \"datatable\"}}}");
+                }
+                else
+                {
+                    SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Write, PermissionType.ImportData }, ModelViewId.CreateForModel(modelId));
+                }
+
+                var targetModel = core.ModelManager.GetModels(importContext.DbContext, new[] { modelId }, true).First();
+                importContext.ModelId = targetModel.Id;
+                importContext.ProjectId = targetModel.ProjectId;
+                return targetModel;
             }
 
-            var model = core.ModelManager.GetModels(importContext.DbContext, new[] { modelId }, true).First();
-            importContext.ModelId = model.Id;
-            importContext.ProjectId = model.ProjectId;
+            var model = isCsvFile || isXesFile ? GetModel(null) : new Serialization.XesLike(this, parameters).ImportToDataTables(stream, GetModel, importContext);
             if (isCsvFile)
             {
                 var table = Serialization.CsvFile.CreateSimpleDataTableFromStream(stream, out var importMode, parameters);
@@ -420,7 +428,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 else
                     importService.ImportEvents(core, table, model);
             }
-            else
+            else if (isXesFile)
             {
                 new XesFile(this).ImportFromStream((eventData, caseExtraData) => importService.ImportTables(core, model, eventData, caseExtraData), stream, parameters);
             }

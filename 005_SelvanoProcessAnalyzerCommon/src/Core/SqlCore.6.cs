@@ -515,6 +515,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 {
                     return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
                 }
+                if (!IsSqlServerMetadataDatabase && useDefaultType && !isSimpleDataTable && !fileType.Equals("ocel", StringComparison.InvariantCultureIgnoreCase))
+                {
+                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, false, false));
+                }
 
                 using (new DebugTimer("Import from stream."))
                 {

@@ -303,6 +303,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
 
                 var inMemoryCore = (Core.InMemoryCore)_core;
                 var eventLog = inMemoryCore.GetEventLog(ids, "ExportToStream", false);
+                eventLog.PreProcess(EventAnalysis.PreProcessTypes.ModelLoaded | EventAnalysis.PreProcessTypes.CaseEvents);
                 var modelInformation = inMemoryCore.GetModelInformation(ids.ModelId.Value);
 
                 modelName = modelInformation.Name;
@@ -1128,6 +1129,82 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
             names.Select(item => new KeyValuePair<string, long>(item,
                     HashGenerator.ComputeHashFromString(attributeType + item)))
                 .ToDictionary(key => key.Key, val => val.Value);
+
+        /// <summary>
+        /// Reads a model export on other metadata databases than SQL Server: the configuration of
+        /// the "model" element is merged into the model that getModel gives (a new one is made with
+        /// that configuration where it names its own events data source, else with data table
+        /// sources), as ImportModelInformationFromXmlReader merges it, and its cases go into the
+        /// model's data tables through the import service where the events come from no data
+        /// source of the configuration.
+        /// </summary>
+        internal Model ImportToDataTables(Stream iStream, Func<string, Model> getModel, Sql.DataServices.ImportOperationContext importContext)
+        {
+            var core = (Core.InMemoryCore)_core;
+            // A text reader takes the export's byte-order mark: the XML reader itself sizes its first read by the length of a seekable
+            // stream, which a request body that is being buffered gives as what it holds so far (one byte), too short for the mark.
+            using var reader = new XmlTextReader(new StreamReader(iStream, System.Text.Encoding.UTF8, true))
+            {
+                WhitespaceHandling = WhitespaceHandling.None,
+                XmlResolver = null
+            };
+            reader.ReadToFollowing("log");
+            var version = reader.GetAttribute("version");
+            _streamVersion = string.IsNullOrEmpty(version) ? 0 : Convert.ToInt32(version);
+            if (_streamVersion > MaxSupportedStreamVersion)
+            {
+                throw UnsupportedOperation.Make($"Unsupported import stream version: {_streamVersion}. The maximum supported version is: {MaxSupportedStreamVersion}", "Unsupported operation.");
+            }
+
+            // Version 0 streams hold nothing but cases.
+            var hasModel = _streamVersion > 0 && reader.ReadToDescendant("users") && reader.ReadToNextSibling("model");
+            var configurationJson = hasModel ? reader.GetAttribute("configuration") : null;
+            var eventsFromConfiguration = !string.IsNullOrWhiteSpace(configurationJson) &&
+                Newtonsoft.Json.Linq.JObject.Parse(configurationJson)["DataSource"]?["Events"]?["DataSourceType"] != null;
+            var model = getModel(eventsFromConfiguration ? configurationJson : null);
+            if (hasModel)
+            {
+                model.ValidateAndSetConfigurationJson(Functions.MergeJson(model.ConfigurationJson, configurationJson));
+                importContext.DbContext.SetModel(core, model, model, _core.SessionManager.CurrentUserId);
+            }
+            if (eventsFromConfiguration || !(_streamVersion == 0 || reader.ReadToDescendant("cases")) || !reader.ReadToDescendant("case"))
+            {
+                return model;
+            }
+
+            var eventAttributeNameToIntermediateIdMap = new Dictionary<string, int>();
+            var caseAttributeNameToIntermediateIdMap = new Dictionary<string, int>();
+            var eventData = new SimpleDataTable();
+            var caseExtraData = new SimpleDataTable();
+            long cellCount = 0;
+            do
+            {
+                ImportCaseFromXmlReader(reader, eventData, caseExtraData, ref cellCount, eventAttributeNameToIntermediateIdMap,
+                    caseAttributeNameToIntermediateIdMap, new Dictionary<long, string>(), new Dictionary<long, long>());
+            } while (reader.ReadToNextSibling("case"));
+
+            // The rows read before an attribute first showed up are shorter than the columns.
+            void AddColumns(SimpleDataTable table, IEnumerable<string> names)
+            {
+                foreach (var name in names)
+                {
+                    table.AddColumn(name, ColumnSortMode.UnSorted, false, false, false, null, false, "SQL_VARIANT");
+                }
+                for (var i = 0; i < table.Rows.Count; i++)
+                {
+                    var row = table.Rows[i];
+                    if (row.Length < table.Columns.Count)
+                    {
+                        Array.Resize(ref row, table.Columns.Count);
+                        table.Rows[i] = row;
+                    }
+                }
+            }
+            AddColumns(eventData, new[] { "Case Name", "Event Type", "Start Time" }.Concat(eventAttributeNameToIntermediateIdMap.Keys));
+            AddColumns(caseExtraData, new[] { "Case Name" }.Concat(caseAttributeNameToIntermediateIdMap.Keys));
+            new Sql.DataServices.ImportService(importContext).ImportTables(core, model, eventData, caseExtraData);
+            return model;
+        }
 
         /// <summary>
         /// Reads an export produced by ExportToStream or ExportProjectToStream into the target of
