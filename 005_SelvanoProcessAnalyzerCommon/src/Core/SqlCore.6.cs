@@ -521,6 +521,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 {
                     return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
                 }
+                // and a native model stream
+                if (!IsSqlServerMetadataDatabase && useDefaultType)
+                {
+                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, false, true));
+                }
 
                 using (new DebugTimer("Import from stream."))
                 {
