@@ -36,4 +36,15 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal(JArray.Parse("[\"South\"]"), await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")"));
         Assert.Equal(JArray.Parse("[\"dave\"]"), await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")"));
     }
+
+    [Fact] // 7: a chain over an array reuses one context for its elements, so its time grows with the array's length (nesting a
+           // context in the one before for each element made 50,000 elements take 40 s here, now well under a second)
+    public async Task ChainOverLargeArrayRunsInLinearTime()
+    {
+        var client = await _service.SignedInClientAsync();
+
+        var time = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal(1250025000L, (long)await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "Sum(NumberRange(1,50000).(_))" }))));
+        Assert.True(time.Elapsed < TimeSpan.FromSeconds(10), $"50,000 elements took {time.Elapsed}");
+    }
 }

@@ -733,7 +733,9 @@ namespace Selvano.Utils.Calc.Context
             if (obj is RedshiftConnection) return typeof(RedshiftConnectionCalculationContext);
             if (obj is DataFlow) return typeof(DataFlowCalculationContext);
             
-            return GetExternalCalculationContextTypeForObject(obj) ?? typeof(GenericCalculationContext);
+            // The generic context is the one registered as generic (a product's own in place of this library's), so that the context
+            // made for the object has the type asked for and a chain over an array reuses one context for its elements.
+            return GetExternalCalculationContextTypeForObject(obj) ?? _genericCalculationType?.ContextType ?? typeof(GenericCalculationContext);
         }
 
         protected Type GetExternalCalculationContextTypeForObject(object obj)
