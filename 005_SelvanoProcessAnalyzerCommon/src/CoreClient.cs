@@ -71,8 +71,13 @@ namespace Selvano.ProcessAnalyzer.Common
 
         public override void CheckIfOperationCanceled() => _core.OperationManager.CheckIfOperationCancelled(_operationId);
 
+        /// <summary>
+        /// The operation ends: its end time, and its cancellation when it was cancelled.
+        /// </summary>
         public override void FinishProgressHandler()
         {
+            if (_operationId != 0)
+                _core.OperationManager.EndOperation(_operationId, OperationCanceled, OperationWrapper?.OperationData, _session?.Id);
         }
 
         /// <summary>
@@ -164,9 +169,26 @@ namespace Selvano.ProcessAnalyzer.Common
                 var workerKey = operation.OperationId.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (runInBackground)
                     Client.Workers[workerKey] = new Worker(operation);
+                // A query with a QueryIdentifier is kept under the server session of its client, where
+                // api/analysis/cancel and a later query asking to cancel earlier ones with the identifier find it.
+                var serverSessionId = core.SessionManager.CurrentServerSessionId;
+                core.PossiblyCancelOperationsBeforeQuery(serverSessionId, requestParameters);
+                core.AddOperation(serverSessionId, operation.OperationId, requestParameters);
                 try
                 {
                     return func(operation.OperationId);
+                }
+                catch (FaultException<OperationAborted>)
+                {
+                    operation.OnOperationAborted();
+                    throw;
+                }
+                catch (AggregateException e) when (e.Flatten().InnerExceptions.All(inner => inner is FaultException<OperationAborted>))
+                {
+                    // the parallel parts of a cancelled operation each abort: the operation was aborted
+                    operation.OnOperationAborted();
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.Flatten().InnerExceptions[0]).Throw();
+                    throw;
                 }
                 catch (Exception e)
                 {
@@ -176,6 +198,7 @@ namespace Selvano.ProcessAnalyzer.Common
                 finally
                 {
                     Client.Workers.TryRemove(workerKey, out _);
+                    core.RemoveOperation(serverSessionId, operation.OperationId, requestParameters.GetParameterValue("QueryIdentifier"));
                 }
             }
 

@@ -139,7 +139,9 @@ namespace Selvano.ProcessAnalyzer.Service
                         if (operationId.HasValue)
                             parameters["WorkerOperationId"] = operationId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
                         return func(callParameters);
-                    }, session, ids, null, functionName, runInBackground, startOperation || runInBackground, Core, timeout,
+                    }, session, ids, null, functionName, runInBackground,
+                    // a query that names itself (QueryIdentifier) runs as an operation, so that it can be cancelled
+                    startOperation || runInBackground || !string.IsNullOrEmpty(parameters.GetParameterValue("QueryIdentifier")), Core, timeout,
                     requestData ?? requestBody, logRequestData, parameters);
                 if (returnProcessing && requestId != null)
                     session.SetRequestResult(requestId, result);

@@ -311,7 +311,21 @@ namespace Selvano.Utils
             {
                 using (token.Register(onCancel)) return operation();
             }
-            var task = Task.Run(operation);
+            // The operation's thread reports to the progress handler of the calling one, through which it also finds
+            // that the operation was cancelled (ProgressHelper.CheckOperationAborted).
+            var handler = ProgressHelper.Handler;
+            var task = Task.Run(() =>
+            {
+                ProgressHelper.Handler = handler;
+                try
+                {
+                    return operation();
+                }
+                finally
+                {
+                    ProgressHelper.Handler = null;
+                }
+            });
             try
             {
                 task.Wait(token);
@@ -321,6 +335,10 @@ namespace Selvano.Utils
                 Log.WriteLogEntry($"Operation {operationName} canceled.", ErrorCode.Warning);
                 onCancel();
                 throw;
+            }
+            catch (AggregateException)
+            {
+                // The operation's own exception is thrown below.
             }
             return task.GetAwaiter().GetResult();
         }

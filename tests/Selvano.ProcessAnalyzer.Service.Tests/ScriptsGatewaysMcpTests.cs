@@ -159,4 +159,33 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Contains(tools["result"]["tools"], tool => (string)tool["name"] == $"greet-{id}");
         Assert.Equal("Hello MCP", (string)call["result"]["content"][0]["text"]);
     }
+
+    [Fact] // 9: api/analysis/cancel from the signed-in client stops its running query of that QueryIdentifier, which ends as cancelled
+    public async Task QueryCancelledByItsIdentifierEndsAsCancelled()
+    {
+        var client = await _service.SignedInClientAsync();
+        var query = client.PostAsync("api/expression/query", Json(new { QueryIdentifier = "job9cancel", Root = "[1]", Values = new[] { new { Name = "v", Expression = "[Sleep(4000), 7]" } } }));
+        Common.Sql.Entities.DbOperationStatus Operation() => _service.Read(db => db.OperationStatuses.Where(o => o.Name == "ExpressionController.RunExpressionAnalysis").OrderBy(o => o.Id).ToList().LastOrDefault());
+        for (var i = 0; i < 100 && Operation() == null; i++)
+            await Task.Delay(50);
+
+        var cancel = await client.PostAsync("api/analysis/cancel", Json(new[] { "job9cancel" }));
+        var answer = await query;
+
+        Assert.Equal(HttpStatusCode.NoContent, cancel.StatusCode);
+        Assert.False(answer.IsSuccessStatusCode);
+        Assert.Contains("cancelled by a user", await answer.Content.ReadAsStringAsync());
+        Assert.True(Operation().Flags?.HasFlag(Common.CoreObject.OperationStatus.FlagsType.Canceled));
+        Assert.NotNull(Operation().EndTime);
+    }
+
+    [Fact] // 9: an operation that ended has its end time
+    public async Task OperationThatEndedHasItsEndTime()
+    {
+        var client = await _service.SignedInClientAsync();
+        await ReadAsync(await client.PostAsync("api/projects", Json(new { identifier = "Job9Operations" })));
+
+        var operation = _service.Read(db => db.OperationStatuses.Where(o => o.Name == "ProjectsController.Post").OrderBy(o => o.Id).ToList().Last());
+        Assert.NotNull(operation.EndTime);
+    }
 }

@@ -126,8 +126,8 @@ public interface ISessionManager : IDisposable, ISessionManagerBase
     bool UserHasPermissionForModel(IEnumerable<PermissionType> requestedAccesses, long modelId);
 
     // The session manager base (Selvano.Utils) that the integration core uses, and the forms with one permission.
-    // A session of the service has no separate server session, and no client side import.
-    string ISessionManagerBase.CurrentServerSessionId => CurrentSessionId;
+    // The server session is the one the requests of the signed-in client share (else the session itself); no client side import.
+    string ISessionManagerBase.CurrentServerSessionId => CurrentSessionExists() ? CurrentSession.ServerId ?? CurrentSessionId : null;
     bool ISessionManagerBase.IsAllowedClientSideImport => false;
     void ISessionManagerBase.CheckUserPermission(IEnumerable<PermissionType> requestedAccesses, ModelViewId ids) => CheckUserPermissionForModel(requestedAccesses, ids);
     bool ISessionManagerBase.UserHasPermission(IEnumerable<PermissionType> requestedAccesses, ModelViewId ids) => UserHasPermissionForModel(requestedAccesses, ids);

@@ -15,6 +15,12 @@ namespace Selvano.ProcessAnalyzer.Common.Session
 
         public string UserIpAddress { get; set; }
 
+        /// <summary>
+        /// The session that the requests of one signed-in client share (the session of its first request), when it
+        /// is not this one; the client's queries are kept under it (ISessionManagerBase.CurrentServerSessionId).
+        /// </summary>
+        public string ServerId { get; set; }
+
         public DateTime LastAccess;
 
         Dictionary<long, HashSet<PermissionType>> _builtInProjectPermissions = null;
@@ -136,6 +142,6 @@ namespace Selvano.ProcessAnalyzer.Common.Session
         /// <summary>
         /// The permission dictionary and user are shared with the copy, not duplicated.
         /// </summary>
-        public Session MakeCopy() => new Session(UserId, LogOnName, Id, UserIpAddress) { _builtInProjectPermissions = _builtInProjectPermissions, _user = _user, IsBuiltInSession = IsBuiltInSession, LastAccess = LastAccess };
+        public Session MakeCopy() => new Session(UserId, LogOnName, Id, UserIpAddress) { _builtInProjectPermissions = _builtInProjectPermissions, _user = _user, IsBuiltInSession = IsBuiltInSession, LastAccess = LastAccess, ServerId = ServerId };
     }
 }

@@ -19,6 +19,11 @@ namespace Selvano.ProcessAnalyzer.Service.Auth;
 public static class AuthenticationHandlerHelpers
 {
     /// <summary>
+    /// The server session of each token (by its "jti"): the session of the token's first request.
+    /// </summary>
+    private static readonly Selvano.Utils.Cache TokenServerSessions = new Selvano.Utils.Cache();
+
+    /// <summary>
     /// The trailing space is part of the prefix. Matching ignores case, so "bearer abc" is
     /// accepted.
     /// </summary>
@@ -100,6 +105,13 @@ public static class AuthenticationHandlerHelpers
             var remoteHost = Selvano.ProcessAnalyzer.Common.Utils.GetClientIpAddress(request, Utils.Core.UseXForwardedForAsClientIp);
             // The session is created only after both checks pass.
             var session = Utils.Core.SessionManager.CreateSession(userId.Value, username, logOnInfo, remoteHost);
+            // Each request gets a session of its own; the requests of one token (one signed-in client) share the server
+            // session of its first request, under which its queries are found by their identifiers (api/analysis/cancel).
+            // An entry is kept an hour (a token's default lifetime) after the token's last request.
+            var tokenId = principal.FindFirst("jti")?.Value;
+            if (!string.IsNullOrEmpty(tokenId))
+                session.ServerId = TokenServerSessions.Get("ServerSession_" + tokenId, () => session.Id, TimeSpan.FromHours(1),
+                    Microsoft.Extensions.Caching.Memory.CacheItemPriority.Normal);
 
             if (principal.Identity is ClaimsIdentity identity)
             {
