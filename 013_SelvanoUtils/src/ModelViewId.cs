@@ -105,11 +105,11 @@ namespace Selvano.Utils
         }
 
         /// <summary>
-        /// The ids given in the parameters ProjectId, ModelId and ViewId.
+        /// The ids given in the parameters ProjectId, ModelId and ViewId (or FilterId, the name analysis settings store it under).
         /// </summary>
         public ModelViewId(IDictionary<string, string> parameters)
             : this(parameters.GetNullableParameterValue<long>("ProjectId"), parameters.GetNullableParameterValue<long>("ModelId"),
-                parameters.GetNullableParameterValue<long>("ViewId"))
+                parameters.GetNullableParameterValue<long>("ViewId") ?? parameters.GetNullableParameterValue<long>("FilterId"))
         {
         }
 

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,5 +36,31 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal(JArray.Parse("[2,1]"), await EvaluateAsync(client, modelId, "[Count(CaseAttributes), Count(EventAttributes)]"));
         Assert.Equal(JArray.Parse("[\"South\"]"), await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")"));
         Assert.Equal(JArray.Parse("[\"dave\"]"), await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")"));
+    }
+
+    [Fact] // 7: api/expression pre-processes a freshly loaded log for the flow occurrences and event types the expression reads
+    public async Task ExpressionPreProcessesTheEventLog()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelWithAttributesAsync(client, "PreProcess");
+        async Task<string> SortedAsync(string expression) => new JArray((await EvaluateAsync(client, modelId, expression)).OrderBy(row => (string)row[0])).ToString(Formatting.None);
+
+        Assert.Equal("[[\"c1\",4],[\"c2\",3],[\"c3\",4]]", await SortedAsync("Cases.[Name, Count(FlowOccurrences)]"));
+        Assert.Equal("[[\"Cancel\",1],[\"Check\",2],[\"Order\",3],[\"Ship\",2]]", await SortedAsync("EventTypes.[Name, Count(Events)]"));
+    }
+
+    [Fact] // 9: an analysis with a filter id in the body or the query string is made of the filter's cases; a deleted filter's id is refused
+    public async Task AnalysisWithFilterIdCountsTheFiltersCases()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelWithAttributesAsync(client, "AnalysisFilter");
+        var rules = new { Items = new[] { new { Type = "IncludeCases", Items = new[] { new { Type = "EventType", Values = new[] { "Check" } } } } } };
+        var filterId = (long)await ReadAsync(await client.PostAsync($"api/filters/{modelId}", Json(new { ModelId = modelId, Name = "WithCheck", Rules = rules })));
+        var kpi = new { FilterId = filterId.ToString(), ContextType = "EventLog", Configuration = "{\"Root\":\"Cases\",\"Dimensions\":[],\"Values\":[{\"Name\":\"N\",\"Expression\":\"Count(_)\"}]}" };
+
+        Assert.Equal("[[2]]", (await ReadAsync(await client.PostAsync("api/analysis/KPI", Json(kpi))))["contents"]["rows"].ToString(Formatting.None));
+        Assert.Equal(2, (int)(await ReadAsync(await client.PostAsync($"api/analysis/Path?filterId={filterId}", Json(new { }))))["objectCounts"]["nVisibleCases"]);
+        await ReadAsync(await client.DeleteAsync($"api/filters/{filterId}"));
+        Assert.False((await client.PostAsync("api/analysis/KPI", Json(kpi))).IsSuccessStatusCode);
     }
 }

@@ -904,6 +904,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
       {
         var savedSession = _inMemoryCore.SessionManager.CurrentSessionId;
         BaseContext calculationContext = null;
+        var minimumPreProcessTypes = BaseContext.GetPreProcessTypesForExpression(settings.Expression, () => "expression");
 
         if (settings.ContextType == CalculationContextType.ModelDataSource)
         {
@@ -917,6 +918,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
           var eventLog = _inMemoryCore.ModelManager.EventLogManager.GetEventLog(settings.ModelViewId, "GetEventLogForExpression");
           eventLog = FilterEventLog(eventLog, settings.Filter) ?? eventLog;
+          eventLog.PreProcess(minimumPreProcessTypes);
 
           calculationContext = eventLog.CreateCalculationContext(typeof(EventLogCalculationContext), eventLog);
         }
@@ -928,7 +930,6 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         }
         calculationContext.EnableFullFunctionality = settings.ExpressionsEnableFullFunctionality;
 
-        var minimumPreProcessTypes = BaseContext.GetPreProcessTypesForExpression(settings.Expression, () => "expression");
         calculationContext.DefaultPreProcessTypes = minimumPreProcessTypes;
         object result;
         // Cached session contexts can be reached by concurrent calls with the same session and

@@ -73,6 +73,8 @@ internal class DeleteFilters(InMemoryCore core)
 		foreach (var view in views)
 		{
 			Core.CoreCache.RemoveCachedDataForView(view.Id);
+			if (view.ModelId != null)
+				Core.ViewCache.ClearModelIdCache(view.ModelId.Value);
 		}
 
 		// Notify all changed models
