@@ -80,7 +80,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         })));
         Assert.Equal(2, (int)counts["cases"]);
         Assert.Equal(4, (int)counts["events"]);
-        Assert.Equal(new JArray("Cancel", "Order", "Ship"), counts["activities"]);
+        Assert.Equal("[\"Cancel\",\"Order\",\"Ship\"]", counts["activities"].ToString(Newtonsoft.Json.Formatting.None));
 
         var table = await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=datatable&projectId={projectId}&newObjectName=Lines&csvDelimiter=%3B", Events));
         var analysis = await ReadAsync(await client.PostAsync("api/analysis/DataTable", Json(new { DataTableId = table["dataTableId"].ToString(), ModelId = ids["modelId"].ToString() })));
@@ -232,7 +232,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         table.Serialize(body, true);
         var ids = await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
         var cases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "OrderByValue(Cases.Name)", ModelId = (long)ids["modelId"], ContextType = "EventLog" })));
-        Assert.Equal(new JArray("c1", "c2"), cases);
+        Assert.Equal("[\"c1\",\"c2\"]", cases.ToString(Newtonsoft.Json.Formatting.None));
     }
 
     private static async Task<string> CountsAsync(HttpClient client, long modelId, string expression = "[CountTop(Cases), CountTop(Events)]") =>

@@ -33,9 +33,9 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         var client = await _service.SignedInClientAsync();
         var modelId = await CreateModelWithAttributesAsync(client, "Attributes");
 
-        Assert.Equal(JArray.Parse("[2,1]"), await EvaluateAsync(client, modelId, "[Count(CaseAttributes), Count(EventAttributes)]"));
-        Assert.Equal(JArray.Parse("[\"South\"]"), await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")"));
-        Assert.Equal(JArray.Parse("[\"dave\"]"), await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")"));
+        Assert.Equal("[2,1]", (await EvaluateAsync(client, modelId, "[Count(CaseAttributes), Count(EventAttributes)]")).ToString(Formatting.None));
+        Assert.Equal("[\"South\"]", (await EvaluateAsync(client, modelId, "Cases.Where(Name == \"c2\").Attribute(\"Region\")")).ToString(Formatting.None));
+        Assert.Equal("[\"dave\"]", (await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")")).ToString(Formatting.None));
     }
 
     [Fact] // 7: flows, the model and a data frame made of the cases have their own contexts (not the generic one)
@@ -47,8 +47,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         var flows = await EvaluateAsync(client, modelId, "Flows.Where(From != null && To != null).[From.Name + \">\" + To.Name, Count(Cases)]");
         Assert.Equal(new[] { "Check>Cancel 1", "Check>Ship 1", "Order>Check 2", "Order>Ship 1" }, flows.Select(flow => $"{flow[0]} {flow[1]}").Order());
         Assert.Equal("Orders", (string)await EvaluateAsync(client, modelId, "Model.Name"));
-        Assert.Equal(JArray.Parse("[[\"c1\",3.0],[\"c2\",4.0]]"),
-            await EvaluateAsync(client, modelId, "ToDataFrame(Cases.[Name, Duration.TotalDays], [\"Case\", \"Days\"]).Where(Column(\"Days\") > 2.5).OrderByColumns([\"Case\"], [true]).Rows"));
+        Assert.Equal("[[\"c1\",3.0],[\"c2\",4.0]]", (await EvaluateAsync(client, modelId, "ToDataFrame(Cases.[Name, Duration.TotalDays], [\"Case\", \"Days\"]).Where(Column(\"Days\") > 2.5).OrderByColumns([\"Case\"], [true]).Rows")).ToString(Formatting.None));
     }
 
     [Fact] // 9: a script run with a model's id reads the model through ModelById, whose EventLog is the model's log

@@ -74,9 +74,9 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         var filterId = (long)await ReadAsync(await client.PostAsync($"api/filters/{modelId}", Json(new { ModelId = modelId, Name = "Shipped", Rules = ShippedRules })));
 
         var cases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "[Count(Cases)]", ModelId = modelId, ContextType = "EventLog" })));
-        Assert.Equal(new JArray(3), cases);
+        Assert.Equal("[3]", cases.ToString(Newtonsoft.Json.Formatting.None));
         var shippedCases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "[Count(Cases)]", FilterId = filterId, ContextType = "EventLog" })));
-        Assert.Equal(new JArray(2), shippedCases);
+        Assert.Equal("[2]", shippedCases.ToString(Newtonsoft.Json.Formatting.None));
     }
 
     [Fact] // 7: a query with a filter id has a row for each case of the filtered event log, its values evaluated in the case's context
@@ -91,7 +91,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
             FilterId = filterId, ContextType = "EventLog", Root = "Cases",
             Values = new[] { new { Name = "Case", Expression = "Name" }, new { Name = "N", Expression = "Count(Events)" } }
         })));
-        Assert.Equal(JArray.Parse("[[\"c1\",1],[\"c3\",1]]"), result["Rows"]);
+        Assert.Equal("[[\"c1\",1],[\"c3\",1]]", result["Rows"].ToString(Newtonsoft.Json.Formatting.None));
     }
 
     [Fact] // 9: a script runs without context ids (the user's default ids: none here)
