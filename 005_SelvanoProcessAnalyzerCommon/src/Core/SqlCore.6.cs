@@ -511,20 +511,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
             try
             {
-                // On other metadata databases the rows go into data tables
-                if (!IsSqlServerMetadataDatabase && (isCsvFile || isXesFile))
+                // On other metadata databases the rows of every kind go into data tables, and those of an OCEL log on every one
+                // (OcelFile works through PaContext); the rest of the default type is a native model stream
+                if (!IsSqlServerMetadataDatabase || isOcelFile)
                 {
-                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
-                }
-                // An OCEL log (on every metadata database: OcelFile works through PaContext) and a simple data table go the same way
-                if (isOcelFile || (!IsSqlServerMetadataDatabase && isSimpleDataTable))
-                {
-                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile));
-                }
-                // and a native model stream
-                if (!IsSqlServerMetadataDatabase && useDefaultType)
-                {
-                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, false, true));
+                    return new EtlReportIdContainer(ImportToDataTables(zipStream, parameters, isCsvFile, useDefaultType && !isSimpleDataTable && !isOcelFile));
                 }
 
                 using (new DebugTimer("Import from stream."))
