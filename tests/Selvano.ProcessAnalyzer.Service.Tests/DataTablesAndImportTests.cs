@@ -277,4 +277,28 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&objectId={modelId}&{format}", "CaseId;EventType;TimeStamp\nc3;Order;2024-01-05 09:00:00\n"));
         Assert.Equal("[3,5]", await CountsAsync(client, modelId));
     }
+
+    [Fact] // 4, 6: a model's native file holds its visible filters and its project's users; imported as a new model by the user manager, the filters
+           // work there and the users keep their roles in the new model's project
+    public async Task NativeImportTakesFiltersAndRoles()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("NativeFilters");
+        var targetProjectId = _service.CreateProject("NativeFiltersTarget");
+        var source = await CreateModelAsync(client, projectId, "ToDataFrame([[\"k1\",\"Open\",DateTime(2023,5,1)],[\"k1\",\"Close\",DateTime(2023,5,4)],[\"k2\",\"Open\",DateTime(2023,6,2)]],[\"C\",\"A\",\"T\"])");
+        var rules = JObject.Parse("{\"Items\":[{\"Type\":\"IncludeEventTypes\",\"Items\":[{\"Type\":\"EventType\",\"Values\":[\"Open\"]}]}]}");
+        await ReadAsync(await client.PostAsync($"api/filters/{source}", Json(new { ModelId = source, Name = "OnlyOpen", PublishMode = 1, Rules = rules })));
+        await ReadAsync(await client.PostAsync($"api/filters/{source}", Json(new { ModelId = source, Name = "Test", Rules = rules })));
+        var erin = (long)await ReadAsync(await client.PostAsync("api/users", Json(new { loginName = "erin-native", isActive = true, password = "Erin-Password-1" })));
+        await ReadAsync(await client.PutAsync("api/users/roleassignments", Json(new { id = erin, projectId, roleId = 2 })));
+
+        var pacm = await client.GetByteArrayAsync($"api/models/export/{source}");
+        var copy = (long)(await ReadAsync(await client.PostAsync($"api/importFile?fileType=pacm&projectId={targetProjectId}&newObjectName=Copy", new ByteArrayContent(pacm))))["modelId"];
+        var filters = await ReadAsync(await client.GetAsync($"api/filters?modelId={copy}"));
+        Assert.Equal("[\"OnlyOpen\"]", new JArray(filters.Select(filter => filter["name"])).ToString(Newtonsoft.Json.Formatting.None));
+        var events = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "OrderByValue(Events.Type.Name)", FilterId = (long)filters[0]["id"], ContextType = "EventLog" })));
+        Assert.Equal("[\"Open\",\"Open\"]", events.ToString(Newtonsoft.Json.Formatting.None));
+        var roles = await ReadAsync(await client.GetAsync($"api/users/roleassignments/{erin}"));
+        Assert.Contains(roles, role => (long)role["projectId"] == targetProjectId && (long)role["roleId"] == 2);
+    }
 }

@@ -413,6 +413,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                         throw UnsupportedOperation.Make($"Invalid ProjectId: {projectId}.", "Invalid ProjectId");
                     modelId = importContext.DbContext.CreateModel(core, parameters.GetParameterValue("ModelName", "Unnamed"), "", parameters.GetParameterValue("Overwrite", ""), projectId,
                         configurationJson ?? "{\"DataSource\": {\"Cases\": {\"DataSourceType\": \"datatable\"}, \"Events\": {\"DataSourceType\": \"datatable\"}}}");
+                    importContext.ModelCreated = true;
                 }
                 else
                 {
@@ -425,7 +426,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 return targetModel;
             }
 
-            var model = isNativeFile ? new Serialization.XesLike(this, parameters).ImportToDataTables(stream, GetModel, importContext) : GetModel(null);
+            var model = isNativeFile ? new Serialization.XesLike(this, null, parameters).ImportToDataTables(stream, GetModel, importContext) : GetModel(null);
             if (isSimpleDataTable)
             {
                 importService.ImportSimpleDataTableFromStream(core, stream, parameters);

@@ -366,7 +366,8 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         }
 
         /// <summary>
-        /// Reads a view element written by ExportToXml into the given model and project.
+        /// Reads a view element written by ExportToXml into the given model and project; a view with no parent gets parent id 0, as
+        /// the import reads it.
         /// </summary>
         public static View CreateFromXml(ICoreInterface core, XmlTextReader reader, long projectId, long modelId, bool importingFromOtherDatabase)
         {
@@ -376,7 +377,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
                 ProjectId = projectId,
                 Description = Attribute("description"),
                 PublishMode = (PublishMode)Convert.ToInt32(Attribute("publishMode") ?? "0", CultureInfo.InvariantCulture),
-                ParentId = string.IsNullOrEmpty(Attribute("parentId")) ? null : Convert.ToInt64(Attribute("parentId"), CultureInfo.InvariantCulture),
+                ParentId = Convert.ToInt64(Attribute("parentId") ?? "0", CultureInfo.InvariantCulture),
                 CaseSampleSize = Convert.ToInt64(Attribute("caseSampleSize") ?? "0", CultureInfo.InvariantCulture),
                 IntRecalculationMode = Convert.ToInt32(Attribute("recalculationMode") ?? "0", CultureInfo.InvariantCulture),
                 CreatedByUserId = Convert.ToInt32(Attribute("createdByUserId") ?? "0", CultureInfo.InvariantCulture),

@@ -31,6 +31,10 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
         private readonly Core.SqlCore _core;
         private bool _importingFromOtherDatabase;
         private readonly SqlImportDatabaseOperation _importOperation;
+        /// <summary>
+        /// The import on other metadata databases than SQL Server (ImportToDataTables), where _importOperation is null.
+        /// </summary>
+        private Sql.DataServices.ImportOperationContext _importContext;
         private readonly IdMapper _idMapper;
         private readonly IDictionary<string, string> _parameters;
         private int _exportedByUserId;
@@ -41,7 +45,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
         /// project is being copied, or when a user manager imports a newly created model from the
         /// same database.
         /// </summary>
-        private bool IsUserDataImportAllowed => _importOperation.CopyingProject || _userIsUserManager && _importOperation.ModelCreated && !_importingFromOtherDatabase;
+        private bool IsUserDataImportAllowed => (_importOperation?.CopyingProject ?? false) || _userIsUserManager && (_importOperation?.ModelCreated ?? _importContext.ModelCreated) && !_importingFromOtherDatabase;
 
         /// <summary>
         /// Export-only constructor: _importOperation and _idMapper stay null here, so an instance
@@ -338,6 +342,12 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     {"VisibleReportsOnly", true.ToString(CultureInfo.InvariantCulture)},
                     {"IncludeFilterRules", true.ToString(CultureInfo.InvariantCulture)}
                 });
+                // On other metadata databases than SQL Server, the filters that the user sees in the model's context, the hidden (test)
+                // ones left out.
+                if (!Core.SqlCore.IsSqlServerMetadataDatabase)
+                {
+                    model.Views = _core.GetViewsForModel(modelId, true).Where(view => view.PublishMode != PublishMode.Hidden).ToList();
+                }
                 
                 if (ids.ViewId != null)
                 {
@@ -705,7 +715,8 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
 
                 do
                 {
-                    var user = User.CreateFromXml(reader, operation.ProjectId.GetValueOrDefault(), rolesWithNames);
+                    var projectId = operation?.ProjectId ?? _importContext.ProjectId;
+                    var user = User.CreateFromXml(reader, projectId.GetValueOrDefault(), rolesWithNames);
                     if (existingUsers.TryGetValue(user.IdAsInteger, out User existingUser) && existingUser.Name.Equals(user.Name))
                     {
                         _idMapper.AddUserIdMapping((int)user.IdAsInteger, (int)user.IdAsInteger);
@@ -715,7 +726,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                         {
                             var roles = string.Join(",",
                                 user.Roles.Select(item =>
-                                    $"{user.IdAsInteger}:{operation.ProjectId}:{item.RoleId}"));
+                                    $"{user.IdAsInteger}:{projectId}:{item.RoleId}"));
                             usersAndRoles.Add(new Dictionary<string, string>
                             {
                                 {"AddRoles", roles}
@@ -732,9 +743,10 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
 
                 usersAndRoles.ForEach(change =>
                 {
-                    operation.ExecuteDeadlockingAction(() => { operation.ModifyUserRelations(_core.SessionManager, change); });
+                    if (operation == null) _core.ModifyUserRelations(change);
+                    else operation.ExecuteDeadlockingAction(() => { operation.ModifyUserRelations(_core.SessionManager, change); });
                 });
-                operation.Commit();
+                operation?.Commit();
             }
         }
 
@@ -763,7 +775,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     };
                     do
                     {
-                        var view = View.CreateFromXml(_core, reader, operation.ProjectId.Value, operation.ModelId, _importingFromOtherDatabase);
+                        var view = View.CreateFromXml(_core, reader, (operation?.ProjectId ?? _importContext.ProjectId).Value, operation?.ModelId ?? _importContext.SafeModelId, _importingFromOtherDatabase);
                         // Within the same database, both the creator and the last modifier must be
                         // known users. Across databases this check is skipped.
                         if (_importingFromOtherDatabase ||
@@ -782,6 +794,11 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                                 {
                                     view.ApplyIdMapping(_idMapper,
                                         _userIsUserManager && !_importingFromOtherDatabase ? null : (int?)idOfUserDoingImport);
+                                    if (operation == null)
+                                    {
+                                        CreateFilter(view);
+                                        continue;
+                                    }
                                     var viewId = view.Id;
                                     // The stream id is replaced with operation.DefaultViewId
                                     // before the mapping is recorded, so views that reference this
@@ -861,7 +878,8 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                         {
                             view.ApplyIdMapping(_idMapper,
                                 _userIsUserManager && !_importingFromOtherDatabase ? null : (int?)idOfUserDoingImport);
-                            operation.ExecuteDeadlockingAction(() =>
+                            if (operation == null) CreateFilter(view);
+                            else operation.ExecuteDeadlockingAction(() =>
                             {
                                 _core.CreateNewView(view, operation, false, _idMapper, parameters);
                             });
@@ -872,6 +890,20 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A view of the stream as a filter of the model on other metadata databases than SQL Server, made as its creator through
+        /// CreateFilter (what api/filters uses); its new id is mapped for the views that follow.
+        /// </summary>
+        private void CreateFilter(View view)
+        {
+            var filter = new Sql.Operations.Filters.CreateFilter((Core.InMemoryCore)_core).Execute(new Sql.Operations.Filters.CreateFilter.Request
+            {
+                ModelId = view.ModelId.Value, Name = view.Name, Description = view.Description, PublishMode = view.PublishMode, UserId = view.CreatedByUserId,
+                Rules = view.RulesJson == null ? null : Selvano.Utils.Calc.SelectionConfiguration.Parse(view.RulesJson)
+            }).GetAwaiter().GetResult().Filter;
+            _idMapper.AddViewIdMapping(view.Id, filter.Id);
         }
 
         /// <summary>
@@ -1136,11 +1168,13 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
         /// that configuration where it names its own events data source, else with data table
         /// sources), as ImportModelInformationFromXmlReader merges it, and its cases go into the
         /// model's data tables through the import service where the events come from no data
-        /// source of the configuration.
+        /// source of the configuration. The users and views are imported by the rules of
+        /// ImportUsersFromXmlReader and ImportViewsFromXmlReader, the views as filters of the model.
         /// </summary>
         internal Model ImportToDataTables(Stream iStream, Func<string, Model> getModel, Sql.DataServices.ImportOperationContext importContext)
         {
             var core = (Core.InMemoryCore)_core;
+            _importContext = importContext;
             // A text reader takes the export's byte-order mark: the XML reader itself sizes its first read by the length of a seekable
             // stream, which a request body that is being buffered gives as what it holds so far (one byte), too short for the mark.
             using var reader = new XmlTextReader(new StreamReader(iStream, System.Text.Encoding.UTF8, true))
@@ -1155,9 +1189,16 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
             {
                 throw UnsupportedOperation.Make($"Unsupported import stream version: {_streamVersion}. The maximum supported version is: {MaxSupportedStreamVersion}", "Unsupported operation.");
             }
+            // The exporter and the database of the stream, as ImportFromStream reads them.
+            var defaultUserId = _core.SessionManager.CurrentUserId;
+            _idMapper.AddUserIdMapping(_exportedByUserId = int.Parse(reader.GetAttribute("exportedByUserId") ?? defaultUserId.ToString(CultureInfo.InvariantCulture)), defaultUserId);
+            var modelDatabase = reader.GetAttribute("database");
+            _importingFromOtherDatabase = !(string.IsNullOrEmpty(modelDatabase) ? Guid.Empty : Guid.Parse(modelDatabase)).Equals(_core.DatabaseId);
 
-            // Version 0 streams hold nothing but cases.
-            var hasModel = _streamVersion > 0 && reader.ReadToDescendant("users") && reader.ReadToNextSibling("model");
+            // Version 0 streams hold nothing but cases. The users come before the model element, but their roles go to the project of the
+            // model that the configuration makes, so they are read once it is there.
+            var usersXml = _streamVersion > 0 && reader.ReadToDescendant("users") ? reader.ReadOuterXml() : null;
+            var hasModel = usersXml != null && (reader.IsStartElement("model") || reader.ReadToNextSibling("model"));
             var configurationJson = hasModel ? reader.GetAttribute("configuration") : null;
             var eventsFromConfiguration = !string.IsNullOrWhiteSpace(configurationJson) &&
                 Newtonsoft.Json.Linq.JObject.Parse(configurationJson)["DataSource"]?["Events"]?["DataSourceType"] != null;
@@ -1166,10 +1207,18 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
             {
                 model.ValidateAndSetConfigurationJson(Functions.MergeJson(model.ConfigurationJson, configurationJson));
                 importContext.DbContext.SetModel(core, model, model, _core.SessionManager.CurrentUserId);
+                ImportUsersFromXmlReader(null, new XmlTextReader(new StringReader(usersXml)));
+            }
+            // The views follow the cases and the attribute lists; the users imported above count as their creators.
+            Model ImportViews()
+            {
+                if (hasModel && reader.ReadToFollowing("views"))
+                    ImportViewsFromXmlReader(null, reader, importContext.DbContext.GetUserIds());
+                return model;
             }
             if (eventsFromConfiguration || !(_streamVersion == 0 || reader.ReadToDescendant("cases")) || !reader.ReadToDescendant("case"))
             {
-                return model;
+                return ImportViews();
             }
 
             var eventAttributeNameToIntermediateIdMap = new Dictionary<string, int>();
@@ -1203,7 +1252,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
             AddColumns(eventData, new[] { "Case Name", "Event Type", "Start Time" }.Concat(eventAttributeNameToIntermediateIdMap.Keys));
             AddColumns(caseExtraData, new[] { "Case Name" }.Concat(caseAttributeNameToIntermediateIdMap.Keys));
             new Sql.DataServices.ImportService(importContext).ImportTables(core, model, eventData, caseExtraData);
-            return model;
+            return ImportViews();
         }
 
         /// <summary>
