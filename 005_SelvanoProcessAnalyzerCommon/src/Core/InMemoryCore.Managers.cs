@@ -160,13 +160,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         #region Filters
 
         /// <summary>
-        /// Creates a filter in the model of the ids for the current user; returns its id.
+        /// Creates a filter in the model of the ids for the current user (or the given one); returns its id.
         /// </summary>
-        public long CreateFilter(ModelViewId ids, FilterDefinition filter)
+        public long CreateFilter(ModelViewId ids, FilterDefinition filter, int? userId = null)
             => new Common.Sql.Operations.Filters.CreateFilter(this).Execute(new Common.Sql.Operations.Filters.CreateFilter.Request
             {
                 ModelId = ids.SafeModelId, Name = filter.Name, Description = filter.Description, Rules = filter.Rules, PublishMode = filter.PublishMode,
-                UserId = SessionManager.CurrentUserId
+                UserId = userId ?? SessionManager.CurrentUserId
             }).GetAwaiter().GetResult().Filter.Id;
 
         /// <summary>

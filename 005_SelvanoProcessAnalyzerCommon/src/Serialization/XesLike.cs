@@ -898,12 +898,11 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
         /// </summary>
         private void CreateFilter(View view)
         {
-            var filter = new Sql.Operations.Filters.CreateFilter((Core.InMemoryCore)_core).Execute(new Sql.Operations.Filters.CreateFilter.Request
+            _idMapper.AddViewIdMapping(view.Id, ((Core.InMemoryCore)_core).CreateFilter(ModelViewId.CreateForModel(view.ModelId), new FilterDefinition
             {
-                ModelId = view.ModelId.Value, Name = view.Name, Description = view.Description, PublishMode = view.PublishMode, UserId = view.CreatedByUserId,
+                Name = view.Name, Description = view.Description, PublishMode = view.PublishMode,
                 Rules = view.RulesJson == null ? null : Selvano.Utils.Calc.SelectionConfiguration.Parse(view.RulesJson)
-            }).GetAwaiter().GetResult().Filter;
-            _idMapper.AddViewIdMapping(view.Id, filter.Id);
+            }, view.CreatedByUserId));
         }
 
         /// <summary>
@@ -1163,6 +1162,32 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                 .ToDictionary(key => key.Key, val => val.Value);
 
         /// <summary>
+        /// Reads the "log" element's version (a stream newer than this code reads is refused before any model data is read), the
+        /// exporting user, mapped to the importing one, and whether the stream comes from another database.
+        /// </summary>
+        private void ReadLogAttributes(XmlReader reader)
+        {
+            var version = reader.GetAttribute("version");
+            var defaultUserId = _core.SessionManager.CurrentUserId;
+            // Without exportedByUserId, the importing user counts as the exporter. The
+            // text "<undefined>" makes int.Parse throw.
+            var userId = _exportedByUserId = int.Parse(reader.GetAttribute("exportedByUserId") ?? defaultUserId.ToString(CultureInfo.InvariantCulture));
+            _idMapper.AddUserIdMapping(userId, defaultUserId);
+            // A stream without a version attribute is treated as version 0, the oldest
+            // layout.
+            _streamVersion = string.IsNullOrEmpty(version) ? 0 : Convert.ToInt32(version);
+            if (_streamVersion > MaxSupportedStreamVersion)
+            {
+                throw UnsupportedOperation.Make($"Unsupported import stream version: {_streamVersion}. The maximum supported version is: {MaxSupportedStreamVersion}", "Unsupported operation.");
+            }
+            var modelDatabase = reader.GetAttribute("database");
+            var exportGuid = String.IsNullOrEmpty(modelDatabase) ? Guid.Empty : Guid.Parse(modelDatabase);
+            // If there is no database attribute, the empty Guid is compared with this
+            // database's id.
+            _importingFromOtherDatabase = !exportGuid.Equals(CoreInterface.Instance.DatabaseId);
+        }
+
+        /// <summary>
         /// Reads a model export on other metadata databases than SQL Server: the configuration of
         /// the "model" element is merged into the model that getModel gives (a new one is made with
         /// that configuration where it names its own events data source, else with data table
@@ -1183,17 +1208,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                 XmlResolver = null
             };
             reader.ReadToFollowing("log");
-            var version = reader.GetAttribute("version");
-            _streamVersion = string.IsNullOrEmpty(version) ? 0 : Convert.ToInt32(version);
-            if (_streamVersion > MaxSupportedStreamVersion)
-            {
-                throw UnsupportedOperation.Make($"Unsupported import stream version: {_streamVersion}. The maximum supported version is: {MaxSupportedStreamVersion}", "Unsupported operation.");
-            }
-            // The exporter and the database of the stream, as ImportFromStream reads them.
-            var defaultUserId = _core.SessionManager.CurrentUserId;
-            _idMapper.AddUserIdMapping(_exportedByUserId = int.Parse(reader.GetAttribute("exportedByUserId") ?? defaultUserId.ToString(CultureInfo.InvariantCulture)), defaultUserId);
-            var modelDatabase = reader.GetAttribute("database");
-            _importingFromOtherDatabase = !(string.IsNullOrEmpty(modelDatabase) ? Guid.Empty : Guid.Parse(modelDatabase)).Equals(_core.DatabaseId);
+            ReadLogAttributes(reader);
 
             // Version 0 streams hold nothing but cases. The users come before the model element, but their roles go to the project of the
             // model that the configuration makes, so they are read once it is there.
@@ -1282,25 +1297,8 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     using (new DebugTimer("Create model objects"))
                     {
                         reader.ReadToFollowing("log");
-                        var version = reader.GetAttribute("version");
-                        var defaultUserId = _core.SessionManager.CurrentUserId;
-                        // Without exportedByUserId, the importing user counts as the exporter. The
-                        // text "<undefined>" makes int.Parse throw.
-                        var userId = _exportedByUserId = int.Parse(reader.GetAttribute("exportedByUserId") ?? defaultUserId.ToString(CultureInfo.InvariantCulture));
-                        _idMapper.AddUserIdMapping(userId, defaultUserId);
-                        // A stream without a version attribute is treated as version 0, the oldest
-                        // layout.
-                        _streamVersion = string.IsNullOrEmpty(version) ? 0 : Convert.ToInt32(version);
-                        if (_streamVersion > MaxSupportedStreamVersion)
-                        {
-                            throw UnsupportedOperation.Make($"Unsupported import stream version: {_streamVersion}. The maximum supported version is: {MaxSupportedStreamVersion}", "Unsupported operation.");
-                        }
-                        var modelDatabase = reader.GetAttribute("database");
+                        ReadLogAttributes(reader);
                         var exportType = reader.GetAttribute("type");
-                        var exportGuid = String.IsNullOrEmpty(modelDatabase) ? Guid.Empty : Guid.Parse(modelDatabase);
-                        // If there is no database attribute, the empty Guid is compared with this
-                        // database's id.
-                        _importingFromOtherDatabase = !exportGuid.Equals(CoreInterface.Instance.DatabaseId);
 
                         if (exportType == null)
                         {
