@@ -433,8 +433,8 @@ WHERE
 						throw UnauthorizedAccess.Make();
 
 					//if owner of idea ok, else check if user is admin
-					if (sessionManager.CurrentUserId != dbIdea.CreatedByUserId && !sessionManager.UserHasPermission(new[] { PermissionType.Administration }, null))
-						sessionManager.CheckUserPermission(new[] { PermissionType.Administration }, ModelViewId.CreateForModel(dbIdea.ModelId));
+					if (!dbIdea.IsEditable)
+						throw UnauthorizedAccess.Make();
 				} else {
 					//new idea. Check if user has read permission
 					var projectId = (idea.ParentId != null ? GetProjectIdForIdeaId(idea.ParentId) : GetProjectIdForNewRootLevelIdea(idea));
