@@ -164,11 +164,13 @@ IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS N
                 var resultFiles = new DisposableList<System.IO.Stream>();
 
 
+                try
+                {
                 // Read the table in chunks to conserve memory
                 while (table.ReadChunk(reader, chunkSize, false, null, 0, null, null))
                 {
-                    // Checked once per chunk, so an abort stops reading between chunks and leaves
-                    // the already spooled files in the list.
+                    // Checked once per chunk, so an abort stops reading between chunks and the
+                    // already spooled files are disposed.
                     ProgressHelper.CheckOperationAborted();
                     // Serialize data to a temporary file
                     var resultFile = table.Serialize(new TemporaryFileStream("ImportSource_Chunk"), enableCompression);
@@ -178,6 +180,12 @@ IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS N
                     resultFiles.Add(resultFile);
                     // Free memory
                     table.ClearRows();
+                }
+                }
+                catch
+                {
+                    resultFiles.Dispose();
+                    throw;
                 }
 
                 // The caller owns the returned streams and must dispose the list. The reader is
