@@ -299,6 +299,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       Selvano.Utils.Functions.RetryAction(() =>
       {
         qr = sfQueryAll ? binding.queryAll(queryStr) : binding.query(queryStr);
+        localTimeout = false;
       }, numRetries, retryTimeout, (ex =>
       {
         bool retry = TimeoutReTryAction("Query", timeoutReTryAction, numRetries, ex, out localTimeout);
