@@ -97,16 +97,17 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
             // With no contents, the table is only dropped, so no stale result from an earlier run
             // remains under this name.
+            var objectIdPrefix = targetTable.StartsWith("#") ? "tempdb.." : "";
             if (Contents == null)
             {
-                operation.CreateCommand($"\r\nIF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL\r\n\tDROP TABLE {operation.SanitizeDbIdentifier(targetTable)};\r\n", CommandType.Text, 10000).ExecuteNonQuery();
+                operation.CreateCommand($"\r\nIF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL\r\n\tDROP TABLE {operation.SanitizeDbIdentifier(targetTable)};\r\n", CommandType.Text, 10000).ExecuteNonQuery();
                 return;
             }
 
             var type = GetColumnDatabaseTypesAndNames();
             // Drops and recreates the table so its columns always match the current contents. When
             // variants are turned off, SQL_VARIANT columns become NVARCHAR(MAX).
-            operation.CreateCommand($"\r\nIF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL\r\n\tDROP TABLE {operation.SanitizeDbIdentifier(targetTable)};\r\n\r\nCREATE TABLE {operation.SanitizeDbIdentifier(targetTable)} (\r\n  {string.Join(",", type.Select(item => $"{operation.SanitizeDbIdentifier(item.Item1)} {(!useSqlVariants && item.Item2.ToUpper() == "SQL_VARIANT" ? "NVARCHAR(MAX)" : item.Item2)}"))}\r\n);\r\n", CommandType.Text, 10000).ExecuteNonQuery();
+            operation.CreateCommand($"\r\nIF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL\r\n\tDROP TABLE {operation.SanitizeDbIdentifier(targetTable)};\r\n\r\nCREATE TABLE {operation.SanitizeDbIdentifier(targetTable)} (\r\n  {string.Join(",", type.Select(item => $"{operation.SanitizeDbIdentifier(item.Item1)} {(!useSqlVariants && item.Item2.ToUpper() == "SQL_VARIANT" ? "NVARCHAR(MAX)" : item.Item2)}"))}\r\n);\r\n", CommandType.Text, 10000).ExecuteNonQuery();
 
             using (var reader = Contents.GetDataTableReader())
             using (var bulkCopy = new SqlBulkCopy(operation.Connection, SqlBulkCopyOptions.KeepNulls, operation.Transaction)
