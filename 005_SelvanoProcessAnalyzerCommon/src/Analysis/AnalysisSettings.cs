@@ -723,11 +723,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
             this.Translator = copyFrom.Translator;
         }
         /// <summary>
-        /// Translator is not set here, so it is null after binary deserialization until it is
-        /// assigned.
+        /// Translator is set to the default translator after binary deserialization.
         /// </summary>
         protected AnalysisSettings(SerializationInfo info, StreamingContext context)
             : base(info, context) {
+            this.Translator = Translator.GetDefaultTranslator();
         }
         /// <summary>
         /// Serializes the settings to binary serialization info
@@ -969,8 +969,8 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
 
                 return bs;
             }).ToList();
-            if(!idMapper.ApplyIdMappingForDataObjects) return;
             this.BenchmarkSettings = av;
+            if(!idMapper.ApplyIdMappingForDataObjects) return;
 
             var ia = this.BenchmarkInlineAttributes;
             // Inline lists are parsed without a numeric check, unlike the benchmark entries above.
