@@ -122,12 +122,12 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         // and 4 the timestamp.
         Action<long, object[], object[]> processFlow = (caseId, from, to) =>
         {
-          // occurrences is only incremented when both ends match the focus transition, because &&
-          // short-circuits. Item3 then counts the n:th time that exact transition happens in the
+          // occurrences is only incremented when both ends match the focus transition, because the
+          // checks short-circuit. Item3 then counts the n:th time that exact transition happens in the
           // case, e.g. Item3 = 2 keeps only the second A->B flow.
           if (focusTransition != null &&
-            focusTransition.Item1 == (long?)from?[3] && focusTransition.Item2 == (long?)to?[3] &&
-            focusTransition.Item3 is long nth && nth != ++occurrences) return;
+            (focusTransition.Item1 != (long?)from?[3] || focusTransition.Item2 != (long?)to?[3] ||
+            focusTransition.Item3 is long nth && nth != ++occurrences)) return;
 
           // The event value is read from the source event and the end-event value from the target
           // event of the flow.
@@ -392,7 +392,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
           return selectByDateStamp((c, attributeValues) =>
           {
             var arrayIndex = GetArrayIndexOfCaseAttribute(selection.CaseAttributeTrendTimeStampAttribute);
-            return (DateTime)attributeValues[arrayIndex.Value];
+            return (DateTime?)attributeValues[arrayIndex.Value];
           });
       }
     }
