@@ -398,9 +398,9 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             {
                 var arrayIndex = EventLogInstance.GetArrayIndexOfCaseAttribute(attributeTypeName);
                 attributeExists = arrayIndex != null;
-                // Unlike the id overload, this returns null for an index of 0 while still
-                // reporting that the attribute exists.
-                if (arrayIndex > 0)
+                // Like the id overload, this returns null only when the attribute does not
+                // exist.
+                if (arrayIndex != null)
                 {
                     return EventLogInstance.CaseAttributeValueDictionary[Id][arrayIndex.Value];
                 }
