@@ -30,7 +30,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
                 if (fromEvt == null) {
                     var caseId = toCaseId.GetValueOrDefault();
                     var variationId = ProcessVariations ? _eventLog.CaseIdToVariationIdMap[caseId] : 0;
-                    if (ProcessCases) {
+                    if (ProcessCases || ProcessCaseEvents) {
                         var @case = new Case(_eventLog, caseId, _eventLog.CaseAttributeValueDictionary[caseId], variationId);
                         Cases[caseId] = @case;
                         @case.StartTime = (DateTime?)toEvt?[4];
