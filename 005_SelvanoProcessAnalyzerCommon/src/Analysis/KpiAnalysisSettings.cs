@@ -471,7 +471,8 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                         // "CaseDuration_2" and "CaseDuration_3". The counter is stored under both
                         // the base name and the suffixed name, so later fields keep counting from
                         // the base entry.
-                        colName = $"{colName}_{existing += 1}";
+                        colNames[colName] = ++existing;
+                        colName = $"{colName}_{existing}";
                     }
                     else
                     {
@@ -570,7 +571,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             public long? MaximumRowCount;
 
             /// <summary>
-            /// Months, Quarters, HalfYears and Years use fixed day counts of 30, 120, 180 and 365.
+            /// Months, Quarters, HalfYears and Years use fixed day counts of 30, 90, 180 and 365.
             /// Ticks, Fortnights and Unknown throw.
             /// </summary>
             private static string ApplyTimeUnitTranslation(TimeUnitType timeUnit, string expression)
@@ -592,7 +593,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                     case TimeUnitType.Months:
                         return expression + ".(TotalDays / 30)";
                     case TimeUnitType.Quarters:
-                        return expression + ".(TotalDays / 120)";
+                        return expression + ".(TotalDays / 90)";
                     case TimeUnitType.HalfYears:
                         return expression + ".(TotalDays / 180)";
                     case TimeUnitType.Years:
