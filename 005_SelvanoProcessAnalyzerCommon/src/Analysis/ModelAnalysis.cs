@@ -183,11 +183,11 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         }
 
         /// <summary>
-        /// Create a duration analysis without any database info.
+        /// Create a model analysis without any database info.
         /// </summary>
         public ModelAnalysis(ICoreInterface core, Translator translator, IDictionary<string, string> parameters = null
             , IEnumerable<GenericAnalysis> childAnalyses = null)
-            : base(core, translator, AnalysisType.Duration, parameters: CreateParameterContainer(parameters), childAnalyses: childAnalyses)
+            : base(core, translator, AnalysisType.Models, parameters: CreateParameterContainer(parameters), childAnalyses: childAnalyses)
         { }
 
         static IntegrationTable CreateIntegrationTableFromServiceObject(Selvano.ProcessAnalyzer.Service.Client.ServiceReference.IntegrationTable table)
