@@ -1242,7 +1242,9 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             else if (NumVariations > 0)
             {
                 retVal.Variations = Variations;
+                retVal.VariationPathStrings = VariationPathStrings;
                 Variations = new List<long>();
+                VariationPathStrings = null;
             }
             else if (NumActivities > 0)
             {
@@ -1898,7 +1900,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
             ViewId = idMapper.GetTargetView(ViewId);
             ModelId = null;
-            Transitions = Transitions.Select(item => item.Select(et => idMapper.GetTargetEventType(et) ?? 0).ToArray()).ToArray();
+            Transitions = Transitions.Select(item => item.Select((et, index) => index < 2 ? (idMapper.GetTargetEventType(et) ?? 0) : et).ToArray()).ToArray();
 
             if (CaseAttributeValues != null)
             {
@@ -2191,6 +2193,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                             child.AddChild(item);
                         }
                     }
+                    filterRules.Add(retVal);
                 }
                     break;
                 case SelectionOperation.ConfigurationExpressionType.Intersection:
