@@ -43,9 +43,8 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             }
             set
             {
-                // Zero removes the key instead of storing "0", so the getter then falls back to
-                // "SelectedActivities". An old value under that key can still come back after
-                // setting zero.
+                // Zero removes the key instead of storing "0". The "SelectedActivities" key is
+                // removed as well, so the getter has no old value to fall back to.
                 if (value != 0)
                 {
                     this["RootEventType"] = value.ToString(CultureInfo.InvariantCulture);
@@ -53,6 +52,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 else
                 {
                     Remove("RootEventType");
+                    Remove("SelectedActivities");
                 }
             }
         }
