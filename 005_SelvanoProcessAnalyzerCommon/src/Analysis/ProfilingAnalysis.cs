@@ -133,7 +133,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             var result = (CS.ProfilingAnalysis)analysis;
 
             // Categories stays null when the service returns none. ConvertToTabularResult then
-            // throws on ToList.
+            // treats it as an empty list.
             if (result.Categories != null)
             {
                 Categories = result.Categories.Select(item => new Category(item)).ToList();
@@ -170,7 +170,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             // Contents must be set before rows are written into the table.
             data.Contents = InitializeDataTable(data);
 
-            return GetTabularAnalysisResult(data, Categories.ToList<IFilterableRowDataObject>());
+            return GetTabularAnalysisResult(data, (Categories ?? new List<Category>()).ToList<IFilterableRowDataObject>());
         }
 
         public override GenericAnalysis MakeShallowCopy()
