@@ -116,9 +116,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                         var avg = relativeStartSum[eventItem.Id]/relativeStartCount[eventItem.Id];
                         eventItem.RelativeStart = avg;
 
-                        // The standard deviation is computed only when UniqueCount exceeds 1 and
+                        // The standard deviation is computed only when the sample count exceeds 1 and
                         // is 0 otherwise. The divisor uses the sample count.
-                        if (eventItem.UniqueCount > 1)
+                        if (relativeStartCount[eventItem.Id] > 1)
                         {
                             // This is the sample standard deviation, sqrt((Σx² − (Σx)²/n)/(n−1)).
                             // Samples 0.2 and 0.4 give sqrt((0.2−0.18)/1) ≈ 0.141.
