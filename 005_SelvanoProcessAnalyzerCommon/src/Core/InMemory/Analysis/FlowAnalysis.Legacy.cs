@@ -3,6 +3,7 @@ using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
@@ -134,7 +135,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                     }
 
                     BenchmarkValues keyValues;
-                    // Rows are grouped by the hashes of the chosen attribute values, plus the
+                    // Rows are grouped by the keys of the chosen attribute values, plus the
                     // occurrence when repeats are split, so equal attribute values share one
                     // merged flow.
                     var mainKey = CreateMainKey(eventLog, flowFromNull, flowToNull, oneFlow,
@@ -177,7 +178,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                                   GetAttributeHashCode(f.Value.Item1.StartEventAttribute) +
                                   GetAttributeHashCode(f.Value.Item1.EndEventAttribute);
 
-                    // The key is built from the same attribute hashes as the row key, so each row
+                    // The key is built from the same attribute keys as the row key, so each row
                     // finds its own group totals in startCounts and endCounts.
                     StartEndCountAdd (startCounts, endCounts, hashKey, f.Value.Item2.FromId, f.Value.Item2.ToId, showAllOccurence ? f.Value.Item2.UniqueCount : f.Value.Item2.TotalCount);
 
@@ -293,7 +294,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         private static string GetAttributeHashCode(object o)
         {
             // Null becomes ".", so a missing value still adds one fixed part to the key.
-            return (o?.GetHashCode().ToString() ?? ".");
+            if (o == null) return ".";
+            var text = o is DateTime d ? d.ToString("o", CultureInfo.InvariantCulture)
+                : o is double x ? x.ToString("R", CultureInfo.InvariantCulture)
+                : Convert.ToString(o, CultureInfo.InvariantCulture) ?? "";
+            return $"{o.GetType().FullName}:{text.Length}:{text};";
         }
 
         /// <summary>
