@@ -32,7 +32,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
         {
             foreach (var builtInProperty in properties)
             {
-                UserSpecific = builtInProperty.Flags.HasFlag(FunctionDefinition.FlagsType.ContainsUserSpecificLogic);
+                UserSpecific |= builtInProperty.Flags.HasFlag(FunctionDefinition.FlagsType.ContainsUserSpecificLogic);
                 if (UserSpecific)
                 {
                     return;
