@@ -15,7 +15,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			FunctionLibrary.Instance.RegisterProperties(new[]
 			{
 				new BuiltInProperty(typeof(CaseCalculationContext), "Id",
-					context => ((Case) context.Root).Id),
+					context => ((Case) ((BaseContext) context).Root).Id),
 				new BuiltInProperty(typeof(CaseCalculationContext), "Events",
 					c =>
 					{
