@@ -276,7 +276,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
       {
         if (node.Type == NodeType.Task)
         {
-          if (node.Name.Equals(name))
+          if (string.Equals(node.Name, name))
           {
             return new ModelObject[] { node };
           }
