@@ -80,6 +80,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
         _customRoot = configuration.Root;
       }
 
+      _finalizationRowFiltering = configuration.Criteria;
       AggregationLevelDataFrame aggregateDataFrame = null;
       foreach (var dimension in configuration.Dimensions.OrEmptyIfNull())
       {
@@ -581,7 +582,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
         jc => Functions.GetVariableName(jc[1]));
       ret._finalization += ".Select([\"" + EncodeLabel(rootConfiguration.ValueColumn) + "\" : \"" + EncodeLabel(column.Name) + "\", " + string.Join(",", joinColumns.Select(jc => $"\"{EncodeLabel(jc.Key)}\": \"{EncodeLabel(jc.Value)}\"")) + "])";
       var variableName = AddChildBuilder(ret, joinColumns)._id;
-      var currentRoot = _rootDataFrame?.VariableName ?? _customRoot;
+      var currentRoot = _rootDataFrame?.AggregationLevel.ToString() ?? _customRoot;
       // If the configuration's root differs from the current root, the value must also be
       // aggregated from that level. Parsing the aggregation function first makes invalid input
       // fail early.
@@ -1001,9 +1002,9 @@ ToDataFrame(
     }
 
     /// <summary>
-    /// Only double quotes are escaped, so a label can sit inside a quoted string literal.
+    /// Backslashes and double quotes are escaped, so a label can sit inside a quoted string literal.
     /// </summary>
-    private static string EncodeLabel(string label) => label.Replace("\"", "\\\"");
+    private static string EncodeLabel(string label) => label.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
     private string GenerateArrayOfStrings<T>(IEnumerable<T> sourceArray, Func<T, string> stringFunc, bool includeBrackets = true, bool labelsAlreadyEncoded = false)
     {
