@@ -325,12 +325,12 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
 
             /// <summary>
             /// The custom root is restored in finally, so the builder's root is unchanged even when
-            /// rendering throws. The saved value is read from keb's builder but restored onto eb.
+            /// rendering throws. The saved value is read from eb and restored onto eb.
             /// </summary>
             internal string kec()
             {
                 string rootExpr;
-                var origRootExpr = this.keb.kdq._customRoot;
+                var origRootExpr = this.eb._customRoot;
                 try
                 {
                     if (!string.IsNullOrEmpty(this.rootFilter))
