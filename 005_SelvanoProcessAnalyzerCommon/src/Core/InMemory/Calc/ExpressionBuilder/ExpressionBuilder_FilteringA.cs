@@ -328,7 +328,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 				expressionAttributeName = Encode(GetUniqueIdentifier("TruncatedAttr", false));
 				withExpressionColumnExpr = $"WithExpressionColumn(\"{expressionAttributeName}\", #sql{{TruncateDate(Column(\"{sqlAttributeName}\"), \"{datetimeTruncation}\")}})";				
 			}
-			return expressionAttributeName;
+			return withExpressionColumnExpr == null ? sqlAttributeName : expressionAttributeName;
 		}
 		private void IncludeOnlyByProcessValue(SelectionOperation selectionOperation)
 		{
