@@ -133,8 +133,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                                 var descriptor = RelatedObjectsDescriptor.Parse(_builder, subFuntion);
                                 _builder.GenerateAggregationFromRelatedObjects(exprColumn, _column.Name, descriptor, aggrFunction, sourceColumn.ToString(), filter);
 
-                                var evaluatedSourceColumn = _builder.EvaluateExpression(sourceColumn.ToString());
-                                // The source argument can evaluate to a dictionary with a
+                                var evaluatedSourceColumn = aggrFunction != null ? _builder.EvaluateExpression(aggrFunction) : null;
+                                // The aggregation function argument can evaluate to a dictionary with a
                                 // "Function" key, matched in any case, or to a plain value whose
                                 // text is the function name.
                                 var aggregationFunction = evaluatedSourceColumn is IDictionary d ? d.Keys.Cast<object>()
