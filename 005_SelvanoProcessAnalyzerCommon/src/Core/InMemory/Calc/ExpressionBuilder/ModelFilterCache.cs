@@ -1238,7 +1238,7 @@ $$"""
                 var scriptTemplate = df.GenerateScriptTemplate();
                 var modelFilterCache = core.ModelFilterCache;
                 var createNewCacheTableContainer = DebugCacheTableContainer.Enabled
-                    ? new DebugCacheTableContainer(new CachedDataFrame(dataSourceTableRef, scriptTemplate, df, modelFilterCache), $"{filterConfiguration.DebugType};{filterConfiguration.JsonSerializeAlphabetically()};{eventColumnRoleMappings.ToJson()}")
+                    ? new DebugCacheTableContainer(new CachedDataFrame(dataSourceTableRef, scriptTemplate, df, modelFilterCache), $"{filterConfiguration?.DebugType};{filterConfiguration?.JsonSerializeAlphabetically()};{eventColumnRoleMappings.ToJson()}")
                     : new CacheTableContainer(new CachedDataFrame(dataSourceTableRef, scriptTemplate, df, modelFilterCache));
                 // Without blocking, generation is left to GetDataFrame or to TryRestoreCacheTable
                 // when a node finds the table missing.
