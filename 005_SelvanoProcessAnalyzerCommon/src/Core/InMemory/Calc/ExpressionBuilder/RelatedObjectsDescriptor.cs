@@ -214,6 +214,10 @@ internal sealed class RelatedObjectsDescriptor
       {
          // A non-array token is converted to a plain CLR value and parsed again, so a JSON string
          // becomes a single-element array.
+         if (token is not JValue)
+            throw new CalculationException(
+               "RelatedObjects Qualifier must be a string, an array of strings, or null",
+               Selvano.Utils.ExceptionCodes.InvalidFunctionParameters);
          return ParseQualifiers(token.Type == JTokenType.Null ? null : token.ToObject<object>());
       }
 
@@ -249,6 +253,10 @@ internal sealed class RelatedObjectsDescriptor
 
       if (value is JToken token)
       {
+         if (token is not JValue)
+            throw new CalculationException(
+               "RelatedObjects Direction must be one of Any, Outgoing, or Incoming",
+               Selvano.Utils.ExceptionCodes.InvalidFunctionParameters);
          return ParseDirection(token.Type == JTokenType.Null ? null : token.ToObject<object>());
       }
 
