@@ -223,7 +223,7 @@ END;
             .Select(item => new KeyValuePair<string, ColumnDataTypeConfiguration>(
                 item.Key,
                 new ColumnDataTypeConfiguration(
-                    columnTypesDict[item.Key]?.TypeInPa ?? SupportedSqlDialect.DefaultColumnDataType,
+                    (columnTypesDict.TryGetValue(item.Key, out var configuredType) ? configuredType?.TypeInPa : null) ?? SupportedSqlDialect.DefaultColumnDataType,
                     item.Value?.TypeInDataSource))).ToList();
     }
 
