@@ -253,8 +253,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
             if (selectedEventAttributeIndexs.Count > 0)
                 //selected event attributes are aggregated into one string value seperated by semicolons
-                caseRow.AddRange(selectedEventAttributeIndexs.Select(index =>
-                    string.Join(";", caseInfo.Events.Select(item => item[index]).Distinct())));
+                caseRow.AddRange(selectedEventAttributeIndexs.Select(index => caseInfo.Events == null
+                    ? string.Empty
+                    : string.Join(";", caseInfo.Events.Select(item => item[index]).Distinct())));
 
             return caseRow;
         }
