@@ -190,7 +190,7 @@ public class EventLogDataLoader
             {
                 // Filter out cases with missing case id
 
-                if (string.IsNullOrEmpty(row[sourceCaseIdColumnId].ToString()))
+                if (string.IsNullOrEmpty(Convert.ToString(row[sourceCaseIdColumnId], CultureInfo.InvariantCulture)))
                 {
                     skippedCaseRowsCaseName++;
                     return true;
@@ -477,8 +477,8 @@ public class EventLogDataLoader
                     {
                         var strings = new Dictionary<string, string>();
                         // Rows for which manipulateRow returns null, such as events with an
-                        // unparsable time, are dropped. filterRow is not applied on this path.
-                        loadedDataFrame.Rows = loadedDataFrame.Rows.Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
+                        // unparsable time, are dropped. Rows rejected by filterRow are skipped first.
+                        loadedDataFrame.Rows = loadedDataFrame.Rows.Where(row => filterRow == null || !filterRow(row)).Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
                     }
 
                     returnValue = loadedDataFrame;
@@ -677,8 +677,8 @@ public class EventLogDataLoader
         if (manipulateRow != null)
         {
             var strings = new Dictionary<string, string>();
-            // Unlike the script path, null rows returned by manipulateRow are kept here.
-            loadedValue.Rows = loadedValue.Rows.Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).ToList();
+            // As on the script path, null rows returned by manipulateRow are dropped here.
+            loadedValue.Rows = loadedValue.Rows.Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
         }
 
         return loadedValue;
