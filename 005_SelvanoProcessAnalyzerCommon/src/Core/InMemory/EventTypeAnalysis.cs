@@ -168,7 +168,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     }
                     var avg = sums[item.Id] / count[item.Id];
                     item.RelativeStart = avg;
-                    if (item.UniqueCount > 1)
+                    if (count[item.Id] > 1)
                     {
                         // This is the sample deviation (sqSum − sum²/n) / (n − 1). For values 0.2
                         // and 0.4 it gives sqrt((0.2 − 0.18) / 1) ≈ 0.141.
