@@ -248,7 +248,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                                 var impactSquare = totalAttributeCost * costImpactPm;
                                 // influence over total selected cost
                                 var influenceOverSelected = totalSelCost == 0
-                                    ? 1
+                                    ? 0d
                                     : impactSquare / totalSelCost;
                                 rows.Add(new[]
                                 {
