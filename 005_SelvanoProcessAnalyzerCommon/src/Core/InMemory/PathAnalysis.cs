@@ -11,14 +11,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
     class PathAnalysis
     {
         /// <summary>
-        /// The recursive flag is not read here.
+        /// The recursive flag keeps the absolute-path setting chosen by the first call.
         /// </summary>
         internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, Translator translator, ObjectCounts objectCounts, IDictionary<string, string> parameters, bool recursive = false)
         {
             var analysisSettings = new PathAnalysisSettings(parameters, false, false);
             // With no root activity, the path is absolute and is rebuilt from the process starter
             // event type, or from -1, meaning all variations, when none is known.
-            parameters["AbsolutePath"] = analysisSettings.RootEventTypeId == 0 ? "1" : "0";
+            if (!recursive)
+                parameters["AbsolutePath"] = analysisSettings.RootEventTypeId == 0 ? "1" : "0";
 
             if (analysisSettings.RootEventTypeId == 0)
             {
