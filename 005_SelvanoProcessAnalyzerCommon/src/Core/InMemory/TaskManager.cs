@@ -156,7 +156,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
                     using (PaContext context = PaContext.CreateContextForConnectionString(_core.ConnectionString))
                     {
                         long? scriptLogId = Common.CoreObject.Script.GetMaxScriptLogIdForScriptRun(context, (long)scriptId);
-                        if (scriptLogId != null)
+                        // Only the log of a script the user may read (as GetScripts filters) is written.
+                        if (scriptLogId != null && Common.CoreObject.Script.GetScripts(_core, context, new[] { scriptId.Value }, null, false).Any())
                         {
                             Common.CoreObject.Script.UpdateLogRecord(context, scriptLogId.Value, null, message, null, null, true);
                         }
