@@ -323,10 +323,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             }
 
             // The event is reset before the cache is cleared, so analyses arriving from now on
-            // wait at WaitOne instead of refilling memory. The counter increment is not atomic,
-            // while the decrement in GetAnalysisWrapper is Interlocked.
+            // wait at WaitOne instead of refilling memory. The counter increment is Interlocked,
+            // like the decrement in GetAnalysisWrapper.
             analysisAllowed.Reset();
-            analysisBlockCounter++;
+            Interlocked.Increment(ref analysisBlockCounter);
 
             ProgressHelper.AddMessage(
                 $"In-memory: Not enough memory to requested {analysisType} analysis for model {modelId}. Blocking further GetAnalysis requests temporarily and clearing memory cache before retrying. First waiting for {analysisStartCounter - analysisCompletedCounter} concurrent analyses to finish.",
