@@ -824,7 +824,7 @@ public partial class McpServer
                             Meta = GetMetaConfiguration(mcpPrompt)
                         };
                     }
-                    catch (ArgumentException ex)
+                    catch (Exception ex)
                     {
                         _logger.WriteLogEntryForException(ex, $"Error converting script {script.Id} to prompt", false, null, null, null, nameof(ListPromptsHandler));
                         
