@@ -970,12 +970,12 @@ INNER JOIN {temporaryTableName} AS CaseValuesTable ON
                 out long attributeModelId, out includeNullValues, out hasNonNullValueCategories, out temporaryTableName))
                 {
                     InitializeAttributeValueTable(AttributeCategoryFilter.Event, temporaryTableName, ref attributeCategoryInitialization);
-                    string eventValueString = hasNonNullValueCategories ? $"CAST (EA_VALUE_{categoryAttributeTypeId} as NVARCHAR(4000)) = CAST (EventValuesTable.VALUE_1 as NVARCHAR(4000))" : "(0=1)";
+                    string eventValueString = hasNonNullValueCategories ? $"CAST (EventAttributes.EA_VALUE_{categoryAttributeTypeId} as NVARCHAR(4000)) = CAST (EventValuesTable.VALUE_1 as NVARCHAR(4000))" : "(0=1)";
                     sqlExtraJoins += $@"
-INNER JOIN {GetAttributeTableName("EVENT", attributeModelId)} ON 
-  EA_EVENT_ID = EVT_ID
+INNER JOIN {GetAttributeTableName("EVENT", attributeModelId)} AS EventAttributes ON 
+  EventAttributes.EA_EVENT_ID = EVT_ID
 INNER JOIN {temporaryTableName} AS EventValuesTable ON
-  {eventValueString}{(includeNullValues ? $" OR (EA_VALUE_{categoryAttributeTypeId} IS NULL)" : "")}
+  {eventValueString}{(includeNullValues ? $" OR (EventAttributes.EA_VALUE_{categoryAttributeTypeId} IS NULL)" : "")}
 ";
                     isEvent = true;
                 }
@@ -987,12 +987,12 @@ INNER JOIN {temporaryTableName} AS EventValuesTable ON
                 out long attributeModelId, out includeNullValues, out hasNonNullValueCategories, out temporaryTableName))
                 {
                     InitializeAttributeValueTable(AttributeCategoryFilter.EndEvent, temporaryTableName, ref attributeCategoryInitialization);
-                    string endEventValueString = hasNonNullValueCategories ? $"CAST (EA_VALUE_{categoryAttributeTypeId} as NVARCHAR(4000)) = CAST (EndEventValuesTable.VALUE_1 as NVARCHAR(4000))" : "(0=1)";
+                    string endEventValueString = hasNonNullValueCategories ? $"CAST (EndEventAttributes.EA_VALUE_{categoryAttributeTypeId} as NVARCHAR(4000)) = CAST (EndEventValuesTable.VALUE_1 as NVARCHAR(4000))" : "(0=1)";
                     sqlExtraJoins += $@"
-INNER JOIN {GetAttributeTableName("EVENT", attributeModelId)} ON 
-  EA_EVENT_ID = EVT_ID
+INNER JOIN {GetAttributeTableName("EVENT", attributeModelId)} AS EndEventAttributes ON 
+  EndEventAttributes.EA_EVENT_ID = EVT_ID
 INNER JOIN {temporaryTableName} AS EndEventValuesTable ON
-  {endEventValueString}{(includeNullValues ? $" OR (EA_VALUE_{categoryAttributeTypeId} IS NULL)" : "")}
+  {endEventValueString}{(includeNullValues ? $" OR (EndEventAttributes.EA_VALUE_{categoryAttributeTypeId} IS NULL)" : "")}
 ";
                     isEvent = true;
                 }
