@@ -1153,7 +1153,7 @@ END;
                 }
                 else
                 {
-                    resultList.Add(Convert.ToDouble(durationAverageOfCases.Value));
+                    resultList.Add(durationAverageOfCases.Value == DBNull.Value ? (object)null : Convert.ToDouble(durationAverageOfCases.Value));
                 }
                 // The duration-difference column is left empty in the totals row.
                 resultList.Add(null);
