@@ -324,7 +324,7 @@ RowId BETWEEN {2} AND {3}
 
       // ShowAll removes the row limit by passing null instead of MaximumCount.
       var commandString = integration.GetTableQueryCommandString(operation, iParameters.TableId.GetValueOrDefault(),
-        !iParameters.ShowAll ? (int?)iParameters.MaximumCount : null, parameters, out sqlParameters, out dataTableName, out _, out tableColumns, out getAllContents, extraColumnsSql);
+        !iParameters.ShowAll ? (int?)iParameters.MaximumCount : null, iParameters, out sqlParameters, out dataTableName, out _, out tableColumns, out getAllContents, extraColumnsSql);
 
       return commandString;
     }
