@@ -168,7 +168,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
                         // Template arguments: {0} base URI, {1} sessionId, {2} ipAddress. The PA
                         // template "{0}" ignores the other two, because they go through the
                         // service call instead.
-                        Uri url = new Uri(string.Format(uriTemplate, item, sessionId, ipAddress));
+                        Uri url = new Uri(string.Format(uriTemplate, item, Uri.EscapeDataString(sessionId ?? ""), Uri.EscapeDataString(ipAddress ?? "")));
                         if ((userName = validateFunc(url, sessionId, ipAddress)) != null)
                         {
                             // The remote login name must resolve to a local database user, or no
