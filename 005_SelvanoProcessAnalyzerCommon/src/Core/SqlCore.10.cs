@@ -78,9 +78,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         /// <returns>Generic analysis of the report</returns>
         public GenericAnalysis GetScriptReportAnalysis(SqlDatabaseOperation operation, Translator translator, IDictionary<string, string> parameters = null)
         {
-            // This writes into parameters, so a null dictionary (the default) throws here, and the
-            // caller's dictionary is changed. An existing "GetAll" value, even "False", is left as
-            // is.
+            // This writes into parameters, so a null dictionary (the default) is replaced by a new
+            // one, and otherwise the caller's dictionary is changed. An existing "GetAll" value,
+            // even "False", is left as is.
+            if (parameters == null) parameters = new Dictionary<string, string>();
             if (!parameters.TryGetValue("GetAll", out string dummy)) parameters["GetAll"] = true.ToString(CultureInfo.InvariantCulture);
             // Users without the global AdministerScripts permission get an empty report, not an
             // error.
@@ -132,7 +133,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             if (!modelId.IsEmpty) SessionManager.CheckUserPermissionForModel(new[] { PermissionType.ReadData }, modelId);
             // These two flags are forced on so each filter carries the rule expressions that
             // AllExpressions flattens below. The caller's dictionary is changed, and a null one
-            // throws.
+            // is replaced by a new one.
+            if (parameters == null) parameters = new Dictionary<string, string>();
             parameters["IncludePrettyExpressionParameters"] = "True";
             parameters["IncludeFilterRules"] = "True";
             var filters = operation.GetFiltersReport(this, parameters).Where(view => SessionManager.UserHasPermissionForModel(new[] { PermissionType.ReadData }, view.ModelViewId));
