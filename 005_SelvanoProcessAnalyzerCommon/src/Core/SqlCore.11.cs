@@ -96,14 +96,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 if (disposing)
                 {
                     if (finishedEvent != null)
-                    {
                         finishedEvent.Set();
-                        finishedEvent.Dispose();
-                        finishedEvent = null;
-                    }
                     // Join waits for a ping round that is already running, for up to about 10
                     // seconds per database.
                     worker.Join();
+                    if (finishedEvent != null)
+                    {
+                        finishedEvent.Dispose();
+                        finishedEvent = null;
+                    }
                 }
             }
 
