@@ -75,7 +75,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 // Only a fully consistent list is taken: every row must have a ModelId and, when a
                 // model id was requested, match it. One row failing the check leaves the result
                 // empty, and the method then returns an empty container.
-                if (resultList.All(r => r.ModelId.HasValue && (!ids?.ModelId.HasValue ?? true || r.ModelId.Value == ids.ModelId)))
+                if (resultList.All(r => r.ModelId.HasValue && ((!ids?.ModelId.HasValue ?? true) || r.ModelId.Value == ids.ModelId)))
                 {
                     foreach (var m in resultList)
                         result.Add(m.ModelId.Value, m);
@@ -134,11 +134,11 @@ INNER JOIN {modelIdsTempTable}
                 {
                     foreach (Model model in result.Values)
                     {
-                        // includeEventTypesForFilterId.Value throws when the value is null, which
-                        // happens whenever the IncludeEventTypes flag is absent or ids has no
-                        // ViewId. A value of -1 means no view filter, so event types are read for
+                        // includeEventTypesForFilterId is null whenever the IncludeEventTypes flag
+                        // is absent or ids has no ViewId, and is then passed on as null. A value of
+                        // -1 means no view filter, so event types are read for
                         // the whole model.
-                        ModelViewId eventTypeViewIds = model.ModelViewId.ReplaceViewId(includeEventTypesForFilterId.Value != -1 ? includeEventTypesForFilterId : null);//Notice replacing filterId!!
+                        ModelViewId eventTypeViewIds = model.ModelViewId.ReplaceViewId(includeEventTypesForFilterId != -1 ? includeEventTypesForFilterId : null);//Notice replacing filterId!!
                         model.EventTypes = GetActivitiesCoreSpecific(eventTypeViewIds, parameters);
                     }
                 }
