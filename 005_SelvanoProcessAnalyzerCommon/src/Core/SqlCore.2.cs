@@ -67,9 +67,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     string connectionStringLogLabel = CleanSandboxConnectionString( ConnectionString );
                     Log.WriteLogEntry( "Initialize connection to database: " + connectionStringLogLabel );
                     connection.Open();
-                    // Only a successful Open reaches this line, so the watcher stops here. A
-                    // failure type not caught below leaves the event unset and the watcher still
-                    // running.
+                    // Only a successful Open reaches this line, so the watcher stops here. Every
+                    // failure sets the event in its catch below.
                     connectionInitialized.Set();
                 }
                 catch( ThreadAbortException t ) when( t.ExceptionState is string tag && tag == "Timeout triggered while connecting to configured database. This usually means that the database configuration is incorrect." )
@@ -86,6 +85,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     Log.WriteLogEntryForException( ex, ErrorCode.Error );
                     connectionInitialized.Set();
                     throw new ApplicationException( "Unable to connect to configured database", ex );
+                }
+                catch( Exception )
+                {
+                    connectionInitialized.Set();
+                    throw;
                 }
 
                 #endregion Open Connection
