@@ -583,7 +583,7 @@ WHERE
                 return null;
             }
 
-            cached.Item2.Contents.ExportAsCsv(oStream, true);
+            cached.Item2.Contents.ExportAsCsv(compressedStream, true);
 
             string fileName = Functions.SanitizeFileName(cached.Item1);
             Log.WriteLogEntry("Get Stream " + fileName);
