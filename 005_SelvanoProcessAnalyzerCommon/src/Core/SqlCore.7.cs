@@ -316,7 +316,7 @@ WHERE USR_ID={2}
     /// Returns the ids a user may query: the user itself, every group it belongs to, and the
     /// members of those groups. Members holding the ClassicGroupMember role are listed only for
     /// groups in which the user is Owner. Members of groups the user joined as ClassicGroupMember
-    /// stay hidden unless they hold a different role.
+    /// stay hidden, whatever their role.
     /// </summary>
     public static IEnumerable<int> GetQueriableUsersForUser(SqlConnection connection, SqlTransaction transaction, int userId)
     {
@@ -418,6 +418,8 @@ UNION
         }
 
         userIdsList = (userIdsList ?? new List<int>()).Concat(SqlUtils.GetUserIdsRelatedToModel(connection, transaction, modelId)).Distinct().ToList();
+        if (!userIdsList.Any())
+          return Enumerable.Empty<User>(); //nothing is related to the model
         filterInaccessible = true; //we bluntly filter inaccessible users here, as we don't want access for all users in project. 
       }
 
