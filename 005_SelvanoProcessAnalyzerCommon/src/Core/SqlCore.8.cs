@@ -97,9 +97,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                             new XesLike(this, parameters).ExportProjectToStream(ids.ProjectId.Value, stream, parameters);
                         }
                         ProgressHelper.AdvanceProgress(1);
-                        // The GZipStream was opened with leaveOpen true, so rewinding here seeks
-                        // the stream that was written to; in compressed mode that is the
-                        // GZipStream itself.
+                        // The GZipStream was opened with leaveOpen true, so closing it flushes the
+                        // compressed data and keeps the file open; the file is then rewound and
+                        // the import decompresses it by the same Compress parameter.
+                        if (stream != file) { stream.Dispose(); stream = file; }
                         stream.Position = 0;
 
                         //Check if ProjectName is present
@@ -160,6 +161,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                         new XesLike(this, parameters).ExportToStream(ids, stream, out analysisType, parameters);
                     }
                     ProgressHelper.AdvanceProgress(1);
+                    if (stream != file) { stream.Dispose(); stream = file; }
                     stream.Position = 0;
 
                     ModelViewId returnValue;
