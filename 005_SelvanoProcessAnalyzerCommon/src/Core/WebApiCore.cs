@@ -790,7 +790,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 // to filter on group status.
                 var groupsOnly = Functions.GetNullableParameterValue<bool>(parameters, "GroupsOnly", null);
                 var usersOnly = Functions.GetNullableParameterValue<bool>(parameters, "UsersOnly", null);
-                bool? isGroup = groupsOnly ?? usersOnly;
+                bool? isGroup = groupsOnly ?? (usersOnly == true ? false : (bool?)null);
 
                 var url = new StringBuilder("api/users");
                 if (isGroup != null)
