@@ -261,20 +261,19 @@ namespace Selvano.ProcessAnalyzer.Common
             }
 
             /// <summary>
-            /// Only a reader lock is taken here; removals within one model are serialized by the
-            /// lock on the model's own dictionary. Throws KeyNotFoundException if the model or type
-            /// has never been cached.
+            /// The writer lock is taken here, so removals never run alongside readers. Throws
+            /// KeyNotFoundException if the model or type has never been cached.
             /// </summary>
             public void Remove(long modelId, Type type, IEnumerable<long> ids)
             {
-                rwl.AcquireReaderLock(LockTimeout);
+                rwl.AcquireWriterLock(LockTimeout);
                 try
                 {
                     modelCaches[modelId].Remove(type, ids);
                 }
                 finally
                 {
-                    rwl.ReleaseReaderLock();
+                    rwl.ReleaseWriterLock();
                 }
             }
 
@@ -322,7 +321,9 @@ namespace Selvano.ProcessAnalyzer.Common
 
         public void Remove<T>(ModelViewId modelViewId, IEnumerable<long> ids)
         {
-            objectCache.Remove(modelViewId.ModelId.GetValueOrDefault(), typeof(T), ids);
+            var modelId = modelViewId.ModelId ??
+                (modelViewId.ViewId.HasValue ? core.ViewCache.GetModelIdByViewId(modelViewId.ViewId.Value) : null);
+            objectCache.Remove(modelId.GetValueOrDefault(), typeof(T), ids);
         }
 
         public IEnumerable<Report> GetVisibleReports(ModelViewId ids)
@@ -348,7 +349,10 @@ namespace Selvano.ProcessAnalyzer.Common
                     result = CoreInterface.Instance.GetActivities(ids)
                         .ToDictionary(item => item.Id, item => item.Name);
                 }, null, false, false);
-                cache.Add(ids.ModelId.GetValueOrDefault(), typeof(Activity), result);
+                if (result != null)
+                {
+                    cache.Add(ids.ModelId.GetValueOrDefault(), typeof(Activity), result);
+                }
             });
         }
 
