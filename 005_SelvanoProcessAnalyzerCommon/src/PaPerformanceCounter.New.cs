@@ -390,8 +390,8 @@ namespace Selvano.ProcessAnalyzer.Common
                 // Over 0.1 to log only if second has passed and not also milliseconds
                 if (elapsedTimeSeconds > 0.1)
                 {
-                    ioWriteBytesElapsed = _ioWriteCounter.NextValue() / elapsedTimeSeconds;
-                    ioReadBytesElapsed = _ioReadCounter.NextValue() / elapsedTimeSeconds;
+                    ioWriteBytesElapsed = _ioWriteCounter.NextValue() * elapsedTimeSeconds;
+                    ioReadBytesElapsed = _ioReadCounter.NextValue() * elapsedTimeSeconds;
                 }
                 else
                 {
