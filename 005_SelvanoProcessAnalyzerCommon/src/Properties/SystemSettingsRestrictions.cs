@@ -95,9 +95,10 @@ namespace Selvano.ProcessAnalyzer.Common.Properties {
             var candidateSettingsJson = CreateSettingsJson(candidateValues);
 
             foreach (var jsonPath in jsonPaths) {
-                // A path whose root setting is absent from the current values is skipped, so a
-                // candidate that adds that setting is not checked against this path.
-                if (currentSettingsJson.Property(jsonPath.RootSetting, StringComparison.Ordinal) is null) {
+                // A path whose root setting is absent from both the current and the candidate
+                // values is skipped, since neither side has anything under it.
+                if (currentSettingsJson.Property(jsonPath.RootSetting, StringComparison.Ordinal) is null
+                    && candidateSettingsJson.Property(jsonPath.RootSetting, StringComparison.Ordinal) is null) {
                     continue;
                 }
 
