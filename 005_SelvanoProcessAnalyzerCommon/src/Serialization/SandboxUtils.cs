@@ -154,9 +154,10 @@ SET @_{parameter} =  (SELECT CONVERT({type}, {(useNvarcharValue ? "NVARCHAR_VALU
 				case System.Data.SqlDbType.Date:
 				case System.Data.SqlDbType.Time:
 				case System.Data.SqlDbType.DateTime2:
-					// Only the date part is kept, so the time is always written as midnight,
-					// whatever the date or time type.
-					return $"CONVERT (DATETIME, '{ ((DateTime)value).Date.ToString(@"yyyy-MM-ddTHH\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)}', 126)";
+					// The date and the time of day are both kept; a time value held as a time span
+					// is placed on the base date.
+					var dateValue = value is TimeSpan ? new DateTime(1900, 1, 1).Add((TimeSpan)value) : (DateTime)value;
+					return $"CONVERT (DATETIME, '{ dateValue.ToString(@"yyyy-MM-ddTHH\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)}', 126)";
 				default:
 					return sqlValue;
 			}
