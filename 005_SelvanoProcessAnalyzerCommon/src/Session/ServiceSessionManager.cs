@@ -51,9 +51,9 @@ public class ServiceSessionManager : MultiThreadedSessionManager, ISessionManage
 
 
         // GetOrAdd may run the factory more than once when threads race, but only one Lazy is
-        // stored, so the database is read at most once per id. Both a null result and an exception
-        // stay cached in the Lazy until the entry is removed or the cache is cleared.
-        var session = _openSessions.GetOrAdd(sessionId, (string sesId) =>
+        // stored, so the database is read at most once per id. A null result or an exception
+        // removes that entry again, so the next call reloads from the database.
+        var sessionLazy = _openSessions.GetOrAdd(sessionId, (string sesId) =>
                 {
                     return new Lazy<Session>(() =>
                         {
@@ -67,7 +67,19 @@ public class ServiceSessionManager : MultiThreadedSessionManager, ISessionManage
                         }
                     );
                 }
-            ).Value;
+            );
+        Session session = null;
+        try
+        {
+            session = sessionLazy.Value;
+        }
+        finally
+        {
+            if (session == null)
+            {
+                ((ICollection<KeyValuePair<string, Lazy<Session>>>)_openSessions).Remove(new KeyValuePair<string, Lazy<Session>>(sessionId, sessionLazy));
+            }
+        }
         // When the load returns null, the thread's session is not changed and an InvalidSession
         // exception is thrown.
         ThreadSession = session ?? throw InvalidSession.Make();
