@@ -675,7 +675,7 @@ public abstract class SessionManager
 
     // A role granting more than the caller holds in that project is refused. The lookup by role id
     // throws KeyNotFoundException for an unknown role.
-    foreach (var item in settings.Where(item => projectIds[item[1]].IsProperSubsetOf(userRoleInformation[item[2]])))
+    foreach (var item in settings.Where(item => !projectIds[item[1]].IsSupersetOf(userRoleInformation[item[2]])))
       throw UnauthorizedAccess.Make($"User doesn't have permissions (user id: {CurrentUserId})");
 
     // Search user ids with exactly the same ids as requested - otherwise false
@@ -933,10 +933,10 @@ public abstract class SessionManager
             MaxTimeScriptAliveWithoutHeartbeat, scriptHeartbeats);
         }, nameof(PeriodicDatabaseUpdater), 1000);
 
-        // Item2 of each expired tuple is passed on as the session id string; OnSessionsFinished is
+        // Item1 of each expired tuple is passed on as the session id string; OnSessionsFinished is
         // called only when the update returned a list.
         if (expiredSessions != null)
-          OnSessionsFinished(expiredSessions.Select(item => item.Item2.ToString()));
+          OnSessionsFinished(expiredSessions.Select(item => item.Item1.ToString()));
       }
       catch (Exception ex)
       {
