@@ -89,7 +89,7 @@ namespace Selvano.ProcessAnalyzer.Common
         /// </summary>
         public static string CurrentUserName {
           get {
-            if (!CoreInterface.IsConnectionOpen || Instance.CurrentSession == null)
+            if (!CoreInterface.IsConnectionOpen || !Instance.CurrentSessionExists())
               return "<no active login>";
             return Instance.CurrentSession.LogOnName;
           }
@@ -146,9 +146,8 @@ namespace Selvano.ProcessAnalyzer.Common
             IList<long> inputIds = modelIds as IList<long> ?? modelIds.ToList();
             IEnumerable<long> remainingIds;
             lock (this.modelFlagCacheLock) {
-                // Where is lazy, so this filter actually runs at the ToList below, outside the
-                // lock.
-                remainingIds = inputIds.Where(item => !this.modelFlagCache.ContainsKey(item));
+                // Where is lazy, so the filter is materialized here, inside the lock.
+                remainingIds = inputIds.Where(item => !this.modelFlagCache.ContainsKey(item)).ToList();
             }
             IList<long> idList = remainingIds as IList<long> ?? remainingIds.ToList();
             // Only ids not already cached are requested. Ids absent from the reply are cached as
