@@ -436,8 +436,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
         #endregion
 
         /// <summary>
-        /// Import two SimpleDataTables to the model. If caseExtraData has rows to import, the model metadata is
-        /// not updated by the event import but by the case data import.
+        /// Import two SimpleDataTables to the model. The event import and the case data import each persist
+        /// the model metadata they change.
         /// </summary>
         internal void ImportTables(
             InMemoryCore core,
@@ -445,12 +445,11 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
             SimpleDataTable eventData,
             SimpleDataTable caseExtraData)
         {
-            // This is read before the event import runs. While case data is waiting, the event
-            // import does not persist model metadata, and the case import persists it instead.
+            // This is read before the event import runs.
             var hasCaseData = caseExtraData.Rows.Any();
             if (eventData.Rows.Any())
             {
-                ImportEvents(core, eventData, model, !hasCaseData);
+                ImportEvents(core, eventData, model, true);
                 eventData.ClearRows();
             }
 
