@@ -144,8 +144,8 @@ public class DbProject
     /// </summary>
     public CoreObject.Project ToCoreProject()
     {
-        // Flags is always passed as 0 rather than this.Flags, so the core project never carries
-        // the stored permission bits. A null Description becomes an empty string.
+        // Flags carries the stored permission bits, with null treated as 0.
+        // A null Description becomes an empty string.
         return new CoreObject.Project(
             id: this.Id,
             parentId: this.ParentId,
@@ -157,7 +157,7 @@ public class DbProject
             lastModifiedBy: this.LastModifiedBy,
             deletedDate: this.DeletedDate,
             deletedBy: this.DeletedBy,
-            flags: 0,
+            flags: this.Flags ?? 0,
             configurationJson: this.ConfigurationJson
         );
     }
