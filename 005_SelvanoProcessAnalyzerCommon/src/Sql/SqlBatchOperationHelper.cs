@@ -228,7 +228,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                 {
                     dic[n] = existing[n];
                 }
-                else if (!dic.ContainsKey(n))
+                else if (!dic.ContainsKey(n) && !uppercasenamesOfOutParams.Contains(n))
                 {
                     // Parameter order matters: id, modelId and name map to {0}, {1} and {2} in
                     // insertSqlStr.
