@@ -211,9 +211,10 @@ public class SqlDatabaseOperationBase : ISqlDatabaseOperation, IDisposable
                     "{0}" + Environment.NewLine +
                     "Current stack trace:" + Environment.NewLine +
                     "{1}", ex, Environment.StackTrace);
-                // Commit failures are logged, not rethrown, so callers do not see them as
-                // exceptions.
+                // Commit failures are logged and then rethrown so callers know the data was not
+                // saved.
                 Log.WriteLogEntry(errorMsg, ErrorCode.ExceptionOccurred, null, "Commit");
+                throw;
             }
 
             Transaction?.Dispose();
