@@ -183,7 +183,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                 // Delete errors are swallowed by RunSqlScript's default, so initialization
                 // continues even when nothing existed to delete.
                 DeleteDatabase(connectionString);
-                RunSqlScript(connectionString, Resources.initializedb, operationName: "Run SQL: initialize PA database");
+                RunSqlScript(connectionString, Resources.initializedb, consumeExceptions: false, operationName: "Run SQL: initialize PA database");
 
                 Log.WriteLogEntry("Database optimization.", ErrorCode.InfoRow);
                 RunSqlScript(connectionString, Resources.optimizedb, createTransaction: false, operationName: "Run SQL: optimizze PA database");
@@ -568,7 +568,7 @@ SELECT USR_ID, {flagsFieldName}, USR_PASSWORD_HASH, USR_LOGON_MESSAGE, USR_INACT
                     if (e.Number == 207)
                     {
                         // Probably the db is not updated, try without optional fields
-                        logOnCommand.CommandText = $"SELECT USR_ID, USR_FLAGS, USR_PASSWORD_HASH, NULL, NULL FROM PA_USER WHERE USR_LOGON_NAME = @logOnName";
+                        logOnCommand.CommandText = $"SELECT USR_ID, {flagsFieldName}, USR_PASSWORD_HASH, NULL, NULL FROM PA_USER WHERE USR_LOGON_NAME = @logOnName AND (COALESCE({flagsFieldName}, 0) & 1) = 0";
                         try
                         {
                             dataParser = logOnCommand.ExecuteStackReader();
@@ -1888,8 +1888,8 @@ SELECT * FROM @tmp;
                 // leading UPDATE. The out values are then set to neutral defaults.
                 if (reader.Read())
                 {
-                    userId = reader.GetInt32();
-                    userName = reader.GetString(); 
+                    userId = reader.GetNullableInt32();
+                    userName = reader.GetStringDef(""); 
                     lastActive = reader.GetDateTime();
                     return true;
                 }
