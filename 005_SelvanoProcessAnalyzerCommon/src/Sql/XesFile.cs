@@ -77,11 +77,14 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 				var eventColumnDefaultValues = new List<Object> { default(Object), default(Object), default(Object) };
 				var caseColumnDefaultValues = new List<Object> { default(Object) };
 				Action<XmlTextReader> processLogRecursive = xr => {
-					while(xr.Read()) {
+					var skipRead = false;
+					while(skipRead || xr.Read()) {
+						skipRead = false;
 						if(xr.NodeType != XmlNodeType.Element)
 							continue;
 						if(xr.Name.Equals("global")) {
 							var node = XNode.ReadFrom(xr) as XElement;
+							skipRead = true;
 							if(node != null) {
 								var scpoe = node.Attributes("scope").First().Value;
 								foreach(var element in node.Elements()) {
@@ -119,6 +122,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 						}
 						if(xr.Name.Equals("trace")) {
 							var node = XNode.ReadFrom(xr) as XElement;
+							skipRead = true;
 							if(node != null) {
 								// Each trace restarts at the same base time, and every event
 								// without its own timestamp gets one day more than the event
@@ -198,6 +202,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql {
 				using(var reader = new XmlTextReader(iStream)) {
 					// Turns off external entity and DTD resolution while the file is read.
 					reader.XmlResolver = null;
+					reader.DtdProcessing = DtdProcessing.Ignore;
 					while(reader.Read()) {
 						if(reader.NodeType != XmlNodeType.Element || !reader.Name.Equals("log"))
 							continue;
