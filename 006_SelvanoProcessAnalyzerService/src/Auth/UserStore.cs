@@ -55,13 +55,13 @@ namespace Selvano.ProcessAnalyzer.Service.Auth {
       if (string.IsNullOrEmpty(userId)) {
         throw new ArgumentNullException(nameof(userId));
       }
-      // userId must parse as an Int32, or Convert throws a FormatException. First throws when no
-      // user matches, so an unknown id raises an error instead of returning null. Both errors
-      // surface when the task is awaited.
+      // userId must parse as an Int32, or Convert throws a FormatException. FirstOrDefault returns
+      // null when no user matches, so an unknown id yields null. The format error
+      // surfaces when the task is awaited.
       User? user = await Task.Factory.StartNew(() =>
                                                  Utils.Core.GetUsersWithoutPermissionCheck(new List<int>
                                                                                              { Convert.ToInt32(userId), },
-                                                                                           GetUsersParameters).First(),
+                                                                                           GetUsersParameters).FirstOrDefault(),
                                                cancellationToken);
       return user;
     }
@@ -73,9 +73,9 @@ namespace Selvano.ProcessAnalyzer.Service.Auth {
       }
 
       // Loads every user and matches the name exactly, using ordinal, case-sensitive string
-      // equality. First throws when no name matches.
+      // equality. FirstOrDefault returns null when no name matches.
       User? user = await Task.Factory.StartNew(() => Utils.Core.GetUsersWithoutPermissionCheck(parameters: GetUsersParameters)
-                                                           .First(user => user.Name.Equals(userName)),
+                                                           .FirstOrDefault(user => user.Name.Equals(userName)),
                                                cancellationToken);
       return user;
     }
@@ -154,8 +154,10 @@ namespace Selvano.ProcessAnalyzer.Service.Auth {
       }
 
       return Task.Factory.StartNew(() => {
-                                     IList<string> userRoles = Utils.Core.GetUserRoles()
-                                                                    .Select(role => $"{0}:{role.Name}")
+                                     List<Role> allRoles = Utils.Core.GetUserRoles()
+                                                                .ToList();
+                                     IList<string> userRoles = (user.Roles ?? new List<User.ProjectRole>())
+                                                                    .Select(r => $"{r.ProjectId}:{allRoles.First(role => role.Id == r.RoleId).Name}")
                                                                     .ToList();
 
                                      return userRoles;
