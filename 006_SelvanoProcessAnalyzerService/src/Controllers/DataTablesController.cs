@@ -221,6 +221,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             }
           }
         });
+        task.ContinueWith(_ => mre.Set(), TaskScheduler.Default);
         mre.Wait();
 
         // Determine how long should we wait before we will cancel this operation and return a successful result
