@@ -72,7 +72,11 @@ namespace Selvano.ProcessAnalyzer.Service.Entities
             // with no project list.
             if (!isRootProject && startProjectId.HasValue)
             {
-                projects.Add(this.Projects.Find(startProjectId));
+                var startProject = this.Projects.Find(startProjectId);
+                if (startProject != null)
+                    projects.Add(startProject);
+                else if (!path.StartsWith("/"))
+                    return new List<DbUiElement>();
             }
             // Splits "a/b/view" into the project parts "a" and "b" and the element part "view". An
             // empty path gives a single empty part.
