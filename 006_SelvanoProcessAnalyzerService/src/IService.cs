@@ -813,7 +813,7 @@ namespace Selvano.ProcessAnalyzer.Service
         [FaultContract(typeof(UserInputErrorOperation))]
         [FaultContract(typeof(Utils.TimeOutException))]
         [FaultContract(typeof(IncompatibleClientVersion))]
-        [WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Xml, BodyStyle = WebMessageBodyStyle.WrappedRequest)]
+        [WebInvoke(Method = "POST", ResponseFormat = WebMessageFormat.Xml, BodyStyle = WebMessageBodyStyle.Bare)]
         EtlReportIdContainer ImportModelFromStream(Stream data);
 
         /// <summary>
