@@ -42,7 +42,7 @@ namespace Selvano.ProcessAnalyzer.Service.Models
         public Dashboard(IReadOnlyCollection<DbDashboard> dbElements)
         {
             // Views is materialized once. With null input Views is empty and DbUiElement stays
-            // null, which IsAccessible needs to be non-null.
+            // null, which IsAccessible checks with a null project id.
             Views = (dbElements == null ? Enumerable.Empty<UiElement>() : dbElements.ToList().Select(dbElement => new UiElement(dbElement))).ToList();
             if (dbElements != null)
             {
@@ -53,11 +53,11 @@ namespace Selvano.ProcessAnalyzer.Service.Models
         public bool IsAccessible(IPrincipal principal, ICollection<PermissionType> permissionTypes, PaContext db = null)
         {
             // Elements not yet stored pass the check without any project lookup.
-            if (!DbUiElement.ExistsInDatabase)
+            if (DbUiElement != null && !DbUiElement.ExistsInDatabase)
                 return true;
             // With a context, the project is read from the stored row instead of the in-memory
             // copy; a missing row yields a null project id for the check.
-            var projectId = (db == null ? DbUiElement?.ProjectId : db.Find<DbDashboard>(DbUiElement.Id)?.ProjectId);
+            var projectId = (db == null || DbUiElement == null ? DbUiElement?.ProjectId : db.Find<DbDashboard>(DbUiElement.Id)?.ProjectId);
             return Utils.HasPermissionForProject(principal, projectId, permissionTypes);
         }
 
