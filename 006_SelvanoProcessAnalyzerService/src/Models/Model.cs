@@ -22,7 +22,7 @@ namespace Selvano.ProcessAnalyzer.Service.Models
         /// Parses on every read, so each call returns a fresh JObject and edits to it are not
         /// stored back; assign the property to keep changes.
         /// </summary>
-        public JObject Configuration { get => JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture) ?? "{}"); set { this["configuration"] = value; } }
+        public JObject Configuration { get => JObject.Parse(Convert.ToString(this["configuration"] ?? "{}", CultureInfo.InvariantCulture)); set { this["configuration"] = value; } }
         public DateTime CreatedDate { get => Convert.ToDateTime(this["createdDate"], CultureInfo.InvariantCulture); }
         public Int64 CreatorId { get => Convert.ToInt64(this["creatorId"]); }
         public DateTime LastModifiedDate { get => Convert.ToDateTime(this["lastModifiedDate"], CultureInfo.InvariantCulture); }
