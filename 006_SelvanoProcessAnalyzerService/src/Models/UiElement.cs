@@ -76,7 +76,7 @@ namespace Selvano.ProcessAnalyzer.Service.Models
             }
 
             var typeName = this["typeName"];
-            dbElement.Type = (WorkspaceElementType?)(typeName == null
+            dbElement.Type = (WorkspaceElementType?)(string.IsNullOrEmpty(typeName?.ToString())
                 ? null
                 : Enum.Parse(typeof(WorkspaceElementType), typeName.ToString() ?? string.Empty, true));
             properties.Remove("typeName");
