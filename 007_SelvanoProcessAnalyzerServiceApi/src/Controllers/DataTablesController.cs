@@ -334,9 +334,13 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
                 });
 
                 // The request waits only until the operation exists, not until the copy completes.
-                // If the wrapper constructor throws, Set is never reached and this wait does not
-                // return.
-                operationCreated.WaitOne();
+                // If the wrapper constructor throws, Set is never reached, so the wait also ends when
+                // the task finishes and its exception is then rethrown here.
+                System.Threading.WaitHandle.WaitAny(new System.Threading.WaitHandle[] { operationCreated, ((IAsyncResult)task).AsyncWaitHandle });
+                if (!operationCreated.WaitOne(0))
+                {
+                    task.GetAwaiter().GetResult();
+                }
                 return Ok(new { DataTableId= createdDataTable.Id, OperationId = operationId });
             }, this.Request, dataTable.CopyTo("element", id.CopyTo("id", new Dictionary<string, string>(), false), false), null, "api/datatables:CopyDataTable", false);
         }
