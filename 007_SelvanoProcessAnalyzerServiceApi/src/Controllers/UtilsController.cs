@@ -31,7 +31,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Controllers
     /// </summary>
     public class UtilsController : BaseController
     {
-        private readonly MemoryCache samlCache = new MemoryCache("samlCache");
+        private static readonly MemoryCache samlCache = new MemoryCache("samlCache");
 
         /// <summary>
         /// A mapping from login name to the base-64 encoded SAML hash.
