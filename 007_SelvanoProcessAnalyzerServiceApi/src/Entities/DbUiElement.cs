@@ -128,6 +128,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Entities
             while (toCheckForIdentifierPaths.Any())
             {
                 var element = toCheckForIdentifierPaths.Dequeue();
+                if (string.IsNullOrEmpty(element.PropertiesString)) continue;
                 dynamic properties = serializer.Deserialize<dynamic>(element.PropertiesString);
                 if (processElement(properties))
                 {
