@@ -39,8 +39,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Entities
             var currentProjects = new List<DbProject>();
             if (!isRootProject && startProjectId.HasValue)
             {
-                // Find returns null for an unknown id; that null stays in the list and fails on
-                // its first ChildProjects access.
+                // Find returns null for an unknown id; a relative path then yields no elements.
                 currentProjects.Add(Projects.Find(startProjectId));
             }
 
@@ -51,6 +50,10 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Entities
             {
                 parts.Dequeue();
                 currentProjects.Clear();
+            }
+            if (currentProjects.Contains(null))
+            {
+                return new List<DbUiElement>();
             }
 
             while (parts.Any())
