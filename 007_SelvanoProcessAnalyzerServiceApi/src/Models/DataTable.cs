@@ -38,7 +38,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Models
 
         public JObject Configuration
         {
-            get { return JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture)); }
+            get { return this["configuration"] != null ? JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture)) : null; }
             set { this["configuration"] = value; }
         }
 
