@@ -167,7 +167,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Models
                 ProjectId = Convert.ToInt64(this["projectId"], CultureInfo.InvariantCulture),
                 Name = Convert.ToString(this["name"], CultureInfo.InvariantCulture),
                 Description = Convert.ToString(this["description"], CultureInfo.InvariantCulture),
-                Configuration = this["configuration"].ToString()
+                Configuration = this["configuration"]?.ToString()
             };
         }
     }
