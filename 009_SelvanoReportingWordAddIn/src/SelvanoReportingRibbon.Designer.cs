@@ -435,6 +435,7 @@ namespace Selvano.Reporting.Word.AddIn
 				return null;
 			}
 			
+			taskPane.Visible = true;
 			return taskPane;
 		}
 
