@@ -142,6 +142,7 @@ namespace Selvano.Reporting.Word.BusinessLogic
             // the exception handler.
             Password = string.Empty;
             UseIwa = useIWA;
+            ReleaseDataProvider();
 
             // Reset first so modules from an earlier call do not stay active; the flags below are
             // then added with OR.
@@ -211,6 +212,13 @@ namespace Selvano.Reporting.Word.BusinessLogic
                     {
                         webServiceDataProvider.UseIwa = UseIwa;
                         loop = webServiceDataProvider.OpenSession(ServerUrl, UserName, Password);
+                        if (!loop)
+                        {
+                            ReleaseDataProvider();
+                            loop = true;
+                            continue;
+                        }
+
                         if (UseIwa)
                         {
                             // With Windows authentication a query is sent right after opening, so
@@ -268,7 +276,7 @@ namespace Selvano.Reporting.Word.BusinessLogic
                 }
             }
 
-            // May be null when a session could not be opened and the handler chose not to retry.
+            // May be null when a session could not be opened.
             return webServiceDataProvider;
         }
     }
