@@ -26,14 +26,13 @@ namespace Selvano.Reporting.Word.Tests
         private static ObjectStore Store(byte[] template)
         {
             var store = Program.CreateStore(template);
-            store.Add("SC.1").Set("Period", "SC.1.P1,SC.1.P2,SC.1.P3");
             store.Add("SC.1.L").Set("Period", "SC.1.P1,SC.1.P2,SC.1.P3").Set("PeriodLevelType", "400");
             store.Add("SC.1.P1").Set("Name", "Q1").Set("StartDate", "2024-01-01").Set("EndDate", "2024-03-31").Set("NextPeriod", "SC.1.P2");
             store.Add("SC.1.P2").Set("Name", "Q2").Set("StartDate", "2024-04-01").Set("EndDate", "2024-06-30").Set("NextPeriod", "SC.1.P3").Set("PreviousPeriod", "SC.1.P1");
             store.Add("SC.1.P3").Set("Name", "Q3").Set("StartDate", "2024-07-01").Set("EndDate", "2024-09-30").Set("PreviousPeriod", "SC.1.P2");
             store.Objects["SC.1.1"].Set("Model", "SC.1").Set("PeriodLevel", "SC.1.L")
                 .Set("measure.ValueWithoutSymbol(Period=\"SC.1.P1\")", "1100").Set("measure.ValueWithoutSymbol(Period=\"SC.1.P2\")", "1250");
-            store.Objects["SC.1.2"].Set("Model", "SC.1").Set("measure.ValueWithoutSymbol(Period=\"SC.1.P1\")", "17");
+            store.Objects["SC.1.2"].Set("Model", "SC.1").Set("PeriodLevel", "SC.1.L").Set("measure.ValueWithoutSymbol(Period=\"SC.1.P1\")", "17");
             return store;
         }
 

@@ -58,7 +58,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model.Objects
             }
             else
             {
-                var query = string.Format(CultureInfo.InvariantCulture, "[{0}].Model.Period", elementId);
+                var query = string.Format(CultureInfo.InvariantCulture, "[{0}].PeriodLevel.Period", elementId);
                 // The name is put inside double quotes without escaping, so a name that itself
                 // holds a quote changes the criteria.
                 var criteria = string.Format(CultureInfo.InvariantCulture, "\"{0}\" = name", periodDefinition);
