@@ -113,12 +113,11 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model.Objects
 
         private IList<string> GetCaptions() {
             var captionList = new List<string>(series.Count + 1) {"Period"};
-            // The lookup indexes valuesMap directly, so it throws KeyNotFoundException for any
-            // series that never got SetItem.
+            // A series that never got SetItem has no label and falls back to its name.
             captionList.AddRange(series.Select(seriesObject => new
             {
                 seriesObject,
-                label = valuesMap[seriesObject.ObjectId].Label
+                label = valuesMap.ContainsKey(seriesObject.ObjectId) ? valuesMap[seriesObject.ObjectId].Label : null
             }).Select(c => string.IsNullOrEmpty(c.label) ? c.seriesObject.Name : c.label));
             return captionList;
         }
