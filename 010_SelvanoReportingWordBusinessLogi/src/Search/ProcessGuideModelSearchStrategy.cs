@@ -122,18 +122,15 @@ namespace Selvano.Reporting.Word.BusinessLogic.Search
             var commandLine = new StringBuilder();
             foreach (var searchRoot in searchCriteria.SearchRoots)
             {
-                // Each selected root adds its own filtered sub-objects to the @ProcessLevels set
-                // built below.
-                commandLine.AppendFormat(CultureInfo.InvariantCulture, "@ProcessLevels += [{0}].SubObjects.Filter(Include=\"{1}\", ExcludeInaccessible=\"1\");", searchRoot, searchRootFilter);
+                // Each selected root adds its own filtered sub-objects to the @ProcessLevels set;
+                // the first root assigns it.
+                commandLine.AppendFormat(CultureInfo.InvariantCulture, "@ProcessLevels {2} [{0}].SubObjects.Filter(Include=\"{1}\", ExcludeInaccessible=\"1\");", searchRoot, searchRootFilter, commandLine.Length == 0 ? "=" : "+=");
             }           
 
-            // The query first collects the model's filtered hierarchy, then appends the per-root
-            // parts, then returns the set; the per-root parts depend on @ProcessLevels being
-            // assigned first.
+            // The query runs the per-root parts, then returns the set; the first per-root part
+            // assigns @ProcessLevels.
             var searchQ = string.Format(CultureInfo.InvariantCulture,
-                "@ProcessLevels = [{0}].HierarchyRoots(hierarchy=\"ProcessLevels\", KeepOriginals=1).SubObjects(recursive=1, KeepOriginals=1).Filter(Include=\"{1}\", ExcludeInaccessible=\"1\"); {2} @ProcessLevels;",
-                searchCriteria.ModelId,
-                searchRootFilter,
+                "{0} @ProcessLevels;",
                 commandLine);
             var searchText = GetSearchCriteria(searchCriteria.Text);
             var resultSet = dataProvider.ExecuteQuery(searchQ, searchText, string.Empty, string.Empty, "set_default, TypeGroupName");
