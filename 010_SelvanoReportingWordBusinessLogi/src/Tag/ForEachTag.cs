@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Selvano.Reporting.Word.BusinessLogic.Model.Objects;
 
@@ -100,7 +101,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
                         else
                         {
                             // return the sorted list of the custom query id string
-                            var sortedIds = new SortedDictionary<string, string>();
+                            var sortedIds = new List<KeyValuePair<string, string>>();
                             // Ids are ordered by their sort property value; an id with no value is
                             // ordered by the id itself.
                             foreach (string id in objectIdsFromQuery)
@@ -108,17 +109,17 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
                                 string propertyValue = dataProvider.GetObjectProperty(id, GetParameterValue(TagDefinitionOptionType.SortBy));
                                 if (propertyValue != null)
                                 {
-                                    // SortedDictionary.Add throws on a duplicate key, so two ids
-                                    // with the same sort value, or a repeated id, make this fail.
-                                    sortedIds.Add(propertyValue, id);
+                                    // Ids with the same sort value, or a repeated id, keep their
+                                    // original order.
+                                    sortedIds.Add(new KeyValuePair<string, string>(propertyValue, id));
                                 }
                                 else
                                 {
-                                    sortedIds.Add(id, id);
+                                    sortedIds.Add(new KeyValuePair<string, string>(id, id));
                                 }
                             }
 
-                            ids = sortedIds.Values;
+                            ids = sortedIds.OrderBy(p => p.Key).Select(p => p.Value).ToList();
                         }
                     }
                     else
@@ -317,7 +318,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
                     // @StartPeriods -= @Temp;
                     // @StartPeriods
 
-                    string fullId = GetParameterValue(TagDefinitionOptionType.FullId);
+                    string fullId = GetParameterValue(TagDefinitionOptionType.FullId, scope, parameters);
                     int parsedPeriodLevelType;
                     // A missing or non-numeric period level type leaves 0, which is cast to
                     // PeriodType as it is.
