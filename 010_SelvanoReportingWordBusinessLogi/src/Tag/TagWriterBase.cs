@@ -544,7 +544,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
                         AppendText("SELVANOParameter;")
                             .AppendSimpleOption(TagDefinitionOptionType.ParameterName)
                             .AppendSimpleOption(TagDefinitionOptionType.Description)
-                            .AppendSimpleOption(TagDefinitionOptionType.Query)
+                            .AppendQuery()
                             .AppendSimpleOption(TagDefinitionOptionType.ColumnProperties)
                             .AppendSimpleBoolOption(TagDefinitionOptionType.MultiSelectableParameter)
                             .AppendSimpleOption(TagDefinitionOptionType.SelectedParametersList);
