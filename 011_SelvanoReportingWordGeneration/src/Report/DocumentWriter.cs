@@ -159,19 +159,19 @@ namespace Selvano.Reporting.Word.Generation.Report
             
             if (outputFormat == ReportFormat.Pdf)
             {
-                // PDF output converts the in-memory document; the returned stream position is left
-                // where saving ended.
+                // PDF output converts the in-memory document; the returned stream is rewound to
+                // the start.
                 PdfDocument outPdfDocument = new DocToPDFConverter().ConvertToPDF(document);
                 MemoryStream memoryStream = new MemoryStream();
                 outPdfDocument.Save(memoryStream);
+                memoryStream.Seek(0, SeekOrigin.Begin);
                 return memoryStream;
             }
 
             MemoryStream outputMemoryStream = new MemoryStream();
             document.Save(outputMemoryStream, processingFormat);
-            // The stream is rewound and then closed, so the caller gets a closed stream.
+            // The stream is rewound and left open, so the caller can read it from the start.
             outputMemoryStream.Seek(0, SeekOrigin.Begin);
-            outputMemoryStream.Close();
             return outputMemoryStream;
         }
 
