@@ -609,7 +609,7 @@ namespace Selvano.Reporting.Word.Generation.Report
 		/// <summary>
 		/// Saves the current paragraph.
 		/// </summary>
-		private void SaveCurrentParagraph()
+		public void SaveCurrentParagraph()
 		{
 			if (this.currentParagraph != null)
 			{

@@ -42,6 +42,11 @@ namespace Selvano.Reporting.Word.Generation.Report
         void AddParagraphItem(IParagraphItem item, bool createClone);
 
         /// <summary>
+        /// Adds the pending paragraph to the current section now instead of with the next paragraph or table.
+        /// </summary>
+        void SaveCurrentParagraph();
+
+        /// <summary>
         /// Tables nest: each PushTable must be matched by a PopTable, in reverse order.
         /// </summary>
         void PushTable(IWTable table);

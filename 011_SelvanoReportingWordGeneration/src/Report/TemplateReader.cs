@@ -246,6 +246,10 @@ namespace Selvano.Reporting.Word.Generation.Report
                         // Skips the whole loop body up to its matching end tag, for example when
                         // the loop has nothing to iterate.
                         currentItem = FindLoopClosingTag( tagInfo.OriginalComment );
+                        if ( currentItem == null )
+                        {
+                            return null;
+                        }
                         break;
 
                     case TagExecutionResult.Failed:
@@ -431,6 +435,11 @@ namespace Selvano.Reporting.Word.Generation.Report
                     if ( entity.EntityType == EntityType.Section )
                     {
                         currentSection = entity as IWSection;
+                        // The previous section's pending paragraph is added to that section, then
+                        // the writer section is started before any table or paragraph of this
+                        // section is sent, so their content lands in this section.
+                        this.writer.SaveCurrentParagraph();
+                        this.writer.InitSection( currentSection );
                         for ( IEntity nextEntity = currentSection.Body.ChildEntities[0]; nextEntity != null; nextEntity = nextEntity.NextSibling )
                         {
                             if ( nextEntity.EntityType == EntityType.Table )
@@ -442,10 +451,6 @@ namespace Selvano.Reporting.Word.Generation.Report
                                 paragraphItem = GetFirstParagraphItem( nextEntity as IWParagraph );
                                 if ( paragraphItem != null )
                                 {
-                                    // InitSection is called only once an item is found, so
-                                    // sections that contain no paragraph items never start a
-                                    // writer section.
-                                    this.writer.InitSection( currentSection );
                                     return paragraphItem;
                                 }
                             }
