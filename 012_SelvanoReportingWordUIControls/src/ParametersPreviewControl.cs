@@ -166,6 +166,7 @@ namespace Selvano.Reporting.Word.UI.Controls
 
         private void PopulateDataGridValuesView(DataGridViewColumn sortedColumn, SortOrder sortedOrder = SortOrder.Ascending)
         {
+            int sortedColumnIndex = sortedColumn != null ? sortedColumn.Index : -1;
             gvParameterValues.Columns.Clear();
 
             // With no values the grid is left with no columns.
@@ -219,7 +220,7 @@ namespace Selvano.Reporting.Word.UI.Controls
             {
                 // The columns were rebuilt in the same layout, so the old index points at the
                 // matching new column.
-                gvParameterValues.Sort(gvParameterValues.Columns[sortedColumn.Index], sortedOrder == SortOrder.Descending ? System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending);
+                gvParameterValues.Sort(gvParameterValues.Columns[sortedColumnIndex], sortedOrder == SortOrder.Descending ? System.ComponentModel.ListSortDirection.Descending : System.ComponentModel.ListSortDirection.Ascending);
                 return;
             }
 
