@@ -404,19 +404,13 @@ namespace Selvano.Utils.Calc
             hc.Add(SourceColumn);
             hc.Add(OriginalColumn);
             hc.Add(ExternalExpression);
-            hc.Add(ExternalExpressionGeneratedInLevelDataSource);
             hc.Add(ExpressionConfiguration);
             hc.Add(IsHidden);
-            hc.Add(ExpressionType);
-            hc.Add(ExpressionParameters);
-            hc.Add(BasedOnConfiguration);
             hc.Add(AggregationFunctionForOthersRow);
 
             hc.Add(NumberPrecision);
             hc.Add(DatetimeTruncation);
             hc.Add(TimespanPrecision);
-
-            hc.Add(RoundingFunction);
 
             return hc.ToHashCode();
         }
