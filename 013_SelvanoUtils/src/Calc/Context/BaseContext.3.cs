@@ -89,7 +89,7 @@ namespace Selvano.Utils.Calc.Context
                             // and then Values. That order has to match the column layout built in
                             // InitializeAnalysisColumns.
                             var counter = 0;
-                            configuration.Dimensions?.Each(dim =>
+                            configuration.Dimensions?.Where(item => !item.IsHidden).Each(dim =>
                             {
                                 // Each aggregation expression is evaluated over the column of the
                                 // folded rows only. A dimension or value with no
@@ -100,8 +100,14 @@ namespace Selvano.Utils.Calc.Context
                             });
                             configuration.Values?.Each(dim =>
                             {
-                                AddOthersValue(dim.AggregationExpression, restRows2, counter, othersRow);
-                                counter++;
+                                var width = dim.Type == ValueType.Pivot || dim.Type == ValueType.Dynamic
+                                    ? dim.ValueDimensions.Count()
+                                    : 1;
+                                for (var i = 0; i < width; i++)
+                                {
+                                    AddOthersValue(dim.AggregationExpression, restRows2, counter, othersRow);
+                                    counter++;
+                                }
                             });
                         }
 
@@ -413,9 +419,13 @@ namespace Selvano.Utils.Calc.Context
                         var results2 = new List<object>();
                         foreach (var dimension in Selvano.Utils.Calc.Functions.ConvertToArray(valueDimensions, false, false))
                         {
-                            // Each call appends to the shared ValueDimensions list, so the list
-                            // grows with every row that is evaluated.
-                            value.ValueDimensions.Add(dimension);
+                            // The shared ValueDimensions list only receives dimensions it does not
+                            // hold yet, under a lock, because rows are evaluated in parallel.
+                            lock (value.ValueDimensions)
+                            {
+                                if (!value.ValueDimensions.Contains(dimension))
+                                    value.ValueDimensions.Add(dimension);
+                            }
                             results2.Add(null);
                         }
 
