@@ -789,7 +789,7 @@ namespace Selvano.Utils.Calc.Context
                     (TimeSpan)precisionIn :
                     TimeSpan.FromSeconds(Convert.ToInt32(precisionIn));
 
-                return ((DateTime)context.Root).Round(precision);
+                return ((DateTime)valueToRound).Round(precision);
             }
 
             var precisionInt = Convert.ToInt32(precisionIn);
