@@ -113,7 +113,7 @@ namespace Selvano.Utils.Calc.Context
                     var root = dimensionContext.Root;
                     try
                     {
-                        return value.ValueDimensions.Select(valDim => EvaluatePivotValue(value, dimensionContext, dim, valDim, defaultValue, pivotAggregationExpression));
+                        return value.ValueDimensions.Select(valDim => EvaluatePivotValue(value, dimensionContext, dim, valDim, defaultValue, pivotAggregationExpression)).ToList();
                     }
                     finally
                     {
