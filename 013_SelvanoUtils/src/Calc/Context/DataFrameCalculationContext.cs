@@ -521,9 +521,10 @@ namespace Selvano.Utils.Calc.Context
                         results.AddColumn(Convert.ToString(newKey, CultureInfo.InvariantCulture), ColumnSortMode.None, false, false, false, null, false, "SQL_VARIANT", null);
                     });
                     // Rows are widened with one null per new column only when new columns were
-                    // added. Otherwise the existing row arrays are reused.
+                    // added. Otherwise the existing row arrays are copied as they are.
                     results.Rows = ((newKeys.Length == 0)
-                        ? dataFrame.Rows
+                        ? Enumerable.ToArray<object[]>(from row in dataFrame.Rows
+                                                       select (object[])row.Clone())
                         : Enumerable.ToArray<object[]>(from row in dataFrame.Rows
                                                        select row.Concat(Enumerable.Repeat<object>(null, newKeys.Length)).ToArray<object>()));
                     // Keys are applied in the order written, one column at a time over all rows. A
