@@ -63,18 +63,18 @@ namespace Selvano.Utils.Calc.Context
                     switch (timeUnit)
                     {
                         case TruncateTimeUnit.Year:
-                            return new DateTime(dateTime.Year, 1, 1);
+                            return DateTime.SpecifyKind(new DateTime(dateTime.Year, 1, 1), dateTime.Kind);
                         case TruncateTimeUnit.HalfYear:
                             // Months 1-6 map to January, 7-12 to July.
                             var firstHalfYearMonth = dateTime.Month < 7 ? 1 : 7;
-                            return new DateTime(dateTime.Year, firstHalfYearMonth, 1);
+                            return DateTime.SpecifyKind(new DateTime(dateTime.Year, firstHalfYearMonth, 1), dateTime.Kind);
                         case TruncateTimeUnit.Quarter:
                             // Integer division groups months in threes, e.g. May: 3 * ((5 - 1) /
                             // 3) + 1 = 4, so April 1.
                             var firstQuarterMonth = 3 * ((dateTime.Month - 1) / 3) + 1;
-                            return new DateTime(dateTime.Year, firstQuarterMonth, 1);
+                            return DateTime.SpecifyKind(new DateTime(dateTime.Year, firstQuarterMonth, 1), dateTime.Kind);
                         case TruncateTimeUnit.Month:
-                            return new DateTime(dateTime.Year, dateTime.Month, 1);
+                            return DateTime.SpecifyKind(new DateTime(dateTime.Year, dateTime.Month, 1), dateTime.Kind);
                         case TruncateTimeUnit.Week:
                             // Offset back to Monday: Sunday is 6 days after Monday, other days are
                             // DayOfWeek - 1, e.g. Wednesday (3) gives 2.
@@ -83,17 +83,17 @@ namespace Selvano.Utils.Calc.Context
                             // the date parts are read from the result, not from the original
                             // value.
                             var firstDayOfWeek = dateTime - TimeSpan.FromDays(firstWeekDayOffset);
-                            return new DateTime(firstDayOfWeek.Year, firstDayOfWeek.Month, firstDayOfWeek.Day);
+                            return DateTime.SpecifyKind(new DateTime(firstDayOfWeek.Year, firstDayOfWeek.Month, firstDayOfWeek.Day), dateTime.Kind);
                         case TruncateTimeUnit.Day:
-                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day);
+                            return DateTime.SpecifyKind(new DateTime(dateTime.Year, dateTime.Month, dateTime.Day), dateTime.Kind);
                         case TruncateTimeUnit.Hour:
-                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, 0, 0);
+                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, 0, 0, dateTime.Kind);
                         case TruncateTimeUnit.Minute:
-                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, 0);
+                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, 0, dateTime.Kind);
                         case TruncateTimeUnit.Second:
-                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second);
+                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, dateTime.Kind);
                         case TruncateTimeUnit.Millisecond:
-                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, dateTime.Millisecond);
+                            return new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, dateTime.Millisecond, dateTime.Kind);
                     }
 
                     // Only reached if a parsed name has no case above, e.g. a unit added to the
