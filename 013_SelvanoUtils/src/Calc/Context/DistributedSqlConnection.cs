@@ -430,8 +430,8 @@ namespace Selvano.Utils.Calc.Context
 
 			if (!string.IsNullOrEmpty(matchByColumns) && !SupportsMergingImport)
 			{
-				// The exception here is built but not thrown.
-				UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name);
+				// Merging needs connector support.
+				throw UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name);
 			}
 
 			if (!string.IsNullOrEmpty(matchByColumns) && !append)
@@ -897,7 +897,7 @@ create {createClause} {(temporary ? "temporary " : "")}table {orConstruct} {tabl
 			bool merge = !string.IsNullOrEmpty(parameters.GetParameterValue("MatchByColumns", ""));
 			if (merge && !SupportsMergingImport)
 			{
-				UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name);
+				throw UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name);
 			}
 
 			if (merge && !append)
