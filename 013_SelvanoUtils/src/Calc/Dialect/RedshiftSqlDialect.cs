@@ -23,9 +23,9 @@ namespace Selvano.Utils.Calc.Dialect
     {
       switch (functionName)
       {
-        // Each operand is cast to varchar before joining with " + ", so every argument is treated
+        // Each operand is cast to varchar before joining with " || ", so every argument is treated
         // as text; index becomes the placeholder number, e.g. two arguments give {0} and {1}.
-        case "concat": template = string.Join(" + ", function.Expressions.Select((item, index) => $"cast({{{index}}} as varchar(65535))")); return true;
+        case "concat": template = string.Join(" || ", function.Expressions.Select((item, index) => $"cast({{{index}}} as varchar(65535))")); return true;
         // Without a second argument the scale defaults to 0, so round(x) rounds to a whole number.
         case "round": if (function.Expressions.Length < 1) throw new CalculationException("Round-function requires at least one parameter.", ExceptionCodes.CalculationException); var scale = function.Expressions.Length > 1 ? "{1}" : "0"; template = $"round(cast({{0}} as float), {scale})"; return true;
         case "truncatedate":
