@@ -82,7 +82,7 @@ namespace Selvano.Utils.Calc.Dialect
 	            // With order columns, {1} is the sort key placed first in each struct, so
 	            // sort_array orders rows by it; {0} is then taken back out of each struct for
 	            // concatenation.
-	            return $"concat_ws('{separator}', transform(sort_array(collect_list(struct({{1}}, {{0}}))), x -> x.{{0}}))";
+	            return $"concat_ws('{separator}', transform(sort_array(collect_list(named_struct('k', {{1}}, 'v', {{0}}))), x -> x.v))";
             }
             else
             {
@@ -150,6 +150,7 @@ namespace Selvano.Utils.Calc.Dialect
 								type = ColumnDataType.Integer;
 								break;
 							case "float":
+							case "double":
 								type = ColumnDataType.Float;
 								break;
 							case "boolean":
