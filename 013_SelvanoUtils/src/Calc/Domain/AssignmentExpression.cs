@@ -17,7 +17,7 @@ namespace Selvano.Utils.Calc.Domain
         private AssignmentExpression(AssignmentExpression copyFrom) : base (copyFrom)
         {
             LValue = (Identifier)copyFrom.LValue.MakeCopy();
-            RValue = copyFrom.RValue.MakeCopy();
+            RValue = copyFrom.RValue?.MakeCopy();
             // Next may be null at the end of the chain, so the copy is taken only when present and
             // the whole chain is copied.
             Next = (AssignmentExpression)copyFrom.Next?.MakeCopy();
