@@ -319,10 +319,10 @@ namespace Selvano.Utils.Calc.Domain
             // the programmed routine changes to doubles on tha fly
             if (a is BasicSingletonResult s)
                 return s.CompareTo(b);
-            // When the singleton is on the right, r.CompareTo(a) is returned without negating it,
-            // so the sign is that of comparing b to a.
+            // When the singleton is on the right, r.CompareTo(a) is negated,
+            // so the sign is that of comparing a to b.
             if (b is BasicSingletonResult r)
-                return r.CompareTo(a);
+                return -r.CompareTo(a);
 
             return BaseCompareUsingMostPreciseType(a,b);
         }
@@ -635,13 +635,12 @@ namespace Selvano.Utils.Calc.Domain
 
                     return ((IEnumerable) rhs).Cast<object>().Select(item => Multiply(lhs, item, lhsIsEnumerable: false)).ToArray();
                 }
-                // A TimeSpan is scaled through Int32, so fractions of the factor are lost. For
-                // example, 10 minutes * 1.5 converts 1.5 with Convert.ToInt32, which rounds to the
-                // nearest even number and gives 2, so the result is 20 minutes.
+                // A TimeSpan is scaled through Double, so fractions of the factor are kept. For
+                // example, 10 minutes * 1.5 gives 15 minutes.
                 if (lhs is TimeSpan tsLhs)
-                    return IsNullValue(rhs) ? (object) null : TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply(tsLhs.Ticks, Convert.ToInt32(rhs))));
+                    return IsNullValue(rhs) ? (object) null : TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply(tsLhs.Ticks, Convert.ToDouble(rhs))));
                 if (rhs is TimeSpan tsRhs)
-                    return IsNullValue(lhs) ? (object)null : TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply(tsRhs.Ticks, Convert.ToInt32(lhs))));
+                    return IsNullValue(lhs) ? (object)null : TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply(tsRhs.Ticks, Convert.ToDouble(lhs))));
 
                 lhsIsEnumerable = IsEnumerable(ref lhs, lhsIsEnumerable);
                 if(lhsIsEnumerable == true)
