@@ -64,6 +64,7 @@ namespace Selvano.Utils.Calc.Domain {
             ChildInContext = from.ChildInContext?.MakeCopy();
             ChildInContextChainType = from.ChildInContextChainType;
             ChildInContextNullConditional = from.ChildInContextNullConditional;
+            InsideDotExpression = from.InsideDotExpression;
         }
 
         /// <summary>
