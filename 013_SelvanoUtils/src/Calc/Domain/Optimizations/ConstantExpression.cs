@@ -36,6 +36,7 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
             // from evaluating them again.
             this.LookupExpressions = null;
             this.ChildInContext = null;
+            this.Value = value;
             if (ctxType != null)
             {
                 this.InitializeForValue(value, ctxType);
