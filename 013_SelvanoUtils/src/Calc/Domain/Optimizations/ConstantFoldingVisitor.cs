@@ -109,10 +109,11 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
                     }
                     prevConstantnessOfChildrenInContext = isConstant;
                 }
+                var lookupsAreConstant = IsConstant;
                 PopState();
 
                 // A chain with no evaluated steps defaults to non-constant.
-                this.IsConstantTail &= prevConstantnessOfChildrenInContext.GetValueOrDefault();
+                this.IsConstantTail &= lookupsAreConstant && prevConstantnessOfChildrenInContext.GetValueOrDefault();
                 // Folding the tail here keeps the non-constant head evaluated at runtime while its
                 // constant children are precomputed.
                 if (!IsConstantBody && IsConstantTail)
@@ -238,6 +239,7 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
             if ((function.MatchingBuiltInFunctions?.Length ?? 0) == 0)
             {
                 IsConstant = function.FunctionDefinition != null;
+                ConvertToNonConstantExpressionListIfNeeded(function.Expressions);
             }
             else if (!(function.MatchingBuiltInFunctions.Any(bif => bif.ContextName == null) && function.MatchingBuiltInFunctions.All(func => func.Flags.HasFlag(FunctionDefinition.FlagsType.IsConstantFoldable))))
             {
