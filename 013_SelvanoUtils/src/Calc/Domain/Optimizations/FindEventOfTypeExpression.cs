@@ -35,7 +35,7 @@ public class FindEventOfTypeExpression : OptimizedExpression
 
         // Matches first/last(eventsbytype(v)) and min/max(eventtimestampsbytype(v)) where v is a
         // plain value and nothing is chained on either call.
-        if (expr is Function fun1 && fun1.Expressions.Length == 1)
+        if (expr is Function fun1 && fun1.Expressions.Length == 1 && !fun1.HasChildExpressions)
         {
             if (fun1.Expressions[0] is Function fun2 && fun2.Expressions.Length == 1 && !fun2.HasChildExpressions)
             {
