@@ -830,6 +830,8 @@ namespace Selvano.Utils.Calc.Domain
                         // start before 1 eats into the length: substring('hello', 0, 3) gives 'he'
                         // and substring('hello', -5, 3) gives ''. A null string yields null.
                         int? startsAt = Convert.ToInt32(startsAtExpr) - 1;
+                        if (str != null && startsAt > str.Length)
+                            startsAt = str.Length;
                         if (function.Expressions.Length == 2)
                         {
                             if (startsAt < 0)
@@ -1158,13 +1160,13 @@ namespace Selvano.Utils.Calc.Domain
 
                         // From is inclusive and until is exclusive; negative values count back
                         // from the end. Slice of [a,b,c,d] with (1, -1) gives [b,c]. A negative
-                        // from still below zero after adjustment is treated as 0 by Skip: (-10, 2)
+                        // from still below zero after adjustment is treated as 0: (-10, 2)
                         // gives [a,b].
                         int fromInt = Convert.ToInt32(from);
                         int untilInt = Convert.ToInt32(until);
                         if (fromInt < 0)
                         {
-                            fromInt = arr.Length + fromInt;
+                            fromInt = Math.Max(0, arr.Length + fromInt);
                         }
 
                         if (untilInt < 0)
