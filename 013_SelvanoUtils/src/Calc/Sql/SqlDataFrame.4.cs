@@ -108,7 +108,7 @@ namespace Selvano.Utils.Calc.Sql
 				/// <param name="tableRenames">The table renames.</param>
 				public void ApplyTableRenames(Dictionary<string, string> tableRenames)
 				{
-					if (tableRenames.TryGetValue(ColumnReference.TableName, out var tableName))
+					if (ColumnReference.TableName != null && tableRenames.TryGetValue(ColumnReference.TableName, out var tableName))
 					{
 						// ColumnReference is a value type (GroupBys read it through .Value), so
 						// the property returns a copy. The copy is changed and then written back,
