@@ -337,7 +337,7 @@ namespace Selvano.Utils.Calc.Sql
 									// any column read from the common parent has no matching
 									// column in the precedent. The columns are copies, so a failed
 									// check changes nothing.
-									if (col.TableName == commonParentFrom.Id && Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.Name, preCol.EffectiveSourceColumnName)) == null)
+									if (col.TableName == commonParentFrom.Id && Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName)) == null)
 									{
 										return false;
 									}
@@ -352,7 +352,7 @@ namespace Selvano.Utils.Calc.Sql
 									if (col.TableName == commonParentFrom.Id)
 									{
 										col.TableName = pre.Id;
-										SqlSelect.Column column2 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.Name, preCol.EffectiveSourceColumnName));
+										SqlSelect.Column column2 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName));
 										col.SourceColumnName = column2.Name;
 									}
 									else if (col.TableName == join.JoinAlias)
