@@ -128,8 +128,8 @@ namespace Selvano.Utils.Calc.Sql
                 // order of the union stays the same.
                 _unionOf.RemoveAt(index);
                 _unionOf.InsertRange(index, precedent._unionOf);
-                // Each spliced branch is now used only by this select.
-                precedent._unionOf.Each(item => { item._dependents = [this]; });
+                // Each spliced branch is now used by this select in place of the precedent.
+                precedent._unionOf.Each(item => { item._dependents.Remove(precedent); if (!item._dependents.Contains(this)) item._dependents.Add(this); });
 
                 precedent._dependents.Clear();
                 precedent.ReplacedBy = this;
