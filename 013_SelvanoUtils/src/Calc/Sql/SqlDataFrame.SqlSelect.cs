@@ -262,7 +262,7 @@ namespace Selvano.Utils.Calc.Sql
                 // The tighter row limit wins. Limits of 10 here and 50 in the precedent give 10.
                 // If only one side sets a limit, that limit is used.
                 MaxNumberOfRows = (MaxNumberOfRows != null && precedent.MaxNumberOfRows != null) ? Math.Min(MaxNumberOfRows.Value, precedent.MaxNumberOfRows.Value) : (MaxNumberOfRows ?? precedent.MaxNumberOfRows);
-                SkipNumberOfRows = (SkipNumberOfRows != null && precedent.SkipNumberOfRows != null) ? Math.Max(SkipNumberOfRows.Value, precedent.SkipNumberOfRows.Value) : (SkipNumberOfRows ?? precedent.SkipNumberOfRows);
+                SkipNumberOfRows = (SkipNumberOfRows != null && precedent.SkipNumberOfRows != null) ? SkipNumberOfRows.Value + precedent.SkipNumberOfRows.Value : (SkipNumberOfRows ?? precedent.SkipNumberOfRows);
                 // The smaller sample is kept, or whichever side defines one.
                 SampleSize = (SampleSize != null && precedent.SampleSize != null) ? Math.Min(SampleSize.Value, precedent.SampleSize.Value) : (SampleSize ?? precedent.SampleSize);
                 // Rows that were distinct in the precedent stay distinct after merging.
@@ -278,7 +278,7 @@ namespace Selvano.Utils.Calc.Sql
                 Columns.Each(col => OnColumnMergedFromPrecedent(col, precedent));
                 // Dependents are moved before the precedent's list is cleared, and Distinct drops
                 // any select that depended on both.
-                _dependents.AddRange(precedent._dependents.Where(dep => !_dependents.Contains(dep)));
+                _dependents.AddRange(precedent._dependents.Where(dep => dep != this && !_dependents.Contains(dep)));
                 _dependents = _dependents.Distinct().ToList();
                 precedent._dependents.Clear();
                 // Runs only after the lists are merged, so every dependent, including those taken
