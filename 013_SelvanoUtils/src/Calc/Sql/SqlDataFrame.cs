@@ -294,7 +294,7 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
                 var columnsDict = new Dictionary<string, ColumnDataTypeConfiguration>(_columnTypes, ColumnNameComparer);
                 columnsFromQuery.Each(col =>
                 {
-                    if (!columnsDict.TryGetValue(col.Key, out ColumnDataTypeConfiguration typeToUse))
+                    if (!columnsDict.TryGetValue(col.Key, out ColumnDataTypeConfiguration typeToUse) || typeToUse == null)
                     {
                         typeToUse = col.Value;
                         columnsDict[col.Key] = typeToUse;
@@ -537,7 +537,8 @@ public partial class SqlDataFrame : IDataFrame, IDisposable
             // is null when the parent's types were never loaded.
             result._columnTypes = specifications.Select(column =>
             {
-                ColumnDataTypeConfiguration originalType = _columnTypes?.FirstOrDefault(type => ColumnNameComparer.Equals(type.Key, column.SourceName)).Value;
+                string sourceName = string.IsNullOrEmpty(column.SourceName) ? column.Name : column.SourceName;
+                ColumnDataTypeConfiguration originalType = _columnTypes?.FirstOrDefault(type => ColumnNameComparer.Equals(type.Key, sourceName)).Value;
                 ColumnDataTypeConfiguration type = column.DataType == null
                     ? originalType
                     : new ColumnDataTypeConfiguration(Enum.Parse<ColumnDataType>(Convert.ToString(column.DataType, CultureInfo.InvariantCulture) ?? string.Empty, true));
