@@ -486,7 +486,7 @@ public partial class SqlDataFrame : IDataFrame
                     var join2 = second.Joins[i];
                     // Returning here leaves both selects unchanged. Only the optimization name has
                     // been set on context so far.
-                    if (join1.TableName != join2.TableName)
+                    if (join1.TableName != join2.TableName || join1.Columns.Count != join2.Columns.Count)
                         return false;
 
                     for (int j = 0; j < join1.Columns.Count; j++)
