@@ -247,11 +247,11 @@ namespace Selvano.Utils.Calc.Sql
                     MaxNumberOfRows.HasValue && precedent.MaxNumberOfRows.HasValue
                         ? Math.Min(MaxNumberOfRows.Value, precedent.MaxNumberOfRows.Value)
                         : (MaxNumberOfRows ?? precedent.MaxNumberOfRows);
-                // Skips combine as the larger one, e.g. 3 and 7 give 7, not 10; a lone value is
+                // Skips combine as the sum, e.g. 3 and 7 give 10; a lone value is
                 // kept.
                 df.SkipNumberOfRows =
                     SkipNumberOfRows.HasValue && precedent.SkipNumberOfRows.HasValue
-                        ? Math.Max(SkipNumberOfRows.Value, precedent.SkipNumberOfRows.Value)
+                        ? SkipNumberOfRows.Value + precedent.SkipNumberOfRows.Value
                         : (SkipNumberOfRows ?? precedent.SkipNumberOfRows);
                 // Sample sizes take the smaller value; the earlier checks reject sampling on
                 // either side, so this normally keeps null.
