@@ -16,7 +16,7 @@ namespace Selvano.Utils.Calc.Sql
 	{
 		public readonly record struct SqlGenerationContext
 		{
-			public static readonly SqlGenerationContext Default = new();
+			public static readonly SqlGenerationContext Default = new(optimize: true);
 			public readonly bool Optimize;
 			public readonly bool ForColumnsQuery;
 			public readonly bool Deterministic;
