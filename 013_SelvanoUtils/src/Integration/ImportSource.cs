@@ -129,21 +129,29 @@ namespace Selvano.Utils.Integration
 
             // Each pass reads up to 200000 rows, so for example 450000 rows give three chunks of
             // 200000, 200000 and 50000. An empty result yields an empty list.
-            while (tempTable.ReadChunk(
-                reader, 200000, false, null, 0))
+            try
             {
-                // Checked once per chunk, so an abort takes effect only between chunks, not during
-                // a chunk read.
-                ProgressHelper.CheckOperationAborted();
-                var serializedTable = tempTable.Serialize(
-                    new TemporaryFileStream("ImportSource_Chunk"), enableCompression);
-                // Rewound so that consumers read each chunk from its start rather than from where
-                // serialization stopped.
-                serializedTable.Position = 0;
-                serializedTables.Add(serializedTable);
-                // Rows are cleared so the next chunk does not append to the previous one and
-                // memory stays bounded to one chunk.
-                tempTable.ClearRows();
+                while (tempTable.ReadChunk(
+                    reader, 200000, false, null, 0))
+                {
+                    // Checked once per chunk, so an abort takes effect only between chunks, not during
+                    // a chunk read.
+                    ProgressHelper.CheckOperationAborted();
+                    var serializedTable = tempTable.Serialize(
+                        new TemporaryFileStream("ImportSource_Chunk"), enableCompression);
+                    // Rewound so that consumers read each chunk from its start rather than from where
+                    // serialization stopped.
+                    serializedTable.Position = 0;
+                    serializedTables.Add(serializedTable);
+                    // Rows are cleared so the next chunk does not append to the previous one and
+                    // memory stays bounded to one chunk.
+                    tempTable.ClearRows();
+                }
+            }
+            catch
+            {
+                serializedTables.Dispose();
+                throw;
             }
             return serializedTables;
         }
