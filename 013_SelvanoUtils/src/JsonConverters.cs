@@ -27,7 +27,7 @@ namespace Selvano.Utils
 
         public override bool CanConvert(Type objectType)
         {
-            return objectType.IsSubclassOf(typeof(ICalcObject));
+            return typeof(ICalcObject).IsAssignableFrom(objectType);
         }
     }
 
