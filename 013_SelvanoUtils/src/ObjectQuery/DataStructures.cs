@@ -28,6 +28,7 @@ namespace Selvano.Utils.ObjectQuery
 	[KnownType(typeof(QueryPropertyTableColumn.RowValue))]
 	[KnownType(typeof(QueryPropertyPropertiesCollection))]
 	[KnownType(typeof(QueryPropertyObjectIdentifierArray))]
+	[KnownType(typeof(QueryPropertyArray))]
 	[KnownType(typeof(QueryPropertyWithParameters))]
 	public abstract class QueryProperty
 	{
