@@ -49,9 +49,9 @@ namespace Selvano.Utils {
 		/// </summary>
 		public bool IsLogEmpty {
 			get {
-				// The lock is taken on the current list object, and GetAndClearMessages replaces
-				// that object, so callers may hold different locks.
-				lock (_messageBuffer) {
+				// The lock is taken on this object, because GetAndClearMessages replaces
+				// the list object.
+				lock (this) {
 					return !_messageBuffer.Any();
 				}
 			}
@@ -72,7 +72,7 @@ namespace Selvano.Utils {
 		/// Adds a message to the OperationProgress in a thread-safe manner.
 		/// </summary>
 		public void AddMessage(string message) {
-			lock (_messageBuffer) {
+			lock (this) {
 				// Discards any oldest messages getting in the way.
 				if (_messageBuffer.Count() > MaximumNumberOfMessagesStored) {
 					// Drops the oldest message, then overwrites the next one with a marker, so the
@@ -99,7 +99,7 @@ namespace Selvano.Utils {
 		/// <returns>Contents of the LogBuffer</returns>
 		public List<string> GetAndClearMessages() {
 			List<string> result;
-			lock (_messageBuffer) {
+			lock (this) {
 				// For 12000 buffered messages the result is the marker plus messages 2000 to
 				// 11999.
 				if (_messageBuffer.Count > MaximumNumberOfMessagesRead) {
@@ -126,7 +126,7 @@ namespace Selvano.Utils {
 		/// </summary>
 		public IList<string> GetMessages() {
 			IList<string> result;
-			lock (_messageBuffer) {
+			lock (this) {
 				// Returns the live list rather than a copy; later AddMessage calls change what the
 				// caller holds.
 				result = _messageBuffer;
@@ -146,7 +146,7 @@ namespace Selvano.Utils {
 
 		public void MoveMessagesFrom(OperationProgress other) {
 			List<string> messages = other.GetAndClearMessages();
-			// This lock is on the object, not on the buffer that AddMessage locks.
+			// This lock is on the object, the same lock that AddMessage takes.
 			lock(this) {
 				_messageBuffer.AddRange(messages);
 			}
