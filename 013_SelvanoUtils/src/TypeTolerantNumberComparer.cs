@@ -10,7 +10,8 @@ public sealed class TypeTolerantNumberComparer : IComparer<object>
 	{
 		var ret = Comparer<object>.Default;
 		// When only one side is a float, the other side is converted to double, so 2 vs 2.5
-		// compares as 2.0 vs 2.5; pairs of other numeric types are left unconverted.
+		// compares as 2.0 vs 2.5; two floats of different types are both converted to double,
+		// and two non-floats of different types are both converted to decimal.
 		if (x.IsNumber() && y.IsNumber())
 		{
 			var xIsFloat = x.IsFloat();
@@ -24,6 +25,19 @@ public sealed class TypeTolerantNumberComparer : IComparer<object>
 				if (yIsFloat)
 				{
 					x = Convert.ToDouble(x, System.Globalization.CultureInfo.InvariantCulture);
+				}
+			}
+			else if (x.GetType() != y.GetType())
+			{
+				if (xIsFloat)
+				{
+					x = Convert.ToDouble(x, System.Globalization.CultureInfo.InvariantCulture);
+					y = Convert.ToDouble(y, System.Globalization.CultureInfo.InvariantCulture);
+				}
+				else
+				{
+					x = Convert.ToDecimal(x, System.Globalization.CultureInfo.InvariantCulture);
+					y = Convert.ToDecimal(y, System.Globalization.CultureInfo.InvariantCulture);
 				}
 			}
 		}
