@@ -280,7 +280,7 @@ namespace Selvano.Utils.Calc
 				return ((BasicSingletonResult) a).CompareTo(b);
 			// The operands are swapped here, so this CompareTo call answers from b's side.
 			if (b is BasicSingletonResult)
-				return ((BasicSingletonResult) b).CompareTo(a);
+				return -((BasicSingletonResult) b).CompareTo(a);
 
 			return base.CompareUsingMostPreciseType(a, b);
 		}
