@@ -933,6 +933,8 @@ namespace Selvano.Utils.Calc.Context
                         DateTime end = Convert.ToDateTime(context.EvaluateChildExpression(args.Parameters[1]), CultureInfo.InvariantCulture);
                         object interval = context.EvaluateChildExpression(args.Parameters[2]);
                         TimeSpan ts = interval as TimeSpan? ?? new TimeSpan(0, 0, 0, Convert.ToInt32(interval));
+                        if (ts <= TimeSpan.Zero)
+                            throw new CalculationException("TimeRange() requires a positive interval");
                         var times = new List<object>();
                         DateTime time = start;
                         while (time <= end)
