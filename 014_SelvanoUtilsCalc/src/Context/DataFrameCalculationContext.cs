@@ -421,9 +421,9 @@ namespace Selvano.Utils.Calc.Context
                     var newColumns = keys.Keys.Where(key => dataFrame.GetColumnIndex(Convert.ToString(key, CultureInfo.InvariantCulture)) == null).ToArray();
                     var sdt = new SimpleDataTable(dataFrame, false);
                     newColumns.Each(newColumn => sdt.AddColumn(Convert.ToString(newColumn, CultureInfo.InvariantCulture)));
-                    // With no new columns, the rows are shared with the source frame. The
-                    // assignments below then write into the original frame's row arrays.
-                    sdt.Rows = newColumns.Length == 0 ? dataFrame.Rows : dataFrame.Rows.Select(row => row.Concat(Enumerable.Repeat<object>(null, newColumns.Length)).ToArray()).ToArray();
+                    // The rows are copied, so the assignments below never write into the
+                    // original frame's row arrays.
+                    sdt.Rows = newColumns.Length == 0 ? dataFrame.Rows.Select(row => row.ToArray()).ToArray() : dataFrame.Rows.Select(row => row.Concat(Enumerable.Repeat<object>(null, newColumns.Length)).ToArray()).ToArray();
                     var dfContext = context.CreateChildContextForPrimitiveObject(sdt);
 
                     // The changes are applied in the order given, so a later expression can read
