@@ -159,7 +159,7 @@ namespace Selvano.Utils.Calc.Context {
 
       // Merge needs both dialect support and append mode.
       if (isMerge && !SupportsMergingImport) {
-        UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name, "Unsupported operation.", ExceptionCodes.InvalidParameterValue);
+        throw UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name, "Unsupported operation.", ExceptionCodes.InvalidParameterValue);
       }
 
       if (isMerge && !append) {
@@ -579,7 +579,7 @@ from
           if (!columnTypesDict.TryGetValue(col.Key, out var type) || type.GetValueOrDefault() == ColumnDataType.AutoDetect) {
             columnTypesDict[col.Key] = col.Value;
           }
-          return new SqlColumnType(col.Key, col.Value);
+          return new SqlColumnType(col.Key, columnTypesDict[col.Key]);
         }).ToList();
 
         CreateTable(connection, tableName, columns);
@@ -645,7 +645,7 @@ create " + (temporary ? "temporary " : "") + @"table " + tableNameEnc + @"(
       var isMerge = !string.IsNullOrEmpty(matchByColumns);
       
       if (isMerge && !SupportsMergingImport) {
-        UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name, "Unsupported operation.", ExceptionCodes.InvalidParameterValue);
+        throw UnsupportedOperation.Make("Merging import is not supported when using " + SupportedSqlDialect.Name, "Unsupported operation.", ExceptionCodes.InvalidParameterValue);
       }
 
       if (isMerge && !append) {
