@@ -59,9 +59,9 @@ on {string.Join(" and ", matchByColumns.Select(col => $"(s.{col} = t.{col})"))}
 
             // An empty clause becomes an empty string, so no dangling "when" text is emitted.
             whenMatchedStr = whenMatchedStr.IfNotEmptyReturn($"when matched then {whenMatchedStr}", "");
-            whenNotMatchedByTargetStr = whenNotMatchedByTargetStr.IfNotEmptyReturn($"when matched and SourceTable.TARGET_MATCH = 0 then {whenNotMatchedByTargetStr}", "");
+            whenNotMatchedByTargetStr = whenNotMatchedByTargetStr.IfNotEmptyReturn($"when not matched then {whenNotMatchedByTargetStr}", "");
             // Target rows with no source counterpart show SOURCE_MATCH 0 and are deleted; with the
-            // full join, every row counts as "matched".
+            // full join, every target row counts as "matched".
             whenNotMatchedBySourceStr = "when matched and SourceTable.SOURCE_MATCH = 0 then delete";
         }
 
