@@ -178,8 +178,9 @@ namespace Selvano.Utils.Calc.Context
                   var left_self = lg(context);
                   var right_other = (SparkDataFrame)context.EvaluateChildExpression(args.Parameters[0]);
 
-                  // Joins default to "inner" only when the converted third argument is null.
-                  var joinType = PythonUtils.EscapeString(Convert.ToString(context.EvaluateChildExpression(args.Parameters[2]), CultureInfo.InvariantCulture) ?? "inner");
+                  // Joins default to "inner" when the third argument is missing or null.
+                  var joinTypeValue = args.Parameters.Length > 2 ? context.EvaluateChildExpression(args.Parameters[2]) : null;
+                  var joinType = PythonUtils.EscapeString(joinTypeValue != null ? Convert.ToString(joinTypeValue, CultureInfo.InvariantCulture) : "inner");
 
                   // The join starts by aliasing both sides with their own Id so that key
                   // expressions and the final select can address columns as "<Id>.<column>" even
