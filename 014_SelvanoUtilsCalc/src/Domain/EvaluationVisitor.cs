@@ -78,7 +78,6 @@ namespace Selvano.Utils.Calc.Domain
       CalculationException.WrapException((Action)(() => statement.Condition.Accept(this)),
         (Func<string>)(() => string.Format("condition expression of an if statement: {0}", (object)statement.Condition)),
         (LogicalExpression)statement.Condition);
-      statement.Condition.Accept(this);
       if (Convert.ToBoolean(this.Result))
       {
         CalculationException.WrapException((Action)(() => statement.TrueStatement.Accept(this)),
@@ -129,12 +128,12 @@ namespace Selvano.Utils.Calc.Domain
       throw new Exception("The method or operation is not implemented.");
     }
 
-    private static System.Type[] CommonTypes = new Type[] { typeof(Int64), typeof(double), typeof(bool), typeof(string), typeof(decimal) };
+    private static System.Type[] CommonTypes = new Type[] { typeof(double), typeof(Int64), typeof(bool), typeof(string), typeof(decimal) };
 
     /// <summary>
     /// Returns the first entry of CommonTypes that either operand has, so the order of the list
-    /// decides the winner: Int64 beats double. Comparing 3L with 3.7 converts both to Int64, and
-    /// 3.7 becomes 4, so the comparison is 3 against 4. If neither type is listed, a's type is
+    /// decides the winner: double beats Int64. Comparing 3L with 3.7 converts both to double, so
+    /// the comparison is 3.0 against 3.7. If neither type is listed, a's type is
     /// used.
     /// </summary>
     private static Type GetMostPreciseType(Type a, Type b)
@@ -156,10 +155,12 @@ namespace Selvano.Utils.Calc.Domain
       }
 
     /// <summary>
-    /// Both operands must be non-null, because GetType is called on each.
+    /// GetType is called on each operand, so a null operand is compared directly instead.
     /// </summary>
     public virtual int CompareUsingMostPreciseType(object a, object b)
     {
+      if (a == null || b == null)
+        return Comparer.Default.Compare(a, b);
       var preferedType = GetMostPreciseType(a.GetType(), b.GetType());
       return Comparer.Default.Compare(Convert.ChangeType(a, preferedType), Convert.ChangeType(b, preferedType));
     }
@@ -315,12 +316,12 @@ namespace Selvano.Utils.Calc.Domain
           }
           return (object)((IEnumerable)rhs).Cast<object>().Select<object, object>((Func<object, object>)(item => EvaluationVisitor.ArrayBinaryOperators.Multiply(lhs, item, new bool?(false)))).ToArray<object>();
         }
-        // The scale factor is converted to Int32, so fractional factors are rounded first. 10 min
-        // * 2 = 20 min, and 10 min * 1.5 multiplies by 2.
+        // The scale factor is converted to double, so fractional factors are kept. 10 min
+        // * 2 = 20 min, and 10 min * 1.5 = 15 min.
         if (lhs is TimeSpan lhsSpan)
-          return (object)TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply((object)lhsSpan.Ticks, (object)Convert.ToInt32(rhs))));
+          return (object)TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply((object)lhsSpan.Ticks, (object)Convert.ToDouble(rhs))));
         if (rhs is TimeSpan rhsSpan)
-          return (object)TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply((object)rhsSpan.Ticks, (object)Convert.ToInt32(lhs))));
+          return (object)TimeSpan.FromTicks(Convert.ToInt64(Numbers.Multiply((object)rhsSpan.Ticks, (object)Convert.ToDouble(lhs))));
         rhsIsEnumerable = EvaluationVisitor.IsEnumerable(ref lhs, lhsIsEnumerable);
         if (rhsIsEnumerable.GetValueOrDefault() == true)
           return (object)((IEnumerable)lhs).Cast<object>().Select<object, object>((Func<object, object>)(item => EvaluationVisitor.ArrayBinaryOperators.Multiply(item, rhs, rhsIsEnumerable: new bool?(false)))).ToArray<object>();
