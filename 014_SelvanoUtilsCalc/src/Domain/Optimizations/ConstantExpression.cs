@@ -26,6 +26,10 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
             {
                 InitializeForValue(value, ctxType);
             }
+            else
+            {
+                Value = value;
+            }
         }
 
         public void InitializeForValue(object value, Type ctxType)
