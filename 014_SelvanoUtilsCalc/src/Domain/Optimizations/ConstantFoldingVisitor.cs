@@ -209,16 +209,18 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
             if ((function.MatchingBuiltInFunctions?.Length ?? 0) == 0)
             {
                 // A call with no matching built-in counts as constant only when it has a user
-                // function definition.
-                IsConstant = function.FunctionDefinition != null;
+                // function definition and its arguments and definition are constant.
+                IsConstant &= function.FunctionDefinition != null;
+                ConvertToNonConstantExpressionListIfNeeded(function.Expressions);
+                function.FunctionDefinition?.Accept(this);
             }
             else
             {
-                // Arguments are folded only when some overload needs no context and every overload
-                // is marked foldable; the call itself still stays non-constant.
-                if (function.MatchingBuiltInFunctions.Any(bif => bif.ContextName == null) &&
+                // Unless some overload needs no context and every overload is marked foldable,
+                // only the arguments are folded and the call itself stays non-constant.
+                if (!(function.MatchingBuiltInFunctions.Any(bif => bif.ContextName == null) &&
                     function.MatchingBuiltInFunctions.All(func =>
-                        func.Flags.HasFlag(FunctionDefinition.FlagsType.IsConstantFoldable)))
+                        func.Flags.HasFlag(FunctionDefinition.FlagsType.IsConstantFoldable))))
                 {
                     if (function.Expressions.OrEmptyIfNull().Any())
                     {
@@ -243,7 +245,7 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
                     return;
                 }
 
-                // not constant since is not all constant foldable functions -> convert
+                // all constant foldable functions -> constant when all arguments are constant
                 ConvertToNonConstantExpressionListIfNeeded(function.Expressions);
                 function.FunctionDefinition?.Accept(this);
             }
