@@ -244,10 +244,10 @@ namespace Selvano.Utils.Calc.Domain
                             var truncateTimePart = unit == DateInterval.Year ||
                                                    unit == DateInterval.Month ||
                                                    unit == DateInterval.Day;
-                            // A direct cast, so both date arguments must already be DateTime
-                            // values; strings or other types throw InvalidCastException here.
-                            var dateTime1 = (DateTime)value1;
-                            var dateTime2 = (DateTime)value2;
+                            // Both date arguments are converted to DateTime values first, as in
+                            // the other date functions.
+                            var dateTime1 = Selvano.Utils.Functions.ConvertToDateTime(value1);
+                            var dateTime2 = Selvano.Utils.Functions.ConvertToDateTime(value2);
                             // Both dates are shifted forward by six days before a WeekOfYear diff;
                             // because both move by the same amount, only the week boundaries they
                             // fall on change.
