@@ -13,10 +13,10 @@ namespace Selvano.Utils.Calc
         /// </summary>
         public double Distance(T[] origX, T[] origY)
         {
-            // Array covariance lets a reference-type array be viewed as IComparable[]; elements
+            // Each element is viewed as IComparable, which works for value and reference types; elements
             // are compared with CompareTo, not Equals.
-            IComparable[] x = (object)origX as IComparable[];
-            IComparable[] y = (object)origY as IComparable[];
+            IComparable[] x = Array.ConvertAll(origX, e => (IComparable)(object)e);
+            IComparable[] y = Array.ConvertAll(origY, e => (IComparable)(object)e);
 
             int sum = 0;
             // Length comes from x only, so y must hold at least as many elements.
