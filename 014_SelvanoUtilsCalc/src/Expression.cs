@@ -267,7 +267,7 @@ namespace Selvano.Utils.Calc
 			if (maxNumResultArrayElements != null || firstIndex != null)
 			{
 				// Only enumerable results are windowed; scalars are returned unchanged.
-				if (ParsedExpression?.EventWindowOptimized != true && evalResult is System.Collections.IEnumerable)
+				if (ParsedExpression?.EventWindowOptimized != true && evalResult is System.Collections.IEnumerable && !(evalResult is string))
 				{
 					windowingApplied = true;
 					//Perform windowing on results
