@@ -120,7 +120,7 @@ namespace Selvano.Utils.Calc
                 _ => null
                 };
             if (obj is IDictionary dictionary)
-                return dictionary.Keys.Cast<object>().Select(key => Convert.ToString(key, CultureInfo.InvariantCulture)).ToDictionary(key => key, key => key is null ? null : Convert.ToString(dictionary[key], CultureInfo.InvariantCulture));
+                return dictionary.Keys.Cast<object>().ToDictionary(key => Convert.ToString(key, CultureInfo.InvariantCulture), key => key is null ? null : Convert.ToString(dictionary[key], CultureInfo.InvariantCulture));
             Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
             foreach(var o in (IEnumerable)obj)
             {
@@ -161,7 +161,7 @@ namespace Selvano.Utils.Calc
                     // Numeric roots are converted to Int64 so that keys such as 3, 3L and 3.0 all
                     // map to one entry. A later element with the same key overwrites an earlier
                     // one, but keyOrderList still gets a second copy of it.
-                    object mostPrecise = ConvertToMostPreciseType(o.Root);
+                    object mostPrecise = o.Root is null ? BaseContext.NullValue : ConvertToMostPreciseType(o.Root);
                     // An empty array gets defaultValue. Only a single-element array is unwrapped,
                     // and only when convertArrayOfLength1ToScalar is set. Otherwise the whole
                     // array is stored.
@@ -195,7 +195,7 @@ namespace Selvano.Utils.Calc
 
         public static HierarchicalArray[] ConvertToHierarchicalObject(this IDictionary<object, List<object>> dict)
         {
-            // BaseContext._nullValue stands in for a null key in the dictionary and turns back
+            // BaseContext.NullValue stands in for a null key in the dictionary and turns back
             // into a null Root here.
             return dict.Select(item => new HierarchicalArray(item.Key == BaseContext.NullValue ? null : item.Key, item.Value.ToArray())).ToArray();
         }
