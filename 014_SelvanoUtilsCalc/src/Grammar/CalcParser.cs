@@ -439,10 +439,10 @@ namespace Selvano.Utils.Calc.Grammar {
 							// the separator without parentheses.
 							State = 454; ((SingleExpressionContext)_localctx).ifTrue = ((SingleExpressionContext)_localctx)._singleExpression = singleExpression(0);
 							State = 455; Match(NullCoalescing);
-							// The false branch is parsed at level 7, so a conditional after the
+							// The false branch is parsed at level 6, so a conditional after the
 							// separator nests to the right: a ? b : c ? d : e groups as a ? b : (c
 							// ? d : e).
-							State = 456; ((SingleExpressionContext)_localctx).ifFalse = ((SingleExpressionContext)_localctx)._singleExpression = singleExpression(7);
+							State = 456; ((SingleExpressionContext)_localctx).ifFalse = ((SingleExpressionContext)_localctx)._singleExpression = singleExpression(6);
 							((SingleExpressionContext)_localctx).result = new Domain.TernaryExpression(this.Context, ((SingleExpressionContext)_localctx).condition.result, ((SingleExpressionContext)_localctx).ifTrue.result, ((SingleExpressionContext)_localctx).ifFalse.result);
 							}
 							break;
