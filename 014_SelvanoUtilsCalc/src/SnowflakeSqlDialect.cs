@@ -30,8 +30,8 @@ namespace Selvano.Utils.Calc
 
     public override string EncodeColumnLabel(string label)
     {
-      // No quotes are added, so labels are escaped but otherwise emitted bare.
-      return Functions.EscapeString(label);
+      // Labels are emitted as quoted identifiers, with embedded double quotes doubled.
+      return "\"" + label.Replace("\"", "\"\"") + "\"";
     }
   }
 }
