@@ -230,4 +230,21 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Contains("would have caused a cycle", await cycle.Content.ReadAsStringAsync());
         Assert.Null(_service.Read(db => db.Projects.Single(project => project.Id == parent).ParentId));
     }
+
+    [Fact] // 4: a dashboard with an element of no type is saved back as it was read (its typeName is "")
+    public async Task DashboardWithAnUntypedElementIsSavedBack()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Untyped");
+        var part = (long)(await ReadAsync(await client.PostAsync($"api/dashboards?projectId={projectId}",
+            Json(new { Views = new[] { new { id = -1, name = "Part", identifier = "part", typeName = (string)null } } }))))["idMappings"]["-1"];
+        var main = (long)(await ReadAsync(await client.PostAsync($"api/dashboards?projectId={projectId}",
+            Json(new { Views = new[] { new { id = 0, name = "Main", identifier = "main", typeName = "View", subElements = new[] { new { identifierPath = "part" } } } } }))))["id"];
+
+        var dashboard = await ReadAsync(await client.GetAsync($"api/dashboards/{main}"));
+        Assert.Equal("", (string)dashboard["views"][1]["typeName"]);
+        var response = await client.PutAsync($"api/dashboards/{main}", Json(dashboard));
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Null(_service.Read(db => db.Dashboards.Single(item => item.Id == part).Type));
+    }
 }
