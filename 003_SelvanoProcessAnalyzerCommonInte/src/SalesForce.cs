@@ -321,6 +321,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       {
         // A failed call leaves qr unchanged, so each retry asks for the same locator again.
         qr = binding.queryMore(qr.queryLocator);
+        localTimeout = false;
       }, numRetries, retryTimeout, ex =>
       {
         bool retry = TimeoutReTryAction("QueryMore", timeoutReTryAction, numRetries, ex, out localTimeout);
