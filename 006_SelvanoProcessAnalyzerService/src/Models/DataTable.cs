@@ -71,7 +71,7 @@ namespace Selvano.ProcessAnalyzer.Service.Models
         {
             // Parses a fresh JObject on every read, so edits to the returned object are lost
             // unless it is assigned back.
-            get => JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture));
+            get => this["configuration"] != null ? JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture)) : null;
             set => this["configuration"] = value;
         }
 
