@@ -43,7 +43,7 @@ namespace Selvano.ProcessAnalyzer.Service.Api.Models
         {
             // Parses on every read, so each call returns a new JObject; edits to it are not kept
             // unless assigned back through the setter.
-            get { return JObject.Parse(Convert.ToString(this["configuration"], CultureInfo.InvariantCulture)); }
+            get { return JObject.Parse(Convert.ToString(this["configuration"] ?? "{}", CultureInfo.InvariantCulture)); }
             set { this["configuration"] = value; }
         }
 
