@@ -81,8 +81,7 @@ namespace Selvano.ProcessAnalyzer.Service.Entities
 
         public Project ToCoreProject()
         {
-            // Description is passed as an empty string when null. The fixed 0 argument is passed
-            // for every project.
+            // Description is passed as an empty string when null, the stored flags as 0 when null.
             var coreProject = new Project(
                 this.Id,
                 this.ParentId,
@@ -94,7 +93,7 @@ namespace Selvano.ProcessAnalyzer.Service.Entities
                 this.LastModifiedBy,
                 this.DeletedDate,
                 this.DeletedBy,
-                0,
+                this.Flags ?? 0,
                 this.ConfigurationJson
                 );
 
