@@ -1,3 +1,4 @@
+using System.Linq;
 using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.Utils.Calc
@@ -22,6 +23,9 @@ namespace Selvano.Utils.Calc
           return true;
         case "month":
           template = "month({0})";
+          return true;
+        case "concat":
+          template = "concat(" + string.Join(", ", function.Expressions.Select((item, index) => $"{{{index}}}")) + ")";
           return true;
         default:
           return base.AppendFunction(visitor, functionName, function, out template);
