@@ -52,4 +52,11 @@ public class SqlDataFrameOperationsTests
         Assert.Contains("inner join `df_1` as `", sql);
         Assert.DoesNotContain("\"", sql);
     }
+
+    [Fact]
+    public void RedshiftConcatJoinsTextWithTheConcatenationOperator()
+    {
+        var sql = Sql(Connection("Redshift"), "orders.WithExpressionColumn(\"Label\", #sql{Concat(Column(\"Country\"), \"-\")})");
+        Assert.Contains("(cast(\"Country\" as varchar(65535)) || cast('-' as varchar(65535))) as \"Label\"", sql);
+    }
 }
