@@ -65,4 +65,12 @@ public class CalcEvaluationTests
         Assert.All(labels.GroupBy(label => label), cluster => Assert.Equal(2, cluster.Count()));
         Assert.Equal(3, labels.Distinct().Count());
     }
+
+    [Fact]
+    public void MaxAndMedianCompareWholeNumbersOfDifferentTypes()
+    {
+        // Day is an int, the literals are longs.
+        Assert.Equal(5, Convert.ToInt32(Eval("Max([DateTime(2024, 1, 5).Day, 3])")));
+        Assert.Equal(5.0, Convert.ToDouble(Eval("Median([DateTime(2024, 1, 5).Day, 3, 9])")));
+    }
 }
