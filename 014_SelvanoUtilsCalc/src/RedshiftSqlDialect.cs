@@ -21,6 +21,9 @@ namespace Selvano.Utils.Calc
           // {0} to {1}, so an end later than the start gives a positive value.
           template = $@"cast(datediff('{visitor.CurrentDatePart ?? "s"}', {{0}}, {{1}}) as float)";
           return true;
+        case "concat":
+          template = string.Join(" || ", function.Expressions.Select((item, index) => $"cast({{{index}}} as varchar(65535))"));
+          return true;
         case "millisecond":
           template = "date_part('ms', {0})";
           return true;
