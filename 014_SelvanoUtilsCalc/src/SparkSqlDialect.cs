@@ -121,8 +121,8 @@ namespace Selvano.Utils.Calc
         return "concat_ws('" + separator + "', collect_list({0}))";
 
       // Structs sort by their fields in order, so the order columns decide the sequence before
-      // each struct is mapped back to the {0} field.
-      return "concat_ws('" + separator + "', transform(sort_array(collect_list(struct(" + GetAsCommaSeparatedListOfIdentifiers(orderColumns) + ", {0}))), x -> x.{0}))";
+      // each struct is mapped back to its value field.
+      return "concat_ws('" + separator + "', transform(sort_array(collect_list(named_struct('k', struct(" + GetAsCommaSeparatedListOfIdentifiers(orderColumns) + "), 'v', {0}))), x -> x.v))";
     }
   }
 }
