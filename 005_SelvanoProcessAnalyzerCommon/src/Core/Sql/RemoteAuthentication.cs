@@ -310,7 +310,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
         }
         private static void LogOffMEA(string url, string sessionId)
         {
-            SendGetRequestToMEA($"{url}?QPRWAS&*logOut&sessionId={sessionId}", $"logging off session (id:{sessionId})", response =>
+            SendGetRequestToMEA($"{url}?QPRWAS&*logOut&sessionId={Uri.EscapeDataString(sessionId ?? "")}", $"logging off session (id:{sessionId})", response =>
             {
                 /* No notable response for logging off from MEA */
             });
@@ -497,7 +497,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.Sql
                         return false;
                     foreach (var item in serviceUrls)
                     {
-                        Uri url = new Uri(string.Format(uriTemplate, item, informationSchemeSessionId, ipAddress));
+                        Uri url = new Uri(string.Format(uriTemplate, item, Uri.EscapeDataString(informationSchemeSessionId), Uri.EscapeDataString(ipAddress ?? "")));
                         if (validateFunc(url, informationSchemeSessionId, ipAddress))
                         {
                             return true;
