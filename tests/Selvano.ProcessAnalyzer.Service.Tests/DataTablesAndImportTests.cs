@@ -301,4 +301,15 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         var roles = await ReadAsync(await client.GetAsync($"api/users/roleassignments/{erin}"));
         Assert.Contains(roles, role => (long)role["projectId"] == targetProjectId && (long)role["roleId"] == 2);
     }
+
+    [Fact] // 6: an XES log written without whitespace between its traces: every trace's events are imported
+    public async Task XesWithoutWhitespaceImportsEveryTrace()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("XesCompact");
+        var log = "<log>" + string.Concat(new[] { "t1", "t2", "t3" }.Select(trace => $"<trace><string key=\"concept:name\" value=\"{trace}\"/>" +
+            "<event><string key=\"concept:name\" value=\"A\"/><date key=\"time:timestamp\" value=\"2024-01-01T10:00:00\"/></event></trace>")) + "</log>";
+        await ReadAsync(await client.PostAsync($"api/importFile?fileType=xes&projectId={projectId}&newObjectName=Compact", new StringContent(log, Encoding.UTF8, "application/xml")));
+        Assert.Equal(3, await RowsAsync(client, projectId, "Compact events"));
+    }
 }
