@@ -127,6 +127,8 @@ namespace Selvano.Reporting.Word.Generation.Report
                 // InitSection call for them.
                 if ( currentSection.Body != null && currentSection.Body.ChildEntities != null && currentSection.Body.ChildEntities.Count >= 1 )
                 {
+                    // The previous section's pending paragraph stays in that section.
+                    this.writer.SaveCurrentParagraph();
                     this.writer.InitSection( currentSection );
                     // currentSection is passed by ref because item traversal can move into later
                     // sections. The outer loop then continues after the last section actually
