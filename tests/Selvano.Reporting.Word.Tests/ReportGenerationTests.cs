@@ -78,5 +78,30 @@ namespace Selvano.Reporting.Word.Tests
 
             Assert.False(generated);
         }
+
+        [Fact]
+        public void TheLastParagraphAndTheLeadingTableOfASectionStayInTheirSections()
+        {
+            var template = new MemoryStream();
+            var built = new TemplateBuilder().Paragraph().Text("A").Paragraph().Text("B").Paragraph().Text("C").ToArray();
+            template.Write(built, 0, built.Length);
+            using (var document = WordprocessingDocument.Open(template, true))
+            {
+                var paragraphs = document.MainDocumentPart.Document.Body.Elements<Paragraph>().ToList();
+                paragraphs[1].ParagraphProperties = new ParagraphProperties(new SectionProperties());
+                paragraphs[2].InsertBeforeSelf(new Table(new TableRow(new TableCell(new Paragraph(new Run(new Text("T")))))));
+            }
+
+            bool generated, saved;
+            var report = Publish(template.ToArray(), out generated, out saved);
+
+            Assert.True(generated);
+            using (var document = WordprocessingDocument.Open(new MemoryStream(report.BinaryAttributes["reportdata"].Content), false))
+            {
+                // "|" marks the paragraph that ends the first section.
+                Assert.Equal(new[] { "A", "B|", "T", "C" }, document.MainDocumentPart.Document.Body.ChildElements.Where(e => !(e is SectionProperties))
+                    .Select(e => e.InnerText + (e.GetFirstChild<ParagraphProperties>()?.SectionProperties != null ? "|" : "")));
+            }
+        }
     }
 }
