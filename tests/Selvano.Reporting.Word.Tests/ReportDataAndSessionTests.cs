@@ -98,6 +98,28 @@ namespace Selvano.Reporting.Word.Tests
             Assert.Equal("Product is not licensed.", Assert.Throws<SelvanoWebServiceException>(() => configuration.DataProvider).Message);
         }
 
+        [Fact]
+        public void LoopsSortedByASharedValueAndPeriodLoopsOnALoopVariableRun()
+        {
+            bool generated, saved;
+            var report = Program.Publish(Store(new TemplateBuilder()
+                .Paragraph().Tag("SELVANOForEach; LoopType=SelectedObjects; Query=SC.1.2,SC.1.1; SortBy=Model; VariableName=m", "[loop]")
+                .Paragraph().Tag("SELVANOProperty; FullId={m}; PropertyName=Name", "[name]")
+                .Paragraph().Tag("SELVANOForEachEnd", "[end]")
+                .Paragraph().Tag("SELVANOForEach; LoopType=SelectedObjects; Query=SC.1.L; VariableName=l", "[levels]")
+                .Paragraph().Tag("SELVANOForEach; LoopType=Periods; FullId={l}; StartDate=2024-05-01; EndDate=2024-08-15; SortBy=startdate; VariableName=p", "[periods]")
+                .Paragraph().Tag("SELVANOProperty; FullId={p}; PropertyName=Name", "[period]")
+                .Paragraph().Tag("SELVANOForEachEnd", "[end]")
+                .Paragraph().Tag("SELVANOForEachEnd", "[end]")
+                .ToArray()), out generated, out saved);
+
+            Assert.True(generated && saved);
+            using (var document = WordprocessingDocument.Open(new MemoryStream(report.BinaryAttributes["reportdata"].Content), false))
+            {
+                Assert.Equal(new[] { "Margin", "Revenue", "Q2", "Q3" }, document.MainDocumentPart.Document.Body.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText));
+            }
+        }
+
         private class ProviderModule : StandardModule
         {
             public override void Load()
