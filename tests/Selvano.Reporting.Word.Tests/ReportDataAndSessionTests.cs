@@ -120,6 +120,22 @@ namespace Selvano.Reporting.Word.Tests
             }
         }
 
+        [Fact]
+        public void ConfiguringAnotherServerOpensASessionThereAndARefusedOpeningGivesNoProvider()
+        {
+            SingletonKernel.Initialize(new PasswordProviderModule());
+            var configuration = new Configuration(null) { ServerUrl = new Uri("http://first.example/SelvanoService"), UserName = "demo", Password = "demo" };
+            Assert.NotNull(configuration.DataProvider);
+
+            configuration.Configure("http://second.example/SelvanoService", "demo", false, false, true, false);
+            configuration.Password = "demo";
+            Assert.NotNull(configuration.DataProvider);
+            Assert.Equal(new Uri("http://second.example/SelvanoService"), PasswordProvider.OpenedAt);
+
+            configuration.Configure("http://third.example/SelvanoService", "demo", false, false, true, false);
+            Assert.Null(configuration.DataProvider);
+        }
+
         private class ProviderModule : StandardModule
         {
             public override void Load()
@@ -161,6 +177,34 @@ namespace Selvano.Reporting.Word.Tests
             public Image GetImage(string objectId, string options) { throw new InvalidOperationException("read"); }
             public BinaryData GetBinaryData(string objectId, string attributes, string options) { throw new InvalidOperationException("read"); }
             public void RemoveObjects(string objectsIds, string options) { throw new InvalidOperationException("read"); }
+        }
+
+        private class PasswordProviderModule : StandardModule
+        {
+            public override void Load()
+            {
+                Bind<ISelvanoWebServiceDataProvider>().To<PasswordProvider>();
+            }
+        }
+
+        /// <summary>
+        /// Opens a session only with a password and records where; a second opening after a refusal throws.
+        /// </summary>
+        private class PasswordProvider : FailingProvider, ISelvanoWebServiceDataProvider
+        {
+            public static Uri OpenedAt;
+            private bool refused;
+
+            public new bool OpenSession(Uri serverEndpoint, string userName, string password)
+            {
+                if (refused)
+                {
+                    throw new InvalidOperationException("opened again with the same settings");
+                }
+                refused = string.IsNullOrEmpty(password);
+                OpenedAt = refused ? OpenedAt : serverEndpoint;
+                return !refused;
+            }
         }
     }
 }
