@@ -134,11 +134,12 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
             // Read from "Append", which defaults to true. When it is false, the table is dropped
             // first so the result starts empty.
             var isFirstChunk = Functions.GetParameterValue(parameters, "Append", true, true);
+            var objectIdPrefix = targetTable.StartsWith("#") ? "tempdb.." : "";
 
             if (!isFirstChunk)
             {
                 CreateCommand($"""
-                               IF OBJECT_ID('tempdb..{DbConnectionExtensionMethods.SanitizeDbIdentifier(operation.Connection, targetTable)}', N'U') IS NOT NULL
+                               IF OBJECT_ID('{objectIdPrefix}{DbConnectionExtensionMethods.SanitizeDbIdentifier(operation.Connection, targetTable)}', N'U') IS NOT NULL
                                	DROP TABLE {DbConnectionExtensionMethods.SanitizeDbIdentifier(operation.Connection, targetTable)};
                                """).ExecuteNonQuery();
             }
@@ -166,12 +167,13 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
         {
             var targetTable = Functions.GetParameterValue(rowData.Parameters, "TargetTable", "#AnalysisResult", true);
             ScriptHelper.ValidateTargetTable(targetTable, allowNonTemporaryTables);
+            var objectIdPrefix = targetTable.StartsWith("#") ? "tempdb.." : "";
             // Null contents mean there is no result, so any existing target table is removed and
             // nothing is created.
             if (rowData.Contents == null)
             {
                 operation.CreateCommand($"""
-                                         IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
+                                         IF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
                                          	DROP TABLE {operation.SanitizeDbIdentifier(targetTable)};
                                          """).ExecuteNonQuery();
                 return;
@@ -205,7 +207,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
             );
             // The table is always recreated here, so this path never appends to earlier data.
             operation.CreateCommand($"""
-                                     IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
+                                     IF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
                                      	DROP TABLE {operation.SanitizeDbIdentifier(targetTable)};
 
                                      CREATE TABLE {operation.SanitizeDbIdentifier(targetTable)} (
@@ -281,6 +283,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
 
             var columnsDef = string.Join(",", dataTable.Columns.Select(col =>
                 operation.SanitizeDbIdentifier(col.Caption) + " " + GetColumnType(col)));
+            var objectIdPrefix = targetTableName.StartsWith("#") ? "tempdb.." : "";
 
             // In append mode the table is created only if it is missing. Columns missing from an
             // existing table are then added one by one, so chunks with new columns can still be
@@ -292,8 +295,8 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                     // Single quotes in the caption are doubled because the caption is placed
                     // inside an N'' string literal.
                     return $@"
-IF NOT EXISTS (SELECT * FROM tempdb.sys.columns 
-               WHERE Name = N'{col.Caption.Replace("'", "''")}' and Object_ID = Object_ID(N'tempdb..{targetTableName}', N'U'))
+IF NOT EXISTS (SELECT * FROM {(objectIdPrefix.Length > 0 ? "tempdb." : "")}sys.columns 
+               WHERE Name = N'{col.Caption.Replace("'", "''")}' and Object_ID = Object_ID(N'{objectIdPrefix}{targetTableName}', N'U'))
 BEGIN
   ALTER TABLE { operation.SanitizeDbIdentifier(targetTableName)} ADD {operation.SanitizeDbIdentifier(col.Caption) } {GetColumnType(col)};
 END;
@@ -301,7 +304,7 @@ END;
                 }));
 
                 operation.CreateCommand($@"
-IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTableName)}', N'U') IS NULL
+IF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTableName)}', N'U') IS NULL
 BEGIN
 	CREATE TABLE {operation.SanitizeDbIdentifier(targetTableName)} (
 	{columnsDef}
@@ -313,7 +316,7 @@ END;
             else
             {
                 operation.CreateCommand($"""
-                                         IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTableName)}', N'U') IS NOT NULL
+                                         IF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTableName)}', N'U') IS NOT NULL
                                          	DROP TABLE {operation.SanitizeDbIdentifier(targetTableName)};
                                          """).ExecuteNonQuery();
                 operation.CreateCommand($"""
