@@ -60,13 +60,13 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 			// chunk is written without append.
 			bool append = parameters.GetParameterValue("Append", true, true);
 
-            // The existence check looks in tempdb, so only temporary tables are dropped here. A
-            // permanent target table with Append=false is not dropped by this step.
+            // A temporary table is looked up in tempdb, a permanent one in the current database.
+            var objectIdPrefix = targetTable.StartsWith("#") ? "tempdb.." : "";
             if (!append)
             {
                 // Drop the current analysis result table
                 operation.CreateCommand($@"
-IF OBJECT_ID('tempdb..{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
+IF OBJECT_ID('{objectIdPrefix}{operation.SanitizeDbIdentifier(targetTable)}', N'U') IS NOT NULL
 	DROP TABLE {operation.SanitizeDbIdentifier(targetTable)};
 ").ExecuteNonQuery();
             }
