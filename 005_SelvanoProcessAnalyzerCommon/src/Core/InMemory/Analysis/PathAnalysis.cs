@@ -96,9 +96,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
         internal static GenericAnalysis GetAnalysis(InMemoryCore core, EventLog eventLog, IDictionary<string, string> parameters, bool recursive = false)
         {
             var settings = new PathAnalysisSettings(parameters);
-            // This is written before the recursion, so the recursive call, whose root is never 0,
-            // resets it to "0".
-            parameters["AbsolutePath"] = settings.RootEventTypeId == 0 ? "1" : "0";
+            // Written by the first call only, so the recursive call, whose root is never 0, keeps
+            // the "1".
+            if (!recursive)
+                parameters["AbsolutePath"] = settings.RootEventTypeId == 0 ? "1" : "0";
             if (settings.RootEventTypeId == 0)
             {
                 ObjectSelection.RemoveSelection(parameters);
