@@ -278,7 +278,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             {
                 // Each event attribute is joined into one text of distinct values separated by
                 // ";", so the values A, B, A give "A;B".
-                variables.AddRange(selectedEventAttributeIndexs.Select(index => string.Join(";", caseInfo.Events.Select(item => item[index]).Distinct())));
+                variables.AddRange(selectedEventAttributeIndexs.Select(index => caseInfo.Events == null ? string.Empty : string.Join(";", caseInfo.Events.Select(item => item[index]).Distinct())));
             }
             return variables;
         }
