@@ -509,9 +509,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
                             var probability = selectedCost / totalCaseCost;
                             var frequency = probability - pSelCaseCostInFilter;
                             var impact = totalCaseCost * frequency;
-                            // When there is no selected cost at all, overall impact is set to 1
+                            // When there is no selected cost at all, overall impact is set to 0
                             // instead of dividing by zero.
-                            var overallImpact = totalSelCost == 0 ? 1 : impact / totalSelCost;
+                            var overallImpact = totalSelCost == 0 ? 0 : impact / totalSelCost;
                             data = new object[]
                             {
                                 attribute2.Name, attribute2.Id, value, Utils.AttributeValueToString(value), 0L, totalCasesCount, totalCaseCost, selectedCost,
