@@ -507,7 +507,7 @@ public class EventLogDataLoader
 
                     // If data is in external source (Snowflake), try to load using query
 
-                    return ReadExternalDataTable(dataType, eventLogSampleSize, getColumns, manipulateRow, caseNameToIdMap);
+                    return ReadExternalDataTable(dataType, eventLogSampleSize, getColumns, filterRow, manipulateRow, caseNameToIdMap);
                 }
 
                 #endregion
@@ -636,7 +636,7 @@ public class EventLogDataLoader
         return returnValue;
     }
 
-    private SimpleDataTable ReadExternalDataTable(ModelDataTableType dataType, int? eventLogSampleSize, Func<SimpleDataTable.ColumnCollection, int> getColumns, Func<object[], long, IDictionary<string, string>, object[]> manipulateRow, IDictionary<string, long> caseNameToIdMap)
+    private SimpleDataTable ReadExternalDataTable(ModelDataTableType dataType, int? eventLogSampleSize, Func<SimpleDataTable.ColumnCollection, int> getColumns, Func<object[], bool> filterRow, Func<object[], long, IDictionary<string, string>, object[]> manipulateRow, IDictionary<string, long> caseNameToIdMap)
     {
         // The external query path needs a sample size and fails without one.
         if (eventLogSampleSize == null)
@@ -677,8 +677,8 @@ public class EventLogDataLoader
         if (manipulateRow != null)
         {
             var strings = new Dictionary<string, string>();
-            // As on the script path, null rows returned by manipulateRow are dropped here.
-            loadedValue.Rows = loadedValue.Rows.Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
+            // As on the script path, rows rejected by filterRow are skipped and null rows returned by manipulateRow are dropped here.
+            loadedValue.Rows = loadedValue.Rows.Where(row => filterRow == null || !filterRow(row)).Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
         }
 
         return loadedValue;
