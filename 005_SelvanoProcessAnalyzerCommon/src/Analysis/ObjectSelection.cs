@@ -1750,8 +1750,9 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
         {
             var result = new HashSet<long>();
             if (Activities != null) result.UnionWith(Activities);
-            // Every element of each transition array is added, including the 0 markers.
-            if (Transitions != null) result.UnionWith(Transitions.SelectMany(transition => transition.Select(item => item)).Distinct());
+            // The from and to elements of each transition array are added, including the 0
+            // markers; the optional occurrence number is not an activity.
+            if (Transitions != null) result.UnionWith(Transitions.SelectMany(transition => transition.Take(2)).Distinct());
             return result;
         }
 
