@@ -101,4 +101,16 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         await ReadAsync(await client.DeleteAsync($"api/filters/{filterId}"));
         Assert.False((await client.PostAsync("api/analysis/KPI", Json(kpi))).IsSuccessStatusCode);
     }
+
+    [Fact] // 7: rows of the cases' or events' data source without a case id are skipped, not a failed load
+    public async Task RowsWithoutCaseIdAreSkippedWhenTheModelLoads()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelAsync(client, _service.CreateProject("NoCaseId"),
+            "ToDataFrame([[\"c1\",\"Order\",DateTime(2024,1,1)],[null,\"Order\",DateTime(2024,1,2)],[\"c1\",\"Ship\",DateTime(2024,1,3)]],[\"C\",\"A\",\"T\"])",
+            "ToDataFrame([[\"c1\",\"North\"],[null,\"South\"]],[\"C\",\"Region\"])");
+
+        Assert.Equal("[1,2]", (await EvaluateAsync(client, modelId, "[Count(Cases), Count(Events)]")).ToString(Formatting.None));
+    }
+
 }
