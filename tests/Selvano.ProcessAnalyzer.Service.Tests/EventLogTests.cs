@@ -113,4 +113,19 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal("[1,2]", (await EvaluateAsync(client, modelId, "[Count(Cases), Count(Events)]")).ToString(Formatting.None));
     }
 
+    [Fact] // 9: a KPI analysis from the simplified configuration measures quarters of 90 days and names repeated fields apart
+    public async Task SimplifiedKpiMeasuresQuartersAndNamesRepeatedFieldsApart()
+    {
+        var client = await _service.SignedInClientAsync();
+        var modelId = await CreateModelWithAttributesAsync(client, "SimplifiedKpi");
+        var fields = "[{\"Type\":\"All\"},{\"Type\":\"CaseDuration\",\"TimeUnit\":\"Quarters\",\"Aggregation\":\"Sum\"}," +
+            "{\"Type\":\"CaseDuration\",\"TimeUnit\":\"Days\",\"Aggregation\":\"Sum\"},{\"Type\":\"CaseDuration\",\"TimeUnit\":\"Days\",\"Aggregation\":\"Maximum\"}]";
+
+        var contents = (await ReadAsync(await client.PostAsync($"api/analysis/KPI?modelId={modelId}", Json(new { ContextType = "EventLog", QueryConfiguration = "{\"Root\":1,\"Fields\":" + fields + "}" }))))["contents"];
+
+        Assert.Equal(new[] { "CaseDuration", "CaseDuration_2", "CaseDuration_3" }, contents["columns"].Select(column => (string)column["caption"]));
+        // The cases last 3, 4 and 2 days.
+        Assert.Equal(0.1, (double)contents["rows"][0][0], 10);
+        Assert.Equal("[9.0,4.0]", new JArray(contents["rows"][0].Skip(1)).ToString(Formatting.None));
+    }
 }
