@@ -37,7 +37,7 @@ public class AggregateAttributeExpression : OptimizedExpression
         // Top level is an aggregating function call: e.g. `.Average(...)` or `.Sum(...)`
         if (!(expr is Function functionCall)
             || (functionCall.Identifier?.Name is not "average" and not "median" and not "sum" and not "max" and not "min")
-            || functionCall.Expressions.Length != 1)
+            || functionCall.Expressions.Length != 1 || functionCall.HasChildExpressions)
         {
             // Null means the shape does not match and the original call stays as it is.
             return null;
