@@ -44,7 +44,7 @@ public class AggregateFlowExpression : OptimizedExpression
         // Top level is an aggregating function call: e.g. `.Average(...)` or `.Sum(...)`
         if (!(expr is Function functionCall)
             || (functionCall.Identifier?.Name is not "average" and not "median" and not "sum")
-            || functionCall.Expressions.Length != 1)
+            || functionCall.Expressions.Length != 1 || functionCall.HasChildExpressions)
         {
             return null;
         }
