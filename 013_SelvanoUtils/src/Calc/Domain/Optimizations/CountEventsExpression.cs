@@ -38,7 +38,7 @@ namespace Selvano.Utils.Calc.Domain.Optimizations
         {
             // Only a single plain "events" argument qualifies; lookups or non-normal chaining
             // would change which events are counted.
-            if (expr is Function fnExpr && fnExpr.Identifier?.Name == "count" && fnExpr.Expressions.Length == 1
+            if (expr is Function fnExpr && fnExpr.Identifier?.Name == "count" && fnExpr.Expressions.Length == 1 && !fnExpr.HasChildExpressions
                 && fnExpr.Expressions[0] is Property property && property.Name == "events" && !property.HasLookupExpressions && property.ChildInContextChainType == ContextChainType.Normal)
             {
                 if (property.ChildInContext is SimpleAttributeEqualityFilterExpression filterExpr1)
