@@ -43,7 +43,7 @@ public class CountFlowExpression : OptimizedExpression
 
     public static LogicalExpression TryApply(LogicalExpression expr)
     {
-        if (expr is Function f && f.Identifier?.Name == "count" && f.Expressions.Length == 1)
+        if (expr is Function f && f.Identifier?.Name == "count" && f.Expressions.Length == 1 && !f.HasChildExpressions)
         {
             // Only single-argument count calls qualify; the duration variant is not accepted here.
             return MatchFlowExpression(f, false, (flowPoint, eventAttributeName, eventAttributeValues, allowNullFromOrTo) => new CountFlowExpression(f, flowPoint, eventAttributeName, eventAttributeValues, allowNullFromOrTo));
