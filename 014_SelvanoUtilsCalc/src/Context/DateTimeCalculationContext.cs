@@ -53,14 +53,14 @@ namespace Selvano.Utils.Calc.Context
               switch (timeUnit)
               {
                 case TruncateTimeUnit.Year:
-                  return new DateTime(v.Year, 1, 1);
+                  return DateTime.SpecifyKind(new DateTime(v.Year, 1, 1), v.Kind);
                 case TruncateTimeUnit.Quarter:
                   // Maps months to the first month of their quarter: months 1-3 give 1, 4-6 give
                   // 4, 7-9 give 7, 10-12 give 10 (for example month 8: 3 * (7 / 3) + 1 = 7).
                   var quarterMonth = 3 * ((v.Month - 1) / 3) + 1;
-                  return new DateTime(v.Year, quarterMonth, 1);
+                  return DateTime.SpecifyKind(new DateTime(v.Year, quarterMonth, 1), v.Kind);
                 case TruncateTimeUnit.Month:
-                  return new DateTime(v.Year, v.Month, 1);
+                  return DateTime.SpecifyKind(new DateTime(v.Year, v.Month, 1), v.Kind);
                 case TruncateTimeUnit.Week:
                   // Weeks start on Monday: Sunday steps back 6 days, every other day steps back
                   // (DayOfWeek - 1), so a Wednesday (3) goes back 2 days.
@@ -68,17 +68,16 @@ namespace Selvano.Utils.Calc.Context
                   var dateWeekRounded = v - TimeSpan.FromDays(offsetDays);
                   // Rebuilding from year, month and day drops the time of day left over after the
                   // subtraction.
-                  return new DateTime(dateWeekRounded.Year, dateWeekRounded.Month, dateWeekRounded.Day);
+                  return DateTime.SpecifyKind(new DateTime(dateWeekRounded.Year, dateWeekRounded.Month, dateWeekRounded.Day), v.Kind);
                 case TruncateTimeUnit.Day:
-                  // Truncated values are built with the plain constructor, so their Kind is
-                  // Unspecified whatever the input's Kind was.
-                  return new DateTime(v.Year, v.Month, v.Day);
+                  // Truncated values keep the input's Kind.
+                  return DateTime.SpecifyKind(new DateTime(v.Year, v.Month, v.Day), v.Kind);
                 case TruncateTimeUnit.Hour:
-                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, 0, 0);
+                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, 0, 0, v.Kind);
                 case TruncateTimeUnit.Minute:
-                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, v.Minute, 0);
+                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, v.Minute, 0, v.Kind);
                 case TruncateTimeUnit.Second:
-                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, v.Minute, v.Second);
+                  return new DateTime(v.Year, v.Month, v.Day, v.Hour, v.Minute, v.Second, v.Kind);
                 default:
                   throw new CalculationException($"Unsupported time unit: {precisionText}");
               }
