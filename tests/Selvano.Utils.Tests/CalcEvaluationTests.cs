@@ -73,4 +73,11 @@ public class CalcEvaluationTests
         Assert.Equal(5, Convert.ToInt32(Eval("Max([DateTime(2024, 1, 5).Day, 3])")));
         Assert.Equal(5.0, Convert.ToDouble(Eval("Median([DateTime(2024, 1, 5).Day, 3, 9])")));
     }
+
+    [Fact]
+    public void TimeSpanTimesAFractionKeepsTheFraction()
+    {
+        Assert.Equal(TimeSpan.FromHours(36), Eval("TimeSpan(1) * 1.5"));
+        Assert.Equal(TimeSpan.FromHours(36), Eval("1.5 * TimeSpan(1)"));
+    }
 }
