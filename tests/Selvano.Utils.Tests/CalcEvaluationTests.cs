@@ -80,4 +80,10 @@ public class CalcEvaluationTests
         Assert.Equal(TimeSpan.FromHours(36), Eval("TimeSpan(1) * 1.5"));
         Assert.Equal(TimeSpan.FromHours(36), Eval("1.5 * TimeSpan(1)"));
     }
+
+    [Fact]
+    public void RoundOfADateRoundsThatDate()
+    {
+        Assert.Equal(new DateTime(2024, 1, 1, 10, 1, 0), Eval("Round(DateTime(2024, 1, 1, 10, 0, 40), 60)"));
+    }
 }
