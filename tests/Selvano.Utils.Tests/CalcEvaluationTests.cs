@@ -86,4 +86,13 @@ public class CalcEvaluationTests
     {
         Assert.Equal(new DateTime(2024, 1, 1, 10, 1, 0), Eval("Round(DateTime(2024, 1, 1, 10, 0, 40), 60)"));
     }
+
+    [Fact]
+    public void SetColumnsLeavesTheSourceDataFrameAsItWas()
+    {
+        const string df = "let df = ToDataFrame([[\"FI\", 10], [\"SE\", 5]], [\"Country\", \"Amount\"]); ";
+        var amounts = (object[])Eval(df + "let df2 = df.SetColumns([\"Amount\": 0]); [df.Column(\"Amount\"), df2.Column(\"Amount\")]");
+        Assert.Equal(new object[] { 10, 5 }, amounts[0]);
+        Assert.Equal(new object[] { 0, 0 }, amounts[1]);
+    }
 }
