@@ -95,4 +95,12 @@ public class CalcEvaluationTests
         Assert.Equal(new object[] { 10, 5 }, amounts[0]);
         Assert.Equal(new object[] { 0, 0 }, amounts[1]);
     }
+
+    [Fact]
+    public void SqlSubstringPastTheEndAndSliceFromFarBackOnAnInMemoryDataFrame()
+    {
+        Assert.Equal(new object[] { "lo", "" }, Eval("ToDataFrame([[\"hello\"], [\"hi\"]], [\"S\"]).WithColumn(\"T\", #sql{Substring(Column(\"S\"), 4)}).Column(\"T\")"));
+        var slice = (object[])Eval("ToDataFrame([[[1, 2, 3, 4]]], [\"A\"]).WithColumn(\"T\", #sql{ArraySlice(Column(\"A\"), -10, 2)}).Column(\"T\")");
+        Assert.Equal(new object[] { 1, 2 }, (object[])slice[0]);
+    }
 }
