@@ -103,4 +103,11 @@ public class CalcEvaluationTests
         var slice = (object[])Eval("ToDataFrame([[[1, 2, 3, 4]]], [\"A\"]).WithColumn(\"T\", #sql{ArraySlice(Column(\"A\"), -10, 2)}).Column(\"T\")");
         Assert.Equal(new object[] { 1, 2 }, (object[])slice[0]);
     }
+
+    [Fact]
+    public void ChainAfterAnOptimizedCallRunsOnce()
+    {
+        Assert.Equal(11L, Eval("function EventsByType(x) { return [1, 2]; } First(EventsByType(1)).(_ + 10)"));
+        Assert.Equal(12d, Eval("function Attribute(name) { return 1; } let arr = [1, 2]; Sum(arr.Attribute(\"a\")).(_ + 10)"));
+    }
 }
