@@ -110,4 +110,21 @@ public class CalcEvaluationTests
         Assert.Equal(11L, Eval("function EventsByType(x) { return [1, 2]; } First(EventsByType(1)).(_ + 10)"));
         Assert.Equal(12d, Eval("function Attribute(name) { return 1; } let arr = [1, 2]; Sum(arr.Attribute(\"a\")).(_ + 10)"));
     }
+
+    [Fact]
+    public void AggregatedOthersRowSkipsHiddenDimensions()
+    {
+        var configuration = new AnalysisConfiguration
+        {
+            Root = "[1, 2, 3, 4, 5]",
+            Dimensions = [new Dimension { Name = "V", Expression = "_", AggregationExpression = "\"others\"" },
+                new Dimension { Name = "H", Expression = "_ * 10", IsHidden = true }],
+            Values = [new Value { Name = "N", Expression = "Sum(_)", AggregationExpression = "Sum(_)" }],
+            Ordering = [new Order { Name = "V", Direction = SortDirection.Ascending }],
+            MaximumRowCount = 3,
+            AggregateOthers = true,
+        };
+        var result = (SimpleDataTable)BaseContext.CreateGenericContext().GetAnalysis(configuration, new Dictionary<string, string>());
+        Assert.Equal(["1:1", "2:2", "others:12"], result.Rows.Select(row => $"{row[0]}:{row[1]}"));
+    }
 }
