@@ -21,7 +21,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 {
     public partial class ExpressionBuilder
     {
-        private struct acy
+        private struct RoundingSettings
         {
             /// <summary>
             /// These are optional rounding settings for number precision and date truncation. A
@@ -31,18 +31,18 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
             public string? dateTimeTruncation;
         }
 
-        private sealed partial class adk
+        private sealed partial class CaseFilterClosure
         {
-            internal delegate string kdx(Selvano.Utils.Calc.SelectionItem selectionItem, string escapedAttribute, out string preparationExpression);
+            internal delegate string AttributeExpressionColumnNameGetter(Selvano.Utils.Calc.SelectionItem selectionItem, string escapedAttribute, out string preparationExpression);
 
-            public ExpressionBuilder kdq;
+            public ExpressionBuilder builder;
             public Selvano.Utils.Calc.SelectionConfiguration selection;
-            public Action<string> kdr;
-            public Action<bool, string, string, SelectionItemFilter> kds;
-            public Action<AggregationLevel, Selvano.Utils.Calc.SelectionItem, bool> kdu;
-            public kdx kdw;
+            public Action<string> addFilter;
+            public Action<bool, string, string, SelectionItemFilter> addCaseJoinFilter;
+            public Action<AggregationLevel, Selvano.Utils.Calc.SelectionItem, bool> includeOnlyByExpressionValue;
+            public AttributeExpressionColumnNameGetter getAttributeExpressionColumnName;
 
-            internal void kdz(Selvano.Utils.Calc.SelectionOperation selectionOperation)
+            internal void IncludeOnlyByCase(Selvano.Utils.Calc.SelectionOperation selectionOperation)
             {
                 bool includeOnly = selectionOperation.Type is SelectionOperation.ConfigurationExpressionType.IncludeCases or SelectionOperation.ConfigurationExpressionType.IncludeCaseAttributes;
                 var columnFilterExpression = includeOnly ? "IncludeOnlyValues" : "ExcludeValues";
@@ -50,7 +50,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 
                 foreach (var selectionItem in selectionOperation.Items)
                 {
-                    var filter = SelectionItemFilterBuilder.Create(kdq, selectionItem);
+                    var filter = SelectionItemFilterBuilder.Create(builder, selectionItem);
 
                     switch (selectionItem.Type)
                     {
@@ -59,68 +59,68 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                             // is at the case level and the selection has only case filters, the
                             // case id filter is added after grouping on the case filtering frame.
                             // Otherwise it becomes an event level filter.
-                            if (kdq.ParentBuilder != null && kdq.ParentBuilder.HasOnlyCaseAggregationLevelParents && kdq.CurrentAggregationLevel == AggregationLevel.Cases && selection.HasOnlyCaseFilters)
+                            if (builder.ParentBuilder != null && builder.ParentBuilder.HasOnlyCaseAggregationLevelParents && builder.CurrentAggregationLevel == AggregationLevel.Cases && selection.HasOnlyCaseFilters)
                             {
                                 var dataSource = 
-                                    kdq._caseFilteringDataSource ??
-                                    kea();
+                                    builder._caseFilteringDataSource ??
+                                    CreateCaseFilteringDataSource();
                                 var ssrcee = selectionItem.SourceData?.Cases?.Expression;
                                 // The optional case source prefix is followed by a dot only when
                                 // it is present, so a null source yields a bare IncludeOnlyValues
                                 // or ExcludeValues call on the case filtering frame.
-                                dataSource.AddAfterGroupingFilterExpression($"{ssrcee + (ssrcee == null ? "" : ".") ?? ""}{columnFilterExpression}(\"{Encode(kdq.EventCaseIdColumn)}\", {GenerateExpressionLanguageArray(selectionItem.Values, true)})");
+                                dataSource.AddAfterGroupingFilterExpression($"{ssrcee + (ssrcee == null ? "" : ".") ?? ""}{columnFilterExpression}(\"{Encode(builder.EventCaseIdColumn)}\", {GenerateExpressionLanguageArray(selectionItem.Values, true)})");
                                 break;
                             }
                             else
                             {
                                 var ssrc = selectionItem.SourceData?.Events?.Expression;
-                                kdr($"{ssrc + (ssrc == null ? "" : ".") ?? ""}{columnFilterExpression}(\"{Encode(kdq.EventCaseIdColumn)}\", {GenerateExpressionLanguageArray(selectionItem.Values, true)})");
+                                addFilter($"{ssrc + (ssrc == null ? "" : ".") ?? ""}{columnFilterExpression}(\"{Encode(builder.EventCaseIdColumn)}\", {GenerateExpressionLanguageArray(selectionItem.Values, true)})");
                                 break;
                             }
 
                         case SelectionItem.ConfigurationSelectionType.Variation:
-                            kdq.NonCaseDataAccessed();
+                            builder.NonCaseDataAccessed();
                             // The case id is projected under a unique alias, so the inner join
                             // never meets two columns with the same name.
-                            var rootCaseIdColumnAlias = Encode(kdq.GetUniqueIdentifier(DEFAULT_CASE_ID_COLUMN));
+                            var rootCaseIdColumnAlias = Encode(builder.GetUniqueIdentifier(DEFAULT_CASE_ID_COLUMN));
                             // A variation is the case's event types listed in timestamp then event
                             // type order and joined with VARIATION_EVENT_TYPE_SEPARATOR. Each
                             // selected path is joined with the same separator so the strings can
                             // be compared. For example, a path of A, B and C becomes "A" +
                             // separator + "B" + separator + "C".
-                            kdr(filter.GenerateFilterExpression(
+                            addFilter(filter.GenerateFilterExpression(
                                 $@"{{
   let dfRoot = {selectionItem.SourceData?.Events?.Expression ?? "_"};
   let dfVariationsFilter = dfRoot
-    .GroupBy(""{Encode(kdq.EventCaseIdColumn)}"")
+    .GroupBy(""{Encode(builder.EventCaseIdColumn)}"")
     .Aggregate(
       [""Variation"": ""{Encode(filter.EventTypeColumn)}""], 
       [#{{""Function"": ""List"", ""Ordering"": [TimeStamp, EventType], 
       ""Separator"": ""{ExpressionBuilder.VARIATION_EVENT_TYPE_SEPARATOR}""}}])
-    .{columnFilterExpression}(""Variation"", {GenerateExpressionLanguageArray(selectionItem.Paths.Select(path => string.Join(ExpressionBuilder.VARIATION_EVENT_TYPE_SEPARATOR, path)), true)}).Select([""{rootCaseIdColumnAlias}"": ""{Encode(kdq.EventCaseIdColumn)}""]);
-  dfRoot.Join(dfVariationsFilter, [{kdq.GenerateColumnJoinExpression(Encode(kdq.EventCaseIdColumn), rootCaseIdColumnAlias)}], ""inner"")
+    .{columnFilterExpression}(""Variation"", {GenerateExpressionLanguageArray(selectionItem.Paths.Select(path => string.Join(ExpressionBuilder.VARIATION_EVENT_TYPE_SEPARATOR, path)), true)}).Select([""{rootCaseIdColumnAlias}"": ""{Encode(builder.EventCaseIdColumn)}""]);
+  dfRoot.Join(dfVariationsFilter, [{builder.GenerateColumnJoinExpression(Encode(builder.EventCaseIdColumn), rootCaseIdColumnAlias)}], ""inner"")
 }}")); // Note! there must not be semicolon at the end of the LINQ expression because it is used as an argument for dataFrame operations!
                             break;
 
                         case SelectionItem.ConfigurationSelectionType.CaseAttributeValue:
                             // Case attribute filters need the root case rows. They are prepared on
                             // first use, and this builder is registered as one of their users.
-                            if (kdq.RootCaseRows == null)
+                            if (builder.RootCaseRows == null)
                             {
-                                kdq.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
+                                builder.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
                             }
-                            kdq.RootCaseRows!.Users.Add(kdq);
+                            builder.RootCaseRows!.Users.Add(builder);
 
-                            var caseAttrExists = kdq.RootCaseRows.HasColumnNamed(selectionItem.Attribute);
+                            var caseAttrExists = builder.RootCaseRows.HasColumnNamed(selectionItem.Attribute);
 
                             if (!caseAttrExists)
                             {
                                 // In an OCEL model, OcelObjectTypeObjectId is rewritten to
                                 // OcelObjectId when only OcelObjectId is present in the case rows.
                                 // This changes the selection item itself.
-                                if (kdq.Model?.IsOcelModel == true
+                                if (builder.Model?.IsOcelModel == true
                                     && selectionItem.Attribute == "OcelObjectTypeObjectId"
-                                    && kdq.RootCaseRows.HasColumnNamed("OcelObjectId"))
+                                    && builder.RootCaseRows.HasColumnNamed("OcelObjectId"))
                                 {
                                     selectionItem.Attribute = "OcelObjectId";
                                     caseAttrExists = true;
@@ -133,14 +133,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                             // because that source may supply the column.
                             if (!caseAttrExists && ssrcd == null) // if non-case root source with select was provided, the attribute might exist, do not throw exception
                             {
-                                var currentModel = kdq._context?.Model;
+                                var currentModel = builder._context?.Model;
                                 throw new CalculationException(currentModel != null ? $"Case attribute '{selectionItem.Attribute}' does not exist in the model '{currentModel.Name}'"
                                     + $" (Model id: {currentModel.ModelId}). It is used in {selectionItem.Type} filter under {selectionOperation.Type}"
                                     + $" settings. Verify the column name." : $"Case attribute '{selectionItem.Attribute}' does not exist in the provided case data table. It is used in {selectionItem.Type} filter under {selectionOperation.Type}"
                                     + $" settings. Verify the column name.", ExceptionCodes.ColumnDoesNotExists, new Dictionary<string, object?>() { { "AttributeName", selectionItem.Attribute }, { MODEL_ID_COLUMN, currentModel?.ModelId}, { "ModelName", currentModel?.Name} });
                             }
 
-                            kdq.OnColumnReferenceAdded(selectionItem.Attribute, AggregationLevel.Cases);
+                            builder.OnColumnReferenceAdded(selectionItem.Attribute, AggregationLevel.Cases);
 
                             // use values as they were in the selection
                             IEnumerable<object> values;
@@ -164,21 +164,21 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                             }
 
                             var escapedAttribute = Encode(selectionItem.Attribute);
-                            var caseAttributeFilterExpression = kdw(selectionItem, escapedAttribute, out var caseAttributeFilterPreparationExpression);
-                            var eventCaseIdColumn = Encode(kdq.EventCaseIdColumn);
+                            var caseAttributeFilterExpression = getAttributeExpressionColumnName(selectionItem, escapedAttribute, out var caseAttributeFilterPreparationExpression);
+                            var eventCaseIdColumn = Encode(builder.EventCaseIdColumn);
                             var valuesArray = GenerateExpressionLanguageArray(values, true);
 
                             string? tmpVarName;
                             string caseIdColumn;
-                            if (kdq.ParentBuilder?.HasOnlyCaseAggregationLevelParents == true)
+                            if (builder.ParentBuilder?.HasOnlyCaseAggregationLevelParents == true)
                             {
                                 // At the case aggregation level the filter goes onto the case
                                 // filtering frame and no join is built. Any preparation expression
                                 // must be added before the value filter that uses its column.
-                                if (kdq.CurrentAggregationLevel == AggregationLevel.Cases && selection.HasOnlyCaseFilters)
+                                if (builder.CurrentAggregationLevel == AggregationLevel.Cases && selection.HasOnlyCaseFilters)
                                 {
                                     // we are now in the case aggregation level so we will use plain column name instead of Events.CaseId
-                                    var caseFilteringDataSource = kdq._caseFilteringDataSource ?? kea();
+                                    var caseFilteringDataSource = builder._caseFilteringDataSource ?? CreateCaseFilteringDataSource();
                                     if (caseAttributeFilterPreparationExpression != null) caseFilteringDataSource.AddAfterGroupingFilterExpression(caseAttributeFilterPreparationExpression);
                                     caseFilteringDataSource.AddAfterGroupingFilterExpression($"{columnFilterExpression}(\"{caseAttributeFilterExpression}\", {valuesArray})");
                                     break;
@@ -187,61 +187,61 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                                 // Under case-level parents this builder still filters events, so
                                 // the case frame is prepared here and joined by the plain case id
                                 // column.
-                                var cdataSource = kdq.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
-                                caseIdColumn = kdq.EventCaseIdColumn; // again, using plain column name property because we know we are filtering cases not events
+                                var cdataSource = builder.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
+                                caseIdColumn = builder.EventCaseIdColumn; // again, using plain column name property because we know we are filtering cases not events
                                 tmpVarName = "let dfCaseAttributesFilter = " + cdataSource.VariableName;
                             }
                             else
                             {
                                 // left join if there are some cases in the filter which do not exist in the data
                                 // NOTE: we cannot use just '_' because Root might be filtered differently for each builder's context!
-                                var rootCaseRowsCaseIdColumnVarName = Encode(kdq.RootCaseRowsCaseIdVariableName);
-                                var eventsCaseIdColumn = kdq.GetUniqueIdentifier("EvCaseId");
-                                caseIdColumn = kdq.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN);
+                                var rootCaseRowsCaseIdColumnVarName = Encode(builder.RootCaseRowsCaseIdVariableName);
+                                var eventsCaseIdColumn = builder.GetUniqueIdentifier("EvCaseId");
+                                caseIdColumn = builder.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN);
                                 // The distinct event case ids are left-outer joined with the case
                                 // table. Any case that is absent from the case table still takes
                                 // part, and its id is coalesced from either side. When the cases
                                 // variable is null, only the event case ids are used.
                                 tmpVarName = $@"let dfEvCases = dfRoot.SelectDistinct([""{eventsCaseIdColumn}"": ""{eventCaseIdColumn}""]);
-let dfAllCases = (IsNullTop({ExpressionBuilder.CASES_VARIABLE_NAME}) ? dfEvCases : dfEvCases.Join({ExpressionBuilder.CASES_VARIABLE_NAME}, [{kdq.GenerateColumnJoinExpression(eventsCaseIdColumn, rootCaseRowsCaseIdColumnVarName)}], ""leftouter""))
+let dfAllCases = (IsNullTop({ExpressionBuilder.CASES_VARIABLE_NAME}) ? dfEvCases : dfEvCases.Join({ExpressionBuilder.CASES_VARIABLE_NAME}, [{builder.GenerateColumnJoinExpression(eventsCaseIdColumn, rootCaseRowsCaseIdColumnVarName)}], ""leftouter""))
   .WithColumn(""{caseIdColumn}"", #sql{{Coalesce(Column(""{eventsCaseIdColumn}""), Column(""{rootCaseRowsCaseIdColumnVarName}""))}});
 let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
                             }
 
-                            var projectedCaseId = Encode(kdq.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN));
+                            var projectedCaseId = Encode(builder.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN));
                             var preparationExpression = caseAttributeFilterPreparationExpression != null ? "." + caseAttributeFilterPreparationExpression : "";
                             // Every branch leaves dfCaseAttributesFilter bound, so this block can
                             // filter it and rebind it to the projected case ids; the result is
                             // inner-joined back to the root rows by case id.
-                            kdr($@"{{
+                            addFilter($@"{{
   let dfRoot = _;
 	{tmpVarName}{preparationExpression}.{columnFilterExpression}(""{caseAttributeFilterExpression}"", {valuesArray}).Select([""{projectedCaseId}"": ""{caseIdColumn}""]);
-	dfRoot.Join(dfCaseAttributesFilter, [{kdq.GenerateColumnJoinExpression(eventCaseIdColumn, projectedCaseId)}], ""inner"")
+	dfRoot.Join(dfCaseAttributesFilter, [{builder.GenerateColumnJoinExpression(eventCaseIdColumn, projectedCaseId)}], ""inner"")
 }}");
                             break;
 
                         case SelectionItem.ConfigurationSelectionType.EventType:
                             {
-                                kdq.NonCaseDataAccessed();
+                                builder.NonCaseDataAccessed();
                                 var srcE = selectionItem.SourceData?.Events?.Expression;
                                 // The filter is always written as IncludeOnlyValues. The
-                                // includeOnly flag is passed to kds, which decides whether the
+                                // includeOnly flag is passed to addCaseJoinFilter, which decides whether the
                                 // matching rows are kept or removed.
-                                kds(includeOnly, "dfEventTypesFilter", $@"{srcE + (srcE == null ? "" : ".") ?? ""}IncludeOnlyValues(""{Encode(filter.EventTypeColumn)}"", {GenerateExpressionLanguageArray(selectionItem.Values, true)})", filter);
+                                addCaseJoinFilter(includeOnly, "dfEventTypesFilter", $@"{srcE + (srcE == null ? "" : ".") ?? ""}IncludeOnlyValues(""{Encode(filter.EventTypeColumn)}"", {GenerateExpressionLanguageArray(selectionItem.Values, true)})", filter);
                                 break;
                             }
 
                         case SelectionItem.ConfigurationSelectionType.EventAttributeValue:
                             {
-                                kdq.NonCaseDataAccessed();
+                                builder.NonCaseDataAccessed();
                                 var srcE = selectionItem.SourceData?.Events?.Expression;
 
                                 // The attribute check runs only when the model is known to be
                                 // non-OCEL and no event source expression was given. With a null
                                 // model the check is skipped.
-                                if (kdq.Model?.IsOcelModel == false && !kdq.EventColumnRolesByColumn.TryGetValue(selectionItem.Attribute, out var eventColRole) && srcE == null)
+                                if (builder.Model?.IsOcelModel == false && !builder.EventColumnRolesByColumn.TryGetValue(selectionItem.Attribute, out var eventColRole) && srcE == null)
                                 {
-                                    var currentModel = kdq._context?.Model;
+                                    var currentModel = builder._context?.Model;
                                     throw new CalculationException(currentModel != null ? $"Event attribute '{selectionItem.Attribute}' does not exist in the model '{currentModel.Name}'" +
                                         $" (Model id: {currentModel.ModelId}). It is used in {selectionItem.Type} filter under {selectionOperation.Type}" +
                                         $" settings. Verify the column name.": $"Event attribute '{selectionItem.Attribute}' does not exist in the provided event data table. It is used in {selectionItem.Type} filter under {selectionOperation.Type}" +
@@ -253,43 +253,43 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
                                 // are dropped.
                                 IEnumerable<object> vals = selectionItem.StringifiedValues != null ? selectionItem.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue) : selectionItem.Values;
 
-                                kdq.OnColumnReferenceAdded(selectionItem.Attribute, AggregationLevel.Events);
+                                builder.OnColumnReferenceAdded(selectionItem.Attribute, AggregationLevel.Events);
 
                                 var escapedEventAttribute = Encode(selectionItem.Attribute);
-                                var expr = kdw(selectionItem, escapedEventAttribute, out var preparationExpr);
+                                var expr = getAttributeExpressionColumnName(selectionItem, escapedEventAttribute, out var preparationExpr);
                                 // The preparation expression, when present, is chained between the
                                 // source prefix and the value filter, each followed by a dot.
                                 preparationExpr = preparationExpr == null ? "" : preparationExpr + ".";
                                 srcE = (srcE == null ? "" : srcE + ".") + preparationExpr;
-                                kds(includeOnly, "dfEventAttributeFilter", $@"{srcE}IncludeOnlyValues(""{expr}"", {GenerateExpressionLanguageArray(vals, true)})", filter);
+                                addCaseJoinFilter(includeOnly, "dfEventAttributeFilter", $@"{srcE}IncludeOnlyValues(""{expr}"", {GenerateExpressionLanguageArray(vals, true)})", filter);
                             }
                             break;
 
                         case SelectionItem.ConfigurationSelectionType.Flow:
                             {
-                                kdq.NonCaseDataAccessed();
+                                builder.NonCaseDataAccessed();
                                 var src = selectionItem.SourceData?.Events?.Expression;
-                                var tempColumnName = Encode(kdq.GetUniqueIdentifier("FlowColumn"));
-                                var rootCaseIdColumn = Encode(kdq.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN));
+                                var tempColumnName = Encode(builder.GetUniqueIdentifier("FlowColumn"));
+                                var rootCaseIdColumn = Encode(builder.GetUniqueIdentifier(ExpressionBuilder.DEFAULT_CASE_ID_COLUMN));
 
                                 var eventTypeColumn = filter.EventTypeColumn;
                                 // The flow expression pairs each event with the next one, exposing
                                 // the following event type as "To" plus the event type column
                                 // name.
-                                var flowExpression = kdq.GetFlowOccurrenceExpression(rootCaseIdColumn, null, new Dictionary<string, string>() { { eventTypeColumn, "To" + eventTypeColumn } }, eventTypeColumn);
+                                var flowExpression = builder.GetFlowOccurrenceExpression(rootCaseIdColumn, null, new Dictionary<string, string>() { { eventTypeColumn, "To" + eventTypeColumn } }, eventTypeColumn);
 
-                                kds(includeOnly, "dfFlowFilter", $@"{{
+                                addCaseJoinFilter(includeOnly, "dfFlowFilter", $@"{{
   let dfRoot = {src ?? "_"};
   dfRoot.{flowExpression}
     .WithExpressionColumn(""{tempColumnName}"", #sql{{Concat(Coalesce(EventType, """"), ""->"", Coalesce(ToEventType, """"))}})
     .IncludeOnlyValues(""{tempColumnName}"", {GenerateExpressionLanguageArray(selectionItem.Flows.Select(item => item.From + "->" + item.To), true)})
-    .Select([""{Encode(kdq.EventCaseIdColumn)}"": ""{rootCaseIdColumn}""])
+    .Select([""{Encode(builder.EventCaseIdColumn)}"": ""{rootCaseIdColumn}""])
 }}", filter);
                                 break;
                             }
                             
                         case SelectionItem.ConfigurationSelectionType.ExpressionValue:
-                            kdu(AggregationLevel.Cases, selectionItem, includeOnly);
+                            includeOnlyByExpressionValue(AggregationLevel.Cases, selectionItem, includeOnly);
                             break;
                         default:
                             // Selection types that have no case here are rejected rather than
@@ -303,17 +303,17 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
             /// on the builder, registers it as the case level source and records this builder as a
             /// user. The parent builder must be non-null.
             /// </summary>
-            internal AggregationLevelDataFrame kea()
+            internal AggregationLevelDataFrame CreateCaseFilteringDataSource()
             {
-                var dataSource = kdq.ParentBuilder!.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
-                var cdataSource = kdq._caseFilteringDataSource = new AggregationLevelDataFrame(kdq, dataSource, AggregationLevel.Cases, null, dataSource.VariableName, null, null);
-                kdq.SetLevelDataSource(cdataSource, AggregationLevel.Cases);
-                cdataSource.Users.Add(kdq);
+                var dataSource = builder.ParentBuilder!.PrepareDataFrameForModel(AggregationLevel.Cases, null, null, false, true);
+                var cdataSource = builder._caseFilteringDataSource = new AggregationLevelDataFrame(builder, dataSource, AggregationLevel.Cases, null, dataSource.VariableName, null, null);
+                builder.SetLevelDataSource(cdataSource, AggregationLevel.Cases);
+                cdataSource.Users.Add(builder);
                 return cdataSource;
             }
         }
 
-        private sealed class adl
+        private sealed class ExpressionValueFilterClosure
         {
             public string rootFilter;
 
@@ -321,13 +321,13 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
 
             public System.Collections.Generic.IDictionary<string, string> eventColumnMappingForJoin;
 
-            public Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder.ExpressionBuilder.adk keb;
+            public Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder.ExpressionBuilder.CaseFilterClosure caseFilterClosure;
 
             /// <summary>
             /// The custom root is restored in finally, so the builder's root is unchanged even when
             /// rendering throws. The saved value is read from eb and restored onto eb.
             /// </summary>
-            internal string kec()
+            internal string ToExpressionStringWithRootFilter()
             {
                 string rootExpr;
                 var origRootExpr = this.eb._customRoot;
@@ -348,7 +348,7 @@ let dfCaseAttributesFilter = dfAllCases{(ssrcd == null ? "" : "." + ssrcd)}";
 
                 return rootExpr;
             }
-            internal ColumnMappingConfiguration ked(ColumnMappingConfiguration v)
+            internal ColumnMappingConfiguration MapRightColumnForJoin(ColumnMappingConfiguration v)
             {
                 // The indexer throws when the right column has no entry in the mapping.
                 return v with { RightColumnName = this.eventColumnMappingForJoin[v.RightColumnName] };

@@ -192,9 +192,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
             AddFilter(selectionItemFilter.GenerateFilterExpression($"{{\r\n  let dfRoot = _;\r\n  let {variableName} = dfRoot.{eventFilterExpression}.Select([\"{caseIdColumn}\": \"{Encode(EventCaseIdColumn)}\"]){groupByCaseId};\r\n  {join}\r\n}}"));
         }
 
-        // Each enabled operation adds its filters: case level ones through the closure's kdz, event
+        // Each enabled operation adds its filters: case level ones through the closure's IncludeOnlyByCase, event
         // and event type level ones through their own methods.
-        var closure = new adk { kdq = this, selection = selection, kdr = AddFilter, kds = AddCaseJoinFilter, kdu = IncludeOnlyByExpressionValue, kdw = GetAttributeExpressionColumnName };
+        var closure = new CaseFilterClosure { builder = this, selection = selection, addFilter = AddFilter, addCaseJoinFilter = AddCaseJoinFilter, includeOnlyByExpressionValue = IncludeOnlyByExpressionValue, getAttributeExpressionColumnName = GetAttributeExpressionColumnName };
         foreach (var operation in (selection?.Items).OrEmptyIfNull().Where(operation => operation != null && !operation.Disabled))
         {
             switch (operation.Type)
@@ -203,7 +203,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                 case SelectionOperation.ConfigurationExpressionType.ExcludeCases:
                 case SelectionOperation.ConfigurationExpressionType.IncludeCaseAttributes:
                 case SelectionOperation.ConfigurationExpressionType.ExcludeCaseAttributes:
-                    closure.kdz(operation);
+                    closure.IncludeOnlyByCase(operation);
                     break;
                 case SelectionOperation.ConfigurationExpressionType.IncludeEvents:
                 case SelectionOperation.ConfigurationExpressionType.ExcludeEvents:
