@@ -12,20 +12,20 @@ namespace Selvano.Utils.Calc.Context
         public static void RegisterToFunctionLibrary()
         {
             FunctionLibrary.Instance.RegisterProperties<ExceptionCalculationContext>(
-                Property("Message", context => EC(context).ExceptionMessage),
-                Property("Type", context => EC(context).ExceptionType),
-                Property("Details", context => EC(context).Details),
-                Property("InnerExceptions", context => EC(context).InnerExceptions),
-                Property("ExceptionCode", context => EC(context).ExceptionCode.ToString()),
-                Property("ThrownObject", context => EC(context).ThrownObject),
-                Property("TimeStamp", context => EC(context).Timestamp),
-                Property("SourceLine", context => EC(context).Exception is CalculationException ce ? (long?)ce.SourceLine : null),
-                Property("SourceColumn", context => EC(context).Exception is CalculationException ce ? (long?)ce.SourceColumn : null),
+                Property("Message", context => GetExceptionWrapper(context).ExceptionMessage),
+                Property("Type", context => GetExceptionWrapper(context).ExceptionType),
+                Property("Details", context => GetExceptionWrapper(context).Details),
+                Property("InnerExceptions", context => GetExceptionWrapper(context).InnerExceptions),
+                Property("ExceptionCode", context => GetExceptionWrapper(context).ExceptionCode.ToString()),
+                Property("ThrownObject", context => GetExceptionWrapper(context).ThrownObject),
+                Property("TimeStamp", context => GetExceptionWrapper(context).Timestamp),
+                Property("SourceLine", context => GetExceptionWrapper(context).Exception is CalculationException ce ? (long?)ce.SourceLine : null),
+                Property("SourceColumn", context => GetExceptionWrapper(context).Exception is CalculationException ce ? (long?)ce.SourceColumn : null),
                 Property("Context", context =>
                 {
                     // Non-calculation exceptions carry no evaluation trail, so the property
                     // returns an empty string instead of null.
-                    if (!(EC(context).Exception is CalculationException ce))
+                    if (!(GetExceptionWrapper(context).Exception is CalculationException ce))
                     {
                         return "";
                     }
@@ -45,6 +45,6 @@ namespace Selvano.Utils.Calc.Context
         /// Casts without checking, so registering a property on a context whose root is not an
         /// ExceptionWrapper throws InvalidCastException.
         /// </summary>
-        internal static ExceptionWrapper EC(BaseContext context) => (ExceptionWrapper)context.Root;
+        internal static ExceptionWrapper GetExceptionWrapper(BaseContext context) => (ExceptionWrapper)context.Root;
     }
 }

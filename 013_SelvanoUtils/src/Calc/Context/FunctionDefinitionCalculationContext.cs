@@ -12,16 +12,16 @@ namespace Selvano.Utils.Calc.Context
         public static void RegisterToFunctionLibrary()
         {
             FunctionLibrary.Instance.RegisterProperties<FunctionDefinitionCalculationContext>(
-                Property("Name", context => FDC(context).Name),
-                Property("Arguments", context => FDC(context).ParameterNames.Cast<object>().ToArray()),
-                Property("Body", context => FDC(context).Expression?.ToString() ?? "<built-in>"),
-                Property("ContextTypeName", context => FDC(context).ContextTypeName),
-                Property("Flags", context => FDC(context).Flags.ToString().Split(',').Select(p => p.Trim()).ToArray()));
+                Property("Name", context => GetFunctionDefinition(context).Name),
+                Property("Arguments", context => GetFunctionDefinition(context).ParameterNames.Cast<object>().ToArray()),
+                Property("Body", context => GetFunctionDefinition(context).Expression?.ToString() ?? "<built-in>"),
+                Property("ContextTypeName", context => GetFunctionDefinition(context).ContextTypeName),
+                Property("Flags", context => GetFunctionDefinition(context).Flags.ToString().Split(',').Select(p => p.Trim()).ToArray()));
         }
         public FunctionDefinitionCalculationContext(BaseContext parent) : base(parent) { }
 
         public static BaseContext Create(BaseContext parent) => new FunctionDefinitionCalculationContext(parent);
 
-        internal static FunctionDefinition FDC(BaseContext context) => (FunctionDefinition)context.Root;
+        internal static FunctionDefinition GetFunctionDefinition(BaseContext context) => (FunctionDefinition)context.Root;
     }
 }

@@ -59,7 +59,7 @@ namespace Selvano.Utils.Calc.Context
                     },
                     (context, args) =>
                     {
-                        var resDataFrame = GDFC(context);
+                        var resDataFrame = GetGroupedDataFrame(context);
 
                         var colRefs = context.EvaluateChildExpression(args.Parameters[0]);
                         var columns = new List<object>();
@@ -77,7 +77,7 @@ namespace Selvano.Utils.Calc.Context
                     },
                     (context, args) =>
                     {
-                        var resDataFrame = GDFC(context);
+                        var resDataFrame = GetGroupedDataFrame(context);
 
                         var columnsDict = new Dictionary<object, object>();
                         var columnsOrderList = new List<object>();
@@ -238,6 +238,6 @@ namespace Selvano.Utils.Calc.Context
 
         public static BaseContext Create(BaseContext parent) => new GroupedDataFrameCalculationContext(parent);
 
-        internal static GroupedDataFrame GDFC(BaseContext context) => (GroupedDataFrame)context.Root;
+        internal static GroupedDataFrame GetGroupedDataFrame(BaseContext context) => (GroupedDataFrame)context.Root;
     }
 }
