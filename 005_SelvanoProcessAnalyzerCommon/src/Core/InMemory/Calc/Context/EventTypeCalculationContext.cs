@@ -20,14 +20,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             // the flow occurrences it is read from; the other properties read the event type directly and need none.
             FunctionLibrary.Instance.RegisterProperties(new[]
             {
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Id", context => ER(BC(context)).Id),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Name", context => ER(BC(context)).Name),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Count", context => ER(BC(context)).Count),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "UniqueCount", context => ER(BC(context)).UniqueCount),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Events", context => ER(BC(context)).Events.Select(item => new EventWrapper(BC(context).EventLog, item)).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.FlowOccurrences),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "Cases", c => ER(BC(c)).CaseIds.Select(item => BC(c).EventLog.Cases[item]).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.Cases),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "OutgoingFlows", context => ER(BC(context)).TransitionsOutbound.ToArray()),
-                new BuiltInProperty(typeof(EventTypeCalculationContext), "IncomingFlows", context => ER(BC(context)).TransitionsInbound.ToArray()),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Id", context => GetEventType(AsContext(context)).Id),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Name", context => GetEventType(AsContext(context)).Name),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Count", context => GetEventType(AsContext(context)).Count),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "UniqueCount", context => GetEventType(AsContext(context)).UniqueCount),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Events", context => GetEventType(AsContext(context)).Events.Select(item => new EventWrapper(AsContext(context).EventLog, item)).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.FlowOccurrences),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "Cases", c => GetEventType(AsContext(c)).CaseIds.Select(item => AsContext(c).EventLog.Cases[item]).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.Cases),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "OutgoingFlows", context => GetEventType(AsContext(context)).TransitionsOutbound.ToArray()),
+                new BuiltInProperty(typeof(EventTypeCalculationContext), "IncomingFlows", context => GetEventType(AsContext(context)).TransitionsInbound.ToArray()),
             });
         }
 
@@ -40,7 +40,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// Hard cast: throws InvalidCastException if the context is not this namespace's
         /// BaseContext.
         /// </summary>
-        internal static BaseContext BC(Selvano.Utils.Calc.Context.BaseContext context)
+        internal static BaseContext AsContext(Selvano.Utils.Calc.Context.BaseContext context)
         {
             return (BaseContext) context;
         }
@@ -48,7 +48,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// <summary>
         /// Throws InvalidCastException if the root is not an EventType.
         /// </summary>
-        internal static EventType ER(BaseContext context)
+        internal static EventType GetEventType(BaseContext context)
         {
             return (EventType) context.Root;
         }

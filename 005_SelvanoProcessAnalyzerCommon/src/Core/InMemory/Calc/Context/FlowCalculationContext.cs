@@ -19,15 +19,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             // fractional ticks.
             FunctionLibrary.Instance.RegisterProperties(new[]
             {
-                new BuiltInProperty(typeof(FlowCalculationContext), "Id", context => FR(BC(context)).Key),
-                new BuiltInProperty(typeof(FlowCalculationContext), "Name", context => FR(BC(context)).Name),
-                new BuiltInProperty(typeof(FlowCalculationContext), "Cases", c => FR(BC(c)).CaseIds.Select(item => BC(c).EventLog.Cases[item]).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.Cases),
-                new BuiltInProperty(typeof(FlowCalculationContext), "FlowOccurrences", context => FR(BC(context)).GetOccurrences().Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.FlowOccurrences),
-                new BuiltInProperty(typeof(FlowCalculationContext), "From", context => FR(BC(context)).From),
-                new BuiltInProperty(typeof(FlowCalculationContext), "To", context => FR(BC(context)).To),
-                new BuiltInProperty(typeof(FlowCalculationContext), "AverageDuration", context => new TimeSpan((long) (FR(BC(context)).AverageDuration * 24d * 60d * 60d * 1e7))),
-                new BuiltInProperty(typeof(FlowCalculationContext), "MedianDuration", context => new TimeSpan((long) (FR(BC(context)).MedianDuration * 24d * 60d * 60d * 1e7))),
-                new BuiltInProperty(typeof(FlowCalculationContext), "DurationStandardDeviation", context => new TimeSpan((long) (FR(BC(context)).DurationStdDeviation * 24d * 60d * 60d * 1e7))),
+                new BuiltInProperty(typeof(FlowCalculationContext), "Id", context => GetFlow(AsContext(context)).Key),
+                new BuiltInProperty(typeof(FlowCalculationContext), "Name", context => GetFlow(AsContext(context)).Name),
+                new BuiltInProperty(typeof(FlowCalculationContext), "Cases", c => GetFlow(AsContext(c)).CaseIds.Select(item => AsContext(c).EventLog.Cases[item]).Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.Cases),
+                new BuiltInProperty(typeof(FlowCalculationContext), "FlowOccurrences", context => GetFlow(AsContext(context)).GetOccurrences().Cast<object>().ToArray(), requiredPreProcessTypes: PreProcessTypes.FlowOccurrences),
+                new BuiltInProperty(typeof(FlowCalculationContext), "From", context => GetFlow(AsContext(context)).From),
+                new BuiltInProperty(typeof(FlowCalculationContext), "To", context => GetFlow(AsContext(context)).To),
+                new BuiltInProperty(typeof(FlowCalculationContext), "AverageDuration", context => new TimeSpan((long) (GetFlow(AsContext(context)).AverageDuration * 24d * 60d * 60d * 1e7))),
+                new BuiltInProperty(typeof(FlowCalculationContext), "MedianDuration", context => new TimeSpan((long) (GetFlow(AsContext(context)).MedianDuration * 24d * 60d * 60d * 1e7))),
+                new BuiltInProperty(typeof(FlowCalculationContext), "DurationStandardDeviation", context => new TimeSpan((long) (GetFlow(AsContext(context)).DurationStdDeviation * 24d * 60d * 60d * 1e7))),
             });
         }
 
@@ -39,7 +39,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// <summary>
         /// Hard cast: throws InvalidCastException on any other context type.
         /// </summary>
-        internal static BaseContext BC(Selvano.Utils.Calc.Context.BaseContext context)
+        internal static BaseContext AsContext(Selvano.Utils.Calc.Context.BaseContext context)
         {
             return (BaseContext) context;
         }
@@ -47,7 +47,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// <summary>
         /// Throws InvalidCastException if the root is not a Flow.
         /// </summary>
-        internal static Flow FR(BaseContext context)
+        internal static Flow GetFlow(BaseContext context)
         {
             return (Flow) context.Root;
         }

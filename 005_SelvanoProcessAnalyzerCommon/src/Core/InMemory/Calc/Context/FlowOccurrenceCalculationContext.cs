@@ -20,14 +20,14 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
             // one flow share an Id.
             FunctionLibrary.Instance.RegisterProperties(new[]
             {
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Id", context => FOR(BC(context)).Flow.Key),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Name", context => { var fo = FOR(BC(context)); return $"{fo.Flow.Name}.{fo.Occurrence}.{fo.CaseId}"; }),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "OccurrenceIndex", context => FOR(BC(context)).Occurrence),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Flow", context => FOR(BC(context)).Flow),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Case", c => BC(c).EventLog.Cases[FOR(BC(c)).CaseId], requiredPreProcessTypes: PreProcessTypes.Cases),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "From", c => { var b = BC(c); var f = FOR(b); return f.From == null ? null : new EventWrapper(b.EventLog, f.From); }),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "To", c => { var b = BC(c); var f = FOR(b); return f.To == null ? null : new EventWrapper(b.EventLog, f.To); }),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Duration", context => { var fo = FOR(BC(context)); return fo.From == null || fo.To == null ? (TimeSpan?) null : (TimeSpan) ((DateTime) fo.To[4] - (DateTime) fo.From[4]); }),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Id", context => GetFlowOccurrence(AsContext(context)).Flow.Key),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Name", context => { var fo = GetFlowOccurrence(AsContext(context)); return $"{fo.Flow.Name}.{fo.Occurrence}.{fo.CaseId}"; }),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "OccurrenceIndex", context => GetFlowOccurrence(AsContext(context)).Occurrence),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Flow", context => GetFlowOccurrence(AsContext(context)).Flow),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Case", c => AsContext(c).EventLog.Cases[GetFlowOccurrence(AsContext(c)).CaseId], requiredPreProcessTypes: PreProcessTypes.Cases),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "From", c => { var b = AsContext(c); var f = GetFlowOccurrence(b); return f.From == null ? null : new EventWrapper(b.EventLog, f.From); }),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "To", c => { var b = AsContext(c); var f = GetFlowOccurrence(b); return f.To == null ? null : new EventWrapper(b.EventLog, f.To); }),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Duration", context => { var fo = GetFlowOccurrence(AsContext(context)); return fo.From == null || fo.To == null ? (TimeSpan?) null : (TimeSpan) ((DateTime) fo.To[4] - (DateTime) fo.From[4]); }),
             });
         }
 
@@ -39,7 +39,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// <summary>
         /// Hard cast: throws InvalidCastException on any other context type.
         /// </summary>
-        internal static BaseContext BC(Selvano.Utils.Calc.Context.BaseContext context)
+        internal static BaseContext AsContext(Selvano.Utils.Calc.Context.BaseContext context)
         {
             return (BaseContext) context;
         }
@@ -47,7 +47,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         /// <summary>
         /// Throws InvalidCastException if the root is not a FlowOccurrence.
         /// </summary>
-        internal static Flow.FlowOccurrence FOR(BaseContext context)
+        internal static Flow.FlowOccurrence GetFlowOccurrence(BaseContext context)
         {
             return (Flow.FlowOccurrence) context.Root;
         }
