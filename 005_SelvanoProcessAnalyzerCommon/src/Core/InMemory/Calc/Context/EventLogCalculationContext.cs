@@ -77,40 +77,40 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           BaseContext context = EventLogCalculationContext.AsContext(c);
           // A negative firstIndex counts from the end: with 100 rows, -10 becomes 90 and skips to
           // the last ten events. An index still below zero after this, e.g. -150, skips nothing.
-          int? nullable1 = args.Parameters.Length != 0 ? new int?(Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[0]))) : new int?();
+          int? firstIndex = args.Parameters.Length != 0 ? new int?(Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[0]))) : new int?();
           // maximumCount is optional; when it is omitted or evaluates to null, no limit is
           // applied.
-          object obj1 = args.Parameters.Length > 1 ? context.EvaluateChildExpression(args.Parameters[1]) : (object) null;
-          int? nullable2 = obj1 == null ? new int?() : new int?(Convert.ToInt32(obj1));
+          object maximumCountValue = args.Parameters.Length > 1 ? context.EvaluateChildExpression(args.Parameters[1]) : (object) null;
+          int? maximumCount = maximumCountValue == null ? new int?() : new int?(Convert.ToInt32(maximumCountValue));
           System.Collections.Generic.IEnumerable<object[]> source = (System.Collections.Generic.IEnumerable<object[]>) context.EventLog.Contents.Rows;
-          if (nullable1.HasValue)
+          if (firstIndex.HasValue)
           {
-            int? nullable3 = nullable1;
+            int? nullable3 = firstIndex;
             int num1 = 0;
             if (nullable3.GetValueOrDefault() < num1 & nullable3.HasValue)
             {
               int count = context.EventLog.Contents.Rows.Count;
-              int? nullable4 = nullable1;
-              nullable1 = nullable4.HasValue ? new int?(count + nullable4.GetValueOrDefault()) : new int?();
+              int? nullable4 = firstIndex;
+              firstIndex = nullable4.HasValue ? new int?(count + nullable4.GetValueOrDefault()) : new int?();
             }
-            source = source.Skip<object[]>(nullable1.Value);
+            source = source.Skip<object[]>(firstIndex.Value);
           }
-          if (nullable2.HasValue)
+          if (maximumCount.HasValue)
           {
             // Materialised so the length of the remaining window is known for a negative count.
             object[][] array = source.ToArray<object[]>();
-            int? nullable3 = nullable2;
+            int? nullable3 = maximumCount;
             int num2 = 0;
             // A negative maximumCount is added to the window length: 90 remaining rows and -5 take
             // 85, dropping the last five. A result of zero or below returns an empty array.
             if (nullable3.GetValueOrDefault() < num2 & nullable3.HasValue)
             {
-              int? nullable4 = nullable2;
+              int? nullable4 = maximumCount;
               int length = array.Length;
               int? nullable5 = nullable4.HasValue ? new int?(nullable4.GetValueOrDefault() + length) : new int?();
-              nullable2 = nullable5;
+              maximumCount = nullable5;
             }
-            source = (System.Collections.Generic.IEnumerable<object[]>) array.Take<object[]>(nullable2.Value);
+            source = (System.Collections.Generic.IEnumerable<object[]>) array.Take<object[]>(maximumCount.Value);
           }
           return (object) source.Select<object[], EventWrapper>((Func<object[], EventWrapper>) (item => new EventWrapper(context.EventLog, item))).Cast<object>().ToArray<object>();
         })),
