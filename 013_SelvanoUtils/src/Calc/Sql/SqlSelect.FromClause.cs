@@ -17,7 +17,7 @@ namespace Selvano.Utils.Calc.Sql
     {
         public partial class SqlSelect
         {
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
             /// <summary>
             /// Tries to fold this select into its single precedent so both become one SQL
             /// statement. Returns false and changes nothing when any unsupported combination is
@@ -598,7 +598,7 @@ namespace Selvano.Utils.Calc.Sql
                     sqlSelect._dependents.Add(this);
                 }
             }
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 
             /// <summary>
             /// Add all columns from given select to current select. Columns are added as renames, not # from computations (so table/column

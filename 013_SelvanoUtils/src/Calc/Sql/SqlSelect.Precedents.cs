@@ -31,7 +31,7 @@ namespace Selvano.Utils.Calc.Sql
 				Parameters = parameters == null ? new Dictionary<string, string>() : new Dictionary<string, string>(parameters);
 				OptimizationLog = new List<string>();
 			}
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 		}
 
 		[DebuggerDisplay("{Id}: {SqlString}")]
@@ -124,7 +124,7 @@ namespace Selvano.Utils.Calc.Sql
 			public long? MaxNumberOfRows, SkipNumberOfRows, SampleSize;
 			public bool IsDistinct, IsEmptyDataFrame;
 			public string From => _fromSelect?.Id ?? _fromTable!;
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 			private List<SqlSelect> _dependents = new List<SqlSelect>();
 			private List<SqlSelect> _unionOf = new List<SqlSelect>();
 #endif
@@ -202,7 +202,7 @@ namespace Selvano.Utils.Calc.Sql
 			}
 
 			public ReadOnlyCollection<Column> Columns => ColumnContainer.Contents;
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 			public ColumnCollection ColumnContainer = new ColumnCollection();
 
 			public List<ColumnValueFilter> ColumnFilters = new List<ColumnValueFilter>();
@@ -260,7 +260,7 @@ namespace Selvano.Utils.Calc.Sql
 			/// </summary>
 			public bool IsFilterable => !CreatesNewColumns && DoesNotChangeExistingColumns && Columns.All(col => col.IsSelectAll);
 
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 			public bool HasSelectAllColumn => Columns.Any(col => col.IsSelectAll);
 
 			private bool IsUnionOfSelects => _unionOf.Count > 0;
@@ -292,7 +292,7 @@ namespace Selvano.Utils.Calc.Sql
 				});
 			}
 
-#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that Calc/Sql/SqlDataFrame*.cs declare; those build
+#if SQLDATAFRAME_DOUBLED_MEMBERS // older copies of members that other files in Calc/Sql declare; those build
 			/// <summary>
 			/// Evaluation order puts the final select last; every earlier step becomes a named CTE,
 			/// so a single step yields an empty CTE part.
