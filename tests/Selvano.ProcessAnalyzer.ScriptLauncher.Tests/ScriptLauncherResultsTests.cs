@@ -7,7 +7,7 @@ using Xunit;
 namespace Selvano.ProcessAnalyzer.ScriptLauncher.Tests;
 
 /// <summary>
-/// Job 13: what a script gives the launcher (its parameters, its tables) in both connection types.
+/// What a script gives the launcher (its parameters, its tables) in both connection types.
 /// </summary>
 public partial class ScriptLauncherTests
 {
@@ -27,7 +27,7 @@ public partial class ScriptLauncherTests
         return (project.Id, script.Id);
     }
 
-    [Fact] // 13, SQL: the core runs in the launcher on the PostgreSQL metadata database; a parameter the script's input schema names is its variable
+    [Fact] // SQL: the core runs in the launcher on the PostgreSQL metadata database; a parameter the script's input schema names is its variable
     public void SqlRunsTheScriptOnPostgreSqlWithItsParameter()
     {
         using var service = new ServiceOnKestrel();
@@ -42,7 +42,7 @@ public partial class ScriptLauncherTests
         Assert.Contains("Result: Hello launcher", log);
     }
 
-    [Fact] // 13, WebAPI: a table the script returns is written to the output directory as CSV
+    [Fact] // WebAPI: a table the script returns is written to the output directory as CSV
     public void WebApiWritesTheReturnedTableAsCsv()
     {
         using var service = new ServiceOnKestrel();

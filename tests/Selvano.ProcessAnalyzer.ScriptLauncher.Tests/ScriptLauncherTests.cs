@@ -82,7 +82,7 @@ public partial class ScriptLauncherTests
         Assert.DoesNotContain("Script was successfully run", log);
     }
 
-    [Fact] // 13: a script run by id through the service, in its project: the script's run log goes to the launcher's log, exit code 0
+    [Fact] // a script run by id through the service, in its project: the script's run log goes to the launcher's log, exit code 0
     public async Task WebApiRunsTheScriptByIdAndLogsItsResult()
     {
         using var service = new ServiceOnKestrel();

@@ -26,7 +26,7 @@ public class ImportServiceFixture : ServiceFixture
 }
 
 /// <summary>
-/// Jobs 5 and 6 on the PostgreSQL metadata database: data tables keep their rows there (the metadata database's distributed
+/// On the PostgreSQL metadata database: data tables keep their rows there (the metadata database's distributed
 /// connection), CSV and XES imports go into data tables, and models read their events from them.
 /// </summary>
 public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
@@ -44,7 +44,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
     private static async Task<long?> RowsAsync(HttpClient client, long projectId, string name) =>
         (long?)(await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}"))).Single(table => (string)table["name"] == name)["nRows"];
 
-    [Fact] // 5: two data tables created, listed, read, renamed, one copied with its rows, one deleted
+    [Fact] // two data tables created, listed, read, renamed, one copied with its rows, one deleted
     public async Task DataTablesAreListedReadRenamedCopiedAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
@@ -66,7 +66,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(4, await RowsAsync(client, projectId, "OrdersCopy"));
     }
 
-    [Fact] // 6: a CSV of events into a new model, which reads its events from its data table; a CSV into a new data table, read back by the data table analysis
+    [Fact] // a CSV of events into a new model, which reads its events from its data table; a CSV into a new data table, read back by the data table analysis
     public async Task CsvImportsIntoNewModelAndNewDataTable()
     {
         var client = await _service.SignedInClientAsync();
@@ -87,7 +87,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(new[] { "c1", "c1", "c2", "c2" }, analysis["contents"]["rows"].Select(row => (string)row[0]));
     }
 
-    [Fact] // 6: an XES log into a new model: its events and their attributes go into the model's events data table
+    [Fact] // an XES log into a new model: its events and their attributes go into the model's events data table
     public async Task XesImportsIntoNewModel()
     {
         var client = await _service.SignedInClientAsync();
@@ -110,7 +110,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
             _service.Read(db => Common.Integration.DataTable.GetConfigurationFromJson(db.IntegrationTables.Single(t => t.Name == "Log events").Configuration)).Columns.Select(c => c.Name));
     }
 
-    [Fact] // 6: a CSV of events into an existing model adds to its events
+    [Fact] // a CSV of events into an existing model adds to its events
     public async Task CsvIntoExistingModelAddsItsEvents()
     {
         var client = await _service.SignedInClientAsync();
@@ -122,7 +122,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(8, (int)events);
     }
 
-    [Fact] // 6: api/importStream: the parameters in the stream's header, then the file
+    [Fact] // api/importStream: the parameters in the stream's header, then the file
     public async Task StreamImportsIntoNewDataTable()
     {
         var client = await _service.SignedInClientAsync();
@@ -143,7 +143,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(4, await RowsAsync(client, projectId, "S"));
     }
 
-    [Theory] // 6: into an existing data table the rows are appended, or replace its rows
+    [Theory] // into an existing data table the rows are appended, or replace its rows
     [InlineData(true, 8)]
     [InlineData(false, 4)]
     public async Task CsvIntoExistingDataTableAppendsOrReplaces(bool append, long rows)
@@ -155,7 +155,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(rows, await RowsAsync(client, projectId, "T"));
     }
 
-    [Theory] // 6: the service's own refusals come before any import
+    [Theory] // the service's own refusals come before any import
     [InlineData("fileType=csv&importMode=datatable&projectId=1&newObjectName=E", "", "Empty content data stream.")]
     [InlineData("fileType=csv&importMode=foo&objectId=1", Events, "Invalid importMode parameter value: foo.")]
     [InlineData("fileType=csv&importMode=datatable&objectId=0", Events, "Invalid objectId parameter value: 0.")]
@@ -177,7 +177,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal("Driver=x", core.GetSecureValue(SecureValueStorage.ItemType.Odbc, new Dictionary<string, string> { ["OdbcConnectionStringKey"] = "Source", ["ProjectId"] = projectId.ToString() }));
     }
 
-    [Fact] // 5: a data table id that names no table (deleted, or never made) gets the manager's own error on each route
+    [Fact] // a data table id that names no table (deleted, or never made) gets the manager's own error on each route
     public async Task WrongDataTableIdIsRefused()
     {
         var client = await _service.SignedInClientAsync();
@@ -191,7 +191,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Empty(await ReadAsync(await client.GetAsync($"api/datatables?projectId={projectId}")));
     }
 
-    [Fact] // 6: an OCEL log into a new model: its tables hold the log's rows and the model's OCEL configuration names them
+    [Fact] // an OCEL log into a new model: its tables hold the log's rows and the model's OCEL configuration names them
     public async Task OcelImportsIntoNewModel()
     {
         var client = await _service.SignedInClientAsync();
@@ -207,7 +207,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(2, await RowsAsync(client, projectId, "L - event-to-object"));
     }
 
-    [Fact] // 6: api/importStream of a simple data table, gzip-compressed as by default, as the events of a new model
+    [Fact] // api/importStream of a simple data table, gzip-compressed as by default, as the events of a new model
     public async Task SimpleDataTableStreamImportsIntoNewModel()
     {
         var client = await _service.SignedInClientAsync();
@@ -238,7 +238,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
     private static async Task<string> CountsAsync(HttpClient client, long modelId, string expression = "[CountTop(Cases), CountTop(Events)]") =>
         (await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = expression, ModelId = modelId, ContextType = "EventLog" })))).ToString(Newtonsoft.Json.Formatting.None);
 
-    [Fact] // 4, 6: a model's export writes its cases with their attributes and events; imported back as pacm, new and into an existing model, it takes the
+    [Fact] // a model's export writes its cases with their attributes and events; imported back as pacm, new and into an existing model, it takes the
            // model's configuration; as pam of a model whose events came from no configured source, its cases go into the new model's data tables
     public async Task NativeExportImportsBack()
     {
@@ -266,7 +266,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(await CountsAsync(client, source, read), await CountsAsync(client, (long)cases["modelId"], read));
     }
 
-    [Fact] // 6: events appended to a model whose event log has been read show in its counts at once
+    [Fact] // events appended to a model whose event log has been read show in its counts at once
     public async Task AppendedEventsShowInCounts()
     {
         var client = await _service.SignedInClientAsync();
@@ -278,7 +278,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal("[3,5]", await CountsAsync(client, modelId));
     }
 
-    [Fact] // 4, 6: a model's native file holds its visible filters and its project's users; imported as a new model by the user manager, the filters
+    [Fact] // a model's native file holds its visible filters and its project's users; imported as a new model by the user manager, the filters
            // work there and the users keep their roles in the new model's project
     public async Task NativeImportTakesFiltersAndRoles()
     {
@@ -302,7 +302,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Contains(roles, role => (long)role["projectId"] == targetProjectId && (long)role["roleId"] == 2);
     }
 
-    [Fact] // 6: an XES log written without whitespace between its traces: every trace's events are imported
+    [Fact] // an XES log written without whitespace between its traces: every trace's events are imported
     public async Task XesWithoutWhitespaceImportsEveryTrace()
     {
         var client = await _service.SignedInClientAsync();

@@ -7,7 +7,7 @@ using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
 /// <summary>
-/// Jobs 7 and 9 on a model's event log, as expressions, analyses and scripts read it, on the PostgreSQL metadata database.
+/// A model's event log, as expressions, analyses and scripts read it, on the PostgreSQL metadata database.
 /// </summary>
 public class EventLogTests : IClassFixture<ServiceFixture>
 {
@@ -27,7 +27,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
     private static async Task<JToken> EvaluateAsync(HttpClient client, long modelId, string expression) =>
         await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = expression, ModelId = modelId, ContextType = "EventLog" })));
 
-    [Fact] // 7: the columns of the cases' and events' data sources beside the mapped ones are the model's case and event attributes
+    [Fact] // the columns of the cases' and events' data sources beside the mapped ones are the model's case and event attributes
     public async Task CaseAndEventAttributesAreLoaded()
     {
         var client = await _service.SignedInClientAsync();
@@ -38,7 +38,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal("[\"dave\"]", (await EvaluateAsync(client, modelId, "Events.Where(TypeName == \"Cancel\").Attribute(\"User\")")).ToString(Formatting.None));
     }
 
-    [Fact] // 7: flows, the model and a data frame made of the cases have their own contexts (not the generic one)
+    [Fact] // flows, the model and a data frame made of the cases have their own contexts (not the generic one)
     public async Task FlowsModelAndDataFrameHaveTheirContexts()
     {
         var client = await _service.SignedInClientAsync();
@@ -50,7 +50,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal("[[\"c1\",3.0],[\"c2\",4.0]]", (await EvaluateAsync(client, modelId, "ToDataFrame(Cases.[Name, Duration.TotalDays], [\"Case\", \"Days\"]).Where(Column(\"Days\") > 2.5).OrderByColumns([\"Case\"], [true]).Rows")).ToString(Formatting.None));
     }
 
-    [Fact] // 9: a script run with a model's id reads the model through ModelById, whose EventLog is the model's log
+    [Fact] // a script run with a model's id reads the model through ModelById, whose EventLog is the model's log
     public async Task ScriptRunWithModelIdReadsTheModel()
     {
         var client = await _service.SignedInClientAsync();
@@ -65,7 +65,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Contains("Result: 2", (string)run["log"]);
     }
 
-    [Fact] // 7: a chain over an array reuses one context for its elements, so its time grows with the array's length (nesting a
+    [Fact] // a chain over an array reuses one context for its elements, so its time grows with the array's length (nesting a
            // context in the one before for each element made 50,000 elements take 40 s here, now well under a second)
     public async Task ChainOverLargeArrayRunsInLinearTime()
     {
@@ -76,7 +76,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.True(time.Elapsed < TimeSpan.FromSeconds(10), $"50,000 elements took {time.Elapsed}");
     }
 
-    [Fact] // 7: api/expression pre-processes a freshly loaded log for the flow occurrences and event types the expression reads
+    [Fact] // api/expression pre-processes a freshly loaded log for the flow occurrences and event types the expression reads
     public async Task ExpressionPreProcessesTheEventLog()
     {
         var client = await _service.SignedInClientAsync();
@@ -87,7 +87,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal("[[\"Cancel\",1],[\"Check\",2],[\"Order\",3],[\"Ship\",2]]", await SortedAsync("EventTypes.[Name, Count(Events)]"));
     }
 
-    [Fact] // 9: an analysis with a filter id in the body or the query string is made of the filter's cases; a deleted filter's id is refused
+    [Fact] // an analysis with a filter id in the body or the query string is made of the filter's cases; a deleted filter's id is refused
     public async Task AnalysisWithFilterIdCountsTheFiltersCases()
     {
         var client = await _service.SignedInClientAsync();
@@ -102,7 +102,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.False((await client.PostAsync("api/analysis/KPI", Json(kpi))).IsSuccessStatusCode);
     }
 
-    [Fact] // 7: rows of the cases' or events' data source without a case id are skipped, not a failed load
+    [Fact] // rows of the cases' or events' data source without a case id are skipped, not a failed load
     public async Task RowsWithoutCaseIdAreSkippedWhenTheModelLoads()
     {
         var client = await _service.SignedInClientAsync();
@@ -113,7 +113,7 @@ public class EventLogTests : IClassFixture<ServiceFixture>
         Assert.Equal("[1,2]", (await EvaluateAsync(client, modelId, "[Count(Cases), Count(Events)]")).ToString(Formatting.None));
     }
 
-    [Fact] // 9: a KPI analysis from the simplified configuration measures quarters of 90 days and names repeated fields apart
+    [Fact] // a KPI analysis from the simplified configuration measures quarters of 90 days and names repeated fields apart
     public async Task SimplifiedKpiMeasuresQuartersAndNamesRepeatedFieldsApart()
     {
         var client = await _service.SignedInClientAsync();

@@ -9,7 +9,7 @@ using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
 /// <summary>
-/// Jobs 4, 7, 8 and 9 on the PostgreSQL metadata database: projects, models (export, delete, access), filters, dashboards and
+/// On the PostgreSQL metadata database: projects, models (export, delete, access), filters, dashboards and
 /// script runs without context ids.
 /// </summary>
 public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
@@ -27,7 +27,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
 
     private static object ShippedRules => new { Items = new[] { new { Type = "IncludeEventTypes", Items = new[] { new { Type = "EventType", Values = new[] { "Ship" } } } } } };
 
-    [Fact] // 4: projects are created (the creator owns them) and one renamed
+    [Fact] // projects are created (the creator owns them) and one renamed
     public async Task ProjectsAreCreatedAndRenamed()
     {
         var client = await _service.SignedInClientAsync();
@@ -39,7 +39,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.True(_service.Read(db => db.UserRoles.Any(role => role.ProjectId == alpha && role.UserId == 1 && role.RoleId == 1)));
     }
 
-    [Fact] // 4: a model is exported (its configuration in the stream) and deleted (to the recycle bin)
+    [Fact] // a model is exported (its configuration in the stream) and deleted (to the recycle bin)
     public async Task ModelIsExportedAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
@@ -56,7 +56,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/models/{modelId}")).StatusCode);
     }
 
-    [Fact] // 4: a model without a data source has no event log to export: the code's own error
+    [Fact] // a model without a data source has no event log to export: the code's own error
     public async Task ModelWithoutDataSourceIsNotExported()
     {
         var client = await _service.SignedInClientAsync();
@@ -66,7 +66,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Contains("Datasource is not defined", await response.Content.ReadAsStringAsync());
     }
 
-    [Fact] // 7: as the administrator, an expression with a model id and one with a filter id pass the access check and read the model
+    [Fact] // as the administrator, an expression with a model id and one with a filter id pass the access check and read the model
     public async Task ExpressionReadsTheModelOfItsModelOrFilter()
     {
         var client = await _service.SignedInClientAsync();
@@ -79,7 +79,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal("[2]", shippedCases.ToString(Newtonsoft.Json.Formatting.None));
     }
 
-    [Fact] // 7: a query with a filter id has a row for each case of the filtered event log, its values evaluated in the case's context
+    [Fact] // a query with a filter id has a row for each case of the filtered event log, its values evaluated in the case's context
     public async Task QueryOfAFilterHasARowForEachCase()
     {
         var client = await _service.SignedInClientAsync();
@@ -94,7 +94,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal("[[\"c1\",1],[\"c3\",1]]", result["Rows"].ToString(Newtonsoft.Json.Formatting.None));
     }
 
-    [Fact] // 9: a script runs without context ids (the user's default ids: none here)
+    [Fact] // a script runs without context ids (the user's default ids: none here)
     public async Task ScriptRunsWithoutContextIds()
     {
         var client = await _service.SignedInClientAsync();
@@ -104,7 +104,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Contains("Result: 2", (string)run["log"]);
     }
 
-    [Fact] // 9: a model-bound analysis reads the model's event log, its cases pre-processed with their events
+    [Fact] // a model-bound analysis reads the model's event log, its cases pre-processed with their events
     public async Task PathAnalysisOfTheModelIsMade()
     {
         var client = await _service.SignedInClientAsync();
@@ -114,7 +114,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(3, (int)analysis["rootActivity"]["count"]);
     }
 
-    [Fact] // 8: a filter created as the client sends it (no publish mode) is read, copied and deleted
+    [Fact] // a filter created as the client sends it (no publish mode) is read, copied and deleted
     public async Task FilterIsCreatedReadCopiedAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
@@ -137,7 +137,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(new[] { copyId }, filters.Select(item => (long)item["id"]));
     }
 
-    [Theory] // 8: a filter keeps the publish mode it was created with when it is updated (the operations' names of one mode)
+    [Theory] // a filter keeps the publish mode it was created with when it is updated (the operations' names of one mode)
     [InlineData("Draft")]
     [InlineData("Default")]
     [InlineData("Test")]
@@ -151,7 +151,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal("F2", _service.Read(db => db.Filters.Single(item => item.Id == filterId).Name));
     }
 
-    [Fact] // 4: new dashboards with negative ids get the ids the database gives, one for each view
+    [Fact] // new dashboards with negative ids get the ids the database gives, one for each view
     public async Task NewDashboardsGetTheDatabasesIds()
     {
         var client = await _service.SignedInClientAsync();
@@ -167,7 +167,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(3, ids.Append((long)first["id"]).Distinct().Count());
     }
 
-    [Fact] // 4: a dashboard returns the elements its sub-elements reference by identifierPath, with their ids
+    [Fact] // a dashboard returns the elements its sub-elements reference by identifierPath, with their ids
     public async Task DashboardReturnsTheElementsItReferences()
     {
         var client = await _service.SignedInClientAsync();
@@ -184,7 +184,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Null(dashboard["views"][0]["subElements"][1]["element"]["subElements"][0]["elementId"]);
     }
 
-    [Fact] // 7, 8: a filter id that names no filter gets the code's own access refusal, not a SQL Server-only look-up
+    [Fact] // a filter id that names no filter gets the code's own access refusal, not a SQL Server-only look-up
     public async Task WrongFilterIdIsRefused()
     {
         var client = await _service.SignedInClientAsync();
@@ -195,7 +195,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
             Assert.Contains("\"UnauthorizedAccess\"", body);
     }
 
-    [Fact] // 4: a child project is nested under its parent in the list and listed in the parent's childProjects
+    [Fact] // a child project is nested under its parent in the list and listed in the parent's childProjects
     public async Task ChildProjectIsListedUnderItsParent()
     {
         var client = await _service.SignedInClientAsync();
@@ -209,7 +209,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Equal(new[] { child }, one["childProjects"].Select(project => (long)project["id"]));
     }
 
-    [Fact] // 4: a UI element is moved between projects each time; a project is not moved under its own child
+    [Fact] // a UI element is moved between projects each time; a project is not moved under its own child
     public async Task MovesBetweenProjectsSucceedAndACycleIsRefused()
     {
         var client = await _service.SignedInClientAsync();
@@ -231,7 +231,7 @@ public class ProjectsModelsFiltersTests : IClassFixture<ServiceFixture>
         Assert.Null(_service.Read(db => db.Projects.Single(project => project.Id == parent).ParentId));
     }
 
-    [Fact] // 4: a dashboard with an element of no type is saved back as it was read (its typeName is "")
+    [Fact] // a dashboard with an element of no type is saved back as it was read (its typeName is "")
     public async Task DashboardWithAnUntypedElementIsSavedBack()
     {
         var client = await _service.SignedInClientAsync();

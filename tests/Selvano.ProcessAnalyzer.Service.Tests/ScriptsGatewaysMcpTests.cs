@@ -30,7 +30,7 @@ public class McpServiceFixture : ServiceFixture
 }
 
 /// <summary>
-/// Jobs 9, 10 and 11 on the PostgreSQL metadata database: what a script returns, logs and takes, its cancellation, a
+/// On the PostgreSQL metadata database: what a script returns, logs and takes, its cancellation, a
 /// gateway for a script, and a script as an MCP tool.
 /// </summary>
 public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
@@ -48,7 +48,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     private static StringContent InProject(long projectId, params (string Key, string Value)[] parameters)
         => Json(parameters.Select(parameter => new { parameter.Key, parameter.Value }).Append(new { Key = "ProjectId", Value = projectId.ToString() }));
 
-    [Fact] // 9: a returned table is the run's data, WriteLog lines are in its run log, a parameter its input schema names is its variable
+    [Fact] // a returned table is the run's data, WriteLog lines are in its run log, a parameter its input schema names is its variable
     public async Task ScriptReturnsItsTableLogsItsLinesAndTakesItsParameter()
     {
         var (client, projectId) = await ProjectAsync("Job9Table");
@@ -68,7 +68,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Contains("rows for tester", (string)runLog["log"]);
     }
 
-    [Fact] // 9: a failing script answers its error; its run log ends with the error and keeps the lines before it
+    [Fact] // a failing script answers its error; its run log ends with the error and keeps the lines before it
     public async Task FailingScriptAnswersItsErrorInItsRunLog()
     {
         var (client, projectId) = await ProjectAsync("Job9Error");
@@ -82,7 +82,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Contains("before", (string)runLog["log"]);
     }
 
-    [Fact] // 9: terminating the operation of a running script stops it with the cancellation error (its operation is the one stored in its run log)
+    [Fact] // terminating the operation of a running script stops it with the cancellation error (its operation is the one stored in its run log)
     public async Task TerminatedScriptStopsWithTheCancellationError()
     {
         var (client, projectId) = await ProjectAsync("Job9Terminate");
@@ -103,7 +103,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.True(_service.Read(db => db.ScriptLogs.Single(log => log.ScriptId == id).Flags) == 1);
     }
 
-    [Fact] // 9: a script id that does not exist answers 404 with its error
+    [Fact] // a script id that does not exist answers 404 with its error
     public async Task UnknownScriptAnswersNotFoundWithItsError()
     {
         var client = await _service.SignedInClientAsync();
@@ -114,7 +114,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Equal("Not found", (string)JToken.Parse(await response.Content.ReadAsStringAsync())["Exception"]["ExceptionMessage"]);
     }
 
-    [Fact] // 10: a gateway registered for a script serves the script's project
+    [Fact] // a gateway registered for a script serves the script's project
     public async Task GatewayRegistersForAScript()
     {
         var (client, projectId) = await ProjectAsync("Job10Script");
@@ -127,7 +127,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Empty(await ReadAsync(await client.GetAsync($"api/taskpools/{taskPoolId}")));
     }
 
-    [Fact] // 11: a script marked as an MCP tool through the API is listed by tools/list and tools/call runs it with its arguments
+    [Fact] // a script marked as an MCP tool through the API is listed by tools/list and tools/call runs it with its arguments
     public async Task ScriptMarkedAsToolIsListedAndCalledWithArguments()
     {
         var (client, projectId) = await ProjectAsync("Job11");
@@ -160,7 +160,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.Equal("Hello MCP", (string)call["result"]["content"][0]["text"]);
     }
 
-    [Fact] // 9: api/analysis/cancel from the signed-in client stops its running query of that QueryIdentifier, which ends as cancelled
+    [Fact] // api/analysis/cancel from the signed-in client stops its running query of that QueryIdentifier, which ends as cancelled
     public async Task QueryCancelledByItsIdentifierEndsAsCancelled()
     {
         var client = await _service.SignedInClientAsync();
@@ -179,7 +179,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
         Assert.NotNull(Operation().EndTime);
     }
 
-    [Fact] // 9: an operation that ended has its end time
+    [Fact] // an operation that ended has its end time
     public async Task OperationThatEndedHasItsEndTime()
     {
         var client = await _service.SignedInClientAsync();

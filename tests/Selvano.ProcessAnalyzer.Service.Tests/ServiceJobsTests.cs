@@ -7,7 +7,7 @@ using static Selvano.ProcessAnalyzer.Service.Tests.ServiceFixture;
 namespace Selvano.ProcessAnalyzer.Service.Tests;
 
 /// <summary>
-/// One test per job of the service (PLAN.md §4, jobs 1–12), each through the running pipeline.
+/// One test per job of the service, each through the running pipeline.
 /// </summary>
 public class ServiceJobsTests : IClassFixture<ServiceFixture>
 {
@@ -15,7 +15,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
 
     public ServiceJobsTests(ServiceFixture service) => _service = service;
 
-    [Fact] // 1: sign-in (the token log-on of WebApiCore), server info, sign-out
+    [Fact] // sign-in (the token log-on of WebApiCore), server info, sign-out
     public async Task SignInServerInfoAndSignOut()
     {
         var client = await _service.SignedInClientAsync();
@@ -24,7 +24,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/signout", null)).StatusCode);
     }
 
-    [Fact] // 1: a wrong password gets no token
+    [Fact] // a wrong password gets no token
     public async Task WrongPasswordIsRefused()
     {
         var response = await _service.CreateClient().PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -34,7 +34,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
-    [Theory] // 1: the log-on rules of the metadata database: a deleted user (flag 1) is not found, an inactive one (flag 2) is refused
+    [Theory] // the log-on rules of the metadata database: a deleted user (flag 1) is not found, an inactive one (flag 2) is refused
     [InlineData(1, "Invalid username or password.")]
     [InlineData(2, "User account is inactive.")]
     public async Task DeletedAndInactiveUsersAreRefused(int flags, string error)
@@ -49,7 +49,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(error, (string)JObject.Parse(await response.Content.ReadAsStringAsync())["error_description"]);
     }
 
-    [Fact] // 2: roles (users, memberships and role assignments: UsersAndSignInTests)
+    [Fact] // roles (users, memberships and role assignments: UsersAndSignInTests)
     public async Task RolesAreListed()
     {
         var client = await _service.SignedInClientAsync();
@@ -57,7 +57,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Contains(roles, role => (string)role["name"] == "Administrator" && (bool)role["isGlobal"]);
     }
 
-    [Fact] // 3: system settings (user settings: UsersAndSignInTests)
+    [Fact] // system settings (user settings: UsersAndSignInTests)
     public async Task SystemSettingIsStored()
     {
         var client = await _service.SignedInClientAsync();
@@ -65,7 +65,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal("fi", _service.Read(db => db.Configuration.Single(row => row.Key == "DefaultUiLanguage").Value));
     }
 
-    [Fact] // 4: projects and models (joined from 007)
+    [Fact] // projects and models (joined from 007)
     public async Task CreatedModelIsListedInItsProject()
     {
         var client = await _service.SignedInClientAsync();
@@ -77,7 +77,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Contains(models, m => (long)m["id"] == (long)model["id"] && (string)m["name"] == "Model4");
     }
 
-    [Fact] // 5: data tables: create (the other data table calls: DataTablesAndImportTests)
+    [Fact] // data tables: create (the other data table calls: DataTablesAndImportTests)
     public async Task DataTableIsCreatedInItsProject()
     {
         var client = await _service.SignedInClientAsync();
@@ -87,7 +87,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(projectId, _service.Read(db => db.IntegrationTables.Single(table => table.Id == (long)dataTable["id"]).ProjectId));
     }
 
-    [Fact] // 7: expressions (the answer is the value as JSON, a single number too)
+    [Fact] // expressions (the answer is the value as JSON, a single number too)
     public async Task ExpressionIsEvaluated()
     {
         var client = await _service.SignedInClientAsync();
@@ -95,7 +95,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Equal(new JValue(7), result);
     }
 
-    [Fact] // 8: filters of a model
+    [Fact] // filters of a model
     public async Task ModelHasNoFiltersAtFirst()
     {
         var client = await _service.SignedInClientAsync();
@@ -105,7 +105,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.Empty(filters);
     }
 
-    [Fact] // 9: scripts (joined from 007): create, run in its project, delete (a run without context ids: ProjectsModelsFiltersTests)
+    [Fact] // scripts (joined from 007): create, run in its project, delete (a run without context ids: ProjectsModelsFiltersTests)
     public async Task ScriptIsCreatedRunAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
@@ -118,7 +118,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         await ReadAsync(await client.DeleteAsync($"api/scripts/{id}"));
     }
 
-    [Fact] // 10: on-premise gateways of a task pool
+    [Fact] // on-premise gateways of a task pool
     public async Task GatewayRegistersAndUnregisters()
     {
         var client = await _service.SignedInClientAsync();
@@ -129,7 +129,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         await ReadAsync(await client.DeleteAsync($"api/taskpools/gateways/{gatewayId}"));
     }
 
-    [Fact] // 11: the MCP endpoint answers an initialize request
+    [Fact] // the MCP endpoint answers an initialize request
     public async Task McpEndpointInitializes()
     {
         var client = await _service.SignedInClientAsync();
@@ -143,7 +143,7 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    [Fact] // 12: external sign-in starts at the identity provider (without one configured, it says so)
+    [Fact] // external sign-in starts at the identity provider (without one configured, it says so)
     public async Task ExternalSignInNeedsItsIdentityProvider()
     {
         var client = _service.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

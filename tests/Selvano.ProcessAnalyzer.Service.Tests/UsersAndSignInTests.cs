@@ -24,7 +24,7 @@ public class ClientCredentialsServiceFixture : ServiceFixture
 }
 
 /// <summary>
-/// Jobs 1, 2 and 3 on the PostgreSQL metadata database: the log-on name look-up, users and groups, memberships, role
+/// On the PostgreSQL metadata database: the log-on name look-up, users and groups, memberships, role
 /// assignments, password change, user settings and system settings.
 /// </summary>
 public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture>
@@ -45,7 +45,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         return client;
     }
 
-    [Fact] // 1: the client_credentials grant finds its mapped user by log-on name (SqlCore.ValidateLoginName)
+    [Fact] // the client_credentials grant finds its mapped user by log-on name (SqlCore.ValidateLoginName)
     public async Task ClientCredentialsTokenIsIssuedForTheMappedUser()
     {
         var token = await ReadAsync(await _service.CreateClient().PostAsync("builtin-oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -55,7 +55,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal("1", (string)(await ReadAsync(await client.GetAsync("builtin-oauth/userinfo")))["sub"]);
     }
 
-    [Fact] // 2: users are created, listed, read, updated, put in a group, given a role; one changes its password and signs in with it
+    [Fact] // users are created, listed, read, updated, put in a group, given a role; one changes its password and signs in with it
     public async Task UsersAreCreatedListedUpdatedGroupedGivenARoleAndChangeTheirPassword()
     {
         var client = await _service.SignedInClientAsync();
@@ -82,7 +82,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal(HttpStatusCode.Unauthorized, (await TokenAsync("erin", "Erin-Password-1")).StatusCode);
     }
 
-    [Fact] // 2: a second user with the same log-on name gets the code's own error (the unique index of the log-on name)
+    [Fact] // a second user with the same log-on name gets the code's own error (the unique index of the log-on name)
     public async Task RepeatedLogOnNameIsRefused()
     {
         var client = await _service.SignedInClientAsync();
@@ -92,7 +92,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Contains("A user with that name already exists.", await response.Content.ReadAsStringAsync());
     }
 
-    [Fact] // 2: without the user management permission a user sees itself and its groups, and asking for another user is refused
+    [Fact] // without the user management permission a user sees itself and its groups, and asking for another user is refused
     public async Task UserWithoutManagementPermissionSeesItselfAndItsGroups()
     {
         var admin = await _service.SignedInClientAsync();
@@ -106,7 +106,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal(HttpStatusCode.Forbidden, (await henryClient.GetAsync("api/users/1")).StatusCode);
     }
 
-    [Fact] // 2: a user made inactive is signed out and cannot sign in
+    [Fact] // a user made inactive is signed out and cannot sign in
     public async Task InactiveUserIsSignedOutAndRefused()
     {
         var admin = await _service.SignedInClientAsync();
@@ -117,7 +117,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal(HttpStatusCode.Unauthorized, (await TokenAsync("jack", "Jack-Password-1")).StatusCode);
     }
 
-    [Fact] // 3: user settings are stored for the signed-in user, a key's new value replaces the old one
+    [Fact] // user settings are stored for the signed-in user, a key's new value replaces the old one
     public async Task UserSettingsAreStoredAndReplacedByKey()
     {
         var client = await _service.SignedInClientAsync();
@@ -127,7 +127,7 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
             .OrderBy(attribute => attribute.Key).Select(attribute => attribute.Key + "=" + attribute.Value).ToList()));
     }
 
-    [Fact] // 3: a changed system setting shows in the server information at once
+    [Fact] // a changed system setting shows in the server information at once
     public async Task ChangedSystemSettingShowsInServerInfoAtOnce()
     {
         var client = await _service.SignedInClientAsync();

@@ -9,7 +9,7 @@ using Xunit;
 namespace Selvano.Reporting.Word.Tests
 {
     /// <summary>
-    /// Server-side report generation (job 17): 011's Manager run by the data server host on a template held by the stand-in
+    /// Server-side report generation: 011's Manager run by the data server host on a template held by the stand-in
     /// data server, and the report it saves back there.
     /// </summary>
     public class ReportGenerationTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace Selvano.Utils.Tests;
 
 /// <summary>
-/// Job 14: evaluation rules the language's callers rest on (date arithmetic, chains over arrays,
+/// Evaluation rules the language's callers rest on (date arithmetic, chains over arrays,
 /// optional arguments, #sql over in-memory data frames, the in-memory query, balanced clustering).
 /// </summary>
 [Collection("Calc")]

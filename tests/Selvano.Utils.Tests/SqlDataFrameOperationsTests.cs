@@ -5,7 +5,7 @@ using Xunit;
 namespace Selvano.Utils.Tests;
 
 /// <summary>
-/// Job 15: the SQL of the language's data frame functions on a table's data frame (grouping, a
+/// The SQL of the language's data frame functions on a table's data frame (grouping, a
 /// #sql filter, a join), as 005 writes them.
 /// </summary>
 [Collection("Calc")]

@@ -6,7 +6,7 @@ using Xunit;
 namespace Selvano.Utils.Tests;
 
 /// <summary>
-/// Job 15: a data frame query (filter, column selection, ordering, row limit) written as SQL of the Snowflake and Redshift dialects.
+/// A data frame query (filter, column selection, ordering, row limit) written as SQL of the Snowflake and Redshift dialects.
 /// </summary>
 public class SqlDataFrameTests
 {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Selvano.Utils.Tests;
 
 /// <summary>
-/// Job 15: the SQL that the SQL Server and Snowflake dialects write for literals, row limits and join conditions.
+/// The SQL that the SQL Server and Snowflake dialects write for literals, row limits and join conditions.
 /// </summary>
 public class SqlDialectTests
 {
