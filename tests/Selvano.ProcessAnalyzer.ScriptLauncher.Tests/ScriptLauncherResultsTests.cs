@@ -18,10 +18,10 @@ public partial class ScriptLauncherTests
     {
         using var scope = service.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<PaContext>();
-        var project = new DbProject { Name = "Job13", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
+        var project = new DbProject { Name = "Launcher", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
         db.Projects.Add(project);
         db.SaveChanges();
-        var script = new DbScript { Name = "Job13", ProjectId = project.Id, Text = code, Language = 1, Configuration = configuration, CreatedById = 1, CreatedDate = DateTime.Now };
+        var script = new DbScript { Name = "Launcher", ProjectId = project.Id, Text = code, Language = 1, Configuration = configuration, CreatedById = 1, CreatedDate = DateTime.Now };
         db.Scripts.Add(script);
         db.SaveChanges();
         return (project.Id, script.Id);

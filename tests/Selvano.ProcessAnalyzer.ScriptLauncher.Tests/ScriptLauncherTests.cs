@@ -92,7 +92,7 @@ public partial class ScriptLauncherTests
         {
             // Creating a project over HTTP goes to SQL Server only (README): the project is made in the metadata database.
             var db = scope.ServiceProvider.GetRequiredService<PaContext>();
-            var project = new DbProject { Name = "Job13", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
+            var project = new DbProject { Name = "Launcher", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
             db.Projects.Add(project);
             db.SaveChanges();
             projectId = project.Id;
@@ -103,7 +103,7 @@ public partial class ScriptLauncherTests
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
             JsonDocument.Parse(await token.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString());
         var script = await http.PostAsync("api/scripts", new StringContent(
-            JsonSerializer.Serialize(new { name = "Job13", projectId, code = "1 + 1", language = "Expression" }), Encoding.UTF8, "application/json"));
+            JsonSerializer.Serialize(new { name = "Launcher", projectId, code = "1 + 1", language = "Expression" }), Encoding.UTF8, "application/json"));
         var scriptId = await script.Content.ReadAsStringAsync();
         Assert.True(script.IsSuccessStatusCode, scriptId);
 

@@ -51,7 +51,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     [Fact] // a returned table is the run's data, WriteLog lines are in its run log, a parameter its input schema names is its variable
     public async Task ScriptReturnsItsTableLogsItsLinesAndTakesItsParameter()
     {
-        var (client, projectId) = await ProjectAsync("Job9Table");
+        var (client, projectId) = await ProjectAsync("ScriptTable");
         var id = await CreateScriptAsync(client, new
         {
             name = "Table", projectId, language = "Expression",
@@ -71,7 +71,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     [Fact] // a failing script answers its error; its run log ends with the error and keeps the lines before it
     public async Task FailingScriptAnswersItsErrorInItsRunLog()
     {
-        var (client, projectId) = await ProjectAsync("Job9Error");
+        var (client, projectId) = await ProjectAsync("ScriptError");
         var id = await CreateScriptAsync(client, new { name = "Fails", projectId, language = "Expression", code = "WriteLog(\"before\"); NoSuchFunction(1)" });
 
         var run = await ReadAsync(await client.PostAsync($"api/scripts/runsync/{id}", InProject(projectId)));
@@ -85,7 +85,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     [Fact] // terminating the operation of a running script stops it with the cancellation error (its operation is the one stored in its run log)
     public async Task TerminatedScriptStopsWithTheCancellationError()
     {
-        var (client, projectId) = await ProjectAsync("Job9Terminate");
+        var (client, projectId) = await ProjectAsync("ScriptTerminate");
         var id = await CreateScriptAsync(client, new { name = "Looper", projectId, language = "Expression", code = "let s = 0; for (let i = 0; i < 4000000; i++) { s = s + i; }; s" });
         var running = client.PostAsync($"api/scripts/runsync/{id}", InProject(projectId));
 
@@ -117,10 +117,10 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     [Fact] // a gateway registered for a script serves the script's project
     public async Task GatewayRegistersForAScript()
     {
-        var (client, projectId) = await ProjectAsync("Job10Script");
+        var (client, projectId) = await ProjectAsync("GatewayScript");
         var id = await CreateScriptAsync(client, new { name = "Import", projectId, language = "Expression", code = "1" });
 
-        var response = await client.PostAsync($"api/taskpools/gateways/job10?scriptId={id}", null);
+        var response = await client.PostAsync($"api/taskpools/gateways/scriptgateway?scriptId={id}", null);
         var taskPoolId = await response.Content.ReadAsStringAsync();
 
         Assert.True(response.IsSuccessStatusCode, taskPoolId);
@@ -130,7 +130,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     [Fact] // a script marked as an MCP tool through the API is listed by tools/list and tools/call runs it with its arguments
     public async Task ScriptMarkedAsToolIsListedAndCalledWithArguments()
     {
-        var (client, projectId) = await ProjectAsync("Job11");
+        var (client, projectId) = await ProjectAsync("McpTool");
         var id = await CreateScriptAsync(client, new
         {
             name = "Greet", projectId, language = "Expression", code = "\"Hello \" + name", mcpPrimitiveType = "Tool",
@@ -164,12 +164,12 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     public async Task QueryCancelledByItsIdentifierEndsAsCancelled()
     {
         var client = await _service.SignedInClientAsync();
-        var query = client.PostAsync("api/expression/query", Json(new { QueryIdentifier = "job9cancel", Root = "[1]", Values = new[] { new { Name = "v", Expression = "[Sleep(4000), 7]" } } }));
+        var query = client.PostAsync("api/expression/query", Json(new { QueryIdentifier = "cancelledquery", Root = "[1]", Values = new[] { new { Name = "v", Expression = "[Sleep(4000), 7]" } } }));
         Common.Sql.Entities.DbOperationStatus Operation() => _service.Read(db => db.OperationStatuses.Where(o => o.Name == "ExpressionController.RunExpressionAnalysis").OrderBy(o => o.Id).ToList().LastOrDefault());
         for (var i = 0; i < 100 && Operation() == null; i++)
             await Task.Delay(50);
 
-        var cancel = await client.PostAsync("api/analysis/cancel", Json(new[] { "job9cancel" }));
+        var cancel = await client.PostAsync("api/analysis/cancel", Json(new[] { "cancelledquery" }));
         var answer = await query;
 
         Assert.Equal(HttpStatusCode.NoContent, cancel.StatusCode);
@@ -183,7 +183,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
     public async Task OperationThatEndedHasItsEndTime()
     {
         var client = await _service.SignedInClientAsync();
-        await ReadAsync(await client.PostAsync("api/projects", Json(new { identifier = "Job9Operations" })));
+        await ReadAsync(await client.PostAsync("api/projects", Json(new { identifier = "Operations" })));
 
         var operation = _service.Read(db => db.OperationStatuses.Where(o => o.Name == "ProjectsController.Post").OrderBy(o => o.Id).ToList().Last());
         Assert.NotNull(operation.EndTime);

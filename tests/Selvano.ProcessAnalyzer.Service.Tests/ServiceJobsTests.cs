@@ -69,19 +69,19 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
     public async Task CreatedModelIsListedInItsProject()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = _service.CreateProject("Job4");
+        var projectId = _service.CreateProject("ListedProject");
         var projects = await ReadAsync(await client.GetAsync("api/projects"));
-        Assert.Contains(projects, project => (long)project["id"] == projectId && (string)project["identifier"] == "Job4");
-        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Model4", projectId, configuration = "{}" })));
+        Assert.Contains(projects, project => (long)project["id"] == projectId && (string)project["identifier"] == "ListedProject");
+        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "ListedModel", projectId, configuration = "{}" })));
         var models = await ReadAsync(await client.GetAsync("api/models"));
-        Assert.Contains(models, m => (long)m["id"] == (long)model["id"] && (string)m["name"] == "Model4");
+        Assert.Contains(models, m => (long)m["id"] == (long)model["id"] && (string)m["name"] == "ListedModel");
     }
 
     [Fact] // data tables: create (the other data table calls: DataTablesAndImportTests)
     public async Task DataTableIsCreatedInItsProject()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = _service.CreateProject("Job5");
+        var projectId = _service.CreateProject("DataTables");
         var dataTable = await ReadAsync(await client.PostAsync("api/datatables", Json(new { name = "Cases", projectId })));
         Assert.Equal("Cases", (string)dataTable["name"]);
         Assert.Equal(projectId, _service.Read(db => db.IntegrationTables.Single(table => table.Id == (long)dataTable["id"]).ProjectId));
@@ -99,8 +99,8 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
     public async Task ModelHasNoFiltersAtFirst()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = _service.CreateProject("Job8");
-        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Model8", projectId, configuration = "{}" })));
+        var projectId = _service.CreateProject("ModelFilters");
+        var model = await ReadAsync(await client.PostAsync("api/models", Json(new { id = 0, name = "Unfiltered", projectId, configuration = "{}" })));
         var filters = await ReadAsync(await client.GetAsync($"api/filters?modelId={(long)model["id"]}"));
         Assert.Empty(filters);
     }
@@ -109,8 +109,8 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
     public async Task ScriptIsCreatedRunAndDeleted()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = _service.CreateProject("Job9");
-        var id = (long)await ReadAsync(await client.PostAsync("api/scripts", Json(new { name = "Job9", projectId, code = "1 + 1", language = "Expression" })));
+        var projectId = _service.CreateProject("RunScript");
+        var id = (long)await ReadAsync(await client.PostAsync("api/scripts", Json(new { name = "RunScript", projectId, code = "1 + 1", language = "Expression" })));
         Assert.True(_service.Read(db => db.Scripts.Any(script => script.Id == id)));
         var run = await ReadAsync(await client.PostAsync($"api/scripts/runsync/{id}", Json(new[] { new { Key = "ProjectId", Value = projectId.ToString() } })));
         Assert.Null((string)run["error"]);
@@ -122,8 +122,8 @@ public class ServiceJobsTests : IClassFixture<ServiceFixture>
     public async Task GatewayRegistersAndUnregisters()
     {
         var client = await _service.SignedInClientAsync();
-        var projectId = _service.CreateProject("Job10");
-        var response = await client.PostAsync($"api/taskpools/gateways/job10?projectId={projectId}", null);
+        var projectId = _service.CreateProject("Gateways");
+        var response = await client.PostAsync($"api/taskpools/gateways/projectgateway?projectId={projectId}", null);
         var gatewayId = await response.Content.ReadAsStringAsync(); // the id as plain text
         Assert.True(response.IsSuccessStatusCode, gatewayId);
         await ReadAsync(await client.DeleteAsync($"api/taskpools/gateways/{gatewayId}"));
