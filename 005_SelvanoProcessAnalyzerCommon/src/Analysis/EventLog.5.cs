@@ -311,12 +311,12 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
         public BaseContext CreateCalculationContext(Type type, object root = null)
         {
-            return (BaseContext)BaseContext.Create(this, type, root);
+            return BaseContext.Create(this, type, root);
         }
 
         public BaseContext CreateCalculationContext(Type type, KpiAnalysisSettings settings)
         {
-            var context = (BaseContext)BaseContext.Create(this, type, this);
+            var context = BaseContext.Create(this, type, this);
             settings.VariableDefinitions?.Each(item => context.CreateVariable(item.Key, item.Value));
             return context;
         }
