@@ -94,7 +94,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
       {
         throw UnsupportedOperation.Make(this.LogContextName + ": 'SalesforceQuery' parameter missing", "Unsupported operation.");
       }
-      string targetTable = (string)Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", (string)null, true);
+      string targetTable = Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", (string)null, true);
       // An absent mode means QueryAll.
       QueryMode queryMode = (QueryMode)Selvano.Utils.Functions.GetParameterValue<int>(parameters, "SalesforceQueryMode", (int)QueryMode.QueryAll, true);
       SimpleDataTable table;
@@ -126,7 +126,7 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     private void VerifyTargetAndWriteToDatabase(SqlDatabaseOperationBase operation, SimpleDataTable table, bool allowNonTemporaryTables, IDictionary<string, string> parameters)
     {
-      string targetTableName = (string)Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", "#AnalysisResult", true);
+      string targetTableName = Selvano.Utils.Functions.GetParameterValue(parameters, "TargetTable", "#AnalysisResult", true);
       // The name needs at least 2 characters. Unless non-temporary tables are allowed, it must be
       // a local temp table: "#T" passes, while "##T", "T" and "#" are rejected.
       if (((targetTableName.Length < 2) || (!allowNonTemporaryTables && ((targetTableName[0] != '#') || (targetTableName.StartsWith("##"))))))

@@ -181,7 +181,7 @@ namespace Selvano.Utils
         /// </summary>
         public static void CheckIfDatabaseAccessible(DbException exception)
         {
-            Log.WriteLogEntryForException((Exception)exception, "Database is not accessible: " + exception.Message, ErrorCode.Warning);
+            Log.WriteLogEntryForException(exception, "Database is not accessible: " + exception.Message, ErrorCode.Warning);
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 		/// </summary>
 		public override SimpleDataTable InitializeDataTable(AnalysisRowData analysis, List<string> extraColumns)
 		{
-			var settings = new EventAnalysisSettings((IDictionary<string, string>)analysis.Parameters);
+			var settings = new EventAnalysisSettings(analysis.Parameters);
 			analysis.Settings = settings;
 			var table = new SimpleDataTable(analysis.Translate("Events"));
 			if (!settings.UseIdsInsteadOfNames)

@@ -296,7 +296,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             // always yields an empty prefix.
             if (this.ContainsKey("SelectedCaseAttributeValues"))
             {
-                attributeValues += Common.Utils.AttributeValuesWithKeyToString((string.IsNullOrEmpty(attributeValues) ? "" : ((char)';').ToString(System.Globalization.CultureInfo.InvariantCulture)) + this["SelectedCaseAttributeValues"], AttributeValueParameter.Case);
+                attributeValues += Common.Utils.AttributeValuesWithKeyToString((string.IsNullOrEmpty(attributeValues) ? "" : ';'.ToString(System.Globalization.CultureInfo.InvariantCulture)) + this["SelectedCaseAttributeValues"], AttributeValueParameter.Case);
             }
 
             return newParameters + attributeValues.IfNotEmptyReturn(";") + attributeValues;

@@ -194,7 +194,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         public IEnumerable<AttributeType> EventAttributeTypes => AttributeTypes?.Where(item => item.Type == ExtraAttributeType.EventAttribute) ?? Enumerable.Empty<AttributeType>();
 
         public bool IsDeleted => (Flags & FLAG_DELETED) == FLAG_DELETED;
-        public ModelViewId ModelViewId => new ModelViewId((long?)ProjectId, Id, DefaultViewId);
+        public ModelViewId ModelViewId => new ModelViewId(ProjectId, Id, DefaultViewId);
         public bool IsDataSourceDefined => Configuration?.DataSource != null;
         public bool IsOcelModel => Configuration?.OcelDataSource != null;
 

@@ -66,7 +66,7 @@ namespace Selvano.ProcessAnalyzer.Common.CoreObject
         /// </summary>
         public bool IsValidForCalculation => AllExpressions.All(item => item.IsValid);
 
-        public ModelViewId ModelViewId => new ModelViewId((long?)ProjectId, ModelId, Id);
+        public ModelViewId ModelViewId => new ModelViewId(ProjectId, ModelId, Id);
 
         public View(long id, long? modelId, string name) : base(modelId, id)
         {

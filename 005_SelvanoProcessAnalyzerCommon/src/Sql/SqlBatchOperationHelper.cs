@@ -286,7 +286,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql
                     long attributeTableIndexBeforeInserts;
                     // Reads the current column count and table index before inserting, so new
                     // columns continue from the existing layout.
-                    long countOfAttributeColumnsBeforeInserts = SqlUtils.GetCountOfAttributeColumns((SqlConnection)operation.Connection, (SqlTransaction)operation.Transaction,
+                    long countOfAttributeColumnsBeforeInserts = SqlUtils.GetCountOfAttributeColumns(operation.Connection, operation.Transaction,
 
                        extraAttributeType, modelId, out attributeTableIndexBeforeInserts);
 

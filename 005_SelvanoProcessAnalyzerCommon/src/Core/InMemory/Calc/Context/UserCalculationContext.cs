@@ -88,9 +88,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           var origUser = Root(ctx);
           // Viewing your own permissions needs no check; viewing another user's needs
           // BrowsePermissions, which CheckUserPermissions enforces before any data is read.
-          if (ctx.Core.SessionManager.CurrentUserId != (Int32)origUser.IdAsInteger)
+          if (ctx.Core.SessionManager.CurrentUserId != origUser.IdAsInteger)
             ctx.CheckUserPermissions(new Selvano.Utils.PermissionType[] { PermissionType.BrowsePermissions });
-          var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger, 0L);
+          var permissions = ctx.Core.GetPermissionsForUser(origUser.IdAsInteger, 0L);
           return permissions.Select(p => p.ToString()).ToArray();
         })
       });
@@ -106,9 +106,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           if (project == null)
             throw new CalculationException("EffectivePermissionsFor() requires it's parameter to be a Project entity");
           // if the requested permissions are from a different user, test that the current user is allowed to browse permissions
-          if (ctx.Core.SessionManager.CurrentUserId != (Int32)origUser.IdAsInteger)
+          if (ctx.Core.SessionManager.CurrentUserId != origUser.IdAsInteger)
             ctx.CheckUserPermissions(new Selvano.Utils.PermissionType[] { PermissionType.BrowsePermissions });
-          var permissions = ctx.Core.GetPermissionsForUser((Int32)origUser.IdAsInteger, project.Id);
+          var permissions = ctx.Core.GetPermissionsForUser(origUser.IdAsInteger, project.Id);
           return permissions.Select(p => p.ToString()).ToArray();
         })
       });
