@@ -85,7 +85,7 @@ namespace Selvano.ProcessAnalyzer.Common.Tests
                 using var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString);
                 var now = DateTime.Now;
                 var user = new DbUser { LogOnName = "analyst", CreatedByUserId = 1, LastModifiedByUserId = 1, CreatedDate = now, LastModifiedDate = now };
-                var group = new DbUser { LogOnName = "analysts", Flags = 1, CreatedByUserId = 1, LastModifiedByUserId = 1, CreatedDate = now, LastModifiedDate = now };
+                var group = new DbUser { LogOnName = "analysts", Flags = (int)User.Type.Group, CreatedByUserId = 1, LastModifiedByUserId = 1, CreatedDate = now, LastModifiedDate = now };
                 var parent = new DbProject { Name = "parent" };
                 var child = new DbProject { Name = "child", ParentProject = parent };
                 var other = new DbProject { Name = "other" };

@@ -21,7 +21,7 @@ public partial class ScriptLauncherTests
         var project = new DbProject { Name = "Launcher", CreatedBy = 1, CreatedDate = DateTime.Now, Flags = 0 };
         db.Projects.Add(project);
         db.SaveChanges();
-        var script = new DbScript { Name = "Launcher", ProjectId = project.Id, Text = code, Language = 1, Configuration = configuration, CreatedById = 1, CreatedDate = DateTime.Now };
+        var script = new DbScript { Name = "Launcher", ProjectId = project.Id, Text = code, Language = (int)Common.CoreObject.Script.ScriptLanguage.Expression, Configuration = configuration, CreatedById = 1, CreatedDate = DateTime.Now };
         db.Scripts.Add(script);
         db.SaveChanges();
         return (project.Id, script.Id);

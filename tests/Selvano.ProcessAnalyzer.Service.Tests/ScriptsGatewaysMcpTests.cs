@@ -100,7 +100,7 @@ public class ScriptsGatewaysMcpTests : IClassFixture<McpServiceFixture>
 
         var run = await ReadAsync(await running);
         Assert.Contains("Operation was cancelled by a user.", (string)run["log"]);
-        Assert.True(_service.Read(db => db.ScriptLogs.Single(log => log.ScriptId == id).Flags) == 1);
+        Assert.True(_service.Read(db => db.ScriptLogs.Single(log => log.ScriptId == id).Flags) == (int)Common.CoreObject.Script.LogEntry.FlagsType.Canceled);
     }
 
     [Fact] // a script id that does not exist answers 404 with its error
