@@ -268,7 +268,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
             return SanitizeModelViewId(ids, parameters, true, false, true, true, false);
         }
 
-#if SQLCORE_OLDER_DEFAULT_VIEW // older GetDefaultModelViewIdForCurrentUser; callers use SqlCore.12's GetCurrentIdsOrDefaultIds
+#if SQLCORE_OLDER_DEFAULT_VIEW // older GetDefaultModelViewIdForCurrentUser; callers use GetCurrentIdsOrDefaultIds in SqlCore.ModelViewAndDefaultIds.cs
         private ModelViewId GetDefaultModelViewIdForCurrentUser(ModelViewId ids)
         {
             return SqlUtils.ExecuteDeadlockingAction(() =>

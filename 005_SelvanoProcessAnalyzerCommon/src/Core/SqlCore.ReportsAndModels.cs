@@ -348,7 +348,7 @@ WHERE
                 return;
 
             }, "SetModel");
-#if SQLCORE_OLDER_RUNSCRIPT // older RunScript generation; RunScript(long, ...) calls SqlCore.12's, which builds
+#if SQLCORE_OLDER_RUNSCRIPT // older RunScript generation; RunScript(long, ...) calls the one in SqlCore.ModelViewAndDefaultIds.cs, which builds
         }
 
 
