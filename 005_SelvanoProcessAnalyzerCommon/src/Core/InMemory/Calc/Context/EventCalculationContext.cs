@@ -23,21 +23,21 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
     {
       Selvano.Utils.Calc.FunctionLibrary.Instance.RegisterProperties(new BuiltInProperty[11]
       {
-        new BuiltInProperty(typeof (EventCalculationContext), "Id", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetEvent(EventCalculationContext.AsContext(context)).EventData[0])),
-        new BuiltInProperty(typeof (EventCalculationContext), "Type", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+        new BuiltInProperty(typeof (EventCalculationContext), "Id", context => EventCalculationContext.GetEvent(EventCalculationContext.AsContext(context)).EventData[0]),
+        new BuiltInProperty(typeof (EventCalculationContext), "Type", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           // EventData[3] holds the event type id, used as the key into EventTypes.
-          return (object) context.EventLog.EventTypes[(long) EventCalculationContext.GetEvent(context).EventData[3]];
-        }), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
-        new BuiltInProperty(typeof (EventCalculationContext), "TypeName", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return context.EventLog.EventTypes[(long) EventCalculationContext.GetEvent(context).EventData[3]];
+        }, requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        new BuiltInProperty(typeof (EventCalculationContext), "TypeName", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
-          return (object) context.EventLog.EventTypeNames[(long) EventCalculationContext.GetEvent(context).EventData[3]];
-        }), requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
-        new BuiltInProperty(typeof (EventCalculationContext), "TimeStamp", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetEvent(EventCalculationContext.AsContext(context)).EventData[4])),
-        new BuiltInProperty(typeof (EventCalculationContext), "Case", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (context => EventCalculationContext.GetCase(EventCalculationContext.AsContext(context))), requiredPreProcessTypes: PreProcessTypes.Cases),
-        new BuiltInProperty(typeof (EventCalculationContext), "NextInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return context.EventLog.EventTypeNames[(long) EventCalculationContext.GetEvent(context).EventData[3]];
+        }, requiredPreProcessTypes: PreProcessTypes.FlowsAndEventTypes),
+        new BuiltInProperty(typeof (EventCalculationContext), "TimeStamp", context => EventCalculationContext.GetEvent(EventCalculationContext.AsContext(context)).EventData[4]),
+        new BuiltInProperty(typeof (EventCalculationContext), "Case", context => EventCalculationContext.GetCase(EventCalculationContext.AsContext(context)), requiredPreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventCalculationContext), "NextInCase", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           EventWrapper root = (EventWrapper) context.Root;
@@ -46,17 +46,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           object[] nextEventData = EventCalculationContext.GetNextEventData(context.EventLog, @case, (int) root.EventData[0]);
           // The neighbour lookup can cross into another case when events are not filtered, so a
           // result from a different case id becomes EmptyResult.
-          return nextEventData != null && (long) nextEventData[2] == @case.Id ? (object) new EventWrapper(context.EventLog, nextEventData) : (object) EmptyResult.Instance;
-        }), requiredPreProcessTypes: PreProcessTypes.Cases),
-        new BuiltInProperty(typeof (EventCalculationContext), "PreviousInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return nextEventData != null && (long) nextEventData[2] == @case.Id ? new EventWrapper(context.EventLog, nextEventData) : EmptyResult.Instance;
+        }, requiredPreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventCalculationContext), "PreviousInCase", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           EventWrapper root = (EventWrapper) context.Root;
           Selvano.ProcessAnalyzer.Common.Analysis.EventLog.Case @case = context.EventLog.Cases[(long) root.EventData[2]];
           object[] previousEventData = EventCalculationContext.GetPreviousEventData(context.EventLog, @case, (int) root.EventData[0]);
-          return previousEventData != null && (long) previousEventData[2] == @case.Id ? (object) new EventWrapper(context.EventLog, previousEventData) : (object) EmptyResult.Instance;
-        }), requiredPreProcessTypes: PreProcessTypes.Cases),
-        new BuiltInProperty(typeof (EventCalculationContext), "OutgoingFlowOccurrence", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return previousEventData != null && (long) previousEventData[2] == @case.Id ? new EventWrapper(context.EventLog, previousEventData) : EmptyResult.Instance;
+        }, requiredPreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventCalculationContext), "OutgoingFlowOccurrence", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           EventWrapper evt = (EventWrapper) context.Root;
@@ -67,9 +67,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           long nextEventTypeId = nextEventData != null && (long) nextEventData[2] == @case.Id ? (long) nextEventData[3] : 0L;
           // Matches occurrences by reference to this event's data array, so the first occurrence
           // leaving exactly this event is returned, or null when none exists.
-          return (object) context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsOutbound.Where<Selvano.ProcessAnalyzer.Common.CoreObject.Transition>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Transition, bool>) (item => item.ToId == nextEventTypeId)).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, System.Collections.Generic.IEnumerable<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>>) (item => item.GetOccurrences(new long?(@case.Id)).Where<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence, bool>) (occurrence => occurrence.From == evt.EventData)))).FirstOrDefault<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>();
-        }), requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
-        new BuiltInProperty(typeof (EventCalculationContext), "IncomingFlowOccurrence", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsOutbound.Where(item => item.ToId == nextEventTypeId).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany(item => item.GetOccurrences(@case.Id).Where(occurrence => occurrence.From == evt.EventData)).FirstOrDefault();
+        }, requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
+        new BuiltInProperty(typeof (EventCalculationContext), "IncomingFlowOccurrence", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           EventWrapper evt = (EventWrapper) context.Root;
@@ -78,9 +78,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           // Mirrors OutgoingFlowOccurrence: 0 stands for "no previous event in this case".
           long previousEventTypeId = previousEventData != null && (long) previousEventData[2] == @case.Id ? (long) previousEventData[3] : 0L;
           // Occurrence.To is compared by reference with this event's data array.
-          return (object) context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsInbound.Where<Selvano.ProcessAnalyzer.Common.CoreObject.Transition>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Transition, bool>) (item => item.FromId == previousEventTypeId)).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow, System.Collections.Generic.IEnumerable<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>>) (item => item.GetOccurrences(new long?(@case.Id)).Where<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>((Func<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence, bool>) (occurrence => occurrence.To == evt.EventData)))).FirstOrDefault<Selvano.ProcessAnalyzer.Common.CoreObject.Flow.FlowOccurrence>();
-        }), requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
-        new BuiltInProperty(typeof (EventCalculationContext), "IndexInCase", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c =>
+          return context.EventLog.EventTypes[(long) evt.EventData[3]].TransitionsInbound.Where(item => item.FromId == previousEventTypeId).Cast<Selvano.ProcessAnalyzer.Common.CoreObject.Flow>().SelectMany(item => item.GetOccurrences(@case.Id).Where(occurrence => occurrence.To == evt.EventData)).FirstOrDefault();
+        }, requiredPreProcessTypes: (PreProcessTypes.FlowsAndEventTypes | PreProcessTypes.FlowOccurrences)),
+        new BuiltInProperty(typeof (EventCalculationContext), "IndexInCase", c =>
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           object[] eventData = ((EventWrapper) context.Root).EventData;
@@ -94,16 +94,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
               break;
             ++num;
           }
-          return (object) num;
-        }), requiredPreProcessTypes: PreProcessTypes.Cases),
-        new BuiltInProperty(typeof (EventCalculationContext), "Model", (Func<Selvano.Utils.Calc.Context.BaseContext, object>) (c => (object) EventCalculationContext.AsContext(c).EventLog.ModelInformation))
+          return num;
+        }, requiredPreProcessTypes: PreProcessTypes.Cases),
+        new BuiltInProperty(typeof (EventCalculationContext), "Model", c => EventCalculationContext.AsContext(c).EventLog.ModelInformation)
       });
       Selvano.Utils.Calc.FunctionLibrary.Instance.RegisterFunctions(new BuiltInFunction[1]
       {
         new BuiltInFunction(typeof (EventCalculationContext), "Attribute", new Selvano.Utils.Calc.FunctionDefinition.ParameterDefinition[1]
         {
-          new Selvano.Utils.Calc.FunctionDefinition.ParameterDefinition("attributeId", true, false, (System.Collections.Generic.IList<Selvano.Utils.Calc.FunctionDefinition.ParameterDefinition>) null)
-        }, (Func<Selvano.Utils.Calc.Context.BaseContext, FunctionArgs, object>) ((c, args) =>
+          new Selvano.Utils.Calc.FunctionDefinition.ParameterDefinition("attributeId", true, false, null)
+        }, (c, args) =>
         {
           // The argument may be an AttributeType, looked up by id, or any other value, turned into
           // a name with the invariant culture.
@@ -112,16 +112,16 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
           BaseContext baseContext = EventCalculationContext.AsContext(c);
           EventWrapper eventData = EventCalculationContext.GetEvent(baseContext);
           bool found;
-          object attributeValue = attributeType != null ? eventData.GetEventAttributeValue(attributeType.Id, out found) : eventData.GetEventAttributeValue(Convert.ToString(obj, (IFormatProvider) CultureInfo.InvariantCulture), out found);
+          object attributeValue = attributeType != null ? eventData.GetEventAttributeValue(attributeType.Id, out found) : eventData.GetEventAttributeValue(Convert.ToString(obj, CultureInfo.InvariantCulture), out found);
           // A missing attribute is reported as an error naming the model rather than returning an
           // empty value.
           if (!found)
           {
-            string attributeName = attributeType != null ? attributeType.Name : Convert.ToString(obj, (IFormatProvider) CultureInfo.InvariantCulture);
-            throw new CalculationException(string.Format("Event attribute '{0}' does not exist in the model '{1}' (Model id: {2})", (object) attributeName, (object) baseContext.EventLog.ModelInformation.Name, (object) baseContext.EventLog.ModelInformation.Id));
+            string attributeName = attributeType != null ? attributeType.Name : Convert.ToString(obj, CultureInfo.InvariantCulture);
+            throw new CalculationException(string.Format("Event attribute '{0}' does not exist in the model '{1}' (Model id: {2})", attributeName, baseContext.EventLog.ModelInformation.Name, baseContext.EventLog.ModelInformation.Id));
           }
           return attributeValue;
-        }))
+        })
       });
     }
 
@@ -164,8 +164,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
     {
       // The row found may belong to another case; callers check the case id.
       if (!eventLog.EventGranularityUsedForFiltering)
-        return eventId > 0 ? eventLog.EventIdToEventData[eventId - 1] : (object[]) null;
-      return cas.Events.LastOrDefault<object[]>((Func<object[], bool>) (item => (int) item[0] < eventId));
+        return eventId > 0 ? eventLog.EventIdToEventData[eventId - 1] : null;
+      return cas.Events.LastOrDefault(item => (int) item[0] < eventId);
     }
 
     /// <summary>
@@ -176,8 +176,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
     private static object[] GetNextEventData(Selvano.ProcessAnalyzer.Common.Analysis.EventLog eventLog, Selvano.ProcessAnalyzer.Common.Analysis.EventLog.Case cas, int eventId)
     {
       if (!eventLog.EventGranularityUsedForFiltering)
-        return eventId < eventLog.TopModelEventLog.Contents.Rows.Count - 1 ? eventLog.EventIdToEventData[eventId + 1] : (object[]) null;
-      return cas.Events.SkipWhile<object[]>((Func<object[], bool>) (item => (int) item[0] != eventId)).Skip<object[]>(1).FirstOrDefault<object[]>();
+        return eventId < eventLog.TopModelEventLog.Contents.Rows.Count - 1 ? eventLog.EventIdToEventData[eventId + 1] : null;
+      return cas.Events.SkipWhile(item => (int) item[0] != eventId).Skip(1).FirstOrDefault();
     }
 
     /// <summary>
