@@ -27,7 +27,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
                 new BuiltInProperty(typeof(Flow.FlowOccurrence), "Case", c => AsContext(c).EventLog.Cases[GetFlowOccurrence(AsContext(c)).CaseId], requiredPreProcessTypes: PreProcessTypes.Cases),
                 new BuiltInProperty(typeof(Flow.FlowOccurrence), "From", c => { var b = AsContext(c); var f = GetFlowOccurrence(b); return f.From == null ? null : new EventWrapper(b.EventLog, f.From); }),
                 new BuiltInProperty(typeof(Flow.FlowOccurrence), "To", c => { var b = AsContext(c); var f = GetFlowOccurrence(b); return f.To == null ? null : new EventWrapper(b.EventLog, f.To); }),
-                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Duration", context => { var fo = GetFlowOccurrence(AsContext(context)); return fo.From == null || fo.To == null ? (TimeSpan?) null : (TimeSpan) ((DateTime) fo.To[4] - (DateTime) fo.From[4]); }),
+                new BuiltInProperty(typeof(Flow.FlowOccurrence), "Duration", context => { var fo = GetFlowOccurrence(AsContext(context)); return fo.From == null || fo.To == null ? (TimeSpan?) null : (DateTime) fo.To[4] - (DateTime) fo.From[4]; }),
             });
         }
 

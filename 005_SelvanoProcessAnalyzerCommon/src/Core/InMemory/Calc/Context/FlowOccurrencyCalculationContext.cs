@@ -20,7 +20,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 			switch (name)
 			{
 				case "id":
-					result = (Object)FlowOccurrency.Flow.Key;
+					result = FlowOccurrency.Flow.Key;
 					return true;
 				case "name":
 					// Composed as flow name, occurrence, case id separated by dots, e.g. flow "A",
@@ -28,15 +28,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					result = String.Format("{0}.{1}.{2}", FlowOccurrency.Flow.Name, FlowOccurrency.Occurrence, FlowOccurrency.CaseId);
 					return true;
 				case "occurrenceindex":
-					result = (Object)FlowOccurrency.Occurrence;
+					result = FlowOccurrency.Occurrence;
 					return true;
 				case "flow":
-					result = (Object)FlowOccurrency.Flow;
+					result = FlowOccurrency.Flow;
 					return true;
 				case "case":
 					// Looks the case up in the event log by CaseId, so it depends on that case
 					// being present there.
-					result = (Object)EventLog.Cases[FlowOccurrency.CaseId];
+					result = EventLog.Cases[FlowOccurrency.CaseId];
 					return true;
 				case "from":
 					// Null when the occurrence has no start event, so expressions must handle a
@@ -50,7 +50,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					// Yields a null TimeSpan when either event is missing. Otherwise it is To
 					// minus From read from field index 4 of each event, both cast to DateTime. For
 					// example, events at 10:00 and 10:45 give 00:45:00.
-					result = (Object)(FlowOccurrency.From != null && FlowOccurrency.To != null ? (TimeSpan?)((DateTime)FlowOccurrency.To[4] - (DateTime)FlowOccurrency.From[4]) : new TimeSpan?());
+					result = FlowOccurrency.From != null && FlowOccurrency.To != null ? (TimeSpan?)((DateTime)FlowOccurrency.To[4] - (DateTime)FlowOccurrency.From[4]) : null;
 					return true;
 				default:
 					// Names not matched here fall back to the base context.
