@@ -22,15 +22,15 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
                     if(context.Root is IBuiltInRequiresPreProcessing builtInRoot)
                     {
                         var t = builtInRoot.RequiredPreProcessTypes;
-                        return ((t == PreProcessTypes.None) ? EmptyResult.Instance as object : t)?.ToString();
+                        return ((t == PreProcessTypes.None) ? EmptyResult.Instance : t)?.ToString();
                     }
                     if (context.Root is UserDefinedFunction udfRoot)
                     {
                         // The lambda supplies a label only for messages about this expression.
                         var t = BaseContext.GetPreProcessTypesForExpression(udfRoot.Expression, () => $"expression of user defined function named {udfRoot.Name}");
-                        return ((t == PreProcessTypes.None) ? EmptyResult.Instance as object : t)?.ToString();
+                        return ((t == PreProcessTypes.None) ? EmptyResult.Instance : t)?.ToString();
                     }
-                    return (EmptyResult.Instance as object)?.ToString();
+                    return EmptyResult.Instance?.ToString();
                 }),
             });
         }
