@@ -21,7 +21,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					{
 						var context = (BaseContext) c;
 						return ((Case) context.Root).Events
-							.Select(item => new EventWrapper(context.EventLog, item as object[])).Cast<object>()
+							.Select(item => new EventWrapper(context.EventLog, item)).Cast<object>()
 							.ToArray();
 					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents),
 				new BuiltInProperty(typeof(CaseCalculationContext), "FirstEvent",

@@ -64,7 +64,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// The "Content" array is read element by element through Convert.ToByte,
 						// so every value must lie in 0..255 or the conversion throws; a missing
 						// "d" or "Content" yields null instead of an empty string.
-						byte[] data = (byte[])o?["Content"]?.Select(Convert.ToByte).ToArray();
+						byte[] data = o?["Content"]?.Select(Convert.ToByte).ToArray();
 						return data != null ? Convert.ToBase64String(data) : null;
 					});
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
