@@ -84,17 +84,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         {
           BaseContext context = EventCalculationContext.AsContext(c);
           object[] eventData = ((EventWrapper) context.Root).EventData;
-          Selvano.ProcessAnalyzer.Common.Analysis.EventLog.Case case1 = context.EventLog.Cases[(long) eventData[2]];
+          Selvano.ProcessAnalyzer.Common.Analysis.EventLog.Case eventCase = context.EventLog.Cases[(long) eventData[2]];
           // Counts events before this one by reference; if the event is not in the case's list,
           // the result equals the number of events in the case.
-          int num = 0;
-          foreach (object[] objArray in case1.Events)
+          int index = 0;
+          foreach (object[] caseEvent in eventCase.Events)
           {
-            if (objArray == eventData)
+            if (caseEvent == eventData)
               break;
-            ++num;
+            ++index;
           }
-          return num;
+          return index;
         }, requiredPreProcessTypes: PreProcessTypes.Cases),
         new BuiltInProperty(typeof (EventCalculationContext), "Model", c => EventCalculationContext.AsContext(c).EventLog.ModelInformation)
       });
