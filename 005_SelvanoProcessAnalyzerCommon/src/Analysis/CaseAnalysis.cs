@@ -130,7 +130,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
 			// The settings are also stored on the analysis, so later steps read the same flags
 			// that shaped the columns.
-			var settings = new CaseAnalysisSettings((IDictionary<string, string>)analysis.Parameters);
+			var settings = new CaseAnalysisSettings(analysis.Parameters);
 			analysis.Settings = settings;
 			// A flag is tested as (value & flag) == flag; this is the same test as HasFlag for the
 			// single-bit members used here.

@@ -353,15 +353,15 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
             using (var tmr = new DebugTimer("free temporary objects"))
             {
-                Flows.Values.Each((Action<Flow>)((flow) =>
+                Flows.Values.Each((flow) =>
                     {
                         flow.OptimizeObjectMemoryUsage();
-                    }));
+                    });
 
-                Variations.Values.Each((Action<IVariation>)((variation) =>
+                Variations.Values.Each((variation) =>
                     {
                         ((Variation)variation).OptimizeObjectMemoryUsage();
-                    }));
+                    });
 
                 ProgressHelper.AddMessage($"In-memory: Freeing temporary objects completed {tmr.GetElapsedTimeString()}.");
             }

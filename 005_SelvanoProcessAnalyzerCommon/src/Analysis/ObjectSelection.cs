@@ -637,7 +637,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             CombinedVariations = false;
             // Default granularity is 3600 * 24 = 86400 seconds, one day. The default maximum
             // duration is 100.
-            DurationGranularity = (int)3600 * 24;
+            DurationGranularity = 3600 * 24;
             DurationMaximum = 100;
         }
 
@@ -782,7 +782,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 Variations = Variations.SelectMany(expandVariationIdFunc).ToList();
             }
 
-            DurationGranularity = Functions.GetParameterValue(from, "Granularity", (int)3600 * 24, true);
+            DurationGranularity = Functions.GetParameterValue(from, "Granularity", 3600 * 24, true);
             DurationMaximum = Functions.GetParameterValue(from, "MaximumDuration", (long)100, true);
 
             // An empty string leaves ExpressionValuesConfiguration null, because the setter treats
@@ -864,7 +864,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                     break;
                 case SelectionItem.ConfigurationSelectionType.Duration:
                     Durations = selectionItem.Durations;
-                    DurationGranularity = selectionItem.Granularity ?? (int)3600 * 24;
+                    DurationGranularity = selectionItem.Granularity ?? 3600 * 24;
                     DurationMaximum = selectionItem.MaximumDuration ?? 100;
                     // A focus flow becomes the single transition that HasOnlyDurations allows.
                     if (selectionItem.FocusFlow != null)
@@ -1022,7 +1022,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             ActivityPaths = activityPaths;
 
             CombinedVariations = false;
-            DurationGranularity = (int)3600 * 24;
+            DurationGranularity = 3600 * 24;
             DurationMaximum = 100;
         }
 
@@ -1047,7 +1047,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
             Counts = new List<string>();
 
             CombinedVariations = false;
-            DurationGranularity = (int)3600 * 24;
+            DurationGranularity = 3600 * 24;
             DurationMaximum = 100;
         }
 
@@ -1270,7 +1270,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 retVal.DurationGranularity = DurationGranularity;
                 retVal.DurationMaximum = DurationMaximum;
                 Durations = new List<long>();
-                DurationGranularity = (int)3600 * 24;
+                DurationGranularity = 3600 * 24;
                 DurationMaximum = 100;
             }
             else if (NumActivityPaths > 0)
