@@ -75,7 +75,7 @@ SELECT SCOPE_IDENTITY()", SqlDatabaseDefs.TN_USER, logMsgFields, logMsgVals);
             {
               // check if does not exist or some area does not have permission (is in restricted area)
               User userFromDb =
-                GetUsersWithoutPermissionCheck(operation.Connection, operation.Transaction, new[] { (int)user.IdAsInteger })
+                GetUsersWithoutPermissionCheck(operation.Connection, operation.Transaction, new[] { user.IdAsInteger })
                   .FirstOrDefault();
 
               // A record that the lookup cannot find is treated as unauthorized. Without
@@ -152,7 +152,7 @@ WHERE USR_ID={2}
               }
             }
 
-            var userId = (int)user.IdAsInteger;
+            var userId = user.IdAsInteger;
 
             if (userGroups.Any())
             {

@@ -814,7 +814,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     var userIdsHashSet = new HashSet<int>(userIds);
                     // The filtering is done on the client. Ids not found on the server are simply
                     // missing from the result.
-                    users = result.Where(user => userIdsHashSet.Contains((int)user.IdAsInteger)).ToList();
+                    users = result.Where(user => userIdsHashSet.Contains(user.IdAsInteger)).ToList();
                 }
                 else
                 {
@@ -902,7 +902,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     var result = Put("api/users", json).Content.ReadAsStringAsync().Result;
                 }
 
-                return (int)user.IdAsInteger;
+                return user.IdAsInteger;
             });
         }
 

@@ -719,7 +719,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     var user = User.CreateFromXml(reader, projectId.GetValueOrDefault(), rolesWithNames);
                     if (existingUsers.TryGetValue(user.IdAsInteger, out User existingUser) && existingUser.Name.Equals(user.Name))
                     {
-                        _idMapper.AddUserIdMapping((int)user.IdAsInteger, (int)user.IdAsInteger);
+                        _idMapper.AddUserIdMapping(user.IdAsInteger, user.IdAsInteger);
                         // The importing user's own roles are left unchanged, so an import can
                         // never change the caller's rights.
                         if (user.IdAsInteger != _core.SessionManager.CurrentUserId)
@@ -735,7 +735,7 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                     }
                     else
                     {
-                        _idMapper.AddUserIdMapping((int) user.IdAsInteger, _core.SessionManager.CurrentUserId);
+                        _idMapper.AddUserIdMapping(user.IdAsInteger, _core.SessionManager.CurrentUserId);
                         usersThatAreIdentifiedByIdButCanNotBeFound.Add(user.IdAsInteger);
                     }
 

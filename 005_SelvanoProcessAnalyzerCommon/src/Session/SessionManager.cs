@@ -645,7 +645,7 @@ public abstract class SessionManager
 
     // Test for users
     // Search user ids with exactly the same ids as requested - otherwise false
-    var userInfo = Core.GetUsers(userIds).Select(item => (int) item.IdAsInteger);
+    var userInfo = Core.GetUsers(userIds).Select(item => item.IdAsInteger);
 
     // Each requested user must exist. The error lists the users that were found, not the ones that
     // are missing.
@@ -679,7 +679,7 @@ public abstract class SessionManager
       throw UnauthorizedAccess.Make($"User doesn't have permissions (user id: {CurrentUserId})");
 
     // Search user ids with exactly the same ids as requested - otherwise false
-    var userInfo = Core.GetUsers(userIds).Select(item => (int) item.IdAsInteger).ToArray();
+    var userInfo = Core.GetUsers(userIds).Select(item => item.IdAsInteger).ToArray();
 
     var userIdsToSet = userInfo;
     var uniqueUserIds = userIds.ToArray();

@@ -398,7 +398,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
       var userIds = Script.GetScriptLogUserIds(dbContext, scriptIds, analysisSettings.MinStartTime,
         analysisSettings.MaxStartTime);
       var userNames = _inMemoryCore.GetUserPublicData(userIds)
-                              .ToDictionary(user => (int)user.IdAsInteger, user => user.Name);
+                              .ToDictionary(user => user.IdAsInteger, user => user.Name);
       var analysis = new ScriptLogReportAnalysis(_inMemoryCore, parameters);
       Script.WriteScriptLogReportRows(dbContext, analysis.Contents, userNames, scriptIds,
         analysisSettings.MinStartTime, analysisSettings.MaxStartTime);
