@@ -226,8 +226,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices
 
                 foreach(var item in grouped)
                 {
-                    object[] last = item.Last() as object[];
-                    newTable.Rows.Add(last);
+                    newTable.Rows.Add(item.Last());
                 }
                 table = newTable;
             }
