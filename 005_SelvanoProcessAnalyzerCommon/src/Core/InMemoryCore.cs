@@ -700,7 +700,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                     {
                         // The generic context is used only when there is no event log, which
                         // happens for generic KPI calculations.
-                        var calculationContext = el != null ? (BaseContext)el.CreateCalculationContext(typeof(EventLogCalculationContext), kpiSettings) : BaseContext.CreateGenericContext(this, null);
+                        var calculationContext = el != null ? el.CreateCalculationContext(typeof(EventLogCalculationContext), kpiSettings) : BaseContext.CreateGenericContext(this, null);
                         calculationContext.DefaultPreProcessTypes = minimumPreProcessTypes;
                         var objects = el != null ? el.ObjectCounts : new ObjectCounts();
                         var result = new AnalysisRowData(this, translator, AnalysisType.KPI, objects, kpiSettings);

@@ -1605,7 +1605,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             TopLevelServiceCallWrapper<bool>(parameters, delegate (Dictionary<string, string> p)
             {
-                var projectId = ((ProjectIdContainer)ids).ProjectId;
+                var projectId = ids.ProjectId;
                 // A missing or zero project id is a no-op.
                 if (projectId == null || projectId == 0)
                     return true;
@@ -1731,7 +1731,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         {
             return TopLevelServiceCallWrapper<ModelViewId>(parameters, p =>
             {
-                var projectResponse = Get($"api/projects/{((ProjectIdContainer)ids).ProjectId}");
+                var projectResponse = Get($"api/projects/{ids.ProjectId}");
                 var project = Project.CreateFromJson(JObject.Parse(projectResponse.Content.ReadAsStringAsync().Result));
 
                 var projectName = Functions.GetParameterValue(parameters, "ProjectName", "");

@@ -575,7 +575,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
             // Closing the GZip wrapper writes out its remaining compressed data. The caller's own
             // stream stays open.
-            if (gzipStream != (Stream)oStream)
+            if (gzipStream != oStream)
             {
                 gzipStream.Close();
             }

@@ -106,7 +106,7 @@ ORDER BY
       {
         PrepareAnalysisQueryContext(queryContext, parameters);
         return _sqlCore.RowDataAnalysis.GetNonModelBoundAnalysis(
-          (cont, reader) =>OperationStatus.CreateFromDatabase((SqlDataStackReader) reader), queryContext, ids, AnalysisType.OperationLog, -1, translator,
+          (cont, reader) =>OperationStatus.CreateFromDatabase(reader), queryContext, ids, AnalysisType.OperationLog, -1, translator,
           parameters,
           () => CreateNewAnalysisWithContents(translator, parameters),
           (objects => objects)
@@ -141,7 +141,7 @@ ORDER BY
                     // Reads until CreateFromDatabase returns null, which ends the result set.
                     while (true)
                     {
-                      OperationStatus created = OperationStatus.CreateFromDatabase((SqlDataStackReader)reader);
+                      OperationStatus created = OperationStatus.CreateFromDatabase(reader);
                       if (created == null)
                         break;
                       contents.Add(created);

@@ -151,7 +151,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 
             foreach (KeyValuePair<long, EventType> et in filtered.EventTypes)
             {
-                evts.Add(et.Value.Id, (Activity)et.Value);
+                evts.Add(et.Value.Id, et.Value);
             }
             foreach (KeyValuePair<long, Flow> fl in filtered.Flows)
             {
@@ -159,7 +159,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             }
             foreach (KeyValuePair<long, EventType> et in benchmark.EventTypes)
             {
-                evtsBenchmark.Add(et.Value.Id, (Activity)et.Value);
+                evtsBenchmark.Add(et.Value.Id, et.Value);
             }
             foreach (KeyValuePair<long, Flow> fl in benchmark.Flows)
             {

@@ -7,7 +7,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc
     public class DataTableSqlConnection : SqlServerConnection
     {
         public DataTableSqlConnection(InMemoryCore core, DataSourceConfiguration sourceConfiguration, IUserContext context, long? projectId) 
-            : base(core, sourceConfiguration, context, (IDataTableConnectionProvider)core, projectId, null)
+            : base(core, sourceConfiguration, context, core, projectId, null)
         {
         }
 
