@@ -130,12 +130,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 					// for GreaterThan with values [5, 9] the filter becomes Column(...) > 5.
 					if (comp >= 0 && comp <= ComparisonType.NotEqual)
 					{
-						secondaryFilterExpr = $"{prefix}In(Column(\"{uniqueCondition}\"), {GenerateExpressionLanguageArray((sce.StringifiedValues == null ? (List<object>)sce.Values : sce.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue).ToList()), false, false, true)})";
+						secondaryFilterExpr = $"{prefix}In(Column(\"{uniqueCondition}\"), {GenerateExpressionLanguageArray((sce.StringifiedValues == null ? sce.Values : sce.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue).ToList()), false, false, true)})";
 					}
 					else
 					{
 						// We take the first value only.
-						object? valueAny = sce.StringifiedValues == null ? ((List<object>)sce.Values).FirstOrDefault() : sce.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue).FirstOrDefault();
+						object? valueAny = sce.StringifiedValues == null ? sce.Values.FirstOrDefault() : sce.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue).FirstOrDefault();
 						string? arrayElem = valueAny == null ? null : GenerateExpressionLanguageArray(valueAny.Yield(), false, false, true);
 						// With no value to compare against, the condition is always false.
 						secondaryFilterExpr = arrayElem == null ? $"1==0" : $"Column(\"{uniqueCondition}\"){prefix}{arrayElem}";
@@ -343,7 +343,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 				switch (item.Type)
 				{
 					case SelectionItem.ConfigurationSelectionType.EventAttributeValue:
-						IEnumerable<object> values = item.StringifiedValues == null ? (List<object>)item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
+						IEnumerable<object> values = item.StringifiedValues == null ? item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
 						string attrByColumnRoleName = Encode(item.Attribute);
 						var attrByColumnRole = GetAttributeExpressionColumnName(item, attrByColumnRoleName, out var attrByColumnRoleExpr);
 						attrByColumnRoleExpr = attrByColumnRoleExpr == null ? String.Empty : attrByColumnRoleExpr + ".";
@@ -376,7 +376,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
 				switch (item.Type)
 				{
 					case SelectionItem.ConfigurationSelectionType.EventType:
-						IEnumerable<object> values = item.StringifiedValues == null ? (List<object>)item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
+						IEnumerable<object> values = item.StringifiedValues == null ? item.Values : item.StringifiedValues.Select(SimpleDataTable.GetObjectFromSerializableCellValue);
 						AddRootExpression(filterExpressionBuilder.GenerateFilterExpression($"{(item.SourceData?.Events?.Expression != null ? $"{item.SourceData?.Events?.Expression}." : String.Empty)}{inverse}(\"{Encode(filterExpressionBuilder.EventTypeColumn)}\", {GenerateExpressionLanguageArray(values, true, false, false)})"));
 						break;
 

@@ -123,7 +123,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                             var sourceColumn = new Expression(function.Expressions[1]);
                             // The aggregation function and the filter are optional arguments 3 and
                             // 4, and each is null when left out.
-                            var aggrFunction = function.Expressions.Length > 2 ? ((object)function.Expressions[2]).ToString() : null;
+                            var aggrFunction = function.Expressions.Length > 2 ? function.Expressions[2].ToString() : null;
                             var filter = function.Expressions.Length > 3 ? GetFilterFromExpression(function.Expressions[3].ToString()) : null;
                             // A first argument of RelatedObjects(...), matched in any case,
                             // aggregates across related objects, and any other first argument
@@ -157,7 +157,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                         {
                             exprColumn = CreateExpressionColumn();
                             var valueColumn = function.Expressions[1].ToString();
-                            var filter = function.Expressions.Length > 2 ? GetFilterFromExpression(((object)function.Expressions[2]).ToString()) : null;
+                            var filter = function.Expressions.Length > 2 ? GetFilterFromExpression(function.Expressions[2].ToString()) : null;
                             _builder.GenerateGetValueFromChildLevel(exprColumn, _column.Name, function.Expressions[0], valueColumn, filter);
                             _builder.RedirectIfEmpty(exprColumn, _column.Name, true);
                         }
