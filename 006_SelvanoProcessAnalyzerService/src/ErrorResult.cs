@@ -76,6 +76,6 @@ public class ErrorResult : IActionResult
         }
 
         [JsonProperty]
-        public object Details => (Dictionary<string, object>)Exception.Details;
+        public object Details => Exception.Details;
     }
 }

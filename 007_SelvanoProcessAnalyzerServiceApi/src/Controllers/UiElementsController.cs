@@ -41,7 +41,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
             var userId = User.GetUserId();
             // A null projectId is looked up as 0, so the top level and "no project" share one
             // permission entry.
-            var permissions = ((SqlCore)Utils.Core).GetPermissionsForUser(userId, new[] { projectId.GetValueOrDefault() });
+            var permissions = Utils.Core.GetPermissionsForUser(userId, new[] { projectId.GetValueOrDefault() });
             if (!permissions.TryGetValue(projectId.GetValueOrDefault(), out var projectPermissions) || !projectPermissions.IsSupersetOf(new[] { PermissionType.READ_PROJECT_CONTENTS }))
             {
                 throw new ErrorResultException(HttpStatusCode.Unauthorized, "Unauthorized");
@@ -264,7 +264,7 @@ namespace Selvano.ProcessAnalyzer.Service.Controllers
                     // a failure part way can leave earlier projects already deleted.
                     projectIds.Each(projectId =>
                     {
-                        ((SqlCore)Utils.Core).DeleteProject(ModelViewId.CreateForProject(projectId), new Dictionary<string, string>() { { "ProjectIdUsed", true.ToString(CultureInfo.InvariantCulture) }, { "DeleteFromDatabase", false.ToString(CultureInfo.InvariantCulture) } });
+                        Utils.Core.DeleteProject(ModelViewId.CreateForProject(projectId), new Dictionary<string, string>() { { "ProjectIdUsed", true.ToString(CultureInfo.InvariantCulture) }, { "DeleteFromDatabase", false.ToString(CultureInfo.InvariantCulture) } });
                     });
                 }
 
