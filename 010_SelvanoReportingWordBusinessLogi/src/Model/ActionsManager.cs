@@ -49,7 +49,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model
             }
             // The object id goes into the brackets as given, so it must already be a bare id
             // without brackets.
-            string query = string.Format((IFormatProvider) CultureInfo.InvariantCulture, "[{0}].Actions;", objectId);
+            string query = string.Format(CultureInfo.InvariantCulture, "[{0}].Actions;", objectId);
             ResultSet results = provider.ExecuteQuery(query, "set_default, modifier.fullname, creator.fullname");
             Logger.Debug("Found {0} actions for {1}.", results.TotalResultsReturned, objectId);
             if (results.TotalResultsReturned <= 0)

@@ -150,10 +150,10 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model
             }
             // The query takes the roots of the named hierarchy and recurses through related
             // elements, so one call returns the whole tree in flat form.
-            string query = string.Format((IFormatProvider) CultureInfo.InvariantCulture,
+            string query = string.Format(CultureInfo.InvariantCulture,
                 "[{0}].Model.HierarchyRoots(hierarchy=\"{1}\", keeporiginals=1).Related(hierarchy=\"{1}\", keeporiginals=1, recursive=1)",
                 modelId, hierarchyName);
-            string atts = string.Format((IFormatProvider) CultureInfo.InvariantCulture,
+            string atts = string.Format(CultureInfo.InvariantCulture,
                 "set_default, Related(hierarchy=\"{0}\"), ParentObjects(hierarchy=\"{0}\")", hierarchyName);
             ResultSet results = provider.ExecuteQuery(query, atts);
             Logger.Debug("Found {0} hierarchy elements.", results.TotalResultsReturned);
@@ -202,7 +202,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Model
             {
                 return new List<ProcessLevelElement>(0);
             }
-            string query = string.Format((IFormatProvider) CultureInfo.InvariantCulture, "[{0}].SubObjects;",
+            string query = string.Format(CultureInfo.InvariantCulture, "[{0}].SubObjects;",
                                           processLevel.ObjectId);
             ResultSet results = provider.ExecuteQuery(query, string.Empty);
             // A null ChildElements is checked here instead of the result count, so a set that is

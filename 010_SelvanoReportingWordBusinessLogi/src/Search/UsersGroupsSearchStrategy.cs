@@ -46,7 +46,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Search
             // The type criteria go unescaped into the filter string, so a quote inside them
             // changes the query. Invariant culture keeps the format independent of the user's
             // locale.
-            string query = string.Format((IFormatProvider) CultureInfo.InvariantCulture,
+            string query = string.Format(CultureInfo.InvariantCulture,
                 "[UM].SubObjects.Filter(Include=\"{0}\", ExcludeInaccessible=\"1\")", typeCriteria);
             string searchString = GetSearchCriteria(searchCriteria.Text);
             const string sortBy = "set_default, TypeGroupName, PrettyName, FullName";
