@@ -558,7 +558,7 @@ namespace Selvano.Reporting.Word.Generation.Report
 				for (int col = 0; col < tableData.ColumnCount; col++)
 				{
 					// Left indent is usually to big when used inside table
-					IWParagraph par = (IWParagraph)newRow.Cells[col].AddParagraph();
+					IWParagraph par = newRow.Cells[col].AddParagraph();
                     par.ParagraphFormat.LeftIndent = 0;
 					// Null cell data is written as empty text.
 					par.AppendText(tableData.GetTableCellData(row, col) ?? string.Empty);
