@@ -17,7 +17,7 @@ namespace Selvano.Utils
                                                        {
                                                            // This match is case-sensitive. The two below
                                                            // compare lowercased names.
-                                                           if (args.Name.ToString((IFormatProvider)System.Globalization.CultureInfo.InvariantCulture).Contains("log4net"))
+                                                           if (args.Name.ToString(System.Globalization.CultureInfo.InvariantCulture).Contains("log4net"))
                                                            {
                                                                // Resource names are the default namespace plus the
                                                                // file name. Renaming the embedded file breaks
