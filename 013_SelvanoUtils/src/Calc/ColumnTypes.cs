@@ -63,8 +63,7 @@ namespace Selvano.Utils.Calc
                 // dictionary and nested objects, and edits to it do not reach the source. Values
                 // come back as Json.NET turns them into objects: nested objects stay as JToken
                 // types, and whole numbers read back as long.
-                var jo = JObject.FromObject(other.ExpressionParameters);
-                this.ExpressionParameters = ((JToken)jo).ToObject<Dictionary<string, object>>();
+                this.ExpressionParameters = JObject.FromObject(other.ExpressionParameters).ToObject<Dictionary<string, object>>();
             }
         }
 
@@ -125,7 +124,7 @@ namespace Selvano.Utils.Calc
                     // chosen by the sign of np is fixed until this method runs again. Values that
                     // are not numbers pass through unchanged. Midpoints round away from zero, so
                     // 1.25 with precision 1 gives 1.3.
-                    target.RoundingFunction = value => value.IsNumber() ? Math.Round(Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture), target.NumberPrecision!.Value, MidpointRounding.AwayFromZero) : (object)value;
+                    target.RoundingFunction = value => value.IsNumber() ? Math.Round(Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture), target.NumberPrecision!.Value, MidpointRounding.AwayFromZero) : value;
                 }
                 else
                 {

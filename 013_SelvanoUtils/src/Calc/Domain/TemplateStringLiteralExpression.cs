@@ -31,7 +31,7 @@ namespace Selvano.Utils.Calc.Domain {
 
             public TemplateStringContents() { }
             public TemplateStringContents(TemplateStringContents copyFrom) {
-                _contents = copyFrom._contents.Select(item => item is LogicalExpression lExpr ? lExpr.MakeCopy() : (object)item).ToList();
+                _contents = copyFrom._contents.Select(item => item is LogicalExpression lExpr ? lExpr.MakeCopy() : item).ToList();
             }
 
             public override string ToString() {

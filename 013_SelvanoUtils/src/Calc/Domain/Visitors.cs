@@ -169,7 +169,7 @@ public class SerializationVisitor : LogicalExpressionVisitor
 
     public override void Visit(DictionaryExpression expression)
     {
-        Result.Append("#{").Append(string.Join(",", expression.Contents.Select(item => (string)$"{item.Item1}:{item.Item2}")))
+        Result.Append("#{").Append(string.Join(",", expression.Contents.Select(item => $"{item.Item1}:{item.Item2}")))
             .Append("}");
         OnLogicalExpressionVisited(expression);
     }

@@ -79,7 +79,7 @@ public class AggregateAttributeExpression : OptimizedExpression
     public override bool Evaluate(EvaluationVisitor visitor)
     {
         // Visit the property child expression, get the result
-        var baseContext = (BaseContext)visitor.CurrentContext;
+        var baseContext = visitor.CurrentContext;
         visitor.Visit(_arrayExpression);
 
         // Anything other than object[] counts as a mismatch.
