@@ -198,11 +198,11 @@ namespace Selvano.Utils.Calc.Context
                     (context,args)=>
                     {
                         var sdf=GetDataFrame(context);
-                        var rows=(long) Convert.ToInt64(context.EvaluateChildExpression(args.Parameters[0]));
+                        var rows=Convert.ToInt64(context.EvaluateChildExpression(args.Parameters[0]));
                         // Zero is accepted here. Only negative counts are rejected.
                         if (rows < 0)
                             throw new CalculationException("Head-function requires a non negative number as parameter", ExceptionCodes.FunctionInvalidParameterValue, null);
-                        return sdf.Head((long) rows);
+                        return sdf.Head(rows);
                     }
                 ),
                 new BuiltInFunction(ctx, "TakeSample", new[] { new ParameterDefinition("numberOfRows") }, 
