@@ -150,7 +150,7 @@ namespace Selvano.Utils.Calc
             if (!(obj is IEnumerable enumerable) || obj is string) 
                 throw new CalculationException("Array expected");
             if (!returnConcurrentDictionary)
-                dictionary = (IDictionary<object, object>)new Dictionary<object, object>();
+                dictionary = new Dictionary<object, object>();
             else
                 dictionary = new ConcurrentDictionary<object, object>();
             foreach (object obj1 in enumerable)
@@ -168,9 +168,9 @@ namespace Selvano.Utils.Calc
                     if (length == 0)
                         dictionary[mostPrecise] = defaultValue;
                     else if (!convertArrayOfLength1ToScalar || length > 1)
-                        dictionary[mostPrecise] = (object)o.Array;
+                        dictionary[mostPrecise] = o.Array;
                     else
-                        dictionary[mostPrecise] = (object)o.Array[0];
+                        dictionary[mostPrecise] = o.Array[0];
                     keyOrderList?.Add(mostPrecise);
                 }
                 else if (allowEmptyValues)
@@ -243,7 +243,7 @@ namespace Selvano.Utils.Calc
             if (obj is null) return "null";
             // Non-dictionary collections are written as JSON arrays. Dictionaries and all other
             // objects are written as JSON objects on one line.
-            return obj is IEnumerable && !(obj is IDictionary) ? ((JToken)(JArray.FromObject(obj))).ToString(Formatting.None, (JsonConverter[])Array.Empty<JsonConverter>()) : ((JToken)(JObject.FromObject(obj))).ToString(Formatting.None, (JsonConverter[])Array.Empty<JsonConverter>());
+            return obj is IEnumerable && !(obj is IDictionary) ? JArray.FromObject(obj).ToString(Formatting.None, Array.Empty<JsonConverter>()) : JObject.FromObject(obj).ToString(Formatting.None, Array.Empty<JsonConverter>());
         }
 
         public static string FormatContextTypeForCalculationContext(this string contextTypeName)
