@@ -262,11 +262,11 @@ public abstract partial class BaseContext
                     if (array == null)
                         throw new CalculationException("The second argument of ForEach must be an array");
                     var list = new List<object?>(array.Length);
-                    foreach (var obj1 in array)
+                    foreach (var value in array)
                     {
-                        context.CreateVariable(name, obj1, false);
-                        var obj2 = context.EvaluateChildExpression(args.Parameters[2]);
-                        list.Add(obj2);
+                        context.CreateVariable(name, value, false);
+                        var result = context.EvaluateChildExpression(args.Parameters[2]);
+                        list.Add(result);
                     }
 
                     return list.ToArray();
@@ -416,8 +416,8 @@ public abstract partial class BaseContext
 
                     var list = args.Parameters.Skip(1).Select(param => context.EvaluateChildExpression(param)).ToList();
                     list.Add(result);
-                    var max2 = list.Max(TypeTolerantNumberComparer.Instance);
-                    return max2;
+                    var maximum = list.Max(TypeTolerantNumberComparer.Instance);
+                    return maximum;
 
                 }, FlagsType.IsConstantFoldable),
             Function("Min",
@@ -443,8 +443,8 @@ public abstract partial class BaseContext
 
                     var list = args.Parameters.Skip(1).Select(param => context.EvaluateChildExpression(param)).ToList();
                     list.Add(result);
-                    var min2 = list.Min(TypeTolerantNumberComparer.Instance);
-                    return min2;
+                    var minimum = list.Min(TypeTolerantNumberComparer.Instance);
+                    return minimum;
 
                 }, FlagsType.IsConstantFoldable),
             Function("In", [AnythingArg("arrayOrObject")],
@@ -509,14 +509,14 @@ public abstract partial class BaseContext
                         defaultValue: NotSet, isRepeating: true, name: "otherArrays")
                 ], (context, args) =>
                 {
-                    IEnumerable<object?> enumerable = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
+                    IEnumerable<object?> values = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
                     for (var i = 1; i < args.Parameters.Length; ++i)
                     {
                         var otherArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[i]));
-                        enumerable = enumerable.Concat(otherArray);
+                        values = values.Concat(otherArray);
                     }
 
-                    return enumerable.ToArray();
+                    return values.ToArray();
                 }, FlagsType.IsConstantFoldable),
             OptimizedFunction("ConcatTop", [ArrayArg("object")],
                 (context, args, func) =>
@@ -538,11 +538,11 @@ public abstract partial class BaseContext
                     return func(context, obj);
                 },
                 (context, obj) =>
-                    obj is ICollection collection2
-                        ? collection2.Count
-                        : (long) (Selvano.Utils.Calc.Functions.GetContextArray(obj, out var array2,
+                    obj is ICollection collection
+                        ? collection.Count
+                        : (long) (Selvano.Utils.Calc.Functions.GetContextArray(obj, out var array,
                             out var _)
-                            ? array2.Length
+                            ? array.Length
                             : 0), FlagsType.IsConstantFoldable),
             Function("Where",
                 [AnythingArg("condition"), NotNullValueExpressionArg("falseExpression", false)],
@@ -622,8 +622,8 @@ public abstract partial class BaseContext
                         throw new CalculationException("GetValueOfContext() must have array as second parameter");
                     var matchingItems = ((object?[]) obj).Where(item =>
                     {
-                        var contextOfObject2 = item.GetContextOfObject();
-                        return contextOfObject2 == NullValue ? contextOfObject2 == contextObject : contextOfObject2 != EmptyResult.Instance && Comparer.DefaultInvariant.Compare(contextOfObject2, contextObject) == 0;
+                        var contextOfItem = item.GetContextOfObject();
+                        return contextOfItem == NullValue ? contextOfItem == contextObject : contextOfItem != EmptyResult.Instance && Comparer.DefaultInvariant.Compare(contextOfItem, contextObject) == 0;
                     }).ToArray();
                     if (!matchingItems.Any())
                         return EmptyResult.Instance;
@@ -637,16 +637,16 @@ public abstract partial class BaseContext
                     if (array == null)
                         throw new CalculationException("GroupByValue() must have array as parameter");
                     var dictionary = new Dictionary<object, List<object>>();
-                    foreach (var obj1 in array)
+                    foreach (var item in array)
                     {
-                        var hierarchicalArray = obj1 as HierarchicalArray;
-                        var root = hierarchicalArray == null ? obj1 : hierarchicalArray.Root;
-                        var objArray = hierarchicalArray != null ? hierarchicalArray.Array : obj1 as object?[];
-                        if (objArray != null)
+                        var hierarchicalArray = item as HierarchicalArray;
+                        var root = hierarchicalArray == null ? item : hierarchicalArray.Root;
+                        var itemArray = hierarchicalArray != null ? hierarchicalArray.Array : item as object?[];
+                        if (itemArray != null)
                         {
-                            foreach (var obj2 in objArray)
+                            foreach (var innerItem in itemArray)
                             {
-                                var key = obj2 ?? NullValue;
+                                var key = innerItem ?? NullValue;
                                 if (!dictionary.TryGetValue(key, out var objList))
                                 {
                                     objList = [];
@@ -657,7 +657,7 @@ public abstract partial class BaseContext
                         }
                         else
                         {
-                            var key = obj1 ?? NullValue;
+                            var key = item ?? NullValue;
                             if (!dictionary.TryGetValue(key, out var objList))
                             {
                                 objList = [];
@@ -684,10 +684,10 @@ public abstract partial class BaseContext
                         objectArray = hierarchicalArray.Array;
                     else if (objectArray is not object?[])
                         throw new CalculationException("GetAt() must have array as second parameter");
-                    var objArray = (object?[]) objectArray;
-                    if (index < 0 || index > objArray.Length - 1)
+                    var array = (object?[]) objectArray;
+                    if (index < 0 || index > array.Length - 1)
                         throw new CalculationIndexOutOfBoundsException();
-                    return objArray[index];
+                    return array[index];
                 }, FlagsType.IsConstantFoldable),
             Function("GetAtReverse", [IntegerArg("indexFromEnd"), HierarchicalArrayArg("object")],
                 (context, args) =>
@@ -698,21 +698,21 @@ public abstract partial class BaseContext
                         objectArray = hierarchicalArray.Array;
                     else if (objectArray is not object?[])
                         throw new CalculationException("GetAtReverse() must have array as second parameter");
-                    var objArray = (object?[]) objectArray;
-                    index = objArray.Length - 1 - index;
-                    if (index < 0 || index > objArray.Length - 1)
+                    var array = (object?[]) objectArray;
+                    index = array.Length - 1 - index;
+                    if (index < 0 || index > array.Length - 1)
                         throw new CalculationIndexOutOfBoundsException();
-                    return objArray[index];
+                    return array[index];
                 }, FlagsType.IsConstantFoldable),
             Function("Reverse", [ArrayArg("array")],
                 (context, args) =>
                 {
-                    var objArray = context.EvaluateChildExpression(args.Parameters[0]);
-                    if (objArray is HierarchicalArray hierarchicalArray)
-                        objArray = hierarchicalArray.Array;
-                    else if (objArray is not object?[])
+                    var array = context.EvaluateChildExpression(args.Parameters[0]);
+                    if (array is HierarchicalArray hierarchicalArray)
+                        array = hierarchicalArray.Array;
+                    else if (array is not object?[])
                         throw new CalculationException("Reverse() must have array as parameter");
-                    return ((object?[]) objArray).Reverse().ToArray();
+                    return ((object?[]) array).Reverse().ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("SliceMiddle", [IntegerArg("startIndex"), IntegerArg("endIndex"), IntegerArg("levelsUp"), ArrayArg("array")],
                 (context, args) =>
@@ -735,10 +735,10 @@ public abstract partial class BaseContext
                 (context, args) =>
                 {
                     var all = context.EvaluateChildExpression(args.Parameters[0]);
-                    var flag = args.Parameters.Length > 1 && Convert.ToBoolean(context.EvaluateChildExpression(args.Parameters[1]), CultureInfo.InvariantCulture);
-                    var contextX = new List<object?>();
-                    context.FlattenRec(all, contextX, flag);
-                    return contextX.ToArray();
+                    var includeContextObjects = args.Parameters.Length > 1 && Convert.ToBoolean(context.EvaluateChildExpression(args.Parameters[1]), CultureInfo.InvariantCulture);
+                    var result = new List<object?>();
+                    context.FlattenRec(all, result, includeContextObjects);
+                    return result.ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("Repeat", [IntegerArg("length"), NotNullValueExpressionArg("value")],
                 (context, args) =>
@@ -751,13 +751,12 @@ public abstract partial class BaseContext
                 (context, args) =>
                 {
                     object? nullValue = null;
-                    var evaluateChildExpression = context.EvaluateChildExpression(args.Parameters[0]);
-                    var result = context.ReplaceLeafValues(evaluateChildExpression, 0, item =>
+                    var value = context.EvaluateChildExpression(args.Parameters[0]);
+                    var result = context.ReplaceLeafValues(value, 0, item =>
                     {
                         item = item.SafeGetPrimitiveObject();
                         if (!EvaluationVisitor.IsNullValue(item)) return item;
-                        var obj = nullValue ?? context.EvaluateChildExpression(args.Parameters[1]);
-                        var resultIfNull = obj;
+                        var resultIfNull = nullValue ?? context.EvaluateChildExpression(args.Parameters[1]);
                         nullValue = resultIfNull;
                         return resultIfNull;
                     }, true, false);
@@ -775,11 +774,11 @@ public abstract partial class BaseContext
                         object?[];
                     if (sourceArray == null)
                         throw new CalculationException("IndexOfSubArray() requires an array parameter or context");
-                    var obj = context.EvaluateChildExpression(args.Parameters[0]);
-                    var array = GetStartingIndexes(sourceArray, Selvano.Utils.Calc.Functions.ConvertToArray(obj)).Cast<object>().ToArray();
-                    if (!array.Any())
+                    var subArray = context.EvaluateChildExpression(args.Parameters[0]);
+                    var indexes = GetStartingIndexes(sourceArray, Selvano.Utils.Calc.Functions.ConvertToArray(subArray)).Cast<object>().ToArray();
+                    if (!indexes.Any())
                         return EmptyResult.Instance;
-                    return array;
+                    return indexes;
 
                 }),
             Function("Array", [ExpressionArg("object", false, true)],
@@ -789,19 +788,19 @@ public abstract partial class BaseContext
                 [ArrayArg("array"), NotNullValueExpressionArg("item"), IntegerArg("startFrom", false)],
                 (context, args) =>
                 {
-                    var objArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
-                    var obj = context.EvaluateChildExpression(args.Parameters[1]);
+                    var array = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
+                    var item = context.EvaluateChildExpression(args.Parameters[1]);
                     var startIndex = args.Parameters.Length == 2 ? 0 : Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[2]));
-                    return (long) Array.IndexOf(objArray, obj, startIndex);
+                    return (long) Array.IndexOf(array, item, startIndex);
                 }, FlagsType.IsConstantFoldable),
             Function("LastIndexOf",
                 [ArrayArg("array"), NotNullValueExpressionArg("item"), IntegerArg("startFrom", false)],
                 (context, args) =>
                 {
-                    var objArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
-                    var obj = context.EvaluateChildExpression(args.Parameters[1]);
-                    var startIndex = args.Parameters.Length == 2 ? objArray.Length - 1 : Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[2]));
-                    return (long) Array.LastIndexOf(objArray, obj, startIndex);
+                    var array = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]));
+                    var item = context.EvaluateChildExpression(args.Parameters[1]);
+                    var startIndex = args.Parameters.Length == 2 ? array.Length - 1 : Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[2]));
+                    return (long) Array.LastIndexOf(array, item, startIndex);
                 }, FlagsType.IsConstantFoldable),
             OptimizedFunction("First", [ArrayArg("array")],
                 (context, args, func) =>
@@ -832,16 +831,16 @@ public abstract partial class BaseContext
             Function("ParseDateTime", [StringArg("inputString"), StringArg("format")],
                 (context, args) =>
                 {
-                    var str = context.EvaluateChildExpression(args.Parameters[0]).ToString();
+                    var inputString = context.EvaluateChildExpression(args.Parameters[0]).ToString();
                     var format = context.EvaluateChildExpression(args.Parameters[1]).ToString();
                     try
                     {
-                        return DateTime.ParseExact(str!, format!, CultureInfo.InvariantCulture);
+                        return DateTime.ParseExact(inputString!, format!, CultureInfo.InvariantCulture);
                     }
                     catch (FormatException ex)
                     {
                         if (ex.Message.Contains("''"))
-                            throw new FormatException(ex.Message.Replace("''", "'" + str + "'"));
+                            throw new FormatException(ex.Message.Replace("''", "'" + inputString + "'"));
                         throw;
                     }
                 }, FlagsType.IsConstantFoldable),
@@ -885,18 +884,18 @@ public abstract partial class BaseContext
                 {
                     var startTime = Convert.ToDateTime(context.EvaluateChildExpression(args.Parameters[0]), CultureInfo.InvariantCulture);
                     var endTime = Convert.ToDateTime(context.EvaluateChildExpression(args.Parameters[1]), CultureInfo.InvariantCulture);
-                    var obj = context.EvaluateChildExpression(args.Parameters[2]);
-                    TimeSpan timeSpan;
-                    if (!(obj is TimeSpan interval))
-                        timeSpan = new TimeSpan(0, 0, 0, Convert.ToInt32(obj));
+                    var intervalValue = context.EvaluateChildExpression(args.Parameters[2]);
+                    TimeSpan step;
+                    if (!(intervalValue is TimeSpan interval))
+                        step = new TimeSpan(0, 0, 0, Convert.ToInt32(intervalValue));
                     else
-                        timeSpan = interval;
-                    if (timeSpan <= TimeSpan.Zero)
+                        step = interval;
+                    if (step <= TimeSpan.Zero)
                         throw new CalculationException("Parameter 'interval' must be positive");
-                    var contextY = new List<object?>();
-                    for (var time = startTime; time <= endTime; time += timeSpan)
-                        contextY.Add(time);
-                    return contextY.ToArray();
+                    var times = new List<object?>();
+                    for (var time = startTime; time <= endTime; time += step)
+                        times.Add(time);
+                    return times.ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("NumberRange",
                 [AnythingArg("start"), AnythingArg("end"), AnythingArg("interval", false)],
@@ -909,26 +908,26 @@ public abstract partial class BaseContext
                         : 1.0;
                     if (interval == 0.0)
                         throw new CalculationException("Parameter 'interval' cannot be 0");
-                    var contextY = new List<object?>();
+                    var numbers = new List<object?>();
                     if (interval > 0.0)
                     {
-                        for (var num = startValue; num <= endValue; num += interval)
-                            contextY.Add(num);
+                        for (var number = startValue; number <= endValue; number += interval)
+                            numbers.Add(number);
                     }
                     else
                     {
-                        for (var num = startValue; num >= endValue; num += interval)
-                            contextY.Add(num);
+                        for (var number = startValue; number >= endValue; number += interval)
+                            numbers.Add(number);
                     }
 
-                    return contextY.ToArray();
+                    return numbers.ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("StringJoin", [StringArg("separator"), ArrayWithAnyObjectArg("array")],
                 (context, args) =>
                 {
-                    var result = context.EvaluateChildExpression(args.Parameters[0]);
-                    var result2 = context.EvaluateChildExpression(args.Parameters[1]);
-                    return context.ReplaceLeafValues(result2, 1, leaf => string.Join(result.ToString(),
+                    var separator = context.EvaluateChildExpression(args.Parameters[0]);
+                    var array = context.EvaluateChildExpression(args.Parameters[1]);
+                    return context.ReplaceLeafValues(array, 1, leaf => string.Join(separator.ToString(),
                         Selvano.Utils.Calc.Functions.ConvertToArray(leaf, false).Select(item =>
                             Convert.ToString(item, CultureInfo.InvariantCulture))));
                 }, FlagsType.IsConstantFoldable),
@@ -937,10 +936,10 @@ public abstract partial class BaseContext
                 {
                     if ((object) args.Parameters[0] is Identifier identifier && context.GetVariable(identifier.Name.ToLower(), out var value))
                         return value;
-                    var instance = context.EvaluateChildExpression(args.Parameters[0])?.ToString()?.ToLower();
-                    if (!context.GetVariable(instance!, out var o))
+                    var variableName = context.EvaluateChildExpression(args.Parameters[0])?.ToString()?.ToLower();
+                    if (!context.GetVariable(variableName!, out var variableValue))
                         return EmptyResult.Instance;
-                    return o;
+                    return variableValue;
                 }),
             OptimizedFunction("Distinct", [ArrayOfBooleansStringsNumbersAndDates("array")],
                 (context, args, func) => func(context, context.EvaluateChildExpression(args.Parameters[0])),
@@ -1001,13 +1000,13 @@ public abstract partial class BaseContext
                     var obj = context.EvaluateChildExpression(args.Parameters[0]);
                     if (args.Parameters.Length == 1)
                         return obj.ToPrettyString();
-                    var str = context.EvaluateChildExpression(args.Parameters[1]).ToString()!;
-                    if (double.TryParse(obj.ToString(), out var result1))
-                        return result1.ToString(str, CultureInfo.InvariantCulture);
-                    if (DateTime.TryParse(obj.ToString(), out var result2))
-                        return result2.ToString(str, CultureInfo.InvariantCulture);
-                    if (TimeSpan.TryParse(obj.ToString(), out var result3))
-                        return result3.ToString(str, CultureInfo.InvariantCulture);
+                    var format = context.EvaluateChildExpression(args.Parameters[1]).ToString()!;
+                    if (double.TryParse(obj.ToString(), out var number))
+                        return number.ToString(format, CultureInfo.InvariantCulture);
+                    if (DateTime.TryParse(obj.ToString(), out var dateTime))
+                        return dateTime.ToString(format, CultureInfo.InvariantCulture);
+                    if (TimeSpan.TryParse(obj.ToString(), out var timeSpan))
+                        return timeSpan.ToString(format, CultureInfo.InvariantCulture);
                     return obj.ToPrettyString();
                 }, FlagsType.IsConstantFoldable),
             OptimizedFunction("ToInteger", [NumberArg("object")],
@@ -1054,10 +1053,10 @@ public abstract partial class BaseContext
                     if (IsContextInitializationCompleted)
                         throw new CalculationException("Context modifications are disabled for the top context");
                     var path = Convert.ToString(obj, CultureInfo.InvariantCulture);
-                    var str = Path.GetFileNameWithoutExtension(path) + ".PluginRoot";
+                    var pluginTypeName = Path.GetFileNameWithoutExtension(path) + ".PluginRoot";
                     ProgressHelper.AddMessage("Starting to load expression language plugin from file: " + path, ErrorCode.Notification,
                         nameof(RegisterToFunctionLibrary));
-                    Selvano.Utils.Functions.LoadDllObject<IPluginRoot>(path!, str).Bootstrap(context);
+                    Selvano.Utils.Functions.LoadDllObject<IPluginRoot>(path!, pluginTypeName).Bootstrap(context);
                     ProgressHelper.AddMessage("Load expression language plugin from file: " + path, ErrorCode.Notification,
                         nameof(RegisterToFunctionLibrary));
                     return EmptyResult.Instance;
@@ -1165,8 +1164,8 @@ public abstract partial class BaseContext
             Function("OrderByTop", [AnyArray("array"), NotNullValueExpressionArg("orderExpression")],
                 (context, args) =>
                 {
-                    var objArray = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), convertObjectToArrayAutomatically: true);
-                    return objArray.OrderBy(item => context.EvaluateChildExpression(args.Parameters[1], item)).ToArray();
+                    var array = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), convertObjectToArrayAutomatically: true);
+                    return array.OrderBy(item => context.EvaluateChildExpression(args.Parameters[1], item)).ToArray();
                 }, FlagsType.IsConstantFoldable),
             Function("Percentile", [AnyArray("object"), AnyArray("percentiles"), AnythingArg("defaultValue", false)],
                 (context, args) =>
@@ -1215,11 +1214,11 @@ public abstract partial class BaseContext
                     var parameter = args.Parameters[0];
                     if (parameter is not SqlExpression sql)
                     {
-                        var evaluateChildExpression = context.EvaluateChildExpression(parameter);
-                        sql = evaluateChildExpression as SqlExpression;
+                        var value = context.EvaluateChildExpression(parameter);
+                        sql = value as SqlExpression;
                         if (sql == null)
                         {
-                            var source = Convert.ToString(evaluateChildExpression, CultureInfo.InvariantCulture)!.Trim();
+                            var source = Convert.ToString(value, CultureInfo.InvariantCulture)!.Trim();
                             if (!source.StartsWith("#sql{") || !source.EndsWith("}"))
                                 source = "#sql{" + source + "}";
                             sql = context.CreateExpression(source).ParsedExpression?.Root as SqlExpression;
@@ -1234,9 +1233,9 @@ public abstract partial class BaseContext
                 (context, args, func) => func(context, context.EvaluateChildExpression(args.Parameters[0])),
                 (context, obj) =>
                 {
-                    var str = obj.ToPrettyString();
-                    ProgressHelper.AddMessage(str!, ErrorCode.Information, nameof(RegisterToFunctionLibrary));
-                    context.WriteScriptLog(str!, ErrorCode.Information);
+                    var message = obj.ToPrettyString();
+                    ProgressHelper.AddMessage(message!, ErrorCode.Information, nameof(RegisterToFunctionLibrary));
+                    context.WriteScriptLog(message!, ErrorCode.Information);
                     return obj;
                 }, FlagsType.IsPotentiallyLongRunning),
             Function("Agglomerative",
@@ -1315,7 +1314,7 @@ public abstract partial class BaseContext
                         return new SimpleDataTable(dataTable, true);
                     var matrix = Selvano.Utils.Calc.Functions.GetAsMatrix(all, true);
                     ColumnDataTypeConfiguration?[]? columnDataTypes = null;
-                    List<string>? list = null;
+                    List<string>? primaryKeyColumns = null;
                     int length;
                     string[] columns;
                     if (args.Parameters.Length == 1)
@@ -1325,40 +1324,40 @@ public abstract partial class BaseContext
                     }
                     else
                     {
-                        var enumerable = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]), convertObjectToArrayAutomatically: true);
+                        var columnDefinitions = Selvano.Utils.Calc.Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[1]), convertObjectToArrayAutomatically: true);
                         length = matrix.Length != 0 ? matrix[0].Length : 0;
-                        if (matrix.Length != 0 && enumerable.Length != length)
+                        if (matrix.Length != 0 && columnDefinitions.Length != length)
                             throw new CalculationException(
-                                $"ToDataFrame: Number of columns in data ({length}) and number of columns labels given ({enumerable.Length}) must match");
-                        columns = new string[enumerable.Length];
-                        columnDataTypes = new ColumnDataTypeConfiguration[enumerable.Length];
-                        list = new List<string>();
-                        for (var index = 0; index < enumerable.Length; ++index)
+                                $"ToDataFrame: Number of columns in data ({length}) and number of columns labels given ({columnDefinitions.Length}) must match");
+                        columns = new string[columnDefinitions.Length];
+                        columnDataTypes = new ColumnDataTypeConfiguration[columnDefinitions.Length];
+                        primaryKeyColumns = new List<string>();
+                        for (var index = 0; index < columnDefinitions.Length; ++index)
                         {
-                            var obj = enumerable[index];
-                            if (obj is IDictionary or IEnumerable<object>)
+                            var columnDefinition = columnDefinitions[index];
+                            if (columnDefinition is IDictionary or IEnumerable<object>)
                             {
-                                var dictionary = Selvano.Utils.Calc.Functions.ConvertToStringObjectDictionary(obj, true);
+                                var dictionary = Selvano.Utils.Calc.Functions.ConvertToStringObjectDictionary(columnDefinition, true);
                                 columns[index] = Convert.ToString(dictionary["name"], CultureInfo.InvariantCulture)!;
-                                dictionary.TryGetValue("datatype", out var o);
-                                columnDataTypes[index] = o == null
+                                dictionary.TryGetValue("datatype", out var dataType);
+                                columnDataTypes[index] = dataType == null
                                     ? null
                                     : new ColumnDataTypeConfiguration(
                                         (ColumnDataType?) Enum.Parse(typeof(ColumnDataType),
-                                            Convert.ToString(o, CultureInfo.InvariantCulture) ?? string.Empty, true));
-                                if (dictionary.TryGetValue("primarykey", out var o2) && Convert.ToBoolean(o2, CultureInfo.InvariantCulture))
-                                    list.Add(columns[index]);
+                                            Convert.ToString(dataType, CultureInfo.InvariantCulture) ?? string.Empty, true));
+                                if (dictionary.TryGetValue("primarykey", out var isPrimaryKey) && Convert.ToBoolean(isPrimaryKey, CultureInfo.InvariantCulture))
+                                    primaryKeyColumns.Add(columns[index]);
                             }
                             else
                             {
-                                columns[index] = Convert.ToString(obj, CultureInfo.InvariantCulture)!;
+                                columns[index] = Convert.ToString(columnDefinition, CultureInfo.InvariantCulture)!;
                                 columnDataTypes[index] = null;
                             }
                         }
                     }
 
                     return new SimpleDataTable(matrix, columns, columnDataTypes: columnDataTypes)
-                        {PrimaryKey = list};
+                        {PrimaryKey = primaryKeyColumns};
                 }, FlagsType.IsConstantFoldable),
             Function("ToDataFlow", [ExpressionArg("dataFrame", false)],
                 (context, args) =>
@@ -1397,9 +1396,9 @@ public abstract partial class BaseContext
                 ],
                 (context, args) =>
                 {
-                    var evaluateChildExpression = context.EvaluateChildExpression(args.Parameters[0]);
+                    var otherArray = context.EvaluateChildExpression(args.Parameters[0]);
                     var array = Selvano.Utils.Calc.Functions.ConvertToArray(context.Root, false);
-                    var rightArray = Selvano.Utils.Calc.Functions.ConvertToArray(evaluateChildExpression, false);
+                    var rightArray = Selvano.Utils.Calc.Functions.ConvertToArray(otherArray, false);
 
                     if (args.Parameters.Length <= 2
                         || Enum.TryParse(Convert.ToString(context.EvaluateChildExpression(args.Parameters[2]), CultureInfo.InvariantCulture),
@@ -1517,14 +1516,14 @@ public abstract partial class BaseContext
                     result = context.ReplaceLeafValues(result, 1, item =>
                     {
                         item = item.SafeGetPrimitiveObject();
-                        if (item is not ICollection collection1)
+                        if (item is not ICollection collection)
                             throw new CalculationException("Stdevp function supports only 'array' as a parameter");
-                        if (collection1.Count == 0)
+                        if (collection.Count == 0)
                             return null;
 
-                        var values = collection1.Cast<object?>().ToArray();
+                        var values = collection.Cast<object?>().ToArray();
                         var first = values.First();
-                        if (collection1.Count > 1)
+                        if (collection.Count > 1)
                         {
                             var deviation = Math.Sqrt(SumOfSquaredDeviations(values) / values.Length);
                             if (first is DateTime or TimeSpan)
@@ -1545,12 +1544,12 @@ public abstract partial class BaseContext
                     result = context.ReplaceLeafValues(result, 1, item =>
                     {
                         item = item.SafeGetPrimitiveObject();
-                        if (item is not ICollection collection1)
+                        if (item is not ICollection collection)
                             throw new CalculationException("Stdev function supports only 'array' as a parameter");
-                        if (collection1.Count <= 1)
+                        if (collection.Count <= 1)
                             return null;
 
-                        var values = collection1.Cast<object?>().ToArray();
+                        var values = collection.Cast<object?>().ToArray();
                         var deviation = Math.Sqrt(SumOfSquaredDeviations(values) / (values.Length - 1));
                         if (values.First() is DateTime or TimeSpan)
                             return new TimeSpan((long) deviation);
@@ -1565,15 +1564,15 @@ public abstract partial class BaseContext
                     result = context.ReplaceLeafValues(result, 1, item =>
                     {
                         item = item.SafeGetPrimitiveObject();
-                        if (item is not ICollection collection1)
+                        if (item is not ICollection collection)
                             throw new CalculationException("Varp function supports only 'array' as a parameter");
-                        if (collection1.Count > 1)
+                        if (collection.Count > 1)
                         {
-                            var values = collection1.Cast<object?>().ToArray();
+                            var values = collection.Cast<object?>().ToArray();
                             return SumOfSquaredDeviations(values) / values.Length;
                         }
 
-                        if (collection1.Count == 1)
+                        if (collection.Count == 1)
                             return 0L;
                         return null;
                     });
@@ -1586,12 +1585,12 @@ public abstract partial class BaseContext
                     result = context.ReplaceLeafValues(result, 1, item =>
                     {
                         item = item.SafeGetPrimitiveObject();
-                        if (item is not ICollection collection1)
+                        if (item is not ICollection collection)
                             throw new CalculationException("Var function supports only 'array' as a parameter");
-                        if (collection1.Count <= 1)
+                        if (collection.Count <= 1)
                             return null;
 
-                        var values = collection1.Cast<object?>().ToArray();
+                        var values = collection.Cast<object?>().ToArray();
                         return SumOfSquaredDeviations(values) / (values.Length - 1);
                     });
 
