@@ -19,9 +19,9 @@ namespace Selvano.Utils.Calc.Sql
 		{
 			internal partial class JoinColumnRenamer
 			{
-				internal SqlSelect.Column CloneWithJoinTableRenames(SqlSelect.Column col2)
+				internal SqlSelect.Column CloneWithJoinTableRenames(SqlSelect.Column col)
 				{
-					SqlSelect.Column column = new SqlSelect.Column(col2);
+					SqlSelect.Column column = new SqlSelect.Column(col);
 					column.ApplyTableRenames(joinTableMappings);
 					return column;
 				}
@@ -43,8 +43,8 @@ namespace Selvano.Utils.Calc.Sql
 					// with no ordering, joins, filters, limits, sampling or pivots, not part of a
 					// union, and with dependents to rewrite. The precedent must already yield
 					// distinct rows for that column, so a DISTINCT or GROUP BY here adds nothing.
-					bool num = this.precedent != null && !this.select.HasCustomGenerator && this.select._dependents.Count != 0 && this.select.OrderBy.Count <= 0 && this.select.Joins.Count <= 0 && this.select.ColumnFilters.Count <= 0 && this.select.RowFilters.Count <= 0 && this.select.MaxNumberOfRows == null && this.select.SkipNumberOfRows == null && this.select.SampleSize == null && this.select.PivotExpression == null && this.select.UnPivots.Count <= 0 && this.select.Precedents.Count == 1 && this.select._isInUnionOf == null && this.select.Columns.Count == 1 && this.precedent.HasDistinctRowsForColumns(Enumerable.ToHashSet(Enumerable.Select(this.select.Columns, (SqlSelect.Column col) => col.EffectiveSourceColumnName), this.select.ColumnNameComparer));
-					if (!num)
+					bool isApplicable = this.precedent != null && !this.select.HasCustomGenerator && this.select._dependents.Count != 0 && this.select.OrderBy.Count <= 0 && this.select.Joins.Count <= 0 && this.select.ColumnFilters.Count <= 0 && this.select.RowFilters.Count <= 0 && this.select.MaxNumberOfRows == null && this.select.SkipNumberOfRows == null && this.select.SampleSize == null && this.select.PivotExpression == null && this.select.UnPivots.Count <= 0 && this.select.Precedents.Count == 1 && this.select._isInUnionOf == null && this.select.Columns.Count == 1 && this.precedent.HasDistinctRowsForColumns(Enumerable.ToHashSet(Enumerable.Select(this.select.Columns, (SqlSelect.Column col) => col.EffectiveSourceColumnName), this.select.ColumnNameComparer));
+					if (!isApplicable)
 					{
 						return false;
 					}
@@ -52,11 +52,11 @@ namespace Selvano.Utils.Calc.Sql
 					{
 						// Case one: a single GROUP BY that covers the one output column, which
 						// must be a simple select or rename or the grouped column itself.
-						bool item = !this.select.IsDistinct && this.select.GroupBys.Count == 1 && this.select.Columns.Count == this.select.GroupBys.Count && Enumerable.All(this.select.Columns, (SqlSelect.Column col) => col.IsSimpleColumnSelectOrRename || Enumerable.Any(this.select.GroupBys, (SqlSelect.GroupBy gb) => gb.ColumnReference.Equals(col.SourceColumnReference)));
+						bool isSingleGroupBy = !this.select.IsDistinct && this.select.GroupBys.Count == 1 && this.select.Columns.Count == this.select.GroupBys.Count && Enumerable.All(this.select.Columns, (SqlSelect.Column col) => col.IsSimpleColumnSelectOrRename || Enumerable.Any(this.select.GroupBys, (SqlSelect.GroupBy gb) => gb.ColumnReference.Equals(col.SourceColumnReference)));
 						// Case two: a plain DISTINCT with no grouping. The two cases never both
 						// hold.
-						bool item2 = !item && this.select.GroupBys.Count == 0 && this.select.IsDistinct;
-						if (!item && !item2)
+						bool isPlainDistinct = !isSingleGroupBy && this.select.GroupBys.Count == 0 && this.select.IsDistinct;
+						if (!isSingleGroupBy && !isPlainDistinct)
 						{
 							return false;
 						}
@@ -107,50 +107,49 @@ namespace Selvano.Utils.Calc.Sql
 
 				internal bool TryOptimizeSimilarColumns()
 				{
-					bool num = !this.select.HasCustomGenerator && !this.select.IsUnionOfSelects && this.select._isInUnionOf == null && this.select._dependents.Count != 0 && this.select.Columns.Count >= 2;
-					if (!num)
+					bool isApplicable = !this.select.HasCustomGenerator && !this.select.IsUnionOfSelects && this.select._isInUnionOf == null && this.select._dependents.Count != 0 && this.select.Columns.Count >= 2;
+					if (!isApplicable)
 					{
 						return false;
 					}
 					else
 					{
 						this.context.SetOptimization("TryOptimizeSimilarColumns");
-						Dictionary<string, SqlSelect.Column> dictionary = new Dictionary<string, SqlSelect.Column>(this.select.ColumnNameComparer);
-						Dictionary<Selvano.Utils.ColumnReference, Selvano.Utils.ColumnReference> dictionary2 = new Dictionary<Selvano.Utils.ColumnReference, Selvano.Utils.ColumnReference>();
+						Dictionary<string, SqlSelect.Column> columnsByContent = new Dictionary<string, SqlSelect.Column>(this.select.ColumnNameComparer);
+						Dictionary<Selvano.Utils.ColumnReference, Selvano.Utils.ColumnReference> columnRenames = new Dictionary<Selvano.Utils.ColumnReference, Selvano.Utils.ColumnReference>();
 						// Walks backwards so RemoveAt(i) does not shift indexes still to be
 						// visited; of two equal columns the earlier one is kept and later ones map
 						// onto it.
 						for (int i = this.select.Columns.Count - 1; i >= 0; i += -1)
 						{
 							SqlSelect.Column column = this.select.Columns[i];
-							string text = column.Expression;
-							if (text == null)
+							string contentKey = column.Expression;
+							if (contentKey == null)
 							{
 								// Columns without an expression are keyed by table and source
 								// name, falling back to the column name; for example a column
 								// reading "x" from table "t" gets the key "t#x".
-								text = column.TableName + "#" + (column.SourceColumnName ?? column.Name);
+								contentKey = column.TableName + "#" + (column.SourceColumnName ?? column.Name);
 							}
-							SqlSelect.Column column2;
-							if (!dictionary.TryGetValue(text, out column2))
+							SqlSelect.Column keptColumn;
+							if (!columnsByContent.TryGetValue(contentKey, out keptColumn))
 							{
-								dictionary[text] = column;
+								columnsByContent[contentKey] = column;
 							}
 							else
 							{
 								this.context.AddOptimizedSelect(this.select);
-								Dictionary<Selvano.Utils.ColumnReference, Selvano.Utils.ColumnReference> dictionary3 = dictionary2;
-								Selvano.Utils.ColumnReference columnReference = column.ColumnReference;
+								Selvano.Utils.ColumnReference removedColumnReference = column.ColumnReference;
 								// Both references are re-tabled to this select's Id, because
 								// dependents see these columns under that table name.
-								columnReference.TableName = this.select.Id;
-								Selvano.Utils.ColumnReference columnReference2 = column2.ColumnReference;
-								columnReference2.TableName = this.select.Id;
-								dictionary3[columnReference] = columnReference2;
+								removedColumnReference.TableName = this.select.Id;
+								Selvano.Utils.ColumnReference keptColumnReference = keptColumn.ColumnReference;
+								keptColumnReference.TableName = this.select.Id;
+								columnRenames[removedColumnReference] = keptColumnReference;
 								this.select.ColumnContainer.RemoveAt(i);
 							}
 						}
-						if (dictionary2.Count == 0)
+						if (columnRenames.Count == 0)
 						{
 							return false;
 						}
@@ -158,13 +157,13 @@ namespace Selvano.Utils.Calc.Sql
 						{
 							foreach (SqlSelect.OrderByColumn item in this.select.OrderBy)
 							{
-								item.RenameColumns(dictionary2);
+								item.RenameColumns(columnRenames);
 							}
 							// Dependents that read the removed columns are redirected to the kept
 							// column with the same content.
 							this.select._dependents.ForEach(delegate(SqlSelect item)
 							{
-								item.RenameSourceColumns(this.select.Id, dictionary2);
+								item.RenameSourceColumns(this.select.Id, columnRenames);
 							});
 							// Removing columns can change whether rows are distinct, so the flag
 							// is cleared.
@@ -179,8 +178,8 @@ namespace Selvano.Utils.Calc.Sql
 					// Every output column must be one of the grouped columns and the counts must
 					// be equal, so GROUP BY works as a pure de-duplication and can be written as
 					// SELECT DISTINCT.
-					bool flag = !this.select.HasCustomGenerator && this.select.GroupBys.Count != 0 && this.select.Columns.Count == this.select.GroupBys.Count && !this.select.IsUnionOfSelects && this.select._isInUnionOf == null && this.select._dependents.Count != 0 && this.select.OrderBy.Count <= 0 && this.select.Joins.Count <= 0 && this.select.ColumnFilters.Count <= 0 && this.select.RowFilters.Count <= 0 && this.select.MaxNumberOfRows == null && this.select.SkipNumberOfRows == null && this.select.SampleSize == null && this.select.PivotExpression == null && this.select.UnPivots.Count <= 0 && !Enumerable.Any(this.select.Columns, (SqlSelect.Column col) => Enumerable.FirstOrDefault(this.select.GroupBys, (SqlSelect.GroupBy gb) => gb.ColumnReference.Equals(col.SourceColumnReference)) == null);
-					if (!flag)
+					bool isApplicable = !this.select.HasCustomGenerator && this.select.GroupBys.Count != 0 && this.select.Columns.Count == this.select.GroupBys.Count && !this.select.IsUnionOfSelects && this.select._isInUnionOf == null && this.select._dependents.Count != 0 && this.select.OrderBy.Count <= 0 && this.select.Joins.Count <= 0 && this.select.ColumnFilters.Count <= 0 && this.select.RowFilters.Count <= 0 && this.select.MaxNumberOfRows == null && this.select.SkipNumberOfRows == null && this.select.SampleSize == null && this.select.PivotExpression == null && this.select.UnPivots.Count <= 0 && !Enumerable.Any(this.select.Columns, (SqlSelect.Column col) => Enumerable.FirstOrDefault(this.select.GroupBys, (SqlSelect.GroupBy gb) => gb.ColumnReference.Equals(col.SourceColumnReference)) == null);
+					if (!isApplicable)
 					{
 						return false;
 					}
@@ -330,7 +329,7 @@ namespace Selvano.Utils.Calc.Sql
 							SqlSelect.Join join = Enumerable.FirstOrDefault(this.select.Joins, (SqlSelect.Join join) => join.CanBePotentiallyRemovedDueToCommonPrecedent(this.select, pre));
 							if (join != null)
 							{
-								List<SqlSelect.Column> list = new List<SqlSelect.Column>();
+								List<SqlSelect.Column> columns = new List<SqlSelect.Column>();
 								foreach (SqlSelect.Column col in Enumerable.Select(this.select.Columns, (SqlSelect.Column col) => new SqlSelect.Column(col)))
 								{
 									// First pass only checks, so the select is left untouched when
@@ -352,14 +351,14 @@ namespace Selvano.Utils.Calc.Sql
 									if (col.TableName == commonParentFrom.Id)
 									{
 										col.TableName = pre.Id;
-										SqlSelect.Column column2 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName));
-										col.SourceColumnName = column2.Name;
+										SqlSelect.Column precedentColumn = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName));
+										col.SourceColumnName = precedentColumn.Name;
 									}
 									else if (col.TableName == join.JoinAlias)
 									{
 										col.TableName = pre.Id;
 									}
-									list.Add(col);
+									columns.Add(col);
 								}
 								// The precedent becomes the FROM source, so the remaining joins
 								// that referred to the old parent are re-targeted to it, and the
@@ -370,7 +369,7 @@ namespace Selvano.Utils.Calc.Sql
 								{
 									join.OnPrecedentReplaced(commonParentFrom, pre);
 								});
-								this.select.ColumnContainer = new SqlSelect.ColumnCollection(list);
+								this.select.ColumnContainer = new SqlSelect.ColumnCollection(columns);
 								commonParentFrom._dependents.Remove(this.select);
 								return true;
 							}
@@ -400,7 +399,7 @@ namespace Selvano.Utils.Calc.Sql
 						StringComparer comparer = this.select.ColumnNameComparer;
 						if (join != null)
 						{
-							List<SqlSelect.Column> list = new List<SqlSelect.Column>();
+							List<SqlSelect.Column> columns = new List<SqlSelect.Column>();
 							foreach (SqlSelect.Column col in Enumerable.Select(this.select.Columns, (SqlSelect.Column col) => new SqlSelect.Column(col)))
 							{
 								// Validation pass: every column taken from the source or from the
@@ -427,23 +426,23 @@ namespace Selvano.Utils.Calc.Sql
 								if (col.TableName == pre.Id)
 								{
 									col.TableName = pre.Id;
-									SqlSelect.Column column2 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.Name));
-									col.SourceColumnName = column2.Name;
+									SqlSelect.Column precedentColumn = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.Name));
+									col.SourceColumnName = precedentColumn.Name;
 								}
 								else if (col.TableName == join.JoinAlias)
 								{
 									col.TableName = pre.Id;
-									SqlSelect.Column column3 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.Name));
+									SqlSelect.Column precedentColumn = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.Name));
 									// A join-alias column with no same-named column in the source
 									// is matched next by the source's effective source name;
 									// failing that, the source gets a new column read straight
 									// from the grandparent, so the reference still resolves.
-									if (column3 == null)
+									if (precedentColumn == null)
 									{
-										column3 = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName));
-										if (column3 != null)
+										precedentColumn = Enumerable.FirstOrDefault(pre.Columns, (SqlSelect.Column preCol) => comparer.Equals(col.EffectiveSourceColumnName, preCol.EffectiveSourceColumnName));
+										if (precedentColumn != null)
 										{
-											col.SourceColumnName = column3.Name;
+											col.SourceColumnName = precedentColumn.Name;
 										}
 										else
 										{
@@ -451,14 +450,14 @@ namespace Selvano.Utils.Calc.Sql
 										}
 									}
 								}
-								list.Add(col);
+								columns.Add(col);
 							}
 							this.select.Joins.Remove(join);
 							this.select.Joins.Each(delegate(SqlSelect.Join join)
 							{
 								join.OnPrecedentReplaced(commonParentFrom, pre);
 							});
-							this.select.ColumnContainer = new SqlSelect.ColumnCollection(list);
+							this.select.ColumnContainer = new SqlSelect.ColumnCollection(columns);
 							commonParentFrom._dependents.Remove(this.select);
 							return true;
 						}
