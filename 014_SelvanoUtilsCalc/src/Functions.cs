@@ -27,10 +27,10 @@ namespace Selvano.Utils.Calc
                 array = o.Array;
                 return true;
             }
-            if (obj is object[] array2)
+            if (obj is object[] objectArray)
             {
                 ha = null;
-                array = array2;
+                array = objectArray;
                 return true;
             }
             if (obj is IEnumerable<object> enumerable)
@@ -121,7 +121,7 @@ namespace Selvano.Utils.Calc
                 };
             if (obj is IDictionary dictionary)
                 return dictionary.Keys.Cast<object>().ToDictionary(key => Convert.ToString(key, CultureInfo.InvariantCulture), key => key is null ? null : Convert.ToString(dictionary[key], CultureInfo.InvariantCulture));
-            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
+            Dictionary<string, string> result = new Dictionary<string, string>();
             foreach(var o in (IEnumerable)obj)
             {
                 if (o is HierarchicalArray ha)
@@ -130,10 +130,10 @@ namespace Selvano.Utils.Calc
                     // Elements that are not HierarchicalArray, or whose root converts to null, are
                     // skipped. A repeated root keeps the last value.
                     if (!(key is null))
-                        dictionary1[key] = String.Join(",", ha.Array.Select(it => Convert.ToString(it, CultureInfo.InvariantCulture)));
+                        result[key] = String.Join(",", ha.Array.Select(it => Convert.ToString(it, CultureInfo.InvariantCulture)));
                 }
             }
-            return dictionary1;
+            return result;
         }
 
         public static IDictionary<object, object> ConvertToObjectDictionary(this object obj, bool convertArrayOfLength1ToScalar, bool allowEmptyValues = false, bool returnConcurrentDictionary = false)
@@ -153,9 +153,9 @@ namespace Selvano.Utils.Calc
                 dictionary = new Dictionary<object, object>();
             else
                 dictionary = new ConcurrentDictionary<object, object>();
-            foreach (object obj1 in enumerable)
+            foreach (object item in enumerable)
             {
-                if (obj1 is HierarchicalArray o)
+                if (item is HierarchicalArray o)
                 {
                     int length = o.Array.Length;
                     // Numeric roots are converted to Int64 so that keys such as 3, 3L and 3.0 all
@@ -175,11 +175,10 @@ namespace Selvano.Utils.Calc
                 }
                 else if (allowEmptyValues)
                 {
-                    object obj2 = obj1;
-                    if (obj2 != null)
+                    if (item != null)
                     {
-                        dictionary[obj2] = defaultValue;
-                        keyOrderList?.Add(obj2);
+                        dictionary[item] = defaultValue;
+                        keyOrderList?.Add(item);
                     }
                 }
             }
