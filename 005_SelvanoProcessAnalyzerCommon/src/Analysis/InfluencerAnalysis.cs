@@ -166,7 +166,7 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                 // percent and contribution columns. That gives 13 columns when weighted by cost
                 // and 12 when not.
                 case AnalysisType.Influencers:
-                    List<Tuple<string, string>> list = new List<Tuple<string, string>>()
+                    List<Tuple<string, string>> influencerColumns = new List<Tuple<string, string>>()
                     {
                         new Tuple<string, string>(tmp[counter++].Caption, "NVARCHAR(MAX)"),
                         new Tuple<string, string>(tmp[counter++].Caption, "BIGINT"),
@@ -178,28 +178,28 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
 
                     if (Settings.WeightedByCost)
                     {
-                        list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
-                        list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
-                        list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
+                        influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
+                        influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
+                        influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Cost
                     }
                     else
                     {
-                        list.Add(new Tuple<string, string>(tmp[counter++].Caption, "BIGINT")); // Count
-                        list.Add(new Tuple<string, string>(tmp[counter++].Caption, "BIGINT")); // Count
+                        influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "BIGINT")); // Count
+                        influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "BIGINT")); // Count
                     }
 
-                    list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Percent
-                    list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Percent
-                    list.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Contribution
+                    influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Percent
+                    influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Percent
+                    influencerColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Contribution
                     // This is the last column, so counter is not advanced.
-                    list.Add(new Tuple<string, string>(tmp[counter].Caption, "FLOAT")); // Contribution %
+                    influencerColumns.Add(new Tuple<string, string>(tmp[counter].Caption, "FLOAT")); // Contribution %
 
-                    return list;
+                    return influencerColumns;
 
                 // DurationInfluence: 5 leading columns, an optional cost column, then 4 duration
                 // columns. That gives 10 columns when weighted by cost and 9 when not.
                 case AnalysisType.DurationInfluence:
-                    var list2 = new List<Tuple<string, string>>()
+                    var durationInfluenceColumns = new List<Tuple<string, string>>()
                     {
                         new Tuple<string, string>(tmp[counter++].Caption, "NVARCHAR(MAX)"),
                         new Tuple<string, string>(tmp[counter++].Caption, "BIGINT"),
@@ -211,14 +211,14 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
                     };
 
                     if (Settings.WeightedByCost)
-                        list2.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT"));
+                        durationInfluenceColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT"));
 
-                    list2.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Selected Avg
-                    list2.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Difference
-                    list2.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Overtime
-                    list2.Add(new Tuple<string, string>(tmp[counter].Caption, "FLOAT")); // Overtime %
+                    durationInfluenceColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Selected Avg
+                    durationInfluenceColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Difference
+                    durationInfluenceColumns.Add(new Tuple<string, string>(tmp[counter++].Caption, "FLOAT")); // Overtime
+                    durationInfluenceColumns.Add(new Tuple<string, string>(tmp[counter].Caption, "FLOAT")); // Overtime %
 
-                    return list2;
+                    return durationInfluenceColumns;
             }
 
             // Any other analysis type has no typed column list.
