@@ -334,7 +334,7 @@ $@"  let {outgoingRelations} = {currentObjectToObjectVar}{sharedFilters};
             "\"" + Encode(qualifierColumn) + "\""
         }.Concat(relatedObjectAttributes.Select(attribute => "\"" + Encode(attribute) + "\"")).ToList();
         
-        var source2 = $"{source}{string.Concat(headerParts)}{objectFilterStep}{attributesStep}{DEFAULT_SINGLE_INDENT_STR}{currentCaseVar}.Select([{String.Join(", ", finalColumns)}]);\r\n}}";
-        return source2;
+        var sourceExpression = $"{source}{string.Concat(headerParts)}{objectFilterStep}{attributesStep}{DEFAULT_SINGLE_INDENT_STR}{currentCaseVar}.Select([{String.Join(", ", finalColumns)}]);\r\n}}";
+        return sourceExpression;
     }
 }
