@@ -746,7 +746,7 @@ namespace Selvano.Utils.Calc.Domain
                         // Any null argument makes the whole result null, and later arguments are
                         // not evaluated. Dates use the round-trip format with 'T' replaced by a
                         // space. Booleans become "1" or "0": concat('a', true) gives "a1".
-                        StringBuilder str = new StringBuilder();
+                        StringBuilder concatenation = new StringBuilder();
                         bool encounteredNull = false;
                         foreach (var param in function.Expressions)
                         {
@@ -759,16 +759,16 @@ namespace Selvano.Utils.Calc.Domain
 
                             if (obj is DateTime dateTime)
                             {
-                                str.Append(dateTime.ToString("O").Replace('T', ' '));
+                                concatenation.Append(dateTime.ToString("O").Replace('T', ' '));
                             }
                             else if (obj is bool boolValue)
                             {
-                                str.Append(boolValue ? "1" : "0");
+                                concatenation.Append(boolValue ? "1" : "0");
                             }
                             else
-                                str.Append(Convert.ToString(obj, CultureInfo.InvariantCulture));
+                                concatenation.Append(Convert.ToString(obj, CultureInfo.InvariantCulture));
                         }
-                        Result = encounteredNull ? null : str.ToString();
+                        Result = encounteredNull ? null : concatenation.ToString();
                     }
                     break;
                 case "trim":
