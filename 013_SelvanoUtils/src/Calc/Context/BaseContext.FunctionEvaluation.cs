@@ -201,8 +201,8 @@ namespace Selvano.Utils.Calc.Context
             }
 
             var obj = EvaluateChildExpression(args.Parameters[0]);
-            var objArray = Selvano.Utils.Calc.Functions.GetContextArray(obj);
-            if (objArray == null)
+            var array = Selvano.Utils.Calc.Functions.GetContextArray(obj);
+            if (array == null)
             {
                 throw new CalculationException("GroupBy() must have array as the first parameter");
             }
@@ -216,7 +216,7 @@ namespace Selvano.Utils.Calc.Context
 
                 var hierarchyLevel = new GroupedObjectHierarchyLevel();
 
-                foreach (var item in objArray)
+                foreach (var item in array)
                 {
                     var groupByValue = "";
                     GroupedObjects objects;
@@ -261,7 +261,7 @@ namespace Selvano.Utils.Calc.Context
 
             var resultDict = new Dictionary<object, List<object>>();
 
-            foreach (var item in objArray)
+            foreach (var item in array)
             {
                 object groupByValue = EvaluateChildExpression(args.Parameters[1], item) ?? NullValue;
 
