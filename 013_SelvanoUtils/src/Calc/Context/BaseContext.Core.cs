@@ -162,13 +162,13 @@ namespace Selvano.Utils.Calc.Context
             AddScalarParameter(parameters, headers, "Timeout");
             AddScalarParameter(parameters, headers, "DefaultNetworkCredentials");
 
-            if (parameters.TryGetValue("Body", out var tmp2))
+            if (parameters.TryGetValue("Body", out var parameterValue))
             {
                 // A non-string body is serialized to JSON. The JSON content type is set only when
                 // the caller gave no Content-Type, so an explicit value wins.
-                if (!(tmp2 is string s))
+                if (!(parameterValue is string s))
                 {
-                    s = tmp2.ToJson();
+                    s = parameterValue.ToJson();
                     if (!headers.ContainsKey("Content-Type")) headers["Content-Type"] = "application/json";
                 }
                 if (!string.IsNullOrEmpty(s))
@@ -176,17 +176,17 @@ namespace Selvano.Utils.Calc.Context
             }
             // Entries from the Headers parameter are applied after the scalar parameters, so a key
             // such as "Address" or "Body" in Headers overwrites the value set above.
-            if (parameters.TryGetValue("Headers", out tmp2))
-                foreach (KeyValuePair<string, string> kvp in tmp2.ConvertToDictionary())
+            if (parameters.TryGetValue("Headers", out parameterValue))
+                foreach (KeyValuePair<string, string> kvp in parameterValue.ConvertToDictionary())
                 {
                     headers[kvp.Key] = kvp.Value;
                 }
             headers.TryGetValue("Address", out string address);
             // Query parameters are appended only when an address exists. The first one uses "?"
             // and the rest use "&". Keys and values are inserted without URL encoding.
-            if (!string.IsNullOrEmpty(address) && parameters.TryGetValue("QueryParameters", out tmp2))
+            if (!string.IsNullOrEmpty(address) && parameters.TryGetValue("QueryParameters", out parameterValue))
             {
-                foreach (KeyValuePair<string, string> kvp in tmp2.ConvertToDictionary())
+                foreach (KeyValuePair<string, string> kvp in parameterValue.ConvertToDictionary())
                 {
                     if (!string.IsNullOrEmpty(kvp.Key))
                     {
@@ -526,23 +526,23 @@ namespace Selvano.Utils.Calc.Context
             // 1, and numberCount / 2 gives the upper one, index 2.
             int middlePoint = (numberCount - 1) / 2;
 
-            object val1 = array[middlePoint];
+            object middleValue = array[middlePoint];
             if (numberCount % 2 == 1)
             {
                 // DateTime and TimeSpan medians keep their own type. Every other value is
                 // converted to double, so a non-numeric middle value throws here.
-                if (val1 is DateTime || val1 is TimeSpan)
-                    return val1;
-                return Convert.ToDouble(val1);
+                if (middleValue is DateTime || middleValue is TimeSpan)
+                    return middleValue;
+                return Convert.ToDouble(middleValue);
             }
             // The two middle ticks are added and then halved. For example, ticks 10 and 13 give
             // 11, because the long division truncates.
-            if (val1 is DateTime)
-                return new DateTime((((DateTime)val1).Ticks + Convert.ToDateTime(array[numberCount / 2]).Ticks) / 2L);
-            if (val1 is TimeSpan)
-                return new TimeSpan((((TimeSpan)val1).Ticks + ((TimeSpan)array[numberCount / 2]).Ticks) / 2L);
+            if (middleValue is DateTime)
+                return new DateTime((((DateTime)middleValue).Ticks + Convert.ToDateTime(array[numberCount / 2]).Ticks) / 2L);
+            if (middleValue is TimeSpan)
+                return new TimeSpan((((TimeSpan)middleValue).Ticks + ((TimeSpan)array[numberCount / 2]).Ticks) / 2L);
             // Plain numeric case. For example, the values 2 and 5 give 3.5.
-            return (Convert.ToDouble(val1) +
+            return (Convert.ToDouble(middleValue) +
                     Convert.ToDouble(array[numberCount / 2])) /
                    2;
         }
@@ -764,9 +764,9 @@ namespace Selvano.Utils.Calc.Context
 
         internal BaseContext CreateChildContext(object obj, out object[] array, out HierarchicalArray hierarchicalArray)
         {
-            if (obj is HierarchicalArray hObj2)
+            if (obj is HierarchicalArray hierarchicalObj)
             {
-                hierarchicalArray = hObj2;
+                hierarchicalArray = hierarchicalObj;
                 array = hierarchicalArray.Array;
                 // The context type of a hierarchical array comes from its first element. Plain
                 // arrays always use the generic context.
@@ -850,13 +850,13 @@ namespace Selvano.Utils.Calc.Context
                 // calculations still find their source after sorting and truncation. It is built
                 // right after FilterAnalysisRows and assumes result.Rows[i] lines up with
                 // dimValues[i].
-                Dictionary<object[], KeyValuePair<object, ObjectsInDimensions>> dimValues2 = null;
+                Dictionary<object[], KeyValuePair<object, ObjectsInDimensions>> dimValuesByRow = null;
                 if (requiresDelayedCalculations)
                 {
-                    dimValues2 = new Dictionary<object[], KeyValuePair<object, ObjectsInDimensions>>();
+                    dimValuesByRow = new Dictionary<object[], KeyValuePair<object, ObjectsInDimensions>>();
                     for (int i = 0; i < dimValues.Count; i++)
                     {
-                        dimValues2[result.Rows[i]] = dimValues[i];
+                        dimValuesByRow[result.Rows[i]] = dimValues[i];
                     }
                 }
 
@@ -869,10 +869,10 @@ namespace Selvano.Utils.Calc.Context
                 // Create columns, and note that the current result row is available in the CalculationContext.
                 if (requiresDelayedCalculations)
                 {
-                    DelayedCalculateColumns(result, dimValues2, analysisResultRowContext, configuration);
+                    DelayedCalculateColumns(result, dimValuesByRow, analysisResultRowContext, configuration);
 
                     // Generate values and note that the current result row is available in the CalculationContext.
-                    DelayedCalculateValues(result, dimValues2, analysisResultRowContext, configuration);
+                    DelayedCalculateValues(result, dimValuesByRow, analysisResultRowContext, configuration);
                 }
             }
             else
