@@ -228,15 +228,15 @@ namespace Selvano.ProcessAnalyzer.Common
         /// </summary>
         private static PointF[] GeneratePointsArray(float[,] orig)
         {
-            int num = orig.GetLength(0);
-            var array = new PointF[num];
-            for (int i = 0; i < num; i++)
+            int pointCount = orig.GetLength(0);
+            var points = new PointF[pointCount];
+            for (int i = 0; i < pointCount; i++)
             {
-                array[i].X = orig[i, 0] + ExtraFlowchartMarginX;
-                array[i].Y = orig[i, 1] + ExtraFlowchartMarginY;
+                points[i].X = orig[i, 0] + ExtraFlowchartMarginX;
+                points[i].Y = orig[i, 1] + ExtraFlowchartMarginY;
             }
 
-            return array;
+            return points;
         }
 
         ///<summary>
