@@ -934,12 +934,12 @@ create {createClause} {(temporary ? "temporary " : "")}table {orConstruct} {tabl
 
 					string[] remainingColumns = allColumns.Where(col => !availableColumns.Contains(col)).Select(col => SupportedSqlDialect.EncodeColumnLabel(col)).ToArray();
 					string[] columnsOut = matchingColumns.Concat(remainingColumns).ToArray();
-					string columns1 = string.Join(",", columnsOut);
+					string insertColumnList = string.Join(",", columnsOut);
 					// Target columns not in the source get NULL, keeping the insert list and
 					// select list aligned.
-					string columns2 = string.Join(",", matchingColumns.Concat(Enumerable.Repeat("null", remainingColumns.Length)));
-					var insertExpr = SupportedSqlDialect.GetModifyingStatementWithCte(scriptTemplate.CommonTableExpressions, $"insert into {tableRef.FullName} ({columns1})",
-						$"select {columns2} from ({scriptTemplate.Query}) as sourceSelect");
+					string selectColumnList = string.Join(",", matchingColumns.Concat(Enumerable.Repeat("null", remainingColumns.Length)));
+					var insertExpr = SupportedSqlDialect.GetModifyingStatementWithCte(scriptTemplate.CommonTableExpressions, $"insert into {tableRef.FullName} ({insertColumnList})",
+						$"select {selectColumnList} from ({scriptTemplate.Query}) as sourceSelect");
 						
 					WrapSqlExceptionHandlingAndThrow(connection, op => op.ExecuteNonQuery(insertExpr));
 				}
