@@ -723,22 +723,22 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
             MergeNullValueHandling = MergeNullValueHandling.Ignore
           });
 
-          var queryConfiguration2 = JsonConvert.DeserializeObject<ExpressionQueryConfiguration>(safeConfiguration.ToString());
+          var subQueryConfiguration = JsonConvert.DeserializeObject<ExpressionQueryConfiguration>(safeConfiguration.ToString());
 
           // A sub-query that sets no processing method inherits the root one.
-          if (!queryConfiguration2.ProcessingMethod.HasValue)
-            queryConfiguration2.ProcessingMethod = config.ProcessingMethod;
+          if (!subQueryConfiguration.ProcessingMethod.HasValue)
+            subQueryConfiguration.ProcessingMethod = config.ProcessingMethod;
           // A sub-query collects its own result only when it aggregates others. The other results
           // stay as SQL frames so they can be unioned in SQL.
-          queryConfiguration2.IncludeCollect = queryConfiguration2.AggregateOthers == true;
+          subQueryConfiguration.IncludeCollect = subQueryConfiguration.AggregateOthers == true;
 
           // Once any two consecutive sub-queries differ in columns, the flag stays false. The SQL
           // union is then told that the columns do not match.
           if(expressionsHaveSameColumns && lastExpressionQueryConfiguration != null)
-            expressionsHaveSameColumns = lastExpressionQueryConfiguration.HasSameColumns(queryConfiguration2);
+            expressionsHaveSameColumns = lastExpressionQueryConfiguration.HasSameColumns(subQueryConfiguration);
 
-          var settings1 = new KpiAnalysisSettings(queryConfiguration2);
-          var toAdd = CreateContextAndGetAnalysis(settings1, queryConfiguration2, out lastCalculationContext);
+          var subQuerySettings = new KpiAnalysisSettings(subQueryConfiguration);
+          var toAdd = CreateContextAndGetAnalysis(subQuerySettings, subQueryConfiguration, out lastCalculationContext);
 
           if (toAdd is SqlDataFrame sqlAdd)
           {
@@ -762,7 +762,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
           resultDataFrameItems.Add(toAdd);
           queryId++;
-          lastExpressionQueryConfiguration = queryConfiguration2;
+          lastExpressionQueryConfiguration = subQueryConfiguration;
         }
 
         // SQL frames and in-memory tables cannot be unioned together, so every result is collected
@@ -1073,10 +1073,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
         var currentSession = _inMemoryCore.SessionManager.CurrentSession;
         return global::Selvano.Utils.ExtensionMethods.ExecuteCancelableOperation(name, () => OperationWrapper<T, PaContext>(
           CreateDbContext,
-          dbContext1 =>
+          dbContext =>
           {
             _inMemoryCore.SessionManager.CurrentSession = currentSession;
-            return executeFunc.Invoke(dbContext1);
+            return executeFunc.Invoke(dbContext);
           },
           name), () => { });
 
