@@ -124,32 +124,32 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
 
 			// The returned log is the second subset; the first comes back through the out
 			// parameter.
-			var eventLog2 = eventLog.GetEventLogsForComparison(core, operation, parameters, out var eventLog1, true, minimumPreProcessTypes);
+			var eventLogAfter = eventLog.GetEventLogsForComparison(core, operation, parameters, out var eventLogBefore, true, minimumPreProcessTypes);
 
-			foreach (var p in eventLog1.EventTypes) { activitiesBefore.Add(p.Value.Id, p.Value); }
-			foreach (var p in eventLog1.Flows) { transitionsBefore.Add(p.Value); }
-			foreach (var p in eventLog2.EventTypes) { activitiesAfter.Add(p.Value.Id, p.Value); }
-			foreach (var p in eventLog2.Flows) { transitionsAfter.Add(p.Value); }
+			foreach (var p in eventLogBefore.EventTypes) { activitiesBefore.Add(p.Value.Id, p.Value); }
+			foreach (var p in eventLogBefore.Flows) { transitionsBefore.Add(p.Value); }
+			foreach (var p in eventLogAfter.EventTypes) { activitiesAfter.Add(p.Value.Id, p.Value); }
+			foreach (var p in eventLogAfter.Flows) { transitionsAfter.Add(p.Value); }
 
-			var result1 = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), eventLog1.ObjectCounts, activitiesBefore, transitionsBefore, caseCountPercentages, parameters);
+			var analysisBefore = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(), eventLogBefore.ObjectCounts, activitiesBefore, transitionsBefore, caseCountPercentages, parameters);
 			// The second result gets only its visible case count and no case count percentages.
-			var result2 = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(),
-										  new ObjectCounts { NVisibleCases = eventLog2.ObjectCounts.NVisibleCases.GetValueOrDefault() }, activitiesAfter, transitionsAfter, null, parameters);
+			var analysisAfter = new Common.Analysis.ProcessAnalysis(core, Translator.GetDefaultTranslator(),
+										  new ObjectCounts { NVisibleCases = eventLogAfter.ObjectCounts.NVisibleCases.GetValueOrDefault() }, activitiesAfter, transitionsAfter, null, parameters);
 
 			if (settings.IncludeLayout)
 			{
 				ProgressHelper.AddMessage("Generating flowchart layouts", ErrorCode.UndefinedStep);
 
-				result1.GenerateLayout();
-				result2.GenerateLayout();
+				analysisBefore.GenerateLayout();
+				analysisAfter.GenerateLayout();
 			}
 
 			// The second subset's analysis is listed first, ahead of the first subset's.
-			var result = settings.CreateBenchmarkAnalysis(core, new List<GenericAnalysis> { result2, result1 });
+			var result = settings.CreateBenchmarkAnalysis(core, new List<GenericAnalysis> { analysisAfter, analysisBefore });
 
 			// The pair holds the first subset's case count, then the second's; a missing count
 			// becomes zero.
-			result.ComparedCaseCounts = new Tuple<long, long>(eventLog1.ObjectCounts.NVisibleCases.GetValueOrDefault(), eventLog2.ObjectCounts.NVisibleCases.GetValueOrDefault());
+			result.ComparedCaseCounts = new Tuple<long, long>(eventLogBefore.ObjectCounts.NVisibleCases.GetValueOrDefault(), eventLogAfter.ObjectCounts.NVisibleCases.GetValueOrDefault());
 
 			result.ObjectCounts = objectCountsInputBefore;
 
