@@ -71,9 +71,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
 
                   try
                   {
-                    // Copy into a local so the lambda captures this iteration's item.
-                    WorkItem item2 = item;
-                    SqlUtils.ExecuteDeadlockingAction(() => item2.Execute(operation));
+                    SqlUtils.ExecuteDeadlockingAction(() => item.Execute(operation));
                     success = true;
                   }
                   catch (SqlException e)
@@ -336,10 +334,10 @@ WHERE
         if (!(other is AdvanceProgressWorkItem))
           return false;
 
-        AdvanceProgressWorkItem other2 = (AdvanceProgressWorkItem)other;
-        if (this.operationId == other2.operationId)
+        AdvanceProgressWorkItem otherItem = (AdvanceProgressWorkItem)other;
+        if (this.operationId == otherItem.operationId)
         {
-          this.amount += other2.amount;
+          this.amount += otherItem.amount;
           return true;
         }
         return false;
@@ -385,12 +383,12 @@ WHERE
         if (!(other is IncreaseProgressWorkItem))
           return false;
 
-        IncreaseProgressWorkItem other2 = (IncreaseProgressWorkItem)other;
+        IncreaseProgressWorkItem otherItem = (IncreaseProgressWorkItem)other;
         // Items that ensure minimum remaining steps are never merged, not even with each other, so
         // each one keeps its own execution.
-        if (this.operationId == other2.operationId && !this.ensureMinimumRemainingSteps && !other2.ensureMinimumRemainingSteps)
+        if (this.operationId == otherItem.operationId && !this.ensureMinimumRemainingSteps && !otherItem.ensureMinimumRemainingSteps)
         {
-          this.amount += other2.amount;
+          this.amount += otherItem.amount;
           return true;
         }
         return false;
