@@ -1148,13 +1148,13 @@ namespace Selvano.Utils.Calc.Domain
             {
                 var expr = statement.CaseClauseStatements[i].CaseExpression;
                 CalculationException.WrapException(() => {expr.Accept(this);}, () => $"case matching expression inside a switch statement: {expr}", expr);
-                var res2 = Result;
+                var caseValue = Result;
                 // Result is reset after each case test, so a non-matching case expression does not
                 // leak into the switch's value.
                 Result = currResult;
                 // object.Equals is used here, not CompareUsingMostPreciseType, so a boxed int case
                 // does not match a double switch value.
-                if(Equals(switchValue, res2))
+                if(Equals(switchValue, caseValue))
                 {
                     start = i;
                     break;
