@@ -346,7 +346,7 @@ public class EventLogDataLoader
 
                     string caseName = row[sourceCaseIdColumnId].ToString();
 
-                    if (GetTimeStampFromRowData(row[sourceTimeColumnId], caseName, out DateTime timeStamp2, ref skippedRowsTimeInvalid))
+                    if (GetTimeStampFromRowData(row[sourceTimeColumnId], caseName, out DateTime timeStamp, ref skippedRowsTimeInvalid))
                         return null;
 
                     FormatCosts(row, sourceCostColumnId);
@@ -357,7 +357,7 @@ public class EventLogDataLoader
 
                     long eventTypeId = GetEventTypeIdForEventData(eventTypeNames, eventTypeCollection, eventType);
 
-                    return CreateFinalEventDataRow(row, skipEventColumns, numberOfRuntimeEventColumns, rowNumber, caseIdHash, eventTypeId, timeStamp2, sourceCostColumnId, strings);
+                    return CreateFinalEventDataRow(row, skipEventColumns, numberOfRuntimeEventColumns, rowNumber, caseIdHash, eventTypeId, timeStamp, sourceCostColumnId, strings);
                 }
                 catch (Exception e)
                 {
@@ -690,25 +690,25 @@ public class EventLogDataLoader
 
         if (columnNames != null)
         {
-            foreach (var col2 in columnNames)
+            foreach (var columnName in columnNames)
             {
                 // Captions are matched case-insensitively. A missing Cost column is tolerated; any
                 // other missing column throws.
-                var index = columnCollection.FindIndex(item => item.Caption.Equals(col2.Value, StringComparison.InvariantCultureIgnoreCase));
+                var index = columnCollection.FindIndex(item => item.Caption.Equals(columnName.Value, StringComparison.InvariantCultureIgnoreCase));
                 int? id = index >= 0 ? index : null;
 
                 if (!id.HasValue)
                 {
-                    if (col2.Key != DataSourceColumnNames.Cost)
+                    if (columnName.Key != DataSourceColumnNames.Cost)
                     {
-                        throw UnsupportedOperation.Make($"Column '{col2.Value}' is missing from the data. Available columns in the data source: [{string.Join("], [", columnCollection.Select(item => item.Caption))}]");
+                        throw UnsupportedOperation.Make($"Column '{columnName.Value}' is missing from the data. Available columns in the data source: [{string.Join("], [", columnCollection.Select(item => item.Caption))}]");
                     }
                 }
                 else
                 {
                     // Column id for skipColumns
 
-                    eventLogColumnIds.Add(col2.Key, id.Value);
+                    eventLogColumnIds.Add(columnName.Key, id.Value);
                 }
             }
         }
@@ -799,7 +799,7 @@ public class EventLogDataLoader
         }
     }
 
-    private static bool GetTimeStampFromRowData(object timeStamp, string caseName, out DateTime timeStamp2, ref int skippedRowsTimeInvalid)
+    private static bool GetTimeStampFromRowData(object timeStamp, string caseName, out DateTime parsedTimeStamp, ref int skippedRowsTimeInvalid)
     {
         // Strings go through TryConvertToDateTime and count as invalid on failure. Other
         // non-DateTime values use Convert.ToDateTime, which throws instead of skipping.
@@ -811,20 +811,20 @@ public class EventLogDataLoader
                 {
                     skippedRowsTimeInvalid++;
                     ProgressHelper.AddMessage($"Data source: Invalid time format '{timeStamp}' in case '{caseName}'.");
-                    timeStamp2 = DateTime.MinValue;
+                    parsedTimeStamp = DateTime.MinValue;
                     // Returning true means the row must be dropped.
                     return true;
                 }
                 else
-                    timeStamp2 = dateTimeValue;
+                    parsedTimeStamp = dateTimeValue;
             }
             else
             {
-                timeStamp2 = Convert.ToDateTime(timeStamp);
+                parsedTimeStamp = Convert.ToDateTime(timeStamp);
             }
         }
         else
-            timeStamp2 = (DateTime)timeStamp;
+            parsedTimeStamp = (DateTime)timeStamp;
         return false;
     }
 
@@ -873,7 +873,7 @@ public class EventLogDataLoader
         return caseIdHash;
     }
 
-    private static object[] CreateFinalEventDataRow(object[] row, HashSet<int> skipEventColumns, int numberOfRuntimeEventColumns, long rowNumber, long caseId, long eventTypeId, DateTime timeStamp2, int sourceCostColumnId, IDictionary<string, string> strings)
+    private static object[] CreateFinalEventDataRow(object[] row, HashSet<int> skipEventColumns, int numberOfRuntimeEventColumns, long rowNumber, long caseId, long eventTypeId, DateTime timeStamp, int sourceCostColumnId, IDictionary<string, string> strings)
     {
         // Layout is index, case hash, event type id, timestamp, then every source column not in
         // skipEventColumns, then empty runtime slots. For example a 7-column source row with 3
@@ -884,7 +884,7 @@ public class EventLogDataLoader
         networkRow[0] = rowNumber;
         networkRow[1] = caseId;
         networkRow[2] = eventTypeId;
-        networkRow[3] = timeStamp2;
+        networkRow[3] = timeStamp;
 
         // Add other columns than the ones removed in skipEventColumns, optimize string allocations
 
