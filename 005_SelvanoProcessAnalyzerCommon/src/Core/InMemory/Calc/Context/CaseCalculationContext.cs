@@ -52,7 +52,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// This collects the occurrences of each of the case's flows that belong to
 						// this case's id, in flow order.
 						return item.GetFlows()
-							.SelectMany(item1 => item1.GetOccurrences(item.Id))
+							.SelectMany(flow => flow.GetOccurrences(item.Id))
 							.Cast<object>()
 							.ToArray();
 					}, requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.Variations |
@@ -99,8 +99,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						var type = context.EvaluateChildExpression(args.Parameters[0]);
 						// Each matching event row is reduced to its timestamp element, so the
 						// result is an array of DateTime values.
-						return context.EventLog.GetEventDataByTypes(type, item.Events).Select(item1 =>
-							(DateTime) item1[(int) EventDataElement.Timestamp]).Cast<object>().ToArray();
+						return context.EventLog.GetEventDataByTypes(type, item.Events).Select(eventData =>
+							(DateTime) eventData[(int) EventDataElement.Timestamp]).Cast<object>().ToArray();
 					},
 					requiredPreProcessTypes: ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.CaseEvents |
 					     ProcessAnalyzer.Common.Analysis.EventAnalysis.PreProcessTypes.FlowsAndEventTypes),
