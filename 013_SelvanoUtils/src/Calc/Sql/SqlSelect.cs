@@ -255,15 +255,15 @@ public partial class SqlDataFrame : IDataFrame
                 return CustomGenerator.GenerateSql(sqlDialect, context, this);
             }
 
-            string s;
+            string columnList;
 
             var asPart = forSiblingEqualityComparison
                              ? ""
                              : $" as {sqlDialect.EncodeTableName(Id)}";
             if (IsUnionOfSelects)
             {
-                s = string.Join(",", Columns.Select(item => item.ToString(forSiblingEqualityComparison ? Id : "")));
-                return "\r\nselect " + s + " from (\r\n" +
+                columnList = string.Join(",", Columns.Select(item => item.ToString(forSiblingEqualityComparison ? Id : "")));
+                return "\r\nselect " + columnList + " from (\r\n" +
                        string.Join("\r\nunion all\r\n",
                                    _unionOf.Select(sdf => $"(\r\n-- {sdf.Id}\r\n{sdf.ToSqlString(context, forSiblingEqualityComparison)}\r\n)")) + "\r\n)" + asPart;
             }
@@ -308,7 +308,7 @@ public partial class SqlDataFrame : IDataFrame
                 where = "";
 
             // An empty frame replaces any filters with an always-false condition, and its
-            // from-part is dropped at s2.
+            // from-part is dropped at fromPart.
             if (IsEmptyDataFrame)
                 where = "\r\nwhere 0 = 1";
 
@@ -318,11 +318,11 @@ public partial class SqlDataFrame : IDataFrame
             // 5 gives 5. T-SQL rejects ORDER BY inside a CTE or derived table unless TOP or OFFSET
             // is present.
             sqlDialect.ApplyLimits(SkipNumberOfRows ?? (orderBy.Length > 0 && !MaxNumberOfRows.HasValue ? 0 : null),
-                                  MaxNumberOfRows, orderBy.Length > 0, out var s1,
-                                  out var s3);
-            if (!string.IsNullOrEmpty(s1))
-                s1 = " " + s1;
-            s = string.Join(",", Columns.Select(item => item.ToString(forSiblingEqualityComparison ? Id : "")));
+                                  MaxNumberOfRows, orderBy.Length > 0, out var topPart,
+                                  out var limitPart);
+            if (!string.IsNullOrEmpty(topPart))
+                topPart = " " + topPart;
+            columnList = string.Join(",", Columns.Select(item => item.ToString(forSiblingEqualityComparison ? Id : "")));
             var pivot = PivotExpression == null ? "" : ("\r\n  " + PivotExpression.ToString(sqlDialect));
             var unpivot = string.Join("\r\n  ", UnPivots.Select(unPivot => unPivot.ToString(sqlDialect)));
             if (unpivot.Length > 0)
@@ -331,10 +331,10 @@ public partial class SqlDataFrame : IDataFrame
             var distinct = IsDistinct
                                ? " distinct"
                                : "";
-            var s2 = IsEmptyDataFrame
+            var fromPart = IsEmptyDataFrame
                          ? ""
                          : $"\r\nfrom {from} {pivot}{unpivot}{(joins.Length > 0 ? "\r\n  " : "")}{joins}";
-            return $"select{distinct}{s1} {s} {s2} {where} {groupBy} {orderBy} {s3}";
+            return $"select{distinct}{topPart} {columnList} {fromPart} {where} {groupBy} {orderBy} {limitPart}";
         }
 
         /// <summary>
