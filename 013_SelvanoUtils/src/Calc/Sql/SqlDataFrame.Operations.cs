@@ -63,8 +63,8 @@ namespace Selvano.Utils.Calc.Sql
 
             // Numeric entries are removed by position and all others by name; the set keeps an
             // index given twice from being removed twice.
-            var queue = new HashSet<int>();
-            var queue2 = new List<string>();
+            var indexesToRemove = new HashSet<int>();
+            var namesToRemove = new List<string>();
             columns.Each(removeColumn =>
             {
                 // A null entry can be neither a position nor a name, so it is rejected before
@@ -75,15 +75,15 @@ namespace Selvano.Utils.Calc.Sql
 
                 //Convert indices asked to be removed to column names
                 if (removeColumn.IsNumber())
-                    queue.Add(Convert.ToInt32(removeColumn));
+                    indexesToRemove.Add(Convert.ToInt32(removeColumn));
                 else
-                    queue2.Add(removeColumn.ToString());
+                    namesToRemove.Add(removeColumn.ToString());
             });
 
             // Indices are removed highest first so each removal leaves the lower positions
             // unchanged; removing indices 1 and 3 in ascending order would shift the column at 3
             // to 2 and drop the wrong one.
-            queue.OrderByDescending(val => val).Each(removeColumnIndex =>
+            indexesToRemove.OrderByDescending(val => val).Each(removeColumnIndex =>
             {
                 // Positions are checked against the count after the higher ones were already
                 // removed, so an index equal to or above the current count fails here.
@@ -97,7 +97,7 @@ namespace Selvano.Utils.Calc.Sql
             // Names are removed only after all positions, so positions refer to the column order
             // before any name was dropped. Every column with a matching name is removed, and a
             // name matching nothing throws.
-            queue2.Each(removeColumn =>
+            namesToRemove.Each(removeColumn =>
             {
                 //Might be there are duplicates?
                 if (result._current.ColumnContainer.RemoveAll(col => col.Name?.ToString() == removeColumn) == 0)
@@ -284,11 +284,11 @@ namespace Selvano.Utils.Calc.Sql
 
                 // The new name and value columns are added only if a column with that name does
                 // not already exist, so a repeated name is not added twice.
-                var pivotColumn2 = result._current.ColumnContainer.HasColumn(expr.PivotColumnName);
-                if (!pivotColumn2)
+                var hasPivotColumn = result._current.ColumnContainer.HasColumn(expr.PivotColumnName);
+                if (!hasPivotColumn)
                     result._current.ColumnContainer.Add(new SqlSelect.Column(expr.PivotColumnName, this.Dialect, null, null, expr.Alias));
-                var valueColumn2 = result._current.ColumnContainer.HasColumn(expr.ValueColumnName);
-                if (!valueColumn2)
+                var hasValueColumn = result._current.ColumnContainer.HasColumn(expr.ValueColumnName);
+                if (!hasValueColumn)
                     result._current.ColumnContainer.Add(new SqlSelect.Column(expr.ValueColumnName, this.Dialect, null, null, expr.Alias));
             }
 
