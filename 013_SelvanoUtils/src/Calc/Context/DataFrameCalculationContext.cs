@@ -1549,8 +1549,8 @@ namespace Selvano.Utils.Calc.Context
                         // noon of the same day is 6:00.
                         if (first is DateTime)
                         {
-                            return new DateTime(Convert.ToInt64((from timeSpan in avgValues
-                                                                 select ((DateTime)timeSpan).Ticks).Average()));
+                            return new DateTime(Convert.ToInt64((from dateTime in avgValues
+                                                                 select ((DateTime)dateTime).Ticks).Average()));
                         }
                         if (first is TimeSpan)
                         {
