@@ -821,9 +821,9 @@ namespace Selvano.Utils.Calc.Context
                     function: (context, args) =>
                     {
                         var array = Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), true, false);
-                        var obj = context.EvaluateChildExpression(args.Parameters[1]);
+                        var item = context.EvaluateChildExpression(args.Parameters[1]);
                         var startFrom = args.Parameters.Length == 2 ? 0 : Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[2]));
-                        return Array.IndexOf(array, obj, startFrom);
+                        return Array.IndexOf(array, item, startFrom);
                     }),
                 new BuiltInFunction(typeof(BaseContext), "LastIndexOf",
                     parameters: new[] {
@@ -834,9 +834,9 @@ namespace Selvano.Utils.Calc.Context
                     function: (context, args) =>
                     {
                         var array = Functions.ConvertToArray(context.EvaluateChildExpression(args.Parameters[0]), true, false);
-                        var obj = context.EvaluateChildExpression(args.Parameters[1]);
+                        var item = context.EvaluateChildExpression(args.Parameters[1]);
                         var startFrom = args.Parameters.Length == 2 ? array.Length - 1 : Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[2]));
-                        return Array.LastIndexOf(array, obj, startFrom);
+                        return Array.LastIndexOf(array, item, startFrom);
                     }),
                 new BuiltInFunction(typeof(BaseContext), "First",
                     parameters: new[] {
@@ -863,9 +863,9 @@ namespace Selvano.Utils.Calc.Context
                         },
                     function: (context, args) =>
                     {
-                        var str = context.EvaluateChildExpression(args.Parameters[0]).ToString();
+                        var inputString = context.EvaluateChildExpression(args.Parameters[0]).ToString();
                         var format = context.EvaluateChildExpression(args.Parameters[1]).ToString();
-                        return DateTime.ParseExact(str, format, CultureInfo.InvariantCulture);
+                        return DateTime.ParseExact(inputString, format, CultureInfo.InvariantCulture);
                     }),
                 new BuiltInFunction(typeof(BaseContext), "DateTime",
                     parameters: new[] {
