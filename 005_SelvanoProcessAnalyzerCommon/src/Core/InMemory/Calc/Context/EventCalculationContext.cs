@@ -107,17 +107,17 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         {
           // The argument may be an AttributeType, looked up by id, or any other value, turned into
           // a name with the invariant culture.
-          object obj = c.EvaluateChildExpression(args.Parameters[0]);
-          AttributeType attributeType = obj as AttributeType;
+          object attribute = c.EvaluateChildExpression(args.Parameters[0]);
+          AttributeType attributeType = attribute as AttributeType;
           BaseContext baseContext = EventCalculationContext.AsContext(c);
           EventWrapper eventData = EventCalculationContext.GetEvent(baseContext);
           bool found;
-          object attributeValue = attributeType != null ? eventData.GetEventAttributeValue(attributeType.Id, out found) : eventData.GetEventAttributeValue(Convert.ToString(obj, CultureInfo.InvariantCulture), out found);
+          object attributeValue = attributeType != null ? eventData.GetEventAttributeValue(attributeType.Id, out found) : eventData.GetEventAttributeValue(Convert.ToString(attribute, CultureInfo.InvariantCulture), out found);
           // A missing attribute is reported as an error naming the model rather than returning an
           // empty value.
           if (!found)
           {
-            string attributeName = attributeType != null ? attributeType.Name : Convert.ToString(obj, CultureInfo.InvariantCulture);
+            string attributeName = attributeType != null ? attributeType.Name : Convert.ToString(attribute, CultureInfo.InvariantCulture);
             throw new CalculationException(string.Format("Event attribute '{0}' does not exist in the model '{1}' (Model id: {2})", attributeName, baseContext.EventLog.ModelInformation.Name, baseContext.EventLog.ModelInformation.Id));
           }
           return attributeValue;

@@ -63,10 +63,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         }, (c, args) =>
         {
           BaseContext context = EventLogCalculationContext.AsContext(c);
-          object obj = context.EvaluateChildExpression(args.Parameters[0]);
+          object eventTypes = context.EvaluateChildExpression(args.Parameters[0]);
           // The type argument is passed through unchanged; GetEventWrappersByTypes decides what it
           // accepts.
-          return context.EventLog.GetEventWrappersByTypes(obj, context.EventLog.Contents.Rows);
+          return context.EventLog.GetEventWrappersByTypes(eventTypes, context.EventLog.Contents.Rows);
         }, PreProcessTypes.FlowsAndEventTypes),
         new BuiltInFunction(typeof (EventLogCalculationContext), "EventsWindow", new Selvano.Utils.Calc.FunctionDefinition.ParameterDefinition[2]
         {
@@ -107,10 +107,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
         }, (c, args) =>
         {
           BaseContext context = EventLogCalculationContext.AsContext(c);
-          object obj = context.EvaluateChildExpression(args.Parameters[0]);
+          object eventTypes = context.EvaluateChildExpression(args.Parameters[0]);
           // Counts matching rows without wrapping them, which is cheaper than EventsByType
           // followed by a count.
-          return context.EventLog.GetEventDataByTypes(obj, context.EventLog.Contents.Rows).Count();
+          return context.EventLog.GetEventDataByTypes(eventTypes, context.EventLog.Contents.Rows).Count();
         }, PreProcessTypes.FlowsAndEventTypes)
       });
     }
