@@ -37,10 +37,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							attribute,
 							options
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "GetAttributeAsString", c);
+						var response = client.PostAsync(meaUrl + "GetAttributeAsString", c);
 						// The service wraps its result in a "d" property; a missing "d" makes the
 						// function return null.
-						string s = JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
+						string s = JObject.Parse(response.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
 						return s;
 					});
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
@@ -59,8 +59,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							attribute = "graph",
 							options
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "GetBinaryData", c);
-						var o = JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result)["d"];
+						var response = client.PostAsync(meaUrl + "GetBinaryData", c);
+						var o = JObject.Parse(response.Result.Content.ReadAsStringAsync().Result)["d"];
 						// The "Content" array is read element by element through Convert.ToByte,
 						// so every value must lie in 0..255 or the conversion throws; a missing
 						// "d" or "Content" yields null instead of an empty string.
@@ -87,8 +87,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							value,
 							options
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "SetAttribute", c);
-						string s = JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
+						var response = client.PostAsync(meaUrl + "SetAttribute", c);
+						string s = JObject.Parse(response.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
 						return s;
 					});
 				}, FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationPrivate),
@@ -113,8 +113,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							criteria,
 							options
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "QueryObjects", c);
-						return UnifyDataStructure(JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result)["d"]);
+						var response = client.PostAsync(meaUrl + "QueryObjects", c);
+						return UnifyDataStructure(JObject.Parse(response.Result.Content.ReadAsStringAsync().Result)["d"]);
 					});
 				}, FunctionDefinition.FlagsType.LibraryShared | FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationIndependent),
 				Function("CreateObject",
@@ -145,8 +145,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							attributes = attributesDict.Select(kvp => new object[] { kvp.Key, kvp.Value }).ToArray(),
 							options,
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "CreateObject", c);
-						string s = JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
+						var response = client.PostAsync(meaUrl + "CreateObject", c);
+						string s = JObject.Parse(response.Result.Content.ReadAsStringAsync().Result)["d"]?.ToString();
 						return s;
 					});
 				}, FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationPrivate),
@@ -164,10 +164,10 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 							objectIds,
 							options,
 						}), Encoding.UTF8, "application/json");
-						var r2 = client.PostAsync(meaUrl + "DeleteObject", c);
+						var response = client.PostAsync(meaUrl + "DeleteObject", c);
 						// The response is parsed only so that a non-JSON reply raises an error;
 						// its contents are ignored and the function returns the empty result.
-						JObject.Parse(r2.Result.Content.ReadAsStringAsync().Result);
+						JObject.Parse(response.Result.Content.ReadAsStringAsync().Result);
 						return EmptyResult.Instance;
 					});
 				}, FunctionDefinition.FlagsType.CalculationShared | FunctionDefinition.FlagsType.CalculationPrivate),
@@ -271,13 +271,13 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 					finally
 					{
 						// Finally clause handles the log off
-						var u2 = new UriBuilder(url + "LogOff")
+						var logOffUri = new UriBuilder(url + "LogOff")
 						{
 							Query = "sessionId=%22" + sessionId + "%22"
 						};
 						// Log-off passes the session id JSON-quoted in the query string (%22 is a
 						// double quote), so an id abc is sent as sessionId="abc".
-						httpResp = c.GetAsync(u2.Uri).Result;
+						httpResp = c.GetAsync(logOffUri.Uri).Result;
 						// The log-off body is read and discarded; only a thrown error from this
 						// request matters, and it would replace any exception already raised by
 						// the callback.
