@@ -293,12 +293,11 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
             if (eventLog.EventCostArrayIndex != null && caseInfo.Events != null)
             {
                 int eventCostArrayIndex = eventLog.EventCostArrayIndex.Value;
-                foreach (var item in caseInfo.Events)
+                foreach (var eventData in caseInfo.Events)
                 {
-                    object[] values = item;
-                    if (values[eventCostArrayIndex] != null && values[eventCostArrayIndex].IsNumber())
+                    if (eventData[eventCostArrayIndex] != null && eventData[eventCostArrayIndex].IsNumber())
                     {
-                        eventCost += Convert.ToDouble(values[eventCostArrayIndex]);
+                        eventCost += Convert.ToDouble(eventData[eventCostArrayIndex]);
                     }
                 }
             }
