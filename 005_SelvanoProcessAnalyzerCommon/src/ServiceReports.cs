@@ -1,5 +1,4 @@
 using Selvano.Utils;
-using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common
 {

@@ -8,7 +8,6 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis {
     using System.Security.Permissions;
     using System.Globalization;
     using Selvano.ProcessAnalyzer.Common.Serialization;
-    using Selvano.ProcessAnalyzer.Common.Serialization;
     using Selvano.ProcessAnalyzer.Common.CoreObject;
 
     /// <summary>

@@ -10,8 +10,6 @@ namespace Selvano.ProcessAnalyzer.Common.Analysis
     using Selvano.ProcessAnalyzer.Common.CoreObject;
     using Selvano.Utils;
     using Selvano.ProcessAnalyzer.Common.Sql;
-    using Selvano.ProcessAnalyzer.Common.Sql;
-    using Selvano.Utils;
 
     using ServiceReference = Selvano.ProcessAnalyzer.Service.Client.ServiceReference;
 

@@ -1,7 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
-using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
-using Selvano.Utils;
 using Selvano.Utils;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;

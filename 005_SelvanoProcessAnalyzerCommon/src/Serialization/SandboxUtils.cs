@@ -1,6 +1,5 @@
 using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Service.Client;
-using Selvano.Utils;
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;

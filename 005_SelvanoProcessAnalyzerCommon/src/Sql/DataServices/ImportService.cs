@@ -11,14 +11,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.ProcessAnalyzer.Common.Integration;
-using Selvano.Utils;
 using static Selvano.Utils.StringUtils;
-using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Common.Integration;
-using Selvano.ProcessAnalyzer.Common.Sql;
-using Selvano.ProcessAnalyzer.Common.Integration;
-using Selvano.ProcessAnalyzer.Common.Sql;
 using Newtonsoft.Json.Linq;
 
 namespace Selvano.ProcessAnalyzer.Common.Sql.DataServices

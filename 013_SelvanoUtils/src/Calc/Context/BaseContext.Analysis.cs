@@ -17,10 +17,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils;
-using Selvano.Utils;
 
 namespace Selvano.Utils.Calc.Context
 {

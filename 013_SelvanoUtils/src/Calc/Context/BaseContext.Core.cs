@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Selvano.Utils.Calc.Domain;
 using Selvano.Utils;
-using Selvano.Utils;
-using Selvano.Utils;
 using Accord.Statistics;
 using Selvano.Utils.Integration;
 using Selvano.Utils.Calc.Sql;

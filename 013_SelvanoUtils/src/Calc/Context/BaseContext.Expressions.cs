@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Selvano.Utils.Calc.Domain;
 using Selvano.Utils;
-using Selvano.Utils;
 using Action = System.Action;
 using ErrorCode = Selvano.Utils.ErrorCode;
 using ExtensionMethods = Selvano.Utils.ExtensionMethods;

@@ -6,9 +6,6 @@ using System.Linq;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain.Optimizations;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Domain
 {

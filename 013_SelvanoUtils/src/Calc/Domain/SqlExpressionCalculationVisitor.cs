@@ -1,6 +1,5 @@
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Runtime.CompilerServices;

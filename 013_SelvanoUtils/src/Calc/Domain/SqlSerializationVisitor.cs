@@ -6,7 +6,6 @@ using System.Linq;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Sql;
 
 namespace Selvano.Utils.Calc.Domain {

@@ -7,7 +7,6 @@ using System.Threading;
 using Selvano.Utils.Calc;
 using Newtonsoft.Json;
 using Selvano.Utils.Calc.Sql;
-using Selvano.Utils.Calc;
 
 namespace Selvano.Utils.Calc.Sql
 {

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Newtonsoft.Json;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc;
 using ExpressionRow = System.Collections.Generic.IDictionary<string, Selvano.Utils.Calc.Expression>;

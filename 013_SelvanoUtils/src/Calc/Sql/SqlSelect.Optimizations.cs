@@ -2,8 +2,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Sql;
 using System;
 using System.Collections.Concurrent;

@@ -2,9 +2,6 @@ using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using Accord;
 #pragma warning disable CS8601 // Possible null reference assignment.
 

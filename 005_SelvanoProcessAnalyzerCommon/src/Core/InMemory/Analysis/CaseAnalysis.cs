@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis

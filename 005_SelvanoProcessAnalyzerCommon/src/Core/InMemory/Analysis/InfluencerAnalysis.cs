@@ -6,7 +6,6 @@ using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.ProcessAnalyzer.Common.Sql;
 using Selvano.Utils;
-using Selvano.Utils;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis
 {

@@ -1,7 +1,6 @@
 using Selvano.ProcessAnalyzer.Common.Analysis;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils;
-using Selvano.Utils;
 using System.Collections.Immutable;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Analysis

@@ -3,7 +3,6 @@ using Selvano.Utils.Calc;
 
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context;
 using Microsoft.Data.SqlClient;
-using Selvano.Utils;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.Utils.Calc.Context;
 using BaseContext = Selvano.Utils.Calc.Context.BaseContext;

@@ -9,8 +9,6 @@ using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Dialect;
 using Selvano.Utils.Calc.Domain;
 using Selvano.Utils.Calc.Sql;
-using Selvano.Utils.Calc.Sql;
-using Selvano.Utils.Calc.Dialect;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -15,11 +15,8 @@ using Selvano.ProcessAnalyzer.Common.Integration;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
 using Selvano.Utils.Instrumentation;
 using Selvano.ProcessAnalyzer.Common.Core;
-using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Dialect;
-using Selvano.Utils.Calc.Sql;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory;
-using Selvano.Utils.Calc.Dialect;
 using BaseContext = Selvano.Utils.Calc.Context.BaseContext;
 
 #endregion

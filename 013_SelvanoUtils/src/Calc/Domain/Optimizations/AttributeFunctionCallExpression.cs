@@ -7,7 +7,6 @@ using log4net.Util;
 
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations
 {

@@ -4,7 +4,6 @@ using log4net.Util;
 
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain;
 using System.Reflection.Metadata;
 
 

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc.Domain;
-using Selvano.Utils.Calc.Domain;
 
 namespace Selvano.Utils.Calc.Domain.Optimizations
 {

@@ -4,7 +4,6 @@ using Selvano.Utils.Calc.Sql;
 using Selvano.Utils.Calc.Context;
 using Selvano.Utils.Calc;
 using Selvano.Utils;
-using Selvano.Utils.Calc.Domain;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc;
 using Selvano.ProcessAnalyzer.Common.Core.InMemory;
 using Selvano.ProcessAnalyzer.Common.CoreObject;

@@ -1,6 +1,5 @@
 using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.ProcessAnalyzer.Common.CoreObject;
-using Selvano.ProcessAnalyzer.Common.Core;
 using Selvano.Utils;
 using Selvano.Utils.Calc;
 using Selvano.Utils.Calc.Domain;

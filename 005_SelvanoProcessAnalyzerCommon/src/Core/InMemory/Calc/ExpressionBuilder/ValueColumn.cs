@@ -1,7 +1,5 @@
 using Selvano.Utils.Calc;
-using Selvano.Utils.Calc;
 using System.Diagnostics;
-using Selvano.Utils.Calc;
 using DateTime = System.DateTime;
 
 namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder;
