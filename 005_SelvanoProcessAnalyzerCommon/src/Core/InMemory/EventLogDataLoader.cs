@@ -475,10 +475,9 @@ public class EventLogDataLoader
 
                     if (manipulateRow != null)
                     {
-                        var strings = new Dictionary<string, string>();
-                        // Rows for which manipulateRow returns null, such as events with an
-                        // unparsable time, are dropped. Rows rejected by filterRow are skipped first.
-                        loadedDataFrame.Rows = loadedDataFrame.Rows.Where(row => filterRow == null || !filterRow(row)).Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
+                        // Rows rejected by filterRow are skipped first; rows for which manipulateRow returns null,
+                        // such as events with an unparsable time, are dropped.
+                        loadedDataFrame.ApplyRowFunctions(filterRow, null, manipulateRow);
                     }
 
                     returnValue = loadedDataFrame;
@@ -676,9 +675,8 @@ public class EventLogDataLoader
 
         if (manipulateRow != null)
         {
-            var strings = new Dictionary<string, string>();
             // As on the script path, rows rejected by filterRow are skipped and null rows returned by manipulateRow are dropped here.
-            loadedValue.Rows = loadedValue.Rows.Where(row => filterRow == null || !filterRow(row)).Select((row, rowNumber) => manipulateRow(row, rowNumber, strings)).Where(row => row != null).ToList();
+            loadedValue.ApplyRowFunctions(filterRow, null, manipulateRow);
         }
 
         return loadedValue;
