@@ -352,13 +352,13 @@ namespace Selvano.Utils
 
         public DataFlow Fail(Exception ex)
         {
+            // The exception is captured with its stack trace so Error can report the original
+            // source exception; it is stored first so a reader woken by the end of the stream sees it.
+            _exception = ExceptionDispatchInfo.Capture(ex);
             // The buffer is completed before the flag is set so that pending readers wake up and
             // see the end of the stream.
             _bufferBlock.Complete();
             _isWritingCompleted = true;
-            // The exception is captured with its stack trace so Error can report the original
-            // source exception.
-            _exception = ExceptionDispatchInfo.Capture(ex);
             return this;
         }
 
@@ -370,9 +370,9 @@ namespace Selvano.Utils
             {
                 return this;
             }
+            _error = error;
             _bufferBlock.Complete();
             _isWritingCompleted = true;
-            _error = error;
             return this;
         }
 
