@@ -9,10 +9,10 @@ namespace Selvano.Reporting.Word.UI.Controls.Controllers
         {
             // The leading null entry gives the list a blank first choice.
             var dataSource = new List<string> { null };
+            dataSource.AddRange(baseParam);
 
             if (!baseParam.Contains(selectedText))
             {
-                dataSource.AddRange(baseParam);
                 // Null or empty text is not added again, since the blank entry already stands for
                 // it.
                 if (!string.IsNullOrEmpty(selectedText))
