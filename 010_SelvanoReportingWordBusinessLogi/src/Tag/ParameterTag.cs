@@ -9,7 +9,7 @@ namespace Selvano.Reporting.Word.BusinessLogic.Tag
     /// Parameter.ParameterName="ProcessLevel"
     /// Parameter.Description="ProcessLevel"
     /// Parameter.Query="Type=ProcessLevel,ParentID={0}"
-    /// Parameter.SelectedParametersList="My process levels;This process level"
+    /// Parameter.SelectedParametersList="My process levels,This process level"
     /// Parameter.MultiSelectableParameter="true"
     /// </remarks>
     public class ParameterTag : TagBase
