@@ -1205,7 +1205,8 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
             using var reader = new XmlTextReader(new StreamReader(iStream, System.Text.Encoding.UTF8, true))
             {
                 WhitespaceHandling = WhitespaceHandling.None,
-                XmlResolver = null
+                XmlResolver = null,
+                DtdProcessing = DtdProcessing.Ignore
             };
             reader.ReadToFollowing("log");
             ReadLogAttributes(reader);
@@ -1283,7 +1284,8 @@ namespace Selvano.ProcessAnalyzer.Common.Serialization
                 {
                     // Skip whitespaces => better performance without any other impacts
                     WhitespaceHandling = WhitespaceHandling.None,
-                    XmlResolver = null
+                    XmlResolver = null,
+                    DtdProcessing = DtdProcessing.Ignore
                 })
                 {
                     var eventAttributeNameToIntermediateIdMap = new Dictionary<string, int>();
