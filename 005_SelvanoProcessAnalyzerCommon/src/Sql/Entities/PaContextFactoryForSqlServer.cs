@@ -94,9 +94,7 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 			{
 				Console.WriteLine("Error while initializing database: " + ex.Message);
 				Console.WriteLine(ex.ToString());
-				// If the recovery model cannot be set, the version check and updates are skipped
-				// for this connection.
-				return;
+				// If the recovery model cannot be set, the version check and updates still run.
 			}
 
 			int dbVersion;
