@@ -280,7 +280,7 @@ public abstract partial class PaContext : DbContext
     /// </summary>
     public static TResult ExecutionStrategyWrapper<TResult>(InMemoryCore core, Func<PaContext, TResult> func, string? dbOperationName, int? logOnlyOperationsExceedingMs = null)
     {
-        var context = PaContext.CreateContextForConnectionString(core.ConnectionString);
+        using var context = PaContext.CreateContextForConnectionString(core.ConnectionString);
         // The result is captured from the lambda because this Execute overload returns nothing.
         TResult executionResult = default!;
         context.Database.CreateExecutionStrategy().Execute(() =>
