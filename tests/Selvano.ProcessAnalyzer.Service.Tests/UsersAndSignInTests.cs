@@ -55,6 +55,16 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal("1", (string)(await ReadAsync(await client.GetAsync("builtin-oauth/userinfo")))["sub"]);
     }
 
+    [Fact] // the sign-in page of a registered client opens for the redirect address it registered, not for another host's
+    public async Task AuthorizeTakesOnlyTheRegisteredRedirectAddress()
+    {
+        var clientId = (string)(await ReadAsync(await _service.CreateClient().PostAsync("builtin-oauth/register",
+            Json(new { client_name = "Reports", redirect_uris = new[] { "https://reports.example.com/cb" } }))))["client_id"];
+        string AuthorizeUrl(string redirectUri) => $"builtin-oauth/authorize?response_type=code&client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirectUri)}&state=s1";
+        Assert.Equal(HttpStatusCode.OK, (await _service.CreateClient().GetAsync(AuthorizeUrl("https://reports.example.com/cb"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await _service.CreateClient().GetAsync(AuthorizeUrl("https://other.example.com/cb"))).StatusCode);
+    }
+
     [Fact] // users are created, listed, read, updated, put in a group, given a role; one changes its password and signs in with it
     public async Task UsersAreCreatedListedUpdatedGroupedGivenARoleAndChangeTheirPassword()
     {

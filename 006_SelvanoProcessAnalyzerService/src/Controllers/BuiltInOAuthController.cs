@@ -29,6 +29,10 @@ public class BuiltInOAuthController : Controller
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, PendingOAuthRequest>
         PendingOAuthRequests = new();
 
+    // Redirect addresses of the clients registered through the register endpoint, by client id
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string[]>
+        RegisteredRedirectUris = new();
+
     public BuiltInOAuthController(IBuiltInOAuthIdentityProvider identityProvider, PaContext context,
         ICoreSettings<CoreSettings> coreSettings, ILogger<BuiltInOAuthController> logger)
     {
@@ -112,6 +116,13 @@ public class BuiltInOAuthController : Controller
         {
             return BadRequest("Invalid client_id");
         }
+
+        // The code goes only to a redirect address registered for the client, to a loopback address or to this service itself
+        var redirect = new Uri(redirectUri);
+        if (!redirect.IsLoopback
+            && Uri.Compare(redirect, new Uri(Utils.GetBaseUrl(HttpContext, _coreSettings.Current)), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0
+            && !(RegisteredRedirectUris.TryGetValue(clientId, out var registeredRedirects) && registeredRedirects.Contains(redirectUri)))
+            return BadRequest("redirect_uri is not registered for this client.");
 
         return null;
     }
@@ -914,6 +925,7 @@ public class BuiltInOAuthController : Controller
                 }
 
                 response["redirect_uris"] = registeredRedirects;
+                RegisteredRedirectUris[generatedClientId] = registeredRedirects;
             }
             else
             {
