@@ -12,10 +12,15 @@ namespace Selvano.Utils
     public static class CryptoUtils
     {
         /// <summary>
+        /// PBKDF2 iterations of a new password hash.
+        /// </summary>
+        private const int PasswordHashIterations = 600000;
+
+        /// <summary>
         /// Hashes the password.
         /// </summary>
         /// <param name="password">Password.</param>
-        /// <returns>The salted hash followed by the salt.</returns>
+        /// <returns>The PBKDF2-SHA256 hash followed by the salt and the iteration count.</returns>
         public static byte[] HashPassword(string password)
         {
             var bSalt = new byte[16];
@@ -24,8 +29,8 @@ namespace Selvano.Utils
 
             var bPassword = Encoding.UTF8.GetBytes(password);
 
-            var sha = new SHA256Managed();
-            var final = AddBytes(sha.ComputeHash(AddBytes(bPassword, bSalt)), bSalt);
+            var final = AddBytes(AddBytes(Rfc2898DeriveBytes.Pbkdf2(bPassword, bSalt, PasswordHashIterations, HashAlgorithmName.SHA256, 32), bSalt),
+                BitConverter.GetBytes(PasswordHashIterations));
 
             return final;
         }
@@ -57,8 +62,11 @@ namespace Selvano.Utils
 
             var sha = new SHA256Managed();
 
-            // Hash the provided password
-            var bHashedActualPassword = sha.ComputeHash(AddBytes(bPassword, bSalt));
+            // Hash the provided password: a hash of 48 bytes is a single salted SHA-256, a longer one has
+            // its PBKDF2 iteration count after the salt
+            var bHashedActualPassword = hashPassword.Length == 48
+                ? sha.ComputeHash(AddBytes(bPassword, bSalt))
+                : Rfc2898DeriveBytes.Pbkdf2(bPassword, bSalt, BitConverter.ToInt32(hashPassword, 48), HashAlgorithmName.SHA256, 32);
 
             // Compare the hashes
             return Convert.ToBase64String(bHashedProvidedPassword) == Convert.ToBase64String(bHashedActualPassword);
