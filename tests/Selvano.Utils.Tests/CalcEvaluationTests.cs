@@ -59,6 +59,20 @@ public class CalcEvaluationTests
     }
 
     [Fact]
+    public void DelayedValueLandsInItsOwnColumn()
+    {
+        var configuration = new AnalysisConfiguration
+        {
+            Root = "[1, 2, 3]",
+            Dimensions = [new Dimension { Name = "V", Expression = "_" }],
+            Values = [new Value { Name = "N", Expression = "Count(_)" },
+                new Value { Name = "D", Expression = "Sum(_) * 10", DelayEvaluation = true }],
+        };
+        var result = (SimpleDataTable)BaseContext.CreateGenericContext().GetAnalysis(configuration, new Dictionary<string, string>());
+        Assert.Equal(["1:1:10", "2:1:20", "3:1:30"], result.Rows.Select(row => $"{row[0]}:{row[1]}:{row[2]}").Order());
+    }
+
+    [Fact]
     public void BalancedKMeansGivesClustersOfEqualSize()
     {
         var labels = (object[])((object[])Eval("BalancedKMeans([[0], [1], [2], [10], [11], [12]], 3)"))[0];

@@ -440,11 +440,14 @@ namespace Selvano.Utils.Calc.Context
             var tbl = new SimpleDataTable(configuration.Name ?? "KPI Analysis");
             // The column order is: visible dimensions first, then value columns in configuration
             // order. Row building and aggregation of the others row depend on this order.
-            configuration.Dimensions?.Where(item => !item.IsHidden).Each(dim => { tbl.AddColumn(dim.Name); });
+            // Each column's index is kept on its dimension or value, where the delayed
+            // calculations write their cells.
+            configuration.Dimensions?.Where(item => !item.IsHidden).Each(dim => { dim.ColumnIndex = tbl.Columns.Count; tbl.AddColumn(dim.Name); });
 
             if (configuration.Values != null)
                 foreach (var value in configuration.Values)
                 {
+                    value.ColumnIndex = tbl.Columns.Count;
                     CalculationException.WrapException(() =>
                         {
                             switch (value.Type)
