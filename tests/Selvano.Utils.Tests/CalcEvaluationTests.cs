@@ -73,6 +73,20 @@ public class CalcEvaluationTests
     }
 
     [Fact]
+    public void DelayedValuesFollowTheirRowsAfterCriteria()
+    {
+        var configuration = new AnalysisConfiguration
+        {
+            Root = "[1, 2, 3, 4, 5]",
+            Dimensions = [new Dimension { Name = "V", Expression = "_" }],
+            Values = [new Value { Name = "N", Expression = "Sum(_) * 10", DelayEvaluation = true }],
+            Criteria = "_[0] > 2",
+        };
+        var result = (SimpleDataTable)BaseContext.CreateGenericContext().GetAnalysis(configuration, new Dictionary<string, string>());
+        Assert.Equal(["3:30", "4:40", "5:50"], result.Rows.Select(row => $"{row[0]}:{row[1]}").Order());
+    }
+
+    [Fact]
     public void BalancedKMeansGivesClustersOfEqualSize()
     {
         var labels = (object[])((object[])Eval("BalancedKMeans([[0], [1], [2], [10], [11], [12]], 3)"))[0];

@@ -843,11 +843,10 @@ namespace Selvano.Utils.Calc.Context
 
                 // Create analysis result rows
                 CreateAnalysisResultRows(dimValues, analysisResultRowContext, result, configuration);
-                result = FilterAnalysisRows(configuration, result);
                 // Maps each row array by reference to its dimension values, so delayed
-                // calculations still find their source after sorting and truncation. It is built
-                // right after FilterAnalysisRows and assumes result.Rows[i] lines up with
-                // dimValues[i].
+                // calculations still find their source after filtering, sorting and truncation. It
+                // is built right after CreateAnalysisResultRows, while result.Rows[i] still lines
+                // up with dimValues[i].
                 Dictionary<object[], KeyValuePair<object, ObjectsInDimensions>> dimValuesByRow = null;
                 if (requiresDelayedCalculations)
                 {
@@ -857,6 +856,7 @@ namespace Selvano.Utils.Calc.Context
                         dimValuesByRow[result.Rows[i]] = dimValues[i];
                     }
                 }
+                result = FilterAnalysisRows(configuration, result);
 
                 SortAnalysisRows(configuration, result);
                 // Recorded before truncation, so the count is the full number of rows.
