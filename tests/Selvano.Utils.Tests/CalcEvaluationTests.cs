@@ -46,6 +46,15 @@ public class CalcEvaluationTests
     }
 
     [Fact]
+    public void LeftOuterJoinGivesOneRowPerMatch()
+    {
+        var context = BaseContext.CreateGenericContext();
+        context.Root = new object[] { 1, 2 };
+        var joined = (SimpleDataTable)context.EvaluateExpression("JoinWith([1, 1, 3], [x => _], \"LeftOuter\")");
+        Assert.Equal(["1:1", "1:1", "2:"], joined.Rows.Select(row => string.Join(":", row)));
+    }
+
+    [Fact]
     public void QueryGroupsRootObjectsByDimension()
     {
         var configuration = new AnalysisConfiguration

@@ -1437,15 +1437,15 @@ public abstract partial class BaseContext
 
                         if (joinType == JoinType.LeftOuter)
                         {
-                            retVal = array.Select(leftItem =>
+                            retVal = array.SelectMany(leftItem =>
                             {
                                 var key = context.EvaluateChildExpression(keyExpressionLeft.Expression.ParsedExpression.Root, leftItem) ??
                                           NullValue;
-                                var value = rightLookup[key].SelectMany(rightItem =>
+                                var value = rightLookup[key].Select(rightItem =>
                                     new[] { leftItem, rightItem }).ToArray();
                                 if (value.Any() is false)
                                 {
-                                    return new[] { leftItem, null };
+                                    return new[] { new[] { leftItem, null } };
                                 }
 
                                 return value;
