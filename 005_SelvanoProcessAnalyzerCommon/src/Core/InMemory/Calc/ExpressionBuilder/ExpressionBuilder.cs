@@ -38,12 +38,12 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
         /// Initialization is returned as by its columnName in datasource.
         /// </summary>
         /// <returns>List of columnNames</returns>
-        private List<string> GenerateInitializations(string rootInitialization, Dictionary<ColumnRole, string> columns, Dictionary<ColumnRole, string> notNullColumns, bool hasDimensionColumnRoles)
+        private List<string> GenerateInitializations(ref string rootInitialization, Dictionary<ColumnRole, string> columns, Dictionary<ColumnRole, string> notNullColumns, bool hasDimensionColumnRoles)
         {
             EventColumnRolesByColumn = columns.ToDictionary(v => v.Value, v => v.Key);
 
     List<string> columnNames = new List<string>();
-           
+            var initialization = rootInitialization;
 
     // Not-null variants are generated before the plain columns, so they claim their identifiers
     // first and the plain column names are chosen around them.
@@ -61,7 +61,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                 {
                     outCol = GetUniqueIdentifier($"{outCol}{postFix}", false);
                 }
-                rootInitialization +=
+                initialization +=
                     notNull ?
                     $".WithColumn(\"{outCol}\", #sql{{Coalesce(Column(\"{Encode(col)}\"), \"\")}})" :
                     $".WithColumn(\"{outCol}\", #sql{{Column(\"{Encode(col)}\")}})";
@@ -82,6 +82,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.ExpressionBuilder
                 columns.Add(outCol);
             }
 
+            rootInitialization = initialization;
             return columnNames;
         }
         private Dictionary<string, string> AssertCanBeGenerated(Selvano.Utils.Calc.AnalysisConfiguration.AnalysisSourceData.DataSource sdConfig
