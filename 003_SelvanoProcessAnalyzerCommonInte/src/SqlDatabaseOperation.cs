@@ -38,9 +38,10 @@ namespace Selvano.ProcessAnalyzer.Common.Integration
 
     public static SqlDatabaseOperation CreateWithTransaction(SqlDatabaseOperationBase baseOperation, ISessionManagerBase sessionManager, IActivationManager activationManager, bool beginTransaction = true)
     {
-      // Without an open transaction the operation is built on the bare connection and owns no
-      // transaction; otherwise it joins the existing one.
+      // Without an open transaction the operation is built on the bare connection and, when
+      // beginTransaction asks for it, begins its own transaction; otherwise it joins the existing one.
       var db = baseOperation.Transaction == null ? new SqlDatabaseOperation(baseOperation.Connection, sessionManager, activationManager) : new SqlDatabaseOperation(baseOperation, sessionManager, activationManager);
+      if (beginTransaction) db.BeginTransaction();
       return db;
     }
 
