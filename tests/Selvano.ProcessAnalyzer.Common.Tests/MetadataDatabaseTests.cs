@@ -60,6 +60,22 @@ namespace Selvano.ProcessAnalyzer.Common.Tests
         }
 
         [Fact]
+        public void PostgresModelCreatesItsSchemaWithTheUniqueModelNameIndex()
+        {
+            var connectionString = CreateConnectionString();
+            try
+            {
+                using var context = new PaContextFactoryForPostgres().CreateMetadataEntityFrameworkContext(connectionString);
+                Assert.True(context.Database.EnsureCreated());
+                Assert.Equal(1, context.Database.SqlQueryRaw<int>("SELECT COUNT(*)::int AS \"Value\" FROM pg_indexes WHERE indexname = 'PA_MODEL_UNIQUE_NAME_IN_PROJECT'").Single());
+            }
+            finally
+            {
+                DropDatabase(connectionString);
+            }
+        }
+
+        [Fact]
         public void StartupMigrationLeavesMissingDatabaseAloneWithoutCreateDatabase()
         {
             var connectionString = CreateConnectionString();

@@ -721,7 +721,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                     // All other models must have unique names per project.
                     b.HasIndex(new[] { "ProjectId", "Name" }, "PA_MODEL_UNIQUE_NAME_IN_PROJECT")
                         .IsUnique()
-                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+                        .HasFilter("\"MOD_PROJECT_ID\" IS NOT NULL AND \"MOD_NAME\" IS NOT NULL AND \"MOD_FLAGS\" <> 1");
 
                     b.ToTable("PA_MODEL");
                 });

@@ -536,7 +536,7 @@ ON ""PA_CONFIGURATION"" (""CFG_KEY"");");
                     b.HasIndex("ProjectId", "Name")
                         .IsUnique()
                         .HasDatabaseName("PA_MODEL_UNIQUE_NAME_IN_PROJECT")
-                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+                        .HasFilter("\"MOD_PROJECT_ID\" IS NOT NULL AND \"MOD_NAME\" IS NOT NULL AND \"MOD_FLAGS\" <> 1");
 
                     b.ToTable("PA_MODEL");
                 });

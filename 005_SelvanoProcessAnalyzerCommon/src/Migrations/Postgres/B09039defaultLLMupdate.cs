@@ -499,7 +499,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                     // with MOD_FLAGS equal to 1. Such rows may share a name within a project.
                     b.HasIndex(new[] { "ProjectId", "Name" }, "PA_MODEL_UNIQUE_NAME_IN_PROJECT")
                         .IsUnique()
-                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+                        .HasFilter("\"MOD_PROJECT_ID\" IS NOT NULL AND \"MOD_NAME\" IS NOT NULL AND \"MOD_FLAGS\" <> 1");
 
                     b.ToTable("PA_MODEL", (string) null);
                 });

@@ -770,7 +770,7 @@ namespace Selvano.ProcessAnalyzer.Common.Migrations.Postgres
                     // name.
                     b.HasIndex(new[] { "ProjectId", "Name" }, "PA_MODEL_UNIQUE_NAME_IN_PROJECT")
                         .IsUnique()
-                        .HasFilter("[MOD_PROJECT_ID] IS NOT NULL AND [MOD_NAME] IS NOT NULL AND [MOD_FLAGS] <> 1");
+                        .HasFilter("\"MOD_PROJECT_ID\" IS NOT NULL AND \"MOD_NAME\" IS NOT NULL AND \"MOD_FLAGS\" <> 1");
 
                     b.ToTable("PA_MODEL");
                 });

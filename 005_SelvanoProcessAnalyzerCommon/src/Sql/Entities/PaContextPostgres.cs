@@ -85,6 +85,10 @@ namespace Selvano.ProcessAnalyzer.Common.Sql.Entities
 			entity.Property(e => e.LastImportDate).HasColumnType("timestamp without time zone");
 
 			entity.Property(e => e.ArchivedDate).HasColumnType("timestamp without time zone");
+
+			// The unique name index's filter, quoted for PostgreSQL.
+			entity.HasIndex(e => new { e.ProjectId, e.Name }, "PA_MODEL_UNIQUE_NAME_IN_PROJECT")
+				.HasFilter("\"MOD_PROJECT_ID\" IS NOT NULL AND \"MOD_NAME\" IS NOT NULL AND \"MOD_FLAGS\" <> 1");
 		});
 
 		modelBuilder.Entity<DbModelAttribute>(entity =>
