@@ -116,6 +116,20 @@ public class UsersAndSignInTests : IClassFixture<ClientCredentialsServiceFixture
         Assert.Equal(HttpStatusCode.Forbidden, (await henryClient.GetAsync("api/users/1")).StatusCode);
     }
 
+    [Fact] // a user with the Viewer role in a project may read its model, and so gets a model-bound analysis of it
+    public async Task ViewerGetsAnAnalysisOfTheModel()
+    {
+        var admin = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Viewed");
+        var modelId = await CreateModelAsync(admin, projectId, "ToDataFrame([[\"v1\",\"Open\",DateTime(2024,1,1)],[\"v1\",\"Close\",DateTime(2024,1,2)]],[\"C\",\"A\",\"T\"])");
+        var kate = (long)await ReadAsync(await admin.PostAsync("api/users", Json(new { loginName = "kate", isActive = true, password = "Kate-Password-1" })));
+        await ReadAsync(await admin.PutAsync("api/users/roleassignments", Json(new { id = kate, projectId, roleId = 6 })));
+
+        var kateClient = await SignedInClientAsync("kate", "Kate-Password-1");
+        var analysis = await ReadAsync(await kateClient.PostAsync("api/analysis/Path", Json(new { ModelId = modelId.ToString() })));
+        Assert.Equal("Open", (string)analysis["rootActivity"]["name"]);
+    }
+
     [Fact] // a user made inactive is signed out and cannot sign in
     public async Task InactiveUserIsSignedOutAndRefused()
     {

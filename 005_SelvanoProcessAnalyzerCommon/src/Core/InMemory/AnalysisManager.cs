@@ -149,9 +149,9 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory
     {
       var analysisType = parameters.GetAnalysisTypeFromParameters();
 
-      // Model-bound analyses require write permission on the model, not just view access.
+      // Model-bound analyses require read permission on the model, as its event log does.
       if (boundToModel)
-        _inMemoryCore.SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Write }, ids);
+        _inMemoryCore.SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Read }, ids);
 
       return analysisType;
     }
