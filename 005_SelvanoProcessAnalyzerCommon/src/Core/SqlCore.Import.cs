@@ -177,9 +177,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
     private void IncrementalImportAction(SqlImportDatabaseOperation operation, Action<string, ErrorCode> 
       writeToLogAction, IDictionary<string, string> parameters)
     {
-      // Reads ModelId from parameters again, which may differ from the context model id used
-      // above.
-      long modelId = Functions.GetParameterValue<int>(parameters, "ModelId");
+      // The model that InitializeModelForEventImport validated and set on the operation.
+      long modelId = operation.ModelId;
       writeToLogAction($"Incremental import to modelId: {modelId}", ErrorCode.Info);
 
       var dataTableId = Functions.GetParameterValue<int>(parameters, "Event_DataTableId");
