@@ -654,9 +654,9 @@ SELECT
         return true;
       }
 
-      // When the parameters say the id is of another kind, it is mapped to its model id before
+      // When the parameters say the id is a view id, it is mapped to its model id before
       // permission checks.
-      if(GenericModel.GetIdTypeFromParameters(parameters) == GenericModel.IdType.Model)
+      if(GenericModel.GetIdTypeFromParameters(parameters) == GenericModel.IdType.Filter)
       {
         requestedModelId = GetModelIdForViewId(modelId);
       }
