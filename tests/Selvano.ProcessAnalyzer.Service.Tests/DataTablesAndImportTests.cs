@@ -238,6 +238,39 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
     private static async Task<string> CountsAsync(HttpClient client, long modelId, string expression = "[CountTop(Cases), CountTop(Events)]") =>
         (await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = expression, ModelId = modelId, ContextType = "EventLog" })))).ToString(Newtonsoft.Json.Formatting.None);
 
+    [Fact] // api/importStream of a simple data table into an existing model named by a filter id (IdType Filter) adds to that filter's model
+    public async Task SimpleDataTableStreamImportsIntoTheModelOfAFilter()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("FilterTarget");
+        var modelId = (long)(await ReadAsync(await ImportAsync(client, $"fileType=csv&importMode=events&projectId={projectId}&newObjectName=M&csvDelimiter=%3B&csvTimeFormat=yyyy-MM-dd%20HH:mm:ss", Events)))["modelId"];
+        var rules = new { Items = new[] { new { Type = "IncludeEventTypes", Items = new[] { new { Type = "EventType", Values = new[] { "Order" } } } } } };
+        // Two filters, so that one of them has an id that is not also the model's.
+        var filterIds = new List<long>();
+        foreach (var name in new[] { "Orders", "Orders2" })
+            filterIds.Add((long)await ReadAsync(await client.PostAsync($"api/filters/{modelId}", Json(new { ModelId = modelId, Name = name, Rules = rules }))));
+        var filterId = filterIds.First(id => id != modelId);
+        var table = new Selvano.Utils.SimpleDataTable();
+        table.AddColumn("CaseId", Selvano.Utils.ColumnDataType.String);
+        table.AddColumn("EventType", Selvano.Utils.ColumnDataType.String);
+        table.AddColumn("TimeStamp", Selvano.Utils.ColumnDataType.DateTime);
+        table.AddRow("c3", "Order", new DateTime(2024, 1, 5));
+        using var body = new MemoryStream();
+        using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
+        {
+            var parameters = new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetModelId"] = filterId.ToString(), ["IdType"] = "Filter" };
+            writer.Write(parameters.Count);
+            foreach (var parameter in parameters)
+            {
+                writer.Write(parameter.Key);
+                writer.Write(parameter.Value);
+            }
+        }
+        table.Serialize(body, true);
+        await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
+        Assert.Equal("[3,5]", await CountsAsync(client, modelId));
+    }
+
     [Fact] // a model's export writes its cases with their attributes and events; imported back as pacm, new and into an existing model, it takes the
            // model's configuration; as pam of a model whose events came from no configured source, its cases go into the new model's data tables
     public async Task NativeExportImportsBack()

@@ -417,6 +417,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                 }
                 else
                 {
+                    if (GenericModel.GetIdTypeFromParameters(parameters) == GenericModel.IdType.Filter)
+                        modelId = GetModelIdForViewId(modelId);
                     SessionManager.CheckUserPermissionForModel(new[] { PermissionType.Write, PermissionType.ImportData }, ModelViewId.CreateForModel(modelId));
                 }
 
