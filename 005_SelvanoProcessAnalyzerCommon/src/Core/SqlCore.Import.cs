@@ -263,7 +263,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         var column = attributeColumnsName.Find(s => s.Equals(keypair.Value, StringComparison.OrdinalIgnoreCase));
         if (column != null)
         {
-          newEventAttributesColumnNames += $",[EA_VALUE_{keypair.Key}] AS {QuoteSqlIdentifier(keypair.Value)}";
+          newEventAttributesColumnNames += $",DATATABLE.{QuoteSqlIdentifier(column)} AS {QuoteSqlIdentifier(keypair.Value)}";
           newEventAttributesTableColumnNames += "," + QuoteSqlIdentifier(keypair.Value);
           attributeColumnsName.Remove(column);
         }
@@ -492,7 +492,7 @@ CREATE NONCLUSTERED INDEX TempEventTable_DbAction ON #TempEventTable ( DbAction 
       #region Collect event attribute values for import
 
       // Reads the rows marked as added, with known attributes under their model names and new
-      // attribute columns taken from the data table.
+      // attribute columns, both taken from the data table.
       var sql2 = $@"
 SELECT 
    EVT_CASE_NAME AS CASEID
