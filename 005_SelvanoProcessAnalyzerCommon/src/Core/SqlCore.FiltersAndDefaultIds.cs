@@ -393,8 +393,8 @@ namespace Selvano.ProcessAnalyzer.Common.Core
                         {
                             validIds = new ModelViewId(
                                 validIds.ProjectId,
-                                null,
-                                null);
+                                validIds.ModelId,
+                                validIds.ViewId);
                         }
                         else if (ids.ProjectId.HasValue)
                         {
