@@ -218,10 +218,17 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         table.AddColumn("Timestamp", Selvano.Utils.ColumnDataType.DateTime);
         table.AddRow("c1", "A", new DateTime(2024, 1, 1));
         table.AddRow("c2", "B", new DateTime(2024, 1, 2));
+        var ids = await ReadAsync(await client.PostAsync("api/importStream", ImportStreamBody(new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetProjectId"] = projectId.ToString(), ["ModelName"] = "T" }, table)));
+        var cases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "OrderByValue(Cases.Name)", ModelId = (long)ids["modelId"], ContextType = "EventLog" })));
+        Assert.Equal("[\"c1\",\"c2\"]", cases.ToString(Newtonsoft.Json.Formatting.None));
+    }
+
+    // The body of api/importStream: the parameter count, each parameter's key and value, then the serialized table
+    private static ByteArrayContent ImportStreamBody(Dictionary<string, string> parameters, Selvano.Utils.SimpleDataTable table)
+    {
         using var body = new MemoryStream();
         using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
         {
-            var parameters = new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetProjectId"] = projectId.ToString(), ["ModelName"] = "T" };
             writer.Write(parameters.Count);
             foreach (var parameter in parameters)
             {
@@ -230,9 +237,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
             }
         }
         table.Serialize(body, true);
-        var ids = await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
-        var cases = await ReadAsync(await client.PostAsync("api/expression", Json(new { Expression = "OrderByValue(Cases.Name)", ModelId = (long)ids["modelId"], ContextType = "EventLog" })));
-        Assert.Equal("[\"c1\",\"c2\"]", cases.ToString(Newtonsoft.Json.Formatting.None));
+        return new ByteArrayContent(body.ToArray());
     }
 
     private static async Task<string> CountsAsync(HttpClient client, long modelId, string expression = "[CountTop(Cases), CountTop(Events)]") =>
@@ -255,19 +260,7 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         table.AddColumn("EventType", Selvano.Utils.ColumnDataType.String);
         table.AddColumn("TimeStamp", Selvano.Utils.ColumnDataType.DateTime);
         table.AddRow("c3", "Order", new DateTime(2024, 1, 5));
-        using var body = new MemoryStream();
-        using (var writer = new BinaryWriter(body, Encoding.UTF8, true))
-        {
-            var parameters = new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetModelId"] = filterId.ToString(), ["IdType"] = "Filter" };
-            writer.Write(parameters.Count);
-            foreach (var parameter in parameters)
-            {
-                writer.Write(parameter.Key);
-                writer.Write(parameter.Value);
-            }
-        }
-        table.Serialize(body, true);
-        await ReadAsync(await client.PostAsync("api/importStream", new ByteArrayContent(body.ToArray())));
+        await ReadAsync(await client.PostAsync("api/importStream", ImportStreamBody(new Dictionary<string, string> { ["FileType"] = "simpledatatable", ["ImportMode"] = "0", ["TargetModelId"] = filterId.ToString(), ["IdType"] = "Filter" }, table)));
         Assert.Equal("[3,5]", await CountsAsync(client, modelId));
     }
 

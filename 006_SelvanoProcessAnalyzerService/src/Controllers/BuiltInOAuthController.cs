@@ -102,7 +102,7 @@ public class BuiltInOAuthController : Controller
         if (string.IsNullOrEmpty(redirectUri))
             return BadRequest("redirect_uri is required.");
 
-        if (!Uri.TryCreate(redirectUri, UriKind.Absolute, out _))
+        if (!Uri.TryCreate(redirectUri, UriKind.Absolute, out var redirect))
             return BadRequest("redirect_uri must be an absolute URL.");
 
         if (string.IsNullOrEmpty(responseType) || !string.Equals(responseType, "code", StringComparison.OrdinalIgnoreCase))
@@ -118,7 +118,6 @@ public class BuiltInOAuthController : Controller
         }
 
         // The code goes only to a redirect address registered for the client, to a loopback address or to this service itself
-        var redirect = new Uri(redirectUri);
         if (!redirect.IsLoopback
             && Uri.Compare(redirect, new Uri(Utils.GetBaseUrl(HttpContext, _coreSettings.Current)), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0
             && !(RegisteredRedirectUris.TryGetValue(clientId, out var registeredRedirects) && registeredRedirects.Contains(redirectUri)))
