@@ -74,6 +74,7 @@ public class CalcParserTests
     {
         Assert.Equal("bc", Eval("let r = \"\"; switch (2) { case 1: r = r + \"a\"; case 2: r = r + \"b\"; case 3: r = r + \"c\"; break; default: r = \"d\"; } r"));
         Assert.Equal("d", Eval("let r = \"\"; switch (9) { case 1: r = \"a\"; break; default: r = \"d\"; } r"));
+        Assert.Equal("b", Eval("let r = \"\"; switch (1.5 + 0.5) { case 1: r = \"a\"; break; case 2: r = \"b\"; break; default: r = \"d\"; } r"));
     }
 
     [Fact]

@@ -305,9 +305,9 @@ SELECT SCOPE_IDENTITY();
                             throw UnsupportedOperation.Make("There are multiple models with name \"" + modelName + "\".");
                         }
 
-                        // When replaceAny is true and no model of this name is visible, First()
-                        // throws.
-                        overwrite = availableModels.First();
+                        // When replaceAny is true and no model of this name is visible, nothing is
+                        // replaced.
+                        overwrite = availableModels.FirstOrDefault();
                     }
                     if (overwrite != 0)
                     {
@@ -2993,11 +2993,11 @@ ORDER BY
             {
                 // A data-source configuration allows event or case imports only when that side is
                 // a DataTable.
-                if (importMode == ImportMode.Events && modelConfiguration.DataSource.Events.DataSourceType != Model.DataSourceTypes.DataTable ||
-                    (importMode == ImportMode.CaseData && modelConfiguration.DataSource.Cases.DataSourceType != Model.DataSourceTypes.DataTable)                    
+                if (importMode == ImportMode.Events && modelConfiguration.DataSource.Events?.DataSourceType != Model.DataSourceTypes.DataTable ||
+                    (importMode == ImportMode.CaseData && modelConfiguration.DataSource.Cases?.DataSourceType != Model.DataSourceTypes.DataTable)                    
                     )
                 {
-                    throw UnsupportedOperation.Make($"Model (Id: {modelId}) has {modelConfiguration.DataSource.Events.DataSourceType} DataSource defined and does not support changes of cases or events");
+                    throw UnsupportedOperation.Make($"Model (Id: {modelId}) has {modelConfiguration.DataSource.Events?.DataSourceType} DataSource defined and does not support changes of cases or events");
                 }
             } 
         }

@@ -1192,18 +1192,17 @@ public class SnowflakeSqlDialect : SqlDialect
 
     /// <summary>
     /// Turns a value returned as text back into the engine's type. A null type, and any type
-    /// without its own case (Duration and String included), comes back as text.
+    /// without its own case (Duration and String included), comes back as text; a null value
+    /// comes back as null.
     /// </summary>
     public object? ConvertToDataType(string? value, ColumnDataType? columnConfigurationTypeInPa)
     {
         //Value can be null when snowflake returns a null value of the data type: https://docs.snowflake.com/en/sql-reference/data-types-semistructured
-        if (columnConfigurationTypeInPa != null)
+        if (columnConfigurationTypeInPa != null && value != null)
         {
             switch (columnConfigurationTypeInPa)
             {
                 case ColumnDataType.Boolean:
-                    // A null string gives false here, because Convert.ToBoolean returns false for
-                    // null.
                     return Convert.ToBoolean(value, CultureInfo.InvariantCulture)!;
                 case ColumnDataType.DateTime:
                     var ms = Convert.ToDouble(value, CultureInfo.InvariantCulture);

@@ -1149,9 +1149,9 @@ namespace Selvano.Utils.Calc.Domain
                 // Result is reset after each case test, so a non-matching case expression does not
                 // leak into the switch's value.
                 Result = currResult;
-                // object.Equals is used here, not CompareUsingMostPreciseType, so a boxed int case
-                // does not match a double switch value.
-                if(Equals(switchValue, caseValue))
+                // A real number and another number are compared as == compares them, so a double
+                // switch value matches an int case of the same value.
+                if(Equals(switchValue, caseValue) || (switchValue.IsFloat() || caseValue.IsFloat()) && switchValue.IsNumber() && caseValue.IsNumber() && CompareUsingMostPreciseType(switchValue, caseValue) == 0)
                 {
                     start = i;
                     break;
