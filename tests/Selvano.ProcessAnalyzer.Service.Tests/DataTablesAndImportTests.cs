@@ -87,6 +87,17 @@ public class DataTablesAndImportTests : IClassFixture<ImportServiceFixture>
         Assert.Equal(new[] { "c1", "c1", "c2", "c2" }, analysis["contents"]["rows"].Select(row => (string)row[0]));
     }
 
+    [Fact] // a data frame built in an expression persisted into a new data table of a project
+    public async Task DataFramePersistsIntoADataTableOfTheProject()
+    {
+        var client = await _service.SignedInClientAsync();
+        var projectId = _service.CreateProject("Persist");
+        var table = await ReadAsync(await client.PostAsync("api/expression",
+            Json(new { Expression = $"ToDataFrame([[1, \"a\"], [2, \"b\"]], [\"N\", \"S\"]).Persist(\"Frame\", #{{\"ProjectId\": {projectId}}})" })));
+        Assert.Equal("Frame", (string)table["Name"]);
+        Assert.Equal(2, await RowsAsync(client, projectId, "Frame"));
+    }
+
     [Fact] // an XES log into a new model: its events and their attributes go into the model's events data table
     public async Task XesImportsIntoNewModel()
     {

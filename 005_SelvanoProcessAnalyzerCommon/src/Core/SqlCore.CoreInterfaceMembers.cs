@@ -454,6 +454,22 @@ namespace Selvano.ProcessAnalyzer.Common.Core
         }
 
         /// <summary>
+        /// The import of a simple data table on other metadata databases than SQL Server, as a simple data table stream is imported:
+        /// through the import service, in import mode Table into a data table of the project of parameter "ProjectId".
+        /// </summary>
+        private ProjectIdContainer ImportToDataTables(SimpleDataTable table, IDictionary<string, string> parameters)
+        {
+            var core = (InMemoryCore)this;
+            using var importContext = Common.Sql.DataServices.ImportOperationContext.Create(ConnectionString);
+            var projectId = parameters.GetParameterValue("ProjectId", 0L, true);
+            core.DataTableManager.GetSymbolicDataTableId(parameters, ref projectId);
+            SessionManager.CheckUserPermissionForProject(PermissionType.Required | PermissionType.Update, projectId);
+            importContext.ProjectId = projectId;
+            new Common.Sql.DataServices.ImportService(importContext).ImportSimpleDataTable(core, table, parameters);
+            return new ProjectTableId(projectId, importContext.TableId);
+        }
+
+        /// <summary>
         /// Gives the project that an import goes to: the one of the context ids, of parameter "TargetProjectId" or of the model of
         /// parameter "TargetModelId", or else a new project named by parameter "ProjectName", which is then set as "TargetProjectId".
         /// </summary>

@@ -565,6 +565,7 @@ SELECT
       {
         return null;
       }
+      if (!IsSqlServerMetadataDatabase) return ImportToDataTables(events, parameters);
 
       using (new DebugTimer())
       {

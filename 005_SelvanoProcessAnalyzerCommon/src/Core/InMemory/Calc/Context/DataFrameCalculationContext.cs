@@ -41,7 +41,7 @@ namespace Selvano.ProcessAnalyzer.Common.Core.InMemory.Calc.Context
 						// A missing DataTableId becomes 0, and the integration table is then
 						// looked up by that id.
 						var id = (context.Core.Import(dataFrame, parameters) as ProjectTableId)?.DataTableId ?? 0;
-						return context.Core.Integration.GetIntegrationTables(new[] {id}).First();
+						return context.Core.DataTableManager.GetDataTables(new[] {id}).First();
 					})
 			});
 		}
