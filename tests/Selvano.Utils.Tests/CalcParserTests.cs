@@ -60,6 +60,7 @@ public class CalcParserTests
     {
         Assert.Equal(10, Convert.ToInt32(Eval("let s = 0; for (let i = 1; i <= 4; i++) { s = s + i; } s")));
         Assert.Equal(3, Convert.ToInt32(Eval("let n = 0; while (n < 10) { n++; if (n == 3) break; } n")));
+        Assert.Equal(3, Convert.ToInt32(Eval("let n = 0; for (let i = 0; ; i++) { n = n + 1; if (n >= 3) break; } n")));
     }
 
     [Fact]

@@ -209,8 +209,8 @@ namespace Selvano.Utils.Calc.Domain
 
         /// <summary>
         /// A for loop runs in its own scope, so the loop variable does not outlive the loop. A
-        /// missing condition leaves Result as it was after initialisation, and EmptyResult counts
-        /// as true, so a loop without a condition runs until break.
+        /// missing condition sets Result to EmptyResult, which counts as true, so a loop without a
+        /// condition runs until break.
         /// </summary>
         public override void Visit(ForStatement statement)
         {
@@ -221,6 +221,7 @@ namespace Selvano.Utils.Calc.Domain
             {
                 statement.VariableInitialization?.Accept(this);
                 if(statement.Condition != null) CalculationException.WrapException(() => {statement.Condition.Accept(this);}, () => $"condition expression of a For statement: {statement.Condition}", statement.Condition);
+                else Result = EmptyResult.Instance;
                 if(Result == EmptyResult.Instance || !Convert.ToBoolean(Result))
                 {
                     computation = EmptyResult.Instance;
@@ -248,6 +249,7 @@ namespace Selvano.Utils.Calc.Domain
 
                     if(statement.VariableUpdation != null) CalculationException.WrapException(() => {statement.VariableUpdation.Accept(this);}, () => $"variable updation expression of a for statement: {statement.VariableUpdation}", statement.VariableUpdation);
                     if(statement.Condition != null) CalculationException.WrapException(() => {statement.Condition.Accept(this);}, () => $"condition expression of a For statement: {statement.Condition}", statement.Condition);
+                    else Result = EmptyResult.Instance;
                 }
             });
             Result = computation;
