@@ -125,6 +125,20 @@ public class CalcEvaluationTests
     }
 
     [Fact]
+    public void ToStringFormatsDatesAndTimeSpansAsThemselvesAndTakesItsFormatAsOptional()
+    {
+        Assert.Equal("2024-01-02 03:04:05.678", Eval("ToString(DateTime(2024, 1, 2, 3, 4, 5, 678), \"yyyy-MM-dd HH:mm:ss.fff\")"));
+        Assert.Equal("13:30", Eval("ToString(TimeSpan(0, 13, 30), \"hh\\\\:mm\")"));
+        Assert.Equal("1234.5", Eval("ToString(1234.5)"));
+    }
+
+    [Fact]
+    public void ShuffleWithoutASeedKeepsTheItems()
+    {
+        Assert.Equal(new object[] { 1, 2, 3 }, ((object[])Eval("Shuffle([1, 2, 3])")).OrderBy(item => item));
+    }
+
+    [Fact]
     public void SetColumnsLeavesTheSourceDataFrameAsItWas()
     {
         const string df = "let df = ToDataFrame([[\"FI\", 10], [\"SE\", 5]], [\"Country\", \"Amount\"]); ";

@@ -994,13 +994,15 @@ public abstract partial class BaseContext
                     return content!.Length;
                 }, FlagsType.IsPotentiallyLongRunning),
             Function("ToString",
-                [AnythingArg("object"), new FunctionDefinition.ParameterDefinition(defaultValue: NotSet, stringValueType: StringValueType.NumberFormat, name: "format", isDotNetFormat: true)],
+                [AnythingArg("object"), new FunctionDefinition.ParameterDefinition("format", false) { StringValueType = StringValueType.NumberFormat, IsDotNetFormat = true }],
                 (context, args) =>
                 {
                     var obj = context.EvaluateChildExpression(args.Parameters[0]);
                     if (args.Parameters.Length == 1)
                         return obj.ToPrettyString();
                     var format = context.EvaluateChildExpression(args.Parameters[1]).ToString()!;
+                    if (obj is DateTime or TimeSpan)
+                        return ((IFormattable) obj).ToString(format, CultureInfo.InvariantCulture);
                     if (double.TryParse(obj.ToString(), out var number))
                         return number.ToString(format, CultureInfo.InvariantCulture);
                     if (DateTime.TryParse(obj.ToString(), out var dateTime))
@@ -1076,7 +1078,7 @@ public abstract partial class BaseContext
                 (context, args) =>
                 {
                     var all = context.EvaluateChildExpression(args.Parameters[0]);
-                    Random? rnd = null;
+                    var rnd = Random.Shared;
                     if (args.Parameters.Length > 1)
                         rnd = new Random(Convert.ToInt32(context.EvaluateChildExpression(args.Parameters[1])));
                     if (all is ICollection<object?> objs)
